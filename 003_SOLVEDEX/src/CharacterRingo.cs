@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Behaves exactly like CharacterPlayer.
+/// </summary>
+public class CharacterRingo : CharacterPlayer
+{
+
+}

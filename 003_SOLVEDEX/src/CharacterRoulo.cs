@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+/// <summary>
+/// Behaves exactly like CharacterPlayer.
+/// </summary>
+public class CharacterRoulo : CharacterPlayer
+{
+
+}

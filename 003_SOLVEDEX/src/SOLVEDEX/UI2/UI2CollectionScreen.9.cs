@@ -1,0 +1,245 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Unity.Profiling;
+
+namespace SOLVEDEX.UI2
+{
+	public sealed partial class UI2CollectionScreen : UI2HubScreen, UI2ISourceDeBande
+	{
+		private sealed partial class axu : IEnumerable<bool>, IEnumerable, IEnumerator<bool>, IEnumerator, IDisposable
+		{
+			/// <summary>
+			/// Each call advances one opening step: grid, one unit-mixing step per call, entry
+			/// position, then rewards; Current is true after every step that ran.
+			/// </summary>
+			bool IEnumerator.MoveNext()
+			{
+				bool termine = false;
+				try
+				{
+					UI2CollectionScreen ecran = ixt;
+					switch (ixq)
+					{
+					case 0:
+					{
+						// The state is -1 while a step runs so a throw inside it ends the sequence
+						// instead of repeating the step.
+						ixq = -1;
+						ProfilerMarker marqueurDeGrille = UI2MarqueursDOuverture.Grille;
+						using (marqueurDeGrille.Auto())
+						{
+							ecran.ApplyGrille();
+						}
+						ixu = ecran.AppliquerLeMelangeParUnites().GetEnumerator();
+						// -3 marks that the inner mixing enumerator is live and must be disposed
+						// if this one is disposed early.
+						ixq = -3;
+						break;
+					}
+					case 1:
+						ixq = -3;
+						break;
+					case 2:
+					{
+						ixq = -1;
+						ProfilerMarker marqueurDeRecompenses = UI2MarqueursDOuverture.Recompenses;
+						using (marqueurDeRecompenses.Auto())
+						{
+							ecran.ApplyRecompenses();
+						}
+						ixr = true;
+						ixq = 3;
+						termine = true;
+						return true;
+					}
+					case 3:
+						ixq = -1;
+						termine = true;
+						return false;
+					default:
+						termine = true;
+						return false;
+					}
+					// Each mixing step is timed under the grid marker, not a marker of its own.
+					ProfilerMarker marqueur = UI2MarqueursDOuverture.Grille;
+					bool suivant;
+					using (marqueur.Auto())
+					{
+						suivant = ixu.MoveNext();
+					}
+					if (suivant)
+					{
+						ixr = true;
+						ixq = 1;
+						termine = true;
+						return true;
+					}
+					// Runs only once the mixing sequence is exhausted; it is disposed and cleared
+					// before the entry position is set.
+					ixv();
+					ixu = null;
+					ecran.PoserLEntreeAjuster();
+					ixr = true;
+					ixq = 2;
+					termine = true;
+					return true;
+				}
+				finally
+				{
+					// Any exit that did not set termine came from an exception, so the inner
+					// enumerator is released here.
+					if (!termine)
+					{
+						((IDisposable)this).Dispose();
+					}
+				}
+			}
+
+			private void ixv()
+			{
+				ixq = -1;
+				if (ixu != null)
+				{
+					ixu.Dispose();
+				}
+			}
+
+			bool IEnumerator<bool>.Current
+			{
+				[DebuggerHidden]
+				get
+				{
+					return ixr;
+				}
+			}
+
+			[DebuggerHidden]
+			void IEnumerator.Reset()
+			{
+				throw new NotSupportedException();
+			}
+
+			object IEnumerator.Current
+			{
+				[DebuggerHidden]
+				get
+				{
+					return ixr;
+				}
+			}
+
+			[DebuggerHidden]
+			IEnumerator<bool> IEnumerable<bool>.GetEnumerator()
+			{
+				axu enumerateur;
+				// The first enumeration on the creating thread reuses this object; any other call
+				// gets a fresh copy sharing the same screen.
+				if (ixq == -2 && ixs == Environment.CurrentManagedThreadId)
+				{
+					ixq = 0;
+					enumerateur = this;
+				}
+				else
+				{
+					enumerateur = new axu(0);
+					enumerateur.ixt = ixt;
+				}
+				return enumerateur;
+			}
+
+			[DebuggerHidden]
+			IEnumerator IEnumerable.GetEnumerator()
+			{
+				return ((IEnumerable<bool>)this).GetEnumerator();
+			}
+		}
+
+		/// <summary>Sous-onglet du panneau collection plein ecran.</summary>
+		public enum Groupe
+		{
+			Accessoires,
+			EnPartie = 2
+		}
+
+		public enum EtatDuBouton
+		{
+			Aucun,
+			Equiper,
+			Equipe,
+			Acheter,
+			AObtenir,
+			Placer,
+			Indisponible
+		}
+
+		private enum EtatDesRecompenses
+		{
+			Grille,
+			Chargement,
+			Bientot,
+			Erreur,
+			SansSession
+		}
+
+		public enum GlypheDEtat
+		{
+			Chargement,
+			Bientot,
+			Panne,
+			SansSession,
+			Vide
+		}
+
+		private struct DemandeDEquipement
+		{
+			public bool accessoire;
+
+			public bool retrait;
+
+			public string creature;
+
+			public string categorie;
+
+			public string cle;
+
+			public string kind;
+
+			public string identite;
+
+			public global::SOLVEDEX.UI2.UI2EditeurDeCarte.Entree entree;
+
+			public bool ajusterEnsuite;
+
+			public bool disqueSkin;
+
+			public bool roue;
+
+			public int emplacementDeRoue;
+		}
+
+		private struct EtatDeVitrine
+		{
+			public GlypheDEtat glyphe;
+
+			public string titre;
+
+			public string repliTitre;
+
+			public string ligne;
+
+			public string repliLigne;
+
+			public bool reessayer;
+		}
+
+		public enum FiltreDuPanneau
+		{
+			Tous,
+			Possedes,
+			EnBoutique,
+			CreesParToi
+		}
+	}
+}
