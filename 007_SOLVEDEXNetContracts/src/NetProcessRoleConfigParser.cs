@@ -161,9 +161,9 @@ namespace SOLVEDEX.Net.Contracts
         {
             switch (role)
             {
-                case ProcessRole.LocalAuthority: return "LocalAuthority";
-                case ProcessRole.DedicatedServer: return "DedicatedServer";
-                case ProcessRole.OnlineClient: return "OnlineClient";
+                case ProcessRole.Local: return "LocalAuthority";
+                case ProcessRole.Server: return "DedicatedServer";
+                case ProcessRole.Client: return "OnlineClient";
                 case ProcessRole.NetLab: return "NetLab";
                 default: throw new ArgumentOutOfRangeException(nameof(role), role, "Unknown process role.");
             }
@@ -185,8 +185,8 @@ namespace SOLVEDEX.Net.Contracts
             switch (transportSide)
             {
                 case ProcessTransportSide.None: return "None";
-                case ProcessTransportSide.Listener: return "Listener";
-                case ProcessTransportSide.Connector: return "Connector";
+                case ProcessTransportSide.Server: return "Listener";
+                case ProcessTransportSide.Client: return "Connector";
                 default: throw new ArgumentOutOfRangeException(nameof(transportSide), transportSide, "Unknown process transport side.");
             }
         }

@@ -138,20 +138,20 @@ namespace SOLVEDEX.Net.Skeleton
             ProcessRoleConfig config = decision.Config;
             // Only two pairings are allowed: ListenClient as transport server and JoinClient as
             // transport client. Any other role, a mismatched side, or any environment other than
-            // LocalDevelopment fails below.
-            bool listenClient = config.Role == ProcessRole.ListenClient &&
+            // Development fails below.
+            bool listenClient = config.Role == ProcessRole.Server &&
                                 config.TransportSide == ProcessTransportSide.Server;
-            bool joinClient = config.Role == ProcessRole.JoinClient &&
+            bool joinClient = config.Role == ProcessRole.Client &&
                               config.TransportSide == ProcessTransportSide.Client;
-            if (config.Environment != DeploymentEnvironment.LocalDevelopment ||
+            if (config.Environment != DeploymentEnvironment.Development ||
                 (!listenClient && !joinClient))
             {
                 throw new InvalidOperationException("Walking skeleton role or environment is invalid.");
             }
-            // The listening side must use UdpNative, though it may still add a WebSocket listener
+            // The listening side must use Udp, though it may still add a WebSocket listener
             // through WebSocketListen. The joining side may pick any transport kind but may not
             // request a listener.
-            if ((listenClient && config.TransportKind != TransportKind.UdpNative) ||
+            if ((listenClient && config.TransportKind != TransportKind.Udp) ||
                 (joinClient && config.WebSocketListen))
             {
                 throw new InvalidOperationException("Walking skeleton transport configuration is inconsistent.");
@@ -194,7 +194,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new InvalidOperationException("armed-server-without-transport-identity");
             }
-            if (config.WebSocketListen || config.TransportKind != TransportKind.UdpNative)
+            if (config.WebSocketListen || config.TransportKind != TransportKind.Udp)
             {
                 throw new InvalidOperationException("armed-server-refuses-unencrypted-listener");
             }

@@ -69,10 +69,10 @@ namespace SOLVEDEX.Net.Skeleton.Dtls
                 throw new ArgumentException("Le banc attend des parametres de SERVEUR.", "securite");
             }
             var pilote = securite == null
-                ? UtpDriverFactory.Create(TransportKind.Utp)
+                ? UtpDriverFactory.Create(TransportKind.Udp)
                 : piloteDuServeurArme
                     ? UtpDriverFactory.CreateServer(securite)
-                    : UtpDriverFactory.Create(TransportKind.Utp, securite);
+                    : UtpDriverFactory.Create(TransportKind.Udp, securite);
             // Any failure in bind or listen disposes the driver before rethrowing, so a failed
             // Ouvrir leaves nothing open.
             try
@@ -112,8 +112,8 @@ namespace SOLVEDEX.Net.Skeleton.Dtls
                 throw new ArgumentException("Un client attend des parametres de CLIENT.", "securite");
             }
             var pilote = securite == null
-                ? UtpDriverFactory.Create(TransportKind.Utp)
-                : UtpDriverFactory.Create(TransportKind.Utp, securite);
+                ? UtpDriverFactory.Create(TransportKind.Udp)
+                : UtpDriverFactory.Create(TransportKind.Udp, securite);
             var pair = new Pair { Pilote = pilote, DebutMs = MaintenantMs };
             // If Connect throws, the driver is disposed here, because the pair is not yet in the
             // list that Dispose walks.

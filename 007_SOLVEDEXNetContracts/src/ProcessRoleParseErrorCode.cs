@@ -1,0 +1,25 @@
+namespace SOLVEDEX.Net.Contracts
+{
+    public enum ProcessRoleParseErrorCode
+    {
+        NONE = 0,
+        ROLE_CONFLICT,
+        DUPLICATE_OPTION,
+        MISSING_VALUE,
+        UNKNOWN_RESERVED_OPTION,
+        UNKNOWN_OPTION,
+        INVALID_INPUT,
+        INPUT_TOO_LARGE,
+        INVALID_ROLE,
+        ENVIRONMENT_REQUIRED,
+        INVALID_ENVIRONMENT,
+        INVALID_ADDRESS,
+        INVALID_PORT,
+        TRANSPORT_SIDE_REQUIRED,
+        INVALID_TRANSPORT_SIDE,
+        ROLE_REQUIRED,
+        ENDPOINT_REQUIRED,
+        OPTION_NOT_ALLOWED_FOR_ROLE,
+        INVALID_TRANSPORT_KIND,
+    }
+}
