@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the player's side of the engine, which calls the start hooks in the engine's order and runs the frame loop.
+// Stand-in for the Unity engine: the player's side of the engine, which calls the start hooks in the engine's order, opens the first scene and runs the frame loop (PlayerLoopDriver).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,16 +30,14 @@ namespace UnityEngine
                 }
             }
 
+            PlayerLoopDriver.InstallContext();
+            SceneManagement.SceneManager.OpenFirstScene();
             if (RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad))
             {
                 return Application.ExitCode;
             }
 
-            while (!Application.QuitRequested)
-            {
-                Thread.Sleep(16);
-            }
-
+            PlayerLoopDriver.RunUntilQuit();
             return Application.ExitCode;
         }
 
