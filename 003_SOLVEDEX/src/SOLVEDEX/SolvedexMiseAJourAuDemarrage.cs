@@ -234,7 +234,7 @@ namespace SOLVEDEX
                 // Reads at most 16384 bytes. A larger file is treated as unreadable and gives no
                 // notice.
                 var octetsResultat = LireBorne(resultatJson, 16384);
-                if (octetsResultat == null || !SolvedexResultatDEchange.TryLire(octetsResultat, ref resultat))
+                if (octetsResultat == null || !SolvedexResultatDEchange.TryLire(octetsResultat, out resultat))
                 {
                     resultat = null;
                     Debug.LogWarning($"{Tag} RESULTAT_ILLISIBLE consequence=aucun-avis");

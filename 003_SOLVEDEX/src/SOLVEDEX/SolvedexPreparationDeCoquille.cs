@@ -365,7 +365,7 @@ namespace SOLVEDEX
                         env.TemoinDuTravailLourd?.Invoke("assemblage");
                         // The cancellation token is passed into the assembly so it can stop early.
                         // The abandon check that follows still decides the final state.
-                        return SolvedexEchangeMac.Assembler(manifeste, mac, shellId, annulation.Token, ref bilan);
+                        return SolvedexEchangeMac.Assembler(manifeste, mac, shellId, annulation.Token, out bilan);
                     });
                     while (!assemblage.IsCompleted)
                     {
@@ -578,7 +578,7 @@ namespace SOLVEDEX
                 // Each frame asks once for the relaunch state. The wait ends on any signal other
                 // than "attente" or when the acknowledgement delay runs out; Conclure then decides
                 // the outcome.
-                signal = SolvedexPassationMac.Juger(poignee, relanceur, ref donnee);
+                signal = SolvedexPassationMac.Juger(poignee, relanceur, out donnee);
                 if (signal != "attente") break;
                 // Attente bornée, vie du jeu pas bloquée.
                 if (attente.Elapsed.TotalSeconds >= env.DelaiDAcquittementSecondes) break;
