@@ -56,11 +56,11 @@ namespace SOLVEDEX.MiseAJour
             ExigerWindows();
             // FILE_RENAME_INFO: the replace flag, the root directory handle (none), the name
             // length in bytes, then the UTF-16 name, with the pointer-sized alignment of the
-            // handle field.
+            // handle field. The spare bytes at the end cover the structure's trailing padding.
             int tailleDuPointeur = IntPtr.Size;
             int decalageDuNom = tailleDuPointeur * 2 + 4;
             byte[] nom = System.Text.Encoding.Unicode.GetBytes(cible);
-            byte[] information = new byte[decalageDuNom + nom.Length + 2];
+            byte[] information = new byte[decalageDuNom + nom.Length + 8];
             information[0] = remplacer ? (byte)1 : (byte)0;
             BitConverter.GetBytes(nom.Length).CopyTo(information, tailleDuPointeur * 2);
             nom.CopyTo(information, decalageDuNom);

@@ -55,15 +55,19 @@ namespace Solvedex.Tests.MiseAJour
             InstallationDeTest.Ecrire(app, "Contents/Resources/data.bin", Encoding.UTF8.GetBytes("perime"));
             InstallationDeTest.Ecrire(app, "Contents/Resources/orphelin.bin", new byte[] { 1 });
             InstallationDeTest.Ecrire(app, "Contents/PlugIns/vieux/x.bin", new byte[] { 2 });
+            string dehors = InstallationDeTest.Ecrire(inst.Racine, "dehors/garde.bin", new byte[] { 3 });
+            File.CreateSymbolicLink(Path.Combine(app, "Contents", "Resources", "lien"), Path.GetDirectoryName(dehors));
 
             string refus = SolvedexEchangeMac.Assembler(manifeste, Mac, Neuve, CancellationToken.None, out SolvedexBilanDAssemblageMac bilan);
 
             Assert.Null(refus);
-            Assert.Equal((2, 2, 1), (bilan.FichiersRecopies, bilan.FichiersEnTrop, bilan.Executables));
+            Assert.Equal((2, 3, 1), (bilan.FichiersRecopies, bilan.FichiersEnTrop, bilan.Executables));
             foreach (SolvedexFichierDeCoquille f in manifeste.Fichiers)
                 Assert.True(SolvedexComparaisonDeFichier.Correspond(Path.Combine(app, f.Chemin), f), f.Chemin);
             Assert.Equal(3, Directory.GetFiles(app, "*", SearchOption.AllDirectories).Length);
             Assert.False(Directory.Exists(Path.Combine(app, "Contents", "PlugIns")));
+            Assert.False(File.Exists(Path.Combine(app, "Contents", "Resources", "lien")));
+            Assert.True(File.Exists(dehors));
             Assert.Equal((UnixFileMode)493, File.GetUnixFileMode(Path.Combine(app, "Contents/MacOS/CaldeVik")));
             Assert.Equal((UnixFileMode)420, File.GetUnixFileMode(Path.Combine(app, "Contents/Resources/data.bin")));
             Assert.Equal(Neuve, Mac.PreuveDeLaPreparation.ShellId);
