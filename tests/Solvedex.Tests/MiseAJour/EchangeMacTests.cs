@@ -156,6 +156,19 @@ namespace Solvedex.Tests.MiseAJour
         }
 
         [Fact]
+        public void UnDemarrageRetenuParLeContenuNeCompteQueLaRetenueLevee()
+        {
+            AssemblerEtEchanger();
+            SolvedexDemarrageMac.Demarrer(Mac, Neuve, relanceur, 1d);
+
+            Assert.True(SolvedexValidationMac.MarquerLaRetenue(Mac.Travail, Neuve));
+            Assert.Equal(0, SolvedexDemarrageMac.Demarrer(Mac, Neuve, relanceur, 1d).Echecs);
+            Assert.True(SolvedexValidationMac.MarquerLaRetenue(Mac.Travail, Neuve));
+            Assert.True(SolvedexValidationMac.LeverLaRetenue(Mac.Travail, Neuve));
+            Assert.Equal(1, SolvedexDemarrageMac.Demarrer(Mac, Neuve, relanceur, 1d).Echecs);
+        }
+
+        [Fact]
         public void UnRetourSansAcquittementConformeNEchangeRien()
         {
             AssemblerEtEchanger();
