@@ -232,7 +232,7 @@ namespace SOLVEDEX.Replays {
       ReplayPacketReader.Need(document["format"].Text=="REPLAY-1.1"&&document["protocol"].Integer&&document["protocol"].Number==protocol&&
         document["content_release"].Text==release&&document["seat_count"].Integer&&document["seat_count"].Number==seats);
       string id=document["replay_id"].Text,grant=document["grant"].Text;ReplayPacketReader.Need(Regex.IsMatch(id??"","\\Arpl_[0-9a-f]{32}\\z")&&Regex.IsMatch(grant??"","\\A[0-9a-f]{64}\\z")&&Regex.IsMatch(release??"","\\A[A-Za-z0-9][A-Za-z0-9_.:/-]{0,127}\\z"));
-      DateTimeOffset recorded,expires;ReplayPacketReader.Need(DateTimeOffset.TryParse(document["recorded_at"].Text,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AssumeUniversal,out recorded)&&
+      DateTimeOffset recorded,expires=default(DateTimeOffset);ReplayPacketReader.Need(DateTimeOffset.TryParse(document["recorded_at"].Text,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AssumeUniversal,out recorded)&&
         DateTimeOffset.TryParse(document["expires_at"].Text,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AssumeUniversal,out expires)&&expires-recorded==TimeSpan.FromDays(7)&&recorded<=now.AddSeconds(60)&&expires>now);
       return new ReplayBeginGrant{ReplayId=id,Grant=grant,Protocol=protocol,ContentRelease=release,Seats=seats,ExpiresAt=expires};
     }
