@@ -39,6 +39,9 @@ namespace SOLVEDEX.Net.Attestation
                 case JoinAdmissionReason.RejoinSeatBusy: return "rejoin-seat-busy";
                 case JoinAdmissionReason.RejoinCapacity: return "rejoin-capacity";
                 case JoinAdmissionReason.RejoinSeatLeft: return "rejoin-seat-left";
+                case JoinAdmissionReason.LobbyFull: return "lobby-full";
+                case JoinAdmissionReason.ServerBusy: return "server-busy";
+                case JoinAdmissionReason.MalformedHello: return "malformed-hello";
                 default: return "none";
             }
         }

@@ -306,7 +306,7 @@ namespace SOLVEDEX.Net.Attestation
 
         /// <summary>
         /// The proof input is four fields in order: domain, match id, account id and nonce, each
-        /// with a 2-byte big-endian length prefix. The total is 8 + 27 + 36 + 36 + 32 = 139 bytes.
+        /// with a 2-byte big-endian length prefix. The total is 8 + 27 + 36 + 41 + 32 = 144 bytes.
         /// </summary>
         public static byte[] BuildProofInput(string matchId, string accountId, byte[] nonce)
         {
@@ -318,10 +318,9 @@ namespace SOLVEDEX.Net.Attestation
             byte[] domain = Encoding.ASCII.GetBytes(ProofDomain);
             byte[] match = Encoding.ASCII.GetBytes(matchId);
             byte[] account = Encoding.ASCII.GetBytes(accountId);
-            // Both ids are 36 ASCII bytes: "mth_" plus 32 characters, or "solvedex_" plus 27
-            // characters.
+            // The ids are 36 and 41 ASCII bytes: "mth_" or "solvedex_" plus 32 characters.
             if (match.Length != 36 || !matchId.StartsWith("mth_", StringComparison.Ordinal) ||
-                account.Length != 36 || !accountId.StartsWith("solvedex_", StringComparison.Ordinal))
+                account.Length != 41 || !accountId.StartsWith("solvedex_", StringComparison.Ordinal))
             {
                 throw new ArgumentException("join-proof-context-invalid");
             }

@@ -22,6 +22,7 @@ namespace SOLVEDEX.Net.Attestation
             // 1, and logs are capped at 524288 UTF-16 characters.
             if (string.IsNullOrEmpty(matchId) || matchId != matchId.Trim() || !MatchIdPattern.IsMatch(matchId) ||
                 (checkpoint != MatchLogCheckpointKind.Heartbeat &&
+                 checkpoint != MatchLogCheckpointKind.Periodic &&
                  checkpoint != MatchLogCheckpointKind.Result &&
                  checkpoint != MatchLogCheckpointKind.Fatal) ||
                 sequence < 1 || droppedLines < 0 || logs == null || logs.Length > MaximumLogCharacters)

@@ -1294,7 +1294,7 @@ public sealed class SolvedexOnlineServiceClient
             }
 
             RSAParameters parameters = default;
-            return RsaSubjectPublicKeyInfo.TryDecodeCanonical(der, ref parameters);
+            return RsaSubjectPublicKeyInfo.TryDecodeCanonical(der, out parameters);
         }
         catch (FormatException)
         {
