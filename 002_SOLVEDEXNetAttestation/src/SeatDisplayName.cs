@@ -7,11 +7,10 @@ namespace SOLVEDEX.Net.Attestation
   /// <summary>
   /// Nom affiché d'un siège, tel que le serveur l'accepte depuis le claim
   /// « name » du billet : NFC, sans blanc aux extrémités, sans caractère de
-  /// contrôle, au plus vingt-quatre points de code.
+  /// contrôle. La longueur, elle, est bornée par le billet signé.
   /// </summary>
   public static class SeatDisplayName
   {
-    public const int LongueurMaximale = 24;
     public const string DispositionAcceptee = "accepted";
     public const string DispositionNormalisee = "normalized";
     public const string DispositionRefusee = "refused";
@@ -60,21 +59,14 @@ namespace SOLVEDEX.Net.Attestation
       while (debut < fin && EstUnBlanc(texte[debut])) debut++;
       while (fin > debut && EstUnBlanc(texte[fin - 1])) fin--;
 
-      int palier = debut;
-      for (int compte = 0; palier < fin && compte < LongueurMaximale; compte++)
+      for (int index = debut; index < fin; index++)
       {
-        if (char.IsControl(texte[palier]) ||
-            (char.IsSurrogate(texte[palier]) && !char.IsSurrogatePair(texte, palier)))
+        if (char.IsControl(texte[index]))
         {
           return null;
         }
-
-        palier += char.IsSurrogatePair(texte, palier) ? 2 : 1;
       }
 
-      // La coupe à vingt-quatre points de code peut laisser un blanc final.
-      fin = palier;
-      while (fin > debut && EstUnBlanc(texte[fin - 1])) fin--;
       if (fin <= debut)
       {
         return null;
