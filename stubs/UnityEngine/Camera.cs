@@ -123,7 +123,7 @@ namespace UnityEngine
         public int scaledPixelHeight => pixelHeight;
         public Rect pixelRect { get => new Rect(rect.x * Screen.width, rect.y * Screen.height, pixelWidth, pixelHeight); set { } }
         public Vector3 velocity => Vector3.zero;
-        public Scene scene { get; set; }
+        public SceneManagement.Scene scene { get; set; }
 
         private Matrix4x4? m_Projection;
         private Matrix4x4? m_WorldToCamera;
