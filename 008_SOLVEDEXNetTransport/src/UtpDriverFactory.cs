@@ -232,7 +232,7 @@ namespace SOLVEDEX.Net.Transport
         }
 
         /// <summary>
-        /// The UDP owner must be the primary and the relay owner the secondary, with equal profiles
+        /// The UDP owner must be the primary and the WebSocket owner the secondary, with equal profiles
         /// and identical pipeline handles. The handles are checked per ordinal so either driver can
         /// send on the same handle after multiplexing.
         /// </summary>
@@ -246,7 +246,7 @@ namespace SOLVEDEX.Net.Transport
                 throw new InvalidOperationException("A dual listener requires two distinct single-driver owners.");
             }
             if (primary.PrimaryTransport != SOLVEDEX.Net.Contracts.TransportKind.Udp ||
-                secondary.PrimaryTransport != SOLVEDEX.Net.Contracts.TransportKind.Relay || primary.Profile != secondary.Profile)
+                secondary.PrimaryTransport != SOLVEDEX.Net.Contracts.TransportKind.WebSocket || primary.Profile != secondary.Profile)
             {
                 throw new InvalidOperationException("The dual-listener transport order or profile is invalid.");
             }
