@@ -1,0 +1,9 @@
+using Xunit;
+
+namespace Solvedex.Tests
+{
+    [CollectionDefinition("Environment", DisableParallelization = true)]
+    public class EnvironmentCollection
+    {
+    }
+}
