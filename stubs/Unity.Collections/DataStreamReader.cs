@@ -25,37 +25,10 @@ namespace Unity.Collections
 
         public int GetBytesRead() => m_ReadIndex;
 
-        public void SeekSet(int pos)
-        {
-            if (pos < 0 || pos > m_Buffer.Length)
-            {
-                m_FailedReads = true;
-                return;
-            }
-            m_ReadIndex = pos;
-        }
-
         public byte ReadByte()
         {
             ReadOnlySpan<byte> span = Take(1);
             return span.IsEmpty ? (byte)0 : span[0];
-        }
-
-        public void ReadBytes(NativeArray<byte> array)
-        {
-            ReadBytes(array.AsSpan());
-        }
-
-        public void ReadBytes(Span<byte> span)
-        {
-            ReadOnlySpan<byte> source = Take(span.Length);
-            if (source.Length == span.Length) source.CopyTo(span); else span.Clear();
-        }
-
-        public short ReadShort()
-        {
-            ReadOnlySpan<byte> span = Take(2);
-            return span.IsEmpty ? (short)0 : BinaryPrimitives.ReadInt16LittleEndian(span);
         }
 
         public ushort ReadUShort()
@@ -64,27 +37,10 @@ namespace Unity.Collections
             return span.IsEmpty ? (ushort)0 : BinaryPrimitives.ReadUInt16LittleEndian(span);
         }
 
-        public int ReadInt()
-        {
-            ReadOnlySpan<byte> span = Take(4);
-            return span.IsEmpty ? 0 : BinaryPrimitives.ReadInt32LittleEndian(span);
-        }
-
         public uint ReadUInt()
         {
             ReadOnlySpan<byte> span = Take(4);
             return span.IsEmpty ? 0u : BinaryPrimitives.ReadUInt32LittleEndian(span);
-        }
-
-        public ulong ReadULong()
-        {
-            ReadOnlySpan<byte> span = Take(8);
-            return span.IsEmpty ? 0UL : BinaryPrimitives.ReadUInt64LittleEndian(span);
-        }
-
-        public float ReadFloat()
-        {
-            return BitConverter.UInt32BitsToSingle(ReadUInt());
         }
 
         private ReadOnlySpan<byte> Take(int count)

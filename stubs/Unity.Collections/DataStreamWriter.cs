@@ -33,23 +33,11 @@ namespace Unity.Collections
 
         public int Length => m_Length;
 
-        public int LengthInBits => m_Length * 8;
-
         public bool HasFailedWrites => m_FailedWrites;
 
         public NativeArray<byte> AsNativeArray()
         {
             return m_Buffer.GetSubArray(0, m_Length);
-        }
-
-        public void Clear()
-        {
-            m_Length = 0;
-            m_FailedWrites = false;
-        }
-
-        public void Flush()
-        {
         }
 
         public bool WriteByte(byte value)
@@ -65,20 +53,12 @@ namespace Unity.Collections
             return WriteBytes((ReadOnlySpan<byte>)value.AsSpan());
         }
 
-        public bool WriteBytes(ReadOnlySpan<byte> value)
+        private bool WriteBytes(ReadOnlySpan<byte> value)
         {
             if (value.Length == 0) return !m_FailedWrites;
             Span<byte> span = Reserve(value.Length);
             if (span.IsEmpty) return false;
             value.CopyTo(span);
-            return true;
-        }
-
-        public bool WriteShort(short value)
-        {
-            Span<byte> span = Reserve(2);
-            if (span.IsEmpty) return false;
-            BinaryPrimitives.WriteInt16LittleEndian(span, value);
             return true;
         }
 
@@ -90,33 +70,12 @@ namespace Unity.Collections
             return true;
         }
 
-        public bool WriteInt(int value)
-        {
-            Span<byte> span = Reserve(4);
-            if (span.IsEmpty) return false;
-            BinaryPrimitives.WriteInt32LittleEndian(span, value);
-            return true;
-        }
-
         public bool WriteUInt(uint value)
         {
             Span<byte> span = Reserve(4);
             if (span.IsEmpty) return false;
             BinaryPrimitives.WriteUInt32LittleEndian(span, value);
             return true;
-        }
-
-        public bool WriteULong(ulong value)
-        {
-            Span<byte> span = Reserve(8);
-            if (span.IsEmpty) return false;
-            BinaryPrimitives.WriteUInt64LittleEndian(span, value);
-            return true;
-        }
-
-        public bool WriteFloat(float value)
-        {
-            return WriteUInt(BitConverter.SingleToUInt32Bits(value));
         }
 
         private Span<byte> Reserve(int count)

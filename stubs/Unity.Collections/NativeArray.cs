@@ -1,13 +1,11 @@
 // Stand-in for Unity Collections: NativeArray<T> over a managed byte buffer that copies share, with sub-arrays and Reinterpret.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
-    public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+    public struct NativeArray<T> : IDisposable, IEquatable<NativeArray<T>> where T : struct
     {
         internal byte[] m_Bytes;
         internal int m_ByteOffset;
@@ -23,12 +21,6 @@ namespace Unity.Collections
 
         public NativeArray(T[] array, Allocator allocator)
             : this(array == null ? throw new ArgumentNullException(nameof(array)) : array.Length, allocator)
-        {
-            CopyFrom(array);
-        }
-
-        public NativeArray(NativeArray<T> array, Allocator allocator)
-            : this(array.Length, allocator)
         {
             CopyFrom(array);
         }
@@ -80,11 +72,6 @@ namespace Unity.Collections
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct
         {
             if (expectedTypeSize != Unsafe.SizeOf<T>()) throw new InvalidOperationException("Type size mismatch.");
-            return Reinterpret<U>();
-        }
-
-        public NativeArray<U> Reinterpret<U>() where U : struct
-        {
             long bytes = (long)m_Length * Unsafe.SizeOf<T>();
             if (bytes % Unsafe.SizeOf<U>() != 0) throw new InvalidOperationException("Length is not a multiple of the new type size.");
             return new NativeArray<U>(m_Bytes, m_ByteOffset, (int)(bytes / Unsafe.SizeOf<U>()));
@@ -101,22 +88,10 @@ namespace Unity.Collections
             array.AsSpan().CopyTo(AsSpan());
         }
 
-        public void CopyFrom(NativeArray<T> array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("Length mismatch.", nameof(array));
-            array.AsSpan().CopyTo(AsSpan());
-        }
-
         public void CopyTo(T[] array)
         {
             if (array.Length != m_Length) throw new ArgumentException("Length mismatch.", nameof(array));
             AsSpan().CopyTo(array);
-        }
-
-        public void CopyTo(NativeArray<T> array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("Length mismatch.", nameof(array));
-            AsSpan().CopyTo(array.AsSpan());
         }
 
         public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
@@ -133,15 +108,6 @@ namespace Unity.Collections
         {
             src.AsSpan().Slice(srcIndex, length).CopyTo(dst.AsSpan().Slice(dstIndex, length));
         }
-
-        public ReadOnly AsReadOnly() => new ReadOnly(this);
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            for (int i = 0; i < m_Length; i++) yield return this[i];
-        }
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public bool Equals(NativeArray<T> other) => m_Bytes == other.m_Bytes && m_ByteOffset == other.m_ByteOffset && m_Length == other.m_Length;
 

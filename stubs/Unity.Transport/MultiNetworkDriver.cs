@@ -57,11 +57,6 @@ namespace Unity.Networking.Transport
             return GetDriverForConnection(connection).GetRemoteEndpoint(connection);
         }
 
-        public NetworkConnection.State GetConnectionState(NetworkConnection connection)
-        {
-            return GetDriverForConnection(connection).GetConnectionState(connection);
-        }
-
         public void Disconnect(NetworkConnection connection)
         {
             GetDriverForConnection(connection).Disconnect(connection);

@@ -20,11 +20,6 @@ namespace Unity.Networking.Transport
             m_Core = core;
         }
 
-        public static NetworkDriver Create()
-        {
-            return Create(new NetworkSettings(Allocator.Temp));
-        }
-
         public static NetworkDriver Create(NetworkSettings settings)
         {
             return new NetworkDriver(new DriverCore(new UdpDatagramSocket(), settings));
@@ -48,8 +43,6 @@ namespace Unity.Networking.Transport
 
         public int Listen() => Core.Listen();
 
-        public NetworkEndpoint GetLocalEndpoint() => Core.Socket.LocalEndpoint;
-
         public NetworkConnection Accept() => Core.Accept();
 
         public NetworkConnection Connect(NetworkEndpoint endpoint) => Core.Connect(endpoint);
@@ -72,24 +65,9 @@ namespace Unity.Networking.Transport
             return default(JobHandle);
         }
 
-        public NetworkEvent.Type PopEventForConnection(NetworkConnection connection, out DataStreamReader reader)
-        {
-            return Core.PopEventForConnection(connection, out reader, out NetworkPipeline pipeline);
-        }
-
         public NetworkEvent.Type PopEventForConnection(NetworkConnection connection, out DataStreamReader reader, out NetworkPipeline pipeline)
         {
             return Core.PopEventForConnection(connection, out reader, out pipeline);
-        }
-
-        public NetworkEvent.Type PopEvent(out NetworkConnection connection, out DataStreamReader reader)
-        {
-            return Core.PopEvent(out connection, out reader, out NetworkPipeline pipeline);
-        }
-
-        public NetworkEvent.Type PopEvent(out NetworkConnection connection, out DataStreamReader reader, out NetworkPipeline pipeline)
-        {
-            return Core.PopEvent(out connection, out reader, out pipeline);
         }
 
         public NetworkPipeline CreatePipeline(params Type[] stages) => Core.CreatePipeline(stages);
@@ -99,11 +77,6 @@ namespace Unity.Networking.Transport
         public int BeginSend(NetworkPipeline pipeline, NetworkConnection connection, out DataStreamWriter writer, int requiredPayloadSize = 0)
         {
             return Core.BeginSend(pipeline, connection, out writer, requiredPayloadSize);
-        }
-
-        public int BeginSend(NetworkConnection connection, out DataStreamWriter writer, int requiredPayloadSize = 0)
-        {
-            return Core.BeginSend(NetworkPipeline.Null, connection, out writer, requiredPayloadSize);
         }
 
         public int EndSend(DataStreamWriter writer) => Core.EndSend(writer);
@@ -213,7 +186,6 @@ namespace Unity.Networking.Transport
         private readonly Dictionary<uint, Connection> byLocalToken = new Dictionary<uint, Connection>();
         private readonly Dictionary<uint, Connection> byRemoteToken = new Dictionary<uint, Connection>();
         private readonly Queue<Connection> acceptQueue = new Queue<Connection>();
-        private readonly Queue<NetworkConnection> eventOrder = new Queue<NetworkConnection>();
         private readonly List<Delayed> delayed = new List<Delayed>();
         private readonly List<KeyValuePair<NetworkEndpoint, byte[]>> sendQueue = new List<KeyValuePair<NetworkEndpoint, byte[]>>();
         private readonly Dictionary<int, PendingSend> pendingSends = new Dictionary<int, PendingSend>();
@@ -417,24 +389,6 @@ namespace Unity.Networking.Transport
             reader = new DataStreamReader(new NativeArray<byte>(queued.Payload ?? Array.Empty<byte>(), Allocator.Temp));
             pipeline = new NetworkPipeline(queued.Pipeline);
             return queued.Type;
-        }
-
-        internal NetworkEvent.Type PopEvent(out NetworkConnection handle, out DataStreamReader reader, out NetworkPipeline pipeline)
-        {
-            while (eventOrder.Count > 0)
-            {
-                NetworkConnection candidate = eventOrder.Dequeue();
-                NetworkEvent.Type type = PopEventForConnection(candidate, out reader, out pipeline);
-                if (type != NetworkEvent.Type.Empty)
-                {
-                    handle = candidate;
-                    return type;
-                }
-            }
-            handle = default(NetworkConnection);
-            reader = default(DataStreamReader);
-            pipeline = NetworkPipeline.Null;
-            return NetworkEvent.Type.Empty;
         }
 
         internal void GetPipelineBuffers(NetworkPipeline pipeline, NetworkPipelineStageId stageId, NetworkConnection handle,
@@ -706,7 +660,6 @@ namespace Unity.Networking.Transport
         private void Raise(Connection connection, NetworkEvent.Type type, int pipeline, byte[] payload)
         {
             connection.Events.Enqueue(new QueuedEvent { Type = type, Pipeline = pipeline, Payload = payload });
-            eventOrder.Enqueue(Handle(connection));
         }
 
         private Connection NewConnection(NetworkEndpoint remote, bool initiator)

@@ -38,19 +38,11 @@ namespace Unity.Networking.Transport
             }
         }
 
-        public ushort Port
-        {
-            get => m_Port;
-            set => m_Port = value;
-        }
+        public ushort Port => m_Port;
 
         public bool IsValid => m_Address != null;
 
-        public bool IsAny => m_Address != null && (m_Address.Equals(IPAddress.Any) || m_Address.Equals(IPAddress.IPv6Any));
-
         public bool IsLoopback => m_Address != null && IPAddress.IsLoopback(m_Address);
-
-        public string Address => ToString();
 
         public NetworkEndpoint WithPort(ushort port)
         {
@@ -71,11 +63,6 @@ namespace Unity.Networking.Transport
             }
             endpoint = new NetworkEndpoint(parsed, port);
             return true;
-        }
-
-        public static NetworkEndpoint Parse(string address, ushort port, NetworkFamily family = NetworkFamily.Ipv4)
-        {
-            return TryParse(address, port, out NetworkEndpoint endpoint, family) ? endpoint : default(NetworkEndpoint);
         }
 
         /// <summary>The address bytes in network order (4 or 16), in a Temp array the caller disposes.</summary>

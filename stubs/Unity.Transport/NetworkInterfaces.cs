@@ -1,4 +1,4 @@
-// Stand-in for Unity Transport: the UDP network interface (a real socket) and the WebSocket one the driver sends its datagrams through.
+// Stand-in for Unity Transport: the network interface contract and the UDP socket a driver sends its datagrams through.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -9,19 +9,10 @@ namespace Unity.Networking.Transport
     {
     }
 
-    public struct UdpNetworkInterface : INetworkInterface
-    {
-        public void Dispose()
-        {
-        }
-    }
-
     /// <summary>Datagram service under a driver: bind, listen, send to an endpoint, poll for what arrived.</summary>
     internal interface IDatagramSocket : IDisposable
     {
         bool IsBound { get; }
-
-        NetworkEndpoint LocalEndpoint { get; }
 
         int Bind(NetworkEndpoint endpoint);
 
@@ -37,9 +28,6 @@ namespace Unity.Networking.Transport
         private Socket socket;
 
         public bool IsBound => socket != null;
-
-        public NetworkEndpoint LocalEndpoint =>
-            socket == null ? default(NetworkEndpoint) : NetworkEndpoint.FromIPEndPoint((IPEndPoint)socket.LocalEndPoint);
 
         public int Bind(NetworkEndpoint endpoint)
         {

@@ -38,12 +38,9 @@ namespace Unity.Networking.Transport
         private readonly ConcurrentDictionary<NetworkEndpoint, Peer> peers = new ConcurrentDictionary<NetworkEndpoint, Peer>();
         private readonly CancellationTokenSource closing = new CancellationTokenSource();
         private Socket listener;
-        private NetworkEndpoint local;
         private bool bound;
 
         public bool IsBound => bound;
-
-        public NetworkEndpoint LocalEndpoint => local;
 
         public int Bind(NetworkEndpoint endpoint)
         {
@@ -59,7 +56,6 @@ namespace Unity.Networking.Transport
                 return (int)Error.StatusCode.NetworkSocketError;
             }
             listener = candidate;
-            local = NetworkEndpoint.FromIPEndPoint((IPEndPoint)candidate.LocalEndPoint);
             bound = true;
             return 0;
         }
