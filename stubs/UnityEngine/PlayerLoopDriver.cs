@@ -113,7 +113,7 @@ namespace UnityEngine
         public static void RunFrame()
         {
             s_FrameClock.Restart();
-            PlayerLoopSystem root = PlayerLoop.Current;
+            PlayerLoopSystem root = UnityEngine.LowLevel.PlayerLoop.Current;
             if (root.subSystemList == null)
             {
                 return;

@@ -68,7 +68,7 @@ namespace UnityEngine.SceneManagement
 
         public bool isDirty => false;
 
-        public bool isSubScene { get; set; }
+        public bool isSubScene => false;
 
         public int rootCount => GetRootGameObjects().Length;
 
