@@ -516,6 +516,9 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
+        public bool stabilizeFeet { get; set; }
+        public bool layersAffectMassCenter { get; set; }
+        public bool feetPivotActive { get; set; }
         public bool isInitialized => runtimeAnimatorController != null;
         public bool hasBoundPlayables => false;
         public bool isHuman => false;

@@ -101,6 +101,8 @@ namespace UnityEngine
 
         public static bool developerConsoleVisible { get; set; }
 
+        public static bool developerConsoleEnabled { get; set; }
+
         public static void Log(object message) => Write(LogType.Log, message);
 
         public static void Log(object message, Object context) => Write(LogType.Log, message);
@@ -108,6 +110,8 @@ namespace UnityEngine
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(CultureInfo.InvariantCulture, format, args));
 
         public static void LogFormat(Object context, string format, params object[] args) => LogFormat(format, args);
+
+        public static void LogFormat(LogType logType, LogOption logOptions, Object context, string format, params object[] args) => Write(logType, string.Format(CultureInfo.InvariantCulture, format, args));
 
         public static void LogWarning(object message) => Write(LogType.Warning, message);
 

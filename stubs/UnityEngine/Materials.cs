@@ -111,8 +111,15 @@ namespace UnityEngine
         }
 
         public int GetPropertyCount() => 0;
+        public Rendering.LocalKeywordSpace keywordSpace => new Rendering.LocalKeywordSpace(this);
+        public Rendering.ShaderTagId FindPassTagValue(int passIndex, Rendering.ShaderTagId tagName) => Rendering.ShaderTagId.none;
+        public Rendering.ShaderTagId FindSubshaderTagValue(int subshaderIndex, Rendering.ShaderTagId tagName) => Rendering.ShaderTagId.none;
+        public int subshaderCount => 1;
+        public int GetPassCountInSubshader(int subshaderIndex) => 1;
         public int FindPropertyIndex(string propertyName) => -1;
         public string GetPropertyName(int propertyIndex) => string.Empty;
+        public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => Rendering.ShaderPropertyType.Float;
+        public int GetPropertyNameId(int propertyIndex) => 0;
 
         public static void SetGlobalFloat(string name, float value) => Globals.Floats[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => Globals.Floats[nameID] = value;
@@ -208,6 +215,12 @@ namespace UnityEngine
         }
 
         public int rawRenderQueue => m_RenderQueue;
+
+        public Rendering.LocalKeyword[] enabledKeywords
+        {
+            get => m_Keywords.Select(k => new Rendering.LocalKeyword(shader, k)).ToArray();
+            set { m_Keywords.Clear(); foreach (Rendering.LocalKeyword k in value ?? Array.Empty<Rendering.LocalKeyword>()) m_Keywords.Add(k.name); }
+        }
 
         public string[] shaderKeywords
         {
@@ -305,6 +318,8 @@ namespace UnityEngine
         public int[] GetTexturePropertyNameIDs() => m_Props.Textures.Keys.ToArray();
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
+        public void EnableKeyword(in Rendering.LocalKeyword keyword) => m_Keywords.Add(keyword.name);
+        public void DisableKeyword(in Rendering.LocalKeyword keyword) => m_Keywords.Remove(keyword.name);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetKeyword(in Rendering.LocalKeyword keyword, bool value) { if (value) m_Keywords.Add(keyword.name); else m_Keywords.Remove(keyword.name); }
@@ -359,6 +374,9 @@ namespace UnityEngine
         public void SetVectorArray(string name, Vector4[] values) => m_Props.VectorArrays[Shader.PropertyToID(name)] = values;
         public void SetVectorArray(int nameID, Vector4[] values) => m_Props.VectorArrays[nameID] = values;
         public void SetBuffer(int nameID, ComputeBuffer value) { }
+        public void CopySHCoefficientArraysFrom(Rendering.SphericalHarmonicsL2[] lightProbes) { }
+        public void CopySHCoefficientArraysFrom(System.Collections.Generic.List<Rendering.SphericalHarmonicsL2> lightProbes) { }
+        public void CopyProbeOcclusionArrayFrom(Vector4[] occlusionProbes) { }
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Props.Floats.TryGetValue(nameID, out float v) ? v : 0f;

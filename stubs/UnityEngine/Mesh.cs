@@ -162,6 +162,75 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => m_Vertices = (Vector3[])inVertices.Clone();
         public void SetVertices(Vector3[] inVertices, int start, int length) => m_Vertices = inVertices.Skip(start).Take(length).ToArray();
         public void SetVertices(List<Vector3> inVertices, int start, int length) => m_Vertices = inVertices.Skip(start).Take(length).ToArray();
+        public void SetVertices<T>(Unity.Collections.NativeArray<T> inVertices) where T : struct => m_Vertices = Cast<T, Vector3>(inVertices);
+        public void SetNormals<T>(Unity.Collections.NativeArray<T> inNormals) where T : struct => m_Normals = Cast<T, Vector3>(inNormals);
+        public void SetTangents<T>(Unity.Collections.NativeArray<T> inTangents) where T : struct => m_Tangents = Cast<T, Vector4>(inTangents);
+        public void SetColors<T>(Unity.Collections.NativeArray<T> inColors) where T : struct
+        {
+            if (typeof(T) == typeof(Color32)) m_Colors = Cast<T, Color32>(inColors);
+            else colors = Cast<T, Color>(inColors);
+        }
+
+        public void SetUVs<T>(int channel, Unity.Collections.NativeArray<T> uvs) where T : struct
+        {
+            if (typeof(T) == typeof(Vector2)) SetUVs(channel, Cast<T, Vector2>(uvs));
+            else if (typeof(T) == typeof(Vector3)) SetUVs(channel, Cast<T, Vector3>(uvs));
+            else if (typeof(T) == typeof(Vector4)) SetUVs(channel, Cast<T, Vector4>(uvs));
+            else if (typeof(T) == typeof(float)) SetUVs(channel, Cast<T, float>(uvs).Select(f => new Vector2(f, 0f)).ToArray());
+        }
+
+        private static TOut[] Cast<TIn, TOut>(Unity.Collections.NativeArray<TIn> data) where TIn : struct where TOut : struct
+            => System.Runtime.InteropServices.MemoryMarshal.Cast<TIn, TOut>(data.ToArray()).ToArray();
+
+        public bool HasVertexAttribute(VertexAttribute attr)
+        {
+            switch (attr)
+            {
+                case VertexAttribute.Position: return m_Vertices.Length > 0;
+                case VertexAttribute.Normal: return m_Normals.Length > 0;
+                case VertexAttribute.Tangent: return m_Tangents.Length > 0;
+                case VertexAttribute.Color: return m_Colors.Length > 0;
+                case VertexAttribute.BlendWeight:
+                case VertexAttribute.BlendIndices: return m_BoneWeights.Length > 0;
+                default:
+                    int channel = attr - VertexAttribute.TexCoord0;
+                    return channel >= 0 && channel < 8 && m_Uvs[channel] != null && m_Uvs[channel].Count > 0;
+            }
+        }
+
+        public int GetVertexAttributeDimension(VertexAttribute attr)
+        {
+            if (!HasVertexAttribute(attr)) return 0;
+            switch (attr)
+            {
+                case VertexAttribute.Position:
+                case VertexAttribute.Normal: return 3;
+                case VertexAttribute.Tangent:
+                case VertexAttribute.Color:
+                case VertexAttribute.BlendWeight:
+                case VertexAttribute.BlendIndices: return 4;
+                default: return 2;
+            }
+        }
+
+        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr)
+            => attr == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : attr == VertexAttribute.BlendIndices ? VertexAttributeFormat.UInt32 : VertexAttributeFormat.Float32;
+
+        public int GetVertexAttributeStream(VertexAttribute attr) => HasVertexAttribute(attr) ? 0 : -1;
+
+        public int GetVertexBufferStride(int stream)
+        {
+            if (stream != 0) return 0;
+            int stride = 0;
+            foreach (VertexAttribute a in Enum.GetValues(typeof(VertexAttribute)))
+            {
+                int dim = GetVertexAttributeDimension(a);
+                stride += dim * (GetVertexAttributeFormat(a) == VertexAttributeFormat.UNorm8 ? 1 : 4);
+            }
+
+            return stride;
+        }
+
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => m_Normals = (Vector3[])inNormals.Clone();

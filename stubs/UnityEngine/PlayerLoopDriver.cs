@@ -64,6 +64,42 @@ namespace UnityEngine
 
         internal static void RunAtEndOfFrame(Action action) => s_EndOfFrameActions.Add(action);
 
+        private static readonly List<(Func<bool> Ready, Action Then, System.Threading.CancellationToken Token, Action Cancelled)> s_Waits = new List<(Func<bool>, Action, System.Threading.CancellationToken, Action)>();
+
+        /// <summary>Runs <paramref name="then"/> on the main thread, after Update, once <paramref name="ready"/> holds.</summary>
+        internal static void WhenReady(Func<bool> ready, Action then, System.Threading.CancellationToken token, Action cancelled)
+        {
+            lock (s_Waits)
+            {
+                s_Waits.Add((ready, then, token, cancelled));
+            }
+        }
+
+        private static void RunWaits()
+        {
+            (Func<bool> Ready, Action Then, System.Threading.CancellationToken Token, Action Cancelled)[] waits;
+            lock (s_Waits)
+            {
+                waits = s_Waits.ToArray();
+            }
+
+            foreach (var w in waits)
+            {
+                bool cancelled = w.Token.IsCancellationRequested;
+                if (!cancelled && !w.Ready())
+                {
+                    continue;
+                }
+
+                lock (s_Waits)
+                {
+                    s_Waits.Remove(w);
+                }
+
+                Call(cancelled ? w.Cancelled : w.Then);
+            }
+        }
+
         internal static void AddInvoke(MonoBehaviour target, string method, float delay, float repeat)
             => s_Invokes.Add(new PendingInvoke { Target = target, Method = method, Time = Time.timeAsDouble + Math.Max(0f, delay), Repeat = repeat });
 
@@ -79,18 +115,37 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(s_Context);
         }
 
+        /// <summary>True while the player runs frames.</summary>
+        internal static bool IsRunning { get; private set; }
+
+        /// <summary>Runs the action on the main thread during the next frame; at once when no frame loop runs (tests).</summary>
+        internal static void Post(Action action)
+        {
+            if (IsRunning)
+            {
+                s_Context.Post(_ => action(), null);
+            }
+            else
+            {
+                action();
+            }
+        }
+
         /// <summary>Runs frames until Application.Quit.</summary>
         public static void RunUntilQuit()
         {
             InstallContext();
+            IsRunning = true;
             while (!Application.QuitRequested)
             {
                 RunFrame();
                 Pace();
             }
 
+            IsRunning = false;
             SendToAll("OnApplicationQuit");
             Application.RaiseQuitting();
+            PlayerPrefs.SaveIfLoaded();
         }
 
         private static void Pace()
@@ -124,6 +179,7 @@ namespace UnityEngine
                 RunSystem(phase);
             }
 
+            Unity.Profiling.ProfilerRecorder.EndFrame();
             Time.frameCount++;
         }
 
@@ -224,6 +280,7 @@ namespace UnityEngine
 
                 RunInvokes();
                 ResumeCoroutines(Point.Update);
+                RunWaits();
             }
             else if (step == typeof(UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate))
             {

@@ -103,6 +103,14 @@ namespace UnityEngine
             }
         }
 
+        internal static void SaveIfLoaded()
+        {
+            if (s_Values != null)
+            {
+                Save();
+            }
+        }
+
         private static void Set(string key, string value)
         {
             lock (Gate)

@@ -255,6 +255,8 @@ namespace UnityEngine
         public static BatteryStatus batteryStatus => BatteryStatus.Unknown;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => !NoDevice;
         public static bool SupportsTextureFormat(TextureFormat format) => true;
+        public static bool SupportsBlendingOnRenderTextureFormat(RenderTextureFormat format) => !NoDevice;
         public static bool IsFormatSupported(Experimental.Rendering.GraphicsFormat format, Experimental.Rendering.FormatUsage usage) => !NoDevice;
+        public static bool IsFormatSupported(Experimental.Rendering.GraphicsFormat format, Experimental.Rendering.GraphicsFormatUsage usage) => !NoDevice;
     }
 }

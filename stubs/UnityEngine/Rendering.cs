@@ -179,6 +179,36 @@ namespace UnityEngine.Rendering
         public bool isValid => !string.IsNullOrEmpty(name);
     }
 
+    public readonly struct LocalKeywordSpace
+    {
+        private readonly Shader m_Shader;
+
+        internal LocalKeywordSpace(Shader shader) { m_Shader = shader; }
+
+        public LocalKeyword[] keywords => Array.Empty<LocalKeyword>();
+        public string[] keywordNames => Array.Empty<string>();
+        public uint keywordCount => 0;
+        public LocalKeyword FindKeyword(string name) => new LocalKeyword(m_Shader, name);
+    }
+
+    public readonly struct ShaderTagId : IEquatable<ShaderTagId>
+    {
+        private readonly string m_Name;
+
+        public ShaderTagId(string name) { m_Name = name; }
+
+        public static ShaderTagId none => default;
+        public string name => m_Name;
+
+        public bool Equals(ShaderTagId other) => m_Name == other.m_Name;
+        public override bool Equals(object obj) => obj is ShaderTagId t && Equals(t);
+        public override int GetHashCode() => m_Name?.GetHashCode() ?? 0;
+        public static bool operator ==(ShaderTagId a, ShaderTagId b) => a.Equals(b);
+        public static bool operator !=(ShaderTagId a, ShaderTagId b) => !a.Equals(b);
+        public static explicit operator ShaderTagId(string name) => new ShaderTagId(name);
+        public static explicit operator string(ShaderTagId id) => id.m_Name;
+    }
+
     public struct GlobalKeyword
     {
         public GlobalKeyword(string name) { this.name = name; }
@@ -256,6 +286,8 @@ namespace UnityEngine.Rendering
         public void SetViewport(Rect pixelRect) { }
         public void EnableShaderKeyword(string keyword) { }
         public void DisableShaderKeyword(string keyword) { }
+        public void GenerateMips(RenderTexture rt) { }
+        public void GenerateMips(RenderTargetIdentifier rt) { }
         public void BeginSample(string name) { }
         public void EndSample(string name) { }
     }

@@ -80,6 +80,7 @@ namespace UnityEngine
         public virtual bool isReadable => true;
         public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
+        public virtual Experimental.Rendering.GraphicsFormat graphicsFormat => Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB;
         public Hash128 imageContentsHash { get; set; }
         public uint updateCount { get; private set; }
         public static int masterTextureLimit { get; set; }
@@ -112,6 +113,14 @@ namespace UnityEngine
         {
         }
 
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear, bool createUninitialized) : this(width, height, textureFormat, mipCount > 1, linear)
+        {
+        }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear, bool createUninitialized) : this(width, height, textureFormat, mipChain, linear)
+        {
+        }
+
         public Texture2D(int width, int height, Experimental.Rendering.GraphicsFormat format, Experimental.Rendering.TextureCreationFlags flags) : this(width, height, TextureFormat.RGBA32, false)
         {
         }
@@ -124,7 +133,22 @@ namespace UnityEngine
 
         public bool alphaIsTransparency { get; set; }
 
-        public bool requestedMipmapLevel { get; set; }
+        public int requestedMipmapLevel { get; set; }
+
+        public bool streamingMipmaps { get; set; }
+
+        public int desiredMipmapLevel => 0;
+
+        public int loadedMipmapLevel => 0;
+
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        {
+            byte[] bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data, sourceDataStartIndex, data.Length - sourceDataStartIndex)).ToArray();
+            if (mipLevel == 0) LoadRawTextureData(bytes);
+        }
+
+        public void SetPixelData<T>(Unity.Collections.NativeArray<T> data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+            => SetPixelData(data.ToArray(), mipLevel, sourceDataStartIndex);
 
         public static Texture2D whiteTexture => Filled(Color.white);
 
@@ -393,6 +417,14 @@ namespace UnityEngine
 
         public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToPNG(tex);
 
+        public static byte[] EncodeArrayToPNG(Array array, Experimental.Rendering.GraphicsFormat format, uint width, uint height, uint rowBytes = 0)
+        {
+            var tex = new Texture2D((int)width, (int)height);
+            if (array is byte[] bytes) tex.LoadRawTextureData(bytes);
+            else if (array is Color32[] colors) tex.SetPixels32(colors);
+            return EncodeToPNG(tex);
+        }
+
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => EncodeToPNG(tex);
 
         private static void WriteBE(byte[] b, int o, int v)
@@ -538,7 +570,7 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; }
+        public new Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
