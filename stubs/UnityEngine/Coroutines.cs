@@ -16,6 +16,7 @@ namespace UnityEngine
         internal string m_MethodName;
         internal object m_Waiting;
         internal double m_ResumeTime;
+        internal int m_YieldFrame;
         internal bool m_Done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -66,6 +67,7 @@ namespace UnityEngine
             }
 
             object current = m_Routine.Current;
+            m_YieldFrame = Time.frameCount;
             switch (current)
             {
                 case WaitForSeconds wait:
@@ -86,6 +88,12 @@ namespace UnityEngine
         /// <summary>True when what it waits for is over at this point of the frame.</summary>
         internal bool Ready(PlayerLoopDriver.Point point)
         {
+            // What yields during a frame's Update resumes at the next frame at the earliest.
+            if (point == PlayerLoopDriver.Point.Update && Time.frameCount <= m_YieldFrame && !(m_Waiting is Coroutine))
+            {
+                return false;
+            }
+
             switch (m_Waiting)
             {
                 case null:

@@ -21,6 +21,7 @@ namespace UnityEngine
         public static int Run(Assembly game, string[] args)
         {
             Application.isBatchMode = args.Any(a => a == "-batchmode" || a == "-nographics");
+            PlayerLoopDriver.InstallContext();
             List<(MethodInfo Method, RuntimeInitializeLoadType When)> hooks = FindHooks(game);
             foreach (RuntimeInitializeLoadType when in BeforeScene)
             {
@@ -30,7 +31,6 @@ namespace UnityEngine
                 }
             }
 
-            PlayerLoopDriver.InstallContext();
             SceneManagement.SceneManager.OpenFirstScene();
             if (RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad))
             {

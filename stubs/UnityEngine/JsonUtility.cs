@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: JsonUtility over Newtonsoft.Json, with the engine's rules (public or [SerializeField] fields of [Serializable] types, no properties, no dictionaries).
+#pragma warning disable SYSLIB0050
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: Object with its null semantics (a destroyed object == null), Instantiate (clones the tree and the serialized fields), Destroy and the Find calls.
+#pragma warning disable SYSLIB0050
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -93,7 +93,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0f) a += 360f;
-            return a >= 359.9999f ? 0f : a;
+            return a >= 359.9999f || a == 0f ? 0f : a;
         }
 
         public static Quaternion Inverse(Quaternion q)

@@ -215,7 +215,8 @@ namespace UnityEngine
             string lower = file.ToLowerInvariant();
             bool image = lower.EndsWith(".png") || lower.EndsWith(".jpg") || lower.EndsWith(".jpeg") || lower.EndsWith(".tga");
             bool json = lower.EndsWith(".json");
-            if (type == typeof(TextAsset) || (type == typeof(Object) && !image && !json))
+            bool standsForObject = lower.EndsWith(".prefab.json") || lower.EndsWith(".asset.json");
+            if ((type == typeof(TextAsset) && !standsForObject) || (type == typeof(Object) && !image && !json))
             {
                 return new TextAsset(File.ReadAllBytes(file));
             }

@@ -488,7 +488,6 @@ namespace UnityEngine
 
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
-        private Vector2 m_AnchoredPosition;
         private Vector2 m_SizeDelta = new Vector2(100f, 100f);
         private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
@@ -500,50 +499,55 @@ namespace UnityEngine
         {
             m_AnchorMin = other.m_AnchorMin;
             m_AnchorMax = other.m_AnchorMax;
-            m_AnchoredPosition = other.m_AnchoredPosition;
             m_SizeDelta = other.m_SizeDelta;
             m_Pivot = other.m_Pivot;
         }
 
-        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
-        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Changed(); } }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
+        // The anchored position is the local position seen from the anchor reference point; changing the
+        // anchors, pivot or size keeps it, as the engine does.
+        public Vector2 anchorMin { get => m_AnchorMin; set { Vector2 ap = anchoredPosition; m_AnchorMin = value; anchoredPosition = ap; Changed(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { Vector2 ap = anchoredPosition; m_AnchorMax = value; anchoredPosition = ap; Changed(); } }
+        public Vector2 pivot { get => m_Pivot; set { Vector2 ap = anchoredPosition; m_Pivot = value; anchoredPosition = ap; Changed(); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { Vector2 ap = anchoredPosition; m_SizeDelta = value; anchoredPosition = ap; Changed(); } }
 
         public Vector2 anchoredPosition
         {
-            get => m_AnchoredPosition;
-            set { m_AnchoredPosition = value; SyncLocalPosition(); }
+            get => (Vector2)localPosition - AnchorReference();
+            set
+            {
+                Vector2 reference = AnchorReference();
+                localPosition = new Vector3(reference.x + value.x, reference.y + value.y, localPosition.z);
+            }
         }
 
         public Vector3 anchoredPosition3D
         {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z);
-            set { m_AnchoredPosition = value; SyncLocalPosition(value.z); }
+            get { Vector2 ap = anchoredPosition; return new Vector3(ap.x, ap.y, localPosition.z); }
+            set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); }
         }
 
         public Vector2 offsetMin
         {
-            get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
+            get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
             set
             {
                 Vector2 offset = value - offsetMin;
+                Vector2 ap = anchoredPosition;
                 m_SizeDelta -= offset;
-                m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
-                SyncLocalPosition();
+                anchoredPosition = ap + Vector2.Scale(offset, Vector2.one - m_Pivot);
                 Changed();
             }
         }
 
         public Vector2 offsetMax
         {
-            get => m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
+            get => anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
             set
             {
                 Vector2 offset = value - offsetMax;
+                Vector2 ap = anchoredPosition;
                 m_SizeDelta += offset;
-                m_AnchoredPosition += Vector2.Scale(offset, m_Pivot);
-                SyncLocalPosition();
+                anchoredPosition = ap + Vector2.Scale(offset, m_Pivot);
                 Changed();
             }
         }
@@ -575,6 +579,7 @@ namespace UnityEngine
             int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
             bool end = edge == Edge.Top || edge == Edge.Right;
             float anchor = end ? 1f : 0f;
+            Vector2 pos = anchoredPosition;
             Vector2 min = m_AnchorMin, max = m_AnchorMax;
             min[axis] = anchor;
             max[axis] = anchor;
@@ -583,7 +588,6 @@ namespace UnityEngine
             Vector2 delta = m_SizeDelta;
             delta[axis] = size;
             m_SizeDelta = delta;
-            Vector2 pos = m_AnchoredPosition;
             pos[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
             anchoredPosition = pos;
             Changed();
@@ -610,30 +614,24 @@ namespace UnityEngine
 
         public void ForceUpdateRectTransforms()
         {
-            SyncLocalPosition();
         }
 
-        /// <summary>The local position follows from the anchors, the pivot and the anchored position inside the parent's rect.</summary>
-        private void SyncLocalPosition(float? z = null)
+        /// <summary>The point of the parent's rect the anchors and the pivot give (the origin without a RectTransform parent).</summary>
+        private Vector2 AnchorReference()
         {
-            Vector2 anchorReference = Vector2.zero;
-            if (m_Parent is RectTransform p)
+            if (!(m_Parent is RectTransform p))
             {
-                Rect pr = p.rect;
-                Vector2 anchorCenter = Vector2.Lerp(m_AnchorMin, m_AnchorMax, 0.5f);
-                Vector2 minPoint = new Vector2(pr.x + pr.width * m_AnchorMin.x, pr.y + pr.height * m_AnchorMin.y);
-                Vector2 maxPoint = new Vector2(pr.x + pr.width * m_AnchorMax.x, pr.y + pr.height * m_AnchorMax.y);
-                Vector2 size = maxPoint - minPoint;
-                anchorReference = minPoint + Vector2.Scale(size, m_Pivot);
+                return Vector2.zero;
             }
 
-            Vector3 lp = localPosition;
-            localPosition = new Vector3(anchorReference.x + m_AnchoredPosition.x, anchorReference.y + m_AnchoredPosition.y, z ?? lp.z);
+            Rect pr = p.rect;
+            var minPoint = new Vector2(pr.x + pr.width * m_AnchorMin.x, pr.y + pr.height * m_AnchorMin.y);
+            var maxPoint = new Vector2(pr.x + pr.width * m_AnchorMax.x, pr.y + pr.height * m_AnchorMax.y);
+            return minPoint + Vector2.Scale(maxPoint - minPoint, m_Pivot);
         }
 
         private void Changed()
         {
-            SyncLocalPosition();
             foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
             {
                 if (mb.m_Awoken && mb.m_EnableNotified)
