@@ -270,7 +270,7 @@ namespace UnityEngine
                 return instance;
             }
 
-            if (typeof(Object).IsAssignableFrom(type) && !type.IsAbstract && type != typeof(Object) && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))
+            if (typeof(Object).IsAssignableFrom(type) && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset) && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))
             {
                 var asset = (Object)Cloner.CreateLike(type);
                 JsonUtility.FromJsonOverwrite(text, asset);
