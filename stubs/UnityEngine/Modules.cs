@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the smaller modules the code names, as holders: Sprites.DataUtility (real UV math), U2D.SpriteAtlas, Video.VideoPlayer, AssetBundle, Device (the same values as Screen/Application/SystemInfo), TextCore glyph data, TestTools, Rendering.ShaderPropertyType.
+// Stand-in for the Unity engine: the smaller modules the code names, as holders: Sprites.DataUtility (real UV math), U2D.SpriteAtlas, Video.VideoPlayer, AssetBundle, Device (the same values as Screen/Application/SystemInfo), TestTools, Rendering.ShaderPropertyType.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -265,101 +265,6 @@ namespace UnityEngine.Device
         public static int systemMemorySize => UnityEngine.SystemInfo.systemMemorySize;
         public static int processorCount => UnityEngine.SystemInfo.processorCount;
         public static string graphicsDeviceName => UnityEngine.SystemInfo.graphicsDeviceName;
-    }
-}
-
-namespace UnityEngine.TextCore
-{
-    [Serializable]
-    public struct GlyphRect : IEquatable<GlyphRect>
-    {
-        public GlyphRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public GlyphRect(Rect rect) : this((int)rect.x, (int)rect.y, (int)rect.width, (int)rect.height) { }
-
-        public int x { get; set; }
-        public int y { get; set; }
-        public int width { get; set; }
-        public int height { get; set; }
-        public static GlyphRect zero => default;
-
-        public bool Equals(GlyphRect other) => x == other.x && y == other.y && width == other.width && height == other.height;
-        public override bool Equals(object obj) => obj is GlyphRect g && Equals(g);
-        public override int GetHashCode() => x ^ (y << 8) ^ (width << 16) ^ (height << 24);
-        public static bool operator ==(GlyphRect a, GlyphRect b) => a.Equals(b);
-        public static bool operator !=(GlyphRect a, GlyphRect b) => !a.Equals(b);
-    }
-
-    [Serializable]
-    public struct GlyphMetrics : IEquatable<GlyphMetrics>
-    {
-        public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance)
-        {
-            this.width = width;
-            this.height = height;
-            horizontalBearingX = bearingX;
-            horizontalBearingY = bearingY;
-            horizontalAdvance = advance;
-        }
-
-        public float width { get; set; }
-        public float height { get; set; }
-        public float horizontalBearingX { get; set; }
-        public float horizontalBearingY { get; set; }
-        public float horizontalAdvance { get; set; }
-
-        public bool Equals(GlyphMetrics other) => width == other.width && height == other.height && horizontalBearingX == other.horizontalBearingX && horizontalBearingY == other.horizontalBearingY && horizontalAdvance == other.horizontalAdvance;
-        public override bool Equals(object obj) => obj is GlyphMetrics g && Equals(g);
-        public override int GetHashCode() => width.GetHashCode() ^ height.GetHashCode();
-        public static bool operator ==(GlyphMetrics a, GlyphMetrics b) => a.Equals(b);
-        public static bool operator !=(GlyphMetrics a, GlyphMetrics b) => !a.Equals(b);
-    }
-
-    [Serializable]
-    public class Glyph
-    {
-        public Glyph() { }
-
-        public Glyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect) : this(index, metrics, glyphRect, 1f, 0) { }
-
-        public Glyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex)
-        {
-            this.index = index;
-            this.metrics = metrics;
-            this.glyphRect = glyphRect;
-            this.scale = scale;
-            this.atlasIndex = atlasIndex;
-        }
-
-        public uint index { get; set; }
-        public GlyphMetrics metrics { get; set; }
-        public GlyphRect glyphRect { get; set; }
-        public float scale { get; set; } = 1f;
-        public int atlasIndex { get; set; }
-    }
-
-    [Serializable]
-    public struct FaceInfo
-    {
-        public string familyName { get; set; }
-        public string styleName { get; set; }
-        public int pointSize { get; set; }
-        public float scale { get; set; }
-        public int unitsPerEM { get; set; }
-        public float lineHeight { get; set; }
-        public float ascentLine { get; set; }
-        public float capLine { get; set; }
-        public float meanLine { get; set; }
-        public float baseline { get; set; }
-        public float descentLine { get; set; }
-        public float superscriptOffset { get; set; }
-        public float superscriptSize { get; set; }
-        public float subscriptOffset { get; set; }
-        public float subscriptSize { get; set; }
-        public float underlineOffset { get; set; }
-        public float underlineThickness { get; set; }
-        public float strikethroughOffset { get; set; }
-        public float strikethroughThickness { get; set; }
-        public float tabWidth { get; set; }
     }
 }
 
