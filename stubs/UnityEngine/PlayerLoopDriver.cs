@@ -145,6 +145,23 @@ namespace UnityEngine
             IsRunning = false;
             SendToAll("OnApplicationQuit");
             Application.RaiseQuitting();
+
+            // The engine tears the scenes down on quitting: OnDisable and OnDestroy for every object.
+            foreach (GameObject go in GameObject.s_All.ToArray())
+            {
+                if (Object.IsAlive(go) && go.transform.parent == null)
+                {
+                    try
+                    {
+                        Object.DestroyNow(go);
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e);
+                    }
+                }
+            }
+
             PlayerPrefs.SaveIfLoaded();
         }
 
