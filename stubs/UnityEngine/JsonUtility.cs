@@ -112,9 +112,60 @@ namespace UnityEngine
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 JsonProperty property = base.CreateProperty(member, memberSerialization);
+                property.PropertyName = member.Name;
+                property.Ignored = false;
                 property.Readable = true;
                 property.Writable = true;
+                property.DefaultValueHandling = DefaultValueHandling.Include;
+                property.NullValueHandling = NullValueHandling.Include;
+                property.ValueProvider = new NeverNull(property.ValueProvider, ((FieldInfo)member).FieldType);
                 return property;
+            }
+
+            /// <summary>The engine writes a null string as "", a null array or list as [], a null serializable object as its defaults.</summary>
+            private sealed class NeverNull : IValueProvider
+            {
+                private readonly IValueProvider m_Inner;
+                private readonly Type m_Type;
+
+                public NeverNull(IValueProvider inner, Type type)
+                {
+                    m_Inner = inner;
+                    m_Type = type;
+                }
+
+                public void SetValue(object target, object value) => m_Inner.SetValue(target, value);
+
+                public object GetValue(object target)
+                {
+                    object value = m_Inner.GetValue(target);
+                    if (value != null)
+                    {
+                        return value;
+                    }
+
+                    if (m_Type == typeof(string))
+                    {
+                        return string.Empty;
+                    }
+
+                    if (m_Type.IsArray)
+                    {
+                        return Array.CreateInstance(m_Type.GetElementType(), 0);
+                    }
+
+                    if (m_Type.IsGenericType && m_Type.GetGenericTypeDefinition() == typeof(List<>))
+                    {
+                        return Activator.CreateInstance(m_Type);
+                    }
+
+                    if (!m_Type.IsAbstract && !m_Type.IsInterface && m_Type.IsSerializable && m_Type.IsClass)
+                    {
+                        return Cloner.CreateLike(m_Type);
+                    }
+
+                    return null;
+                }
             }
 
             protected override JsonObjectContract CreateObjectContract(Type objectType)

@@ -273,6 +273,8 @@ namespace UnityEngine
                 if (copy is ScriptableObject so)
                 {
                     so.Register();
+                    so.Call("Awake");
+                    so.Call("OnEnable");
                 }
 
                 return copy;
