@@ -518,7 +518,7 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public bool stabilizeFeet { get; set; }
         public bool layersAffectMassCenter { get; set; }
-        public bool feetPivotActive { get; set; }
+        public float feetPivotActive { get; set; }
         public bool isInitialized => runtimeAnimatorController != null;
         public bool hasBoundPlayables => false;
         public bool isHuman => false;

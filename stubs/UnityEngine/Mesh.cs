@@ -281,6 +281,8 @@ namespace UnityEngine
 
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
         public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public int[] GetIndices(int submesh, bool applyBaseVertex) => GetTriangles(submesh);
+        public int[] GetTriangles(int submesh, bool applyBaseVertex) => GetTriangles(submesh);
         public void GetIndices(List<int> indices, int submesh) => GetTriangles(indices, submesh);
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
         public uint GetIndexStart(int submesh) => (uint)m_SubMeshes.Take(submesh).Sum(s => s.Length);
@@ -298,6 +300,12 @@ namespace UnityEngine
 
         public void SetIndexBufferData(List<int> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default)
             => SetIndexBufferData(data.ToArray(), dataStart, meshBufferStart, count, flags);
+
+        public void SetIndexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+        {
+            T[] values = data.ToArray();
+            for (int i = 0; i < count; i++) m_IndexBuffer[meshBufferStart + i] = Convert.ToInt32(values[dataStart + i]);
+        }
 
         public void SetIndexBufferData(ushort[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {

@@ -204,6 +204,14 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
             => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
 
+        public static Object FindFirstObjectByType(Type type) => FindAll(type, false).FirstOrDefault();
+
+        public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindAll(type, findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
+
+        public static Object FindAnyObjectByType(Type type) => FindAll(type, false).FirstOrDefault();
+
+        public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindAll(type, findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
+
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
 
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object

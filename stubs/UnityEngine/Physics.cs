@@ -325,6 +325,7 @@ namespace UnityEngine
         public int pathCount { get => m_Paths.Count; set { while (m_Paths.Count < value) m_Paths.Add(Array.Empty<Vector2>()); while (m_Paths.Count > value) m_Paths.RemoveAt(m_Paths.Count - 1); } }
         public bool autoTiling { get; set; }
         public Vector2[] GetPath(int index) => (Vector2[])m_Paths[index].Clone();
+        public int GetPath(int index, List<Vector2> points) { points.Clear(); points.AddRange(m_Paths[index]); return m_Paths[index].Length; }
         public void SetPath(int index, Vector2[] points) { pathCount = Math.Max(pathCount, index + 1); m_Paths[index] = (Vector2[])points.Clone(); }
         public void SetPath(int index, List<Vector2> points) => SetPath(index, points.ToArray());
         public int GetTotalPointCount() { int n = 0; foreach (Vector2[] p in m_Paths) n += p.Length; return n; }

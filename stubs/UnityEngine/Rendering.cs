@@ -267,7 +267,11 @@ namespace UnityEngine.Rendering
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer) { }
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter) { }
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) { }
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format, RenderTextureReadWrite readWrite) { }
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing) { }
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, Experimental.Rendering.GraphicsFormat format) { }
         public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc) { }
+        public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc, FilterMode filter) { }
         public void ReleaseTemporaryRT(int nameID) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
