@@ -207,7 +207,16 @@ namespace UnityEngine
         internal static void RaiseLogMessage(string condition, string stackTrace, LogType type)
         {
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
-            logMessageReceived?.Invoke(condition, stackTrace, type);
+
+            // logMessageReceived runs on the main thread: a message from another thread reaches it during the next frame.
+            if (PlayerLoopDriver.IsMainThread)
+            {
+                logMessageReceived?.Invoke(condition, stackTrace, type);
+            }
+            else
+            {
+                PlayerLoopDriver.Post(() => logMessageReceived?.Invoke(condition, stackTrace, type));
+            }
         }
 
         internal static void RaiseQuitting()

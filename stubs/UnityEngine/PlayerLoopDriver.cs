@@ -110,8 +110,14 @@ namespace UnityEngine
             => s_Invokes.Exists(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
 
         /// <summary>The main thread's synchronization context: continuations posted to it run during the frame.</summary>
+        private static int s_MainThreadId = -1;
+
+        /// <summary>True on the thread that runs the frames (any thread while no frame loop was set up).</summary>
+        internal static bool IsMainThread => s_MainThreadId < 0 || System.Threading.Thread.CurrentThread.ManagedThreadId == s_MainThreadId;
+
         internal static void InstallContext()
         {
+            s_MainThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(s_Context);
         }
 
