@@ -83,7 +83,7 @@ namespace UnityEngine
             public void GetResult() => m_Awaitable.ThrowIfFailed();
         }
 
-        /// <summary>Completes at the next frame, on the main thread; without a running frame loop, after a frame's time.</summary>
+        /// <summary>Completes at the next frame, on the main thread; without a player (tests), after a frame's time.</summary>
         public static Awaitable NextFrameAsync(CancellationToken cancellationToken = default)
         {
             var a = new Awaitable();
@@ -103,7 +103,7 @@ namespace UnityEngine
         public static Awaitable EndOfFrameAsync(CancellationToken cancellationToken = default)
         {
             var a = new Awaitable();
-            if (PlayerLoopDriver.IsRunning)
+            if (PlayerLoopDriver.IsSetUp)
             {
                 PlayerLoopDriver.RunAtEndOfFrame(a.SetResult);
             }
@@ -140,7 +140,7 @@ namespace UnityEngine
 
         private static void Schedule(Awaitable a, Func<bool> ready, CancellationToken token, float seconds = 0.016f)
         {
-            if (PlayerLoopDriver.IsRunning)
+            if (PlayerLoopDriver.IsSetUp)
             {
                 PlayerLoopDriver.WhenReady(ready, a.SetResult, token, a.Cancel);
             }

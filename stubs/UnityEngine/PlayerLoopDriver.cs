@@ -113,6 +113,9 @@ namespace UnityEngine
         private static int s_MainThreadId = -1;
 
         /// <summary>True on the thread that runs the frames (any thread while no frame loop was set up).</summary>
+        /// <summary>True once the player set up its main thread (the frames will run).</summary>
+        internal static bool IsSetUp => s_MainThreadId >= 0;
+
         internal static bool IsMainThread => s_MainThreadId < 0 || System.Threading.Thread.CurrentThread.ManagedThreadId == s_MainThreadId;
 
         internal static void InstallContext()
@@ -124,10 +127,10 @@ namespace UnityEngine
         /// <summary>True while the player runs frames.</summary>
         internal static bool IsRunning { get; private set; }
 
-        /// <summary>Runs the action on the main thread during the next frame; at once when no frame loop runs (tests).</summary>
+        /// <summary>Runs the action on the main thread during the next frame; at once when no player was set up (tests).</summary>
         internal static void Post(Action action)
         {
-            if (IsRunning)
+            if (s_MainThreadId >= 0)
             {
                 s_Context.Post(_ => action(), null);
             }
