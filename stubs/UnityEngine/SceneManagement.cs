@@ -232,18 +232,38 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
 
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters)
-        {
-            LoadScene(sceneName, parameters.loadSceneMode);
-            return GetSceneByName(NameOf(sceneName));
-        }
+        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) => LoadSceneAt(sceneName, parameters.loadSceneMode);
 
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(BuildScenes[sceneBuildIndex], mode);
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAt(sceneName, mode);
+
+        /// <summary>The scene is listed at once (not loaded yet) and opens at the next frame, as the engine does; at once without a player (tests).</summary>
+        private static Scene LoadSceneAt(string sceneName, LoadSceneMode mode)
         {
-            // The engine finishes a scene load at the next frame; here it happens at once.
-            Open(NameOf(sceneName), mode);
+            string name = NameOf(sceneName);
+            if (IndexOf(name) < 0)
+            {
+                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+                return default;
+            }
+
+            SceneData data = Create(name, IndexOf(name), true);
+            data.Loaded = false;
+            if (!PlayerLoopDriver.IsSetUp)
+            {
+                Open(data, mode);
+                return new Scene(data.Handle);
+            }
+
+            void Tick()
+            {
+                PlayerLoopDriver.BeforeUpdate -= Tick;
+                Open(data, mode);
+            }
+
+            PlayerLoopDriver.BeforeUpdate += Tick;
+            return new Scene(data.Handle);
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
@@ -264,6 +284,8 @@ namespace UnityEngine.SceneManagement
             }
 
             var operation = new AsyncOperation();
+            SceneData data = Create(name, IndexOf(name), true);
+            data.Loaded = false;
             void Tick()
             {
                 if (!operation.allowSceneActivation)
@@ -273,7 +295,7 @@ namespace UnityEngine.SceneManagement
                 }
 
                 PlayerLoopDriver.BeforeUpdate -= Tick;
-                Open(name, mode);
+                Open(data, mode);
                 operation.Complete();
             }
 
@@ -289,17 +311,20 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(first, LoadSceneMode.Single);
         }
 
-        private static void Open(string name, LoadSceneMode mode)
+        private static void Open(SceneData data, LoadSceneMode mode)
         {
             if (mode == LoadSceneMode.Single)
             {
                 foreach (int h in s_LoadedOrder.ToArray())
                 {
-                    Unload(h);
+                    if (h != data.Handle && s_Scenes[h].Loaded)
+                    {
+                        Unload(h);
+                    }
                 }
             }
 
-            SceneData data = Create(name, IndexOf(name), true);
+            data.Loaded = true;
             var scene = new Scene(data.Handle);
             if (mode == LoadSceneMode.Single)
             {
