@@ -108,7 +108,7 @@ namespace I2.Loc
         }
     }
 
-    /// <summary>Sets the text of its object (TextMeshPro) to the translation of its term.</summary>
+    /// <summary>Sets the text of its object (TextMeshPro or UI Text) to the translation of its term.</summary>
     public class Localize : MonoBehaviour
     {
         internal static readonly List<Localize> All = new List<Localize>();
@@ -179,6 +179,11 @@ namespace I2.Loc
             if (tmp != null)
             {
                 tmp.text = translation;
+            }
+            else
+            {
+                var text = GetComponent<UnityEngine.UI.Text>();
+                if (text != null) text.text = translation;
             }
             LocalizeEvent?.Invoke();
         }

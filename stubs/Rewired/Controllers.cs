@@ -1,0 +1,228 @@
+// Stand-in for Rewired: controllers. No device is connected; a virtual joystick holds the values the game writes, seen from the next frame on.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Rewired
+{
+    public abstract class Controller
+    {
+        private readonly float[] raw;
+        private float[] visible;
+        private float[] previous;
+        private float[] pressedSince;
+        private int snapshotFrame = -1;
+        private float snapshotTime;
+        private float previousSnapshotTime;
+
+        protected Controller(int id, string name, ControllerType type, int elementCount)
+        {
+            this.id = id;
+            this.name = name;
+            this.type = type;
+            raw = new float[elementCount];
+            visible = new float[elementCount];
+            previous = new float[elementCount];
+            pressedSince = new float[elementCount];
+        }
+
+        public int id { get; }
+        public string name { get; }
+        public string hardwareName => name;
+        public ControllerType type { get; }
+        public bool enabled { get; set; } = true;
+        public bool isConnected { get; internal set; } = true;
+        public Guid hardwareTypeGuid { get; internal set; } = Guid.Empty;
+        public Guid deviceInstanceGuid { get; } = Guid.NewGuid();
+        public int elementCount => raw.Length;
+
+        internal void Write(int element, float value)
+        {
+            if (element >= 0 && element < raw.Length)
+            {
+                raw[element] = value;
+            }
+        }
+
+        /// <summary>At the first read of a frame, the values written so far become the frame's values.</summary>
+        private void Sync()
+        {
+            int frame = Time.frameCount;
+            if (frame == snapshotFrame)
+            {
+                return;
+            }
+            snapshotFrame = frame;
+            previousSnapshotTime = snapshotTime;
+            snapshotTime = Time.unscaledTime;
+            float[] swap = previous;
+            previous = visible;
+            visible = swap;
+            Array.Copy(raw, visible, raw.Length);
+            for (int i = 0; i < visible.Length; i++)
+            {
+                if (visible[i] != 0f && previous[i] == 0f)
+                {
+                    pressedSince[i] = snapshotTime;
+                }
+            }
+        }
+
+        internal float Value(int element)
+        {
+            Sync();
+            return element >= 0 && element < visible.Length ? visible[element] : 0f;
+        }
+
+        internal float PreviousValue(int element)
+        {
+            Sync();
+            return element >= 0 && element < previous.Length ? previous[element] : 0f;
+        }
+
+        /// <summary>True on the frame the element has been held for <paramref name="holdTime"/> seconds.</summary>
+        internal bool HeldCrossed(int element, float holdTime)
+        {
+            Sync();
+            if (element < 0 || element >= visible.Length || visible[element] == 0f) return false;
+            float since = pressedSince[element];
+            return since <= snapshotTime - holdTime && (previous[element] == 0f || since > previousSnapshotTime - holdTime);
+        }
+
+        public bool GetButton(int index) { return enabled && Value(index) != 0f; }
+        public bool GetButtonDown(int index) { return enabled && Value(index) != 0f && PreviousValue(index) == 0f; }
+        public bool GetButtonUp(int index) { return enabled && Value(index) == 0f && PreviousValue(index) != 0f; }
+        public float GetAxis(int index) { return enabled ? Value(index) : 0f; }
+
+        public bool GetAnyButton()
+        {
+            for (int i = 0; i < elementCount; i++)
+            {
+                if (GetButton(i)) return true;
+            }
+            return false;
+        }
+
+        public bool GetAnyButtonDown()
+        {
+            for (int i = 0; i < elementCount; i++)
+            {
+                if (GetButtonDown(i)) return true;
+            }
+            return false;
+        }
+    }
+
+    public sealed class Keyboard : Controller
+    {
+        internal Keyboard() : base(0, "Keyboard", ControllerType.Keyboard, 0) { }
+
+        /// <summary>Asked whether a text field has the keyboard; keys then drive no action.</summary>
+        public static Func<bool> TextInputFocusProbe;
+
+        public string GetKeyDisplayName(KeyCode keyCode)
+        {
+            return keyCode.ToString();
+        }
+
+        /// <summary>No keyboard is connected: no key is ever down.</summary>
+        public bool GetKey(KeyCode keyCode) { return false; }
+        public bool GetKeyDown(KeyCode keyCode) { return false; }
+        public bool GetKeyUp(KeyCode keyCode) { return false; }
+        public bool GetModifierKey(ModifierKey modifierKey) { return false; }
+
+        public ControllerPollingInfo PollForFirstKeyDown() { return default(ControllerPollingInfo); }
+        public ControllerPollingInfo PollForFirstKey() { return default(ControllerPollingInfo); }
+
+        public bool isCapturingTextInput { get; private set; }
+        public void BeginTextInputCapture() { isCapturingTextInput = true; }
+        public void EndTextInputCapture() { isCapturingTextInput = false; }
+    }
+
+    public enum ModifierKey
+    {
+        None,
+        Control,
+        Alt,
+        Shift,
+        Command,
+    }
+
+    public struct ControllerPollingInfo
+    {
+        public bool success { get; internal set; }
+        public int controllerId { get; internal set; }
+        public ControllerType controllerType { get; internal set; }
+        public int elementIdentifierId { get; internal set; }
+        public string elementIdentifierName { get; internal set; }
+        public KeyCode keyboardKey { get; internal set; }
+        public Pole axisPole { get; internal set; }
+        public ControllerElementType elementType { get; internal set; }
+    }
+
+    public sealed class Mouse : Controller
+    {
+        internal Mouse() : base(0, "Mouse", ControllerType.Mouse, 0) { }
+    }
+
+    /// <summary>A joystick; the ones the game creates are virtual and take their values from SetAxisValue/SetButtonValue.</summary>
+    public sealed class Joystick : Controller
+    {
+        /// <summary>Elements of Rewired's gamepad layout that a virtual joystick has.</summary>
+        internal const int ElementCount = 20;
+
+        private readonly float[] motors = new float[2];
+
+        internal Joystick(int id, string name) : base(id, name, ControllerType.Joystick, ElementCount) { }
+
+        public bool isVirtual { get; internal set; }
+        public int templateCount => 0;
+        public IControllerTemplate[] Templates => new IControllerTemplate[0];
+
+        /// <summary>The right stick (elements 2 and 3 of the gamepad layout).</summary>
+        public Vector2 GetSecondaryStick()
+        {
+            return new Vector2(GetAxis(2), GetAxis(3));
+        }
+        public string layout => "Gamepad";
+        public bool supportsVibration => !isVirtual;
+        public int vibrationMotorCount => supportsVibration ? motors.Length : 0;
+
+        public void SetAxisValue(int elementIndex, float value)
+        {
+            Write(elementIndex, Mathf.Clamp(value, -1f, 1f));
+        }
+
+        public void SetButtonValue(int elementIndex, bool value)
+        {
+            Write(elementIndex, value ? 1f : 0f);
+        }
+
+        public void SetVibration(int motorIndex, float motorLevel)
+        {
+            if (motorIndex >= 0 && motorIndex < motors.Length) motors[motorIndex] = Mathf.Clamp01(motorLevel);
+        }
+
+        public void SetVibration(int motorIndex, float motorLevel, float duration)
+        {
+            SetVibration(motorIndex, motorLevel);
+        }
+
+        public void SetVibration(float leftMotorLevel, float rightMotorLevel)
+        {
+            SetVibration(0, leftMotorLevel);
+            SetVibration(1, rightMotorLevel);
+        }
+
+        public float GetVibration(int motorIndex)
+        {
+            return motorIndex >= 0 && motorIndex < motors.Length ? motors[motorIndex] : 0f;
+        }
+
+        public void StopVibration()
+        {
+            motors[0] = 0f;
+            motors[1] = 0f;
+        }
+    }
+}

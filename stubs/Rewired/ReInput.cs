@@ -1,0 +1,203 @@
+// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard and a mouse, no joystick unless the game creates one.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rewired
+{
+    public static class ReInput
+    {
+        public static bool isReady => true;
+
+        public static readonly PlayerHelper players = new PlayerHelper();
+        public static readonly ControllerHelper controllers = new ControllerHelper();
+        public static readonly ConfigHelper configuration = new ConfigHelper();
+        public static readonly MappingHelper mapping = new MappingHelper();
+
+        public static event Action<ControllerStatusChangedEventArgs> ControllerConnectedEvent;
+        public static event Action<ControllerStatusChangedEventArgs> ControllerPreDisconnectEvent;
+        public static event Action<ControllerStatusChangedEventArgs> ControllerDisconnectedEvent;
+
+        internal static void RaiseConnected(Controller c)
+        {
+            ControllerConnectedEvent?.Invoke(new ControllerStatusChangedEventArgs(c.name, c.id, c.type));
+        }
+
+        internal static void RaiseDisconnected(Controller c)
+        {
+            var args = new ControllerStatusChangedEventArgs(c.name, c.id, c.type);
+            ControllerPreDisconnectEvent?.Invoke(args);
+            ControllerDisconnectedEvent?.Invoke(args);
+        }
+
+        public sealed class PlayerHelper
+        {
+            /// <summary>The game's levels take up to eight players.</summary>
+            private const int PlayerCount = 8;
+
+            private readonly List<Player> list = new List<Player>();
+
+            internal PlayerHelper()
+            {
+                for (int i = 0; i < PlayerCount; i++)
+                {
+                    list.Add(new Player(i, "Player" + i));
+                }
+                SystemPlayer = new Player(9999999, "System");
+            }
+
+            public int playerCount => list.Count;
+            public int allPlayerCount => list.Count + 1;
+            public IList<Player> Players => list.AsReadOnly();
+            public IList<Player> AllPlayers => list.Concat(new[] { SystemPlayer }).ToList().AsReadOnly();
+            public Player SystemPlayer { get; }
+
+            public Player GetPlayer(int playerId)
+            {
+                if (playerId == SystemPlayer.id) return SystemPlayer;
+                return list.FirstOrDefault(p => p.id == playerId);
+            }
+
+            public Player GetPlayer(string name)
+            {
+                return AllPlayers.FirstOrDefault(p => p.name == name);
+            }
+
+            public IList<Player> GetPlayers(bool includeSystemPlayer = false)
+            {
+                return includeSystemPlayer ? AllPlayers : Players;
+            }
+        }
+
+        public sealed class ControllerHelper
+        {
+            private readonly List<Joystick> joysticks = new List<Joystick>();
+            private int nextJoystickId;
+
+            internal ControllerHelper() { }
+
+            public Keyboard Keyboard { get; } = new Keyboard();
+            public Mouse Mouse { get; } = new Mouse();
+            public IList<Joystick> Joysticks => joysticks.AsReadOnly();
+            public int joystickCount => joysticks.Count;
+            public int controllerCount => joysticks.Count + 2;
+
+            public IList<Controller> Controllers
+            {
+                get
+                {
+                    var all = new List<Controller> { Keyboard, Mouse };
+                    all.AddRange(joysticks);
+                    return all.AsReadOnly();
+                }
+            }
+
+            /// <summary>A joystick that the game feeds itself; it counts as connected.</summary>
+            public Joystick CreateVirtualJoystick()
+            {
+                var joystick = new Joystick(nextJoystickId++, "Virtual Joystick") { isVirtual = true };
+                joysticks.Add(joystick);
+                RaiseConnected(joystick);
+                return joystick;
+            }
+
+            public void DestroyVirtualJoystick(Joystick joystick)
+            {
+                if (joystick == null || !joysticks.Remove(joystick)) return;
+                joystick.isConnected = false;
+                foreach (Player p in players.AllPlayers) p.controllers.RemoveController(joystick);
+                RaiseDisconnected(joystick);
+            }
+
+            public Controller GetController(ControllerType controllerType, int controllerId)
+            {
+                switch (controllerType)
+                {
+                    case ControllerType.Keyboard: return Keyboard;
+                    case ControllerType.Mouse: return Mouse;
+                    case ControllerType.Joystick: return joysticks.FirstOrDefault(j => j.id == controllerId);
+                    default: return null;
+                }
+            }
+
+            public Joystick GetJoystick(int joystickId)
+            {
+                return joysticks.FirstOrDefault(j => j.id == joystickId);
+            }
+
+            public bool GetAnyButton() { return Controllers.Any(c => c.GetAnyButton()); }
+            public bool GetAnyButtonDown() { return Controllers.Any(c => c.GetAnyButtonDown()); }
+
+            public bool GetAnyButtonDown(ControllerType controllerType)
+            {
+                return Controllers.Any(c => c.type == controllerType && c.GetAnyButtonDown());
+            }
+
+            public Controller GetLastActiveController() { return joysticks.LastOrDefault(); }
+        }
+
+        public sealed class ConfigHelper
+        {
+            internal ConfigHelper() { }
+
+            public bool useXInput { get; set; } = true;
+            public bool autoAssignJoysticks { get; set; } = true;
+            public bool ignoreInputWhenAppNotInFocus { get; set; } = true;
+        }
+
+        /// <summary>The actions by id and name as the game's code names them, and the gamepad map of virtual joysticks.</summary>
+        public sealed class MappingHelper
+        {
+            private readonly List<InputAction> actions = new List<InputAction>();
+
+            internal MappingHelper()
+            {
+                Add(0, "Move Horizontal", InputActionType.Axis, 0);
+                Add(1, "Move Vertical", InputActionType.Axis, 0);
+                Add(2, "Dash", InputActionType.Button, 0);
+                Add(3, "Swipe", InputActionType.Button, 0);
+                Add(4, "Throw", InputActionType.Button, 0);
+                Add(5, "Back", InputActionType.Button, 0);
+                Add(6, "Start", InputActionType.Button, 0);
+                Add(16, "UIHorizontal", InputActionType.Axis, 1);
+                Add(17, "UIVertical", InputActionType.Axis, 1);
+                Add(18, "UISubmit", InputActionType.Button, 1);
+                Add(19, "UICancel", InputActionType.Button, 1);
+                Add(23, "UIRestore", InputActionType.Button, 1);
+                Add(24, "UITabLeft", InputActionType.Button, 1);
+                Add(25, "UITabRight", InputActionType.Button, 1);
+            }
+
+            private void Add(int id, string name, InputActionType type, int categoryId)
+            {
+                actions.Add(new InputAction { id = id, name = name, descriptiveName = name, type = type, categoryId = categoryId });
+            }
+
+            public IList<InputAction> Actions => actions.AsReadOnly();
+
+            public InputAction GetAction(int actionId) { return actions.FirstOrDefault(a => a.id == actionId); }
+            public InputAction GetAction(string actionName) { return actions.FirstOrDefault(a => a.name == actionName); }
+
+            /// <summary>The id of a named action; an unknown name is an action no element drives.</summary>
+            internal int ActionId(string actionName)
+            {
+                InputAction action = GetAction(actionName);
+                return action != null ? action.id : -1;
+            }
+
+            /// <summary>Stick to movement, and the buttons the touch controls write (4 Dash, 5 Back, 7 Swipe, 8 Throw, 15 Start).</summary>
+            internal ControllerMap DefaultGamepadMap()
+            {
+                var map = new ControllerMap(ControllerType.Joystick, 0, 0);
+                map.Add(new ActionElementMap { elementIdentifierId = 0, actionId = 0, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick X" });
+                map.Add(new ActionElementMap { elementIdentifierId = 1, actionId = 1, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick Y" });
+                map.Add(new ActionElementMap { elementIdentifierId = 4, actionId = 2, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 1" });
+                map.Add(new ActionElementMap { elementIdentifierId = 5, actionId = 5, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 7, actionId = 3, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 1" });
+                map.Add(new ActionElementMap { elementIdentifierId = 8, actionId = 4, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 15, actionId = 6, elementType = ControllerElementType.Button, elementIdentifierName = "Center 2" });
+                return map;
+            }
+        }
+    }
+}
