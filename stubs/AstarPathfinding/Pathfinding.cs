@@ -271,26 +271,6 @@ namespace Pathfinding
         }
     }
 
-    /// <summary>A matrix from graph space to world space.</summary>
-    public class GraphTransform
-    {
-        public readonly Matrix4x4 matrix;
-        public readonly Matrix4x4 inverseMatrix;
-
-        public GraphTransform(Matrix4x4 matrix)
-        {
-            this.matrix = matrix;
-            inverseMatrix = matrix.inverse;
-        }
-
-        public static readonly GraphTransform identityTransform = new GraphTransform(Matrix4x4.identity);
-
-        public Vector3 Transform(Vector3 point) { return matrix.MultiplyPoint3x4(point); }
-        public Vector3 InverseTransform(Vector3 point) { return inverseMatrix.MultiplyPoint3x4(point); }
-        public Vector3 TransformVector(Vector3 vector) { return matrix.MultiplyVector(vector); }
-        public Vector3 InverseTransformVector(Vector3 vector) { return inverseMatrix.MultiplyVector(vector); }
-    }
-
     public struct AstarWorkItem
     {
         public Action init;
@@ -332,5 +312,28 @@ namespace Pathfinding
         {
             graphs = new NavGraph[0];
         }
+    }
+}
+
+namespace Pathfinding.Util
+{
+    /// <summary>A matrix from graph space to world space.</summary>
+    public class GraphTransform
+    {
+        public readonly Matrix4x4 matrix;
+        public readonly Matrix4x4 inverseMatrix;
+
+        public GraphTransform(Matrix4x4 matrix)
+        {
+            this.matrix = matrix;
+            inverseMatrix = matrix.inverse;
+        }
+
+        public static readonly GraphTransform identityTransform = new GraphTransform(Matrix4x4.identity);
+
+        public Vector3 Transform(Vector3 point) { return matrix.MultiplyPoint3x4(point); }
+        public Vector3 InverseTransform(Vector3 point) { return inverseMatrix.MultiplyPoint3x4(point); }
+        public Vector3 TransformVector(Vector3 vector) { return matrix.MultiplyVector(vector); }
+        public Vector3 InverseTransformVector(Vector3 vector) { return inverseMatrix.MultiplyVector(vector); }
     }
 }
