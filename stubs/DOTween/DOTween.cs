@@ -40,10 +40,21 @@ namespace DG.Tweening
                 {
                     continue;
                 }
-                t.Update(t.isIndependentUpdate ? unscaledDeltaTime * DOTween.unscaledTimeScale : deltaTime * DOTween.timeScale);
-                if (t.active && t.isComplete && t.autoKill && !t.isBackwards)
+                try
                 {
+                    t.Update(t.isIndependentUpdate ? unscaledDeltaTime * DOTween.unscaledTimeScale : deltaTime * DOTween.timeScale);
+                }
+                catch (Exception e)
+                {
+                    // Safe mode: a tween that throws (its target gone, a callback failing) is killed, the others go on.
+                    Debug.LogWarning("DOTween: a tween was killed after an error: " + e.Message);
                     t.Kill(false);
+                    continue;
+                }
+                if (t.active && t.isComplete && !t.isBackwards)
+                {
+                    if (t.autoKill) t.Kill(false);
+                    else t.isPlaying = false;
                 }
             }
         }
