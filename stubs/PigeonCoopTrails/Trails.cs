@@ -30,4 +30,13 @@ namespace PigeonCoopToolkit.Effects.Trails
     public class Trail : TrailRenderer_Base
     {
     }
+
+    public class SmokePlume : TrailRenderer_Base
+    {
+        public float TimeBetweenPoints = 0.1f;
+        public Vector3 StartVelocity;
+        public Vector3 ConstantForce;
+        public float RandomForceScale = 0.05f;
+        public int MaxNumberOfPoints = 50;
+    }
 }
