@@ -518,12 +518,16 @@ namespace UnityEngine.Experimental.Rendering
 
     public enum FormatUsage
     {
-        Sample = 0, Linear = 1, Render = 3, Blend = 4, LoadStore = 8, MSAA2x = 9, MSAA4x = 10, MSAA8x = 11,
+        Sample = 0, Linear = 1, Sparse = 2, Render = 3, Blend = 4, GetPixels = 5, SetPixels = 6, SetPixels32 = 7, ReadPixels = 8, LoadStore = 9, MSAA2x = 10, MSAA4x = 11, MSAA8x = 12, StencilSampling = 16,
     }
 
     public static class GraphicsFormatUtility
     {
         public static GraphicsFormat GetGraphicsFormat(TextureFormat format, bool isSRGB) => isSRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
         public static GraphicsFormat GetGraphicsFormat(RenderTextureFormat format, bool isSRGB) => isSRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
+        public static bool IsSRGBFormat(GraphicsFormat format) => format.ToString().EndsWith("_SRGB", StringComparison.Ordinal);
+        public static bool IsCompressedFormat(GraphicsFormat format) => false;
+        public static uint GetBlockSize(GraphicsFormat format) => format == GraphicsFormat.R8_UNorm || format == GraphicsFormat.R8_SRGB ? 1u : format == GraphicsFormat.R8G8_UNorm || format == GraphicsFormat.R8G8_SRGB ? 2u : 4u;
+        public static TextureFormat GetTextureFormat(GraphicsFormat format) => TextureFormat.RGBA32;
     }
 }

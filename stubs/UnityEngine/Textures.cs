@@ -10,7 +10,7 @@ namespace UnityEngine
         Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14,
         RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, YUY2 = 21, RGB9e5Float = 22, BC4 = 26, BC5 = 27,
         BC6H = 24, BC7 = 25, DXT1Crunched = 28, DXT5Crunched = 29, ETC_RGB4 = 34, EAC_R = 41, ETC2_RGB = 45, ETC2_RGBA8 = 47,
-        ASTC_4x4 = 48, ASTC_6x6 = 50, ASTC_8x8 = 51, RG16 = 62, R8 = 63, RGBA64 = 74,
+        ASTC_4x4 = 48, ASTC_5x5 = 49, ASTC_6x6 = 50, ASTC_8x8 = 51, ASTC_10x10 = 52, ASTC_12x12 = 53, ETC2_RGBA1 = 46, PVRTC_RGB4 = 32, PVRTC_RGBA4 = 33, ETC_RGB4Crunched = 64, ETC2_RGBA8Crunched = 65, RG16 = 62, R8 = 63, RGBA64 = 74,
     }
 
     public enum FilterMode
