@@ -58,10 +58,45 @@ namespace UnityEngine
 
         public static void ForceUpdateCanvases() => RaiseWillRenderCanvases();
 
-        public RenderMode renderMode { get; set; }
+        private RenderMode m_RenderMode;
+
+        public RenderMode renderMode
+        {
+            get => m_RenderMode;
+            set
+            {
+                m_RenderMode = value;
+                Place();
+            }
+        }
+
+        internal override void OnAttachedToGameObject() => Place();
+
+        /// <summary>A root canvas drawn on the screen sits at the screen's centre, scaled by its scale factor.</summary>
+        private void Place()
+        {
+            Transform t = transform;
+            if (t == null || t.parent != null || m_RenderMode == RenderMode.WorldSpace)
+            {
+                return;
+            }
+
+            t.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            t.localScale = new Vector3(m_ScaleFactor, m_ScaleFactor, m_ScaleFactor);
+        }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public float scaleFactor { get; set; } = 1f;
+        private float m_ScaleFactor = 1f;
+
+        public float scaleFactor
+        {
+            get => m_ScaleFactor;
+            set
+            {
+                m_ScaleFactor = value;
+                Place();
+            }
+        }
         public float referencePixelsPerUnit { get; set; } = 100f;
         public bool pixelPerfect { get; set; }
         public bool overridePixelPerfect { get; set; }

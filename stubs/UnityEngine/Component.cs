@@ -92,6 +92,11 @@ namespace UnityEngine
             m_GameObject?.RemoveComponent(this);
         }
 
+        /// <summary>Called once the component sits on its GameObject.</summary>
+        internal virtual void OnAttachedToGameObject()
+        {
+        }
+
         /// <summary>OnDestroy (for a script that woke), then the component counts as destroyed.</summary>
         internal virtual void DestroyComponentState()
         {

@@ -207,6 +207,7 @@ namespace UnityEngine
             var component = (Component)Cloner.CreateLike(componentType);
             component.m_GameObject = this;
             m_Components.Add(component);
+            component.OnAttachedToGameObject();
             if (component is MonoBehaviour mb)
             {
                 mb.OnAttached();

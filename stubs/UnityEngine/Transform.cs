@@ -508,7 +508,7 @@ namespace UnityEngine
         public Vector2 anchorMin { get => m_AnchorMin; set { Vector2 ap = anchoredPosition; m_AnchorMin = value; anchoredPosition = ap; Changed(); } }
         public Vector2 anchorMax { get => m_AnchorMax; set { Vector2 ap = anchoredPosition; m_AnchorMax = value; anchoredPosition = ap; Changed(); } }
         public Vector2 pivot { get => m_Pivot; set { Vector2 ap = anchoredPosition; m_Pivot = value; anchoredPosition = ap; Changed(); } }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { Vector2 ap = anchoredPosition; m_SizeDelta = value; anchoredPosition = ap; Changed(); } }
+        public Vector2 sizeDelta { get => ScreenCanvasSize() ?? m_SizeDelta; set { Vector2 ap = anchoredPosition; m_SizeDelta = value; anchoredPosition = ap; Changed(); } }
 
         public Vector2 anchoredPosition
         {
@@ -560,7 +560,7 @@ namespace UnityEngine
             get
             {
                 Vector2 parentSize = ParentSize;
-                Vector2 size = Vector2.Scale(m_AnchorMax - m_AnchorMin, parentSize) + m_SizeDelta;
+                Vector2 size = ScreenCanvasSize() ?? Vector2.Scale(m_AnchorMax - m_AnchorMin, parentSize) + m_SizeDelta;
                 return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
             }
         }
@@ -614,6 +614,24 @@ namespace UnityEngine
 
         public void ForceUpdateRectTransforms()
         {
+        }
+
+        /// <summary>A root canvas drawn on the screen covers the screen: its size is the screen's, divided by its scale factor.</summary>
+        private Vector2? ScreenCanvasSize()
+        {
+            if (m_Parent != null || m_GameObject == null)
+            {
+                return null;
+            }
+
+            Canvas canvas = m_GameObject.GetComponent<Canvas>();
+            if (canvas == null || canvas.renderMode == RenderMode.WorldSpace)
+            {
+                return null;
+            }
+
+            float scale = canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
+            return new Vector2(Screen.width / scale, Screen.height / scale);
         }
 
         /// <summary>The point of the parent's rect the anchors and the pivot give (the origin without a RectTransform parent).</summary>
