@@ -278,6 +278,9 @@ namespace UnityEngine
             return bytes;
         }
 
+        public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct
+            => new Unity.Collections.NativeArray<T>(System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(GetRawTextureData()).ToArray(), Unity.Collections.Allocator.None);
+
         public void LoadRawTextureData(byte[] data)
         {
             Color32[] p = Pixels;
@@ -352,7 +355,23 @@ namespace UnityEngine
             {
                 int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
                 int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+                Color32[] pixels;
+                try
+                {
+                    pixels = Png.Decode(data, w, h);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+
+                if (pixels == null)
+                {
+                    return false;
+                }
+
                 tex.Reinitialize(w, h);
+                tex.SetPixels32(pixels);
                 return true;
             }
 
@@ -377,6 +396,104 @@ namespace UnityEngine
             }
 
             return false;
+        }
+
+        /// <summary>PNG decoding (8 and 16 bits, grey, RGB, palette, with alpha; not interlaced), bottom row first as textures hold them.</summary>
+        private static class Png
+        {
+            public static Color32[] Decode(byte[] data, int width, int height)
+            {
+                int pos = 8;
+                int bitDepth = 0, colorType = 0, interlace = 0;
+                byte[] palette = null, transparency = null;
+                var idat = new System.IO.MemoryStream();
+                while (pos + 8 <= data.Length)
+                {
+                    int length = (data[pos] << 24) | (data[pos + 1] << 16) | (data[pos + 2] << 8) | data[pos + 3];
+                    string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
+                    int body = pos + 8;
+                    if (length < 0 || body + length > data.Length) return null;
+                    switch (type)
+                    {
+                        case "IHDR": bitDepth = data[body + 8]; colorType = data[body + 9]; interlace = data[body + 12]; break;
+                        case "PLTE": palette = new byte[length]; Array.Copy(data, body, palette, 0, length); break;
+                        case "tRNS": transparency = new byte[length]; Array.Copy(data, body, transparency, 0, length); break;
+                        case "IDAT": idat.Write(data, body, length); break;
+                    }
+
+                    if (type == "IEND") break;
+                    pos = body + length + 4;
+                }
+
+                if (interlace != 0 || (bitDepth != 8 && bitDepth != 16)) return null;
+                int channels = colorType == 0 ? 1 : colorType == 2 ? 3 : colorType == 3 ? 1 : colorType == 4 ? 2 : colorType == 6 ? 4 : 0;
+                if (channels == 0) return null;
+                int bytesPerSample = bitDepth / 8;
+                int bpp = channels * bytesPerSample;
+                int stride = width * bpp;
+                var raw = new byte[(stride + 1) * height];
+                idat.Position = 0;
+                using (var z = new System.IO.Compression.ZLibStream(idat, System.IO.Compression.CompressionMode.Decompress))
+                {
+                    int read = 0, n;
+                    while (read < raw.Length && (n = z.Read(raw, read, raw.Length - read)) > 0) read += n;
+                    if (read < raw.Length) return null;
+                }
+
+                var prev = new byte[stride];
+                var line = new byte[stride];
+                var pixels = new Color32[width * height];
+                for (int y = 0; y < height; y++)
+                {
+                    int filter = raw[y * (stride + 1)];
+                    Array.Copy(raw, y * (stride + 1) + 1, line, 0, stride);
+                    for (int i = 0; i < stride; i++)
+                    {
+                        int a = i >= bpp ? line[i - bpp] : 0, b = prev[i], c = i >= bpp ? prev[i - bpp] : 0;
+                        int p;
+                        switch (filter)
+                        {
+                            case 1: p = a; break;
+                            case 2: p = b; break;
+                            case 3: p = (a + b) / 2; break;
+                            case 4:
+                                int pa = Math.Abs(b - c), pb = Math.Abs(a - c), pc = Math.Abs(a + b - 2 * c);
+                                p = pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+                                break;
+                            default: p = 0; break;
+                        }
+
+                        line[i] = (byte)(line[i] + p);
+                    }
+
+                    int row = height - 1 - y;
+                    for (int x = 0; x < width; x++)
+                    {
+                        int o = x * bpp;
+                        byte S(int k) => line[o + k * bytesPerSample];
+                        Color32 px;
+                        switch (colorType)
+                        {
+                            case 0: px = new Color32(S(0), S(0), S(0), 255); break;
+                            case 2: px = new Color32(S(0), S(1), S(2), 255); break;
+                            case 3:
+                                int idx = line[o];
+                                px = palette != null && idx * 3 + 2 < palette.Length ? new Color32(palette[idx * 3], palette[idx * 3 + 1], palette[idx * 3 + 2], transparency != null && idx < transparency.Length ? transparency[idx] : (byte)255) : new Color32(0, 0, 0, 255);
+                                break;
+                            case 4: px = new Color32(S(0), S(0), S(0), S(1)); break;
+                            default: px = new Color32(S(0), S(1), S(2), S(3)); break;
+                        }
+
+                        pixels[row * width + x] = px;
+                    }
+
+                    byte[] t = prev;
+                    prev = line;
+                    line = t;
+                }
+
+                return pixels;
+            }
         }
 
         /// <summary>A PNG of the texture's size (stored, uncompressed deflate blocks) from the kept pixels.</summary>
