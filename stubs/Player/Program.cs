@@ -23,6 +23,10 @@ namespace Solvedex.Player
             Assembly game = Assembly.Load("Assembly-CSharp");
             int exitCode = UnityEngine.EngineHost.Run(game, args);
             Console.Out.Flush();
+            Console.Error.Flush();
+
+            // The player ends with the game: threads the game left running do not keep the process alive.
+            Environment.Exit(exitCode);
             return exitCode;
         }
     }
