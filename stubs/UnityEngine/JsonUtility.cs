@@ -24,7 +24,6 @@ namespace UnityEngine
             NullValueHandling = NullValueHandling.Include,
             FloatFormatHandling = FloatFormatHandling.Symbol,
             MissingMemberHandling = MissingMemberHandling.Ignore,
-            Error = (sender, args) => args.ErrorContext.Handled = args.ErrorContext.Member != null,
         };
 
         public static string ToJson(object obj) => ToJson(obj, false);
@@ -59,7 +58,14 @@ namespace UnityEngine
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
             }
 
-            return JsonConvert.DeserializeObject(json, type, Compact);
+            try
+            {
+                return JsonConvert.DeserializeObject(json, type, Compact);
+            }
+            catch (JsonException e)
+            {
+                throw new ArgumentException("JSON parse error: " + e.Message, e);
+            }
         }
 
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
@@ -69,7 +75,14 @@ namespace UnityEngine
                 return;
             }
 
-            JsonConvert.PopulateObject(json, objectToOverwrite, Compact);
+            try
+            {
+                JsonConvert.PopulateObject(json, objectToOverwrite, Compact);
+            }
+            catch (JsonException e)
+            {
+                throw new ArgumentException("JSON parse error: " + e.Message, e);
+            }
         }
 
         private sealed class FieldsResolver : DefaultContractResolver
