@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using SOLVEDEX.Net.Attestation;
 
 namespace SOLVEDEX.Net.Skeleton

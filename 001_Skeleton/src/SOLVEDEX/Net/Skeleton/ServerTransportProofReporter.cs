@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using SOLVEDEX.Net.Attestation;
 
 namespace SOLVEDEX.Net.Skeleton

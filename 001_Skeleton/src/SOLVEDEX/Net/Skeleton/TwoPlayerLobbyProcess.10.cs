@@ -45,6 +45,8 @@ namespace SOLVEDEX.Net.Skeleton
             RejoinAccepted = 26,
             MatchmadeSeatRewards = 27,
             MatchmadeSeatEmoteWheel = 28,
+            Heartbeat = 29,
+            HeartbeatAck = 30,
         }
 
         private enum LobbySendResult : byte

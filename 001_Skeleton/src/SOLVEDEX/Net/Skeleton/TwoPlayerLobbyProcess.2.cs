@@ -735,7 +735,7 @@ namespace SOLVEDEX.Net.Skeleton
                                 CountSeatedPresent(peers),
                                 CountUnseatedPeers(peers)
                                 + CountUnseatedPeers(pendingAdmissions.PendingPeers));
-                        if (lifecycle != CustomLobbyCloseDecision.Continue) {
+                        if (lifecycle != CustomLobbyCloseDecision.None) {
                             JournaliserLaFermetureDuSalon(
                                 lifecycle,
                                 customLobbyLifecyclePolicy);
@@ -878,7 +878,7 @@ namespace SOLVEDEX.Net.Skeleton
             while (timeout.ElapsedMilliseconds < ConnectTimeoutMilliseconds) {
                 owner.Pump();
                 NetworkEvent.Type type;
-                while ((type = owner.PopEventForConnection(connection, ref reader, ref pipeline))
+                while ((type = owner.PopEventForConnection(connection, out reader, out pipeline))
                        != NetworkEvent.Type.Empty) {
                     if (type == NetworkEvent.Type.Connect) {
                         RequireSent(

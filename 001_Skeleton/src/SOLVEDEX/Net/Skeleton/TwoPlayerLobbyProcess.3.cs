@@ -162,7 +162,7 @@ namespace SOLVEDEX.Net.Skeleton
                        !peer.Rejecting &&
                        !peer.ReleaseRequested &&
                        (eventType = owner.PopEventForConnection(
-                           peer.Connection, ref reader, out receivePipeline)) !=
+                           peer.Connection, out reader, out receivePipeline)) !=
                            NetworkEvent.Type.Empty)
                 {
                     if (eventType == NetworkEvent.Type.Disconnect)

@@ -20,7 +20,7 @@ namespace SOLVEDEX.Net.Skeleton
                 DataStreamReader data = default;
                 NetworkPipeline pipeline = default;
                 NetworkEvent.Type eventType;
-                while ((eventType = owner.PopEventForConnection(peer.Connection, ref data, ref pipeline)) != NetworkEvent.Type.Empty) {
+                while ((eventType = owner.PopEventForConnection(peer.Connection, out data, out pipeline)) != NetworkEvent.Type.Empty) {
                     if (peer.ReleaseRequested) {
                         // A closed connection may remain visible for a few events. Never interpret,
                         // answer, or start anything from those stale events.

@@ -6,6 +6,7 @@ using SOLVEDEX.Net.Transport;
 using Unity.Collections;
 using Unity.Networking.Transport;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace SOLVEDEX.Net.Skeleton
 {
@@ -308,7 +309,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 owner.Pump();
                 NetworkEvent.Type eventType;
-                while ((eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                while ((eventType = owner.PopEventForConnection(connection, out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (eventType == NetworkEvent.Type.Disconnect)
                     {
@@ -465,7 +466,7 @@ namespace SOLVEDEX.Net.Skeleton
                 var launchOrderedThisPump = false;
                 owner.Pump();
                 NetworkEvent.Type eventType;
-                while ((eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                while ((eventType = owner.PopEventForConnection(connection, out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (eventType == NetworkEvent.Type.Disconnect)
                     {
@@ -646,7 +647,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 owner.Pump();
                 NetworkEvent.Type eventType;
-                while ((eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                while ((eventType = owner.PopEventForConnection(connection, out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (eventType == NetworkEvent.Type.Disconnect)
                     {

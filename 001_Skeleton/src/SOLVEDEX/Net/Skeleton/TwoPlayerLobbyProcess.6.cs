@@ -68,7 +68,7 @@ namespace SOLVEDEX.Net.Skeleton
                         peer.ExpectedSequence++;
                         if (OnlineLobbyProducerBudget.ClassifyHeartbeat(
                             peer.ProducerNowSeconds, peer.HeartbeatLastServedSeconds)
-                            == OnlineLobbyHeartbeatDecision.Serve)
+                            == LobbyProducerDisposition.Serve)
                         {
                             // When the budget refuses, the previously pending pong sequence, if
                             // any, is kept.
@@ -102,7 +102,7 @@ namespace SOLVEDEX.Net.Skeleton
                             || OnlineLobbyProducerBudget.ClassifyHeartbeat(
                                 peer.ProducerNowSeconds,
                                 peer.GraceHeartbeatLastReplySeconds)
-                            != OnlineLobbyHeartbeatDecision.Serve)
+                            != LobbyProducerDisposition.Serve)
                         {
                             continue;
                         }
@@ -204,7 +204,7 @@ namespace SOLVEDEX.Net.Skeleton
                 || peer.CloseRequested
                 || OnlineLobbyProducerBudget.ClassifyHeartbeat(
                     peer.ProducerNowSeconds, peer.HeartbeatLastServedSeconds)
-                != OnlineLobbyHeartbeatDecision.Serve)
+                != LobbyProducerDisposition.Serve)
             {
                 return;
             }

@@ -22,7 +22,7 @@ namespace SOLVEDEX.Net.Skeleton {
             byte[] catalogFingerprint = null) {
             DataStreamWriter writer = default(DataStreamWriter);
             // Any begin status other than Success is reported, and nothing is written.
-            int beginResult = owner.BeginSendControlReliable(connection, ref writer);
+            int beginResult = owner.BeginSendControlReliable(connection, out writer);
             if (beginResult != (int)Unity.Networking.Transport.Error.StatusCode.Success) {
                 return ObserveLobbySendFailure(message, beginResult, true);
             }
@@ -85,7 +85,7 @@ namespace SOLVEDEX.Net.Skeleton {
                 return LobbySendResult.TransportFault;
             }
             DataStreamWriter writer = default(DataStreamWriter);
-            int beginResult = owner.BeginSendControlReliable(connection, ref writer);
+            int beginResult = owner.BeginSendControlReliable(connection, out writer);
             if (beginResult != (int)Unity.Networking.Transport.Error.StatusCode.Success) {
                 return ObserveLobbySendFailure(
                     LobbyMessage.ServerChallenge, beginResult, true);
@@ -110,7 +110,7 @@ namespace SOLVEDEX.Net.Skeleton {
             NetworkConnection connection,
             JoinAdmissionReason reason) {
             DataStreamWriter writer = default(DataStreamWriter);
-            int beginResult = owner.BeginSendControlReliable(connection, ref writer);
+            int beginResult = owner.BeginSendControlReliable(connection, out writer);
             if (beginResult != (int)Unity.Networking.Transport.Error.StatusCode.Success) {
                 return ObserveLobbySendFailure(
                     LobbyMessage.AdmissionRejected, beginResult, true);
@@ -164,7 +164,7 @@ namespace SOLVEDEX.Net.Skeleton {
         private static void DrainConnection(UtpDriverOwner owner, NetworkConnection connection) {
             DataStreamReader reader = default(DataStreamReader);
             NetworkPipeline pipeline = default(NetworkPipeline);
-            while (owner.PopEventForConnection(connection, ref reader, ref pipeline) !=
+            while (owner.PopEventForConnection(connection, out reader, out pipeline) !=
                 NetworkEvent.Type.Empty) {
             }
         }

@@ -167,7 +167,7 @@ namespace SOLVEDEX.Net.Skeleton
             }
 
             var writer = default(DataStreamWriter);
-            var begin = owner.BeginSendControlReliable(connection, ref writer);
+            var begin = owner.BeginSendControlReliable(connection, out writer);
             if (begin != 0)
             {
                 return ObserveLobbySendFailure(LobbyMessage.CustomSeatNames, begin, false);
@@ -216,7 +216,7 @@ namespace SOLVEDEX.Net.Skeleton
             }
 
             var writer = default(DataStreamWriter);
-            var begin = owner.BeginSendControlReliable(connection, ref writer);
+            var begin = owner.BeginSendControlReliable(connection, out writer);
             if (begin != 0)
             {
                 return ObserveLobbySendFailure(LobbyMessage.MatchmadeSeatLoadout, begin, crierChaqueEchec);
@@ -264,7 +264,7 @@ namespace SOLVEDEX.Net.Skeleton
             MatchmadePresentationSeatV25[] seats)
         {
             var writer = default(DataStreamWriter);
-            var beginStatus = owner.BeginSendControlReliable(connection, ref writer);
+            var beginStatus = owner.BeginSendControlReliable(connection, out writer);
             if (beginStatus != 0)
             {
                 // Presentation failures are always reported loudly, whatever the caller's setting.
@@ -317,7 +317,7 @@ namespace SOLVEDEX.Net.Skeleton
             utpStatus = 0;
             sendStage = "sent";
             var writer = default(DataStreamWriter);
-            var begin = owner.BeginSendControlReliable(connection, ref writer);
+            var begin = owner.BeginSendControlReliable(connection, out writer);
             if (begin != 0)
             {
                 utpStatus = begin;

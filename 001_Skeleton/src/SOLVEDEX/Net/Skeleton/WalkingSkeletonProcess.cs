@@ -9,6 +9,7 @@ using SOLVEDEX.Net.Transport;
 using Unity.Collections;
 using Unity.Networking.Transport;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace SOLVEDEX.Net.Skeleton
 {
@@ -305,7 +306,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 while (true)
                 {
-                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline);
+                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, out reader, out pipeline);
                     if (eventType == NetworkEvent.Type.Empty)
                     {
                         break;
@@ -372,7 +373,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 while (true)
                 {
-                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline);
+                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, out reader, out pipeline);
                     if (eventType == NetworkEvent.Type.Empty)
                     {
                         break;
@@ -465,7 +466,7 @@ namespace SOLVEDEX.Net.Skeleton
                     NetworkPipeline pipeline = default;
                     while (true)
                     {
-                        NetworkEvent.Type eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline);
+                        NetworkEvent.Type eventType = owner.PopEventForConnection(connection, out reader, out pipeline);
                         if (eventType == NetworkEvent.Type.Empty)
                         {
                             break;
@@ -518,7 +519,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 while (true)
                 {
-                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline);
+                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, out reader, out pipeline);
                     if (eventType == NetworkEvent.Type.Empty)
                     {
                         break;
@@ -595,7 +596,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 while (true)
                 {
-                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline);
+                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, out reader, out pipeline);
                     if (eventType == NetworkEvent.Type.Empty)
                     {
                         break;
@@ -669,7 +670,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 while (true)
                 {
-                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline);
+                    NetworkEvent.Type eventType = owner.PopEventForConnection(connection, out reader, out pipeline);
                     if (eventType == NetworkEvent.Type.Empty)
                     {
                         break;
@@ -734,7 +735,7 @@ namespace SOLVEDEX.Net.Skeleton
             LifecycleMessage message, byte firstByte = 0, byte secondByte = 0, uint sequence = 0)
         {
             DataStreamWriter writer = default;
-            if (owner.BeginSendControlReliable(connection, ref writer) != 0)
+            if (owner.BeginSendControlReliable(connection, out writer) != 0)
             {
                 throw new InvalidOperationException("UTP BeginSend failed for " + message + ".");
             }
@@ -802,7 +803,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             DataStreamReader reader = default;
             NetworkPipeline pipeline = default;
-            while (owner.PopEventForConnection(connection, ref reader, ref pipeline) != NetworkEvent.Type.Empty)
+            while (owner.PopEventForConnection(connection, out reader, out pipeline) != NetworkEvent.Type.Empty)
             {
             }
         }
