@@ -870,8 +870,8 @@ namespace SOLVEDEX.Net.Skeleton
     public struct SeatAppearanceHttpReponseV27
     {
         /// <summary>
-        /// Transport tells whether the request completed at the transport level; Statut and Corps
-        /// only hold response data when it did.
+        /// Transport is true when the request failed at the transport level; Statut and Corps
+        /// only hold response data when it is false.
         /// </summary>
         public bool Transport;
         public int Statut;

@@ -399,7 +399,7 @@ namespace SOLVEDEX.Net.Skeleton
             string duree = (recuperation.DureeSecondes * 1000.0)
                 .ToString("0", CultureInfo.InvariantCulture);
             // Neutral outcome: nothing is published and nothing is logged.
-            if (recuperation.Etat == EtatDeRecuperationV27.Neutre)
+            if (recuperation.Etat == EtatDeRecuperationV27.Inerte)
             {
                 return;
             }
@@ -519,7 +519,7 @@ namespace SOLVEDEX.Net.Skeleton
             ServerCustomGameState customGame)
         {
             customGame.AdvanceRevision();
-            ServerRosterSnapshot snapshot = customGame.CreateSnapshot(peers);
+            PlayableOnlineCustomGameSnapshot snapshot = customGame.CreateSnapshot(peers);
             byte accepted = BroadcastRoster(
                 owner, peers, snapshot, "apparences-v27", null);
             double now = matchmadeLobby.NowSeconds;
