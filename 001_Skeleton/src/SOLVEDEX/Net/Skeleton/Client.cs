@@ -345,7 +345,7 @@ namespace SOLVEDEX.Net.Skeleton
     /// </summary>
     public enum ServerNoticeCode : byte
     {
-        VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
+        Unknown = 0, VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
         WaitingClosed = 4, AbsencePronounced = 5
     }
 

@@ -399,7 +399,7 @@ namespace SOLVEDEX.Net.Skeleton
             string duree = (recuperation.DureeSecondes * 1000.0)
                 .ToString("0", CultureInfo.InvariantCulture);
             // Neutral outcome: nothing is published and nothing is logged.
-            if (recuperation.Etat == EtatDeRecuperationV27.Neutre)
+            if (recuperation.Etat == EtatDeRecuperationV27.Inerte)
             {
                 return;
             }

@@ -225,7 +225,7 @@ namespace SOLVEDEX.Net.Skeleton
             string duree = (recuperation.DureeSecondes * 1000.0).ToString(
                 "0", CultureInfo.InvariantCulture);
             // An inactive retrieval leaves the snapshot and the existing publications untouched.
-            if (recuperation.Etat == EtatDeRecuperationV27.Inactive)
+            if (recuperation.Etat == EtatDeRecuperationV27.Inerte)
             {
                 return gel;
             }
