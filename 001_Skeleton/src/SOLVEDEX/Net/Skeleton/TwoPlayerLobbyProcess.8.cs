@@ -519,7 +519,7 @@ namespace SOLVEDEX.Net.Skeleton
             ServerCustomGameState customGame)
         {
             customGame.AdvanceRevision();
-            ServerRosterSnapshot snapshot = customGame.CreateSnapshot(peers);
+            PlayableOnlineCustomGameSnapshot snapshot = customGame.CreateSnapshot(peers);
             byte accepted = BroadcastRoster(
                 owner, peers, snapshot, "apparences-v27", null);
             double now = matchmadeLobby.NowSeconds;
