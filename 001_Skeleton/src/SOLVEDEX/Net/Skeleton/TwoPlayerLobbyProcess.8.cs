@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
-using SOLVEDEX.Simulation.Motor.Matchmaking;
-using SOLVEDEX.Simulation.Motor.Determinism;
 using Unity.Collections;
 using Unity.Networking.Transport;
 using SOLVEDEX.Net.Transport;
