@@ -216,7 +216,8 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new InvalidOperationException("Walking skeleton requires IPv4 loopback 127.0.0.1.");
             }
-            if (!NetworkEndpoint.TryParse(config.Address, config.Port, out NetworkEndpoint endpoint, NetworkFamily.Ipv4))
+            if (!NetworkEndpoint.TryParse(config.Address, config.Port, out NetworkEndpoint endpoint,
+                    config.IsIpv6 ? NetworkFamily.Ipv6 : NetworkFamily.Ipv4))
             {
                 throw new InvalidOperationException(playableOnline
                     ? "UTP rejected the validated playable endpoint."
