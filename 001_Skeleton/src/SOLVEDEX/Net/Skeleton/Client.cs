@@ -564,7 +564,7 @@ namespace SOLVEDEX.Net.Skeleton
 
     public enum PlayableOnlineParticipantType
     {
-        Account,
+        Human,
         Bot
     }
 
