@@ -21,19 +21,29 @@ namespace Solvedex.Tests.Skeleton
         [Fact]
         public void ServerAndTwoClientsRunHelloReadyStartHeartbeatsAndClose()
         {
-            ushort port = FreePort();
-            Task<int> server = Task.Run(() => Run("server", port, Fingerprint));
-            Thread.Sleep(300);
-            Task<int> host = Task.Run(() => Run("client", port, Fingerprint));
-            Thread.Sleep(300);
-            Task<int> guest = Task.Run(() => Run("client", port, Fingerprint));
+            string saved = Environment.GetEnvironmentVariable("SOLVEDEX_NET_LOBBY_EXPECT_SEATS");
+            try
+            {
+                // The scripted clients ready themselves only once this many seats are taken.
+                Environment.SetEnvironmentVariable("SOLVEDEX_NET_LOBBY_EXPECT_SEATS", "2");
+                ushort port = FreePort();
+                Task<int> server = Task.Run(() => Run("server", port, Fingerprint));
+                Thread.Sleep(300);
+                Task<int> host = Task.Run(() => Run("client", port, Fingerprint));
+                Thread.Sleep(300);
+                Task<int> guest = Task.Run(() => Run("client", port, Fingerprint));
 
-            // The host (seat 0) is not asserted: when its own Ready completes the roster, the
-            // server starts at once and a launch order the host sends before MatchStart reaches
-            // it is refused as a protocol error (see the report).
-            Assert.True(Task.WaitAll(new Task[] { server, host, guest }, 60000));
-            Assert.Equal(0, guest.Result);
-            Assert.Equal(0, server.Result);
+                // The host (seat 0) is not asserted: when its own Ready completes the roster, the
+                // server starts at once, and a Ready the host repeats before MatchStart reaches it
+                // is refused as a protocol error (see the report).
+                Assert.True(Task.WaitAll(new Task[] { server, host, guest }, 60000));
+                Assert.Equal(0, guest.Result);
+                Assert.Equal(0, server.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SOLVEDEX_NET_LOBBY_EXPECT_SEATS", saved);
+            }
         }
 
         [Theory]

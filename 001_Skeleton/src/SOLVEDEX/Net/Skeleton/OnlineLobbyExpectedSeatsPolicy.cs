@@ -3,8 +3,8 @@ using System.Globalization;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// SOLVEDEX_NET_LOBBY_EXPECT_SEATS holds a scripted client's automatic Ready until the lobby
-    /// has that many seats. 0 means no expectation.
+    /// SOLVEDEX_NET_LOBBY_EXPECT_SEATS arms a scripted client's automatic Ready once the lobby
+    /// has that many seats. 0 (unset or unusable) leaves the automatic Ready off.
     /// </summary>
     public static class OnlineLobbyExpectedSeatsPolicy
     {
@@ -24,11 +24,8 @@ namespace SOLVEDEX.Net.Skeleton
 
         public static bool AllowsLaunch(int expectedSeats, PlayableOnlineCustomGameSnapshot snapshot)
         {
-            if (expectedSeats <= 0)
-            {
-                return true;
-            }
-            return snapshot != null && snapshot.ActorCount >= expectedSeats;
+            return OnlineSessionPolicy.IsSupportedPlayerCount(expectedSeats)
+                   && snapshot != null && snapshot.ActorCount >= expectedSeats;
         }
     }
 }
