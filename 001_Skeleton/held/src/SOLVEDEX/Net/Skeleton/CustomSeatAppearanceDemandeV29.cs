@@ -57,7 +57,9 @@ namespace SOLVEDEX.Net.Skeleton
                 {
                     continue;
                 }
-                string compte = siege < participants.Count ? participants.Get(siege).ParticipantId : null;
+                PlayableOnlineParticipant participant = siege < participants.Count ? participants.Get(siege) : null;
+                string compte = participant != null && participant.ParticipantType == PlayableOnlineParticipantType.Human
+                    ? participant.ParticipantId : null;
                 int cast = gel.GetCastIndex(siege);
                 string creature = slugs != null && cast >= 0 && cast < slugs.Count ? slugs[cast] : null;
                 if (!CustomSeatAppearanceRequestCanonicalizer.IsAccountIdValid(compte)
