@@ -215,7 +215,8 @@ namespace UnityEngine
             string lower = file.ToLowerInvariant();
             bool image = lower.EndsWith(".png") || lower.EndsWith(".jpg") || lower.EndsWith(".jpeg") || lower.EndsWith(".tga");
             bool json = lower.EndsWith(".json");
-            if (type == typeof(TextAsset) || (type == typeof(Object) && !image && !json))
+            bool standsForObject = lower.EndsWith(".prefab.json") || lower.EndsWith(".asset.json");
+            if ((type == typeof(TextAsset) && !standsForObject) || (type == typeof(Object) && !image && !json))
             {
                 return new TextAsset(File.ReadAllBytes(file));
             }
@@ -269,7 +270,7 @@ namespace UnityEngine
                 return instance;
             }
 
-            if (typeof(Object).IsAssignableFrom(type) && !type.IsAbstract && type != typeof(Object) && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))
+            if (typeof(Object).IsAssignableFrom(type) && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset) && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))
             {
                 var asset = (Object)Cloner.CreateLike(type);
                 JsonUtility.FromJsonOverwrite(text, asset);
