@@ -1312,7 +1312,7 @@ public sealed class SolvedexOnlineServiceClient
             return false;
         }
 
-        // The identifier is "solvedex_" followed by exactly 10 characters from a-z and 0-9, 14 in
+        // The identifier is "solvedex_" followed by exactly 5 characters from a-z and 0-9, 14 in
         // total. Uppercase letters or symbols make the stored account invalid.
         if (!account.identifier.StartsWith("solvedex_", StringComparison.Ordinal)
             || account.identifier.Length != 14)
@@ -1320,7 +1320,7 @@ public sealed class SolvedexOnlineServiceClient
             return false;
         }
 
-        for (int index = 4; index < account.identifier.Length; index += 1)
+        for (int index = 9; index < account.identifier.Length; index += 1)
         {
             char value = account.identifier[index];
             if ((value < 'a' || value > 'z') && (value < '0' || value > '9'))
