@@ -1,3 +1,4 @@
+using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Contracts;
 using UnityEngine;
 
@@ -38,6 +39,10 @@ namespace SOLVEDEX.Net.Bootstrap
             }
 
             Debug.Log(result.ToSafeDiagnosticString());
+            if (Decision.Config.Role == ProcessRole.Server)
+            {
+                HostedAttestationEnvironment.InitializeCurrentProcess();
+            }
         }
 
         /// <summary>Pure: the decision for one command line, argv[0] first.</summary>
