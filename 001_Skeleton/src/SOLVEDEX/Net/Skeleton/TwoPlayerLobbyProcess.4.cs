@@ -2,7 +2,6 @@ using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Transport;
-using SOLVEDEX.Simulation;
 using System;
 using System.Globalization;
 using Unity.Collections;
