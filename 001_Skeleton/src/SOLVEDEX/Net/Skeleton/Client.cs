@@ -345,7 +345,7 @@ namespace SOLVEDEX.Net.Skeleton
     /// </summary>
     public enum ServerNoticeCode : byte
     {
-        VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
+        Unknown = 0, VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
         WaitingClosed = 4, AbsencePronounced = 5
     }
 
@@ -564,7 +564,7 @@ namespace SOLVEDEX.Net.Skeleton
 
     public enum PlayableOnlineParticipantType
     {
-        Account,
+        Human,
         Bot
     }
 
@@ -870,8 +870,8 @@ namespace SOLVEDEX.Net.Skeleton
     public struct SeatAppearanceHttpReponseV27
     {
         /// <summary>
-        /// Transport tells whether the request completed at the transport level; Statut and Corps
-        /// only hold response data when it did.
+        /// Transport is true when the request failed at the transport level; Statut and Corps
+        /// only hold response data when it is false.
         /// </summary>
         public bool Transport;
         public int Statut;

@@ -2,7 +2,6 @@ using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Transport;
-using SOLVEDEX.Simulation;
 using System;
 using System.Globalization;
 using Unity.Collections;
@@ -20,7 +19,7 @@ namespace SOLVEDEX.Net.Skeleton
                 DataStreamReader data = default;
                 NetworkPipeline pipeline = default;
                 NetworkEvent.Type eventType;
-                while ((eventType = owner.PopEventForConnection(peer.Connection, ref data, ref pipeline)) != NetworkEvent.Type.Empty) {
+                while ((eventType = owner.PopEventForConnection(peer.Connection, out data, out pipeline)) != NetworkEvent.Type.Empty) {
                     if (peer.ReleaseRequested) {
                         // A closed connection may remain visible for a few events. Never interpret,
                         // answer, or start anything from those stale events.
