@@ -71,20 +71,44 @@ namespace UnityEngine
             string stem = Path.GetFileName(normalized);
             foreach (string root in Roots())
             {
-                string folder = Path.Combine(root, dir);
-                if (!Directory.Exists(folder))
+                string folder = Folder(root, dir);
+                if (folder == null)
                 {
                     continue;
                 }
 
-                foreach (string file in Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal))
+                // The engine's resource paths ignore case; an exact match comes first.
+                foreach (string file in Directory.GetFiles(folder).OrderBy(f => Stem(f) == stem ? 0 : 1).ThenBy(f => f, StringComparer.Ordinal))
                 {
-                    if (!file.EndsWith(".meta", StringComparison.OrdinalIgnoreCase) && Stem(file) == stem)
+                    if (!file.EndsWith(".meta", StringComparison.OrdinalIgnoreCase) && string.Equals(Stem(file), stem, StringComparison.OrdinalIgnoreCase))
                     {
                         yield return file;
                     }
                 }
             }
+        }
+
+        /// <summary>The folder under the root for a relative path, its names matched without regard to case.</summary>
+        private static string Folder(string root, string relative)
+        {
+            string current = root;
+            foreach (string part in relative.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string exact = Path.Combine(current, part);
+                if (Directory.Exists(exact))
+                {
+                    current = exact;
+                    continue;
+                }
+
+                current = Directory.GetDirectories(current).FirstOrDefault(d => string.Equals(Path.GetFileName(d), part, StringComparison.OrdinalIgnoreCase));
+                if (current == null)
+                {
+                    return null;
+                }
+            }
+
+            return current;
         }
 
         public static Object Load(string path) => Load(path, typeof(Object));
@@ -145,8 +169,8 @@ namespace UnityEngine
             string normalized = (path ?? string.Empty).Replace('\\', '/').Trim('/');
             foreach (string root in Roots())
             {
-                string folder = Path.Combine(root, normalized);
-                if (!Directory.Exists(folder))
+                string folder = Folder(root, normalized);
+                if (folder == null)
                 {
                     continue;
                 }
