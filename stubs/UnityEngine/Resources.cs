@@ -259,6 +259,11 @@ namespace UnityEngine
                 return Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f));
             }
 
+            if (type == typeof(Shader))
+            {
+                return Shader.Find(Stem(file));
+            }
+
             if (!json)
             {
                 return null;
