@@ -351,13 +351,18 @@ namespace UnityEngine
         private static void UpdateTime()
         {
             double now = Time.realtimeSinceStartupAsDouble;
+            float real;
             if (!s_Started)
             {
+                // The first frame counts one fixed step, as the engine's does.
                 s_Started = true;
-                s_LastRealTime = now;
+                real = Time.fixedDeltaTime;
+            }
+            else
+            {
+                real = (float)(now - s_LastRealTime);
             }
 
-            float real = (float)(now - s_LastRealTime);
             s_LastRealTime = now;
             float unscaled = Math.Min(real, Time.maximumDeltaTime);
             if (Time.captureDeltaTime > 0f)

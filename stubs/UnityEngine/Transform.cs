@@ -167,6 +167,7 @@ namespace UnityEngine
             Quaternion worldRotation = rotation;
             Vector3 worldScale = lossyScale;
             bool wasRoot = m_Parent == null;
+            Transform oldParent = m_Parent;
             SetParentSilently(p);
             if (worldPositionStays)
             {
@@ -191,6 +192,25 @@ namespace UnityEngine
                     {
                         Message.Send(mb, "OnTransformParentChanged");
                     }
+                }
+
+                ChildrenChanged(oldParent);
+                ChildrenChanged(p);
+            }
+        }
+
+        private static void ChildrenChanged(Transform parent)
+        {
+            if (!IsAlive(parent))
+            {
+                return;
+            }
+
+            foreach (MonoBehaviour mb in parent.GetComponents<MonoBehaviour>())
+            {
+                if (mb.m_Awoken)
+                {
+                    Message.Send(mb, "OnTransformChildrenChanged");
                 }
             }
         }
