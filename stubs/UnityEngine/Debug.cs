@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: Debug writes the log to standard output and error and raises Application.logMessageReceived; drawing calls have no effect.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Globalization;
 
 namespace UnityEngine
@@ -178,22 +179,36 @@ namespace UnityEngine
 
         internal static void Write(LogType type, object message)
         {
-            string text = message == null ? "Null" : message.ToString();
-            lock (Gate)
+            // An exception logs as "Type: message", its stack trace beside it, as the engine does.
+            string text;
+            string stackTrace = string.Empty;
+            if (message is Exception e)
             {
-                if (type == LogType.Log)
+                text = e.GetType().Name + ": " + e.Message;
+                stackTrace = e.StackTrace ?? string.Empty;
+                if (e.InnerException != null)
                 {
-                    Console.Out.WriteLine(text);
-                    Console.Out.Flush();
-                }
-                else
-                {
-                    Console.Error.WriteLine(text);
-                    Console.Error.Flush();
+                    stackTrace += Environment.NewLine + "Rethrow as " + e.InnerException.GetType().Name + ": " + e.InnerException.Message + Environment.NewLine + e.InnerException.StackTrace;
                 }
             }
+            else
+            {
+                text = message == null ? "Null" : message.ToString();
+            }
 
-            Application.RaiseLogMessage(text, type == LogType.Exception ? message.ToString() : string.Empty, type);
+            lock (Gate)
+            {
+                TextWriter writer = type == LogType.Log ? Console.Out : Console.Error;
+                writer.WriteLine(text);
+                if (stackTrace.Length > 0)
+                {
+                    writer.WriteLine(stackTrace);
+                }
+
+                writer.Flush();
+            }
+
+            Application.RaiseLogMessage(text, stackTrace, type);
         }
     }
 }
