@@ -214,9 +214,12 @@ namespace UnityEngine
         private Action<AsyncOperation> m_Completed;
         private bool m_IsDone;
 
-        public bool isDone => m_IsDone;
+        public bool isDone => m_IsDone || DoneOutsideTheFrame;
 
-        public virtual float progress => m_IsDone ? 1f : m_Progress;
+        /// <summary>Work that ends on another thread (a web request) counts as done at once, its completed event waiting for the frame.</summary>
+        internal virtual bool DoneOutsideTheFrame => false;
+
+        public virtual float progress => isDone ? 1f : m_Progress;
 
         internal float m_Progress;
 

@@ -256,6 +256,8 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         public UnityWebRequest webRequest { get; internal set; }
+
+        internal override bool DoneOutsideTheFrame => webRequest != null && webRequest.isDone;
     }
 
     public class WWWForm
