@@ -318,7 +318,12 @@ namespace UnityEngine
             }
             else
             {
-                t.localPosition = src.localPosition;
+                // A RectTransform keeps its anchored position under its new parent.
+                if (!(t is RectTransform))
+                {
+                    t.localPosition = src.localPosition;
+                }
+
                 t.localRotation = src.localRotation;
             }
 

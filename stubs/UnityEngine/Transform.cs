@@ -23,7 +23,10 @@ namespace UnityEngine
         {
         }
 
-        internal static Transform CreateFor() => new Transform();
+        /// <summary>The stored local position; a RectTransform keeps its anchored position instead and derives this from it.</summary>
+        internal virtual Vector3 GetLocalPosition() => m_LocalPosition;
+
+        internal virtual void SetLocalPosition(Vector3 value) => m_LocalPosition = value;
 
         public bool hasChanged { get; set; } = true;
 
@@ -33,8 +36,8 @@ namespace UnityEngine
 
         public Vector3 localPosition
         {
-            get => m_LocalPosition;
-            set { m_LocalPosition = value; hasChanged = true; }
+            get => GetLocalPosition();
+            set { SetLocalPosition(value); hasChanged = true; }
         }
 
         public Quaternion localRotation
@@ -57,7 +60,7 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
+            get => m_Parent == null ? GetLocalPosition() : m_Parent.localToWorldMatrix.MultiplyPoint3x4(GetLocalPosition());
             set => localPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
         }
 
@@ -109,7 +112,7 @@ namespace UnityEngine
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                Matrix4x4 local = Matrix4x4.TRS(GetLocalPosition(), m_LocalRotation, m_LocalScale);
                 return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
             }
         }
@@ -247,7 +250,15 @@ namespace UnityEngine
 
         internal void CopyLocalFrom(Transform other)
         {
-            m_LocalPosition = other.m_LocalPosition;
+            if (this is RectTransform rect && other is RectTransform otherRect)
+            {
+                rect.CopyRectFrom(otherRect);
+            }
+            else
+            {
+                SetLocalPosition(other.GetLocalPosition());
+            }
+
             m_LocalRotation = other.m_LocalRotation;
             m_LocalScale = other.m_LocalScale;
         }
@@ -369,7 +380,7 @@ namespace UnityEngine
 
         public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
         {
-            localPosition = m_LocalPosition;
+            localPosition = GetLocalPosition();
             localRotation = m_LocalRotation;
         }
 
@@ -510,6 +521,8 @@ namespace UnityEngine
         private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 m_SizeDelta = new Vector2(100f, 100f);
         private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
+        private Vector2 m_AnchoredPosition;
+        private float m_LocalZ;
 
         internal RectTransform()
         {
@@ -521,29 +534,49 @@ namespace UnityEngine
             m_AnchorMax = other.m_AnchorMax;
             m_SizeDelta = other.m_SizeDelta;
             m_Pivot = other.m_Pivot;
+            m_AnchoredPosition = other.m_AnchoredPosition;
+            m_LocalZ = other.m_LocalZ;
         }
 
-        // The anchored position is the local position seen from the anchor reference point; changing the
-        // anchors, pivot or size keeps it, as the engine does.
-        public Vector2 anchorMin { get => m_AnchorMin; set { Vector2 ap = anchoredPosition; m_AnchorMin = value; anchoredPosition = ap; Changed(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { Vector2 ap = anchoredPosition; m_AnchorMax = value; anchoredPosition = ap; Changed(); } }
-        public Vector2 pivot { get => m_Pivot; set { Vector2 ap = anchoredPosition; m_Pivot = value; anchoredPosition = ap; Changed(); } }
-        public Vector2 sizeDelta { get => ScreenCanvasSize() ?? m_SizeDelta; set { Vector2 ap = anchoredPosition; m_SizeDelta = value; anchoredPosition = ap; Changed(); } }
+        // The anchored position is what the rect keeps; the local position follows from it, the anchors, the
+        // pivot and the parent's rect (so a new parent or a resized parent moves it, as in the engine).
+        internal override Vector3 GetLocalPosition()
+        {
+            Vector2 reference = AnchorReference();
+            return new Vector3(reference.x + m_AnchoredPosition.x, reference.y + m_AnchoredPosition.y, m_LocalZ);
+        }
+
+        internal override void SetLocalPosition(Vector3 value)
+        {
+            Vector2 reference = AnchorReference();
+            m_AnchoredPosition = new Vector2(value.x - reference.x, value.y - reference.y);
+            m_LocalZ = value.z;
+        }
+
+        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
+        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Changed(); } }
+        public Vector2 sizeDelta { get => ScreenCanvasSize() ?? m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
 
         public Vector2 anchoredPosition
         {
-            get => (Vector2)localPosition - AnchorReference();
+            get => m_AnchoredPosition;
             set
             {
-                Vector2 reference = AnchorReference();
-                localPosition = new Vector3(reference.x + value.x, reference.y + value.y, localPosition.z);
+                m_AnchoredPosition = value;
+                hasChanged = true;
             }
         }
 
         public Vector3 anchoredPosition3D
         {
-            get { Vector2 ap = anchoredPosition; return new Vector3(ap.x, ap.y, localPosition.z); }
-            set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); }
+            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalZ);
+            set
+            {
+                m_AnchoredPosition = value;
+                m_LocalZ = value.z;
+                hasChanged = true;
+            }
         }
 
         public Vector2 offsetMin
@@ -552,9 +585,8 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMin;
-                Vector2 ap = anchoredPosition;
                 m_SizeDelta -= offset;
-                anchoredPosition = ap + Vector2.Scale(offset, Vector2.one - m_Pivot);
+                m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
                 Changed();
             }
         }
@@ -565,9 +597,8 @@ namespace UnityEngine
             set
             {
                 Vector2 offset = value - offsetMax;
-                Vector2 ap = anchoredPosition;
                 m_SizeDelta += offset;
-                anchoredPosition = ap + Vector2.Scale(offset, m_Pivot);
+                m_AnchoredPosition += Vector2.Scale(offset, m_Pivot);
                 Changed();
             }
         }
