@@ -27,6 +27,7 @@ namespace UnityEngine
             {
                 if (RunHooks(hooks, when))
                 {
+                    PlayerLoopDriver.Shutdown();
                     return Application.ExitCode;
                 }
             }
@@ -34,6 +35,7 @@ namespace UnityEngine
             SceneManagement.SceneManager.OpenFirstScene();
             if (RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad))
             {
+                PlayerLoopDriver.Shutdown();
                 return Application.ExitCode;
             }
 

@@ -151,6 +151,18 @@ namespace UnityEngine
                 Pace();
             }
 
+            Shutdown();
+        }
+
+        /// <summary>The engine's quitting: OnApplicationQuit, Application.quitting, then every object torn down (OnDisable, OnDestroy).</summary>
+        internal static void Shutdown()
+        {
+            if (s_ShutDown)
+            {
+                return;
+            }
+
+            s_ShutDown = true;
             IsRunning = false;
             SendToAll("OnApplicationQuit");
             Application.RaiseQuitting();
@@ -173,6 +185,8 @@ namespace UnityEngine
 
             PlayerPrefs.SaveIfLoaded();
         }
+
+        private static bool s_ShutDown;
 
         private static void Pace()
         {
