@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Scene and SceneManager (UnityEngine.SceneManagement). No scene files exist: loading a scene by name creates an empty scene and raises sceneLoaded.
+// Stand-in for the Unity engine: Scene and SceneManager (UnityEngine.SceneManagement). No scene files exist: loading a scene by name creates an empty scene (its build index from BuildScenes) and raises sceneLoaded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -242,12 +242,6 @@ namespace UnityEngine.SceneManagement
         private static Scene LoadSceneAt(string sceneName, LoadSceneMode mode)
         {
             string name = NameOf(sceneName);
-            if (IndexOf(name) < 0)
-            {
-                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
-                return default;
-            }
-
             SceneData data = Create(name, IndexOf(name), true);
             data.Loaded = false;
             if (!PlayerLoopDriver.IsSetUp)
@@ -277,12 +271,6 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             string name = NameOf(sceneName);
-            if (IndexOf(name) < 0)
-            {
-                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
-                return null;
-            }
-
             var operation = new AsyncOperation();
             SceneData data = Create(name, IndexOf(name), true);
             data.Loaded = false;
