@@ -13,8 +13,10 @@ namespace UnityEngine
     /// (the build copies each part's Resources/ folder there).
     /// A file holds: a text asset (any extension; its bytes), an image (.png/.jpg, for Texture2D and Sprite),
     /// a ScriptableObject (.asset.json or .json: its serialized fields, as JsonUtility writes them), or a prefab
-    /// (.prefab.json: {"name", "active", "tag", "layer", "rect", "position", "rotation", "scale",
-    /// "components": [{"type": "Namespace.Type", "enabled": true, "fields": {…}}], "children": [ … ]}).
+    /// (.prefab.json: {"name", "active", "tag", "layer", "rect", "position", "rotation", "scale", and for a rect
+    /// "anchorMin", "anchorMax", "pivot", "sizeDelta", "anchoredPosition"; "components": [{"type": "Namespace.Type",
+    /// "enabled": true, "fields": {…}}], "children": [ … ]}; an object field is {"$ref": "Child/Path"} or
+    /// {"$resource": "path"}).
     /// </summary>
     public static class Resources
     {
@@ -272,7 +274,9 @@ namespace UnityEngine
             string text = File.ReadAllText(file);
             if (lower.EndsWith(".prefab.json") && (type == typeof(GameObject) || type == typeof(Object) || typeof(Component).IsAssignableFrom(type)))
             {
-                GameObject prefab = BuildPrefab(JObject.Parse(text), null);
+                var references = new List<(Component, JObject)>();
+                GameObject prefab = BuildPrefab(JObject.Parse(text), null, references);
+                ResolveReferences(prefab, references);
                 return typeof(Component).IsAssignableFrom(type) ? prefab.GetComponent(type) : prefab;
             }
 
@@ -323,7 +327,9 @@ namespace UnityEngine
             return null;
         }
 
-        private static GameObject BuildPrefab(JObject node, Transform parent)
+        private static Vector2 V2(JToken t) => new Vector2((float)t["x"], (float)t["y"]);
+
+        private static GameObject BuildPrefab(JObject node, Transform parent, List<(Component, JObject)> references)
         {
             var go = new GameObject((string)node["name"] ?? "Prefab", (bool?)node["rect"] ?? false, true);
             go.MakeAsset();
@@ -350,6 +356,15 @@ namespace UnityEngine
                 go.transform.localScale = new Vector3((float)s["x"], (float)s["y"], (float)s["z"]);
             }
 
+            if (go.transform is RectTransform rect)
+            {
+                if (node["anchorMin"] is JObject amin) rect.anchorMin = V2(amin);
+                if (node["anchorMax"] is JObject amax) rect.anchorMax = V2(amax);
+                if (node["pivot"] is JObject pivot) rect.pivot = V2(pivot);
+                if (node["sizeDelta"] is JObject size) rect.sizeDelta = V2(size);
+                if (node["anchoredPosition"] is JObject ap) rect.anchoredPosition = V2(ap);
+            }
+
             if (node["components"] is JArray components)
             {
                 foreach (JObject c in components.OfType<JObject>())
@@ -370,6 +385,7 @@ namespace UnityEngine
                     if (c["fields"] is JObject fields)
                     {
                         JsonUtility.FromJsonOverwrite(fields.ToString(), component);
+                        references.Add((component, fields));
                     }
                 }
             }
@@ -378,11 +394,85 @@ namespace UnityEngine
             {
                 foreach (JObject child in children.OfType<JObject>())
                 {
-                    BuildPrefab(child, go.transform);
+                    BuildPrefab(child, go.transform, references);
                 }
             }
 
             return go;
+        }
+
+        /// <summary>
+        /// Object fields of a prefab's components: {"$ref": "Child/Grandchild"} names an object of the prefab's tree
+        /// ("" for its root; the field's type picks the GameObject, its Transform or a component), and
+        /// {"$resource": "path"} an asset loaded from Resources; a list of either fills an array or a list.
+        /// </summary>
+        private static void ResolveReferences(GameObject root, List<(Component Component, JObject Fields)> references)
+        {
+            foreach ((Component component, JObject fields) in references)
+            {
+                foreach (System.Reflection.FieldInfo field in Cloner.SerializedFields(component.GetType()))
+                {
+                    if (!fields.TryGetValue(field.Name, out JToken token))
+                    {
+                        continue;
+                    }
+
+                    Type type = field.FieldType;
+                    if (typeof(Object).IsAssignableFrom(type) && token is JObject single && IsReference(single))
+                    {
+                        field.SetValue(component, Reference(root, single, type));
+                    }
+                    else if (token is JArray list && list.Count > 0 && list.All(t => t is JObject o && IsReference(o)))
+                    {
+                        Type element = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments()[0] : null;
+                        if (element == null || !typeof(Object).IsAssignableFrom(element))
+                        {
+                            continue;
+                        }
+
+                        Array values = Array.CreateInstance(element, list.Count);
+                        for (int i = 0; i < list.Count; i++)
+                        {
+                            values.SetValue(Reference(root, (JObject)list[i], element), i);
+                        }
+
+                        if (type.IsArray)
+                        {
+                            field.SetValue(component, values);
+                        }
+                        else
+                        {
+                            var collection = (System.Collections.IList)Activator.CreateInstance(type);
+                            foreach (object v in values) collection.Add(v);
+                            field.SetValue(component, collection);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static bool IsReference(JObject o) => o.ContainsKey("$ref") || o.ContainsKey("$resource");
+
+        private static Object Reference(GameObject root, JObject o, Type type)
+        {
+            if (o.TryGetValue("$resource", out JToken resource))
+            {
+                return Load((string)resource, type);
+            }
+
+            string path = ((string)o["$ref"] ?? string.Empty).Trim('/');
+            Transform t = path.Length == 0 ? root.transform : root.transform.Find(path);
+            if (t == null)
+            {
+                return null;
+            }
+
+            if (type == typeof(GameObject))
+            {
+                return t.gameObject;
+            }
+
+            return typeof(Transform).IsAssignableFrom(type) ? t : t.GetComponent(type);
         }
     }
 }
