@@ -298,6 +298,7 @@ namespace UnityEngine
                 var instance = (ScriptableObject)Cloner.CreateLike(concrete);
                 instance.Register();
                 JsonUtility.FromJsonOverwrite(data.ToString(), instance);
+                ResolveFields(null, instance, data);
                 instance.Call("Awake");
                 instance.Call("OnEnable");
                 return instance;
@@ -410,6 +411,13 @@ namespace UnityEngine
         {
             foreach ((Component component, JObject fields) in references)
             {
+                ResolveFields(root, component, fields);
+            }
+        }
+
+        private static void ResolveFields(GameObject root, Object component, JObject fields)
+        {
+            {
                 foreach (System.Reflection.FieldInfo field in Cloner.SerializedFields(component.GetType()))
                 {
                     if (!fields.TryGetValue(field.Name, out JToken token))
@@ -461,6 +469,11 @@ namespace UnityEngine
             }
 
             string path = ((string)o["$ref"] ?? string.Empty).Trim('/');
+            if (root == null)
+            {
+                return null;
+            }
+
             Transform t = path.Length == 0 ? root.transform : root.transform.Find(path);
             if (t == null)
             {
