@@ -415,7 +415,7 @@ namespace UnityEngine
             }
         }
 
-        private static void ResolveFields(GameObject root, Object component, JObject fields)
+        private static void ResolveFields(GameObject root, object component, JObject fields)
         {
             {
                 foreach (System.Reflection.FieldInfo field in Cloner.SerializedFields(component.GetType()))
@@ -426,6 +426,26 @@ namespace UnityEngine
                     }
 
                     Type type = field.FieldType;
+                    object current = field.GetValue(component);
+                    if (!typeof(Object).IsAssignableFrom(type) && token is JObject nested && !IsReference(nested) && current != null && !type.IsValueType)
+                    {
+                        ResolveFields(root, current, nested);
+                        continue;
+                    }
+
+                    if (current is System.Collections.IList items && token is JArray entries && !entries.Any(t => t is JObject o && IsReference(o)))
+                    {
+                        for (int i = 0; i < items.Count && i < entries.Count; i++)
+                        {
+                            if (items[i] != null && !items[i].GetType().IsValueType && !(items[i] is Object) && entries[i] is JObject entry)
+                            {
+                                ResolveFields(root, items[i], entry);
+                            }
+                        }
+
+                        continue;
+                    }
+
                     if (typeof(Object).IsAssignableFrom(type) && token is JObject single && IsReference(single))
                     {
                         field.SetValue(component, Reference(root, single, type));
