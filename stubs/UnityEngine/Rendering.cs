@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the render-pipeline types (UnityEngine.Rendering, .Universal, Experimental.Rendering), RenderSettings and QualitySettings as holders; the pipeline callbacks never fire (no graphics device).
+// Stand-in for the Unity engine: the render-pipeline types (UnityEngine.Rendering, Experimental.Rendering): command buffers, volumes, keywords and formats as holders; the pipeline callbacks never fire (no graphics device).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: textures, sprites, shaders and materials as plain holders (values kept; pixels kept where the code reads them; no drawing).
+// Stand-in for the Unity engine: textures and sprites as holders (sizes and pixels kept; PNG pixels decoded and encoded for real), render textures without a device.
 using System;
 using System.Collections.Generic;
 using System.Linq;
