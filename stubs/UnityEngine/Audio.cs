@@ -18,13 +18,6 @@ namespace UnityEngine
         Streaming = 2,
     }
 
-    public enum AudioRolloffMode
-    {
-        Logarithmic = 0,
-        Linear = 1,
-        Custom = 2,
-    }
-
     public enum AudioSpeakerMode
     {
         Mono = 1,
@@ -34,14 +27,6 @@ namespace UnityEngine
         Mode5point1 = 5,
         Mode7point1 = 6,
         Prologic = 7,
-    }
-
-    public enum AudioType
-    {
-        UNKNOWN = 0,
-        OGGVORBIS = 14,
-        WAV = 20,
-        MPEG = 13,
     }
 
     public sealed class AudioClip : Object
@@ -56,12 +41,8 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
-        public bool isReadyToPlay => true;
         public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
         public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Loaded;
-        public bool ambisonic => false;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[lengthSamples * channels] };
@@ -77,12 +58,6 @@ namespace UnityEngine
         public bool LoadAudioData()
         {
             loadState = AudioDataLoadState.Loaded;
-            return true;
-        }
-
-        public bool UnloadAudioData()
-        {
-            loadState = AudioDataLoadState.Unloaded;
             return true;
         }
 
@@ -115,21 +90,11 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public float panStereo { get; set; }
         public float spatialBlend { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
-        public bool mute { get; set; }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float time { get; set; }
         public int timeSamples { get; set; }
@@ -138,10 +103,7 @@ namespace UnityEngine
 
         public void Play() { m_Playing = true; m_Paused = false; time = 0f; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
         public void PlayScheduled(double time) => Play();
-        public void SetScheduledStartTime(double time) { }
-        public void SetScheduledEndTime(double time) { }
         public void Stop() { m_Playing = false; m_Paused = false; }
         public void Pause() => m_Paused = true;
         public void UnPause() => m_Paused = false;
@@ -150,12 +112,6 @@ namespace UnityEngine
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
         public void GetOutputData(float[] samples, int channel) => Array.Clear(samples, 0, samples.Length);
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
-    }
-
-    public enum FFTWindow
-    {
-        Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5,
     }
 
     public sealed class AudioListener : AudioBehaviour
@@ -168,18 +124,6 @@ namespace UnityEngine
     public sealed class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
-        public AnimationCurve customCutoffCurve { get; set; }
-    }
-
-    public sealed class AudioHighPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float highpassResonanceQ { get; set; } = 1f;
-    }
-
-    public sealed class AudioReverbZone : Behaviour
-    {
     }
 
     public struct AudioConfiguration
@@ -201,10 +145,7 @@ namespace UnityEngine
         private static AudioConfiguration s_Config = new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024, sampleRate = 48000, numRealVoices = 32, numVirtualVoices = 512 };
 
         public static double dspTime => Clock.Elapsed.TotalSeconds;
-        public static int outputSampleRate => s_Config.sampleRate;
         public static AudioSpeakerMode speakerMode { get => s_Config.speakerMode; set => s_Config.speakerMode = value; }
-        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
-        public static AudioConfiguration GetConfiguration() => s_Config;
 
         public static bool Reset(AudioConfiguration config)
         {
@@ -212,37 +153,13 @@ namespace UnityEngine
             OnAudioConfigurationChanged?.Invoke(false);
             return true;
         }
-
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers)
-        {
-            bufferLength = s_Config.dspBufferSize;
-            numBuffers = 4;
-        }
     }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        private readonly System.Collections.Generic.Dictionary<string, float> m_Floats = new System.Collections.Generic.Dictionary<string, float>();
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool SetFloat(string name, float value) { m_Floats[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => m_Floats.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => m_Floats.Remove(name);
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => Array.Empty<AudioMixerGroup>();
-        public AudioMixerSnapshot FindSnapshot(string name) => null;
-    }
 
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
-    }
-
-    public class AudioMixerSnapshot : Object
-    {
-        public AudioMixer audioMixer { get; set; }
-        public void TransitionTo(float timeToReach) { }
     }
 }

@@ -32,13 +32,6 @@ namespace UnityEngine
         Reflection = 16,
     }
 
-    public enum OpaqueSortMode
-    {
-        Default = 0,
-        FrontToBack = 1,
-        NoDistanceSort = 2,
-    }
-
     public sealed class Camera : Behaviour
     {
         private static readonly List<Camera> s_Cameras = new List<Camera>();
@@ -70,8 +63,6 @@ namespace UnityEngine
 
         public static int allCamerasCount => AllEnabled().Length;
 
-        public static Camera[] allCameras => AllEnabled();
-
         public static int GetAllCameras(Camera[] cameras)
         {
             Camera[] all = AllEnabled();
@@ -96,7 +87,6 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
@@ -104,19 +94,11 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
         public bool useOcclusionCulling { get; set; } = true;
         public DepthTextureMode depthTextureMode { get; set; }
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public bool forceIntoRenderTexture { get; set; }
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / Math.Max(1, pixelHeight); set => m_Aspect = value; }
         private float m_Aspect;
-        public void ResetAspect() => m_Aspect = 0f;
-        public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
-        public bool usePhysicalProperties { get; set; }
-        public float focalLength { get; set; } = 50f;
-        public Vector2 lensShift { get; set; }
         public int pixelWidth => (int)(rect.width * (targetTexture != null ? targetTexture.width : Screen.width));
         public int pixelHeight => (int)(rect.height * (targetTexture != null ? targetTexture.height : Screen.height));
         public int scaledPixelWidth => pixelWidth;
@@ -136,20 +118,11 @@ namespace UnityEngine
             set => m_Projection = value;
         }
 
-        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set { } }
-
         public Matrix4x4 worldToCameraMatrix
         {
             get => m_WorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
             set => m_WorldToCamera = value;
         }
-
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
-
-        public void ResetProjectionMatrix() => m_Projection = null;
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -187,18 +160,10 @@ namespace UnityEngine
             return origin + dir * (Math.Abs(along) < 1e-6f ? position.z : position.z / along);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         public Vector3 ScreenToViewportPoint(Vector3 position)
         {
             Rect r = pixelRect;
             return new Vector3((position.x - r.x) / Math.Max(1f, r.width), (position.y - r.y) / Math.Max(1f, r.height), position.z);
-        }
-
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect r = pixelRect;
-            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
         }
 
         public Ray ViewportPointToRay(Vector3 position)
@@ -211,9 +176,7 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
 
         public void Render() { }
-        public void RenderWithShader(Shader shader, string replacementTag) { }
         public void SetReplacementShader(Shader shader, string replacementTag) { }
-        public void ResetReplacementShader() { }
         public void CopyFrom(Camera other)
         {
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic;
@@ -222,11 +185,5 @@ namespace UnityEngine
             transform.position = other.transform.position;
             transform.rotation = other.transform.rotation;
         }
-
-        public void AddCommandBuffer(Rendering.CameraEvent evt, Rendering.CommandBuffer buffer) { }
-        public void RemoveCommandBuffer(Rendering.CameraEvent evt, Rendering.CommandBuffer buffer) { }
-        public void RemoveCommandBuffers(Rendering.CameraEvent evt) { }
-        public void RemoveAllCommandBuffers() { }
-        public bool TryGetCullingParameters(out Rendering.ScriptableCullingParameters cullingParameters) { cullingParameters = default; return false; }
     }
 }

@@ -23,12 +23,6 @@ namespace UnityEngine
         Tangent = 16,
     }
 
-    public enum StandaloneRenderResize
-    {
-        Enabled = 0,
-        Disabled = 1,
-    }
-
     public interface ICanvasRaycastFilter
     {
         bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera);
@@ -99,16 +93,13 @@ namespace UnityEngine
         }
         public float referencePixelsPerUnit { get; set; } = 100f;
         public bool pixelPerfect { get; set; }
-        public bool overridePixelPerfect { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int targetDisplay { get; set; }
         public int renderOrder => sortingOrder;
-        public float normalizedSortingGridSize { get; set; } = 0.1f;
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool vertexColorAlwaysGammaSpace { get; set; }
         public Vector2 renderingDisplaySize => new Vector2(Screen.width, Screen.height);
         public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
@@ -130,11 +121,6 @@ namespace UnityEngine
                 return root;
             }
         }
-
-        public int cachedSortingLayerValue => 0;
-
-        public static Material GetDefaultCanvasMaterial() => new Material(Shader.Find("UI/Default"));
-        public static Material GetETC1SupportedCanvasMaterial() => GetDefaultCanvasMaterial();
     }
 
     public sealed class CanvasGroup : Behaviour, ICanvasRaycastFilter
@@ -155,16 +141,8 @@ namespace UnityEngine
         private Mesh m_Mesh;
 
         public bool cull { get; set; }
-        public bool hasMoved => false;
-        public bool cullTransparentMesh { get; set; }
-        public bool hasPopInstruction { get; set; }
         public int materialCount { get => m_Materials.Count; set { while (m_Materials.Count < value) m_Materials.Add(null); while (m_Materials.Count > value) m_Materials.RemoveAt(m_Materials.Count - 1); } }
-        public int popMaterialCount { get; set; }
         public int absoluteDepth => 0;
-        public int relativeDepth => 0;
-        public bool hasRectClipping { get; private set; }
-        public Rect clippingRect { get; private set; }
-        public Vector2 clippingSoftness { get; set; }
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
@@ -190,18 +168,9 @@ namespace UnityEngine
         public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); SetTexture(texture); }
         public Material GetMaterial() => GetMaterial(0);
         public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
-        public void SetPopMaterial(Material material, int index) { }
-        public Material GetPopMaterial(int index) => null;
         public void SetTexture(Texture texture) { }
-        public void SetAlphaTexture(Texture texture) { }
-        public void SetMesh(Mesh mesh) => m_Mesh = mesh;
         public Mesh GetMesh() => m_Mesh;
         public void Clear() { m_Mesh = null; }
-        public void EnableRectClipping(Rect rect) { hasRectClipping = true; clippingRect = rect; }
-        public void DisableRectClipping() => hasRectClipping = false;
-
-        public static void SplitUIVertexStreams(List<UIVertex> verts, List<Vector3> positions, List<Color32> colors, List<Vector4> uv0S, List<Vector4> uv1S, List<Vector3> normals, List<Vector4> tangents, List<int> indices) { }
-        public static void CreateUIVertexStream(List<UIVertex> verts, List<Vector3> positions, List<Color32> colors, List<Vector4> uv0S, List<Vector4> uv1S, List<Vector3> normals, List<Vector4> tangents, List<int> indices) { }
         public static void AddUIVertexStream(List<UIVertex> verts, List<Vector3> positions, List<Color32> colors, List<Vector4> uv0S, List<Vector4> uv1S, List<Vector3> normals, List<Vector4> tangents) { }
     }
 
@@ -273,10 +242,6 @@ namespace UnityEngine
 
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam, Vector4 offset) => RectangleContainsScreenPoint(rect, screenPoint, cam);
 
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
-
         public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
 
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
@@ -306,8 +271,5 @@ namespace UnityEngine
             b.Encapsulate(max);
             return b;
         }
-
-        public static void FlipLayoutOnAxis(RectTransform rect, int axis, bool keepPositioning, bool recursive) { }
-        public static void FlipLayoutAxes(RectTransform rect, bool keepPositioning, bool recursive) { }
     }
 }

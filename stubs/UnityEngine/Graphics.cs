@@ -11,12 +11,6 @@ namespace UnityEngine
         Confined = 2,
     }
 
-    public enum CursorMode
-    {
-        Auto = 0,
-        ForceSoftware = 1,
-    }
-
     public enum TextAnchor
     {
         UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8,
@@ -69,7 +63,6 @@ namespace UnityEngine
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
     public class TouchScreenKeyboard
@@ -78,7 +71,6 @@ namespace UnityEngine
         public static bool visible => false;
         public static Rect area => new Rect(0f, 0f, 0f, 0f);
         public static bool hideInput { get; set; }
-        public static bool isInPlaceEditingAllowed => false;
 
         public string text { get; set; } = string.Empty;
         public bool active { get; set; }
@@ -89,7 +81,6 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static RenderTexture activeColorBuffer => RenderTexture.active;
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
@@ -102,7 +93,6 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
     }
@@ -113,38 +103,17 @@ namespace UnityEngine
         public const int QUADS = 7;
         public const int LINES = 1;
 
-        public static bool sRGBWrite { get; set; }
-        public static bool invertCulling { get; set; }
-        public static bool wireframe { get; set; }
-
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth) { }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadProjectionMatrix(Matrix4x4 mat) { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void Vertex(Vector3 v) { }
         public static void TexCoord2(float x, float y) { }
         public static void Color(Color c) { }
-        public static void Viewport(Rect pixelRect) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode
-        {
-            LeftEye = 1,
-            RightEye = 2,
-            BothEyes = 3,
-        }
 
         /// <summary>No frame is rendered: the capture is a blank picture of the screen's size.</summary>
         public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
@@ -160,8 +129,6 @@ namespace UnityEngine
 
         public static Texture2D CaptureScreenshotAsTexture(int superSize)
             => new Texture2D(Screen.width * Math.Max(1, superSize), Screen.height * Math.Max(1, superSize), TextureFormat.RGBA32, false);
-
-        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
     }
 
     public sealed class SortingLayer
@@ -175,9 +142,6 @@ namespace UnityEngine
         public static SortingLayer[] layers => (SortingLayer[])s_Layers.Clone();
 
         public static int GetLayerValueFromID(int id) => Array.Find(s_Layers, l => l.id == id)?.value ?? 0;
-        public static int GetLayerValueFromName(string name) => Array.Find(s_Layers, l => l.name == name)?.value ?? 0;
-        public static int NameToID(string name) => Array.Find(s_Layers, l => l.name == name)?.id ?? 0;
-        public static string IDToName(int id) => Array.Find(s_Layers, l => l.id == id)?.name ?? string.Empty;
         public static bool IsValid(int id) => Array.Exists(s_Layers, l => l.id == id);
     }
 
@@ -187,8 +151,6 @@ namespace UnityEngine
         public bool valid => true;
         public bool ready => true;
         public long spaceOccupied => 0;
-        public long spaceFree => long.MaxValue;
-        public long maximumAvailableStorageSpace { get; set; }
         public bool readOnly => false;
     }
 
@@ -196,9 +158,7 @@ namespace UnityEngine
     {
         public static int cacheCount => 1;
         public static Cache defaultCache => default;
-        public static Cache currentCacheForWriting { get; set; }
         public static bool ready => true;
-        public static bool compressionEnabled { get; set; }
         public static bool ClearCache() => true;
     }
 
@@ -236,18 +196,11 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
-        public bool stretchWidth { get; set; }
-        public bool stretchHeight { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * Math.Max(1, fontSize) * 0.6f, Math.Max(1, fontSize) * 1.2f);
-        public float CalcHeight(GUIContent content, float width) => Math.Max(1, fontSize) * 1.2f;
     }
 
     public class GUIStyleState
@@ -261,8 +214,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle box { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
-        public GUIStyle textField { get; set; } = new GUIStyle();
-        public GUIStyle textArea { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
     }
 
@@ -278,7 +229,6 @@ namespace UnityEngine
 
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -299,9 +249,7 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content) => false;
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static string TextField(Rect position, string text) => text;
         public static bool Toggle(Rect position, bool value, string text) => value;
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
     }
 
     public enum ScaleMode
@@ -309,26 +257,6 @@ namespace UnityEngine
         StretchToFill = 0,
         ScaleAndCrop = 1,
         ScaleToFit = 2,
-    }
-
-    public class GUILayout
-    {
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static void BeginArea(Rect screenRect) { }
-        public static void EndArea() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void Space(float pixels) { }
-        public static GUILayoutOption Width(float width) => new GUILayoutOption();
-        public static GUILayoutOption Height(float height) => new GUILayoutOption();
-    }
-
-    public sealed class GUILayoutOption
-    {
     }
 
     public class GUIUtility
@@ -341,12 +269,6 @@ namespace UnityEngine
             get => s_Clipboard;
             set => s_Clipboard = value ?? string.Empty;
         }
-
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-        public static void ExitGUI() { }
     }
 
     public static class Gizmos
@@ -355,11 +277,7 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
         public static void DrawRay(Vector3 from, Vector3 direction) { }
-        public static void DrawIcon(Vector3 center, string name) { }
     }
 }
 
@@ -370,11 +288,9 @@ namespace UnityEngine.Rendering
         public bool done => true;
         public bool hasError => true;
         public int layerCount => 0;
-        public int layerDataSize => 0;
         public int width => 0;
         public int height => 0;
         public int depth => 0;
-        public bool forcePlayerLoopUpdate { get; set; }
         public void Update() { }
         public void WaitForCompletion() { }
         public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct => new Unity.Collections.NativeArray<T>(0, Unity.Collections.Allocator.Temp);
@@ -399,7 +315,6 @@ namespace UnityEngine.Rendering
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, Experimental.Rendering.GraphicsFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Fail(callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth, Action<AsyncGPUReadbackRequest> callback = null) => Fail(callback);
         public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null) => Fail(callback);
-        public static void WaitAllRequests() { }
     }
 }
 

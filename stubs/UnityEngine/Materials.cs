@@ -61,13 +61,9 @@ namespace UnityEngine
         private Shader()
         {
         }
-
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
-        public int maximumLOD { get; set; } = int.MaxValue;
         public bool isSupported => true;
         public int renderQueue => 2000;
         public int passCount => 1;
-        public static string globalRenderPipeline { get; set; } = string.Empty;
 
         public static Shader Find(string name)
         {
@@ -114,12 +110,8 @@ namespace UnityEngine
         public Rendering.LocalKeywordSpace keywordSpace => new Rendering.LocalKeywordSpace(this);
         public Rendering.ShaderTagId FindPassTagValue(int passIndex, Rendering.ShaderTagId tagName) => Rendering.ShaderTagId.none;
         public Rendering.ShaderTagId FindSubshaderTagValue(int subshaderIndex, Rendering.ShaderTagId tagName) => Rendering.ShaderTagId.none;
-        public int subshaderCount => 1;
-        public int GetPassCountInSubshader(int subshaderIndex) => 1;
-        public int FindPropertyIndex(string propertyName) => -1;
         public string GetPropertyName(int propertyIndex) => string.Empty;
         public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => Rendering.ShaderPropertyType.Float;
-        public int GetPropertyNameId(int propertyIndex) => 0;
 
         public static void SetGlobalFloat(string name, float value) => Globals.Floats[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => Globals.Floats[nameID] = value;
@@ -150,12 +142,10 @@ namespace UnityEngine
         public static Vector4 GetGlobalVector(int nameID) => Globals.Vectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero;
         public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
         public static Texture GetGlobalTexture(int nameID) => Globals.Textures.TryGetValue(nameID, out Texture v) ? v : null;
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => Globals.Matrices.TryGetValue(nameID, out Matrix4x4 v) ? v : Matrix4x4.identity;
 
         public static void EnableKeyword(string keyword) { lock (GlobalKeywords) GlobalKeywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { lock (GlobalKeywords) GlobalKeywords.Remove(keyword); }
         public static bool IsKeywordEnabled(string keyword) { lock (GlobalKeywords) return GlobalKeywords.Contains(keyword); }
-        public static void WarmupAllShaders() { }
     }
 
     public class Material : Object
@@ -202,19 +192,11 @@ namespace UnityEngine
             set => SetTextureOffset("_MainTex", value);
         }
 
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
         public int renderQueue
         {
             get => m_RenderQueue >= 0 ? m_RenderQueue : shader != null ? shader.renderQueue : 2000;
             set => m_RenderQueue = value;
         }
-
-        public int rawRenderQueue => m_RenderQueue;
 
         public Rendering.LocalKeyword[] enabledKeywords
         {
@@ -246,13 +228,10 @@ namespace UnityEngine
             m_RenderQueue = mat.m_RenderQueue;
         }
 
-        public void CopyMatchingPropertiesFromMaterial(Material mat) => CopyPropertiesFromMaterial(mat);
-
         public bool HasProperty(string name) => true;
         public bool HasProperty(int nameID) => true;
         public bool HasFloat(string name) => m_Props.Floats.ContainsKey(Shader.PropertyToID(name));
         public bool HasFloat(int nameID) => m_Props.Floats.ContainsKey(nameID);
-        public bool HasInt(string name) => m_Props.Ints.ContainsKey(Shader.PropertyToID(name));
         public bool HasInteger(string name) => m_Props.Ints.ContainsKey(Shader.PropertyToID(name));
         public bool HasInteger(int nameID) => m_Props.Ints.ContainsKey(nameID);
         public bool HasColor(string name) => m_Props.Colors.ContainsKey(Shader.PropertyToID(name));
@@ -261,7 +240,6 @@ namespace UnityEngine
         public bool HasVector(int nameID) => m_Props.Vectors.ContainsKey(nameID);
         public bool HasTexture(string name) => m_Props.Textures.ContainsKey(Shader.PropertyToID(name));
         public bool HasTexture(int nameID) => m_Props.Textures.ContainsKey(nameID);
-        public bool HasMatrix(string name) => m_Props.Matrices.ContainsKey(Shader.PropertyToID(name));
 
         public void SetFloat(string name, float value) => m_Props.Floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => m_Props.Floats[nameID] = value;
@@ -284,7 +262,6 @@ namespace UnityEngine
         public void SetVectorArray(int nameID, Vector4[] values) => m_Props.VectorArrays[nameID] = values;
         public void SetVectorArray(string name, List<Vector4> values) => m_Props.VectorArrays[Shader.PropertyToID(name)] = values.ToArray();
         public void SetVectorArray(int nameID, List<Vector4> values) => m_Props.VectorArrays[nameID] = values.ToArray();
-        public void SetColorArray(string name, Color[] values) => m_Props.VectorArrays[Shader.PropertyToID(name)] = values.Select(c => (Vector4)c).ToArray();
         public void SetBuffer(string name, ComputeBuffer value) { }
         public void SetBuffer(int nameID, ComputeBuffer value) { }
         public void SetTextureOffset(string name, Vector2 value) => m_Props.Offsets[Shader.PropertyToID(name)] = value;
@@ -306,8 +283,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_Props.Textures.TryGetValue(nameID, out Texture v) ? v : null;
         public Matrix4x4 GetMatrix(string name) => m_Props.Matrices.TryGetValue(Shader.PropertyToID(name), out Matrix4x4 v) ? v : Matrix4x4.identity;
-        public float[] GetFloatArray(string name) => m_Props.FloatArrays.TryGetValue(Shader.PropertyToID(name), out float[] v) ? v : null;
-        public Vector4[] GetVectorArray(string name) => m_Props.VectorArrays.TryGetValue(Shader.PropertyToID(name), out Vector4[] v) ? v : null;
         public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) => m_Props.Offsets.TryGetValue(nameID, out Vector2 v) ? v : Vector2.zero;
         public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
@@ -322,7 +297,6 @@ namespace UnityEngine
         public void DisableKeyword(in Rendering.LocalKeyword keyword) => m_Keywords.Remove(keyword.name);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-        public void SetKeyword(in Rendering.LocalKeyword keyword, bool value) { if (value) m_Keywords.Add(keyword.name); else m_Keywords.Remove(keyword.name); }
         public bool IsKeywordEnabled(in Rendering.LocalKeyword keyword) => m_Keywords.Contains(keyword.name);
 
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
@@ -330,9 +304,6 @@ namespace UnityEngine
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out string v) ? v : defaultValue;
         public void SetShaderPassEnabled(string passName, bool enabled) => m_Passes[passName] = enabled;
         public bool GetShaderPassEnabled(string passName) => !m_Passes.TryGetValue(passName, out bool v) || v;
-        public bool SetPass(int pass) => true;
-        public string GetPassName(int pass) => string.Empty;
-        public int FindPass(string passName) => -1;
         public void Lerp(Material start, Material end, float t)
         {
             foreach (var p in start.m_Props.Floats) m_Props.Floats[p.Key] = Mathf.Lerp(p.Value, end.GetFloat(p.Key), t);
@@ -376,7 +347,6 @@ namespace UnityEngine
         public void SetBuffer(int nameID, ComputeBuffer value) { }
         public void CopySHCoefficientArraysFrom(Rendering.SphericalHarmonicsL2[] lightProbes) { }
         public void CopySHCoefficientArraysFrom(System.Collections.Generic.List<Rendering.SphericalHarmonicsL2> lightProbes) { }
-        public void CopyProbeOcclusionArrayFrom(Vector4[] occlusionProbes) { }
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Props.Floats.TryGetValue(nameID, out float v) ? v : 0f;

@@ -111,7 +111,6 @@ namespace UnityEngine
         public Vector2[] uv { get => GetUv2(0); set => SetUv2(0, value); }
         public Vector2[] uv2 { get => GetUv2(1); set => SetUv2(1, value); }
         public Vector2[] uv3 { get => GetUv2(2); set => SetUv2(2, value); }
-        public Vector2[] uv4 { get => GetUv2(3); set => SetUv2(3, value); }
 
         private Vector2[] GetUv2(int channel) => m_Uvs[channel] == null ? Array.Empty<Vector2>() : m_Uvs[channel].Select(v => (Vector2)v).ToArray();
 
@@ -154,9 +153,6 @@ namespace UnityEngine
 
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
 
         public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => m_Vertices = (Vector3[])inVertices.Clone();
@@ -216,8 +212,6 @@ namespace UnityEngine
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr)
             => attr == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : attr == VertexAttribute.BlendIndices ? VertexAttributeFormat.UInt32 : VertexAttributeFormat.Float32;
 
-        public int GetVertexAttributeStream(VertexAttribute attr) => HasVertexAttribute(attr) ? 0 : -1;
-
         public int GetVertexBufferStride(int stream)
         {
             if (stream != 0) return 0;
@@ -234,10 +228,8 @@ namespace UnityEngine
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => m_Normals = (Vector3[])inNormals.Clone();
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
         public void SetTangents(List<Vector4> inTangents) => m_Tangents = inTangents.ToArray();
         public void SetTangents(Vector4[] inTangents) => m_Tangents = (Vector4[])inTangents.Clone();
-        public void GetTangents(List<Vector4> tangents) { tangents.Clear(); tangents.AddRange(m_Tangents); }
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => m_Colors = inColors.ToArray();
@@ -286,8 +278,6 @@ namespace UnityEngine
         public void GetIndices(List<int> indices, int submesh) => GetTriangles(indices, submesh);
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
         public uint GetIndexStart(int submesh) => (uint)m_SubMeshes.Take(submesh).Sum(s => s.Length);
-        public uint GetBaseVertex(int submesh) => 0;
-        public MeshTopology GetTopology(int submesh) => m_Topologies[submesh];
 
         public void SetIndexBufferParams(int indexCount, IndexFormat format)
         {
@@ -311,9 +301,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < count; i++) m_IndexBuffer[meshBufferStart + i] = data[dataStart + i];
         }
-
-        public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
-            => Array.Resize(ref m_Vertices, vertexCount);
 
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {
@@ -373,7 +360,6 @@ namespace UnityEngine
         }
 
         public string GetBlendShapeName(int shapeIndex) => m_BlendShapes[shapeIndex].Name;
-        public int GetBlendShapeIndex(string blendShapeName) => m_BlendShapes.FindIndex(b => b.Name == blendShapeName);
         public int GetBlendShapeFrameCount(int shapeIndex) => m_BlendShapes[shapeIndex].Frames.Count;
         public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => m_BlendShapes[shapeIndex].Frames[frameIndex].Weight;
 
@@ -384,20 +370,6 @@ namespace UnityEngine
             if (deltaNormals != null) f.Normals?.CopyTo(deltaNormals, 0);
             if (deltaTangents != null) f.Tangents?.CopyTo(deltaTangents, 0);
         }
-
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            int index = GetBlendShapeIndex(shapeName);
-            if (index < 0)
-            {
-                m_BlendShapes.Add((shapeName, new List<(float, Vector3[], Vector3[], Vector3[])>()));
-                index = m_BlendShapes.Count - 1;
-            }
-
-            m_BlendShapes[index].Frames.Add((frameWeight, (Vector3[])deltaVertices?.Clone(), (Vector3[])deltaNormals?.Clone(), (Vector3[])deltaTangents?.Clone()));
-        }
-
-        public void ClearBlendShapes() => m_BlendShapes.Clear();
 
         public void RecalculateBounds()
         {
@@ -443,11 +415,6 @@ namespace UnityEngine
         }
 
         public void RecalculateNormals(MeshUpdateFlags flags) => RecalculateNormals();
-
-        public void RecalculateTangents()
-        {
-            m_Tangents = Enumerable.Repeat(new Vector4(1f, 0f, 0f, 1f), m_Vertices.Length).ToArray();
-        }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
 

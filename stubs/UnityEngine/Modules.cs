@@ -8,7 +8,6 @@ namespace UnityEngine.Sprites
 {
     public sealed class DataUtility
     {
-        public static Vector4 GetInnerUV(Sprite sprite) => GetOuterUV(sprite);
 
         public static Vector4 GetOuterUV(Sprite sprite)
         {
@@ -33,12 +32,7 @@ namespace UnityEngine.U2D
     public class SpriteAtlas : Object
     {
         private readonly List<Sprite> m_Sprites = new List<Sprite>();
-
-        public bool isVariant => false;
         public string tag => name;
-        public int spriteCount => m_Sprites.Count;
-        public bool CanBindTo(Sprite sprite) => m_Sprites.Contains(sprite);
-        public Sprite GetSprite(string name) => m_Sprites.FirstOrDefault(s => s != null && s.name == name);
 
         public int GetSprites(Sprite[] sprites)
         {
@@ -54,13 +48,6 @@ namespace UnityEngine.U2D
             Array.Copy(found, sprites, n);
             return n;
         }
-    }
-
-    public static class SpriteAtlasManager
-    {
-        public static event Action<string, Action<SpriteAtlas>> atlasRequested;
-
-        public static event Action<SpriteAtlas> atlasRegistered;
     }
 }
 
@@ -87,13 +74,9 @@ namespace UnityEngine.Video
 
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
 
-        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
-
         public event EventHandler prepareCompleted;
         public event EventHandler started;
-        public event EventHandler loopPointReached;
         public event ErrorEventHandler errorReceived;
-        public event FrameReadyEventHandler frameReady;
 
         public VideoSource source { get; set; }
         public VideoClip clip { get; set; }
@@ -102,15 +85,10 @@ namespace UnityEngine.Video
         public bool isLooping { get; set; }
         public bool waitForFirstFrame { get; set; } = true;
         public bool skipOnDrop { get; set; } = true;
-        public bool sendFrameReadyEvents { get; set; }
-        public float playbackSpeed { get; set; } = 1f;
         public VideoAspectRatio aspectRatio { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
         public VideoRenderMode renderMode { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public Camera targetCamera { get; set; }
-        public Renderer targetMaterialRenderer { get; set; }
-        public string targetMaterialProperty { get; set; }
         public Texture texture => null;
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
@@ -144,11 +122,6 @@ namespace UnityEngine.Video
             isPaused = false;
             frame = -1;
         }
-
-        public void StepForward() { }
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
     }
 }
 
@@ -161,7 +134,6 @@ namespace UnityEngine
 
     public class AssetBundleRequest : ResourceRequest
     {
-        public Object[] allAssets { get; internal set; } = Array.Empty<Object>();
     }
 
     /// <summary>A bundle file opens (its name kept); it holds no loadable assets here.</summary>
@@ -172,8 +144,6 @@ namespace UnityEngine
         private AssetBundle()
         {
         }
-
-        public bool isStreamedSceneAssetBundle => false;
 
         public static AssetBundle LoadFromFile(string path)
         {
@@ -195,20 +165,7 @@ namespace UnityEngine
             return request;
         }
 
-        public static AssetBundle LoadFromMemory(byte[] binary)
-        {
-            var bundle = new AssetBundle { name = "memory" };
-            s_Loaded.Add(bundle);
-            return bundle;
-        }
-
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Loaded.ToArray();
-
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) => s_Loaded.Clear();
-
         public bool Contains(string name) => false;
-        public string[] GetAllAssetNames() => Array.Empty<string>();
-        public string[] GetAllScenePaths() => Array.Empty<string>();
         public Object LoadAsset(string name) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
         public Object LoadAsset(string name, Type type) => null;
@@ -223,14 +180,6 @@ namespace UnityEngine
         }
 
         public void Unload(bool unloadAllLoadedObjects) => s_Loaded.Remove(this);
-
-        public AsyncOperation UnloadAsync(bool unloadAllLoadedObjects)
-        {
-            Unload(unloadAllLoadedObjects);
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
     }
 }
 

@@ -12,10 +12,7 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemTrailMode { PerParticle = 0, Ribbon = 1 }
     public enum ParticleSystemTrailTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, Rectangle = 18 }
-    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
     public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
 
     [Serializable]
@@ -24,7 +21,6 @@ namespace UnityEngine
         public Vector3 intersection { get; internal set; }
         public Vector3 normal { get; internal set; }
         public Vector3 velocity { get; internal set; }
-        public Component colliderComponent { get; internal set; }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -32,18 +28,9 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
         public Material trailMaterial { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float normalDirection { get; set; } = 1f;
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
         public Vector3 pivot { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
-        public float sortingFudge { get; set; }
         public Vector3 flip { get; set; }
-        public bool allowRoll { get; set; } = true;
-        public int meshCount => mesh != null ? 1 : 0;
     }
 
     public sealed class ParticleSystem : Component
@@ -65,14 +52,10 @@ namespace UnityEngine
         private float m_Time;
 
         public bool isPlaying => m_Playing && !m_Paused;
-        public bool isEmitting => m_Emitting;
-        public bool isStopped => !m_Playing;
         public bool isPaused => m_Paused;
         public int particleCount => 0;
         public float time { get => m_Time; set => m_Time = value; }
         public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public bool proceduralSimulationSupported => true;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -80,13 +63,7 @@ namespace UnityEngine
         public TrailModule trails => new TrailModule(this);
         public CollisionModule collision => new CollisionModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public NoiseModule noise => new NoiseModule(this);
-        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
-        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
-        public SubEmittersModule subEmitters => new SubEmittersModule(this);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
 
         private IEnumerable<ParticleSystem> Tree(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -120,7 +97,6 @@ namespace UnityEngine
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public float startSize { get; set; }
@@ -136,13 +112,8 @@ namespace UnityEngine
             public Vector3 startSize3D { get; set; }
             public Color32 startColor { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public bool applyShapeToPosition { get; set; }
             public uint randomSeed { get; set; }
-            public void ResetPosition() { }
-            public void ResetVelocity() { }
-            public void ResetStartColor() { }
-            public void ResetStartSize() { }
         }
 
         [Serializable]
@@ -245,29 +216,23 @@ namespace UnityEngine
             public bool loop { get => Get("loop", true); set => Set("loop", value); }
             public bool prewarm { get => Get("prewarm", false); set => Set("prewarm", value); }
             public MinMaxCurve startDelay { get => Get("startDelay", new MinMaxCurve(0f)); set => Set("startDelay", value); }
-            public float startDelayMultiplier { get => Get("startDelayMultiplier", 1f); set => Set("startDelayMultiplier", value); }
             public MinMaxCurve startLifetime { get => Get("startLifetime", new MinMaxCurve(5f)); set => Set("startLifetime", value); }
-            public float startLifetimeMultiplier { get => Get("startLifetimeMultiplier", 1f); set => Set("startLifetimeMultiplier", value); }
             public MinMaxCurve startSpeed { get => Get("startSpeed", new MinMaxCurve(5f)); set => Set("startSpeed", value); }
             public float startSpeedMultiplier { get => Get("startSpeedMultiplier", 1f); set => Set("startSpeedMultiplier", value); }
             public MinMaxCurve startSize { get => Get("startSize", new MinMaxCurve(1f)); set => Set("startSize", value); }
             public float startSizeMultiplier { get => Get("startSizeMultiplier", 1f); set => Set("startSizeMultiplier", value); }
             public bool startSize3D { get => Get("startSize3D", false); set => Set("startSize3D", value); }
             public MinMaxCurve startRotation { get => Get("startRotation", new MinMaxCurve(0f)); set => Set("startRotation", value); }
-            public float startRotationMultiplier { get => Get("startRotationMultiplier", 1f); set => Set("startRotationMultiplier", value); }
             public MinMaxGradient startColor { get => Get("startColor", new MinMaxGradient(Color.white)); set => Set("startColor", value); }
             public MinMaxCurve gravityModifier { get => Get("gravityModifier", new MinMaxCurve(0f)); set => Set("gravityModifier", value); }
             public float gravityModifierMultiplier { get => Get("gravityModifierMultiplier", 1f); set => Set("gravityModifierMultiplier", value); }
             public ParticleSystemSimulationSpace simulationSpace { get => Get("simulationSpace", ParticleSystemSimulationSpace.Local); set => Set("simulationSpace", value); }
-            public Transform customSimulationSpace { get => Get<Transform>("customSimulationSpace", null); set => Set("customSimulationSpace", value); }
             public float simulationSpeed { get => Get("simulationSpeed", 1f); set => Set("simulationSpeed", value); }
             public bool useUnscaledTime { get => Get("useUnscaledTime", false); set => Set("useUnscaledTime", value); }
             public ParticleSystemScalingMode scalingMode { get => Get("scalingMode", ParticleSystemScalingMode.Local); set => Set("scalingMode", value); }
             public bool playOnAwake { get => Get("playOnAwake", true); set => Set("playOnAwake", value); }
             public int maxParticles { get => Get("maxParticles", 1000); set => Set("maxParticles", value); }
-            public ParticleSystemStopAction stopAction { get => Get("stopAction", ParticleSystemStopAction.None); set => Set("stopAction", value); }
             public ParticleSystemCullingMode cullingMode { get => Get("cullingMode", ParticleSystemCullingMode.Automatic); set => Set("cullingMode", value); }
-            public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => Get("emitterVelocityMode", ParticleSystemEmitterVelocityMode.Transform); set => Set("emitterVelocityMode", value); }
         }
 
         public struct EmissionModule
@@ -279,13 +244,11 @@ namespace UnityEngine
 
             public bool enabled { get => Get("enabled", true); set => Set("enabled", value); }
             public MinMaxCurve rateOverTime { get => Get("rateOverTime", new MinMaxCurve(10f)); set => Set("rateOverTime", value); }
-            public float rateOverTimeMultiplier { get => Get("rateOverTimeMultiplier", 1f); set => Set("rateOverTimeMultiplier", value); }
             public MinMaxCurve rateOverDistance { get => Get("rateOverDistance", new MinMaxCurve(0f)); set => Set("rateOverDistance", value); }
             public float rateOverDistanceMultiplier { get => Get("rateOverDistanceMultiplier", 1f); set => Set("rateOverDistanceMultiplier", value); }
             public int burstCount { get => m_Owner.Bursts.Count; set { while (m_Owner.Bursts.Count < value) m_Owner.Bursts.Add(default); while (m_Owner.Bursts.Count > value) m_Owner.Bursts.RemoveAt(m_Owner.Bursts.Count - 1); } }
             public void SetBursts(Burst[] bursts) { m_Owner.Bursts.Clear(); m_Owner.Bursts.AddRange(bursts); }
             public void SetBursts(Burst[] bursts, int size) { m_Owner.Bursts.Clear(); for (int i = 0; i < size; i++) m_Owner.Bursts.Add(bursts[i]); }
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, m_Owner.Bursts.Count); m_Owner.Bursts.CopyTo(0, bursts, 0, n); return n; }
             public void SetBurst(int index, Burst burst) { burstCount = Math.Max(burstCount, index + 1); m_Owner.Bursts[index] = burst; }
             public Burst GetBurst(int index) => m_Owner.Bursts[index];
         }
@@ -298,16 +261,13 @@ namespace UnityEngine
             private void Set(string k, object v) => m_Owner.m_Settings.Set("shape." + k, v);
 
             public bool enabled { get => Get("enabled", true); set => Set("enabled", value); }
-            public ParticleSystemShapeType shapeType { get => Get("shapeType", ParticleSystemShapeType.Cone); set => Set("shapeType", value); }
             public float radius { get => Get("radius", 1f); set => Set("radius", value); }
-            public float radiusThickness { get => Get("radiusThickness", 1f); set => Set("radiusThickness", value); }
             public float angle { get => Get("angle", 25f); set => Set("angle", value); }
             public float arc { get => Get("arc", 360f); set => Set("arc", value); }
             public Vector3 position { get => Get("position", Vector3.zero); set => Set("position", value); }
             public Vector3 rotation { get => Get("rotation", Vector3.zero); set => Set("rotation", value); }
             public Vector3 scale { get => Get("scale", Vector3.one); set => Set("scale", value); }
             public Mesh mesh { get => Get<Mesh>("mesh", null); set => Set("mesh", value); }
-            public float randomDirectionAmount { get => Get("randomDirectionAmount", 0f); set => Set("randomDirectionAmount", value); }
         }
 
         public struct TrailModule
@@ -321,21 +281,12 @@ namespace UnityEngine
             public ParticleSystemTrailMode mode { get => Get("mode", ParticleSystemTrailMode.PerParticle); set => Set("mode", value); }
             public float ratio { get => Get("ratio", 1f); set => Set("ratio", value); }
             public MinMaxCurve lifetime { get => Get("lifetime", new MinMaxCurve(1f)); set => Set("lifetime", value); }
-            public float lifetimeMultiplier { get => Get("lifetimeMultiplier", 1f); set => Set("lifetimeMultiplier", value); }
             public float minVertexDistance { get => Get("minVertexDistance", 0.2f); set => Set("minVertexDistance", value); }
             public ParticleSystemTrailTextureMode textureMode { get => Get("textureMode", ParticleSystemTrailTextureMode.Stretch); set => Set("textureMode", value); }
             public Vector2 textureScale { get => Get("textureScale", Vector2.one); set => Set("textureScale", value); }
-            public bool worldSpace { get => Get("worldSpace", false); set => Set("worldSpace", value); }
             public bool dieWithParticles { get => Get("dieWithParticles", true); set => Set("dieWithParticles", value); }
-            public bool sizeAffectsWidth { get => Get("sizeAffectsWidth", true); set => Set("sizeAffectsWidth", value); }
-            public bool sizeAffectsLifetime { get => Get("sizeAffectsLifetime", false); set => Set("sizeAffectsLifetime", value); }
-            public bool inheritParticleColor { get => Get("inheritParticleColor", true); set => Set("inheritParticleColor", value); }
             public MinMaxGradient colorOverLifetime { get => Get("colorOverLifetime", new MinMaxGradient(Color.white)); set => Set("colorOverLifetime", value); }
-            public MinMaxCurve widthOverTrail { get => Get("widthOverTrail", new MinMaxCurve(1f)); set => Set("widthOverTrail", value); }
-            public float widthOverTrailMultiplier { get => Get("widthOverTrailMultiplier", 1f); set => Set("widthOverTrailMultiplier", value); }
-            public MinMaxGradient colorOverTrail { get => Get("colorOverTrail", new MinMaxGradient(Color.white)); set => Set("colorOverTrail", value); }
             public bool generateLightingData { get => Get("generateLightingData", false); set => Set("generateLightingData", value); }
-            public int ribbonCount { get => Get("ribbonCount", 1); set => Set("ribbonCount", value); }
         }
 
         public struct CollisionModule
@@ -343,8 +294,6 @@ namespace UnityEngine
             private readonly ParticleSystem m_Owner;
             internal CollisionModule(ParticleSystem owner) { m_Owner = owner; }
             public bool enabled { get => m_Owner.m_Settings.Get("collision.enabled", false); set => m_Owner.m_Settings.Set("collision.enabled", value); }
-            public bool sendCollisionMessages { get => m_Owner.m_Settings.Get("collision.send", false); set => m_Owner.m_Settings.Set("collision.send", value); }
-            public LayerMask collidesWith { get => m_Owner.m_Settings.Get("collision.with", (LayerMask)(-1)); set => m_Owner.m_Settings.Set("collision.with", value); }
         }
 
         public struct ColorOverLifetimeModule
@@ -353,35 +302,6 @@ namespace UnityEngine
             internal ColorOverLifetimeModule(ParticleSystem owner) { m_Owner = owner; }
             public bool enabled { get => m_Owner.m_Settings.Get("col.enabled", false); set => m_Owner.m_Settings.Set("col.enabled", value); }
             public MinMaxGradient color { get => m_Owner.m_Settings.Get("col.color", new MinMaxGradient(Color.white)); set => m_Owner.m_Settings.Set("col.color", value); }
-        }
-
-        public struct SizeOverLifetimeModule
-        {
-            private readonly ParticleSystem m_Owner;
-            internal SizeOverLifetimeModule(ParticleSystem owner) { m_Owner = owner; }
-            public bool enabled { get => m_Owner.m_Settings.Get("sol.enabled", false); set => m_Owner.m_Settings.Set("sol.enabled", value); }
-            public MinMaxCurve size { get => m_Owner.m_Settings.Get("sol.size", new MinMaxCurve(1f)); set => m_Owner.m_Settings.Set("sol.size", value); }
-            public float sizeMultiplier { get => m_Owner.m_Settings.Get("sol.mult", 1f); set => m_Owner.m_Settings.Set("sol.mult", value); }
-        }
-
-        public struct VelocityOverLifetimeModule
-        {
-            private readonly ParticleSystem m_Owner;
-            internal VelocityOverLifetimeModule(ParticleSystem owner) { m_Owner = owner; }
-            public bool enabled { get => m_Owner.m_Settings.Get("vol.enabled", false); set => m_Owner.m_Settings.Set("vol.enabled", value); }
-            public MinMaxCurve x { get => m_Owner.m_Settings.Get("vol.x", new MinMaxCurve(0f)); set => m_Owner.m_Settings.Set("vol.x", value); }
-            public MinMaxCurve y { get => m_Owner.m_Settings.Get("vol.y", new MinMaxCurve(0f)); set => m_Owner.m_Settings.Set("vol.y", value); }
-            public MinMaxCurve z { get => m_Owner.m_Settings.Get("vol.z", new MinMaxCurve(0f)); set => m_Owner.m_Settings.Set("vol.z", value); }
-            public ParticleSystemSimulationSpace space { get => m_Owner.m_Settings.Get("vol.space", ParticleSystemSimulationSpace.Local); set => m_Owner.m_Settings.Set("vol.space", value); }
-        }
-
-        public struct LimitVelocityOverLifetimeModule
-        {
-            private readonly ParticleSystem m_Owner;
-            internal LimitVelocityOverLifetimeModule(ParticleSystem owner) { m_Owner = owner; }
-            public bool enabled { get => m_Owner.m_Settings.Get("lvol.enabled", false); set => m_Owner.m_Settings.Set("lvol.enabled", value); }
-            public MinMaxCurve limit { get => m_Owner.m_Settings.Get("lvol.limit", new MinMaxCurve(1f)); set => m_Owner.m_Settings.Set("lvol.limit", value); }
-            public float dampen { get => m_Owner.m_Settings.Get("lvol.dampen", 0f); set => m_Owner.m_Settings.Set("lvol.dampen", value); }
         }
 
         public struct ForceOverLifetimeModule
@@ -402,31 +322,6 @@ namespace UnityEngine
             public bool enabled { get => m_Owner.m_Settings.Get("noise.enabled", false); set => m_Owner.m_Settings.Set("noise.enabled", value); }
             public MinMaxCurve strength { get => m_Owner.m_Settings.Get("noise.strength", new MinMaxCurve(1f)); set => m_Owner.m_Settings.Set("noise.strength", value); }
             public float frequency { get => m_Owner.m_Settings.Get("noise.frequency", 0.5f); set => m_Owner.m_Settings.Set("noise.frequency", value); }
-        }
-
-        public struct TextureSheetAnimationModule
-        {
-            private readonly ParticleSystem m_Owner;
-            internal TextureSheetAnimationModule(ParticleSystem owner) { m_Owner = owner; }
-            public bool enabled { get => m_Owner.m_Settings.Get("tsa.enabled", false); set => m_Owner.m_Settings.Set("tsa.enabled", value); }
-            public int numTilesX { get => m_Owner.m_Settings.Get("tsa.x", 1); set => m_Owner.m_Settings.Set("tsa.x", value); }
-            public int numTilesY { get => m_Owner.m_Settings.Get("tsa.y", 1); set => m_Owner.m_Settings.Set("tsa.y", value); }
-        }
-
-        public struct RotationOverLifetimeModule
-        {
-            private readonly ParticleSystem m_Owner;
-            internal RotationOverLifetimeModule(ParticleSystem owner) { m_Owner = owner; }
-            public bool enabled { get => m_Owner.m_Settings.Get("rol.enabled", false); set => m_Owner.m_Settings.Set("rol.enabled", value); }
-            public MinMaxCurve z { get => m_Owner.m_Settings.Get("rol.z", new MinMaxCurve(0f)); set => m_Owner.m_Settings.Set("rol.z", value); }
-        }
-
-        public struct SubEmittersModule
-        {
-            private readonly ParticleSystem m_Owner;
-            internal SubEmittersModule(ParticleSystem owner) { m_Owner = owner; }
-            public bool enabled { get => m_Owner.m_Settings.Get("sub.enabled", false); set => m_Owner.m_Settings.Set("sub.enabled", value); }
-            public int subEmittersCount => 0;
         }
     }
 }

@@ -114,13 +114,6 @@ namespace UnityEngine
         ContinuousSpeculative = 3,
     }
 
-    public enum RigidbodySleepMode2D
-    {
-        NeverSleep = 0,
-        StartAwake = 1,
-        StartAsleep = 2,
-    }
-
     [Flags]
     public enum RigidbodyConstraints2D
     {
@@ -202,13 +195,10 @@ namespace UnityEngine
         public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0f, 0f, value); }
         public Vector2 linearVelocity { get; set; }
         public Vector2 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public float linearVelocityX { get => linearVelocity.x; set => linearVelocity = new Vector2(value, linearVelocity.y); }
-        public float linearVelocityY { get => linearVelocity.y; set => linearVelocity = new Vector2(linearVelocity.x, value); }
         public float angularVelocity { get; set; }
         public float linearDamping { get; set; }
         public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public float gravityScale { get; set; } = 1f;
         public float mass { get; set; } = 1f;
         public float inertia { get; set; }
@@ -218,14 +208,11 @@ namespace UnityEngine
         public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
         public bool simulated { get; set; } = true;
         public bool useFullKinematicContacts { get; set; }
-        public bool useAutoMass { get; set; }
         public bool freezeRotation { get => (constraints & RigidbodyConstraints2D.FreezeRotation) != 0; set => constraints = value ? constraints | RigidbodyConstraints2D.FreezeRotation : constraints & ~RigidbodyConstraints2D.FreezeRotation; }
         public RigidbodyConstraints2D constraints { get; set; }
         public RigidbodyInterpolation2D interpolation { get; set; }
         public CollisionDetectionMode2D collisionDetectionMode { get; set; }
-        public RigidbodySleepMode2D sleepMode { get; set; } = RigidbodySleepMode2D.StartAwake;
         public PhysicsMaterial2D sharedMaterial { get; set; }
-        public int attachedColliderCount => GetComponents<Collider2D>().Length;
 
         public void MovePosition(Vector2 position) => this.position = position;
         public void MoveRotation(float angle) => rotation = angle;
@@ -235,7 +222,6 @@ namespace UnityEngine
         public void AddRelativeForce(Vector2 relativeForce, ForceMode2D mode = ForceMode2D.Force) => AddForce(transform.TransformDirection(relativeForce), mode);
         public void AddForceAtPosition(Vector2 force, Vector2 position, ForceMode2D mode = ForceMode2D.Force) => AddForce(force, mode);
         public void AddTorque(float torque, ForceMode2D mode = ForceMode2D.Force) => angularVelocity += torque / Math.Max(mass, 1e-6f);
-        public bool IsAwake() => simulated;
         public bool IsSleeping() => !simulated;
         public void Sleep() { }
         public void WakeUp() { }
@@ -246,34 +232,22 @@ namespace UnityEngine
         public bool OverlapPoint(Vector2 point) => false;
         public int GetContacts(ContactPoint2D[] contacts) => 0;
         public int GetContacts(List<ContactPoint2D> contacts) { contacts.Clear(); return 0; }
-        public int GetAttachedColliders(Collider2D[] results) { Collider2D[] c = GetComponents<Collider2D>(); int n = Math.Min(c.Length, results.Length); Array.Copy(c, results, n); return n; }
         public int Cast(Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity) => 0;
         public int Cast(Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance = float.PositiveInfinity) => 0;
         public int Cast(Vector2 direction, ContactFilter2D contactFilter, List<RaycastHit2D> results, float distance = float.PositiveInfinity) { results.Clear(); return 0; }
         public Vector2 GetPoint(Vector2 point) => transform.InverseTransformPoint(point);
-        public Vector2 GetRelativePoint(Vector2 relativePoint) => transform.TransformPoint(relativePoint);
         public Vector2 GetVector(Vector2 vector) => transform.InverseTransformDirection(vector);
-        public Vector2 GetRelativeVector(Vector2 relativeVector) => transform.TransformDirection(relativeVector);
         public Vector2 GetPointVelocity(Vector2 point) => linearVelocity;
     }
 
     public class Collider2D : Behaviour
     {
         public bool isTrigger { get; set; }
-        public bool usedByEffector { get; set; }
-        public bool usedByComposite { get; set; }
         public Vector2 offset { get; set; }
-        public float density { get; set; } = 1f;
         public float friction => sharedMaterial != null ? sharedMaterial.friction : 0.4f;
         public float bounciness => sharedMaterial != null ? sharedMaterial.bounciness : 0f;
         public PhysicsMaterial2D sharedMaterial { get; set; }
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
-        public int shapeCount => 1;
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask contactCaptureLayers { get; set; } = -1;
-        public LayerMask callbackLayers { get; set; } = -1;
-        public int layerOverridePriority { get; set; }
         public virtual Bounds bounds => new Bounds((Vector3)((Vector2)transform.position + offset), Vector3.zero);
 
         public bool OverlapPoint(Vector2 point) => false;
@@ -300,7 +274,6 @@ namespace UnityEngine
     public sealed class BoxCollider2D : Collider2D
     {
         public Vector2 size { get; set; } = Vector2.one;
-        public float edgeRadius { get; set; }
         public bool autoTiling { get; set; }
         public override Bounds bounds => new Bounds((Vector3)((Vector2)transform.position + offset), Vector3.Scale(size, transform.lossyScale));
     }
@@ -309,12 +282,6 @@ namespace UnityEngine
     {
         public float radius { get; set; } = 0.5f;
         public override Bounds bounds => new Bounds((Vector3)((Vector2)transform.position + offset), new Vector3(radius * 2f, radius * 2f, 0f));
-    }
-
-    public sealed class CapsuleCollider2D : Collider2D
-    {
-        public Vector2 size { get; set; } = Vector2.one;
-        public CapsuleDirection2D direction { get; set; }
     }
 
     public sealed class PolygonCollider2D : Collider2D
@@ -328,28 +295,6 @@ namespace UnityEngine
         public int GetPath(int index, List<Vector2> points) { points.Clear(); points.AddRange(m_Paths[index]); return m_Paths[index].Length; }
         public void SetPath(int index, Vector2[] points) { pathCount = Math.Max(pathCount, index + 1); m_Paths[index] = (Vector2[])points.Clone(); }
         public void SetPath(int index, List<Vector2> points) => SetPath(index, points.ToArray());
-        public int GetTotalPointCount() { int n = 0; foreach (Vector2[] p in m_Paths) n += p.Length; return n; }
-    }
-
-    public sealed class EdgeCollider2D : Collider2D
-    {
-        public Vector2[] points { get; set; } = { Vector2.zero, Vector2.right };
-        public float edgeRadius { get; set; }
-        public int pointCount => points.Length;
-        public int edgeCount => Math.Max(0, points.Length - 1);
-        public bool SetPoints(List<Vector2> list) { points = list.ToArray(); return true; }
-        public int GetPoints(List<Vector2> list) { list.Clear(); list.AddRange(points); return points.Length; }
-    }
-
-    public sealed class CompositeCollider2D : Collider2D
-    {
-        public enum GeometryType { Outlines = 0, Polygons = 1 }
-
-        public GeometryType geometryType { get; set; }
-        public int pathCount => 0;
-        public void GenerateGeometry() { }
-        public int GetPath(int index, Vector2[] points) => 0;
-        public int GetPathPointCount(int index) => 0;
     }
 
     public struct ColliderDistance2D
@@ -366,9 +311,6 @@ namespace UnityEngine
     {
         public Vector2 point { get; set; }
         public Vector2 normal { get; set; }
-        public float separation { get; set; }
-        public float normalImpulse { get; set; }
-        public float tangentImpulse { get; set; }
         public Vector2 relativeVelocity { get; set; }
         public Collider2D collider { get; set; }
         public Collider2D otherCollider { get; set; }
@@ -388,8 +330,6 @@ namespace UnityEngine
         public Vector2 relativeVelocity { get; set; }
         public bool enabled { get; set; } = true;
         public ContactPoint2D[] contacts { get; set; } = Array.Empty<ContactPoint2D>();
-        public int contactCount => contacts.Length;
-        public ContactPoint2D GetContact(int index) => contacts[index];
         public int GetContacts(ContactPoint2D[] result) { int n = Math.Min(result.Length, contacts.Length); Array.Copy(contacts, result, n); return n; }
         public int GetContacts(List<ContactPoint2D> result) { result.Clear(); result.AddRange(contacts); return contacts.Length; }
     }
@@ -422,23 +362,11 @@ namespace UnityEngine
         public float minNormalAngle;
         public float maxNormalAngle;
 
-        public bool isFiltering => !useTriggers || useLayerMask || useDepth || useNormalAngle;
-
-        public static ContactFilter2D noFilter => new ContactFilter2D { useTriggers = true };
-
-        public ContactFilter2D NoFilter()
-        {
-            this = new ContactFilter2D { useTriggers = true };
-            return this;
-        }
-
         public void SetLayerMask(LayerMask layerMask)
         {
             this.layerMask = layerMask;
             useLayerMask = true;
         }
-
-        public void ClearLayerMask() => useLayerMask = false;
 
         public void SetDepth(float minDepth, float maxDepth)
         {
@@ -446,20 +374,6 @@ namespace UnityEngine
             this.maxDepth = maxDepth;
             useDepth = true;
         }
-
-        public void ClearDepth() => useDepth = false;
-
-        public void SetNormalAngle(float minNormalAngle, float maxNormalAngle)
-        {
-            this.minNormalAngle = minNormalAngle;
-            this.maxNormalAngle = maxNormalAngle;
-            useNormalAngle = true;
-        }
-
-        public void ClearNormalAngle() => useNormalAngle = false;
-
-        public bool IsFilteringLayerMask(GameObject obj) => useLayerMask && (layerMask & (1 << obj.layer)) == 0;
-        public bool IsFilteringTrigger(Collider2D collider) => !useTriggers && collider.isTrigger;
     }
 
     /// <summary>The physics scene of a scene: every query finds nothing.</summary>
@@ -513,20 +427,14 @@ namespace UnityEngine
 
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesStartInColliders { get; set; } = true;
-        public static bool callbacksOnDisable { get; set; } = true;
         public static bool autoSyncTransforms { get; set; }
         public static SimulationMode2D simulationMode { get; set; }
-        public static int velocityIterations { get; set; } = 8;
-        public static int positionIterations { get; set; } = 3;
-        public static float defaultContactOffset { get; set; } = 0.01f;
         public static PhysicsScene2D defaultPhysicsScene => default;
 
         public static void SyncTransforms() { }
         public static bool Simulate(float step) => true;
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2) { }
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore) { }
-        public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => false;
         public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
 
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
@@ -536,8 +444,6 @@ namespace UnityEngine
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayers.Contains((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-        public static int GetLayerCollisionMask(int layer) => -1;
-        public static void SetLayerCollisionMask(int layer, int layerMask) { }
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => default;
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => default;
@@ -553,7 +459,6 @@ namespace UnityEngine
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask) => default;
         public static int Linecast(Vector2 start, Vector2 end, ContactFilter2D contactFilter, RaycastHit2D[] results) => 0;
         public static int Linecast(Vector2 start, Vector2 end, ContactFilter2D contactFilter, List<RaycastHit2D> results) { results.Clear(); return 0; }
-        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => Array.Empty<RaycastHit2D>();
         public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction) => default;
         public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance) => default;
         public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask) => default;
@@ -562,11 +467,8 @@ namespace UnityEngine
         public static int CircleCast(Vector2 origin, float radius, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results) => 0;
         public static int CircleCast(Vector2 origin, float radius, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance) => 0;
         public static int CircleCast(Vector2 origin, float radius, Vector2 direction, ContactFilter2D contactFilter, List<RaycastHit2D> results, float distance = float.PositiveInfinity) { results.Clear(); return 0; }
-        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Array.Empty<RaycastHit2D>();
-        public static int CircleCastNonAlloc(Vector2 origin, float radius, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => 0;
         public static RaycastHit2D BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
         public static int BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance = float.PositiveInfinity) => 0;
-        public static RaycastHit2D[] BoxCastAll(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Array.Empty<RaycastHit2D>();
         public static RaycastHit2D CapsuleCast(Vector2 origin, Vector2 size, CapsuleDirection2D capsuleDirection, float angle, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
         public static Collider2D OverlapPoint(Vector2 point) => null;
         public static Collider2D OverlapPoint(Vector2 point, int layerMask) => null;
@@ -574,8 +476,6 @@ namespace UnityEngine
         public static Collider2D OverlapPoint(Vector2 point, int layerMask, float minDepth, float maxDepth) => null;
         public static int OverlapPoint(Vector2 point, ContactFilter2D contactFilter, Collider2D[] results) => 0;
         public static int OverlapPoint(Vector2 point, ContactFilter2D contactFilter, List<Collider2D> results) { results.Clear(); return 0; }
-        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers) => Array.Empty<Collider2D>();
-        public static int OverlapPointNonAlloc(Vector2 point, Collider2D[] results, int layerMask = DefaultRaycastLayers) => 0;
         public static Collider2D OverlapCircle(Vector2 point, float radius) => null;
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask) => null;
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask, float minDepth) => null;
@@ -585,7 +485,6 @@ namespace UnityEngine
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius) => Array.Empty<Collider2D>();
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask) => Array.Empty<Collider2D>();
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask, float minDepth, float maxDepth = float.PositiveInfinity) => Array.Empty<Collider2D>();
-        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => 0;
         public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle) => null;
         public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask) => null;
         public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask, float minDepth, float maxDepth = float.PositiveInfinity) => null;
@@ -594,10 +493,6 @@ namespace UnityEngine
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle) => Array.Empty<Collider2D>();
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask) => Array.Empty<Collider2D>();
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask, float minDepth, float maxDepth = float.PositiveInfinity) => Array.Empty<Collider2D>();
-        public static int OverlapBoxNonAlloc(Vector2 point, Vector2 size, float angle, Collider2D[] results, int layerMask = DefaultRaycastLayers) => 0;
-        public static Collider2D OverlapArea(Vector2 pointA, Vector2 pointB, int layerMask = DefaultRaycastLayers) => null;
-        public static Collider2D[] OverlapAreaAll(Vector2 pointA, Vector2 pointB, int layerMask = DefaultRaycastLayers) => Array.Empty<Collider2D>();
-        public static Collider2D OverlapCapsule(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) => null;
         public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, Collider2D[] results) => 0;
         public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, List<Collider2D> results) { results.Clear(); return 0; }
         public static int OverlapCollider(Collider2D collider, List<Collider2D> results) { results.Clear(); return 0; }
@@ -612,8 +507,6 @@ namespace UnityEngine
 
     public sealed class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
     }
 
@@ -628,9 +521,7 @@ namespace UnityEngine
         public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDamping { get; set; } = 0.05f;
         public float mass { get; set; } = 1f;
-        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
@@ -638,7 +529,6 @@ namespace UnityEngine
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => position + centerOfMass;
         public float maxAngularVelocity { get; set; } = 7f;
-        public float sleepThreshold { get; set; } = 0.005f;
         public void MovePosition(Vector3 position) => this.position = position;
         public void MoveRotation(Quaternion rot) => rotation = rot;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => linearVelocity += mode == ForceMode.VelocityChange ? force : mode == ForceMode.Impulse ? force / Math.Max(mass, 1e-6f) : force / Math.Max(mass, 1e-6f) * Time.fixedDeltaTime;
@@ -646,7 +536,6 @@ namespace UnityEngine
         public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force) { }
         public void Sleep() { }
         public void WakeUp() { }
         public bool IsSleeping() => false;
@@ -657,13 +546,11 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => position;
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
     }
 
@@ -699,34 +586,9 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
         public Collider collider { get; set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Transform transform => collider != null ? collider.transform : null;
-    }
-
-    public struct ContactPoint
-    {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float separation { get; set; }
-        public Collider thisCollider { get; set; }
-        public Collider otherCollider { get; set; }
-    }
-
-    public class Collision
-    {
-        public Collider collider { get; set; }
-        public Rigidbody rigidbody { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Vector3 relativeVelocity { get; set; }
-        public Vector3 impulse { get; set; }
-        public ContactPoint[] contacts { get; set; } = Array.Empty<ContactPoint>();
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int index) => contacts[index];
     }
 
     public struct PhysicsScene
@@ -769,9 +631,6 @@ namespace UnityEngine
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
     }
 }

@@ -28,13 +28,6 @@ namespace UnityEngine
         Tiled = 2,
     }
 
-    public enum SpriteMaskInteraction
-    {
-        None = 0,
-        VisibleInsideMask = 1,
-        VisibleOutsideMask = 2,
-    }
-
     public enum LineAlignment
     {
         View = 0,
@@ -110,10 +103,7 @@ namespace UnityEngine
             m_Instanced = true;
             m_Materials = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
         }
-
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void SetMaterials(List<Material> m) => materials = m.ToArray();
         public void SetSharedMaterials(List<Material> m) => sharedMaterials = m.ToArray();
 
         public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
@@ -142,16 +132,12 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Vector4 lightmapScaleOffset { get; set; }
-        public bool isPartOfStaticBatch => false;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
     }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -166,7 +152,6 @@ namespace UnityEngine
         public bool skinnedMotionVectors { get; set; } = true;
 
         public float GetBlendShapeWeight(int index) => m_Weights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_Weights[index] = value;
 
         /// <summary>The mesh as it is posed: here its rest shape (no skinning is computed).</summary>
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
@@ -224,8 +209,6 @@ namespace UnityEngine
         public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
-        public SpriteMaskInteraction maskInteraction { get; set; }
-        public float adaptiveModeThreshold { get; set; } = 0.5f;
     }
 
     public sealed class LineRenderer : Renderer
@@ -245,7 +228,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCornerVertices { get; set; }
         public int numCapVertices { get; set; }
@@ -254,10 +236,6 @@ namespace UnityEngine
         public bool generateLightingData { get; set; }
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
-        public void Simplify(float tolerance) { }
     }
 
     public sealed class TrailRenderer : Renderer
@@ -271,7 +249,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public float minVertexDistance { get; set; } = 0.1f;
         public int numCornerVertices { get; set; }
         public int numCapVertices { get; set; }
@@ -279,7 +256,6 @@ namespace UnityEngine
         public LineTextureMode textureMode { get; set; }
         public int positionCount => 0;
         public void Clear() { }
-        public void AddPosition(Vector3 position) { }
     }
 
     public enum LightType
@@ -306,90 +282,19 @@ namespace UnityEngine
         ForceVertex = 2,
     }
 
-    public enum LightmapBakeType
-    {
-        Realtime = 4,
-        Baked = 2,
-        Mixed = 1,
-    }
-
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
         public uint renderingLayerMask { get; set; } = 1;
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
-        public Rendering.LightShadowResolution shadowResolution { get; set; }
-    }
-
-    public sealed class Flare : Object
-    {
-    }
-
-    public struct LOD
-    {
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-            fadeTransitionWidth = 0f;
-        }
-
-        public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
-        public Renderer[] renderers;
-    }
-
-    public class LODGroup : Component
-    {
-        private LOD[] m_Lods = Array.Empty<LOD>();
-
-        public bool enabled { get; set; } = true;
-        public int lodCount => m_Lods.Length;
-        public float size { get; set; } = 1f;
-        public Vector3 localReferencePoint { get; set; }
-        public LOD[] GetLODs() => (LOD[])m_Lods.Clone();
-        public void SetLODs(LOD[] lods) => m_Lods = (LOD[])lods.Clone();
-        public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
-    }
-
-    public sealed class ReflectionProbe : Behaviour
-    {
-        public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
-        public float intensity { get; set; } = 1f;
-        public int resolution { get; set; } = 128;
-        public Texture customBakedTexture { get; set; }
-        public int RenderProbe() => 0;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum LightShadowResolution
-    {
-        FromQualitySettings = -1,
-        Low = 0,
-        Medium = 1,
-        High = 2,
-        VeryHigh = 3,
-    }
 }

@@ -70,30 +70,6 @@ namespace UnityEngine.Rendering
         Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8,
     }
 
-    public enum BlendMode
-    {
-        Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7,
-        OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10,
-    }
-
-    public enum CullMode
-    {
-        Off = 0,
-        Front = 1,
-        Back = 2,
-    }
-
-    public enum StencilOp
-    {
-        Keep = 0, Zero = 1, Replace = 2, IncrementSaturate = 3, DecrementSaturate = 4, Invert = 5, IncrementWrap = 6, DecrementWrap = 7,
-    }
-
-    [Flags]
-    public enum ColorWriteMask
-    {
-        Alpha = 1, Blue = 2, Green = 4, Red = 8, All = 15,
-    }
-
     public enum RenderQueue
     {
         Background = 1000,
@@ -102,14 +78,6 @@ namespace UnityEngine.Rendering
         GeometryLast = 2500,
         Transparent = 3000,
         Overlay = 4000,
-    }
-
-    public enum CameraEvent
-    {
-        BeforeDepthTexture = 0, AfterDepthTexture = 1, BeforeDepthNormalsTexture = 2, AfterDepthNormalsTexture = 3, BeforeGBuffer = 4,
-        AfterGBuffer = 5, BeforeLighting = 6, AfterLighting = 7, BeforeFinalPass = 8, AfterFinalPass = 9, BeforeForwardOpaque = 10,
-        AfterForwardOpaque = 11, BeforeImageEffectsOpaque = 12, AfterImageEffectsOpaque = 13, BeforeSkybox = 14, AfterSkybox = 15,
-        BeforeForwardAlpha = 16, AfterForwardAlpha = 17, BeforeImageEffects = 18, AfterImageEffects = 19, AfterEverything = 20,
     }
 
     public enum VertexAttribute
@@ -131,22 +99,6 @@ namespace UnityEngine.Rendering
         DontResetBoneBounds = 2,
         DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8,
-    }
-
-    public struct VertexAttributeDescriptor
-    {
-        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0)
-        {
-            this.attribute = attribute;
-            this.format = format;
-            this.dimension = dimension;
-            this.stream = stream;
-        }
-
-        public VertexAttribute attribute { get; set; }
-        public VertexAttributeFormat format { get; set; }
-        public int dimension { get; set; }
-        public int stream { get; set; }
     }
 
     public struct SubMeshDescriptor
@@ -184,11 +136,7 @@ namespace UnityEngine.Rendering
         private readonly Shader m_Shader;
 
         internal LocalKeywordSpace(Shader shader) { m_Shader = shader; }
-
-        public LocalKeyword[] keywords => Array.Empty<LocalKeyword>();
         public string[] keywordNames => Array.Empty<string>();
-        public uint keywordCount => 0;
-        public LocalKeyword FindKeyword(string name) => new LocalKeyword(m_Shader, name);
     }
 
     public readonly struct ShaderTagId : IEquatable<ShaderTagId>
@@ -232,16 +180,10 @@ namespace UnityEngine.Rendering
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
     }
 
-    public struct ScriptableCullingParameters
-    {
-    }
-
     public struct ScriptableRenderContext
     {
         public void Submit() { }
         public void ExecuteCommandBuffer(CommandBuffer commandBuffer) { }
-        public void DrawSkybox(Camera camera) { }
-        public void SetupCameraProperties(Camera camera) { }
     }
 
     public class CommandBuffer : IDisposable
@@ -249,7 +191,6 @@ namespace UnityEngine.Rendering
         public CommandBuffer() { }
 
         public string name { get; set; }
-        public int sizeInBytes => 0;
 
         public void Clear() { }
         public void Release() { }
@@ -287,9 +228,6 @@ namespace UnityEngine.Rendering
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) { }
         public void SetGlobalMatrix(int nameID, Matrix4x4 value) => Shader.SetGlobalMatrix(nameID, value);
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
-        public void SetViewport(Rect pixelRect) { }
-        public void EnableShaderKeyword(string keyword) { }
-        public void DisableShaderKeyword(string keyword) { }
         public void GenerateMips(RenderTexture rt) { }
         public void GenerateMips(RenderTargetIdentifier rt) { }
         public void BeginSample(string name) { }
@@ -300,17 +238,8 @@ namespace UnityEngine.Rendering
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera[]> beginFrameRendering;
-        public static event Action<ScriptableRenderContext, Camera[]> endFrameRendering;
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
         public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
-        public static event Action activeRenderPipelineTypeChanged;
-
-        public static RenderPipeline currentPipeline => null;
-    }
-
-    public abstract class RenderPipeline
-    {
     }
 
     public abstract class RenderPipelineAsset : ScriptableObject
@@ -319,18 +248,8 @@ namespace UnityEngine.Rendering
 
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset renderPipelineAsset { get; set; }
         public static RenderPipelineAsset defaultRenderPipeline { get; set; }
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
-        public static bool lightsUseLinearIntensity { get; set; }
-        public static bool useScriptableRenderPipelineBatching { get; set; }
-        public static Shader GetCustomShader(BuiltinShaderType type) => null;
-    }
-
-    public enum BuiltinShaderType
-    {
-        DeferredShading = 0, DeferredReflections = 1, LegacyDeferredLighting = 2, ScreenSpaceShadows = 3, DepthNormals = 4, MotionVectors = 5,
-        LightHalo = 6, LensFlare = 7,
     }
 
     public struct SphericalHarmonicsL2 : IEquatable<SphericalHarmonicsL2>
@@ -393,20 +312,6 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public class ProfilingSampler
-    {
-        public ProfilingSampler(string name) { this.name = name; }
-
-        public string name { get; }
-    }
-
-    public struct ProfilingScope : IDisposable
-    {
-        public ProfilingScope(CommandBuffer cmd, ProfilingSampler sampler) { }
-
-        public void Dispose() { }
-    }
-
     public class Volume : MonoBehaviour
     {
         public bool isGlobal = true;
@@ -421,8 +326,6 @@ namespace UnityEngine.Rendering
             get => m_Profile ?? (m_Profile = sharedProfile != null ? Instantiate(sharedProfile) : ScriptableObject.CreateInstance<VolumeProfile>());
             set => m_Profile = value;
         }
-
-        public bool HasInstantiatedProfile() => m_Profile != null;
     }
 
     public class VolumeProfile : ScriptableObject
@@ -476,23 +379,8 @@ namespace UnityEngine.Rendering
 
         public virtual T value { get => m_Value; set => m_Value = value; }
 
-        public void Override(T x)
-        {
-            overrideState = true;
-            m_Value = x;
-        }
-
         public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
     }
-
-    public class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
-    public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
-    public class IntParameter : VolumeParameter<int> { public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { } }
-    public class ClampedFloatParameter : VolumeParameter<float> { public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { } }
-    public class MinFloatParameter : VolumeParameter<float> { public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { } }
-    public class ColorParameter : VolumeParameter<Color> { public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { } public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { } }
-    public class Vector2Parameter : VolumeParameter<Vector2> { public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState) { } }
-    public class TextureParameter : VolumeParameter<Texture> { public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { } }
 }
 
 namespace UnityEngine.Experimental.Rendering
@@ -526,8 +414,5 @@ namespace UnityEngine.Experimental.Rendering
         public static GraphicsFormat GetGraphicsFormat(TextureFormat format, bool isSRGB) => isSRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
         public static GraphicsFormat GetGraphicsFormat(RenderTextureFormat format, bool isSRGB) => isSRGB ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
         public static bool IsSRGBFormat(GraphicsFormat format) => format.ToString().EndsWith("_SRGB", StringComparison.Ordinal);
-        public static bool IsCompressedFormat(GraphicsFormat format) => false;
-        public static uint GetBlockSize(GraphicsFormat format) => format == GraphicsFormat.R8_UNorm || format == GraphicsFormat.R8_SRGB ? 1u : format == GraphicsFormat.R8G8_UNorm || format == GraphicsFormat.R8G8_SRGB ? 2u : 4u;
-        public static TextureFormat GetTextureFormat(GraphicsFormat format) => TextureFormat.RGBA32;
     }
 }

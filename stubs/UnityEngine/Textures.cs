@@ -42,14 +42,6 @@ namespace UnityEngine
         sRGB = 2,
     }
 
-    public enum RenderTextureMemoryless
-    {
-        None = 0,
-        Color = 1,
-        Depth = 2,
-        MSAA = 4,
-    }
-
     public enum SpriteMeshType
     {
         FullRect = 0,
@@ -78,14 +70,10 @@ namespace UnityEngine
         public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
         public virtual Experimental.Rendering.GraphicsFormat graphicsFormat => Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB;
-        public Hash128 imageContentsHash { get; set; }
         public uint updateCount { get; private set; }
         public static int masterTextureLimit { get; set; }
-        public static bool allowThreadedTextureCreation { get; set; }
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
         public void IncrementUpdateCount() => updateCount++;
     }
 
@@ -150,15 +138,7 @@ namespace UnityEngine
         public void SetPixelData<T>(Unity.Collections.NativeArray<T> data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
             => SetPixelData(data.ToArray(), mipLevel, sourceDataStartIndex);
 
-        public static Texture2D whiteTexture => Filled(Color.white);
-
         public static Texture2D blackTexture => Filled(Color.black);
-
-        public static Texture2D grayTexture => Filled(Color.gray);
-
-        public static Texture2D redTexture => Filled(Color.red);
-
-        public static Texture2D normalTexture => Filled(new Color(0.5f, 0.5f, 1f, 0.5f));
 
         private static Texture2D Filled(Color c)
         {
@@ -205,8 +185,6 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_Width), (int)(v * m_Height));
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -305,10 +283,6 @@ namespace UnityEngine
             IncrementUpdateCount();
         }
 
-        public void Compress(bool highQuality)
-        {
-        }
-
         /// <summary>Reads the picture's size from a PNG or JPEG header; the pixels stay blank (no image decoder here).</summary>
         public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data, false);
 
@@ -327,8 +301,6 @@ namespace UnityEngine
         public byte[] EncodeToJPG() => ImageConversion.EncodeToPNG(this);
 
         public byte[] EncodeToJPG(int quality) => ImageConversion.EncodeToPNG(this);
-
-        public static Rect[] GenerateAtlas(Vector2[] sizes, int padding, int atlasMaximumSize, List<Rect> results) => Array.Empty<Rect>();
 
         public Rect[] PackTextures(Texture2D[] textures, int padding) => PackTextures(textures, padding, 2048);
 
@@ -576,14 +548,6 @@ namespace UnityEngine
         }
     }
 
-    public class Texture3D : Texture
-    {
-        public Texture3D(int width, int height, int depth, TextureFormat format, bool mipChain) { m_Width = width; m_Height = height; this.depth = depth; }
-        public int depth { get; }
-        public void SetPixels(Color[] colors) { }
-        public void Apply() { }
-    }
-
     public class Cubemap : Texture
     {
     }
@@ -694,16 +658,13 @@ namespace UnityEngine
         public bool enableRandomWrite { get; set; }
         public bool sRGB => true;
         public int volumeDepth { get; set; } = 1;
-        public RenderTextureMemoryless memorylessMode { get; set; }
         public RenderTextureDescriptor descriptor { get; set; }
-        public bool useDynamicScale { get; set; }
         public bool IsCreated() => m_Created;
         private bool m_Created;
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
         public void DiscardContents() { }
         public void DiscardContents(bool discardColor, bool discardDepth) { }
-        public void MarkRestoreExpected() { }
         public void GenerateMips() { }
 
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
@@ -725,14 +686,12 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
         public bool packed => false;
         public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
-        public Texture2D associatedAlphaSplitTexture => null;
         public Vector2[] vertices => new[] { new Vector2(0f, 0f), new Vector2(0f, rect.height), new Vector2(rect.width, rect.height), new Vector2(rect.width, 0f) }.Select(v => (v - pivot) / pixelsPerUnit).ToArray();
         public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
         public Vector2[] uv
@@ -768,8 +727,5 @@ namespace UnityEngine
                 name = texture.name,
             };
         }
-
-        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles) { }
-        public int GetPhysicsShapeCount() => 0;
     }
 }
