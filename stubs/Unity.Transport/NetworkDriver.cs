@@ -254,7 +254,10 @@ namespace Unity.Networking.Transport
             Connection connection = Find(handle);
             if (connection == null || connection.State == NetworkConnection.State.Disconnected)
             {
-                return (int)Error.StatusCode.NetworkStateMismatch;
+                // A connection of this driver that is already closed (the peer left first) has nothing left to close.
+                bool known = handle.m_DriverId == Id && handle.m_Index >= 0 && handle.m_Index < connections.Count
+                    && connections[handle.m_Index].Version == handle.m_Version;
+                return known ? (int)Error.StatusCode.Success : (int)Error.StatusCode.NetworkStateMismatch;
             }
             if (connection.RemoteToken != 0)
             {
