@@ -151,6 +151,18 @@ namespace UnityEngine
                 Pace();
             }
 
+            Shutdown();
+        }
+
+        /// <summary>The engine's quitting: OnApplicationQuit, Application.quitting, then every object torn down (OnDisable, OnDestroy).</summary>
+        internal static void Shutdown()
+        {
+            if (s_ShutDown)
+            {
+                return;
+            }
+
+            s_ShutDown = true;
             IsRunning = false;
             SendToAll("OnApplicationQuit");
             Application.RaiseQuitting();
@@ -173,6 +185,8 @@ namespace UnityEngine
 
             PlayerPrefs.SaveIfLoaded();
         }
+
+        private static bool s_ShutDown;
 
         private static void Pace()
         {
@@ -351,13 +365,18 @@ namespace UnityEngine
         private static void UpdateTime()
         {
             double now = Time.realtimeSinceStartupAsDouble;
+            float real;
             if (!s_Started)
             {
+                // The first frame counts one fixed step, as the engine's does.
                 s_Started = true;
-                s_LastRealTime = now;
+                real = Time.fixedDeltaTime;
+            }
+            else
+            {
+                real = (float)(now - s_LastRealTime);
             }
 
-            float real = (float)(now - s_LastRealTime);
             s_LastRealTime = now;
             float unscaled = Math.Min(real, Time.maximumDeltaTime);
             if (Time.captureDeltaTime > 0f)
