@@ -236,6 +236,7 @@ namespace UnityEngine
 
             m_Components[m_Components.IndexOf(old)] = rect;
             m_Transform = rect;
+            old.m_Destroyed = true;
         }
 
         internal void RemoveComponent(Component component) => m_Components.Remove(component);
