@@ -206,7 +206,29 @@ namespace UnityEngine
 
         public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.None;
 
+        [ThreadStatic]
+        private static bool t_InLogCallback;
+
         internal static void RaiseLogMessage(string condition, string stackTrace, LogType type)
+        {
+            // A message logged by a log handler itself reaches no handler again.
+            if (t_InLogCallback)
+            {
+                return;
+            }
+
+            t_InLogCallback = true;
+            try
+            {
+                RaiseLogMessageOnce(condition, stackTrace, type);
+            }
+            finally
+            {
+                t_InLogCallback = false;
+            }
+        }
+
+        private static void RaiseLogMessageOnce(string condition, string stackTrace, LogType type)
         {
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
 
@@ -217,7 +239,18 @@ namespace UnityEngine
             }
             else
             {
-                PlayerLoopDriver.Post(() => logMessageReceived?.Invoke(condition, stackTrace, type));
+                PlayerLoopDriver.Post(() =>
+                {
+                    t_InLogCallback = true;
+                    try
+                    {
+                        logMessageReceived?.Invoke(condition, stackTrace, type);
+                    }
+                    finally
+                    {
+                        t_InLogCallback = false;
+                    }
+                });
             }
         }
 
