@@ -220,7 +220,6 @@ namespace UnityEngine
             }
 
             Unity.Profiling.ProfilerRecorder.EndFrame();
-            Time.frameCount++;
         }
 
         private static void RunSystem(PlayerLoopSystem system)
@@ -364,6 +363,8 @@ namespace UnityEngine
 
         private static void UpdateTime()
         {
+            // The frame count goes up as a frame begins: the first frame is frame 1.
+            Time.frameCount++;
             double now = Time.realtimeSinceStartupAsDouble;
             float real;
             if (!s_Started)
