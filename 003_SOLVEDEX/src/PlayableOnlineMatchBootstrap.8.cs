@@ -9,6 +9,7 @@ using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Replays;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
 {

@@ -6,6 +6,7 @@ using Rewired;
 using UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Keyboard = UnityEngine.InputSystem.Keyboard;
 using UnityEngine.UI;
 using DG.Tweening;
 

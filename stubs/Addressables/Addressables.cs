@@ -310,7 +310,7 @@ namespace UnityEngine.AddressableAssets
         }
 
         /// <summary>The address names a scene of the game's scene list (its location's id, or the address itself).</summary>
-        public static AsyncOperationHandle<SceneInstance> LoadSceneAsync(object key, LoadSceneMode loadMode = LoadSceneMode.Single, bool activateOnLoad = true, int priority = 100)
+        public static AsyncOperationHandle<SceneInstance> LoadSceneAsync(object key, LoadSceneMode loadMode = LoadSceneMode.Single, bool activateOnLoad = true, int priority = 100, SceneReleaseMode releaseMode = SceneReleaseMode.ReleaseSceneWhenSceneUnloaded)
         {
             IList<IResourceLocation> locations = Locate(key, typeof(SceneInstance));
             string scene = locations.Count > 0 ? Path.GetFileNameWithoutExtension(resourceManager.TransformInternalId(locations[0])) : null;

@@ -158,6 +158,12 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 
 namespace UnityEngine.ResourceManagement.ResourceProviders
 {
+    /// <summary>When a loaded scene's handle is released: held only as the caller's choice.</summary>
+    public enum SceneReleaseMode
+    {
+        ReleaseSceneWhenSceneUnloaded,
+    }
+
     public struct SceneInstance
     {
         public SceneManagement.Scene Scene { get; internal set; }

@@ -333,7 +333,7 @@ public sealed class UI2IconeCadree : MonoBehaviour
     private static RectTransform CreerRect(string nom, Transform parent)
     {
         GameObject go = new GameObject(nom, new Type[]{typeof(RectTransform)});
-        RectTransform rt = (RectTransform)((Component)go).transform;
+        RectTransform rt = (RectTransform)go.transform;
         rt.SetParent(parent, false);
         return rt;
     }

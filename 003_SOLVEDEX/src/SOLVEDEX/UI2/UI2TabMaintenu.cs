@@ -3,6 +3,7 @@ using CaldeVik.TouchControls;
 using Rewired;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Keyboard = UnityEngine.InputSystem.Keyboard;
 
 namespace SOLVEDEX.UI2
 {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
