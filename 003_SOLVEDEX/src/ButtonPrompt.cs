@@ -33,7 +33,7 @@ public class ButtonPrompt : MonoBehaviour
     /// Passing null for action falls back to the inspector field. On a non-Windows platform with no
     /// joystick, nothing is changed.
     /// </summary>
-    public virtual void Init(Player rewiredPlayer, string action = null)
+    public virtual void Init(Rewired.Player rewiredPlayer, string action = null)
     {
         if (action == null) { action = this.action; }
         string _keyboardKeyText;

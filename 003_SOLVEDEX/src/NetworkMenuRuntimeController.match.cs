@@ -524,10 +524,10 @@ public sealed partial class NetworkMenuRuntimeController
         {
             return false;
         }
-        IList<Player> players = ReInput.players.AllPlayers;
+        IList<Rewired.Player> players = ReInput.players.AllPlayers;
         for (int i = 0; i < players.Count; i++)
         {
-            Player player = players[i];
+            Rewired.Player player = players[i];
             if (player == null || !player.isPlaying)
             {
                 continue;

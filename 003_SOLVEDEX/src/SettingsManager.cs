@@ -445,7 +445,7 @@ public class SettingsManager : Singleton<SettingsManager>
             // existed never push KeyCode.None to Rewired.
             MigrerLesTouchesDInterface(GameOptions.keyboardOneBindings);
             // we replace the actionElementMap in their controllerMap with the new keybindings
-            foreach (Player player in ReInput.players.Players)
+            foreach (Rewired.Player player in ReInput.players.Players)
             {
                 ReplaceKeyboardMapWithCustomBindings(player, Rewired_MapID_Keyboard_One, GameOptions.keyboardOneBindings);
             }      
@@ -463,7 +463,7 @@ public class SettingsManager : Singleton<SettingsManager>
         {
 			MigrerLesTouchesDInterface ( GameOptions.keyboardTwoBindings );
             // we replace the actionElementMap in their controllerMap with the new keybindings
-            foreach (Player player in ReInput.players.Players)
+            foreach (Rewired.Player player in ReInput.players.Players)
             {
                 ReplaceKeyboardMapWithCustomBindings(player, Rewired_MapID_Keyboard_Two, GameOptions.keyboardTwoBindings);
             }
@@ -477,7 +477,7 @@ public class SettingsManager : Singleton<SettingsManager>
 
     public void LoadDefaultKeyBindings()
     {
-        foreach ( Player player in ReInput.players.Players )
+        foreach ( Rewired.Player player in ReInput.players.Players )
         {
             RestoreDefaultKeyboardMaps(player);
         }
@@ -513,7 +513,7 @@ public class SettingsManager : Singleton<SettingsManager>
             return false;
         }
         bool isAnyApplied = false;
-        foreach (Player player in ReInput.players.Players)
+        foreach (Rewired.Player player in ReInput.players.Players)
         {
             ControllerMap map = GetKeyboardMap(player, mapId);
             if (map != null)
@@ -558,7 +558,7 @@ public class SettingsManager : Singleton<SettingsManager>
     /// </summary>
     void SaveRewiredKeyBindingsToSettingsManager(int mapID, KeyBindings keyBindings)
     {
-        Player player = GetFirstPlayerWithKeyboardMap(mapID);
+        Rewired.Player player = GetFirstPlayerWithKeyboardMap(mapID);
         if (player == null)
         {
             Debug.LogError("No Rewired Players have a keyboard map for mapID " + mapID + " for some reason...");
@@ -636,7 +636,7 @@ public class SettingsManager : Singleton<SettingsManager>
 
     KeyCode GetDefaultKeyBindingForAction(int mapID, int actionID)
     {
-        Player player = GetFirstPlayerWithKeyboardMap(mapID);
+        Rewired.Player player = GetFirstPlayerWithKeyboardMap(mapID);
         if (player == null)
         {
             Debug.LogError("No Rewired Players have a keyboard map for mapID " + mapID + " for some reason...");
@@ -663,7 +663,7 @@ public class SettingsManager : Singleton<SettingsManager>
         return 0;
     }
 
-    void ReplaceKeyboardMapWithCustomBindings(Player rwPlayer, int mapID, KeyBindings keyBindings)
+    void ReplaceKeyboardMapWithCustomBindings(Rewired.Player rwPlayer, int mapID, KeyBindings keyBindings)
     {       
         ControllerMap controllerMap = GetKeyboardMap(rwPlayer, mapID);
         if (controllerMap == null)
@@ -747,7 +747,7 @@ public class SettingsManager : Singleton<SettingsManager>
 
     }
 
-    void RestoreDefaultKeyboardMaps(Player rwPlayer)
+    void RestoreDefaultKeyboardMaps(Rewired.Player rwPlayer)
     {
         rwPlayer.controllers.maps.LoadDefaultMaps ( ControllerType.Keyboard );
         // Loading default maps can leave the UI map category disabled, so it is turned on again
@@ -755,9 +755,9 @@ public class SettingsManager : Singleton<SettingsManager>
         rwPlayer.controllers.maps.SetMapsEnabled ( true, Rewired_MapID_Keyboard_UI );
     }
 
-    public Player GetFirstPlayerWithKeyboardMap(int mapID)
+    public Rewired.Player GetFirstPlayerWithKeyboardMap(int mapID)
     {
-        foreach ( Player player in ReInput.players.Players )
+        foreach ( Rewired.Player player in ReInput.players.Players )
         {
             if (GetKeyboardMap(player, mapID) != null)
             {
@@ -767,7 +767,7 @@ public class SettingsManager : Singleton<SettingsManager>
         return null;
     }
 
-    public ControllerMap GetKeyboardMap(Player rwPlayer, int mapID)
+    public ControllerMap GetKeyboardMap(Rewired.Player rwPlayer, int mapID)
     {
         foreach (ControllerMap map in rwPlayer.controllers.maps.GetAllMaps())
         {

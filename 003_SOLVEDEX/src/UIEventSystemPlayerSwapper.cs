@@ -19,7 +19,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
     private const int UIVerticalAction = 17;
 
     private EventSystem eventSystem;
-    [SerializeField] private List<Player> potentialMasterPlayers = new List<Player>(6); //these players are the players that have all joined the game, they CAN be assigned the event system master, but we can also be playing the game with zero of them playing, and one or more playing infect or something.
+    [SerializeField] private List<Rewired.Player> potentialMasterPlayers = new List<Rewired.Player>(6); //these players are the players that have all joined the game, they CAN be assigned the event system master, but we can also be playing the game with zero of them playing, and one or more playing infect or something.
     
     [SerializeField] private float timeOfLastSystemPlayerInput;
     private static float minTimeBetweenControllerSwaps = 0.2f;
@@ -97,7 +97,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
     /// Returns the first listed player marked playing, else Rewired player 0, else null when there
     /// are no players; masterPlayerID is updated as a side effect.
     /// </summary>
-    public Player GetCurrentMasterPlayer()
+    public Rewired.Player GetCurrentMasterPlayer()
     {
         for (int i = 0; i < potentialMasterPlayers.Count; i++)
         {
@@ -121,7 +121,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
         }
     }
 
-    private Player GetFirstPlayerPressingAnyButton()
+    private Rewired.Player GetFirstPlayerPressingAnyButton()
     {
         if (potentialMasterPlayers.Count == 0)
         {
@@ -147,13 +147,13 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
         return null;
     }
 
-    private void SwapEventSystemMasterPlayer(Player masterPlayer)
+    private void SwapEventSystemMasterPlayer(Rewired.Player masterPlayer)
     {
         // get the existing master if we have one
-        Player oldMaster = GetCurrentMasterPlayer();
+        Rewired.Player oldMaster = GetCurrentMasterPlayer();
 
         // only the new master player is marked as playing
-        foreach (Player player in ReInput.players.Players)
+        foreach (Rewired.Player player in ReInput.players.Players)
         {
             // Passing null marks every player as not playing.
             if (masterPlayer != null && player == masterPlayer)
@@ -177,7 +177,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
         }
     }
 
-    public bool GetAnyUIButtonOrAxisInput(Player rwPlayer)
+    public bool GetAnyUIButtonOrAxisInput(Rewired.Player rwPlayer)
     {
         return (rwPlayer.GetButtonDown(UISubmitAction)
              || rwPlayer.GetButtonDown(UICancelAction)
@@ -204,7 +204,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
 
     public void SwapFirstPlayerPressingAnyButtonToEventSystem()
     {
-        Player playerPressingAnyButton = GetFirstPlayerPressingAnyButton();
+        Rewired.Player playerPressingAnyButton = GetFirstPlayerPressingAnyButton();
         if (playerPressingAnyButton != null)
         {
             SwapEventSystemMasterPlayer(playerPressingAnyButton);
@@ -215,7 +215,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
     {
         // Rebuilds from all Rewired players, then makes player 0 the master.
         potentialMasterPlayers.Clear();
-        foreach (Player player in ReInput.players.Players)
+        foreach (Rewired.Player player in ReInput.players.Players)
         {
             potentialMasterPlayers.Add(player);
         }
@@ -223,14 +223,14 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
         SwapFirstPlayerToEventSystem();
     }
 
-    public void ForceSpecificPlayerToMasterPlayer(Player rwPlayer)
+    public void ForceSpecificPlayerToMasterPlayer(Rewired.Player rwPlayer)
     {
         AssignSpecificPlayerToEventSystem(rwPlayer);
 
         SwapEventSystemMasterPlayer(rwPlayer);
     }
 
-    public void AssignSpecificPlayerToEventSystem(Player rwPlayer)
+    public void AssignSpecificPlayerToEventSystem(Rewired.Player rwPlayer)
     {
         // Prevents duplicates, which would make a player be checked twice per frame.
         if (!potentialMasterPlayers.Contains(rwPlayer))
@@ -239,7 +239,7 @@ public class UIEventSystemPlayerSwapper : MonoBehaviour
         }
     }
 
-    public void RemoveSpecificPlayerFromEventSystem(Player rwPlayer)
+    public void RemoveSpecificPlayerFromEventSystem(Rewired.Player rwPlayer)
     {
         if (potentialMasterPlayers.Contains(rwPlayer))
         {

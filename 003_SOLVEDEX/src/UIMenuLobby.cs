@@ -265,7 +265,7 @@ public class UIMenuLobby : UIMenuBase
         // joystick.
         if (continueFillPrompt != null && continueFillPrompt.buttonPrompt != null)
         {
-            Player systemPlayer = Singleton<UIManager>.Instance.GetCurrentMasterPlayer();
+            Rewired.Player systemPlayer = Singleton<UIManager>.Instance.GetCurrentMasterPlayer();
 
             if (systemPlayer != null)
             {
@@ -518,7 +518,7 @@ public class UIMenuLobby : UIMenuBase
             if (AreAllPlayersReady())
             {
                 UILobbyPlayer    readyPlayer = GetFirstReadyPlayer();
-                Player           player = readyPlayer == null ? null : readyPlayer.rewiredPlayer;
+                Rewired.Player   player = readyPlayer == null ? null : readyPlayer.rewiredPlayer;
 
                 if (readyPlayer == null || player == null)
                 {

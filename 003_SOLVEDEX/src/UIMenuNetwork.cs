@@ -1918,7 +1918,7 @@ public sealed class UIMenuNetwork : UIMenuBase
                 return;
             }
         }
-        Player masterPlayer = Singleton<UIManager>.Instance.GetCurrentMasterPlayer();
+        Rewired.Player masterPlayer = Singleton<UIManager>.Instance.GetCurrentMasterPlayer();
         if (masterPlayer == null) return;
         if (masterPlayer.GetButtonDown("UICancel"))
         {
@@ -1935,7 +1935,7 @@ public sealed class UIMenuNetwork : UIMenuBase
         UpdateCodeNavigation(masterPlayer);
     }
 
-    private void UpdateCodeNavigation(Player masterPlayer)
+    private void UpdateCodeNavigation(Rewired.Player masterPlayer)
     {
         float horizontal = masterPlayer.GetAxis("UIHorizontal");
         float vertical = masterPlayer.GetAxis("UIVertical");
@@ -2138,7 +2138,7 @@ public sealed class UIMenuNetwork : UIMenuBase
     private static bool GetMasterButtonDown(string action)
     {
         var uiManager = Singleton<UIManager>.Instance;
-        Player masterPlayer = uiManager == null ? null : uiManager.GetCurrentMasterPlayer();
+        Rewired.Player masterPlayer = uiManager == null ? null : uiManager.GetCurrentMasterPlayer();
         return masterPlayer != null && masterPlayer.GetButtonDown(action);
     }
 

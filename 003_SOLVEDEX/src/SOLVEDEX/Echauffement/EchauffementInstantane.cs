@@ -25,7 +25,7 @@ namespace SOLVEDEX.Echauffement
         public int MatchIndex;
         public List<NetRoster.Seat> RosterEnAttente;
         readonly List<EtatDeCarte> cartesDuClavier = new List<EtatDeCarte>();
-        Player joueurRewired;
+        Rewired.Player joueurRewired;
         bool clavierAttribue;
         public float TimeScale;
         LevelAsset carteDeLEchauffement;
@@ -35,7 +35,7 @@ namespace SOLVEDEX.Echauffement
         /// and keyboard flag are captured only when a Rewired player exists.
         /// </summary>
         public static EchauffementInstantane Capturer(
-            SettingsManager reglages, LevelManager niveaux, Player joueurRewired)
+            SettingsManager reglages, LevelManager niveaux, Rewired.Player joueurRewired)
         {
             var e = new EchauffementInstantane();
             e.MatchSettings = reglages.MatchSettings;
@@ -116,7 +116,7 @@ namespace SOLVEDEX.Echauffement
         /// Enables both keyboard map categories so the human can play from the keyboard whatever
         /// was set before; Restaurer puts back the captured states.
         /// </summary>
-        public static void ArmerLeClavier(Player joueurRewired)
+        public static void ArmerLeClavier(Rewired.Player joueurRewired)
         {
             if (joueurRewired == null) return;
             joueurRewired.controllers.maps.SetMapsEnabled(

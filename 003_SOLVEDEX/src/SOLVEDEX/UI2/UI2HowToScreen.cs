@@ -123,10 +123,10 @@ namespace SOLVEDEX.UI2
         /// </summary>
         private static string ToucheDuPole(int action, Pole pole)
         {
-            System.Collections.Generic.IList<Player> joueurs = ReInput.players.Players; KeyCode code;
+            System.Collections.Generic.IList<Rewired.Player> joueurs = ReInput.players.Players; KeyCode code;
             for (int index = 0; joueurs != null && index < joueurs.Count; index++)
             {
-                Player joueur = joueurs[index]; if (joueur == null) continue;
+                Rewired.Player joueur = joueurs[index]; if (joueur == null) continue;
                 foreach (ControllerMap map in joueur.controllers.maps.GetAllMaps())
                     if (map.controllerType == ControllerType.Keyboard && map.categoryId == RewiredConsts.Category.Default)
                         foreach (ActionElementMap element in map.AllMaps)

@@ -1026,10 +1026,10 @@ namespace SOLVEDEX.UI2
             try
             {
                 Keyboard clavier = ReInput.controllers.Keyboard;
-                IList<Player> joueurs = ReInput.players.AllPlayers;
+                IList<Rewired.Player> joueurs = ReInput.players.AllPlayers;
                 for (int i = 0; i < joueurs.Count; i++)
                 {
-                    Player joueur = joueurs[i];
+                    Rewired.Player joueur = joueurs[i];
                     // Players not in play are skipped. A mapping without a key code is ignored,
                     // since it cannot come from a key.
                     if (joueur == null || !joueur.isPlaying) continue;

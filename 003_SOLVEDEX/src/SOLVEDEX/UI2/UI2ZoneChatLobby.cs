@@ -609,7 +609,7 @@ namespace SOLVEDEX.UI2
                 // reach it.
                 rect.SetAsFirstSibling();
                 rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
-                clicHors = UI2AttrapePointeur.AssurerSurLaFenetre(rect);
+                clicHors = UI2AttrapePointeur.AssurerSurLaFenetre(rect) as UI2AttrapePointeur;
                 host.AddComponent<UI2ClicHorsDuTiroir>().zone = this;
                 if (clicHors == null) return;
             }
