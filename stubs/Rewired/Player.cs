@@ -257,6 +257,32 @@ namespace Rewired
                 maps.RemoveAll(m => m.controllerType == controllerType && m.controllerId == controllerId);
             }
 
+            /// <summary>The first element of the controller's maps that drives the named action.</summary>
+            public ActionElementMap GetFirstElementMapWithAction(Controller controller, string actionName, bool skipDisabledMaps)
+            {
+                return controller == null ? null : ElementMapsWithAction(controller.type, controller.id, actionName, skipDisabledMaps).FirstOrDefault();
+            }
+
+            /// <summary>The first element of a map of that controller type that drives the named action.</summary>
+            public ActionElementMap GetFirstElementMapWithAction(ControllerType controllerType, string actionName, bool skipDisabledMaps)
+            {
+                return ElementMapsWithAction(controllerType, null, actionName, skipDisabledMaps).FirstOrDefault();
+            }
+
+            /// <summary>The button elements of the maps of that controller type that drive the named action.</summary>
+            public IEnumerable<ActionElementMap> ButtonMapsWithAction(ControllerType controllerType, string actionName, bool skipDisabledMaps)
+            {
+                return ElementMapsWithAction(controllerType, null, actionName, skipDisabledMaps).Where(m => m.elementType == ControllerElementType.Button);
+            }
+
+            private IEnumerable<ActionElementMap> ElementMapsWithAction(ControllerType controllerType, int? controllerId, string actionName, bool skipDisabledMaps)
+            {
+                int actionId = ReInput.mapping.ActionId(actionName);
+                return maps.Where(m => m.controllerType == controllerType && (controllerId == null || m.controllerId == controllerId)
+                        && (m.enabled || !skipDisabledMaps))
+                    .SelectMany(m => m.ElementMapsWithAction(actionId)).ToArray();
+            }
+
             /// <summary>Puts back the default maps: the keyboard has none here; a virtual joystick gets the gamepad map.</summary>
             public void LoadDefaultMaps(ControllerType controllerType)
             {
