@@ -183,25 +183,7 @@ namespace SOLVEDEX.Online
 
         private static string LireLAdresse(string json)
         {
-            if (string.IsNullOrEmpty(json))
-            {
-                return null;
-            }
-            var objetValide = false;
-            var champs = SolvedexLecteurDePolitiqueDeCoquille.ChampsDePremierNiveau(json, ref objetValide);
-            if (!objetValide)
-            {
-                return null;
-            }
-            string adresse = null;
-            foreach (var champ in champs)
-            {
-                if (champ.Nom == ChampAdresse)
-                {
-                    adresse = champ.EstUnTexte ? champ.Valeur : null;
-                }
-            }
-            return adresse;
+            return LireUnChamp(json, ChampAdresse, false);
         }
 
         /// <summary>
@@ -210,38 +192,35 @@ namespace SOLVEDEX.Online
         /// </summary>
         public static string ReadServiceError(string body)
         {
-            if (string.IsNullOrEmpty(body))
-            {
-                return null;
-            }
-            var objetValide = false;
-            var champs = SolvedexLecteurDePolitiqueDeCoquille.ChampsDePremierNiveau(body, ref objetValide);
-            if (!objetValide)
-            {
-                return null;
-            }
-            string detail = null;
-            foreach (var champ in champs)
-            {
-                if (champ.Nom == ChampErreur)
-                {
-                    detail = champ.EstUneStructure ? champ.Valeur : null;
-                }
-            }
+            var detail = LireUnChamp(body, ChampErreur, true);
             if (string.IsNullOrEmpty(detail) || detail[0] != '{')
             {
                 return null;
             }
-            var detailValide = false;
-            string code = null;
-            foreach (var champ in SolvedexLecteurDePolitiqueDeCoquille.ChampsDePremierNiveau(detail, ref detailValide))
+            var code = LireUnChamp(detail, ChampCodeDErreur, false);
+            return string.IsNullOrEmpty(code) ? null : code;
+        }
+
+        /// <summary>
+        /// Valeur du champ de premier niveau nomme quand il est du genre attendu (structure ou
+        /// texte) ; null sinon, ou quand le corps n'est pas un objet.
+        /// </summary>
+        private static string LireUnChamp(string json, string nom, bool structure)
+        {
+            if (string.IsNullOrEmpty(json))
             {
-                if (champ.Nom == ChampCodeDErreur)
+                return null;
+            }
+            var objetValide = false;
+            string valeur = null;
+            foreach (var champ in SolvedexLecteurDePolitiqueDeCoquille.ChampsDePremierNiveau(json, ref objetValide))
+            {
+                if (champ.Nom == nom)
                 {
-                    code = champ.EstUnTexte ? champ.Valeur : null;
+                    valeur = (structure ? champ.EstUneStructure : champ.EstUnTexte) ? champ.Valeur : null;
                 }
             }
-            return detailValide && !string.IsNullOrEmpty(code) ? code : null;
+            return objetValide ? valeur : null;
         }
 
         /// <summary>
