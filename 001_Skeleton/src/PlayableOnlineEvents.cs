@@ -63,6 +63,17 @@ public enum PlayableOnlineEventType : byte
     /// </summary>
     BotControlled = 22,
     SeatRestored = 23,
+    WorldState = ObstacleStateChanged,
+    FloorState = FloorStateChanged,
+    Death = PlayerDied,
+    Respawn = PlayerRespawned,
+    Teleport = PlayerTeleported,
+    Attack = PlayerAttacked,
+    Throw = DiscThrown,
+    DiscCatch = DiscPickedUp,
+    /// <summary>The disc leaves its carrier's path; Throw is the thrower's own animation.</summary>
+    DiscRelease = 40,
+    PickupExpiredBeforeClaim = 41,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte

@@ -2,6 +2,8 @@ public enum PlayableOnlineFloorFamilyV15 : byte
 {
     TrapFloor = 1,
     FallingFloor = 2,
+    Trap = TrapFloor,
+    Falling = FallingFloor,
 }
 
 /// <summary>
@@ -18,6 +20,8 @@ public enum PlayableOnlineFloorPhaseV15 : byte
     /// Fallen comes last numerically but is not necessarily reached after Rising.
     /// </summary>
     Fallen = 5,
+    /// <summary>The floor gives way: the actors on it are captured as its cause.</summary>
+    Collapsing = Falling,
 }
 
 public enum PlayableOnlineFloorPresentationActionKindV15 : byte
@@ -25,6 +29,8 @@ public enum PlayableOnlineFloorPresentationActionKindV15 : byte
     FloorState = 1,
     ActorFalling = 2,
     PlayerDied = 3,
+    /// <summary>A floor phase change to start on the presented floor.</summary>
+    StartTransition = FloorState,
 }
 
 public struct PlayableOnlineFloorPresentationActionV15

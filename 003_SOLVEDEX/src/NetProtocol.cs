@@ -44,6 +44,14 @@ public static class NetProtocol
     // flag writes no aim. BtnAimChanged marks that the aim actually changed.
     public const byte BtnAimExplicit = 1 << 5;
     public const byte BtnAimChanged = 1 << 6;
+    // The same bits under the names the runtime's input code uses.
+    public const byte ButtonDash = BtnDash;
+    public const byte ButtonAttack = BtnAttack;
+    public const byte ButtonThrowRelease = BtnThrow;
+    public const byte ButtonThrowHeld = BtnThrowHeld;
+    public const byte ButtonWave = BtnWave;
+    public const byte ButtonAimExplicit = BtnAimExplicit;
+    public const byte ButtonAimChanged = BtnAimChanged;
 
     public static readonly byte[] EmptyPayload = new byte[0];
 

@@ -160,6 +160,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
         Engaged = 2,
         Failed = 3,
         MatchStartRecu = 4,
+        Idle = Inactive,
     }
 
     /// <summary>

@@ -134,6 +134,8 @@ public enum OnlineSessionAnnouncementKind
     Failure = 0,
     Notice = 1,
     JoinRefused = 2,
+    /// <summary>The session was lost (server unreachable, connection dropped).</summary>
+    Loss = 3,
 }
 
 public struct PlayableOnlineActorFrame
@@ -166,6 +168,9 @@ public struct PlayableOnlineActorFrame
     public uint TeleportTargetDiscId;
     public bool IsInvulnerable;
     public bool IsSlimeTiming;
+    /// <summary>The actor's melee grab window is open; GrabRange is its reach.</summary>
+    public bool CanGrabDisc;
+    public float GrabRange;
 }
 
 public struct PlayableOnlineDiscFrame

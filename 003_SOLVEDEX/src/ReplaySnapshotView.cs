@@ -372,7 +372,7 @@ public sealed class ReplaySnapshotView : MonoBehaviour
         {
             // Only transition actions change floor phase here; the timer sampling below updates
             // every floor each frame.
-            if (action.Kind != PlayableOnlineFloorPresentationActionKindV15.Transition) continue;
+            if (action.Kind != PlayableOnlineFloorPresentationActionKindV15.StartTransition) continue;
             if (!PlayableOnlineFloorRegistryV15.TryDecode(
                 action.EntityId, out var family, out var ordinal))
                 throw new System.InvalidOperationException("replay_floor_invalid");

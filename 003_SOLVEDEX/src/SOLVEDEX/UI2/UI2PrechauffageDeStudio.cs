@@ -336,7 +336,7 @@ namespace SOLVEDEX.UI2
         public static string RaisonDAttendre(Contexte contexte)
         {
             if (!contexte.sessionVivante) return AttenteHorsSession;
-            if (contexte.phase != NetworkMenuSessionRuntime.SessionPhase.backendMenuReady) return AttentePartieOuSalon;
+            if (contexte.phase != NetworkMenuSessionRuntime.SessionPhase.Inactive) return AttentePartieOuSalon;
             if (contexte.rechercheDePartie) return AttenteRechercheDePartie;
             if (contexte.contenuEnCours) return AttenteContenu;
             if (contexte.miseAJourBloquante) return AttenteMiseAJour;
@@ -436,7 +436,7 @@ namespace SOLVEDEX.UI2
             get
             {
                 var contexte = LireLeContexte();
-                return contexte.rechercheDePartie || contexte.phase != NetworkMenuSessionRuntime.SessionPhase.backendMenuReady;
+                return contexte.rechercheDePartie || contexte.phase != NetworkMenuSessionRuntime.SessionPhase.Inactive;
             }
         }
 

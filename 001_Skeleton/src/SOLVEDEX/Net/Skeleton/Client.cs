@@ -104,7 +104,10 @@ public enum PlayableOnlineWorldState : byte
     PlantDisturbed,
     PlantCut,
     SwitchActivated,
-    PlantBurned
+    PlantBurned,
+    ObstacleInteraction = Interacted,
+    ObstacleDestroyed = Destroyed,
+    ObstacleSunk = Sunk
 }
 
 public struct PlayableSyntheticCombatInputSample
@@ -192,7 +195,8 @@ namespace SOLVEDEX.Net.Skeleton
         RequestingTicket,
         ResolvingEndpoint,
         Connecting,
-        Waiting
+        Waiting,
+        WaitingOrdinarySeat = Waiting
     }
 
     public enum OnlineRejoinVerdict : byte
@@ -217,7 +221,8 @@ namespace SOLVEDEX.Net.Skeleton
         Invited,
         Loading,
         Loaded,
-        Seated
+        Seated,
+        Normal = None
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -227,7 +232,9 @@ namespace SOLVEDEX.Net.Skeleton
         Terminal,
         TerminalUpdate,
         Abandoned,
-        Departed
+        Departed,
+        VersionMismatch,
+        NoLongerParticipating
     }
 
     public enum OnlineRejoinAcceptVerdict : byte
@@ -315,7 +322,9 @@ namespace SOLVEDEX.Net.Skeleton
     {
         NotHandled,
         Reconnect,
-        Ended
+        Ended,
+        StartedAttempt = Reconnect,
+        SessionEnded = Ended
     }
 
     public enum OnlineRoundEntryVerdict : byte
@@ -378,7 +387,9 @@ namespace SOLVEDEX.Net.Skeleton
     public enum InteractiveLobbyClientState
     {
         Idle, Connecting, Handshaking, Selecting,
-        WaitingForMatch, MatchReady, Failed, Cancelled
+        WaitingForMatch, MatchReady, Failed, Cancelled,
+        Resolving, Identifying, Joining, Joined, ConfigurationFrozen, ReadyForRuntime, Closed,
+        InLobby = Joined
     }
 
     /// <summary>
@@ -389,7 +400,8 @@ namespace SOLVEDEX.Net.Skeleton
         Background = 1,
         Foreground = 2,
         Quit = 3,
-        ClaimVictory = 4
+        ClaimVictory = 4,
+        DepartPartie = Quit
     }
 
     public interface IOnlineRejoinEffects
@@ -499,7 +511,8 @@ namespace SOLVEDEX.Net.Skeleton
         Pending,
         CommittedNextFrame,
         CommittedDelayed,
-        Missed
+        Missed,
+        OverflowNoTransition
     }
 
     /// <summary>
@@ -509,7 +522,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Predicted = 1,
         EarlyReliable = 2,
-        AuthoritativeDeferred = 3
+        AuthoritativeDeferred = 3,
+        LocalExactBodyBoundaryDispatch = 4
     }
 
     public enum PlayableOnlineBenchBotSeatResolution : byte

@@ -79,6 +79,12 @@ namespace SOLVEDEX.Net.Skeleton
             Matchmade = matchmade;
         }
 
+        /// <summary>The host asked for time effects (wire value 1).</summary>
+        public bool TimeEffectsRequested
+        {
+            get { return TimeEffectsWireValue == 1; }
+        }
+
         /// <summary>Number of occupied seats.</summary>
         public int ActorCount
         {

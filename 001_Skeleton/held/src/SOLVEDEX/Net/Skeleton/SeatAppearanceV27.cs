@@ -53,6 +53,15 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         /// <summary>
+        /// Le placement d'un emplacement. L'apparence servie ne porte aucun placement : chaque
+        /// emplacement garde le placement par défaut.
+        /// </summary>
+        public CosmeticPlacement Placement(int index)
+        {
+            return CosmeticPlacement.Defaut;
+        }
+
+        /// <summary>
         /// La vue V26 (loadout) de l'apparence : les pièces du catalogue y passent par leur id ;
         /// une pièce générée n'a pas de forme V26 et reste à l'apparence, ce que degrade nomme.
         /// </summary>
