@@ -118,7 +118,7 @@ public static class MatchTraceStateReader
             if (player == null)
             {
                 record.ActorState = 255;
-                recorder.AppendActor(ref record);
+                recorder.AppendActor(in record);
                 continue;
             }
             FixedPose(player.transform, wallClock, out Vector3 position, out float rotation);
@@ -158,7 +158,7 @@ public static class MatchTraceStateReader
                 record.Blocks = MatchTraceRecords.ClampU16(metadata.Blocks);
                 record.Deaths = MatchTraceRecords.ClampU16(metadata.Deaths);
             }
-            recorder.AppendActor(ref record);
+            recorder.AppendActor(in record);
         }
     }
 

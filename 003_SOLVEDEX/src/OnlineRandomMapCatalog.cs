@@ -36,7 +36,7 @@ public static class OnlineRandomMapCatalog
             return true;
         }
 
-        SolvedexCatalogueDesCartes source = SolvedexRegistreDeContenu.Resoudre<SolvedexCatalogueDesCartes>(SolvedexRegistreDeContenu.AdresseDuCatalogueDesCartes);
+        SolvedexCatalogueDesCartes source = SolvedexRegistreDeContenu.Resoudre<SolvedexCatalogueDesCartes>(SolvedexRegistreDeContenu.AdresseDuCatalogueDesCartes, null);
         if (source == null)
         {
             cartes = null;

@@ -406,7 +406,7 @@ public sealed class OnlineRejoinCoordinator : MonoBehaviour, IOnlineRejoinEffect
         else
         {
             OnlineRejoinDecision decision = OnlineRejoinClientPolicy.ClassifyActiveMatchFailure(
-                result == null ? 0 : result.StatusCode,
+                result == null ? 0 : (int)result.StatusCode,
                 result == null ? null : result.Failure);
             // Only terminal failures drop the offer. Transient failures keep the last known match
             // on screen.
@@ -461,7 +461,7 @@ public sealed class OnlineRejoinCoordinator : MonoBehaviour, IOnlineRejoinEffect
             // protocol it expected.
             lastRefusalCode = result.Failure;
             lastRefusalExpectedProtocol = result.ProtocoleAttendu;
-            completed(OnlineRejoinTicketReply.Refused(result.StatusCode, result.Failure, result.RetryAfterSeconds));
+            completed(OnlineRejoinTicketReply.Refused((int)result.StatusCode, result.Failure, result.RetryAfterSeconds));
             yield break;
         }
         SolvedexOnlineServiceClient.RejoinTicket value = result.Value;

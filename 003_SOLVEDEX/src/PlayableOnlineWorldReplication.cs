@@ -507,7 +507,8 @@ public static class PlayableOnlineWorldReplication
             PlayableOnlineWorldState.ObstacleInteraction,
             force,
             (int)currentCause,
-            (int)currentCause);
+            (int)currentCause,
+            -1);
     }
 
     public static void NotifyDestroyed(DestructableObstacle obstacle, Vector2 force, bool sunk)
@@ -521,7 +522,8 @@ public static class PlayableOnlineWorldReplication
             sunk ? PlayableOnlineWorldState.ObstacleSunk : PlayableOnlineWorldState.ObstacleDestroyed,
             force,
             (int)currentCause,
-            (int)currentCause);
+            (int)currentCause,
+            -1);
     }
 
     public static void NotifyPlantDisturbed(Plant plant, Vector2 directionAndAmount, Plant.DisturberType disturberType)
@@ -543,7 +545,8 @@ public static class PlayableOnlineWorldReplication
             PlayableOnlineWorldState.PlantDisturbed,
             directionAndAmount,
             (int)disturberType,
-            (int)currentCause);
+            (int)currentCause,
+            -1);
     }
 
     public static void NotifyPlantCut(Plant plant, bool spawnLeafLitter)
@@ -557,7 +560,8 @@ public static class PlayableOnlineWorldReplication
             PlayableOnlineWorldState.PlantCut,
             Vector2.zero,
             spawnLeafLitter ? 1f : 0f,
-            (int)currentCause);
+            (int)currentCause,
+            -1);
     }
 
     public static bool NotifyPlantBurned(
@@ -574,7 +578,8 @@ public static class PlayableOnlineWorldReplication
             PlayableOnlineWorldState.PlantBurned,
             fireCellWorldPosition,
             fireCellSeconds,
-            (int)currentCause);
+            (int)currentCause,
+            -1);
     }
 
     public static void NotifySwitchActivated(Switch source, Actor activator)
