@@ -191,8 +191,8 @@ public class NetInputSink : MonoBehaviour
     private void Awake()
     {
         playerInput = GetComponent<PlayerInput>();
-        // When the variable is unset, drainSetting is null and the Length check in the warning
-        // throws; the message only tells an empty value apart from an invalid one.
+        // An unset variable resolves to the default drain, so the warning only sees a set value;
+        // the message tells an empty value apart from an invalid one.
         string drainSetting = System.Environment.GetEnvironmentVariable("SOLVEDEX_NET_INPUT_DRAIN");
         if (!PlayableOnlineInputDrainPolicy.TryResolve(drainSetting, out nonPredictingDrainMode))
         {

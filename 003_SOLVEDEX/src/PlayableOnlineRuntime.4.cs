@@ -751,7 +751,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         for (int i = 0; i < command.causalEdgeCount; i++)
         {
             PlayableOnlineCausalEdgeRecord edge = command.causalEdges[i];
-            if (!PlayableOnlineCausalEdgeProtocol.IsValidAtCommand(ref edge, command.clientTick, previousEdgeTick))
+            if (!PlayableOnlineCausalEdgeProtocol.IsValidAtCommand(in edge, command.clientTick, previousEdgeTick))
             {
                 return false;
             }

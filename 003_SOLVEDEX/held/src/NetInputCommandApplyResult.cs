@@ -1,0 +1,7 @@
+/// <summary>Issue de NetInputSink.ApplyCommand pour une commande.</summary>
+public struct NetInputCommandApplyResult
+{
+    public NetInputCommandApplyDisposition Disposition;
+    public uint LastAppliedInputTick;
+    public int CausalEdgesAdmitted;
+}
