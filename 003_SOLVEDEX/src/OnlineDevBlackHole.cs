@@ -84,7 +84,7 @@ public static class OnlineDevBlackHole
     }
 
     /// <summary>SubsystemRegistration: a window never survives into a fresh player start.</summary>
-    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+    [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetForPlayerStart()
     {
         untilRealtimeSeconds = double.NaN;
