@@ -402,7 +402,7 @@ public static class OnlineSeatCorps
 			obj = new object();
 			castsEnChargement[siege] = obj;
 		}
-		IEnumerator enumerator = (num ? UI2PersonnagesRuntime.Charger(adresse) : ChargerLeCast(adresse, siege, obj));
+		IEnumerator enumerator = (num ? UI2PersonnagesRuntime.Charger(adresse, null) : ChargerLeCast(adresse, siege, obj));
 		bool flag = false;
 		try
 		{
@@ -425,7 +425,7 @@ public static class OnlineSeatCorps
 
 	private static IEnumerator ChargerLeCast(string adresse, int siege, object ticket)
 	{
-		IEnumerator chargement = UI2CreatureCatalog.Charger(adresse);
+		IEnumerator chargement = UI2CreatureCatalog.Charger(adresse, null);
 		try
 		{
 			while (chargement.MoveNext())
