@@ -858,7 +858,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         while ((rematchEntry = ObserveRoundEntry(
                    gameManager, NetMode.IsServer,
                    ref rematchIntroObserved)) ==
-                   SOLVEDEX.Net.Skeleton.OnlineRoundEntryVerdict.Pending &&
+                   SOLVEDEX.Net.Skeleton.OnlineRoundEntryVerdict.Wait &&
                Time.realtimeSinceStartup <
                EcheanceSansLaPauseDeLAppli(deadline))
         {
@@ -866,7 +866,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         }
         EndServerRoundEntryWait(rematchEntry, "revanche");
         bool rematchEnded =
-            rematchEntry == SOLVEDEX.Net.Skeleton.OnlineRoundEntryVerdict.RoundEnded;
+            rematchEntry == SOLVEDEX.Net.Skeleton.OnlineRoundEntryVerdict.Abandoned;
 
         // A round that ended before its entry was seen is accepted without the playing state. The
         // player count must still match the session's actors.

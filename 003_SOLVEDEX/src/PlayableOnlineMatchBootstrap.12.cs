@@ -482,18 +482,18 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
 
     private void ObserveBotControlPresentation(in PlayableOnlineEventFrame evt)
     {
-        if (evt.Type == PlayableOnlineEventType.BotControlReleased ||
-            evt.Type == PlayableOnlineEventType.BotTookControlIntentional)
+        if (evt.Type == PlayableOnlineEventType.SeatRestored ||
+            evt.Type == PlayableOnlineEventType.BotControlled)
         {
             if (evt.SubjectSlot == runtime.LocalSlot)
             {
                 Debug.Log("[SOLVEDEXPartie] ENTREE_LOCALE proprietaire="
-                    + (evt.Type == PlayableOnlineEventType.BotTookControlIntentional ? "bot" : "joueur")
+                    + (evt.Type == PlayableOnlineEventType.BotControlled ? "bot" : "joueur")
                     + " siege=" + evt.SubjectSlot + " manche=" + evt.RoundNumber
                     + " eventId=" + evt.EventId);
             }
         }
-        if (evt.Type == PlayableOnlineEventType.BotControlReleased)
+        if (evt.Type == PlayableOnlineEventType.SeatRestored)
         {
             int releasedSlot = evt.SubjectSlot;
             if (releasedSlot < 0 || releasedSlot >= 6)
@@ -515,7 +515,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 if (releasedSlot != runtime.LocalSlot)
                 {
                     bool shown = OnlineSessionPresentation.TryPresentSeatNotice(
-                        SOLVEDEX.Net.Skeleton.OnlineSeatNoticeKind.SeatRestored,
+                        OnlineSeatNoticeKind.SeatRestored,
                         releasedSlot);
                     Debug.Log("[SOLVEDEXNet] PLAYABLE_SEAT_RESTORED_ANNOUNCED slot=" + runtime.LocalSlot
                         + " seatSlot=" + releasedSlot + " eventId=" + evt.EventId
@@ -524,7 +524,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             }
             return;
         }
-        if (evt.Type != PlayableOnlineEventType.BotTookControlIntentional) return;
+        if (evt.Type != PlayableOnlineEventType.BotControlled) return;
         int botSlot = evt.SubjectSlot;
         if (botSlot < 0 || botSlot >= 6) return;
         byte botBit = (byte)(1 << botSlot);
@@ -536,7 +536,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             if (botSlot != runtime.LocalSlot)
             {
                 OnlineSessionPresentation.TryPresentSeatNotice(
-                    SOLVEDEX.Net.Skeleton.OnlineSeatNoticeKind.BotTookOver, botSlot);
+                    OnlineSeatNoticeKind.BotTookOver, botSlot);
             }
         }
         // The local player gets the ENTREE_LOCALE log and the seat-notice bookkeeping, but never a
@@ -569,7 +569,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
 
     private void ObserveBotAlertRoundBoundary(in PlayableOnlineEventFrame evt)
     {
-        if (evt.Type != PlayableOnlineEventType.RoundStart) return;
+        if (evt.Type != PlayableOnlineEventType.RoundStarted) return;
         // A seat's pending alert expires only if it was already pending at the previous round
         // start; at that point it counts as presented so it is never retried. For example, pending
         // 0b0100 and aged 0b0100 give expired 0b0100, while a seat that became pending during this
@@ -618,21 +618,21 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     private void ObserveMultiKillPresentation(in PlayableOnlineEventFrame evt)
     {
         // Streaks never carry across round or match boundaries.
-        if (evt.Type == PlayableOnlineEventType.RoundStart ||
-            evt.Type == PlayableOnlineEventType.RoundEnd ||
-            evt.Type == PlayableOnlineEventType.MatchEnd)
+        if (evt.Type == PlayableOnlineEventType.RoundStarted ||
+            evt.Type == PlayableOnlineEventType.RoundEnded ||
+            evt.Type == PlayableOnlineEventType.MatchEnded)
         {
             multiKillLedger.ResetRound();
             return;
         }
-        if (evt.Type != PlayableOnlineEventType.PlayerEliminated) return;
+        if (evt.Type != PlayableOnlineEventType.PlayerDied) return;
         // Only codes 1..9 map to a DeathType, offset by one, so code 3 becomes (DeathType)2. Codes
         // outside that range are not decoded and count as kills.
         if (evt.StateCode >= 1 && evt.StateCode <= 9)
         {
-            DeathType acceptedCause = (DeathType)(evt.StateCode - 1);
+            Actor.DeathType acceptedCause = (Actor.DeathType)(evt.StateCode - 1);
             // Suicides are not fed to the ledger, so they never extend a multi-kill streak.
-            if (acceptedCause == DeathType.Suicide) return;
+            if (evt.OtherSlot == evt.SubjectSlot) return;
         }
         OnlineMultiKillLedger.Alert localAlert = multiKillLedger.ObserveKill(
             evt.EventId,

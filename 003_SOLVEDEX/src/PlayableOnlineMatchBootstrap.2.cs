@@ -513,7 +513,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             {
                 DeclarePlayerTeleportDiscontinuity(evt);
             }
-            else if (evt.Type == PlayableOnlineEventType.PlayerDeath && evt.SubjectSlot >= 0 &&
+            else if (evt.Type == PlayableOnlineEventType.PlayerDied && evt.SubjectSlot >= 0 &&
                      evt.SubjectSlot < runtime.SessionActorCount)
             {
                 pendingOwnerDeathTransitions[evt.SubjectSlot] =

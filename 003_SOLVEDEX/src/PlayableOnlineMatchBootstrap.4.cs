@@ -697,7 +697,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         {
             return;
         }
-        if (evt.Type == PlayableOnlineEventType.AttackStart)
+        if (evt.Type == PlayableOnlineEventType.PlayerAttacked)
         {
             if (puppets.TryGetValue(evt.SubjectSlot, out var localPuppet)
                 && localPuppet != null && earlyGestureEventIds.Add(evt.EventId))
@@ -710,7 +710,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             }
             return;
         }
-        if (evt.Type != PlayableOnlineEventType.DiscThrow
+        if (evt.Type != PlayableOnlineEventType.DiscThrown
             || !puppets.TryGetValue(evt.SubjectSlot, out var localThrower)
             || localThrower == null || !earlyGestureEventIds.Add(evt.EventId))
         {

@@ -336,7 +336,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             // Round start clears every per-round presentation state before the rest of this
             // frame's events are handled. Event-id sets for played effects are emptied too, so
             // effects in the new round can play again.
-            if (frame.Type == PlayableOnlineEventType.RoundStart)
+            if (frame.Type == PlayableOnlineEventType.RoundStarted)
             {
                 foreach (var puppetPair in puppets)
                 {
@@ -370,7 +370,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 ResetFloorDeathPresentation();
                 LogLocalRoundStartForDevice(frame.RoundNumber);
             }
-            if (frame.Type == PlayableOnlineEventType.AttackStarted)
+            if (frame.Type == PlayableOnlineEventType.PlayerAttacked)
             {
                 // The attack event's subject must have a puppet; a missing one is treated as an
                 // error.
@@ -547,7 +547,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 }
                 PlayDiscTeleportFxOnce(frame, teleportedDisc, sourcePosition, destinationPosition);
             }
-            else if (frame.Type == PlayableOnlineEventType.DiscRebounded)
+            else if (frame.Type == PlayableOnlineEventType.DiscRicochet)
             {
                 Vector2 ricochetPosition = new Vector2(frame.StatePositionX, frame.StatePositionY);
                 Vector2 previousVelocity = new Vector2(frame.StateVector0X, frame.StateVector0Y);
@@ -602,18 +602,18 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                     ricochetDisc.RemoveFromPresentation();
                 }
             }
-            else if (frame.Type == PlayableOnlineEventType.ObstacleStateApplied)
+            else if (frame.Type == PlayableOnlineEventType.ObstacleStateChanged)
             {
                 if (PlayableOnlineWorldReplication.ApplyClientState(frame, runtime.LocalSlot))
                     RequestWorldStateCapture(frame);
                 else LogWorldEventSkippedDuringLevelWindow(frame, "obstacle-state");
             }
-            else if (frame.Type == PlayableOnlineEventType.FloorStateObserved)
+            else if (frame.Type == PlayableOnlineEventType.FloorStateChanged)
             {
                 if (!PlayableOnlineWorldReplication.ObserveClientFloorState(frame))
                     LogWorldEventSkippedDuringLevelWindow(frame, "floor-state");
             }
-            else if (frame.Type == PlayableOnlineEventType.BoundaryShrinkStarted)
+            else if (frame.Type == PlayableOnlineEventType.LevelBoundaryShrinkStarted)
             {
                 if (levelManager != null && levelManager.level != null)
                 {
@@ -632,7 +632,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 }
                 else LogWorldEventSkippedDuringLevelWindow(frame, "boundary-shrink-start");
             }
-            else if (frame.Type == PlayableOnlineEventType.BoundaryShrinkStopped)
+            else if (frame.Type == PlayableOnlineEventType.LevelBoundaryShrinkStopped)
             {
                 if (levelManager != null && levelManager.level != null)
                 {
@@ -660,7 +660,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             {
                 ApplyDiscExploded(frame);
             }
-            else if (frame.Type == PlayableOnlineEventType.DiscMultiBurstPresentation)
+            else if (frame.Type == PlayableOnlineEventType.DiscMultiBurst)
             {
                 ApplyDiscMultiBurst(frame);
             }
@@ -702,10 +702,10 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                     ApplyPlayerDeathPresentation(snapshotTick, frame, -1);
                 }
             }
-            else if (frame.Type == PlayableOnlineEventType.MeleeFeedback)
+            else if (frame.Type == PlayableOnlineEventType.MeleeClash)
             {
                 Vector2 position = new Vector2(frame.StatePositionX, frame.StatePositionY);
-                if (frame.StateCode == (int)PlayableOnlineMeleeFeedbackState.Clash)
+                if (frame.StateCode == (int)PlayableOnlineMeleeFeedbackState.MeleeClash)
                 {
                     Singleton<AudioManager>.Instance.PlaySting();
                     if (puppets.TryGetValue(

@@ -427,14 +427,14 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         while(!stopping)
         {
             var held=runtime.ServerResolveReturneeBarrier(epoch);
-            if(held==OnlineReturneeBarrierVerdict.Ready&&runtime.ServerBeginRound(epoch))
+            if(held==OnlineReturneeBarrierVerdict.Proceed&&runtime.ServerBeginRound(epoch))
             {
                 roundBegun=true;
                 break;
             }
             // A returnee may arrive between ACK collection and authoritative start. Hold
             // the same-epoch barrier instead of failing once the set is complete.
-            if(held==OnlineReturneeBarrierVerdict.Ready&&runtime.ServerConnectedBarrierMoved(epoch))
+            if(held==OnlineReturneeBarrierVerdict.Proceed&&runtime.ServerConnectedBarrierMoved(epoch))
             {
                 Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SERVER_BARRIER_MOVED_BEFORE_ROUND_START epoch="+
                     epoch+" round="+nextRound+" action=retour-dans-la-barriere-sans-fail-closed");

@@ -19,8 +19,6 @@ using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Simulation.Motor;
 using SOLVEDEX.Replays;
 
-namespace SOLVEDEX.Online
-{
     public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     {
         /// <summary>
@@ -867,4 +865,3 @@ namespace SOLVEDEX.Online
             return FormatVector3(position) + "@" + F(rotationDegrees);
         }
     }
-}

@@ -320,9 +320,9 @@ namespace SOLVEDEX.Net.Skeleton
 
     public enum OnlineRoundEntryVerdict : byte
     {
-        Awaiting,
+        Wait,
         Entered,
-        EndedBeforeObservation
+        Abandoned
     }
 
     public enum OnlineSeatPresence : byte

@@ -126,5 +126,27 @@ namespace SOLVEDEX.Net.Skeleton
             return peerLeftBroadcastPending && survivorCrownPending && authoritativeState
                    && nowSeconds < holdDeadlineSeconds;
         }
+
+        /// <summary>
+        /// A round counts as entered once it plays. A round seen in its intro and then ending
+        /// (or, on the server that started it, ending at all) was abandoned before its entry was
+        /// observed; anything else keeps waiting.
+        /// </summary>
+        public static OnlineRoundEntryVerdict ResolveRoundEntry(
+            bool isServer,
+            bool playing,
+            bool introObserved,
+            bool ended)
+        {
+            if (playing)
+            {
+                return OnlineRoundEntryVerdict.Entered;
+            }
+            if (ended && (introObserved || isServer))
+            {
+                return OnlineRoundEntryVerdict.Abandoned;
+            }
+            return OnlineRoundEntryVerdict.Wait;
+        }
     }
 }
