@@ -63,6 +63,9 @@ public enum PlayableOnlineEventType : byte
     /// </summary>
     BotControlled = 22,
     SeatRestored = 23,
+    DiscEvaluated = 24,
+    DiscDropped = 25,
+    GrappleFired = 26,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte

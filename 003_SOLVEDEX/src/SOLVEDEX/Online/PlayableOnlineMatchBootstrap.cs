@@ -195,7 +195,7 @@ using SOLVEDEX.Replays;
             string estimatorValue = Environment.GetEnvironmentVariable("SOLVEDEX_NET_CUSHION");
             PlayableOnlineCushionEstimator cushionEstimator;
             // When TryResolve fails, the estimator out-value is still passed to ConfigureEstimator
-            // below. The warning names P99 as the fallback.
+            // below. The warning names Historique as the fallback.
             bool estimatorRequested = PlayableOnlineCushionEstimatorPolicy.TryResolve(
                 estimatorValue,
                 out cushionEstimator);
@@ -206,7 +206,7 @@ using SOLVEDEX.Replays;
                     (estimatorValue.Length == 0 ? "empty" : "invalid") +
                     " fallback=" +
                     PlayableOnlineCushionEstimatorPolicy.LogToken(
-                        PlayableOnlineCushionEstimator.P99));
+                        PlayableOnlineCushionEstimator.Historique));
             }
 
             adaptivePresentationClock.ConfigureEstimator(

@@ -4,7 +4,7 @@ namespace SOLVEDEX.Net.Skeleton
     /// Seat arithmetic shared by the lobby and the match: an online match seats 2 to 6 actors,
     /// packed from seat 0, one bit per seat.
     /// </summary>
-    public static class OnlineSessionPolicy
+    public static partial class OnlineSessionPolicy
     {
         public const int MinimumPlayerCount = 2;
         public const int MaximumPlayerCount = 6;
@@ -125,28 +125,6 @@ namespace SOLVEDEX.Net.Skeleton
         {
             return peerLeftBroadcastPending && survivorCrownPending && authoritativeState
                    && nowSeconds < holdDeadlineSeconds;
-        }
-
-        /// <summary>
-        /// A round counts as entered once it plays. A round seen in its intro and then ending
-        /// (or, on the server that started it, ending at all) was abandoned before its entry was
-        /// observed; anything else keeps waiting.
-        /// </summary>
-        public static OnlineRoundEntryVerdict ResolveRoundEntry(
-            bool isServer,
-            bool playing,
-            bool introObserved,
-            bool ended)
-        {
-            if (playing)
-            {
-                return OnlineRoundEntryVerdict.Entered;
-            }
-            if (ended && (introObserved || isServer))
-            {
-                return OnlineRoundEntryVerdict.Abandoned;
-            }
-            return OnlineRoundEntryVerdict.Wait;
         }
     }
 }
