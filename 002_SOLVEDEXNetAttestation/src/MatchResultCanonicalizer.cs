@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace SOLVEDEX.Net.Attestation
 {
-    public static class MatchResultCanonicalizer
+    public static partial class MatchResultCanonicalizer
     {
         /// <summary>
         /// One timestamp form for every signed body: UTC, milliseconds, a literal Z. The offset of

@@ -487,11 +487,11 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 // is ranked as the winning team.
                 winningTeamId = SOLVEDEX.Net.Attestation.DenseTeamRanking.CurrentLeaderTeamId(teamScores);
             }
-            // placements starts as default and TryCalculate fills it through ref. On failure the
+            // placements starts as default and TryCalculate fills it through out. On failure the
             // ranking supplies its own failure text.
             SOLVEDEX.Net.Attestation.MatchTeamPlacement[] placements = default;
             if (!SOLVEDEX.Net.Attestation.DenseTeamRanking.TryCalculate(
-                    teamScores, winningTeamId, ref placements, ref failure))
+                    teamScores, winningTeamId, out placements, out failure))
             {
                 return false;
             }

@@ -50,7 +50,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     private const float ServerRoundAdvanceStuckSeconds = 20f;
     private const float OnlineMatchEndScreenTimeoutSeconds = 30f;
     private const float MinimumForcedMovingFloorDebrisCadenceSeconds = 0.1f;
-    private const int MaximumForcedMovingFloorDebrisTargetsPerRound = 16;
+    private const int MaximumForcedMovingFloorDebrisTargetsPerRound = 32;
 
     /// <summary>
     /// 192 snapshots at 60 Hz; a faster rate scales it up to the maximum.
