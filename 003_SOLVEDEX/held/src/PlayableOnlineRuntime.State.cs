@@ -1,0 +1,347 @@
+using System;
+using System.Collections.Generic;
+using SOLVEDEX.Net.Attestation;
+using SOLVEDEX.Net.Skeleton;
+using SOLVEDEX.Simulation.Motor;
+using Unity.Networking.Transport;
+using UnityEngine;
+
+public sealed partial class PlayableOnlineRuntime : MonoBehaviour
+{
+    public static PlayableOnlineRuntime Instance { get; private set; }
+
+    public int LocalSlot => localSlot;
+    public int SessionActorCount => ActorCount;
+    public bool MatchStarted => initialized && !failed;
+    public byte BotControlledMask => botControlledMask;
+    public bool InRematchLobby => inRematchLobby;
+    public byte RematchReadyMask => rematchReadyMask;
+    public PlayableOnlineCustomGameSnapshot CustomGame => customGame;
+    public PlayableOnlineParticipantRoster ParticipantRoster => participantRoster;
+    public MatchTuningV28 MatchTuning => matchTuning;
+
+    public long CommandsSent { get; private set; }
+    public long CommandsCoalesced { get; private set; }
+    public long CommandsReceived { get; private set; }
+    public long SnapshotsSent { get; private set; }
+    public long SnapshotsReceived { get; private set; }
+    public long MalformedPackets { get; private set; }
+    public long EventsSent { get; private set; }
+    public long EventsReceived { get; private set; }
+    public long EventGapsObserved { get; private set; }
+    public long CriticalEventsSent { get; private set; }
+    public long CriticalEventsReceived { get; private set; }
+    public long CriticalEventsApplied { get; private set; }
+    public long CriticalSendDeferrals { get; private set; }
+    public long CommandBackpressureDrops { get; private set; }
+    public long SnapshotBackpressureDrops { get; private set; }
+    public long HeartbeatBackpressureDrops { get; private set; }
+    public long SnapshotBytesSent { get; private set; }
+    public long SnapshotBytesReceived { get; private set; }
+    public long SnapshotLargestPacketBytes { get; private set; }
+    public long SnapshotEventsTrimmed { get; private set; }
+    public long SnapshotWireRefusals { get; private set; }
+    public long SnapshotPowerupWordsDegraded { get; private set; }
+    public long SnapshotsRejected { get; private set; }
+    public long SnapshotSamplesDropped { get; private set; }
+    public long PeerScopedSendFailures { get; private set; }
+    public long CausalEdgesCaptured { get; private set; }
+    public long CausalEdgeRecordsSent { get; private set; }
+    public long CausalEdgesAcknowledged { get; private set; }
+    public long CausalEdgesExpired { get; private set; }
+    public long CriticalEventsDroppedUnderPressure { get; private set; }
+    public long CriticalEventsForcedUnderPressure { get; private set; }
+    public long TickStarvationEvents { get; private set; }
+    public long TicksDropped { get; private set; }
+    public long DiscCaptureTruncations { get; private set; }
+    public long DiscFramesOmitted { get; private set; }
+    public long DecoyCaptureTruncations { get; private set; }
+    public long DecoyFramesOmitted { get; private set; }
+    public long ActorWireFramesSanitized { get; private set; }
+    public long ActorWireNonFiniteObservations { get; private set; }
+    public long EntityWireFramesSanitized { get; private set; }
+    public long EntityWireFramesSkipped { get; private set; }
+    public long SnapshotCaptureRefusals { get; private set; }
+    public long DecoyFramesSkipped { get; private set; }
+    public long DecoyFramesUnregistered { get; private set; }
+    public long DecoyFramesInvalid { get; private set; }
+    public long DiscMultiBurstRefusals { get; private set; }
+    public long PowerupCaptureTruncations { get; private set; }
+    public long PowerupFramesOmitted { get; private set; }
+    public long PowerupFramesUnregistered { get; private set; }
+    public long PowerupFramesInvalid { get; private set; }
+    public long ReliableTransitionSendDeferrals { get; private set; }
+    public long ServerTransitionsDeferred { get; private set; }
+    public long ServerDeferredTransitionsSent { get; private set; }
+    public long RematchStartBarrierHolds { get; private set; }
+    public long RoundStartBarrierRecoveries { get; private set; }
+    public long PauseStreamsBroken { get; private set; }
+    public long PausedCommandsDropped { get; private set; }
+    public long ServerEventRefusals { get; private set; }
+    public long ServerNoticesSent { get; private set; }
+    public long ServerNoticesReceived { get; private set; }
+    public long ClientIntentsSent { get; private set; }
+    public long ClientIntentsSentImmediately { get; private set; }
+    public long ClientIntentsReceived { get; private set; }
+    public long SeatPausesObserved { get; private set; }
+    public long InactivityTakeovers { get; private set; }
+    public long InactivityRestorations { get; private set; }
+    public long VictoryOffersMade { get; private set; }
+    public long VictoryClaimsAccepted { get; private set; }
+    public long ShutdownCountMismatches { get; private set; }
+    public long ClosingConnectionsDisconnected { get; private set; }
+    public long ClosingConnectionEventsDiscarded { get; private set; }
+    public long ClientRejoinReportsReceived { get; private set; }
+    public long ClientRejoinInvitesReceived { get; private set; }
+    public long ClientSnapshotsDiscardedBeforeHandback { get; private set; }
+    public long RejoinConnectionsAccepted { get; private set; }
+    public long RejoinAdmissions { get; private set; }
+    public long RejoinPromotions { get; private set; }
+    public long RejoinPromotionFailures { get; private set; }
+    public long RejoinInvitationsSent { get; private set; }
+    public long RejoinDeferrals { get; private set; }
+    public long RejoinWaitingEnded { get; private set; }
+    public long RejoinCommandsDropped { get; private set; }
+    public long RejoinHandshakesDisplaced { get; private set; }
+    public long RejoinHandshakesRefused { get; private set; }
+    public long RejoinHandshakesExpired { get; private set; }
+    public long RejoinRejectionsCutShort { get; private set; }
+    public long RejoinInternalFailures { get; private set; }
+    public long RejoinStaleAcksIgnored { get; private set; }
+    public long RejoinIntentsIgnored { get; private set; }
+    public long RejoinLobbyTrailersTolerated { get; private set; }
+    public long SeatHandbacksSent { get; private set; }
+    public long DiscPageCarriedTicks { get; private set; }
+    public long DiscPageDroppedTicks { get; private set; }
+
+    /// <summary>
+    /// Message type bytes on the reliable control pipeline. They share one byte space with the
+    /// lobby messages that can still arrive on the same connection (Ping 4, Pong 5, team
+    /// configuration 15) and with OnlineProtocolV28 (94 to 99).
+    /// </summary>
+    enum ControlMessage : byte
+    {
+        LobbyPing = 4,
+        Pong = 5,
+        TeamConfiguration = 15,
+        TransferStateReady = 16,
+        DeterministicSkinDigest = 30,
+        Heartbeat = 80,
+        HeartbeatAcknowledged = 81,
+        HeartbeatAckV15 = HeartbeatAcknowledged,
+        LevelLoad = 82,
+        LevelLoaded = 83,
+        RoundStart = 84,
+        ReturnToLobby = 85,
+        RematchReady = 86,
+        RematchState = 87,
+        RematchStart = 88,
+        CriticalEvent = 89,
+        MatchAwards = 90,
+        PeerLeft = 91,
+        ServerHeartbeat = 92
+    }
+
+    enum DeferredTransitionKind : byte
+    {
+        MatchAwards,
+        LevelLoad,
+        RoundStart,
+        ReturnToLobby,
+        RematchState,
+        RematchStart
+    }
+
+    struct DeferredTransition
+    {
+        public DeferredTransitionKind Kind;
+        public uint Watermark;
+        public uint Value;
+        public byte ReadyMask;
+        public PlayableOnlineLevelTransitionFrameV15 Level;
+    }
+
+    struct ServerEventMark
+    {
+        public PlayableOnlineEventType Type;
+        public int SubjectSlot;
+        public int OtherSlot;
+        public uint ServerTick;
+        public float Realtime;
+    }
+
+    struct LocalActionMark
+    {
+        public byte Kind;
+        public float Realtime;
+        public int Frame;
+    }
+
+    struct PendingPredictedAttack
+    {
+        public uint causalTick;
+        public Vector2 direction;
+        public float latchedAt;
+        public int latchedFrame;
+        public int variant;
+    }
+
+    enum RejoinPhase : byte
+    {
+        Handshake
+    }
+
+    enum RejoinOutcome : byte
+    {
+        None,
+        Release,
+        Dead
+    }
+
+    /// <summary>
+    /// One seat on the server: its connection, liveness, presence and the per-connection snapshot,
+    /// dynamic-state and reliable-transition state. A promotion copies the connection fields over
+    /// from a RejoinConnection and resets the rest.
+    /// </summary>
+    sealed class ServerPeer
+    {
+        public ServerPeer(double now)
+        {
+            Telemetry = new PlayableOnlinePeerTelemetry(now);
+        }
+
+        public NetworkConnection Connection;
+        public int Slot;
+        public bool Connected;
+        public bool CountedForShutdown;
+        public double LastActivity;
+        public bool RuntimeTrafficObserved;
+        public PlayableOnlinePeerTelemetry Telemetry;
+        public PlayableOnlinePeerRateController RateController;
+        public PlayableOnlinePeerLivenessDeadline LivenessDeadline;
+        public uint HeartbeatSequence;
+        public uint LastHeartbeatAcknowledged;
+        public bool HasQualityFeedback;
+        public double QualityFeedbackReceivedAtSeconds;
+        public PlayableOnlineQualityFeedbackV15 QualityFeedback;
+        public bool ClientCapabilitiesReceived;
+        public uint ClientCapabilities;
+        public PlayableOnlineAdaptiveInputQueuePolicyV28 InputQueuePolicy;
+        public readonly PlayableOnlineCausalEdgeRecord[] CausalEdgeScratch =
+            new PlayableOnlineCausalEdgeRecord[64];
+        public uint LastCommandTick;
+        public double InactiveSeconds;
+        public uint InactiveBotLastIgnoredCommandTick;
+
+        public OnlineSeatPresence Presence;
+        public double NotPresentSinceSeconds = double.NaN;
+        public double PausedAtSeconds = double.NaN;
+        public double PauseDeadlineSeconds = double.NaN;
+        public double PausedSecondsThisRound;
+        public bool PausedTrafficReduced;
+        public bool PauseStreamBroken;
+        public bool DepartureRequested;
+        public int IntentLogsThisRound;
+        public int IntentLogsSuppressed;
+        public readonly ServerNoticeCode[] PendingNotices =
+            new ServerNoticeCode[MaximumServerNoticesPerPeer];
+        public int PendingNoticeCount;
+
+        public uint LoadedLevelEpoch;
+        public uint LevelBarrierExcusedEpoch;
+        public bool RematchReady;
+
+        public readonly PlayableOnlineCriticalEventQueue CriticalEvents =
+            new PlayableOnlineCriticalEventQueue(ServerPeerCriticalOutboxCapacity, "server-peer");
+        public bool CriticalSendDeferred;
+        public readonly DeferredTransition[] DeferredTransitions =
+            new DeferredTransition[MaximumDeferredTransitionsPerPeer];
+        public int DeferredTransitionCount;
+        public readonly PlayableOnlineReliableTransitionOutbox DeferredTransitionOutbox =
+            new PlayableOnlineReliableTransitionOutbox();
+
+        public bool HandbackPending;
+        public bool PromotionSeatRestorePending;
+        public uint HandbackAck;
+        public uint HandbackAnchor;
+        public byte HandbackMask;
+
+        public bool SnapshotDueForSample;
+        public uint SnapshotTick;
+        public uint SnapshotSequence;
+        public readonly PlayableOnlineSnapshotEmissionStateV28 SnapshotEmission =
+            new PlayableOnlineSnapshotEmissionStateV28();
+        public PlayableOnlineSnapshotEmissionPlanV28 SnapshotPlan;
+        public bool SnapshotExactSelf;
+
+        public bool HasDynamicRegistryGeneration;
+        public uint DynamicRegistryGeneration;
+        public int DynamicCaptureCursor;
+        public int PendingDynamicCaptureCursor;
+        public bool DynamicSnapshotSentForSample;
+        public bool DynamicEmissionInvalidWarned;
+        public bool DynamicEmissionSkipWarned;
+        public long DynamicEntriesSkippedTotal;
+        public readonly PlayableOnlineDynamicStateWireV14[] DynamicStateScratch =
+            new PlayableOnlineDynamicStateWireV14[MaxDynamicStatesPerSnapshot];
+        public bool DynamicCoverageActive;
+        public int DynamicCoverageRoundNumber;
+        public uint DynamicCoverageGeneration;
+        public int DynamicCoverageTotalCount;
+        public int DynamicCoverageRateMask;
+        public readonly bool[] DynamicEmittedIndices = new bool[256];
+    }
+
+    /// <summary>
+    /// A connection that came back for a seat: first in the handshake table, then on the waiting
+    /// list while it is invited, loads the level and is promoted onto its seat.
+    /// </summary>
+    sealed class RejoinConnection
+    {
+        public NetworkConnection Connection;
+        public OnlineRejoinAddressKey Key;
+        public double AcceptedAtSeconds;
+        public RejoinPhase Phase;
+        public RejoinOutcome Outcome;
+        public string OutcomeReason;
+        public bool VerificationPending;
+        public JoinAdmissionAttempt Attempt;
+        public int Seat = -1;
+        public bool Counted;
+        public Queue<byte[]> LaunchMessages;
+        public double LastActivity;
+        public bool RuntimeTrafficObserved;
+        public PlayableOnlinePeerTelemetry Telemetry;
+        public PlayableOnlinePeerLivenessDeadline LivenessDeadline;
+        public uint HeartbeatSequence;
+        public uint LastHeartbeatAcknowledged;
+        public bool HasQualityFeedback;
+        public double QualityFeedbackReceivedAtSeconds;
+        public PlayableOnlineQualityFeedbackV15 QualityFeedback;
+        public bool ClientCapabilitiesReceived;
+        public uint ClientCapabilities;
+        /// <summary>0 not armed, 1 armed, 2 invite (99) sent, 3 level load (82) sent as well.</summary>
+        public int InviteStage;
+        public uint InvitedEpoch;
+        public double InvitedAtSeconds;
+        public uint LoadedEpoch;
+        public uint DeferredEpoch;
+        public int Deferrals;
+        public bool DeferNoticePending;
+    }
+
+    /// <summary>
+    /// A connection kept for a short while after its seat or attempt closed, so a last notice can
+    /// go out before the disconnect.
+    /// </summary>
+    struct ClosingConnection
+    {
+        public NetworkConnection Connection;
+        public int Slot;
+        public bool NoticePending;
+        public ServerNoticeCode NoticeCode;
+        public double DisconnectAtSeconds;
+        public string Reason;
+        public bool RejoinRejection;
+    }
+}
