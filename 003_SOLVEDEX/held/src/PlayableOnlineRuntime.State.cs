@@ -20,6 +20,50 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     public PlayableOnlineParticipantRoster ParticipantRoster => participantRoster;
     public MatchTuningV28 MatchTuning => matchTuning;
 
+    public bool PeerDepartureAnnounced => peerDepartureAnnounced;
+    public uint LastReliableCriticalEventId => lastReliableCriticalEventId;
+    public bool SingleHumanMatchFinished => singleHumanMatchFinished;
+    public double ServerPresencePauseGraceSeconds => presencePauseGraceSeconds;
+    public bool LocalPathEchoEnabled => localPathEchoEnabled;
+    public bool LocalPredictionEnabled => predictionEnabled;
+
+    /// <summary>
+    /// True while the local seat is really predicted this round: prediction on and configured, not
+    /// suspended by a powerup, and the simulation seeded.
+    /// </summary>
+    public bool LocalPredictionActive =>
+        predictionEnabled && predictionConfiguredForRound && !powerupPredictionSuspended &&
+        clientSimulation != null && clientSimulation.IsSeeded;
+
+    public bool LocalPredictedActionsAvailable =>
+        initialized && !failed && !isServer && LocalPredictionActive;
+    public bool LocalPredictedActionPresentationEnabled => LocalPredictedActionsAvailable;
+
+    /// <summary>The powers of the local actor and of the discs it owns, as of the last snapshot.</summary>
+    public PowerupType LatestLocalActionPowerups => latestLocalActionPowerups;
+
+    public bool ClientFractionalCushion => clientFractionalCushion;
+    public bool ClientCushionCapAt20Hz => clientCushionCapAt20Hz;
+    public string ClientCushionLeverSources =>
+        "fractionnaire:" + clientFractionalCushionSource + ",plafond20Hz:" + clientCushionCapSource;
+    public bool ClientCushionLeversFromDevelopmentEnvironment =>
+        clientFractionalCushionSource == CushionLeverSourceDevelopment ||
+        clientCushionCapSource == CushionLeverSourceDevelopment;
+
+    public int[] CopyAuthoritativeMatchMapIds()
+    {
+        return authoritativeMatchMaps.Copy();
+    }
+
+    bool predictionEnabled => predictionMode != PlayableOnlinePredictionMode.Off;
+    bool LocalPathEchoActive =>
+        localPathEchoEnabled && localPathEchoConfiguredForRound && localPathEcho != null;
+    bool LocalPathEchoMetricsEnabled => localPathEchoMetrics != null;
+
+    PowerupType latestLocalActionPowerups;
+
+    private const int MaximumWallClockTicksPerFrame = MaxTicksPerFrame;
+
     public long CommandsSent { get; private set; }
     public long CommandsCoalesced { get; private set; }
     public long CommandsReceived { get; private set; }
@@ -111,8 +155,89 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     public long RejoinIntentsIgnored { get; private set; }
     public long RejoinLobbyTrailersTolerated { get; private set; }
     public long SeatHandbacksSent { get; private set; }
+    public long DiscThrowTimeScalerForced { get; private set; }
     public long DiscPageCarriedTicks { get; private set; }
     public long DiscPageDroppedTicks { get; private set; }
+
+    /// <summary>
+    /// Takes the lease published by the lobby, builds the runtime on its own object and starts it.
+    /// False when no lease is waiting or a runtime already runs.
+    /// </summary>
+    public static bool StartFromPendingHandoff()
+    {
+        if (Instance != null) return false;
+        PlayableOnlineLease lease;
+        if (!PlayableOnlineHandoff.TryTake(out lease)) return false;
+        GameObject host = new GameObject("PlayableOnlineRuntime");
+        DontDestroyOnLoad(host);
+        PlayableOnlineRuntime runtime = host.AddComponent<PlayableOnlineRuntime>();
+        Instance = runtime;
+        try
+        {
+            runtime.Initialize(lease);
+        }
+        catch (Exception exception)
+        {
+            Debug.LogError("[SOLVEDEXNet] PLAYABLE_RUNTIME_START_FAILED side=" +
+                (lease.IsServer ? "server" : "client") + " type=" + exception.GetType().Name +
+                " message=" + exception.Message);
+            Destroy(host);
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>Discs thrown by a bot-controlled seat home in, on the server of a live match.</summary>
+    public static bool ShouldArmBotHomingForOwner(Player owner)
+    {
+        PlayableOnlineRuntime r = Instance;
+        if (!r || !r.isServer || !r.initialized || r.failed || !owner) return false;
+        int slot = owner.playerID;
+        return slot >= 0 && slot < 8 && (r.botControlledMask & (1 << slot)) != 0;
+    }
+
+    uint GetOrAssignDiscEntityId(Disc disc)
+    {
+        int instanceId = disc.GetInstanceID();
+        uint id;
+        if (discEntityIds.TryGetValue(instanceId, out id)) return id;
+        id = ++nextDiscEntityId;
+        discEntityIds.Add(instanceId, id);
+        return id;
+    }
+
+    PowerupType PredictionPowersForOwnedDiscs(
+        PowerupType actorPowerup, int slot, PlayableOnlineDiscFrame[] discs, int discCount)
+    {
+        PowerupType powers = actorPowerup;
+        for (int i = 0; i < discCount; i++)
+        {
+            if (discs[i].OwnerSlot == slot) powers |= discs[i].DiscPowerup;
+        }
+        latestLocalActionPowerups = powers;
+        return powers;
+    }
+
+    void ReportRejoinInternalFailure(string site, Exception failure)
+    {
+        RejoinInternalFailures++;
+        Debug.LogError("[SOLVEDEXNet] PLAYABLE_REJOIN_INTERNAL_FAILURE site=" + site +
+            " type=" + failure.GetType().Name + " message=" + failure.Message +
+            " session=continuing");
+    }
+
+    void DisconnectRejoinQuietly(NetworkConnection connection)
+    {
+        try
+        {
+            transport.Disconnect(connection);
+        }
+        catch (Exception failure)
+        {
+            Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_REJOIN_DISCONNECT_FAILED type=" +
+                failure.GetType().Name + " session=continuing");
+        }
+    }
 
     /// <summary>
     /// Message type bytes on the reliable control pipeline. They share one byte space with the
