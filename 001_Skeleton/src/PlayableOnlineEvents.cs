@@ -63,6 +63,26 @@ public enum PlayableOnlineEventType : byte
     /// </summary>
     BotControlled = 22,
     SeatRestored = 23,
+    MatchStarted = 24,
+    DashStarted = 25,
+    ScoreChanged = 26,
+    PauseState = 27,
+    ControlIntent = 28,
+    DiscDeath = 29,
+    MovingFloorCrush = 30,
+    BotAction = 31,
+    PassRejected = 32,
+    StunCollision = 33,
+    CarrierDetached = 34,
+    DiscCaught = 35,
+    DiscCollected = 36,
+    Bounce = DiscRicochet,
+    DiscPickup = DiscPickedUp,
+    DiscTeleport = DiscTeleported,
+    BoundaryShrink = LevelBoundaryShrinkStarted,
+    BoundaryShrinkStop = LevelBoundaryShrinkStopped,
+    AttackWindupStarted = PlayerAttacked,
+    GameOver = MatchEnded,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte
@@ -73,6 +93,8 @@ public enum PlayableOnlineMeleeFeedbackState : byte
     ShieldHit = 3,
     DashSlam = 4,
     Disarmed = 5,
+    /// <summary>No feedback state: the event carries none.</summary>
+    None = 255,
 }
 
 public enum PlayableOnlinePlayerTeleportState : byte

@@ -18,6 +18,8 @@ public enum PlayableOnlineFloorPhaseV15 : byte
     /// Fallen comes last numerically but is not necessarily reached after Rising.
     /// </summary>
     Fallen = 5,
+    /// <summary>The runtime's name for a floor that has gone.</summary>
+    NoFloor = Fallen,
 }
 
 public enum PlayableOnlineFloorPresentationActionKindV15 : byte

@@ -59,6 +59,11 @@ public enum PlayableOnlineServerLivenessWindow : byte
     None = 0,
     RoundTransition = 1,
     LevelTransition = 2,
+    Opening = 3,
+    LeadIn = 4,
+    Ordinary = None,
+    RoundTransitionPriority = RoundTransition,
+    TransitionPriority = LevelTransition,
 }
 
 public enum PlayableOnlineServerTickMode : byte

@@ -167,6 +167,9 @@ public enum PlayableOnlineSnapshotReceptionVerdictV28 : byte
     DiscardAwaitingExactSelf = 2,
     FailAwaitingMatchBlock = 3,
     FailAwaitingExactSelf = 4,
+    AcceptComplete = Accept,
+    FailMatchBlockMissing = FailAwaitingMatchBlock,
+    FailExactSelfMissing = FailAwaitingExactSelf,
 }
 
 public enum PlayableOnlineSnapshotRejectV28 : byte
@@ -214,6 +217,11 @@ public enum PlayableOnlineSnapshotRejectV28 : byte
     DynamicCountPolicy = 66,
     WatermarksDiverge = 67,
     SelfCaptureMissing = 68,
+    ExactSelfMissing = SelfCaptureMissing,
+    ExactSelfMotorNotAcked = SelfMotor,
+    ExactSelfActionNotFinite = SelfAction,
+    WireLengthUnsafe = Length,
+    NonCriticalWatermarkRequired = EventWatermark,
 }
 
 public enum PlayableOnlineSnapshotWireEscalationV28 : byte
@@ -221,6 +229,7 @@ public enum PlayableOnlineSnapshotWireEscalationV28 : byte
     None = 0,
     SeatFailClose = 1,
     MatchFailure = 2,
+    MatchGlobal = MatchFailure,
 }
 
 public struct PlayableOnlineSnapshotWireFrameV13

@@ -78,13 +78,19 @@ public enum PlayableOnlineTelemetryCorrectionBand : byte
 {
     Retained,
     Adopted,
-    Teleport
+    Teleport,
+    Silent = Retained,
+    Smooth = Adopted,
+    Hard = Teleport
 }
 
 public enum PlayableOnlineTelemetryHotPath : byte
 {
     RuntimeFrame,
-    PresentationFrame
+    PresentationFrame,
+    Runtime = RuntimeFrame,
+    RuntimeUpdate = RuntimeFrame,
+    Presentation = PresentationFrame
 }
 
 public struct PlayableOnlineWallClockSchedule
@@ -182,7 +188,11 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Historique,
         AmorcageUn,
-        Fraicheur
+        Fraicheur,
+        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
+        Base = Historique,
+        /// <summary>A server whose inputs are not configured yet serves none.</summary>
+        RejectAll
     }
 
     public enum OnlineRejoinStage : byte
@@ -217,7 +227,12 @@ namespace SOLVEDEX.Net.Skeleton
         Invited,
         Loading,
         Loaded,
-        Seated
+        Seated,
+        WaitingForInvitation = Waiting,
+        InvitationStored = Invited,
+        ConsumingInvitation = Loading,
+        AwaitingRoundStart = Loaded,
+        RematchLobby
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -236,7 +251,8 @@ namespace SOLVEDEX.Net.Skeleton
         AdmitReplacingSameAddress,
         AdmitEvictingOldest,
         RefuseSameAddressEngaged,
-        RefuseTableFull
+        RefuseTableFull,
+        Accepted = Admit
     }
 
     public struct RejoinInviteV28
@@ -267,7 +283,10 @@ namespace SOLVEDEX.Net.Skeleton
         Empty,
         TerminalTwoPlayerSession,
         BotTakeoverContinue,
-        BotTakeoverFinish
+        BotTakeoverFinish,
+        WaitForRejoin,
+        EndMatch,
+        KeepAndNotify
     }
 
     public enum PartieDesRecompensesV29 : byte
@@ -283,14 +302,20 @@ namespace SOLVEDEX.Net.Skeleton
         Cache,
         DansLOmbre,
         Deguise,
-        Leurre
+        Leurre,
+        Normal = Montrable,
+        Inconnu = Absent,
+        Transparent = Cache,
+        DansLeNoir = DansLOmbre,
+        ContreUnLeurre = Leurre
     }
 
     public enum OnlineReturneeBarrierVerdict : byte
     {
         Proceed,
         HoldForReturnees,
-        StationWithoutHuman
+        StationWithoutHuman,
+        Hold = HoldForReturnees
     }
 
     public enum OnlineRematchBarrierDecision : byte
@@ -300,7 +325,9 @@ namespace SOLVEDEX.Net.Skeleton
         HoldEpochChanged,
         HoldConnectedGrewSinceArming,
         HoldNotAllReady,
-        HoldInvalidMask
+        HoldInvalidMask,
+        Wait,
+        Full
     }
 
     public struct OnlinePromotionFacts
@@ -331,13 +358,26 @@ namespace SOLVEDEX.Net.Skeleton
         Paused,
         Absent,
         Left,
-        Ai
+        Ai,
+        Connected = Present,
+        HumanConnected = Present,
+        InkhavenPaused = Paused,
+        HeldApart = Paused,
+        Suspended = Paused,
+        NotPresent = Absent,
+        AwaitingRejoin = Absent,
+        Quit = Left,
+        Released = Left,
+        MatchmadeAi = Ai
     }
 
     public enum OnlineSeatLossKind : byte
     {
         Absence,
-        Departure
+        Departure,
+        AbsenceGrace = Absence,
+        SelfDepart = Departure,
+        Quit = Departure
     }
 
     /// <summary>
@@ -346,7 +386,13 @@ namespace SOLVEDEX.Net.Skeleton
     public enum ServerNoticeCode : byte
     {
         Unknown = 0, VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
-        WaitingClosed = 4, AbsencePronounced = 5
+        WaitingClosed = 4, AbsencePronounced = 5,
+        VictoryOfferOpened = VictoryOffered, VictoryClaimOpen = VictoryOffered,
+        VictoryWithdrawn = VictoryOfferWithdrawn, VictoryOfferClosed = VictoryOfferWithdrawn,
+        VictoryClaimCloseNotice = VictoryOfferWithdrawn,
+        RejoinDeferred = ReturnDeferred, RejoinResumable = ReturnDeferred,
+        WaitingRoomClosed = WaitingClosed, Closing = WaitingClosed,
+        AbsenceEffective = AbsencePronounced, ClosingCaptureSignal = AbsencePronounced
     }
 
     public struct EmoteJoueeV29
@@ -389,7 +435,14 @@ namespace SOLVEDEX.Net.Skeleton
         Background = 1,
         Foreground = 2,
         Quit = 3,
-        ClaimVictory = 4
+        ClaimVictory = 4,
+        WindowHidden = Background,
+        WindowVisible = Foreground,
+        LeaveMatch = Quit,
+        Depart = Quit,
+        DepartureRequest = Quit,
+        RequestMatchQuit = Quit,
+        VictorySelfReport = ClaimVictory
     }
 
     public interface IOnlineRejoinEffects
@@ -419,7 +472,11 @@ namespace SOLVEDEX.Net.Skeleton
         Sent,
         Backpressure,
         PeerUnreachable,
-        TransportFault
+        TransportFault,
+        /// <summary>The message was refused before any send was attempted.</summary>
+        RefusedBeforeSend,
+        BackPressure = Backpressure,
+        SendFailure = PeerUnreachable
     }
 
     /// <summary>
@@ -466,6 +523,7 @@ namespace SOLVEDEX.Net.Skeleton
 
     public static class PlayableOnlineActorStatus
     {
+        public const byte None = 0;
         public const byte Hidden = 1;
         public const byte Squished = 2;
         public const byte Burnt = 4;
@@ -517,7 +575,9 @@ namespace SOLVEDEX.Net.Skeleton
         Disabled,
         Armed,
         RefusedHostedProduction,
-        RefusedInvalidMask
+        RefusedInvalidMask,
+        Configured = Armed,
+        RefusedProduction = RefusedHostedProduction
     }
 
     public static class PlayableOnlineDiscPowerupStateFlagsV14
@@ -572,7 +632,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Off,
         Movement,
-        Full
+        Full,
+        Disabled = Off
     }
 
     public enum SolvedexJsonKind : byte
@@ -856,7 +917,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Discarded,
         Incomplete,
-        Complete
+        Complete,
+        Buffered = Incomplete
     }
 
     public enum OnlineDiscPagePublication : byte
@@ -864,7 +926,10 @@ namespace SOLVEDEX.Net.Skeleton
         WaitForMorePages,
         PublishAssembled,
         CarryOverLastComplete,
-        DropTick
+        DropTick,
+        Publish = PublishAssembled,
+        CompleteFirstPageWithCarryOver = CarryOverLastComplete,
+        DropCannotBound = DropTick
     }
 
     public struct SeatAppearanceHttpReponseV27
@@ -896,6 +961,8 @@ namespace SOLVEDEX.Net.Skeleton
         PostMatchEmpty,
         MatchAllLeft,
         MatchFinished,
-        ServerError
+        ServerError,
+        AllHumansLeft = MatchAllLeft,
+        PostMatchAbandon = PostMatchEmpty
     }
 }
