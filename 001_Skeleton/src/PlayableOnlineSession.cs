@@ -33,6 +33,10 @@ public struct PlayableOnlinePeerDepartureCausalDecision
 /// RetainAndRetry keeps the message for a later attempt. DropBestEffort discards it without error.
 /// Fatal and FailPeer escalate to the whole session and to one peer respectively.
 /// </summary>
+/// <summary>
+/// What a sender does with a transport status. Each lane's callers use their own names for the
+/// same five outcomes, so those names are aliases of the declared values.
+/// </summary>
 public enum PlayableOnlineSendDisposition : byte
 {
     Sent = 0,
@@ -40,6 +44,25 @@ public enum PlayableOnlineSendDisposition : byte
     RetainAndRetry = 2,
     Fatal = 3,
     FailPeer = 4,
+    /// <summary>A message dropped because it could not be written, so it never reached a send.</summary>
+    DropUnsubmittedMessage = 5,
+    Proceed = Sent,
+    Send = Sent,
+    Commit = Sent,
+    SendMessage = Sent,
+    Accepted = Sent,
+    Drop = DropBestEffort,
+    DropAndContinue = DropBestEffort,
+    RetryLater = RetainAndRetry,
+    Defer = RetainAndRetry,
+    DeferredFlowControl = RetainAndRetry,
+    DeferredCapacity = RetainAndRetry,
+    NeedsSessionCycle = RetainAndRetry,
+    FailAbsentPeerOrTransientBacklog = FailPeer,
+    SendStateRejected = FailPeer,
+    AbsorbPeerScoped = FailPeer,
+    RecoverPeerScopedFailure = FailPeer,
+    LocalSendContractDefect = Fatal,
 }
 
 public enum PlayableOnlineSendLane : byte
@@ -49,6 +72,20 @@ public enum PlayableOnlineSendLane : byte
     CriticalReliable = 2,
     HeartbeatBestEffort = 3,
     TransitionReliable = 4,
+    /// <summary>Best-effort messages carried on the reliable control pipeline.</summary>
+    BestEffort = 5,
+    ServerNotice = 6,
+    ServerNoticeReliable = 7,
+    ControlSeatHandback = 8,
+    InstantControl = 9,
+    ControlReliable = 10,
+    /// <summary>Sends to a connection that holds no seat: a waiting or closing connection.</summary>
+    Dead = 11,
+    InputCommand = Command,
+    SimulationSnapshot = Snapshot,
+    CriticalEvent = CriticalReliable,
+    ControlHeartbeat = HeartbeatBestEffort,
+    ReliableTransition = TransitionReliable,
 }
 
 /// <summary>
