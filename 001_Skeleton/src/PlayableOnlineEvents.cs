@@ -86,6 +86,17 @@ public enum PlayableOnlineEventType : byte
     BoundaryShrinkStop = LevelBoundaryShrinkStopped,
     AttackWindupStarted = PlayerAttacked,
     GameOver = MatchEnded,
+    WorldState = ObstacleStateChanged,
+    FloorState = FloorStateChanged,
+    Death = PlayerDied,
+    Respawn = PlayerRespawned,
+    Teleport = PlayerTeleported,
+    Attack = PlayerAttacked,
+    Throw = DiscThrown,
+    DiscCatch = DiscPickedUp,
+    /// <summary>The disc leaves its carrier's path; Throw is the thrower's own animation.</summary>
+    DiscRelease = 40,
+    PickupExpiredBeforeClaim = 41,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte

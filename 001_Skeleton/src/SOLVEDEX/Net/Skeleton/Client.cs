@@ -110,7 +110,10 @@ public enum PlayableOnlineWorldState : byte
     PlantDisturbed,
     PlantCut,
     SwitchActivated,
-    PlantBurned
+    PlantBurned,
+    ObstacleInteraction = Interacted,
+    ObstacleDestroyed = Destroyed,
+    ObstacleSunk = Sunk
 }
 
 public struct PlayableSyntheticCombatInputSample
@@ -202,7 +205,8 @@ namespace SOLVEDEX.Net.Skeleton
         RequestingTicket,
         ResolvingEndpoint,
         Connecting,
-        Waiting
+        Waiting,
+        WaitingOrdinarySeat = Waiting
     }
 
     public enum OnlineRejoinVerdict : byte
@@ -232,7 +236,8 @@ namespace SOLVEDEX.Net.Skeleton
         InvitationStored = Invited,
         ConsumingInvitation = Loading,
         AwaitingRoundStart = Loaded,
-        RematchLobby
+        RematchLobby,
+        Normal = None
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -242,7 +247,9 @@ namespace SOLVEDEX.Net.Skeleton
         Terminal,
         TerminalUpdate,
         Abandoned,
-        Departed
+        Departed,
+        VersionMismatch,
+        NoLongerParticipating
     }
 
     public enum OnlineRejoinAcceptVerdict : byte
@@ -342,7 +349,9 @@ namespace SOLVEDEX.Net.Skeleton
     {
         NotHandled,
         Reconnect,
-        Ended
+        Ended,
+        StartedAttempt = Reconnect,
+        SessionEnded = Ended
     }
 
     public enum OnlineRoundEntryVerdict : byte
@@ -424,7 +433,9 @@ namespace SOLVEDEX.Net.Skeleton
     public enum InteractiveLobbyClientState
     {
         Idle, Connecting, Handshaking, Selecting,
-        WaitingForMatch, MatchReady, Failed, Cancelled
+        WaitingForMatch, MatchReady, Failed, Cancelled,
+        Resolving, Identifying, Joining, Joined, ConfigurationFrozen, ReadyForRuntime, Closed,
+        InLobby = Joined
     }
 
     /// <summary>
@@ -442,7 +453,8 @@ namespace SOLVEDEX.Net.Skeleton
         Depart = Quit,
         DepartureRequest = Quit,
         RequestMatchQuit = Quit,
-        VictorySelfReport = ClaimVictory
+        VictorySelfReport = ClaimVictory,
+        DepartPartie = Quit
     }
 
     public interface IOnlineRejoinEffects
@@ -557,7 +569,8 @@ namespace SOLVEDEX.Net.Skeleton
         Pending,
         CommittedNextFrame,
         CommittedDelayed,
-        Missed
+        Missed,
+        OverflowNoTransition
     }
 
     /// <summary>
@@ -567,7 +580,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Predicted = 1,
         EarlyReliable = 2,
-        AuthoritativeDeferred = 3
+        AuthoritativeDeferred = 3,
+        LocalExactBodyBoundaryDispatch = 4
     }
 
     public enum PlayableOnlineBenchBotSeatResolution : byte
