@@ -192,10 +192,10 @@ namespace SOLVEDEX.Net.Skeleton
         Historique,
         AmorcageUn,
         Fraicheur,
-        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
-        Base = Historique,
         /// <summary>A server whose inputs are not configured yet serves none.</summary>
-        RejectAll
+        RejectAll,
+        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
+        Base = Historique
     }
 
     public enum OnlineRejoinStage : byte
@@ -232,11 +232,11 @@ namespace SOLVEDEX.Net.Skeleton
         Loading,
         Loaded,
         Seated,
+        RematchLobby,
         WaitingForInvitation = Waiting,
         InvitationStored = Invited,
         ConsumingInvitation = Loading,
         AwaitingRoundStart = Loaded,
-        RematchLobby,
         Normal = None
     }
 
