@@ -20,6 +20,8 @@ public enum PlayableOnlineFloorPhaseV15 : byte
     /// Fallen comes last numerically but is not necessarily reached after Rising.
     /// </summary>
     Fallen = 5,
+    /// <summary>The runtime's name for a floor that has gone.</summary>
+    NoFloor = Fallen,
     /// <summary>The floor gives way: the actors on it are captured as its cause.</summary>
     Collapsing = Falling,
 }
