@@ -3,7 +3,7 @@ using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Simulation.Motor;
 
 /// <summary>
-/// Service de l'input moteur côté serveur (SOLVEDEX_NET_INPUT_PRIMING). Non défini : Base. Un pair
+/// Service de l'input moteur côté serveur (SOLVEDEX_NET_INPUT_PRIMING). Non défini : Base (historique). Un pair
 /// qui prédit (bit 0 de ses capacités, soi exact) est servi en historique avec un amorçage de 2.
 /// </summary>
 public static class PlayableOnlineInputPrimingPolicy
@@ -16,8 +16,6 @@ public static class PlayableOnlineInputPrimingPolicy
         if (value == null)
             return true;
         string token = value.Trim();
-        if (string.Equals(token, LogToken(PlayableOnlineInputServing.Base), StringComparison.OrdinalIgnoreCase))
-            return true;
         if (string.Equals(token, LogToken(PlayableOnlineInputServing.Historique), StringComparison.OrdinalIgnoreCase))
         {
             serving = PlayableOnlineInputServing.Historique;
@@ -40,7 +38,6 @@ public static class PlayableOnlineInputPrimingPolicy
     {
         switch (serving)
         {
-            case PlayableOnlineInputServing.Base: return "base";
             case PlayableOnlineInputServing.Historique: return "historique";
             case PlayableOnlineInputServing.AmorcageUn: return "amorcage1";
             case PlayableOnlineInputServing.Fraicheur: return "fraicheur";
@@ -54,7 +51,6 @@ public static class PlayableOnlineInputPrimingPolicy
         switch (serving)
         {
             case PlayableOnlineInputServing.Historique: return 2;
-            case PlayableOnlineInputServing.Base:
             case PlayableOnlineInputServing.AmorcageUn: return 1;
             default: return 0;
         }
