@@ -359,7 +359,7 @@ public sealed class ReplaySnapshotView : MonoBehaviour
                     Phase = (PlayableOnlineFloorPhaseV15)e.StateCode, ServerTick = e.ServerTick,
                     CausalActorMask = (byte)e.StateData
                 };
-                floor.ObserveFloor(ref transition);
+                floor.ObserveFloor(in transition);
                 break;
         }
     }
