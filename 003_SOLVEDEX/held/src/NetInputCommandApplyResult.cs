@@ -4,4 +4,6 @@ public struct NetInputCommandApplyResult
     public NetInputCommandApplyDisposition Disposition;
     public uint LastAppliedInputTick;
     public int CausalEdgesAdmitted;
+
+    public bool Admitted => Disposition == NetInputCommandApplyDisposition.Admitted;
 }
