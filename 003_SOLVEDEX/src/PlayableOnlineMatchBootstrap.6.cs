@@ -68,7 +68,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             PlayableOnlineDiscSampledPose pose = default;
             // When the ring cannot produce a pose for the render tick, the disc is skipped for
             // this frame; it is neither drawn nor removed.
-            if (cursor.TryEvaluate(renderServerTick, ref pose))
+            if (cursor.TryEvaluate(renderServerTick, out pose))
             {
                 if (pose.HermiteFallbackFirstObservation) discHermiteFallbacks++;
                 bool canUsePredictedHand = TryGetCurrentPredictedOwnerPosition(

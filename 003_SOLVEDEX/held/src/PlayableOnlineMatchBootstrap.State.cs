@@ -58,8 +58,8 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     private const int DefaultPresentationBufferCapacity = 192;
     private const int MaximumPresentationBufferCapacity = 384;
 
-    private const int DiscSampleRingPrewarmCount = 24;
-    private const int DiscSampleRingMaximumCount = 81;
+    private const int DiscSampleRingPrewarmCount = PlayableOnlineDiscSampleRingPoolPolicy.PrewarmCount;
+    private const int DiscSampleRingMaximumCount = PlayableOnlineDiscSampleRingPoolPolicy.MaximumCount;
 
     /// <summary>
     /// Server ticks per second, so this many ticks of absence is one second.
@@ -223,8 +223,8 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     }
 
     /// <summary>
-    /// A ring is never dropped while a disc puppet still presents its entity. Retirement also waits
-    /// for a critical event that still targets the entity; eviction only asks for the puppet.
+    /// A ring is never dropped while a disc puppet still presents its entity, nor while a critical
+    /// event not yet applied still targets the entity.
     /// </summary>
     private void EnsureDiscRingVetoDelegates()
     {
@@ -237,8 +237,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         discRingVeto = new DiscRingVetoDelegates
         {
             Retirement = IsDiscEntityTargetedByUnappliedCriticalEvent,
-            Eviction = entityId => terminalDiscEntities.Contains(entityId)
-                && IsDiscEntityTargetedByUnappliedCriticalEvent(entityId)
+            Eviction = IsDiscEntityTargetedByUnappliedCriticalEvent
         };
     }
 
