@@ -500,7 +500,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         }
         try
         {
-            SOLVEDEX.Net.Bootstrap.ProcessBootstrapDecision decision = NetBootstrap.Decision;
+            SOLVEDEX.Net.Bootstrap.ProcessBootstrapDecision decision = SOLVEDEX.Net.Bootstrap.NetBootstrap.Decision;
             // A missing bootstrap decision or config falls back to the enum's default value, which
             // arms forcing only if that default equals Development.
             SOLVEDEX.Net.Contracts.DeploymentEnvironment environment = decision == null ||

@@ -400,8 +400,8 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             runtime.SuppressLocalPredictedActionsForCapacity();
             ResetPredictedActionPresentation(
                 "action-ledger-capacity",
-                clearActionPresentation: true,
-                clearAimPresentation: false);
+                restoreAuthoritativeSnapshot: true,
+                preserveLedger: false);
             return;
         }
         // A simulated variant of 1 to 3 is used as is; otherwise two discs give 2, none gives 3,
@@ -421,7 +421,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         }
         localPuppet.PlayAttackPresentationWithPowers(
             predictedVariant, 0u, causalTick,
-            PlayableOnlineAttackAnimatorProbeSource.LocalPredictedInput,
+            PlayableOnlineAttackAnimatorProbeSource.Predicted,
             runtime.LatestLocalActionPowerups);
         // Variant 3 is the no-disc attack; it presents but predicts no world hits.
         if (predictedVariant == 3)
@@ -584,8 +584,8 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             runtime.SuppressLocalPredictedActionsForCapacity();
             ResetPredictedActionPresentation(
                 "action-ledger-capacity",
-                clearActionPresentation: true,
-                clearAimPresentation: false);
+                restoreAuthoritativeSnapshot: true,
+                preserveLedger: false);
             return;
         }
         if (!predictedActionLedger.TryRegister(
@@ -704,7 +704,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             {
                 localPuppet.PlayAttackPresentationWithPowers(
                     (int)evt.EntityId, evt.EventId, evt.CausalInputTick,
-                    PlayableOnlineAttackAnimatorProbeSource.EarlyReliableEvent,
+                    PlayableOnlineAttackAnimatorProbeSource.EarlyReliable,
                     (PowerupType)evt.StateData);
                 LogEarlyActionGesture("Attack", in evt);
             }

@@ -399,7 +399,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                         (int)frame.EntityId,
                         frame.EventId,
                         frame.CausalInputTick,
-                        PlayableOnlineAttackAnimatorProbeSource.AuthoritativeEventType,
+                        PlayableOnlineAttackAnimatorProbeSource.AuthoritativeDeferred,
                         (PowerupType)frame.StateData);
             }
             else if (frame.Type == PlayableOnlineEventType.DiscThrown)
@@ -747,9 +747,9 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                         new Vector3(position.x, position.y, 0f),
                         frame.StateValue,
                         hitColor,
-                        state == PlayableOnlineMeleeFeedbackState.Blocked &&
+                        (state == PlayableOnlineMeleeFeedbackState.DiscBlocked || state == PlayableOnlineMeleeFeedbackState.MeleeBlocked) &&
                             frame.OtherSlot < 0);
-                    if (state == PlayableOnlineMeleeFeedbackState.Blocked &&
+                    if ((state == PlayableOnlineMeleeFeedbackState.DiscBlocked || state == PlayableOnlineMeleeFeedbackState.MeleeBlocked) &&
                         frame.SubjectSlot == runtime.LocalSlot &&
                         subject.PresentationPlayer.playerInput != null)
                     {

@@ -189,9 +189,9 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         for (int i = 0; i < floorActionScratch.Count; i++)
         {
             PlayableOnlineFloorPresentationActionV15 action = floorActionScratch[i];
-            // The barrier-lowered action has no actor and needs no seat lookup, so it is skipped
+            // The floor-state action has no actor and needs no seat lookup, so it is skipped
             // before the puppet check.
-            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.RoundEndBarrierLowered)
+            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.FloorState)
             {
                 continue;
             }
@@ -199,12 +199,12 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             {
                 throw new InvalidOperationException("floor-action-presentation-seat");
             }
-            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.Falling)
+            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.ActorFalling)
             {
                 puppet.ApplyAuthoritativeFloorFalling(action.EventId, action.ServerTick);
                 continue;
             }
-            if (action.Kind != PlayableOnlineFloorPresentationActionKindV15.Dead)
+            if (action.Kind != PlayableOnlineFloorPresentationActionKindV15.PlayerDied)
             {
                 throw new InvalidOperationException("floor-action-presentation-kind");
             }
@@ -462,8 +462,8 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         Vector2 position = new Vector2(evt.StatePositionX, evt.StatePositionY);
         // Hazard effects play only for out-of-bounds and crushing-floor removals; the puppet is
         // removed for every reason.
-        if (reason == PlayableOnlinePowerupDestroyReason.OutOfBounds
-            || reason == PlayableOnlinePowerupDestroyReason.CrushingFloor)
+        if (reason == PlayableOnlinePowerupDestroyReason.Hazard
+            || reason == PlayableOnlinePowerupDestroyReason.MovingObstacle)
         {
             if (Singleton<ParticleManager>.InstanceExists)
             {

@@ -107,7 +107,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 catch (Exception cleanupException) { Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_CLEANUP_FAILED slot=" + runtime.LocalSlot + " type=" + cleanupException.GetType().Name + " message=" + cleanupException.Message); }
                 try { roundEnd.gameObject.SetActive(false); }
                 catch (Exception deactivateException) { Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_DEACTIVATE_FAILED slot=" + runtime.LocalSlot + " type=" + deactivateException.GetType().Name + " message=" + deactivateException.Message); }
-                Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_FAILED slot=" + runtime.LocalSlot + " round=" + scoreFrame.RoundNumber + " matchComplete=" + (matchComplete ? 1 : 0) + " type=" + exception.GetType().Name + " message=" + exception.Message + " site=" + FormatExceptionSite(exception) + " session=continuing");
+                Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_FAILED slot=" + runtime.LocalSlot + " round=" + scoreFrame.RoundNumber + " matchComplete=" + (matchComplete ? 1 : 0) + " type=" + exception.GetType().Name + " message=" + exception.Message + " site=" + FormatExceptionSite(exception, 3) + " session=continuing");
             }
         }
         if (restoreLocalPresentation)

@@ -24,17 +24,17 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         string path=Path.Combine(captureDirectory,fileName);
         ScreenCapture.CaptureScreenshot(path);
         capturesRequested++;
-        // Only Extend and Sway states need visible motion. The signature taken at capture time
+        // Only CullingClosed and PlantSway need visible motion. The signature taken at capture time
         // must be nonzero at start and different from it, or the capture throws.
-        bool mustObserveMotion=state==PlayableOnlineWorldState.Extend||state==PlayableOnlineWorldState.Sway;
-        uint doorSignatureNow = state==PlayableOnlineWorldState.Extend
+        bool mustObserveMotion=state==PlayableOnlineWorldState.CullingClosed||state==PlayableOnlineWorldState.PlantSway;
+        uint doorSignatureNow = state==PlayableOnlineWorldState.CullingClosed
             ? PlayableOnlineWorldReplication.GetMovingDoorPositionSignature(entityId)
-            : state==PlayableOnlineWorldState.Sway
+            : state==PlayableOnlineWorldState.PlantSway
                 ? PlayableOnlineWorldReplication.GetPlantSwayPresentationSignature(entityId)
                 : 0;
         bool presentationChanged=!mustObserveMotion||
             (initialPresentationSignature!=0 && doorSignatureNow!=initialPresentationSignature);
-        if(!presentationChanged)throw new InvalidOperationException(state==PlayableOnlineWorldState.Sway?"b6-plant-trunk-did-not-sway":"b6-moving-door-did-not-move");
+        if(!presentationChanged)throw new InvalidOperationException(state==PlayableOnlineWorldState.PlantSway?"b6-plant-trunk-did-not-sway":"b6-moving-door-did-not-move");
         Debug.Log("[SOLVEDEXNet] PLAYABLE_B6_CAPTURE_REQUESTED slot="+runtime.LocalSlot+
             " kind="+kind+" eventId="+eventId+" entity="+entityId+" state="+state+
             " delay="+F(delaySeconds)+" presentationChanged="+(presentationChanged?1:0)+" path="+path);

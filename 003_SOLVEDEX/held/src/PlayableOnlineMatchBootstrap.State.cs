@@ -494,7 +494,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         foreach (KeyValuePair<int, PlayableOnlinePuppet> entry in puppets)
         {
             Player player = entry.Value != null ? entry.Value.PresentationPlayer : null;
-            if (player == null || player.actorState != Actor.State.Alive) continue;
+            if (player == null || player.actorState != Actor.ActorState.Alive) continue;
             if (EstDansLaZone(camera, player.transform.position, zone)) return true;
         }
         foreach (KeyValuePair<uint, PlayableOnlineDiscPuppet> entry in discPuppets)

@@ -638,8 +638,8 @@ using SOLVEDEX.Replays;
             {
                 ResetPredictedActionPresentation(
                     "bootstrap-destroy",
-                    destroyPresentation: true,
-                    scheduleRestore: false);
+                    restoreAuthoritativeSnapshot: true,
+                    preserveLedger: false);
             }
 
             foreach (KeyValuePair<int, PlayableOnlinePuppet> entry in puppets)

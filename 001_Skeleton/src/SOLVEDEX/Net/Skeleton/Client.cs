@@ -104,7 +104,13 @@ public enum PlayableOnlineWorldState : byte
     PlantDisturbed,
     PlantCut,
     SwitchActivated,
-    PlantBurned
+    PlantBurned,
+    DoorOpening,
+    DoorClosing,
+    DoorFailClose,
+    CullingOpening,
+    CullingClosed,
+    PlantSway
 }
 
 public struct PlayableSyntheticCombatInputSample
