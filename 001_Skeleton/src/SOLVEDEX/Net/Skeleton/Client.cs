@@ -902,6 +902,7 @@ namespace SOLVEDEX.Net.Skeleton
         PostMatchEmpty,
         MatchAllLeft,
         MatchFinished,
-        ServerError
+        ServerError,
+        SessionEnded
     }
 }
