@@ -70,19 +70,20 @@ public enum PlayableOnlineEventType : byte
     ControlIntent = 28,
     DiscDeath = 29,
     MovingFloorCrush = 30,
-    BotAction = 31,
     PassRejected = 32,
     StunCollision = 33,
     CarrierDetached = 34,
     DiscCaught = 35,
-    DiscCollected = 36,
     Bounce = DiscRicochet,
     DiscPickup = DiscPickedUp,
+    DiscCollected = DiscPickedUp,
     DiscTeleport = DiscTeleported,
     BoundaryShrink = LevelBoundaryShrinkStarted,
     BoundaryShrinkStop = LevelBoundaryShrinkStopped,
     AttackWindupStarted = PlayerAttacked,
     GameOver = MatchEnded,
+    /// <summary>The attack a seat starts, whether a bot or a human drives it.</summary>
+    BotAction = PlayerAttacked,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte

@@ -240,6 +240,211 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     }
 
     /// <summary>
+    /// The server's match block as the game manager holds it now: state, round, event watermarks,
+    /// the winner's seat and each seat's score row (net total and penalties).
+    /// </summary>
+    PlayableOnlineMatchFrame CaptureMatchFrame(GameManager mgr)
+    {
+        var frame = new PlayableOnlineMatchFrame
+        {
+            GameState = mgr.gameState,
+            RoundNumber = mgr.roundNumber,
+            WinnerSlot = mgr.matchWinners != null && mgr.matchWinners.Count > 0
+                ? ResolveWinnerSeatForWire(mgr, mgr.matchWinners[0])
+                : -1,
+            LatestEventId = eventJournal != null ? eventJournal.LatestEventId : 0u,
+            LatestCriticalEventId = latestCriticalEventId
+        };
+        for (int seat = 0; seat < ActorCount; seat++)
+        {
+            MatchScore score;
+            if (mgr.matchScores == null ||
+                !mgr.matchScores.TryGetValue(ResolveRowIdForSeat(mgr, seat), out score) ||
+                score == null)
+            {
+                continue;
+            }
+            frame.SetScore(seat, score.Total);
+            frame.SetPenalties(seat, score.Suicides, score.TeamKills);
+        }
+        return frame;
+    }
+
+    /// <summary>
+    /// The score row of a seat: the game manager's row for the seat's player, or else the frozen
+    /// team of the seat when teams are published, or else the seat itself.
+    /// </summary>
+    static int ResolveRowIdForSeat(GameManager mgr, int seat)
+    {
+        if (mgr != null && mgr.players != null)
+        {
+            for (int index = 0; index < mgr.players.Count; index++)
+            {
+                Player player = mgr.players[index];
+                if (player != null && player.playerID == seat) return mgr.GetRowID(player);
+            }
+        }
+        if (OnlineFrozenTeams.IsPublished && OnlineFrozenTeams.TeamCount >= 2 && seat >= 0 && seat < 6)
+        {
+            return OnlineFrozenTeams.GetTeamAssignment(seat);
+        }
+        return seat;
+    }
+
+    /// <summary>The lowest seat whose score row is the given row, or -1 when no seat has it.</summary>
+    int ResolveWinnerSeatForWire(GameManager mgr, int rowId)
+    {
+        for (int seat = 0; seat < ActorCount; seat++)
+        {
+            if (ResolveRowIdForSeat(mgr, seat) == rowId) return seat;
+        }
+        return -1;
+    }
+
+    /// <summary>
+    /// Builds the arrays that hold one entry per actor, once ActorCount is known.
+    /// </summary>
+    void InitializeActorStorage()
+    {
+        latestSnapshotActors = new PlayableOnlineActorFrame[ActorCount];
+        clientActorFrameScratch = new PlayableOnlineActorFrame[ActorCount];
+        serverActorFrameScratch = new PlayableOnlineActorFrame[ActorCount];
+        serverDashObserved = new bool[ActorCount];
+        serverMotorStateScratch = new PlayerMotorState[ActorCount];
+        serverActionStateScratch = new PlayableOnlineActionState[ActorCount];
+        serverInputSinkScratch = new NetInputSink[ActorCount];
+        serverActorSeenScratch = new bool[ActorCount];
+        serverWireActorScratch = new PlayableOnlineSnapshotActorWireV28[ActorCount];
+        serverWirePackedScoreScratch = new int[ActorCount];
+        serverEventScoreScratch = new int[ActorCount];
+        serverEventSuicideScratch = new byte[ActorCount];
+        serverEventTeamKillScratch = new byte[ActorCount];
+        serverLastValidAimPower = new float[ActorCount];
+        lastRecordedThrowInputTicks = new uint[ActorCount];
+        lastRecordedAttackInputTicks = new uint[ActorCount];
+        botSeatThrowCounts = new int[ActorCount];
+        botSeatAttackCounts = new int[ActorCount];
+        botActionAnchors = new uint[ActorCount];
+        lastDeathTypeCodes = new byte[ActorCount];
+        lastKillerSlots = new int[ActorCount];
+        ClearKillerSlots();
+        floorCauseEntityIds = new uint[ActorCount];
+        floorCauseEventIds = new uint[ActorCount];
+        floorCauseServerTicks = new uint[ActorCount];
+        previousActorStates = new Actor.ActorState[ActorCount];
+        rawPointsScratch = new int[ActorCount];
+        previousRawPoints = new int[ActorCount];
+        rejoinSeatAccountScratch = new string[ActorCount];
+    }
+
+    /// <summary>
+    /// The input tick a server-driven seat's actions are filed under. Bots have no client input,
+    /// so each action moves the anchor on to the current server tick, and at least one past the
+    /// last one, so that a seat's causal ticks strictly increase.
+    /// </summary>
+    uint[] botActionAnchors;
+
+    bool IsServerDrivenSeat(int slot)
+    {
+        int bit = 1 << slot;
+        return ((botControlledMask | benchBotSeatMask | personaSeatMask | matchmadeAiSeatMask) & bit) != 0;
+    }
+
+    void AdvanceBotActionAnchor(int slot)
+    {
+        if (botActionAnchors == null || slot < 0 || slot >= ActorCount || !IsServerDrivenSeat(slot)) return;
+        uint next = botActionAnchors[slot] + 1u;
+        botActionAnchors[slot] = serverTick > next ? serverTick : next;
+    }
+
+    bool TryResolveBotEventAnchor(int slot, out uint causalTick)
+    {
+        causalTick = 0u;
+        if (botActionAnchors == null || slot < 0 || slot >= ActorCount || !IsServerDrivenSeat(slot)) return false;
+        causalTick = botActionAnchors[slot];
+        return causalTick != 0u;
+    }
+
+    /// <summary>Counts a throw or an attack of a bot-controlled seat for the round summary.</summary>
+    void CountBotSeatAction(int slot, bool isThrow)
+    {
+        if (slot < 0 || slot >= ActorCount || (botControlledMask & (1 << slot)) == 0) return;
+        if (isThrow) botSeatThrowCounts[slot]++;
+        else botSeatAttackCounts[slot]++;
+    }
+
+    /// <summary>
+    /// Logs a bench bot's action, at most MaximumBenchBotActionLogsPerSeatPerRound per seat and
+    /// round; the rest are only counted.
+    /// </summary>
+    void LogBenchBotSeatAction(int slot, bool isThrow, uint causalTick, uint eventId, int variant)
+    {
+        if (benchBotSeatActionLogCounts == null || slot < 0 || slot >= ActorCount ||
+            (benchBotSeatMask & (1 << slot)) == 0)
+        {
+            return;
+        }
+        if (benchBotSeatActionLogCounts[slot] >= MaximumBenchBotActionLogsPerSeatPerRound)
+        {
+            benchBotSeatActionDroppedCounts[slot]++;
+            return;
+        }
+        benchBotSeatActionLogCounts[slot]++;
+        Debug.Log("[SOLVEDEXNet] PLAYABLE_BENCH_BOT_ACTION slot=" + slot +
+            " action=" + (isThrow ? "lancer" : "attaque") + " variant=" + variant +
+            " inputTick=" + causalTick + " eventId=" + eventId + " serverTick=" + serverTick);
+    }
+
+    /// <summary>
+    /// The throw of a disc, once per disc entity: the thrower's seat, the hand (1 or 2) as the
+    /// other slot plus one, the movement as state code, the aim power, the disc position and its
+    /// flight velocity in both vectors.
+    /// </summary>
+    public static void NotifyAuthoritativeDiscThrown(Disc disc, Player thrower, int discSlot)
+    {
+        PlayableOnlineRuntime r = Instance;
+        if (!r || !r.isServer || !r.initialized || r.failed || !disc || !thrower ||
+            thrower.playerID < 0 || thrower.playerID >= r.ActorCount || !GameManager.InstanceExists)
+        {
+            return;
+        }
+        int slot = thrower.playerID;
+        // Bot seats take the bot action anchor; a human seat takes its last throw input tick. A
+        // tick that does not move past the last recorded one is not sent as causal.
+        r.AdvanceBotActionAnchor(slot);
+        if (!r.TryResolveBotEventAnchor(slot, out uint causalTick))
+        {
+            NetInputSink inputSink = NetInputSink.ForSeat(slot);
+            causalTick = inputSink != null ? inputSink.LastThrowInputTick : 0u;
+        }
+        if (causalTick <= r.lastRecordedThrowInputTicks[slot]) causalTick = 0u;
+        else r.lastRecordedThrowInputTicks[slot] = causalTick;
+        r.CountBotSeatAction(slot, true);
+        uint id = r.GetOrAssignDiscEntityId(disc);
+        if (!r.recordedDiscThrows.Add(id)) return;
+        Vector2 position = disc.transform.position;
+        Vector2 velocity = disc.velocity;
+        PlayableOnlineMatchFrame match = r.CaptureMatchFrame(GameManager.Instance);
+        PlayableOnlineEventFrame evt = r.AppendServerEvent(
+            PlayableOnlineEventType.DiscThrown, causalTick, slot, discSlot - 1, id, match,
+            (byte)disc.movement, 0f, 0f, disc.aimPower, position.x, position.y,
+            velocity.x, velocity.y, velocity.x, velocity.y);
+        r.LogBenchBotSeatAction(slot, true, causalTick, evt.EventId, discSlot);
+    }
+
+    /// <summary>
+    /// Records a throw for a disc first seen in flight without one, so that later events of the
+    /// disc follow a known throw. Such a throw has no causal input tick.
+    /// </summary>
+    void RecordDiscThrowIfNeeded(uint id, int owner, Projectile.Movement movement, int discSlot, float aimPower)
+    {
+        if (!recordedDiscThrows.Add(id)) return;
+        PlayableOnlineMatchFrame match = CaptureMatchFrame(GameManager.Instance);
+        AppendServerEvent(PlayableOnlineEventType.DiscThrown, 0u, owner, discSlot - 1, id, match,
+            (byte)movement, 0f, 0f, aimPower);
+    }
+
+    /// <summary>
     /// Message type bytes on the reliable control pipeline. They share one byte space with the
     /// lobby messages that can still arrive on the same connection (Ping 4, Pong 5, team
     /// configuration 15) and with OnlineProtocolV28 (94 to 99).
