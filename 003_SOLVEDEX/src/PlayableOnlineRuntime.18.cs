@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Actor;
+using static Actor;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Skeleton;
 using Unity.Collections;
@@ -783,7 +783,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
       catch (Exception internalFailure)
       {
         ReportRejoinInternalFailure("attente", internalFailure);
-        EndRejoinWaiting(entry, "defaillance-interne", release: true);
+        EndRejoinWaiting(entry, "defaillance-interne", true, false);
       }
     }
     if (rejoinFlushRequested) sendPending = true;

@@ -118,7 +118,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         {
             // Capabilities are accepted once per connection; a second capabilities message ends
             // the attempt just as a malformed one does.
-            if (entry.ClientCapabilitiesReceived || !ClientCapabilitiesWireV28.TryRead(ref reader, ref capabilities, ref signature))
+            if (entry.ClientCapabilitiesReceived || !ClientCapabilitiesWireV28.TryRead(ref reader, out capabilities, out signature))
             {
                 EndRejoinWaiting(entry, "client-capabilities", false, false);
                 return false;
@@ -160,7 +160,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         if (messageType == 97)
         {
             /* Exactly one authority incarnation owns gameplay commands. */
-            if (!ClientIntentWireV28.TryRead(ref reader, ref code, ref summary))
+            if (!ClientIntentWireV28.TryRead(ref reader, out code, out summary))
             {
                 EndRejoinWaiting(entry, "client-intent", false, false);
                 return false;

@@ -10,8 +10,6 @@ using Debug = UnityEngine.Debug;
 
 public sealed partial class PlayableOnlineRuntime : MonoBehaviour
 {
-    private MatchTraceRecorder matchTrace;
-
     private void ArmerLEmoteDuFauxProfil(int slot)
     {
         if (!isServer || personaSeatProfiles == null
@@ -31,7 +29,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         if (slot >= scriptsDEmoteDesFauxProfils.Length || scriptsDEmoteDesFauxProfils[slot] != null) return;
         global::SOLVEDEX.Net.Skeleton.BotSeatProfile profil = personaSeatProfiles[slot];
         scriptsDEmoteDesFauxProfils[slot] = new global::SOLVEDEX.Net.Skeleton.BotEmoteScript(
-            global::SOLVEDEX.Net.Skeleton.BotPersonaDials.Emote(ref profil), profil.Seed);
+            global::SOLVEDEX.Net.Skeleton.BotPersonaDials.Emote(in profil), profil.Seed);
         miroirsDeCadenceDesFauxProfils[slot] = new global::SOLVEDEX.Net.Skeleton.EmoteCadenceV29();
         emotesDecideesDesFauxProfils[slot] = -1;
     }
@@ -78,7 +76,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 int emoteElu = -1;
                 if (cerveau.TryTakeDue(tickCourant, normalePourLeLieu,
                                        EmplacementsNonVidesDeLaRoue(slot),
-                                       ref emoteElu))
+                                       out emoteElu))
                     emotesDecideesDesFauxProfils[slot] = emoteElu;
             }
         }

@@ -437,12 +437,12 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour {
                     PlayableOnlineBackpressurePolicy.DescribeUtpStatus(writeStatus));
                 continue;
             }
-            if (!SeatHandbackWireV28.TryWrite(ref writer, ref handback, ActorCount) ||
+            if (!SeatHandbackWireV28.TryWrite(ref writer, in handback, ActorCount) ||
                 writer.HasFailedWrites) {
                 // The begun send is aborted so a half-written message never reaches the wire.
                 transport.AbortSend(writer);
                 RequestPromotionFailClose(peer, "promotion-e3 stage=ecriture cause=" +
-                    (SeatHandbackWireV28.DescribeViolation(ref handback, ActorCount) ??
+                    (SeatHandbackWireV28.DescribeViolation(in handback, ActorCount) ??
                      "ecrivain-plein"));
                 continue;
             }

@@ -431,7 +431,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 || clientRejoinSeated
                 || !clientAwaitingRoundStart
                 || !SeatHandbackWireV28.TryRead(
-                    ref reader, ActorCount, ref handback, ref handbackCause)
+                    ref reader, ActorCount, out handback, out handbackCause)
                 || handback.Seat != localSlot)
                 throw new InvalidOperationException(
                     "seat-handback-invalid : cause="
@@ -447,7 +447,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             var notice = default(ServerNoticeCode);
             string noticeCause = null;
             if (!ServerNoticeWireV28.TryRead(
-                    ref reader, ref notice, ref noticeCause))
+                    ref reader, out notice, out noticeCause))
                 throw new InvalidOperationException(
                     "server-notice-invalid cause=" + noticeCause);
             clientRuntimeTrafficObserved = true;

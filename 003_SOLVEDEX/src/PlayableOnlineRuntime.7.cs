@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Simulation.Motor;
 using UnityEngine;
 using Unity.Collections;

@@ -416,7 +416,6 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     private const int LocalActionRingCapacity = 24;
     private int localActionRingCount;
     private uint lastReplayDashLatchedCausalTick;
-    private static double? benchSilenceFloorResolu;
     private const string SnapshotRecordEnvironment = "SOLVEDEX_NET_SNAPSHOT_RECORD";
     private BinaryWriter snapshotRecorder;
     private PlayableOnlineSnapshotActorWireV28[] recorderActorScratch;

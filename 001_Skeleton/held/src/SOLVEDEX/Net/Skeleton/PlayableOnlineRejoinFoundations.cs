@@ -30,13 +30,13 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new ArgumentNullException(nameof(admissions));
             }
-            Registry = registry;
+            AdmissionRegistry = registry;
             this.admissions = (JoinAdmissionAttempt[])admissions.Clone();
             Packet = packet ?? throw new ArgumentNullException(nameof(packet));
             CatalogFingerprint = catalogFingerprint;
         }
 
-        public JoinAdmissionRegistry Registry { get; }
+        public JoinAdmissionRegistry AdmissionRegistry { get; }
         public PlayableOnlineLaunchPacket Packet { get; }
         public byte[] CatalogFingerprint { get; }
 
@@ -44,7 +44,13 @@ namespace SOLVEDEX.Net.Skeleton
         public PlayableOnlineRejoinFoundations AttachCatalogFingerprint(byte[] catalogFingerprint)
         {
             return new PlayableOnlineRejoinFoundations(
-                Registry, admissions, Packet, OnlineCastCatalogFingerprint.CopyValidated(catalogFingerprint));
+                AdmissionRegistry, admissions, Packet, OnlineCastCatalogFingerprint.CopyValidated(catalogFingerprint));
+        }
+
+        /// <summary>A copy of the catalog fingerprint, or null when the lobby gave none.</summary>
+        public byte[] CopyCatalogFingerprint()
+        {
+            return CatalogFingerprint != null ? (byte[])CatalogFingerprint.Clone() : null;
         }
 
         public JoinAdmissionAttempt GetSeatAdmission(int seat)
@@ -52,14 +58,19 @@ namespace SOLVEDEX.Net.Skeleton
             return seat >= 0 && seat < admissions.Length ? admissions[seat] : null;
         }
 
-        /// <summary>A successful rejoin replaces the seat's admission with the new one.</summary>
-        public void ReplaceSeatAdmission(int seat, JoinAdmissionAttempt attempt)
+        /// <summary>
+        /// A successful rejoin replaces the seat's admission with the new one. True when the
+        /// stored admission changed.
+        /// </summary>
+        public bool ReplaceSeatAdmission(int seat, JoinAdmissionAttempt attempt)
         {
             if (seat < 0 || seat >= admissions.Length)
             {
                 throw new ArgumentOutOfRangeException(nameof(seat));
             }
+            bool changed = !ReferenceEquals(admissions[seat], attempt);
             admissions[seat] = attempt;
+            return changed;
         }
 
         public override string ToString()
@@ -73,7 +84,7 @@ namespace SOLVEDEX.Net.Skeleton
                 }
             }
             return "sieges=" + admissions.Length + " admis=" + admitted
-                + " registre=" + (Registry != null ? "arme" : "inerte")
+                + " registre=" + (AdmissionRegistry != null ? "arme" : "inerte")
                 + " empreinte=" + (CatalogFingerprint != null ? "oui" : "non");
         }
     }
