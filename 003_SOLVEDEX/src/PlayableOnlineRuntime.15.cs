@@ -347,7 +347,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 return false;
             }
             var frame = CurrentLevelTransitionFrame();
-            PlayableOnlineLevelTransitionWireV15.Write(ref writer, ref frame);
+            PlayableOnlineLevelTransitionWireV15.Write(ref writer, in frame);
             if (!TryCompleteReliableTransition(
                     levelLoadTransitionOutbox, i, writer, "level-load"))
             {
@@ -852,7 +852,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             PlayableOnlineEventFrame pending = default;
             // Waits while the peer still has critical events at or below the watermark, so that
             // events come before the transition that followed them.
-            if (peer.CriticalEvents.TryPeek(ref pending) &&
+            if (peer.CriticalEvents.TryPeek(out pending) &&
                 pending.EventId <= next.Watermark)
             {
                 continue;

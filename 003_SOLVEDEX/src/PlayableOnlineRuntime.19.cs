@@ -100,7 +100,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             // A valid acknowledgement is strictly newer than the last one acknowledged and never
             // beyond the last heartbeat sent, so sequence 0, replays and sequences not yet sent
             // all end the attempt.
-            if (!PlayableOnlineQualityFeedbackWireV15.TryRead(ref reader, ref feedback)
+            if (!PlayableOnlineQualityFeedbackWireV15.TryRead(ref reader, out feedback)
                 || sequence == 0u || sequence <= entry.LastHeartbeatAcknowledged || sequence > entry.HeartbeatSequence)
             {
                 EndRejoinWaiting(entry, "server-heartbeat-ack-payload", false, false);
@@ -765,7 +765,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         try
         {
             DataStreamWriter writer = new DataStreamWriter(payload);
-            PlayableOnlineLevelTransitionWireV15.Write(ref writer, ref frame);
+            PlayableOnlineLevelTransitionWireV15.Write(ref writer, in frame);
             if (writer.HasFailedWrites)
             {
                 return JoinAdmissionSendResult.RefusedBeforeSend;

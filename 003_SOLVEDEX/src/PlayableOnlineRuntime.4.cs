@@ -383,7 +383,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             {
                 // An empty outbox clears the deferred flag, so the next deferral logs its warning
                 // again.
-                if (!peer.CriticalEvents.TryPeek(ref evt))
+                if (!peer.CriticalEvents.TryPeek(out evt))
                 {
                     peer.CriticalSendDeferred = false;
                     break;
@@ -433,7 +433,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 // send leaves it at the head for the next frame. Finding a different id at the
                 // head means the outbox order broke, which is treated as fatal rather than
                 // skipped.
-                if (!peer.CriticalEvents.TryDequeue(ref queuedEvent)
+                if (!peer.CriticalEvents.TryDequeue(out queuedEvent)
                     || queuedEvent.EventId != evt.EventId)
                 {
                     throw new InvalidOperationException("critical-event-outbox-order");

@@ -38,14 +38,14 @@ namespace SOLVEDEX.Net.Skeleton
         {
             if (DescribeViolation(ref invite, slotCount) != null) return false;
             writer.WriteByte(MessageType);
-            writer.WriteInt(invite.RoundNumber);
+            writer.WriteUInt(unchecked((uint)invite.RoundNumber));
             writer.WriteUInt(invite.Epoch);
             writer.WriteUInt(invite.RematchEpoch);
             writer.WriteByte(invite.BotMask);
             writer.WriteByte(invite.WinnerSlot < 0 ? (byte)255 : (byte)invite.WinnerSlot);
             for (int slot = 0; slot < slotCount; slot++)
             {
-                writer.WriteInt(invite.PackedScores[slot]);
+                writer.WriteUInt(unchecked((uint)invite.PackedScores[slot]));
             }
             return true;
         }
@@ -66,7 +66,7 @@ namespace SOLVEDEX.Net.Skeleton
                 if (remaining > PayloadBytes(slotCount)) { refusal = "rejoin_invite_trailing_bytes"; return false; }
                 var parsed = new RejoinInviteV28
                 {
-                    RoundNumber = reader.ReadInt(),
+                    RoundNumber = unchecked((int)reader.ReadUInt()),
                     Epoch = reader.ReadUInt(),
                     RematchEpoch = reader.ReadUInt(),
                     BotMask = reader.ReadByte()
@@ -76,7 +76,7 @@ namespace SOLVEDEX.Net.Skeleton
                 parsed.PackedScores = new int[slotCount];
                 for (int slot = 0; slot < slotCount; slot++)
                 {
-                    parsed.PackedScores[slot] = reader.ReadInt();
+                    parsed.PackedScores[slot] = unchecked((int)reader.ReadUInt());
                 }
                 string violation = DescribeViolation(ref parsed, slotCount);
                 if (violation != null) { refusal = violation; return false; }
