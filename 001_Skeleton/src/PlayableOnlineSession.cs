@@ -96,10 +96,10 @@ public enum PlayableOnlineServerLivenessWindow : byte
     None = 0,
     RoundTransition = 1,
     LevelTransition = 2,
-    Opening = 3,
-    LeadIn = 4,
     Ordinary = None,
+    LeadIn = RoundTransition,
     RoundTransitionPriority = RoundTransition,
+    Opening = LevelTransition,
     TransitionPriority = LevelTransition,
 }
 
