@@ -78,13 +78,19 @@ public enum PlayableOnlineTelemetryCorrectionBand : byte
 {
     Retained,
     Adopted,
-    Teleport
+    Teleport,
+    Silent = Retained,
+    Smooth = Adopted,
+    Hard = Teleport
 }
 
 public enum PlayableOnlineTelemetryHotPath : byte
 {
     RuntimeFrame,
-    PresentationFrame
+    PresentationFrame,
+    Runtime = RuntimeFrame,
+    RuntimeUpdate = RuntimeFrame,
+    Presentation = PresentationFrame
 }
 
 public struct PlayableOnlineWallClockSchedule
@@ -188,7 +194,11 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Historique,
         AmorcageUn,
-        Fraicheur
+        Fraicheur,
+        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
+        Base = Historique,
+        /// <summary>A server whose inputs are not configured yet serves none.</summary>
+        RejectAll
     }
 
     public enum OnlineRejoinStage : byte
@@ -223,7 +233,12 @@ namespace SOLVEDEX.Net.Skeleton
         Invited,
         Loading,
         Loaded,
-        Seated
+        Seated,
+        WaitingForInvitation = Waiting,
+        InvitationStored = Invited,
+        ConsumingInvitation = Loading,
+        AwaitingRoundStart = Loaded,
+        RematchLobby
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -242,7 +257,8 @@ namespace SOLVEDEX.Net.Skeleton
         AdmitReplacingSameAddress,
         AdmitEvictingOldest,
         RefuseSameAddressEngaged,
-        RefuseTableFull
+        RefuseTableFull,
+        Accepted = Admit
     }
 
     public struct RejoinInviteV28
@@ -273,7 +289,10 @@ namespace SOLVEDEX.Net.Skeleton
         Empty,
         TerminalTwoPlayerSession,
         BotTakeoverContinue,
-        BotTakeoverFinish
+        BotTakeoverFinish,
+        WaitForRejoin,
+        EndMatch,
+        KeepAndNotify
     }
 
     public enum PartieDesRecompensesV29 : byte
@@ -289,14 +308,20 @@ namespace SOLVEDEX.Net.Skeleton
         Cache,
         DansLOmbre,
         Deguise,
-        Leurre
+        Leurre,
+        Normal = Montrable,
+        Inconnu = Absent,
+        Transparent = Cache,
+        DansLeNoir = DansLOmbre,
+        ContreUnLeurre = Leurre
     }
 
     public enum OnlineReturneeBarrierVerdict : byte
     {
         Proceed,
         HoldForReturnees,
-        StationWithoutHuman
+        StationWithoutHuman,
+        Hold = HoldForReturnees
     }
 
     public enum OnlineRematchBarrierDecision : byte
@@ -306,7 +331,9 @@ namespace SOLVEDEX.Net.Skeleton
         HoldEpochChanged,
         HoldConnectedGrewSinceArming,
         HoldNotAllReady,
-        HoldInvalidMask
+        HoldInvalidMask,
+        Wait,
+        Full
     }
 
     public struct OnlinePromotionFacts
@@ -337,13 +364,26 @@ namespace SOLVEDEX.Net.Skeleton
         Paused,
         Absent,
         Left,
-        Ai
+        Ai,
+        Connected = Present,
+        HumanConnected = Present,
+        InkhavenPaused = Paused,
+        HeldApart = Paused,
+        Suspended = Paused,
+        NotPresent = Absent,
+        AwaitingRejoin = Absent,
+        Quit = Left,
+        Released = Left,
+        MatchmadeAi = Ai
     }
 
     public enum OnlineSeatLossKind : byte
     {
         Absence,
-        Departure
+        Departure,
+        AbsenceGrace = Absence,
+        SelfDepart = Departure,
+        Quit = Departure
     }
 
     /// <summary>
@@ -352,7 +392,13 @@ namespace SOLVEDEX.Net.Skeleton
     public enum ServerNoticeCode : byte
     {
         Unknown = 0, VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
-        WaitingClosed = 4, AbsencePronounced = 5
+        WaitingClosed = 4, AbsencePronounced = 5,
+        VictoryOfferOpened = VictoryOffered, VictoryClaimOpen = VictoryOffered,
+        VictoryWithdrawn = VictoryOfferWithdrawn, VictoryOfferClosed = VictoryOfferWithdrawn,
+        VictoryClaimCloseNotice = VictoryOfferWithdrawn,
+        RejoinDeferred = ReturnDeferred, RejoinResumable = ReturnDeferred,
+        WaitingRoomClosed = WaitingClosed, Closing = WaitingClosed,
+        AbsenceEffective = AbsencePronounced, ClosingCaptureSignal = AbsencePronounced
     }
 
     public struct EmoteJoueeV29
@@ -395,7 +441,14 @@ namespace SOLVEDEX.Net.Skeleton
         Background = 1,
         Foreground = 2,
         Quit = 3,
-        ClaimVictory = 4
+        ClaimVictory = 4,
+        WindowHidden = Background,
+        WindowVisible = Foreground,
+        LeaveMatch = Quit,
+        Depart = Quit,
+        DepartureRequest = Quit,
+        RequestMatchQuit = Quit,
+        VictorySelfReport = ClaimVictory
     }
 
     public interface IOnlineRejoinEffects
@@ -425,7 +478,11 @@ namespace SOLVEDEX.Net.Skeleton
         Sent,
         Backpressure,
         PeerUnreachable,
-        TransportFault
+        TransportFault,
+        /// <summary>The message was refused before any send was attempted.</summary>
+        RefusedBeforeSend,
+        BackPressure = Backpressure,
+        SendFailure = PeerUnreachable
     }
 
     /// <summary>
@@ -472,6 +529,7 @@ namespace SOLVEDEX.Net.Skeleton
 
     public static class PlayableOnlineActorStatus
     {
+        public const byte None = 0;
         public const byte Hidden = 1;
         public const byte Squished = 2;
         public const byte Burnt = 4;
@@ -523,7 +581,9 @@ namespace SOLVEDEX.Net.Skeleton
         Disabled,
         Armed,
         RefusedHostedProduction,
-        RefusedInvalidMask
+        RefusedInvalidMask,
+        Configured = Armed,
+        RefusedProduction = RefusedHostedProduction
     }
 
     public static class PlayableOnlineDiscPowerupStateFlagsV14
@@ -578,7 +638,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Off,
         Movement,
-        Full
+        Full,
+        Disabled = Off
     }
 
     public enum SolvedexJsonKind : byte
@@ -862,7 +923,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Discarded,
         Incomplete,
-        Complete
+        Complete,
+        Buffered = Incomplete
     }
 
     public enum OnlineDiscPagePublication : byte
@@ -870,7 +932,10 @@ namespace SOLVEDEX.Net.Skeleton
         WaitForMorePages,
         PublishAssembled,
         CarryOverLastComplete,
-        DropTick
+        DropTick,
+        Publish = PublishAssembled,
+        CompleteFirstPageWithCarryOver = CarryOverLastComplete,
+        DropCannotBound = DropTick
     }
 
     public struct SeatAppearanceHttpReponseV27
@@ -903,6 +968,8 @@ namespace SOLVEDEX.Net.Skeleton
         MatchAllLeft,
         MatchFinished,
         ServerError,
-        SessionEnded
+        SessionEnded,
+        AllHumansLeft = MatchAllLeft,
+        PostMatchAbandon = PostMatchEmpty
     }
 }
