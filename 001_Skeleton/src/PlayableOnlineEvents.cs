@@ -87,6 +87,17 @@ public enum PlayableOnlineEventType : byte
     GameOver = MatchEnded,
     /// <summary>The attack a seat starts, whether a bot or a human drives it.</summary>
     BotAction = PlayerAttacked,
+    WorldState = ObstacleStateChanged,
+    FloorState = FloorStateChanged,
+    Death = PlayerDied,
+    Respawn = PlayerRespawned,
+    Teleport = PlayerTeleported,
+    Attack = PlayerAttacked,
+    Throw = DiscThrown,
+    DiscCatch = DiscPickedUp,
+    /// <summary>The disc leaves its carrier's path; Throw is the thrower's own animation.</summary>
+    DiscRelease = 40,
+    PickupExpiredBeforeClaim = 41,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte

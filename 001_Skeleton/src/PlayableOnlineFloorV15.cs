@@ -2,6 +2,8 @@ public enum PlayableOnlineFloorFamilyV15 : byte
 {
     TrapFloor = 1,
     FallingFloor = 2,
+    Trap = TrapFloor,
+    Falling = FallingFloor,
 }
 
 /// <summary>
@@ -20,6 +22,8 @@ public enum PlayableOnlineFloorPhaseV15 : byte
     Fallen = 5,
     /// <summary>The runtime's name for a floor that has gone.</summary>
     NoFloor = Fallen,
+    /// <summary>The floor gives way: the actors on it are captured as its cause.</summary>
+    Collapsing = Falling,
 }
 
 public enum PlayableOnlineFloorPresentationActionKindV15 : byte
@@ -27,6 +31,8 @@ public enum PlayableOnlineFloorPresentationActionKindV15 : byte
     FloorState = 1,
     ActorFalling = 2,
     PlayerDied = 3,
+    /// <summary>A floor phase change to start on the presented floor.</summary>
+    StartTransition = FloorState,
 }
 
 public struct PlayableOnlineFloorPresentationActionV15

@@ -116,7 +116,10 @@ public enum PlayableOnlineWorldState : byte
     DoorFailClose,
     CullingOpening,
     CullingClosed,
-    PlantSway
+    PlantSway,
+    ObstacleInteraction = Interacted,
+    ObstacleDestroyed = Destroyed,
+    ObstacleSunk = Sunk
 }
 
 public struct PlayableSyntheticCombatInputSample
@@ -208,7 +211,8 @@ namespace SOLVEDEX.Net.Skeleton
         RequestingTicket,
         ResolvingEndpoint,
         Connecting,
-        Waiting
+        Waiting,
+        WaitingOrdinarySeat = Waiting
     }
 
     public enum OnlineRejoinVerdict : byte
@@ -238,7 +242,8 @@ namespace SOLVEDEX.Net.Skeleton
         InvitationStored = Invited,
         ConsumingInvitation = Loading,
         AwaitingRoundStart = Loaded,
-        RematchLobby
+        RematchLobby,
+        Normal = None
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -248,7 +253,9 @@ namespace SOLVEDEX.Net.Skeleton
         Terminal,
         TerminalUpdate,
         Abandoned,
-        Departed
+        Departed,
+        VersionMismatch,
+        NoLongerParticipating
     }
 
     public enum OnlineRejoinAcceptVerdict : byte
@@ -348,7 +355,9 @@ namespace SOLVEDEX.Net.Skeleton
     {
         NotHandled,
         Reconnect,
-        Ended
+        Ended,
+        StartedAttempt = Reconnect,
+        SessionEnded = Ended
     }
 
     public enum OnlineRoundEntryVerdict : byte
@@ -430,7 +439,9 @@ namespace SOLVEDEX.Net.Skeleton
     public enum InteractiveLobbyClientState
     {
         Idle, Connecting, Handshaking, Selecting,
-        WaitingForMatch, MatchReady, Failed, Cancelled
+        WaitingForMatch, MatchReady, Failed, Cancelled,
+        Resolving, Identifying, Joining, Joined, ConfigurationFrozen, ReadyForRuntime, Closed,
+        InLobby = Joined
     }
 
     /// <summary>
@@ -448,7 +459,8 @@ namespace SOLVEDEX.Net.Skeleton
         Depart = Quit,
         DepartureRequest = Quit,
         RequestMatchQuit = Quit,
-        VictorySelfReport = ClaimVictory
+        VictorySelfReport = ClaimVictory,
+        DepartPartie = Quit
     }
 
     public interface IOnlineRejoinEffects
@@ -563,7 +575,8 @@ namespace SOLVEDEX.Net.Skeleton
         Pending,
         CommittedNextFrame,
         CommittedDelayed,
-        Missed
+        Missed,
+        OverflowNoTransition
     }
 
     /// <summary>
@@ -573,7 +586,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Predicted = 1,
         EarlyReliable = 2,
-        AuthoritativeDeferred = 3
+        AuthoritativeDeferred = 3,
+        LocalExactBodyBoundaryDispatch = 4
     }
 
     public enum PlayableOnlineBenchBotSeatResolution : byte
