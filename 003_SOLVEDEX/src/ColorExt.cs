@@ -2,7 +2,7 @@ using UnityEngine;
 
 public static class ColorExt
 {
-    public static void SetAlpha(Material material, float value)
+    public static void SetAlpha(this Material material, float value)
     {
         // The material overload writes the result back to the material's colour.
         material.color = SetAlpha(material.color, value);

@@ -5,7 +5,7 @@ public static class TransformExt
     /// <summary>
     /// Comparaison de valeur réel, pas mise en cache.
     /// </summary>
-    public static bool IsUniformScale(Transform tf)
+    public static bool IsUniformScale(this Transform tf)
     {
         // Exact float equality, so 1 and 1.0000001 count as non-uniform.
         if (tf.localScale.x == tf.localScale.y && tf.localScale.y == tf.localScale.z)

@@ -15,7 +15,7 @@ public static class VectorExt
     /// <summary>
     /// Returns the angle of a vector in degrees, measured from the y-axis.
     /// </summary>
-    public static float AngleFromVector(Vector2 input)
+    public static float AngleFromVector(this Vector2 input)
     {
         // Clockwise from +y: (1, 0) gives 90 and (−1, 0) gives −90. This is not the inverse of
         // VectorFromAngle, which turns 90 into (0, 1); that vector reads back here as 0.
@@ -32,7 +32,7 @@ public static class VectorExt
     /// <summary>
     /// Returns the Vector3 after rotation.
     /// </summary>
-    public static Vector3 RotatePointAroundPivot(Vector3 point, Vector3 pivot, Vector3 angles)
+    public static Vector3 RotatePointAroundPivot(this Vector3 point, Vector3 pivot, Vector3 angles)
     {
         Vector3 dir = point - pivot;
         // Euler angles are in degrees and applied about the pivot.
@@ -52,7 +52,7 @@ public static class VectorExt
     /// <summary>
     /// Acceleration vs. Impulse
     /// </summary>
-    public static Vector2 AddForce(Vector2 amount, ForceMode2D forceMode = ForceMode2D.Force, float mass = 1)
+    public static Vector2 AddForce(this Vector2 amount, ForceMode2D forceMode = ForceMode2D.Force, float mass = 1)
     {
         // Returns a velocity change and applies nothing. Impulse gives amount / mass; Force gives
         // one physics step, e.g. 10 / 2 × 0.02 = 0.1.
