@@ -57,7 +57,7 @@ public class MatchSettings
     /// </summary>
     public List<int> GetLegacyDisabledLevelIndices(SettingsManager.MatchType matchType)
     {
-        if (matchType == SettingsManager.MatchType.Deathmatch)
+        if (matchType == SettingsManager.MatchType.DeathMatch)
         {
             return this.disabledDeathmatchLevels ?? (this.disabledDeathmatchLevels = new List<int>());
         }
@@ -76,7 +76,7 @@ public class MatchSettings
     /// </summary>
     public List<string> GetDisabledLevelPaths(SettingsManager.MatchType matchType)
     {
-        if (matchType == SettingsManager.MatchType.Deathmatch)
+        if (matchType == SettingsManager.MatchType.DeathMatch)
         {
             return this.disabledDeathmatchLevelPaths ?? (this.disabledDeathmatchLevelPaths = new List<string>());
         }
@@ -94,7 +94,7 @@ public class MatchSettings
     /// </summary>
     public void SetUseCustomMaps(SettingsManager.MatchType matchType, bool value)
     {
-        if (matchType == SettingsManager.MatchType.Deathmatch)
+        if (matchType == SettingsManager.MatchType.DeathMatch)
         {
             this.useCustomMapsForDeathmatch = value;
             return;

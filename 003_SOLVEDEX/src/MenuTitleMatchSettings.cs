@@ -13,7 +13,7 @@ public class MenuTitleMatchSettings : MonoBehaviour
             text.text = "KING OF THE HILL";
         else if (Singleton<SettingsManager>.Instance.teamMatch)
             text.text = "TEAM MATCH";
-        else if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.Deathmatch)
+        else if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.DeathMatch)
             text.text = "DEATH MATCH";
         else if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.GoldenDisc)
             text.text = "GOLDEN DISC";

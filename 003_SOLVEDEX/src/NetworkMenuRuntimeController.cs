@@ -1213,7 +1213,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
             cachedGameManager = UnityEngine.Object.FindFirstObjectByType<GameManager>();
         }
         UIMenuBase currentMenu = manager == null ? null : manager.GetCurrentMenu();
-        if (cachedGameManager != null && cachedGameManager.gameState == GameManager.GameStates.Menu
+        if (cachedGameManager != null && cachedGameManager.gameState == GameManager.GameState.Menu
             && currentMenu != null && currentMenu.MenuID == UIMenuBase.MenuType.Main)
         {
             // The original menu exit path quit the match before returning to Main.
@@ -1591,7 +1591,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
                 : null;
             // QuitMatch runs only if something is live: non-menu state, players still present, or
             // (in level mode) a current scene. Otherwise only the loading overlay is closed.
-            if (live != null && (live.gameState != GameManager.GameStates.Menu || live.players.Count != 0
+            if (live != null && (live.gameState != GameManager.GameState.Menu || live.players.Count != 0
                 || (level != null && !string.IsNullOrEmpty(level.currentScene))))
             {
                 manager.QuitMatch();

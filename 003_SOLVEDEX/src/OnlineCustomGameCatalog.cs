@@ -234,7 +234,7 @@ public static class OnlineCustomGameCatalog
             failureReason = "level-asset-player-or-navigation-contract-mismatch";
             return false;
         }
-        if (asset.requiredDLC != SettingsManager.DLCType.None ||
+        if (asset.requiredDLC != DownloadableContentID.None ||
             asset.supportedMatchTypes == null ||
             !asset.supportedMatchTypes.Contains(SettingsManager.MatchType.DeathMatch))
         {

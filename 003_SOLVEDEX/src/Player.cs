@@ -5523,7 +5523,7 @@ public class Player : Actor
         //Camera
         if (LevelManager.Instance.level.isTutorialLevel == false || hasCompletedTutorial == true)
         {
-            if (SettingsManager.Instance.matchType == SettingsManager.MatchType.GoldenDisc || (SettingsManager.Instance.matchType == SettingsManager.MatchType.Survival && GameManager.Instance.OpponentsLeftStandingNow() > 1))
+            if (SettingsManager.Instance.matchType == SettingsManager.MatchType.GoldenDisc || (SettingsManager.Instance.GetVictoryCondition == VictoryCondition.Survival && GameManager.Instance.OpponentsLeftStandingNow() > 1))
             {
                 Camera3D.Instance.RemoveCameraTarget(transform, timeImmuneDuration);
             }
@@ -5631,7 +5631,7 @@ public class Player : Actor
     void InitLeaderIcon()
     {
         //Handle early icon state
-        if (SettingsManager.Instance.matchType == SettingsManager.MatchType.Survival && SettingsManager.Instance.numBots + SettingsManager.Instance.numPlayers > 2)
+        if (SettingsManager.Instance.GetVictoryCondition == VictoryCondition.Survival && SettingsManager.Instance.numBots + SettingsManager.Instance.numPlayers > 2)
         {
             isInTheLead = GameManager.Instance.IsLeadingPlayer(this);
         }

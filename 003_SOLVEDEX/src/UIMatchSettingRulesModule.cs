@@ -29,7 +29,7 @@ public class UIMatchSettingRulesModule : UIMatchSettingModule
         // Always starts on initialSelection, overriding the selection restored by the base.
         Singleton<UIManager>.Instance.SetSelectedGameObject(initialSelection);
 
-        if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.SOLVEDEX)
+        if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.DeathMatch)
         {
             chooseMapsChoice.SetActive(true);
         }
@@ -88,7 +88,7 @@ public class UIMatchSettingRulesModule : UIMatchSettingModule
 
             // Order matters. Team matches are tested before GoldenDisc, so a team GoldenDisc match
             // checks only the team fields and never victoryConditionGoldenFrisbee.
-            if (!Singleton<SettingsManager>.Instance.teamMatch && Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.SOLVEDEX)
+            if (!Singleton<SettingsManager>.Instance.teamMatch && Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.DeathMatch)
             {
                 if (settings.includeTutorial != DEF.includeTutorial
                     || settings.suddenDeathTime != DEF.suddenDeathTime

@@ -108,7 +108,7 @@ public class UIMenuMatchEnd : UIMenuBase
 				{
 					continue;
 				}
-				matchEndTitle.text = LocalizationManager.GetTranslation(Singleton<GameManager>.Instance.characterNames[(int)Singleton<GameManager>.Instance.players[i].character.characterType]) + " " + LocalizationManager.GetTranslation("ui_suffix_wins");
+				matchEndTitle.text = LocalizationManager.GetTranslation(Singleton<GameManager>.Instance.characterNames[Singleton<GameManager>.Instance.players[i].character.characterType]) + " " + LocalizationManager.GetTranslation("ui_suffix_wins");
 				HSBColor titleColor = HSBColor.FromColor(Singleton<GameManager>.Instance.players[i].character.Color);
 				// Very bright colours lose 0.1 saturation. Others are raised to at least 0.925
 				// brightness and capped at 0.9 saturation.

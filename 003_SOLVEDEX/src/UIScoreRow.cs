@@ -163,8 +163,8 @@ public class UIScoreRow : MonoBehaviour
         }
 
         // Team Kills & Suicides Only apply to normal match types, last man can apply verbose score
-        if (SettingsManager.Instance.matchType == SettingsManager.MatchType.NormalGame
-        && SettingsManager.Instance.GetVictoryCondition == SettingsManager.VictoryCondition.LastManStanding)
+        if (SettingsManager.Instance.matchType == SettingsManager.MatchType.DeathMatch
+        && SettingsManager.Instance.GetVictoryCondition == VictoryCondition.Survival)
         {
             // Only delay if we have something to remove
             if (rowScore.Suicides < GameManager.Instance.matchScores[_rowID].Suicides

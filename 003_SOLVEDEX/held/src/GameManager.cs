@@ -130,7 +130,7 @@ public class GameManager : Singleton<GameManager>
 		{
 			roundTimer += Time.deltaTime;
 			UpdateHideAndSeekPhase();
-			if (!NetMode.PlayableOnline && !roundEnding && IsRoundOver())
+			if ((!NetMode.PlayableOnline || NetMode.IsServer) && !roundEnding && IsRoundOver())
 			{
 				StartCoroutine(EndRound());
 			}
@@ -189,8 +189,21 @@ public class GameManager : Singleton<GameManager>
 				matchScores.Add(rowID, new MatchScore());
 			}
 		}
-		Singleton<LevelManager>.Instance.BuildMatchPlaylist(rematch);
+		PlayableOnlineMatchBootstrap bootstrap = NetMode.PlayableOnline ? PlayableOnlineMatchBootstrap.Instance : null;
+		if (bootstrap != null)
+		{
+			bootstrap.ApplyRejoinMatchStateBeforeFirstLoad(this);
+		}
+		else
+		{
+			Singleton<LevelManager>.Instance.BuildMatchPlaylist(rematch);
+		}
 		yield return StartCoroutine(LoadNextRound());
+		if (bootstrap != null && !abortLoading)
+		{
+			// Online, the round starts once every peer has loaded: the bootstrap runs StartRound.
+			yield return StartCoroutine(bootstrap.CoordinateLoadedStartupRound(this, rematch));
+		}
 	}
 
 	/// <summary>
@@ -368,6 +381,13 @@ public class GameManager : Singleton<GameManager>
 		}
 		matchTimer += roundTimer;
 		DecideMatchWinners();
+		if (NetMode.PlayableOnline)
+		{
+			// The authority cleans up and hands the round advance to the bootstrap.
+			CleanUpRound();
+			PlayableOnlineMatchBootstrap.NotifyAuthoritativeRoundCleanupComplete(this);
+			yield break;
+		}
 		EchauffementSignal();
 		yield return new WaitForSecondsRealtime(1.5f);
 		if (matchWinners.Count == 1)
@@ -680,6 +700,14 @@ public class GameManager : Singleton<GameManager>
 			return a.team != b.team;
 		}
 		return a.playerID != b.playerID;
+	}
+
+	/// <summary>
+	/// A projectile is on its owner's side.
+	/// </summary>
+	public bool AreOpponents(Actor actor, Projectile projectile)
+	{
+		return projectile != null && AreOpponents(actor, projectile.owner);
 	}
 
 	/// <summary>

@@ -70,7 +70,7 @@ namespace CaldeVik.TouchControls
             for (int i = 0; i < joueurs.Count; i++)
             {
                 var j = joueurs[i];
-                if (j == null || j.playerType != Player.PlayerType.Player) continue;
+                if (j == null || j.playerType != PlayerType.Human) continue;
                 var c = j.GetComponent<RewiredController>();
                 // Returns the first human player whose RewiredController id matches
                 // TargetPlayerId. Whether the controller is enabled is not checked here.

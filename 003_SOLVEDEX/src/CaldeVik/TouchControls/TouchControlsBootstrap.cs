@@ -223,7 +223,7 @@ namespace CaldeVik.TouchControls
             for (int i = 0; i < players.Count; i++)
             {
                 var p = players[i];
-                if (p == null || p.playerType != Player.PlayerType.Player) continue;
+                if (p == null || p.playerType != PlayerType.Human) continue;
                 var controller = p.GetComponent<RewiredController>();
                 // A controller that is disabled or inactive does not count as in the match.
                 if (controller != null && controller.isActiveAndEnabled && controller.rewiredID == TargetPlayerId)

@@ -196,7 +196,7 @@ namespace SOLVEDEX.UI2
             {
                 details.Add(new Morceau(mode, GlypheMode));
             }
-            if (reglages.teamMatch && reglages.matchType != SettingsManager.MatchType.Deathmatch)
+            if (reglages.teamMatch && reglages.matchType != SettingsManager.MatchType.DeathMatch)
             {
                 details.Add(new Morceau(UI2Strings.Resolve("ui2_manche_mode_equipes", langue, "TEAMS"), GlypheEquipes));
             }
@@ -220,7 +220,7 @@ namespace SOLVEDEX.UI2
             mode = NomDuMode(reglages, langue);
             // "TEAMS" is appended only when a mode name exists, so the result never starts with
             // the separator.
-            if (reglages.teamMatch && reglages.matchType != SettingsManager.MatchType.Deathmatch && !string.IsNullOrEmpty(mode))
+            if (reglages.teamMatch && reglages.matchType != SettingsManager.MatchType.DeathMatch && !string.IsNullOrEmpty(mode))
             {
                 mode = mode + " · " + UI2Strings.Resolve("ui2_manche_mode_equipes", langue, "TEAMS");
             }
@@ -335,7 +335,7 @@ namespace SOLVEDEX.UI2
             // In a team deathmatch the mode itself reads "TEAMS". The team checks in
             // ComposerLesMorceaux and ComposerLeContexte exclude Deathmatch, so the word never
             // appears twice.
-            if (reglages.teamMatch && reglages.matchType == SettingsManager.MatchType.Deathmatch)
+            if (reglages.teamMatch && reglages.matchType == SettingsManager.MatchType.DeathMatch)
             {
                 return UI2Strings.Resolve("ui2_manche_mode_equipes", langue, "TEAMS");
             }
