@@ -70,9 +70,10 @@ public enum PlayableOnlineMeleeFeedbackState : byte
     MeleeClash = 0,
     DiscBlocked = 1,
     MeleeBlocked = 2,
-    ShieldHit = 3,
-    DashSlam = 4,
-    Disarmed = 5,
+    Shield = 3,
+    Dash = 4,
+    Disarm = 5,
+    MeleeDeflected = 6,
 }
 
 public enum PlayableOnlinePlayerTeleportState : byte

@@ -690,7 +690,7 @@ public class Actor : CollisionBehaviour
 			{
 				state.contaminationFlags |= PlayerMotorContaminationFlags.DecoyPowerup;
 			}
-			if (player.HasGoldenDisc != GoldenDiscType.None)
+			if (player.HasGoldenDisc != Player.HoldingGoldenDisc.No)
 			{
 				state.contaminationFlags |= PlayerMotorContaminationFlags.GoldenDisc;
 			}

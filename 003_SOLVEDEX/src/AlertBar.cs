@@ -162,7 +162,7 @@ public class AlertBar : MonoBehaviour
     {
         // Alerts never replace a powerup label that is showing, and are skipped for non-normal
         // players and in trailer mode.
-        if (player.actorState != ActorState.Normal || currentPowerup != PowerupType.None || Singleton<SettingsManager>.Instance.trailerMode)
+        if (player.actorState != Actor.ActorState.Alive || currentPowerup != PowerupType.None || Singleton<SettingsManager>.Instance.trailerMode)
         {
             return;
         }
@@ -263,7 +263,7 @@ public class AlertBar : MonoBehaviour
     /// </summary>
     public void ShowPowerup(PowerupType powerupType, float duration = 2f)
     {
-        if (player.actorState == ActorState.Normal && !Singleton<SettingsManager>.Instance.trailerMode)
+        if (player.actorState == Actor.ActorState.Alive && !Singleton<SettingsManager>.Instance.trailerMode)
         {
             text.color = Color.white;
             SetBackgroundToPowerupColor(powerupType);

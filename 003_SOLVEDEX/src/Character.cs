@@ -1188,7 +1188,7 @@ public class Character : MonoBehaviour {
     }
 
     public virtual void Slice(Vector3 sliceVector) {
-        if (actor != null && actor.actorState == Actor.ActorState.Normal) {
+        if (actor != null && actor.actorState == Actor.ActorState.Alive) {
             anim.SetBool("IsSliced", true);
         }
         IsSliced = true;

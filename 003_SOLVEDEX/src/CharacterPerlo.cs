@@ -42,7 +42,7 @@ public class CharacterPerlo : CharacterBlanco
     protected override void PrintSpillDecals()
     {
         // No spill decals while the actor is still spawning.
-        if (actor != null && actor.actorState == ActorState.Spawning)
+        if (actor != null && actor.isSpawningIn)
             return;
 
         for (int i = 0; i < milkDecalPositions.Length; ++i)

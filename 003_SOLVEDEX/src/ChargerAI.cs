@@ -172,7 +172,7 @@ public class ChargerAI : EnemyAI
         {
             scanTimer = 0f;
 
-            if(victimTarget != null && victimTarget.actorState == Actor.ActorState.Initiated)
+            if(victimTarget != null && victimTarget.actorState == Actor.ActorState.Alive)
             {
                 ScanPointsOfInterest();
                 ConsiderChangingState();
@@ -264,7 +264,7 @@ public class ChargerAI : EnemyAI
             //Any player that gets in range
             for(int i = 0; i < GameManager.Instance.players.Count; i++)
             {
-                if((playersInMemory.ContainsKey(GameManager.Instance.players[i]) == false) && actor.actorState == Actor.ActorState.Initiated && actor.IsInLineOfSight(GameManager.Instance.players[i].transform.position))
+                if((playersInMemory.ContainsKey(GameManager.Instance.players[i]) == false) && actor.actorState == Actor.ActorState.Alive && actor.IsInLineOfSight(GameManager.Instance.players[i].transform.position))
                 {
                     if(IsInVisionCone(GameManager.Instance.players[i].transform.position) || IsInPersonalSpace(GameManager.Instance.players[i].transform.position))
                     {
@@ -278,7 +278,7 @@ public class ChargerAI : EnemyAI
             {
                 // A disc in flight reveals its owner. Dropped or squished discs, and discs without
                 // an owner, are ignored.
-                if(GameManager.Instance.activeDiscs[i].movement != Projectile.Movement.Dropped && GameManager.Instance.activeDiscs[i].movement != Projectile.Movement.Squished &&  GameManager.Instance.activeDiscs[i].DiscOwner != null && (playersInMemory.ContainsKey(GameManager.Instance.activeDiscs[i].DiscOwner) == false) && GameManager.Instance.activeDiscs[i].DiscOwner.actorState == Actor.ActorState.Initiated && actor.IsInLineOfSight(GameManager.Instance.activeDiscs[i].transform.position))
+                if(GameManager.Instance.activeDiscs[i].movement != Projectile.Movement.Dropped && GameManager.Instance.activeDiscs[i].movement != Projectile.Movement.Squished &&  GameManager.Instance.activeDiscs[i].DiscOwner != null && (playersInMemory.ContainsKey(GameManager.Instance.activeDiscs[i].DiscOwner) == false) && GameManager.Instance.activeDiscs[i].DiscOwner.actorState == Actor.ActorState.Alive && actor.IsInLineOfSight(GameManager.Instance.activeDiscs[i].transform.position))
                 {
                     if(IsInVisionCone(GameManager.Instance.activeDiscs[i].transform.position) || IsInPersonalSpace(GameManager.Instance.activeDiscs[i].transform.position))
                     {
@@ -361,7 +361,7 @@ public class ChargerAI : EnemyAI
         foreach(KeyValuePair<Player, float> pair in playersInMemory)
         {
             // Only opponents that are Initiated count, and never itself.
-            if(pair.Key != actor && pair.Key.actorState == Actor.ActorState.Initiated &&  GameManager.Instance.AreOpponents(pair.Key, actor))
+            if(pair.Key != actor && pair.Key.actorState == Actor.ActorState.Alive &&  GameManager.Instance.AreOpponents(pair.Key, actor))
             {
                 ScanAsVictim(pair.Key);
                 ScanAsThreat(pair.Key.gameObject, AI.ThreatType.Player);

@@ -90,7 +90,7 @@ public class DecoyInput : MonoBehaviour {
             inputWave = false;
         }
 
-        if (decoy.actorState == Actor.ActorState.Normal && inputIsEnabled)
+        if (decoy.actorState == Actor.ActorState.Alive && inputIsEnabled)
         {
             if (inputDash || inputMove.magnitude > 0.1f)
             {
@@ -119,7 +119,7 @@ public class DecoyInput : MonoBehaviour {
 
         // Retries only happen once the button is released, so a held button is not double-counted.
         if (!inputDash && Singleton<GameManager>.Instance.gameState == GameManager.GameState.Playing
-                && decoy.actorState == Actor.ActorState.Normal && inputBuffer.Count > 0)
+                && decoy.actorState == Actor.ActorState.Alive && inputBuffer.Count > 0)
         {
             for (int i = 0; i < inputBuffer.Count; i++)
             {

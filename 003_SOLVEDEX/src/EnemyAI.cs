@@ -60,7 +60,7 @@ public class EnemyAI : AI
 
 	protected virtual void BecomeAwareOfPlayer(Player player)
 	{
-		if (!playersInMemory.ContainsKey(player) && player.actorState == Actor.ActorState.Active)
+		if (!playersInMemory.ContainsKey(player) && player.actorState == Actor.ActorState.Alive)
 		{
 			// The exclamation and the turn toward the player happen only for the first player
 			// noticed.
@@ -161,7 +161,7 @@ public class EnemyAI : AI
 		foreach (KeyValuePair<Player, float> item in playersInMemory)
 		{
 			// A dot above 0.25 means within about 75 degrees of facing.
-			if ((item.Key.transform.position - base.transform.position).magnitude <= num && Vector2.Dot((item.Key.transform.position - base.transform.position).normalized, base.transform.up) > 0.25f && item.Key.actorState == Actor.ActorState.Active && CanISeeTarget(item.Key) && actor.IsInLineOfSight(item.Key.transform.position))
+			if ((item.Key.transform.position - base.transform.position).magnitude <= num && Vector2.Dot((item.Key.transform.position - base.transform.position).normalized, base.transform.up) > 0.25f && item.Key.actorState == Actor.ActorState.Alive && CanISeeTarget(item.Key) && actor.IsInLineOfSight(item.Key.transform.position))
 			{
 				num = (item.Key.transform.position - base.transform.position).magnitude;
 				result = item.Key.gameObject;

@@ -87,7 +87,7 @@ public class LevelBoundaryLine : MonoBehaviour
 		{
 			// Find the first player that is playing and outside (or close to) the bounds
 			for (int i = 0; i < GameManager.Instance.players.Count; i++)
-				if (GameManager.Instance.players[i].actorState == ActorCore.ActorState.StateMachine)
+				if (GameManager.Instance.players[i].actorState == Actor.ActorState.Alive)
 				{
 					// Any active player out of bounds wins and stops the search; a player merely
 					// near the edge only sets colorNear, so a later player outside can still

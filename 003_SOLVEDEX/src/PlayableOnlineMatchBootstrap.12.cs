@@ -676,7 +676,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         Player presentationPlayer = puppet.PresentationPlayer;
         if (presentationPlayer == null || presentationPlayer.alertBar == null ||
             presentationPlayer.playerInput == null || presentationPlayer.character == null ||
-            presentationPlayer.actorState != Player.ActorState.Play)
+            presentationPlayer.actorState != Player.ActorState.Alive)
         {
             return false;
         }

@@ -729,7 +729,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         // seconds pass with no wipe.
         if (winnerSlot >= 0 && puppets.TryGetValue(winnerSlot, out PlayableOnlinePuppet winnerPuppet)
             && winnerPuppet != null && winnerPuppet.PresentationPlayer != null
-            && winnerPuppet.PresentationPlayer.actorState == Actor.State.Alive)
+            && winnerPuppet.PresentationPlayer.actorState == Actor.ActorState.Alive)
         {
             winner = winnerPuppet.PresentationPlayer;
             winner.WinMatch();

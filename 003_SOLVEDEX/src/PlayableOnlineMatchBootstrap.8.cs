@@ -549,7 +549,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         for (int index = 0; index < snapshot.Discs.Length; index++)
         {
             PlayableOnlineDiscFrame disc = snapshot.Discs[index];
-            if ((disc.Movement == Projectile.Movement.Normal || disc.Movement == Projectile.Movement.Returning
+            if ((disc.Movement == Projectile.Movement.Throwing || disc.Movement == Projectile.Movement.Returning
                     || disc.Movement == Projectile.Movement.Free || disc.Movement == Projectile.Movement.Controlled)
                 && disc.Velocity.sqrMagnitude >= 1f)
             {

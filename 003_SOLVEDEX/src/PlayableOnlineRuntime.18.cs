@@ -375,7 +375,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
   private bool SeatCharacterCanAct(int slot)
   {
     return actorStatesInitialized && previousActorStates != null && slot >= 0 &&
-      slot < previousActorStates.Length && previousActorStates[slot] != ActorState.Dead;
+      slot < previousActorStates.Length && previousActorStates[slot] != Actor.ActorState.Dead;
   }
   /// <summary>
   /// A takeover keeps the connection: the seat is marked abandoned, credit is interrupted, and the

@@ -616,7 +616,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         }
 
         // Any state other than Normal counts as Mort.
-        if (joueur.actorState != Actor.ActorState.Normal)
+        if (joueur.actorState != Actor.ActorState.Alive)
         {
             return SOLVEDEX.Net.Skeleton.EtatDuJoueurPourEmoteV29.Mort;
         }

@@ -1733,7 +1733,7 @@ public static class PlayableOnlineWorldReplication
             // 0x09.
             if (player == null || player.playerID < 0 ||
                 player.playerID >= 6 ||
-                player.actorState != Actor.ActorState.Active)
+                player.actorState != Actor.ActorState.Alive)
                 continue;
             Vector2 center = player.transform.position;
             Vector2 surface = floorCollider.ClosestPoint(center);

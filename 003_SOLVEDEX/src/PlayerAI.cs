@@ -852,7 +852,7 @@ public class PlayerAI : AI, IBotBrain
         }
 
         bool rescue = personaHesitating && PersonaInRescueNow();
-        BotSeatActions asking = BotSeatActions.UseAbility;
+        BotSeatActions asking = BotSeatActions.Teleport;
         var state = new BotSeatGateState(true, personaHesitating, rescue, false);
         if (!BotPersonaActionGate.Allows(asking, in state))
         {
@@ -2293,7 +2293,7 @@ public class PlayerAI : AI, IBotBrain
                 int discsComing = 0;
                 for(int i = 0; i < player.thrownDiscs.Count; i++)
                 {
-                    if(player.thrownDiscs[i].movement == Projectile.Movement.StartedThrow ||
+                    if(player.thrownDiscs[i].movement == Projectile.Movement.Throwing ||
                         player.thrownDiscs[i].movement == Projectile.Movement.Returning)
                     {
                         discsComing++;
@@ -2380,7 +2380,7 @@ public class PlayerAI : AI, IBotBrain
                 {
                     gameTypeModifier = 2f;
                 }
-                else if (player.HasGoldenDisc == Player.HoldingGoldenDisc.IsNotHolding)
+                else if (player.HasGoldenDisc == Player.HoldingGoldenDisc.No)
                 {
                     gameTypeModifier = 0.5f;
                 }
@@ -2623,7 +2623,7 @@ public class PlayerAI : AI, IBotBrain
             //fill target list the first time
             foreach(InteractiveObstacle obstacle in LevelManager.Instance.level.allInteractiveObstacles)
             { 
-                if(obstacle != null && obstacle.gameObject.activeSelf && obstacle.disguiseType != InteractiveObstacle.ObstacleTypes.None &&
+                if(obstacle != null && obstacle.gameObject.activeSelf && obstacle.disguiseType != Player.DisguiseType.None &&
                     LevelManager.Instance.IsInBounds(obstacle.gameObject.transform.position) && !LevelManager.Instance.IsPositionOverHazard(obstacle.transform.position))
                 {
                     hideAndSeekPotentialTargets.Add(obstacle.gameObject);
@@ -2878,8 +2878,8 @@ public class PlayerAI : AI, IBotBrain
         //don't be completely passive, hold a disc once in a while, but only against your target, and only if you're moderately close
         if ((player.HasDiscs > 0 && gettingBearingsTimer <= 0f && !playerInput.inputThrowHeld && BrainChance(4f * (1 + (int)BotLevel)) && fsm.State == AIState.Attacking 
             && victimTarget != null && ((victimTarget.transform.position - transform.position).magnitude > throwRadius * 0.5f)
-            && CanISeeTarget(victimTarget) && (SettingsManager.Instance.matchType != SettingsManager.MatchType.GoldenDisc || victimTarget.HasGoldenDisc != Player.HoldingGoldenDisc.IsNotHolding ||
-            player.HasGoldenDisc != Player.HoldingGoldenDisc.IsNotHolding || !BrainChance(75f)) && AimDisc()) || (BotLevel == SettingsManager.BotDifficulty.impossible && BrainChance(30f)))
+            && CanISeeTarget(victimTarget) && (SettingsManager.Instance.matchType != SettingsManager.MatchType.GoldenDisc || victimTarget.HasGoldenDisc != Player.HoldingGoldenDisc.No ||
+            player.HasGoldenDisc != Player.HoldingGoldenDisc.No || !BrainChance(75f)) && AimDisc()) || (BotLevel == SettingsManager.BotDifficulty.impossible && BrainChance(30f)))
         {
             return;
         }
@@ -3081,8 +3081,8 @@ public class PlayerAI : AI, IBotBrain
             if (p != player)
             {
                 if (!(SettingsManager.Instance.matchType == SettingsManager.MatchType.GoldenDisc &&
-                    p.HasGoldenDisc == Player.HoldingGoldenDisc.IsNotHolding &&
-                    player.HasGoldenDisc == Player.HoldingGoldenDisc.IsNotHolding && BrainChance(33f)))
+                    p.HasGoldenDisc == Player.HoldingGoldenDisc.No &&
+                    player.HasGoldenDisc == Player.HoldingGoldenDisc.No && BrainChance(33f)))
                 {
                     if (!(player.IsSeeker && p.velocity.magnitude < 0.1f && targetObject != null && targetObject != p.gameObject))
                     {
@@ -3201,8 +3201,8 @@ public class PlayerAI : AI, IBotBrain
         {
             if (p != player)
             {
-                if (!(SettingsManager.Instance.matchType == SettingsManager.MatchType.GoldenDisc && p.HasGoldenDisc == Player.HoldingGoldenDisc.IsNotHolding &&
-                    player.HasGoldenDisc == Player.HoldingGoldenDisc.IsNotHolding && BrainChance(33f)))
+                if (!(SettingsManager.Instance.matchType == SettingsManager.MatchType.GoldenDisc && p.HasGoldenDisc == Player.HoldingGoldenDisc.No &&
+                    player.HasGoldenDisc == Player.HoldingGoldenDisc.No && BrainChance(33f)))
                 {
                     if (!(player.IsSeeker && p.velocity.magnitude < 0.1f && targetObject != null && targetObject != p.gameObject))
                     {
@@ -3476,7 +3476,7 @@ public class PlayerAI : AI, IBotBrain
 
     protected override bool Dash(Vector2 dashDirection, bool avoidObstacles = true, bool allowOutOfBounds = true, bool allowHazardInFrontOfEndPoint = true, bool trackFailedAttempts = true)
     {
-        if (!PersonaGateAllows(BotSeatActions.CoreAction))
+        if (!PersonaGateAllows(BotSeatActions.Dash))
         {
             return false;
         }

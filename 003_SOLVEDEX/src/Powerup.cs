@@ -97,7 +97,7 @@ public class Powerup : MonoBehaviour
 		Singleton<ParticleManager>.Instance.PlayPFX(PFXType.Splash, transform.position);
 		Singleton<ParticleManager>.Instance.PlayPFX(PFXType.SparkleBurst, transform.position, Singleton<ColorManager>.Instance.powerupColor);
 		Singleton<AudioManager>.Instance.PlayOneShotAt("event:/powerups/destroy_power", transform.position);
-		Destroy(PlayableOnlinePowerupDestroyReason.HazardFall);
+		Destroy(PlayableOnlinePowerupDestroyReason.Hazard);
 	}
 
 	Vector2 CheckForCollisions(Vector2 vel)

@@ -89,7 +89,7 @@ public sealed class PushableObstacle : InteractiveObstacle
                 continue;
 
             Actor actor = contact.GetComponentInParent<Actor>();
-            if (actor != null && actor.actorState == Actor.ActorState.Normal)
+            if (actor != null && actor.actorState == Actor.ActorState.Alive)
             {
                 // A nearly still actor pushes away from its own centre, scaled by minimumSpeed, so
                 // contact alone still moves the obstacle.

@@ -375,7 +375,7 @@ public class Switch : MonoBehaviour
 
             //if disc is not pointed towards the actor
             if(Vector2.Dot(disc_velocity.normalized, transform.up) < 0.1f ||
-              ((projectile.movement == Projectile.Movement.Linear)
+              ((projectile.movement == Projectile.Movement.Throwing)
               && (projectile.owner != null)
               && (((projectile.transform.position - projectile.owner.transform.position).magnitude) < Projectile.projectileColliderRadius*3f)))
             {

@@ -39,7 +39,7 @@ public sealed class UrbanLooseProp : Debris3D
         var actor = isMelee ? hit.GetComponentInParent<Actor>() : null;
         if (isMelee)
         {
-            if (actor == null || actor.actorState != ActorState.alive) return;
+            if (actor == null || actor.actorState != Actor.ActorState.Alive) return;
             if ((actor is Player player && player.IsHidden) || (actor is Decoy decoy && decoy.IsHidden)) return;
         }
 

@@ -423,7 +423,7 @@ namespace SOLVEDEX.Echauffement
                     gele.Cerveau.enabled = gele.CerveauActif;
                     Player joueur = gele.Cerveau.GetComponent<Player>();
                     // A bot left inactive while frozen would otherwise not restart.
-                    if (joueur != null && joueur.actorState == Player.ActorState.Inactive)
+                    if (joueur != null && joueur.actorState == Player.ActorState.Dead)
                         gele.Cerveau.Init();
                 }
             }

@@ -239,7 +239,7 @@ namespace SOLVEDEX.Recompenses
         {
             if (acteur == null) return false;
             // Le perso bouge, dashe, vise, est etourdi, gele ou n'est plus dans l'etat normal : le gameplay reprend la main.
-            if (acteur.velocity.magnitude > 2.2f || acteur.IsDashing || acteur.IsAiming || acteur.IsStunned || acteur.IsFrozen || acteur.actorState != Actor.ActorState.Normal) return true;
+            if (acteur.velocity.magnitude > 2.2f || acteur.IsDashing || acteur.IsAiming || acteur.IsStunned || acteur.IsFrozen || acteur.actorState != Actor.ActorState.Alive) return true;
             var p = acteur as Player;
             if (p != null && EmotesEnPartie.DoitSeTaire(p)) return true;
             if (anim != null && anim.isActiveAndEnabled && anim.runtimeAnimatorController != null)
