@@ -918,7 +918,9 @@ public class GameManager : Singleton<GameManager>
 	}
 
 	/// <summary>
-	/// Match awards: each player gets the awards whose metadata they lead.
+	/// Each "most" award goes to the one player who leads its statistic (a tie gives it to
+	/// nobody); priority awards are handed out first and a player keeps at most three. A player
+	/// left without any gets NoAward.
 	/// </summary>
 	public void GiveAwardsToPlayers()
 	{
@@ -926,27 +928,99 @@ public class GameManager : Singleton<GameManager>
 		{
 			players[i].awards.Clear();
 		}
-		GiveAwardToMost(MatchAward.DoubleKill, p => p.metadata.TotalKills);
-		GiveAwardToMost(MatchAward.AccurateThrows, p => p.metadata.Throws);
-	}
-
-	void GiveAwardToMost(MatchAward award, System.Func<Player, float> value)
-	{
-		Player best = null;
-		float most = 0f;
-		for (int i = 0; i < players.Count; i++)
+		List<KeyValuePair<MatchAward, System.Func<PlayerMetadata, float>>> table = AwardTable();
+		for (int pass = 0; pass < 2; pass++)
 		{
-			float v = value(players[i]);
-			if (v > most)
+			bool priority = pass == 0;
+			for (int i = 0; i < table.Count; i++)
 			{
-				most = v;
-				best = players[i];
+				if (table[i].Key.Priority != priority)
+				{
+					continue;
+				}
+				Player leader = null;
+				float best = 0f;
+				bool tie = false;
+				for (int p = 0; p < players.Count; p++)
+				{
+					float value = table[i].Value(players[p].metadata);
+					if (value > best)
+					{
+						best = value;
+						leader = players[p];
+						tie = false;
+					}
+					else if (value == best && value > 0f)
+					{
+						tie = true;
+					}
+				}
+				if (leader != null && !tie && leader.awards.Count < 3)
+				{
+					leader.awards.Add(table[i].Key);
+				}
 			}
 		}
-		if (best != null)
+		for (int i = 0; i < players.Count; i++)
 		{
-			best.awards.Add(award);
+			if (players[i].awards.Count == 0)
+			{
+				players[i].awards.Add(MatchAward.NoAward);
+			}
 		}
+	}
+
+	static List<KeyValuePair<MatchAward, System.Func<PlayerMetadata, float>>> AwardTable()
+	{
+		List<KeyValuePair<MatchAward, System.Func<PlayerMetadata, float>>> table = new List<KeyValuePair<MatchAward, System.Func<PlayerMetadata, float>>>();
+		System.Action<MatchAward, System.Func<PlayerMetadata, float>> add = (award, value) => table.Add(new KeyValuePair<MatchAward, System.Func<PlayerMetadata, float>>(award, value));
+		add(MatchAward.MostKills, m => m.TotalKills);
+		add(MatchAward.MostDeaths, m => m.Deaths);
+		add(MatchAward.DoubleKill, m => m.DoubleKills);
+		add(MatchAward.TripleKill, m => m.TripleKills);
+		add(MatchAward.LongestKillDistance, m => m.LongestKillDistance);
+		add(MatchAward.LastPlayerStanding, m => m.LastPlayerStanding);
+		add(MatchAward.MostBlocks, m => m.Blocks);
+		add(MatchAward.MostControlledKills, m => m.ControlledKills);
+		add(MatchAward.MostDashes, m => m.Dashes);
+		add(MatchAward.MostDashesOverHazards, m => m.DashesOverHazards);
+		add(MatchAward.MostDisarmedByPlayers, m => m.DisarmedByPlayers);
+		add(MatchAward.MostDiscsStolen, m => m.DiscsStolen);
+		add(MatchAward.MostDodges, m => m.Dodges);
+		add(MatchAward.MostExplosiveKills, m => m.ExplosiveKills);
+		add(MatchAward.MostExplosiveSuicides, m => m.ExplosiveSuicides);
+		add(MatchAward.MostFallSuicides, m => m.FallSuicides);
+		add(MatchAward.MostFireKills, m => m.FireKills);
+		add(MatchAward.MostFiresExtinguished, m => m.FiresExtinguished);
+		add(MatchAward.MostFlippedSwitches, m => m.FlippedSwitches);
+		add(MatchAward.MostFrozenKills, m => m.FrozenKills);
+		add(MatchAward.MostKillsAfterDeath, m => m.KillsAfterDeath);
+		add(MatchAward.MostKillsWhileBamboozled, m => m.KillsWhileBamboozled);
+		add(MatchAward.MostKillsWhileDisarmed, m => m.KillsWhileDisarmed);
+		add(MatchAward.MostOnFire, m => m.TimeOnFire);
+		add(MatchAward.MostOrbitalThrows, m => m.OrbitalThrows);
+		add(MatchAward.MostOutOfBoundsSuicides, m => m.OutOfBoundsSuicides);
+		add(MatchAward.MostPlayersDisarmed, m => m.PlayersDisarmed);
+		add(MatchAward.MostPowerupsCollected, m => m.PowerupsCollected);
+		add(MatchAward.MostPushes, m => m.Pushes);
+		add(MatchAward.MostPushKills, m => m.PushKills);
+		add(MatchAward.MostSpin, m => m.SpinAngle);
+		add(MatchAward.MostSquishDeaths, m => m.SquishDeaths);
+		add(MatchAward.MostSquishKills, m => m.SquishKills);
+		add(MatchAward.MostTeamDeaths, m => m.TeamDeaths);
+		add(MatchAward.MostTeamKills, m => m.TeamKills);
+		add(MatchAward.MostTeleportDeaths, m => m.TeleportDeaths);
+		add(MatchAward.MostTeleportKills, m => m.TeleportKills);
+		add(MatchAward.MostThrowKills, m => m.ThrowKills);
+		add(MatchAward.MostTimeAiming, m => m.TimeAiming);
+		add(MatchAward.MostTimeDisguised, m => m.TimeDisguised);
+		add(MatchAward.MostTimeHoldingGoldenDisc, m => m.TimeHoldingGoldenDisc);
+		add(MatchAward.MostTimeInPlants, m => m.TimeInPlants);
+		add(MatchAward.MostTimeOutOfBounds, m => m.TimeOutOfBounds);
+		add(MatchAward.MostTimeSlimed, m => m.TimeSlimed);
+		add(MatchAward.MostUnitsMoved, m => m.MoveDistance);
+		add(MatchAward.GoodCatch, m => m.DiscsCaught);
+		return table;
 	}
 
 	#endregion
