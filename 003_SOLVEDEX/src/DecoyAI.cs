@@ -1,5 +1,4 @@
 using UnityEngine;
-using AStar;
 using System.Collections;
 
 /// <summary>

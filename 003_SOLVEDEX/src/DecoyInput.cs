@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using StarSystem;
 
 public class DecoyInput : MonoBehaviour {
 

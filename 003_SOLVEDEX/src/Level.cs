@@ -6,9 +6,6 @@ using FMODUnity;
 using UnityEngine;
 using UnityEngine.Rendering;
 using SOLVEDEX.NewDA;
-using SOLVEDEX.Fx;
-using SOLVEDEX.Neuro;
-using SOLVEDEX.Narrative;
 
 /// <summary>
 /// Arena root that caches its child obstacles at Init, picks day or night lighting, and drives

@@ -1,4 +1,3 @@
-using SOLVEDEX.Electron;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -17,6 +17,8 @@ public class ParticleManager : Singleton<ParticleManager>
 	public List<PFXPrefab> pfxPrefabs = new List<PFXPrefab>();
 
 	Dictionary<PFXType, ParticleSystem> prefabsByType;
+	readonly List<ParticleSystem> explosionPFXThisFrame = new List<ParticleSystem>();
+	int explosionPFXFrame = -1;
 
 	private void Awake()
 	{
@@ -89,7 +91,32 @@ public class ParticleManager : Singleton<ParticleManager>
 			main.startColor = color.Value;
 		}
 		pfx.Play();
+		if (IsExplosionPFX(type))
+		{
+			if (explosionPFXFrame != Time.frameCount)
+			{
+				explosionPFXFrame = Time.frameCount;
+				explosionPFXThisFrame.Clear();
+			}
+			explosionPFXThisFrame.Add(pfx);
+		}
 		return pfx;
+	}
+
+	static bool IsExplosionPFX(PFXType type)
+	{
+		switch (type)
+		{
+			case PFXType.Explosion:
+			case PFXType.ExplosionDebris:
+			case PFXType.ExplosionMini:
+			case PFXType.ExplosionFire:
+			case PFXType.ExplosionFreeze:
+			case PFXType.ExplosionFreezeMini:
+				return true;
+			default:
+				return false;
+		}
 	}
 
 	/// <summary>
@@ -109,15 +136,23 @@ public class ParticleManager : Singleton<ParticleManager>
 	}
 
 	/// <summary>
-	/// The base explosion particles, unless a cosmetic décor already covers the explosion.
+	/// The base explosion particles played for this blast this frame stay, unless a cosmetic
+	/// décor took the blast over: then they stop.
 	/// </summary>
 	public void RendreLesPfxDExplosion(Vector3 position, bool decorPose)
 	{
-		if (decorPose)
+		if (!decorPose || explosionPFXFrame != Time.frameCount)
 		{
 			return;
 		}
-		PlayPFX(PFXType.Explosion, position);
-		PlayPFX(PFXType.ExplosionDebris, position);
+		for (int i = explosionPFXThisFrame.Count - 1; i >= 0; i--)
+		{
+			ParticleSystem pfx = explosionPFXThisFrame[i];
+			if (pfx != null && ((Vector2)(pfx.transform.position - position)).sqrMagnitude < 1f)
+			{
+				StopPFXAndRecycle(pfx);
+				explosionPFXThisFrame.RemoveAt(i);
+			}
+		}
 	}
 }

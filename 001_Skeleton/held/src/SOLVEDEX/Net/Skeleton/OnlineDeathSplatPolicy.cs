@@ -1,0 +1,6 @@
+namespace SOLVEDEX.Net.Skeleton
+{
+    public static class OnlineDeathSplatPolicy
+    {
+    }
+}

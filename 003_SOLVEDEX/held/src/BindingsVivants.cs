@@ -1,0 +1,6 @@
+namespace Rewired
+{
+    public static class BindingsVivants
+    {
+    }
+}
