@@ -165,7 +165,7 @@ public static class KeyBindingEdit
         KeyCode touche = default;
         // An axis of 0, as used by buttons, maps to Positive.
         Pole pole = commande.Axe < 0 ? Pole.Negative : Pole.Positive;
-        BindingsVivants.TryToucheParDefautDuPole(ActionId(commande.Action), categorie, pole, ref touche);
+        BindingsVivants.TryToucheParDefautDuPole(ActionId(commande.Action), categorie, pole, out touche);
         return touche;
     }
 

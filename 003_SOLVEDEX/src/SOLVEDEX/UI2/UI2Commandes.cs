@@ -244,7 +244,7 @@ namespace SOLVEDEX.UI2
 			{
 				return key;
 			}
-			if (!BindingsVivants.TryToucheParDefautDuPole(action, 4, pole, ref key))
+			if (!BindingsVivants.TryToucheParDefautDuPole(action, 4, pole, out key))
 			{
 				return KeyCode.None;
 			}
