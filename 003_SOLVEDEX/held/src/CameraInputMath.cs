@@ -1,3 +1,0 @@
-public static class CameraInputMath
-{
-}
