@@ -359,7 +359,7 @@ public class Powerup : MonoBehaviour
 			collider.enabled = false;
 		if (player.alertBar != null)
 		{
-			if (player.alertBar.currentAlert != HUDAlert.AlertType.None)
+			if (player.alertBar.currentAlert != AlertBar.AlertType.None)
 				player.alertBar.HideAlert(0.0f);
 			player.alertBar.ShowPowerup(power);
 		}
