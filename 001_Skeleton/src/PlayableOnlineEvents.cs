@@ -110,6 +110,10 @@ public enum PlayableOnlineMeleeFeedbackState : byte
     Disarmed = 5,
     /// <summary>No feedback state: the event carries none.</summary>
     None = 255,
+    Shield = ShieldHit,
+    Dash = DashSlam,
+    Disarm = Disarmed,
+    MeleeDeflected = 6,
 }
 
 public enum PlayableOnlinePlayerTeleportState : byte
