@@ -296,7 +296,9 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     /// The first match of the session: accepts the start contract, orders (server) or follows
     /// (client) the first level, configures the roster and hands the start to the game, whose
     /// loaded round comes back through CoordinateLoadedStartupRound. Then waits for the first round
-    /// to be entered and marks the session as playing.
+    /// to be entered and marks the session as playing. A rejoining client starts from the
+    /// server's invitation instead; a rejoin report before its round starts dismantles the local
+    /// match and waits for the next invitation.
     /// </summary>
     private IEnumerator StartMatch()
     {
@@ -317,138 +319,160 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         SettingsManager settingsManager = Singleton<SettingsManager>.Instance;
         CaptureSettings(settingsManager);
         rejoinClientStartup = runtime.IsRejoinClient;
-
-        uint roundSeed = 0u;
-        PlayableOnlineLevelTransition transition = default(PlayableOnlineLevelTransition);
-        if (NetMode.IsServer)
+        if (rejoinClientStartup && !PrepareRejoinContent())
         {
-            OnlineRandomMapCatalog.Entry chosenMap;
-            if (!OnlineRandomMapCatalog.TryChooseEligible(levelManager, gameManager,
-                    runtime.SessionActorCount, (byte)255, out chosenMap, out failure))
-            {
-                FailClosed("random-map-selection-" + (failure ?? "unknown"));
-                yield break;
-            }
-            selectedMap = chosenMap;
-            if (!runtime.ServerBeginLevelLoad(1, selectedMap.Id, selectedMap.Path,
-                    out initialLevelEpoch, out roundSeed))
-            {
-                FailClosed("level-order-rejected");
-                yield break;
-            }
+            Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_REJOIN_CONTENT_INCOMPLETE slot=" + runtime.LocalSlot);
         }
-        else if (rejoinClientStartup)
+
+        while (!stopping)
         {
-            // A rejoiner waits for its invitation and the level order that belongs to it; a
-            // rejoin report before that dismantles nothing yet and ends this start.
-            if (!PrepareRejoinContent())
+            uint roundSeed = 0u;
+            PlayableOnlineLevelTransition transition = default(PlayableOnlineLevelTransition);
+            if (NetMode.IsServer)
             {
-                Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_REJOIN_CONTENT_INCOMPLETE slot=" + runtime.LocalSlot);
-            }
-            float inviteDeadline = Time.realtimeSinceStartup + OverallMatchStartTimeoutSeconds;
-            while (!runtime.TryConsumeRejoinInvitation(ref rejoinConsumedEpoch, out rejoinInvite, out transition)
-                && Time.realtimeSinceStartup < EcheanceSansLaPauseDeLAppli(inviteDeadline))
-            {
-                if (runtime.TryConsumeRejoinReport())
+                OnlineRandomMapCatalog.Entry chosenMap;
+                if (!OnlineRandomMapCatalog.TryChooseEligible(levelManager, gameManager,
+                        runtime.SessionActorCount, (byte)255, out chosenMap, out failure))
                 {
-                    rejoinReportsHandled++;
+                    FailClosed("random-map-selection-" + (failure ?? "unknown"));
+                    yield break;
                 }
-                if (stopping) yield break;
-                yield return null;
+                selectedMap = chosenMap;
+                if (!runtime.ServerBeginLevelLoad(1, selectedMap.Id, selectedMap.Path,
+                        out initialLevelEpoch, out roundSeed))
+                {
+                    FailClosed("level-order-rejected");
+                    yield break;
+                }
             }
-            if (transition.Epoch == 0u || rejoinInvite.RoundNumber != transition.RoundNumber)
+            else if (rejoinClientStartup)
             {
-                FailClosed("rejoin-invitation-timeout");
-                yield break;
+                // The invitation and the level order that belongs to it arrive together; a report
+                // before that has nothing local to dismantle.
+                float inviteDeadline = Time.realtimeSinceStartup + OverallMatchStartTimeoutSeconds;
+                while (!runtime.TryConsumeRejoinInvitation(ref rejoinConsumedEpoch, out rejoinInvite,
+                           out transition)
+                       && Time.realtimeSinceStartup < EcheanceSansLaPauseDeLAppli(inviteDeadline))
+                {
+                    if (runtime.TryConsumeRejoinReport())
+                    {
+                        rejoinReportsHandled++;
+                    }
+                    if (stopping) yield break;
+                    yield return null;
+                }
+                if (transition.Epoch == 0u || rejoinInvite.RoundNumber != transition.RoundNumber)
+                {
+                    FailClosed("rejoin-invitation-timeout");
+                    yield break;
+                }
+                consumedLevelEpoch = transition.Epoch;
+                initialLevelEpoch = transition.Epoch;
+                roundSeed = transition.RoundSeed;
+                rejoinInviteArmed = true;
             }
-            consumedLevelEpoch = transition.Epoch;
-            initialLevelEpoch = transition.Epoch;
-            roundSeed = transition.RoundSeed;
-            rejoinInviteArmed = true;
-        }
-        else
-        {
-            float orderDeadline = Time.realtimeSinceStartup + ReadyTimeoutSeconds;
-            while (!runtime.TryConsumeLevelLoad(ref consumedLevelEpoch, out transition)
-                && Time.realtimeSinceStartup < EcheanceSansLaPauseDeLAppli(orderDeadline))
+            else
             {
-                if (stopping) yield break;
-                yield return null;
+                float orderDeadline = Time.realtimeSinceStartup + ReadyTimeoutSeconds;
+                while (!runtime.TryConsumeLevelLoad(ref consumedLevelEpoch, out transition)
+                       && Time.realtimeSinceStartup < EcheanceSansLaPauseDeLAppli(orderDeadline))
+                {
+                    if (stopping) yield break;
+                    yield return null;
+                }
+                // A default transition has epoch 0; the first order is always for round 1.
+                if (transition.Epoch == 0u || transition.RoundNumber != 1)
+                {
+                    FailClosed("client-level-order-mismatch");
+                    yield break;
+                }
+                initialLevelEpoch = transition.Epoch;
+                roundSeed = transition.RoundSeed;
             }
-            // A default transition has epoch 0; the first order is always for round 1.
-            if (transition.Epoch == 0u || transition.RoundNumber != 1)
+            if (NetMode.IsClient)
             {
-                FailClosed("client-level-order-mismatch");
-                yield break;
+                bool resolved = OnlineRandomMapCatalog.TryResolveEligible(levelManager, gameManager,
+                    runtime.SessionActorCount, transition.MapId, out selectedMap, out failure);
+                LogClientMapResolve(rejoinClientStartup ? "rejoin" : "startup", transition.MapId,
+                    resolved, failure);
+                if (!resolved)
+                {
+                    FailClosed("random-map-resolution-" + (failure ?? "unknown"));
+                    yield break;
+                }
             }
-            initialLevelEpoch = transition.Epoch;
-            roundSeed = transition.RoundSeed;
-        }
-        if (NetMode.IsClient)
-        {
-            bool resolved = OnlineRandomMapCatalog.TryResolveEligible(levelManager, gameManager,
-                runtime.SessionActorCount, transition.MapId, out selectedMap, out failure);
-            LogClientMapResolve("startup", transition.MapId, resolved, failure);
-            if (!resolved)
-            {
-                FailClosed("random-map-resolution-" + (failure ?? "unknown"));
-                yield break;
-            }
-        }
 
-        if (!ConfigureMatch(settingsManager, gameManager))
-        {
-            FailClosed("match-configuration-refused");
-            yield break;
-        }
-        NetRoster.InstallRoundSeed(roundSeed);
-        levelManager.BuildMatchPlaylist(true);
-        if (NetMode.IsClient)
-        {
-            StartCoroutine(EnableClientInput());
-        }
-        if (uiManager != null)
-        {
-            uiManager.StartCoroutine(uiManager.WaitForMatchStartThenClose(null, true));
-        }
-        yield return null;
-
-        float deadline = Time.realtimeSinceStartup + OverallMatchStartTimeoutSeconds;
-        bool introObserved = false;
-        serverRoundEntryAwaited = NetMode.IsServer;
-        OnlineRoundEntryVerdict entry;
-        while ((entry = ObserveRoundEntry(gameManager, NetMode.IsServer, ref introObserved))
-                == OnlineRoundEntryVerdict.Wait
-            && Time.realtimeSinceStartup < EcheanceSansLaPauseDeLAppli(deadline))
-        {
-            if (stopping) yield break;
+            if (!ConfigureMatch(settingsManager, gameManager))
+            {
+                FailClosed("match-configuration-refused");
+                yield break;
+            }
+            NetRoster.InstallRoundSeed(roundSeed);
+            levelManager.BuildMatchPlaylist(true);
+            if (NetMode.IsClient && !rewiredInputRoutingCaptured)
+            {
+                StartCoroutine(EnableClientInput());
+            }
+            if (uiManager != null)
+            {
+                uiManager.StartCoroutine(uiManager.WaitForMatchStartThenClose(null, true));
+            }
             yield return null;
-        }
-        EndServerRoundEntryWait(entry, "demarrage");
-        if (stopping) yield break;
-        bool ended = entry == OnlineRoundEntryVerdict.Abandoned;
-        if ((gameManager.gameState != GameManager.GameState.Playing && !ended)
-            || gameManager.players.Count != runtime.SessionActorCount)
-        {
-            FailClosed("match-start-timeout");
-            yield break;
-        }
 
-        locallyLoadedRound = gameManager.roundNumber;
-        playing = true;
-        playingSince = Time.realtimeSinceStartup;
-        NetworkMenuSessionRuntime.MarkPlaying();
-        TryStartForcedMovingFloorDebrisServer();
-        if (ended)
-        {
-            CompleteServerRoundEndedBeforeEntry(gameManager, "demarrage", true);
+            float deadline = Time.realtimeSinceStartup + OverallMatchStartTimeoutSeconds;
+            bool introObserved = false;
+            bool reported = false;
+            serverRoundEntryAwaited = NetMode.IsServer;
+            OnlineRoundEntryVerdict entry;
+            while ((entry = ObserveRoundEntry(gameManager, NetMode.IsServer, ref introObserved))
+                    == OnlineRoundEntryVerdict.Wait
+                && Time.realtimeSinceStartup < EcheanceSansLaPauseDeLAppli(deadline))
+            {
+                if (stopping) yield break;
+                if (rejoinClientStartup && runtime.TryConsumeRejoinReport())
+                {
+                    reported = true;
+                    break;
+                }
+                yield return null;
+            }
+            if (reported)
+            {
+                // The round that was being joined is gone: the local match is dismantled, and
+                // the connection waits for a fresh invitation.
+                rejoinReportsHandled++;
+                rejoinReportPending = true;
+                TearDownRejoinLocalMatch("rejoin-report");
+                continue;
+            }
+            EndServerRoundEntryWait(entry, "demarrage");
+            if (stopping) yield break;
+            bool ended = entry == OnlineRoundEntryVerdict.Abandoned;
+            if ((gameManager.gameState != GameManager.GameState.Playing && !ended)
+                || gameManager.players.Count != runtime.SessionActorCount)
+            {
+                FailClosed(rejoinClientStartup ? "rejoin-start-timeout" : "match-start-timeout");
+                yield break;
+            }
+
+            locallyLoadedRound = gameManager.roundNumber;
+            playing = true;
+            playingSince = Time.realtimeSinceStartup;
+            NetworkMenuSessionRuntime.MarkPlaying();
+            TryStartForcedMovingFloorDebrisServer();
+            if (ended)
+            {
+                CompleteServerRoundEndedBeforeEntry(gameManager, "demarrage", true);
+                yield break;
+            }
+            Debug.Log("[SOLVEDEXNet] PLAYABLE_MATCH_PLAYING side=" + SideName()
+                + " slot=" + runtime.LocalSlot
+                + " round=" + gameManager.roundNumber
+                + " mapId=" + selectedMap.Id
+                + " rejoin=" + (rejoinClientStartup ? 1 : 0)
+                + " roster=" + FormatRosterCasts(customGame, runtime.SessionActorCount));
             yield break;
         }
-        Debug.Log("[SOLVEDEXNet] PLAYABLE_MATCH_PLAYING side=" + SideName()
-            + " slot=" + runtime.LocalSlot
-            + " round=" + gameManager.roundNumber
-            + " mapId=" + selectedMap.Id
-            + " roster=" + FormatRosterCasts(customGame, runtime.SessionActorCount));
     }
 
     /// <summary>
