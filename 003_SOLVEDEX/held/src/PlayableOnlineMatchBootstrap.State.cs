@@ -413,9 +413,15 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             {
                 StartCoroutine(EnableClientInput());
             }
+            // The first match is no rematch: the game spawns the seats and the loaded round
+            // comes back through CoordinateLoadedStartupRound to attach the puppets.
             if (uiManager != null)
             {
-                uiManager.StartCoroutine(uiManager.WaitForMatchStartThenClose(null, true));
+                uiManager.StartCoroutine(uiManager.WaitForMatchStartThenClose(null, false));
+            }
+            else
+            {
+                gameManager.StartCoroutine(gameManager.StartMatch(false));
             }
             yield return null;
 
