@@ -95,7 +95,10 @@ public sealed class PlayableOnlineAdaptivePresentationClock
         }
     }
 
-    public bool CushionAtFloor => TargetDelayTicks <= MinimumDelayTicks + 1e-6;
+    /// <summary>The cushion cannot shrink further: the target sits on the floor (on whole ticks, its ceiling).</summary>
+    public bool CushionAtFloor => TargetDelayTicks <= (fractionalCushion
+        ? MinimumDelayTicks
+        : Math.Ceiling(MinimumDelayTicks - 1e-9)) + 1e-6;
 
     /// <summary>Unset means on; "1" and "0" turn the switch on and off.</summary>
     public static bool TryParseSwitch(string value, out bool enabled)

@@ -102,5 +102,23 @@ namespace Solvedex.Tests.MatchBootstrap
         {
             Assert.Equal(expected, PlayableOnlineSnapshotRate.ScaleSnapshotCountFromDefault(192, rateHz));
         }
+
+        [Fact]
+        public void SteadyArrivalsKeepTheCushionAtItsFloor()
+        {
+            var clock = new PlayableOnlineAdaptivePresentationClock(0d, 60, false);
+            clock.ConfigureEstimator(PlayableOnlineCushionEstimator.Historique,
+                PlayableOnlineCushionEstimatorPolicy.MarginMilliseconds(PlayableOnlineCushionEstimator.Historique),
+                PlayableOnlineCushionEstimatorPolicy.FloorSnapshotIntervals(PlayableOnlineCushionEstimator.Historique), 0d);
+            for (uint tick = 1; tick <= 120; tick++)
+            {
+                Assert.False(clock.ObserveReadySnapshot(tick, 1000u + tick, 10d + tick / 60d, 10d + tick / 60d));
+            }
+            var step = clock.Advance(1001u, 1120u, 12d, 1f / 60f);
+            Assert.True(clock.CushionAtFloor);
+            Assert.Equal(60d, clock.ObservedSnapshotRateHz, 3);
+            Assert.Equal(1120d - step.TargetDelayTicks, step.RenderTick, 3);
+            Assert.True(clock.ObserveReadySnapshot(121u, 5000u, 13d, 13d));
+        }
     }
 }
