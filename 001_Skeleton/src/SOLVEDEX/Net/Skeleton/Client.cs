@@ -111,6 +111,12 @@ public enum PlayableOnlineWorldState : byte
     PlantCut,
     SwitchActivated,
     PlantBurned,
+    DoorOpening,
+    DoorClosing,
+    DoorFailClose,
+    CullingOpening,
+    CullingClosed,
+    PlantSway,
     ObstacleInteraction = Interacted,
     ObstacleDestroyed = Destroyed,
     ObstacleSunk = Sunk
@@ -976,6 +982,7 @@ namespace SOLVEDEX.Net.Skeleton
         MatchAllLeft,
         MatchFinished,
         ServerError,
+        SessionEnded,
         AllHumansLeft = MatchAllLeft,
         PostMatchAbandon = PostMatchEmpty
     }
