@@ -284,9 +284,9 @@ namespace SOLVEDEX.Net.Skeleton
         TerminalTwoPlayerSession,
         BotTakeoverContinue,
         BotTakeoverFinish,
-        WaitForRejoin,
-        EndMatch,
-        KeepAndNotify
+        WaitForRejoin = Empty,
+        EndMatch = TerminalTwoPlayerSession,
+        KeepAndNotify = BotTakeoverContinue
     }
 
     public enum PartieDesRecompensesV29 : byte
