@@ -14,6 +14,7 @@ public class Character : MonoBehaviour {
     internal System.Action<GameObject, Hat> PresentationDesPiecesLegacy;
 
     public enum CharacterMode {
+        None,
         Gameplay,
         UI
     }

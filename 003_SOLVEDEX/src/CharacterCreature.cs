@@ -556,7 +556,7 @@ public class CharacterCreature : Character
             motor.Feed(in uiInput);
             return;
         }
-        if (characterMode != CharacterMode.Normal || actor == null) return;
+        if (characterMode != CharacterMode.Gameplay || actor == null) return;
 
         var input = new CreatureMotionInput
         {

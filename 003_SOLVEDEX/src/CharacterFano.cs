@@ -151,7 +151,7 @@ public class CharacterFano : CharacterPlayer
             return false;
         }
 
-        if (_currentHat.hatAttachment == HatAttachment.HeadBand && _currentHat.hideHair)
+        if (_currentHat.hatAttachment == Hat.HatAttachment.HatJoint && _currentHat.hideHair)
         {
             return true;
         }

@@ -57,7 +57,7 @@ public class CharacterPerlo : CharacterBlanco
                 decal.SetScaleInDuration(0.85f);
                 // In single player, unless team revives are on in a team match, decals get
                 // lifetime 0.
-                if (SettingsManager.Instance.matchType == MatchType.SinglePlayer && (!SettingsManager.Instance.teamMatch || !SettingsManager.Instance.MatchSettings.teamRevives))
+                if (SettingsManager.Instance.matchType == SettingsManager.MatchType.SinglePlayer && (!SettingsManager.Instance.teamMatch || !SettingsManager.Instance.MatchSettings.teamRevives))
                 {
                     decal.lifetime = 0f;
                 }
@@ -104,7 +104,7 @@ public class CharacterPerlo : CharacterBlanco
         if (_currentHat.hatType == HatType.Crown || _currentHat.hatType == HatType.None)
             return false;
 
-        if (_currentHat.hatAttachment == HatAttachment.Head && _currentHat.hideHair)
+        if (_currentHat.hatAttachment == Hat.HatAttachment.HatJoint && _currentHat.hideHair)
         {
             return true;
         }

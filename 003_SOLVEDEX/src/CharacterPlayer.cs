@@ -172,7 +172,7 @@ public class CharacterPlayer : Character
 
         // In UI mode discs are hidden, the character is reset and a UI shadow is shown, created
         // from the prefab on first use.
-        if (characterMode == CharacterMode.Normal)
+        if (characterMode == CharacterMode.Gameplay)
         {
             if (deathSlice != null)
                 deathSlice.InitDebris(this.Color);
@@ -287,7 +287,7 @@ public class CharacterPlayer : Character
     protected override void Update()
     {
         base.Update();
-        if (characterMode == CharacterMode.Normal && actor != null && player != null)
+        if (characterMode == CharacterMode.Gameplay && actor != null && player != null)
         {
             // Keeps the dash trail and shield at the neck's depth so they sort with the body.
             actor.dashTrail.transform.position = new Vector3(actor.dashTrail.transform.position.x, actor.dashTrail.transform.position.y, neckJoint.position.z);

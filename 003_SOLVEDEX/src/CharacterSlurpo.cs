@@ -63,7 +63,7 @@ public class CharacterSlurpo : CharacterMoka
             return true;
         }
 
-        if (_currentHat.hatAttachment == HatAttachment.Head && _currentHat.hideHair)
+        if (_currentHat.hatAttachment == Hat.HatAttachment.HatJoint && _currentHat.hideHair)
         {
             return true;
         }

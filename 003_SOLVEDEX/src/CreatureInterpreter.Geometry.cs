@@ -242,7 +242,7 @@ internal static class CreatureInterpreterGeometry
         if (CreatureInterpreter.DebugPartColors) return total;
         int oneEye = EllVerts(res.eyeLon, res.eyeLat) + 2 * EllVerts(res.pupLon, res.pupLat) + EllVerts(res.catchLon, res.catchLat);
         // A brow adds one three-ring tube per eye.
-        if (ctx.face.brow != CreatureBrowGesture.None) oneEye += TubeVerts(3, res.browRadial);
+        if (ctx.face.brow != CreatureBrowStyle.None) oneEye += TubeVerts(3, res.browRadial);
         total += ctx.face.eyeCount * oneEye;
         switch (ctx.face.mouth)
         {

@@ -81,7 +81,7 @@ public static class DashThrowOverlayPresentation
 
         ForceRelease(animator, layerIndex, true);
         bool supported = Enabled
-            && mode == Character.CharacterMode.Player
+            && mode == Character.CharacterMode.Gameplay
             && HasCompatibleRig(animator)
             && HasThrowOverrides(animator.runtimeAnimatorController)
             && animator.HasState(layerIndex, EmptyStateHash)

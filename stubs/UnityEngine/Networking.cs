@@ -176,6 +176,10 @@ namespace UnityEngine.Networking
         {
         }
 
+        public DownloadHandlerTexture(DownloadedTextureParams parameters)
+        {
+        }
+
         public Texture2D texture
         {
             get

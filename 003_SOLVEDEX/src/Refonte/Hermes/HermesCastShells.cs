@@ -377,7 +377,7 @@ namespace Refonte.Hermes
                         chosenIndex = index;
                         // The reported source is overwritten only when the scan, not the default
                         // slot, provides the shell.
-                        source = OnlineCastDefaultSource.BundleCatalog;
+                        source = OnlineCastDefaultSource.FirstEligible;
                     }
                 }
             }

@@ -289,8 +289,8 @@ namespace SOLVEDEX.UI2
                 await SOLVEDEX.CreationDerivatives.CreationDerivativesChargeur.ChargerUnCorpsAsync(
                     acquis, parent, Agent(true), progresser, null,
                     prioritaire
-                        ? SOLVEDEX.CreationDerivatives.CreationDerivativesAdmission.Priorite.Visible
-                        : SOLVEDEX.CreationDerivatives.CreationDerivativesAdmission.Priorite.Autre);
+                        ? SOLVEDEX.CreationDerivatives.CreationDerivativesAdmission.Priorite.Affichee
+                        : SOLVEDEX.CreationDerivatives.CreationDerivativesAdmission.Priorite.Voisine);
             if (derive == null || !derive.Ok)
             {
                 string raisonLue = derive == null ? "gabarit-nul" : (derive.Raison ?? string.Empty);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using SOLVEDEX.Assemblage.Disques;
 using UnityEngine;
 
 namespace SOLVEDEX.Assemblage.Fab2

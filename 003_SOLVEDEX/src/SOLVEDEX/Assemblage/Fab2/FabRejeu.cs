@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
-using SOLVEDEX.Assemblage.V2;
 using SOLVEDEX.Replays;
 using Refonte.Hermes;
 using Unity.Collections;
