@@ -285,5 +285,10 @@ namespace UnityEngine
         public void WaitForCompletion()
         {
         }
+
+        // The clones exist from the start (the operation completes at once): nothing left to cancel.
+        public void Cancel()
+        {
+        }
     }
 }

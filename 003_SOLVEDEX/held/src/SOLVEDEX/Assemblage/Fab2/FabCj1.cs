@@ -50,7 +50,7 @@ namespace SOLVEDEX.Assemblage.Fab2
             switch (v.Sorte)
             {
                 case FabJsonSorte.Nul: sb.Append("null"); break;
-                case FabJsonSorte.Booleen: sb.Append(v.Booleen ? "true" : "false"); break;
+                case FabJsonSorte.Booleen: sb.Append(v.Vrai ? "true" : "false"); break;
                 case FabJsonSorte.Entier: sb.Append(v.Entier.ToString(CultureInfo.InvariantCulture)); break;
                 // Floats travel as their f32 bits (FabBits.F32); a float number has no canonical form.
                 case FabJsonSorte.Flottant: throw new InvalidOperationException("cj1 : nombre flottant");

@@ -99,7 +99,7 @@ namespace SOLVEDEX.Assemblage.Fab2
             switch (a.Sorte)
             {
                 case FabJsonSorte.Nul: return true;
-                case FabJsonSorte.Booleen: return a.Booleen == b.Booleen;
+                case FabJsonSorte.Booleen: return a.Vrai == b.Vrai;
                 case FabJsonSorte.Chaine: return string.Equals(a.Chaine, b.Chaine, StringComparison.Ordinal);
                 case FabJsonSorte.Tableau:
                     if (a.Count != b.Count) return false;

@@ -40,7 +40,7 @@ namespace SOLVEDEX.Assemblage.Fab2
         public bool EstObjet { get { return Sorte == FabJsonSorte.Objet; } }
         public bool EstTableau { get { return Sorte == FabJsonSorte.Tableau; } }
 
-        public bool Booleen { get { Exiger(FabJsonSorte.Booleen); return booleen; } }
+        public bool Vrai { get { Exiger(FabJsonSorte.Booleen); return booleen; } }
         public BigInteger Entier { get { Exiger(FabJsonSorte.Entier); return entier; } }
         /// <summary>L'entier en 64 bits ; hors borne : OverflowException.</summary>
         public long EntierLong { get { Exiger(FabJsonSorte.Entier); return (long)entier; } }
@@ -66,7 +66,7 @@ namespace SOLVEDEX.Assemblage.Fab2
             }
         }
 
-        public IEnumerable<FabJsonValeur> Elements { get { Exiger(FabJsonSorte.Tableau); return elements; } }
+        public IReadOnlyList<FabJsonValeur> Elements { get { Exiger(FabJsonSorte.Tableau); return elements; } }
         public IEnumerable<KeyValuePair<string, FabJsonValeur>> Paires { get { Exiger(FabJsonSorte.Objet); return paires; } }
 
         public FabJsonValeur this[int i] { get { Exiger(FabJsonSorte.Tableau); return elements[i]; } }
