@@ -61,6 +61,28 @@ namespace Refonte.Hermes
         /// </summary>
         public const float CreationJourAutourDeLaSilhouette = 0.06f;
 
+        /// <summary>
+        /// Les paramètres qui font l'image d'une création (vue, lumière, ombre, cadrage), en
+        /// texte invariant : la recette des portraits rangés en dépend.
+        /// </summary>
+        public static string ParametresDeLaRecetteDesCreations()
+        {
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            Quaternion r = CreationRotation;
+            return string.Join(";", new[]
+            {
+                "fov=" + UiFieldOfView.ToString("R", c),
+                "rotation=" + r.x.ToString("R", c) + "," + r.y.ToString("R", c) + "," + r.z.ToString("R", c) + "," + r.w.ToString("R", c),
+                "lumiere=" + LumiereEuler.x.ToString("R", c) + "," + LumiereEuler.y.ToString("R", c) + "," + LumiereEuler.z.ToString("R", c) + "@" + LumiereIntensite.ToString("R", c),
+                "profondeur=" + ProfondeurDuRendu.ToString(c),
+                "camera=" + CameraProche.ToString("R", c) + "," + CameraLoinMinimum.ToString("R", c) + "," + CameraLoinMarge.ToString("R", c),
+                "ombre=" + OmbreLargeur.ToString("R", c) + "," + OmbreLargeurMinimale.ToString("R", c) + "," + OmbreHauteur.ToString("R", c) + "," + OmbreAlpha.ToString("R", c) + "," + OmbreDecalage.ToString("R", c) + "," + OmbreRecul.ToString("R", c)
+                    + "," + OmbreCouleur.r.ToString(c) + "/" + OmbreCouleur.g.ToString(c) + "/" + OmbreCouleur.b.ToString(c),
+                "jour=" + CreationJourAutourDeLaSilhouette.ToString("R", c),
+                "pose=" + PoseDAttenteSecondes.ToString("R", c),
+            });
+        }
+
         public static void ComputeCreationFraming(
             Bounds bounds,
             bool headCrop,
