@@ -671,7 +671,6 @@ public class Character : MonoBehaviour {
     [HideInInspector]
     public float hipJointPosZ = 0.889f; // The value of the character's aorta joint. Used for adjusting the character's position wile falling
 
-    [HideInInspector]
     public virtual Color Color {
         get {
             // Teams 1 and 2 use the serialized colours. Higher teams use ColorManager when

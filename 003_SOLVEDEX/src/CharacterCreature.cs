@@ -225,7 +225,7 @@ public class CharacterCreature : Character
             var anchors = built.GetComponent<CosmeticAnchors>();
             if (anchors != null)
                 creature.cosmetics = CosmeticAttach.Equip(wrapper, anchors, spliceAvatar,
-                    equipHat: true, equipBackpack: true, equipMask: true);
+                    hat: true, glasses: true, boots: true);
         }
 
         // The log label prefers the script title, then the roster slug, then the object name. The
@@ -674,7 +674,7 @@ public class CharacterCreature : Character
                 break;
             case "AttackRight": case "AttackLeft":
                 if (handVerbs != null && handVerbs.CanReplayArms)
-                    handVerbs.OnStrike(trigger == "AttackLeft", AttackSpeedParam(), exertChest: true);
+                    handVerbs.OnStrike(trigger == "AttackLeft", AttackSpeedParam(), withPreWindup: true);
                 else
                     motor.OnThrowRelease(FacingDir(), AttackSpeedParam());
                 break;
@@ -760,7 +760,7 @@ public class CharacterCreature : Character
                 // ghost look.
                 bool gold = (i == 0 && _hasGoldenDisc && !_isBurnt);
                 cm.SetDiscColor(discRenderers[i], gold ? cm.goldenDiscColor : discColor,
-                    emit: false, bloom: gold);
+                    isMiniDisc: false, isGoldenDisc: gold);
             }
         }
     }

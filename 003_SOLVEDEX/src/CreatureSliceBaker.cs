@@ -327,23 +327,23 @@ public static class CreatureSliceBaker
 			{
 				mesh.name = src.name + suffix;
 				mesh.SetVertices(verts);
-				await tranches.Point("gags-mesh-sommets", premierFichier: true);
+				await tranches.Point("gags-mesh-sommets", forcer: true);
 				mesh.SetNormals(norms);
 				mesh.SetUVs(0, uvs);
 				mesh.SetColors(cols);
-				await tranches.Point("gags-mesh-attributs", premierFichier: true);
+				await tranches.Point("gags-mesh-attributs", forcer: true);
 				if (hasW)
 				{
 					// Setting bindposes with the weights keeps the half usable by a
 					// SkinnedMeshRenderer on the same skeleton.
 					mesh.boneWeights = weights.ToArray();
 					mesh.bindposes = src.bindposes;
-					await tranches.Point("gags-mesh-peau", premierFichier: true);
+					await tranches.Point("gags-mesh-peau", forcer: true);
 				}
 				// Submesh 1 holds the cap; CreatureSliceParts gives it the second material.
 				mesh.subMeshCount = 2;
 				mesh.SetTriangles(bodyTris, 0);
-				await tranches.Point("gags-mesh-triangles", premierFichier: true);
+				await tranches.Point("gags-mesh-triangles", forcer: true);
 				mesh.SetTriangles(capTris, 1);
 				mesh.RecalculateBounds();
 				return mesh;
@@ -498,7 +498,7 @@ public static class CreatureSliceBaker
 		try
 		{
 			top = await above.ToMeshAsync(src, "_sliceTop", tranches);
-			await tranches.Point("gags-mesh-haut", premierFichier: true);
+			await tranches.Point("gags-mesh-haut", forcer: true);
 			bottom = await below.ToMeshAsync(src, "_sliceBottom", tranches);
 			tranches.Finir("gags-mesh-bas");
 			return new Mesh[2] { top, bottom };

@@ -347,7 +347,7 @@ namespace Refonte.Hermes
             }
         }
 
-        static int Melange(int a, int b, int g)
+        static byte Melange(int a, int b, int g)
         {
             // a and b are Q16 sums and g is Q8, so the blend is Q24. Adding 2^23 rounds before the
             // shift back to a byte. The long keeps 256·255·65536 from overflowing.

@@ -219,7 +219,7 @@ namespace Refonte.Hermes
         public static async Task<Color[]> LireCouleurs(Texture texture, int largeur, int hauteur)
         {
             var octets = await LireTexels(texture, largeur, hauteur);
-            return await Task.Run(() => HermesFabriqueSansGpu.EnCouleurs(octets, convertirEnLineaire: false));
+            return await Task.Run(() => HermesFabriqueSansGpu.EnCouleurs(octets, sansAlpha: false));
         }
 
         /// <summary>Lit les texels d'une texture par readback GPU, en lecture synchrone si l'asynchrone manque.</summary>
