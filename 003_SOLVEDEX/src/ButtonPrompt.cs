@@ -97,7 +97,7 @@ public class ButtonPrompt : MonoBehaviour
                 Debug.LogError(rewiredPlayer.controllers.Joysticks[0].hardwareName + " not recognised");
             }
         }
-        else if (Singleton<SettingsManager>.Instance.currentPlatform != OnlinePlatform.Windows)
+        else if (Singleton<SettingsManager>.Instance.currentPlatform != SettingsManager.Platform.PC)
         {
             Debug.LogWarning("Button prompt tried to display a keyboard glyph for a player with no controller on console platform!", gameObject);
             return;

@@ -125,7 +125,7 @@ public class HintBar : MonoBehaviour
         // counted.
         if (player.alertBar != null)
         {
-            if (player.alertBar.currentAlert != Alert.AlertType.None)
+            if (player.alertBar.currentAlert != AlertBar.AlertType.None)
                 return;
         }
 

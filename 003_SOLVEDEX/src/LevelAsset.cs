@@ -31,6 +31,7 @@ public class LevelAsset : ScriptableObject
 	{
 		Tutorial,
 		Simple,
-		Advanced
+		Advanced,
+		External
 	}
 }

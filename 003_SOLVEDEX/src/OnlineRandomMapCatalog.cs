@@ -254,7 +254,7 @@ public static class OnlineRandomMapCatalog
                 return false;
             }
             // Catalogue maps must not point at tutorial-complexity assets.
-            if (asset.complexity == LevelComplexity.Tutorial)
+            if (asset.complexity == LevelAsset.Complexity.Tutorial)
             {
                 failureReason = "non-tutorial-path-has-tutorial-complexity-" + carte.Cle;
                 return false;
@@ -469,7 +469,7 @@ public static class OnlineRandomMapCatalog
     static bool IsDisabledByAuthoritativeSettings(LevelManager levelManager, LevelAsset asset)
     {
         // Tutorials are never disabled by the DM custom-map selection.
-        if (asset == null || asset.complexity == LevelComplexity.Tutorial)
+        if (asset == null || asset.complexity == LevelAsset.Complexity.Tutorial)
             return false;
 
         // These settings are a fresh MatchSettings held for the class lifetime, not the live match

@@ -438,7 +438,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         {
             // Any alert already showing is hidden at once so the powerup alert replaces it for 2
             // seconds.
-            if (collector.alertBar.currentAlert != AlertBar.Alert.None) collector.alertBar.HideAlert(0f);
+            if (collector.alertBar.currentAlert != AlertBar.AlertType.None) collector.alertBar.HideAlert(0f);
             flashColor = collector.alertBar.GetPowerupColor(power);
             collector.alertBar.ShowPowerup(power, 2f);
         }

@@ -14,6 +14,7 @@ public enum CameraInputProfile
     Automatic = 0,
     Dynamic = 1,
     Comfort = 2,
+    ProfessionalZoomOut = 3,
 }
 
 /// <summary>
@@ -61,6 +62,16 @@ public enum CosmeticPlacementKind
     Chapeau = 0,
     Lunettes = 1,
     Chaussures = 2,
+    /// <summary>Mouth pieces have no slot of their own yet.</summary>
+    Mouth = 4,
+
+    // Other names the callers use for the same categories: a crown-mounted hat is a hat, a
+    // faceplate sits on the face like glasses.
+    Hat = Chapeau,
+    Head = Chapeau,
+    CrownHeadwear = Chapeau,
+    Face = Lunettes,
+    FrontBordDecor = Lunettes,
 }
 
 internal enum CreatureBrowStyle
@@ -158,6 +169,8 @@ public enum FacialExpression
     blinkggressive,
     shocked,
     blinkshocked,
+    enraged,
+    evil,
 
     /// <summary>
     /// idle and blink sit apart from the numbered expressions at 98 and 99, leaving room for more
@@ -287,6 +300,10 @@ public enum PFXType
     TileSplashLarge = 36,
     RevealHider = 37,
     CorpseDust = 38,
+    PlopIce = 39,
+    ExplosionIce = 40,
+    ColourSmallExplosionGrey = 41,
+    WhiteSmallExplosion = 42,
 }
 
 public enum PlayerType
@@ -349,10 +366,17 @@ public enum UrpShadowAdaptivityState
     Adapt = 0,
     Hold = 1,
     Restore = 2,
+    Gameplay = 3,
+    Menu = 4,
+    Paused = 5,
 }
 
 public enum VictoryCondition
 {
     Kills = 0,
     Survival = 1,
+
+    // Names the golden-disc code gives to Kills: only Kills and Survival can be selected.
+    MostPoints = Kills,
+    FSFD = Kills,
 }

@@ -176,7 +176,7 @@ public class UIMatchSettingMapsModule : UIMatchSettingModule
 		foreach (var levelAsset in originalMapAssets)
 		{
 			// External-complexity maps are skipped only in the original set, not in the DLC set.
-			if (!levelAsset.supportedMatchTypes.Contains(Singleton<SettingsManager>.Instance.matchType) || levelAsset.complexity == LevelComplexity.External)
+			if (!levelAsset.supportedMatchTypes.Contains(Singleton<SettingsManager>.Instance.matchType) || levelAsset.complexity == LevelAsset.Complexity.External)
 				continue;
 
 			UIMapToggle cachedMapToggle = Instantiate<UIMapToggle>(mapTogglePrefab, Vector3.zero, Quaternion.identity, originalMapsRoot);

@@ -7,10 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
-using SOLVEDEX.Online.Autonomy;
-using SOLVEDEX.Online.Privacy;
-using SOLVEDEX.Online.Runtime;
-using SOLVEDEX.Online.Ui;
 
 /// <summary>
 /// Options menu: each slider writes straight into SettingsManager.GameOptions as it changes, and

@@ -235,7 +235,7 @@ namespace SOLVEDEX
             // The session is not installed for an out-of-date shell, or while the state is still
             // not consulted.
             if (ContentUpdateService.Etat.Etat != EtatDeMiseAJourDeContenu.CoquillePerimee
-                && ContentUpdateService.Etat.Etat != EtatDeMiseAJourDeContenu.NonConsulte)
+                && ContentUpdateService.Etat.Etat != EtatDeMiseAJourDeContenu.Inactif)
             {
                 ContentUpdateSession.Installer();
             }
@@ -635,9 +635,9 @@ namespace SOLVEDEX
                 Debug.LogError($"[SolvedexContentUpdates] {Tag} CONTENT_STORE_REFUSED release=(aucune) reason={EchecDrapeauEteintAvecMagasin} store={ContentStore.Base} drapeau_source={ContentUpdateFlag.Source} consequence=le-serveur-refuse-plutot-que-servir-une-coquille-amputee");
                 return true;
             }
-            // Mounting happens only from NonConsulte. Any state already set, including one from an
+            // Mounting happens only from Inactif. Any state already set, including one from an
             // earlier mount, is left alone and reported as "not decided here".
-            if (ContentUpdateService.Etat.Etat != EtatDeMiseAJourDeContenu.NonConsulte)
+            if (ContentUpdateService.Etat.Etat != EtatDeMiseAJourDeContenu.Inactif)
             {
                 Debug.Log($"[SolvedexContentUpdates] {Tag} ignore=oui cause=etat-deja-pose etat={ContentUpdateService.Etat.Etat}");
                 return false;

@@ -44,6 +44,8 @@ namespace SOLVEDEX
         ServiceIndisponible = 9,
         Abandonne = 10,
         CoquillePerimee = 11,
+        /// <summary>Le drapeau des mises à jour de contenu est éteint : rien n'est consulté.</summary>
+        Desactivee = 12,
     }
 
     public interface ISolvedexTransportDeCoquille

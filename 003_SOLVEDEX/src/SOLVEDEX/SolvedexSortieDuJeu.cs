@@ -82,7 +82,7 @@ namespace SOLVEDEX
                 RuntimeDePartie = PlayableOnlineRuntime.Instance != null,
                 // Amorce instanciée mais pas encore devenue runtime : traitée comme le runtime.
                 AmorceDePartie = PlayableOnlineMatchBootstrap.Instance != null,
-                FileDAttente = UI2Matchmaking.Courant != UI2MatchmakingEtat.Inactif
+                FileDAttente = UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif
                     || UI2BackendClient.DepartDeFileEnCours,
             };
             // Without this controller, lobby, hosting and transition flags stay false, and the

@@ -458,9 +458,9 @@ namespace SOLVEDEX.Echauffement
             double duree = resultat.DureeSecondes;
             bool gagne = resultat.Gagne;
             int etapes = resultat.EtapesAtteintes;
-            // Any end other than Termine is reported as abandoned, with the step and rank in
+            // Any end other than Fini is reported as abandoned, with the step and rank in
             // progress.
-            if (resultat.Fin == EchauffementFin.Termine)
+            if (resultat.Fin == EchauffementFin.Fini)
             {
                 UI2TelemetrieAccroches.Echauffement("warmup_completed",
                     () => UI2Telemetrie.WarmupCompleted(duree, gagne, etapes));
@@ -529,7 +529,7 @@ namespace SOLVEDEX.Echauffement
                 ModeLocal = NetMode.Current == NetMode.Mode.Local,
                 PartieEnLigneJouable = NetMode.PlayableOnline,
                 ClientActif = NetMode.IsClient || NetworkMenuSessionRuntime.ClientActive,
-                FileOuverte = UI2Matchmaking.Courant != UI2EtatDeFile.Hors,
+                FileOuverte = UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif,
             };
             OnlineRejoinCoordinator rejoint = OnlineRejoinCoordinator.Instance;
             // Any rejoin stage other than Idle counts as pending, even when not reconnecting.
@@ -551,7 +551,7 @@ namespace SOLVEDEX.Echauffement
             // here; otherwise it is not ready.
             if (jeu.gameState != GameManager.GameState.Frozen
                 || (jeu.players != null && jeu.players.Count > 0)
-                || !SOLVEDEX.Refonte.Hermes.HermesCastShells.OwnsArray(jeu.characters)) return false;
+                || !Refonte.Hermes.HermesCastShells.OwnsArray(jeu.characters)) return false;
             List<LevelAsset> niveaux = Singleton<LevelManager>.Instance.levelAssets;
             if (niveaux == null) return false;
             for (int i = 0; i < niveaux.Count; i++)

@@ -246,7 +246,7 @@ namespace SOLVEDEX.Echauffement
                 aideAJour = false;
             }
             if (issue == EchauffementIssue.Reussie) MesurerLEtape(etape, rang);
-            if (issue != EchauffementIssue.EnCours)
+            if (issue != EchauffementIssue.Rien)
             {
                 Debug.Log("[Echauffement] ETAPE " + EchauffementDeroule.Identifiant(etape)
                     + " issue=" + issue + " rang=" + rang);

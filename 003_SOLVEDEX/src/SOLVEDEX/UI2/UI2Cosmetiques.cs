@@ -205,7 +205,7 @@ namespace SOLVEDEX.UI2
             }
             // A piece counts as adjustable if either the hat table or the catalogue knows it. It
             // is refused only when both lookups come up empty.
-            if (UI2Stubs.ChapeauDuCosmetique(piece) == HatType.NONE
+            if (UI2Stubs.ChapeauDuCosmetique(piece) == HatType.None
                 && CosmeticsCatalog.TypeDe(piece).Length == 0)
             {
                 raison = RaisonPieceInconnue;
@@ -1289,7 +1289,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// L'objet réellement porté, en type de chapeau — <see cref="HatType.NONE"/>
+        /// L'objet réellement porté, en type de chapeau — <see cref="HatType.None"/>
         /// pour rien ou pour un objet qui n'est pas un chapeau.
         /// </summary>
         public static HatType ObjetReelDe(string creature, string emplacement)

@@ -91,7 +91,7 @@ namespace SOLVEDEX.UI2
         /// The queue can open only when it is non-empty, no matchmaking is active or pending, and
         /// no game is in progress.
         /// </summary>
-        public static bool PeutSOuvrir() => PeutSOuvrir(UI2Matchmaking.IntentionActive || UI2Matchmaking.Courant != UI2MatchmakingEtat.Inactif, UI2Toasts.EnPartie);
+        public static bool PeutSOuvrir() => PeutSOuvrir(UI2Matchmaking.IntentionActive || UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif, UI2Toasts.EnPartie);
 
         /// Empile ce qu'un reçu servi promet ; retourne le nombre ajouté. Rien s'il ne l'est pas.
         public static int AjouterDuRecu(UI2Recus.Recu recu, IList<UI2JalonDeNiveau> jalons, Func<string, UI2Moment> momentDeLObjet)

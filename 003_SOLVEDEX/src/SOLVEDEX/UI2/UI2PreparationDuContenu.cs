@@ -263,10 +263,10 @@ namespace SOLVEDEX.UI2
                 return;
             }
 
-            // An Inconnu state during a boot replay means a check is running, so the screen stays
+            // An Inactif state during a boot replay means a check is running, so the screen stays
             // up instead of flickering shut until the result arrives.
-            bool relanceEnCoursDepuisLeBoot = etat.Etat == EtatDeMiseAJourDeContenu.Inconnu && ContentUpdateBoot.RelanceEnCours;
-            if (etat.Etat == EtatDeMiseAJourDeContenu.Pret || (etat.Etat == EtatDeMiseAJourDeContenu.Inconnu && !relanceEnCoursDepuisLeBoot))
+            bool relanceEnCoursDepuisLeBoot = etat.Etat == EtatDeMiseAJourDeContenu.Inactif && ContentUpdateBoot.RelanceEnCours;
+            if (etat.Etat == EtatDeMiseAJourDeContenu.Pret || (etat.Etat == EtatDeMiseAJourDeContenu.Inactif && !relanceEnCoursDepuisLeBoot))
             {
                 // A close clears any held-back opening, so a state that became Pret during the
                 // match does not open the screen afterwards.
@@ -401,7 +401,7 @@ namespace SOLVEDEX.UI2
             var etat = ContentUpdateService.Etat.Etat;
             // The state is read again, since it may have become blocking during the wait; the
             // screen then stays open.
-            if (etat != EtatDeMiseAJourDeContenu.Pret && etat != EtatDeMiseAJourDeContenu.Inconnu)
+            if (etat != EtatDeMiseAJourDeContenu.Pret && etat != EtatDeMiseAJourDeContenu.Inactif)
             {
                 yield break;
             }
