@@ -52,7 +52,7 @@ public class UIFillButton : MonoBehaviour
 		// stack new sound instances.
 		if (this.prevAmt == 0f && amt > 0f)
 		{
-			this.fillSFXEvent = Singleton<AudioManager>.Instance.CreateLoop("event:/ui/charge_up", null, false);
+			this.fillSFXEvent = Singleton<AudioManager>.Instance.CreateLoop("event:/ui/charge_up", null);
 			if (this.fillSFXEvent.isValid())
 			{
 				this.fillSFXEvent.start();
@@ -60,7 +60,7 @@ public class UIFillButton : MonoBehaviour
 		}
 		// Drives the charge pitch/intensity from the fill amount; the event handle may already be
 		// stopped or invalid here.
-		Singleton<AudioManager>.Instance.SetEventInstanceParameter(this.fillSFXEvent, "retrieveCharge", amt, false);
+		Singleton<AudioManager>.Instance.SetEventInstanceParameter(this.fillSFXEvent, "retrieveCharge", amt);
 		// Both empty (released early) and full (completed) end the loop; the instance is released
 		// so it isn't kept alive.
 		if (amt == 0f || amt == 1f)
@@ -150,7 +150,7 @@ public class UIFillButton : MonoBehaviour
 		}
 		if (!string.IsNullOrEmpty(this.onFlashSFX))
 		{
-			Singleton<AudioManager>.Instance.PlayOneShot(this.onFlashSFX, null);
+			Singleton<AudioManager>.Instance.PlayOneShot(this.onFlashSFX);
 		}
 	}
 

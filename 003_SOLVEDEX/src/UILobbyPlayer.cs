@@ -780,7 +780,7 @@ public class UILobbyPlayer : UIPlayer
     }
 
     private bool IsMasterPlayer() {
-        Player masterPlayer = UIManager.Instance.GetCurrentMasterPlayer();
+        Rewired.Player masterPlayer = UIManager.Instance.GetCurrentMasterPlayer();
         if(masterPlayer == null || rewiredPlayer == null) {
             return false;
         } else {

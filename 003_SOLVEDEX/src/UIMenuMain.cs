@@ -68,7 +68,7 @@ public class UIMenuMain : UIMenuBase
 		base.Resume();
 		Singleton<UIManager>.Instance.AssignAllPlayersToEventSystem();
 		Singleton<UIManager>.Instance.mainMenuBGCamera.enabled = true;
-		Singleton<Camera3D>.Instance.SetMenuPostProcessing(enableMenuPostProcessing: true);
+		Singleton<Camera3D>.Instance.SetMenuPostProcessing(enabled: true);
 		// On Resume the "End" trigger is reset and then set again, so the border animation fires
 		// even if the trigger was still pending.
 		ZoomInWrapper();
@@ -261,7 +261,7 @@ public class UIMenuMain : UIMenuBase
 		// The dismissal is saved in the options, so Init keeps this announcement hidden
 		// afterwards.
 		Singleton<SettingsManager>.Instance.GameOptions.hideDLCOneAnnouncement = true;
-		Singleton<SettingsManager>.Instance.SaveOptions();
+		Singleton<SettingsManager>.Instance.SaveOptions(null);
 		Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/restore_defaults");
 		dlcOneAnnouncement.interactable = false;
 		dlcOneAnnouncement.gameObject.SetActive(value: false);
@@ -271,7 +271,7 @@ public class UIMenuMain : UIMenuBase
 	{
 		Singleton<UIManager>.Instance.SetSelectedGameObject(initialSelection);
 		Singleton<SettingsManager>.Instance.GameOptions.hideDLCTwoAnnouncement = true;
-		Singleton<SettingsManager>.Instance.SaveOptions();
+		Singleton<SettingsManager>.Instance.SaveOptions(null);
 		Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/restore_defaults");
 		dlcTwoAnnouncement.interactable = false;
 		dlcTwoAnnouncement.gameObject.SetActive(value: false);

@@ -261,7 +261,7 @@ public class UIMenuMatchEnd : UIMenuBase
 		Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/matchend_victory_whoosh");
 		yield return matchEndTitleRT.DOAnchorPosY(0f, 0.5f).SetEase(Ease.InOutExpo);
 		yield return new WaitForSecondsRealtime(0.35f);
-		Singleton<AudioManager>.Instance.PlayMenuMusic(forceProgress: true);
+		Singleton<AudioManager>.Instance.PlayMenuMusic(victory: true);
 		for (int i = 0; i < Singleton<GameManager>.Instance.players.Count; i++)
 		{
 			uiPlayers[i].SetupUIPlayer(Singleton<GameManager>.Instance.players[i].playerID, Singleton<GameManager>.Instance.GetCharacterPrefab(Singleton<GameManager>.Instance.players[i].character.characterType), Singleton<GameManager>.Instance.players[i].team, ResolveTilePlayerType(Singleton<GameManager>.Instance.players[i], onlineAwards), Singleton<GameManager>.Instance.players[i].character.equippedHat);
@@ -283,7 +283,7 @@ public class UIMenuMatchEnd : UIMenuBase
 		}
 		for (int k = 0; k < Singleton<GameManager>.Instance.players.Count; k++)
 		{
-			yield return StartCoroutine(uiPlayers[k].ShowAwards());
+			yield return StartCoroutine(uiPlayers[k].ShowAwards(!onlineAwards));
 		}
 		Singleton<AudioManager>.Instance.ProgressMenuMusic();
 		yield return new WaitForSecondsRealtime(shortWaitTime);

@@ -99,7 +99,7 @@ public class UIMenuUnlocked : UIMenuBase
         characterType = characterHatType.Key;
         hatType = characterHatType.Value;
         unlockedTitleLocalizationParams.SetParameterValue("prize", I2.Loc.LocalizationManager.GetTranslation("ui_hat"));
-        Singleton<SettingsManager>.Instance.SaveUnlockedItems();
+        Singleton<SettingsManager>.Instance.SaveUnlockedItems(null);
     }
 
     public void UnlockCharacter(CharacterType characterType)
@@ -110,7 +110,7 @@ public class UIMenuUnlocked : UIMenuBase
         // button.
         hatType = HatType.None;
         unlockedTitleLocalizationParams.SetParameterValue("prize", I2.Loc.LocalizationManager.GetTranslation("ui_character"));
-        Singleton<SettingsManager>.Instance.SaveUnlockedItems();
+        Singleton<SettingsManager>.Instance.SaveUnlockedItems(null);
     }
 
     private IEnumerator IntroAnimation()

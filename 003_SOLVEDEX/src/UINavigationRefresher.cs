@@ -17,6 +17,6 @@ public class UINavigationRefresher : MonoBehaviour
     {
         // this is not super ideal, but it's a quick fix - iterating the navigation causes a crash, but only after this and its children have all had their Start() call
         // and only sometimes
-        NavigationHelper.SetupVerticalNavigation(gameObject.GetComponentsInChildren<Selectable>());
+        NavigationHelper.SetupVerticalNavigation(gameObject.GetComponentsInChildren<Selectable>(), false);
     }
 }

@@ -12,7 +12,7 @@ public class UIUnlockedPlayer : UIPlayer
     /// </summary>
     public void SetupUIPlayer(Character setCharacter, int team, HatType hatType = HatType.None)
     {
-        SetupUIPlayer();
+        SetupUIPlayer(0);
         rt = GetComponent<RectTransform>();
         canvasGroup = GetComponent<CanvasGroup>();
         SetCharacterModel(setCharacter);

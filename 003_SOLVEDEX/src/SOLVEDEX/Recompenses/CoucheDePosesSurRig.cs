@@ -335,7 +335,7 @@ namespace SOLVEDEX.Recompenses
                 for (int i = 0; i < poses.pistes.Count; i++)
                 {
                     var piste = poses.pistes[i];
-                    if (piste == null || piste.grandeur != GrandeurDePose.Main || !CreatureMotor.BrasConcerne(piste.canal, gauche)) continue;
+                    if (piste == null || piste.grandeur != GrandeurDePose.Main || !CreatureMotor.BrasConcerne(piste.canal, gauche, 2)) continue;
                     var offset = piste.Evaluer(t);
                     // Target offsets are in arm lengths from the shoulder, with x mirrored by
                     // side.

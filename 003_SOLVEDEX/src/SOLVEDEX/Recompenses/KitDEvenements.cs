@@ -23,8 +23,33 @@ namespace SOLVEDEX.Recompenses
         BouclierPerdu
     }
 
-    /// <summary>La pièce prefab reprise du jeu pour chaque événement.</summary>
-    public enum PieceVfx { Telekinesie, Bouclier, ExplosionNormale, ExplosionFeu, ExplosionGlace, TeleportDepart, TeleportArrivee, LeurreNaissance, LeurreMort, Mort, Rattrapage, BouclierPerdu }
+    /// <summary>
+    /// La pièce prefab reprise du jeu pour chaque événement, après les pièces du cosmétique. Each
+    /// event has a same-named PieceVfx entry whose value is higher by 8.
+    /// </summary>
+    public enum PieceVfx
+    {
+        Aura = 0,
+        TraineeDeDash = 1,
+        Apparition = 2,
+        Victoire = 3,
+        TraineeDuFrisbee = 4,
+        EtincelleDuFrisbee = 5,
+        EclatDuFrisbee = 6,
+        MatiereDuFrisbee = 7,
+        ExplosionNormale = 8,
+        ExplosionFeu = 9,
+        ExplosionGlace = 10,
+        TeleportDepart = 11,
+        TeleportArrivee = 12,
+        LeurreNaissance = 13,
+        LeurreMort = 14,
+        Mort = 15,
+        Rattrapage = 16,
+        Telekinesie = 17,
+        Bouclier = 18,
+        BouclierPerdu = 19,
+    }
 
     /// <summary>Les enfants d’un prefab porté par un Actor et leurs noms dans le kit.</summary>
     public static class KitDEvenements

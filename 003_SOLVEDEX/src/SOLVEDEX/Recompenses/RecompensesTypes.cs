@@ -35,25 +35,6 @@ namespace SOLVEDEX.Recompenses
         SansBras = 1,
     }
 
-    /// <summary>
-    /// Each event has a same-named PieceVfx entry whose value is higher by 8.
-    /// </summary>
-    public enum EvenementVfx : byte
-    {
-        ExplosionNormale = 0,
-        ExplosionFeu = 1,
-        ExplosionGlace = 2,
-        TeleportDepart = 3,
-        TeleportArrivee = 4,
-        LeurreNaissance = 5,
-        LeurreMort = 6,
-        Mort = 7,
-        Rattrapage = 8,
-        Telekinesie = 9,
-        Bouclier = 10,
-        BouclierPerdu = 11,
-    }
-
     public enum FiltreDesEmotes
     {
         Tous = 0,
@@ -74,11 +55,6 @@ namespace SOLVEDEX.Recompenses
         Position = 1,
         Echelle = 2,
         Main = 3,
-    }
-
-    public interface ISourceDEquipementVisible
-    {
-        bool TryLire(int siege, out EquipementVisible equipement);
     }
 
     [Serializable]
@@ -103,30 +79,6 @@ namespace SOLVEDEX.Recompenses
         Bas = 0,
         Moyen = 1,
         Haut = 2,
-    }
-
-    public enum PieceVfx
-    {
-        Aura = 0,
-        TraineeDeDash = 1,
-        Apparition = 2,
-        Victoire = 3,
-        TraineeDuFrisbee = 4,
-        EtincelleDuFrisbee = 5,
-        EclatDuFrisbee = 6,
-        MatiereDuFrisbee = 7,
-        ExplosionNormale = 8,
-        ExplosionFeu = 9,
-        ExplosionGlace = 10,
-        TeleportDepart = 11,
-        TeleportArrivee = 12,
-        LeurreNaissance = 13,
-        LeurreMort = 14,
-        Mort = 15,
-        Rattrapage = 16,
-        Telekinesie = 17,
-        Bouclier = 18,
-        BouclierPerdu = 19,
     }
 
     /// <summary>

@@ -1003,7 +1003,7 @@ namespace SOLVEDEX.UI2
         {
             SolvedexValeurJson valeur = objet != null ? objet.Membre(nom) : null;
             // A member of another type reads as null: a numeric `sku`, for example.
-            if (valeur == null || valeur.Genre != SolvedexGenreJson.Chaine)
+            if (valeur == null || valeur.Genre != SolvedexGenreJson.Texte)
             {
                 return null;
             }
@@ -1049,7 +1049,7 @@ namespace SOLVEDEX.UI2
             for (int i = 0; i < tableau.Elements.Count; i++)
             {
                 // Non-string entries are dropped silently; the list is never null.
-                if (tableau.Elements[i].Genre == SolvedexGenreJson.Chaine)
+                if (tableau.Elements[i].Genre == SolvedexGenreJson.Texte)
                 {
                     textes.Add(tableau.Elements[i].Texte);
                 }
