@@ -6,133 +6,80 @@ using UnityEngine;
 [System.Serializable]
 public struct HSBColor
 {
-    public float h;
-    public float s;
-    public float b;
-    public float a;
+	public float h;
+	public float s;
+	public float b;
+	public float a;
 
-    public HSBColor(float h, float s, float b, float a)
-    {
-        this.h = h;
-        this.s = s;
-        this.b = b;
-        this.a = a;
-    }
+	public HSBColor(float h, float s, float b, float a = 1f)
+	{
+		this.h = h;
+		this.s = s;
+		this.b = b;
+		this.a = a;
+	}
 
-    public static HSBColor FromColor(Color color)
-    {
-        HSBColor ret = new HSBColor(0f, 0f, 0f, color.a);
+	public static HSBColor FromColor(Color color)
+	{
+		float max = Mathf.Max(color.r, Mathf.Max(color.g, color.b));
+		float min = Mathf.Min(color.r, Mathf.Min(color.g, color.b));
+		float delta = max - min;
+		HSBColor result = new HSBColor(0f, 0f, max, color.a);
+		if (max > 0f)
+		{
+			result.s = delta / max;
+		}
+		if (delta > 0f)
+		{
+			float hue;
+			if (max == color.r)
+			{
+				hue = (color.g - color.b) / delta;
+			}
+			else if (max == color.g)
+			{
+				hue = 2f + (color.b - color.r) / delta;
+			}
+			else
+			{
+				hue = 4f + (color.r - color.g) / delta;
+			}
+			hue /= 6f;
+			if (hue < 0f)
+			{
+				hue += 1f;
+			}
+			result.h = hue;
+		}
+		return result;
+	}
 
-        float r = color.r;
-        float g = color.g;
-        float bl = color.b;
+	/// <summary>
+	/// Saturation and brightness are clamped to 0..1; the hue wraps around.
+	/// </summary>
+	public static Color ToColor(HSBColor hsb)
+	{
+		float s = Mathf.Clamp01(hsb.s);
+		float v = Mathf.Clamp01(hsb.b);
+		float h = Mathf.Repeat(hsb.h, 1f) * 6f;
+		int sector = Mathf.FloorToInt(h) % 6;
+		float f = h - Mathf.Floor(h);
+		float p = v * (1f - s);
+		float q = v * (1f - s * f);
+		float t = v * (1f - s * (1f - f));
+		switch (sector)
+		{
+			case 0: return new Color(v, t, p, hsb.a);
+			case 1: return new Color(q, v, p, hsb.a);
+			case 2: return new Color(p, v, t, hsb.a);
+			case 3: return new Color(p, q, v, hsb.a);
+			case 4: return new Color(t, p, v, hsb.a);
+			default: return new Color(v, p, q, hsb.a);
+		}
+	}
 
-        float max = Mathf.Max(r, Mathf.Max(g, bl));
-        if (max <= 0)
-        {
-            return ret;
-        }
-
-        float min = Mathf.Min(r, Mathf.Min(g, bl));
-        float dif = max - min;
-
-        if (max > min)
-        {
-            if (g == max)
-            {
-                ret.h = (bl - r) / dif * 60f + 120f;
-            }
-            else if (bl == max)
-            {
-                ret.h = (r - g) / dif * 60f + 240f;
-            }
-            else if (bl > g)
-            {
-                ret.h = (g - bl) / dif * 60f + 360f;
-            }
-            else
-            {
-                ret.h = (g - bl) / dif * 60f;
-            }
-            if (ret.h < 0)
-            {
-                ret.h = ret.h + 360f;
-            }
-        }
-        else
-        {
-            ret.h = 0;
-        }
-
-        ret.h *= 1f / 360f;
-        ret.s = (dif / max) * 1f;
-        ret.b = max;
-
-        return ret;
-    }
-
-    public static Color ToColor(HSBColor hsbColor)
-    {
-        float r = hsbColor.b;
-        float g = hsbColor.b;
-        float bl = hsbColor.b;
-        if (hsbColor.s != 0)
-        {
-            float max = hsbColor.b;
-            float dif = hsbColor.b * hsbColor.s;
-            float min = hsbColor.b - dif;
-
-            float h = hsbColor.h * 360f;
-
-            if (h < 60f)
-            {
-                r = max;
-                g = h * dif / 60f + min;
-                bl = min;
-            }
-            else if (h < 120f)
-            {
-                r = -(h - 120f) * dif / 60f + min;
-                g = max;
-                bl = min;
-            }
-            else if (h < 180f)
-            {
-                r = min;
-                g = max;
-                bl = (h - 120f) * dif / 60f + min;
-            }
-            else if (h < 240f)
-            {
-                r = min;
-                g = -(h - 240f) * dif / 60f + min;
-                bl = max;
-            }
-            else if (h < 300f)
-            {
-                r = (h - 240f) * dif / 60f + min;
-                g = min;
-                bl = max;
-            }
-            else if (h <= 360f)
-            {
-                r = max;
-                g = min;
-                bl = -(h - 360f) * dif / 60 + min;
-            }
-            else
-            {
-                r = 0;
-                g = 0;
-                bl = 0;
-            }
-        }
-
-        return new Color(Mathf.Clamp01(r), Mathf.Clamp01(g), Mathf.Clamp01(bl), hsbColor.a);
-    }
-
-    public Color ToColor()
-    {
-        return ToColor(this);
-    }
+	public Color ToColor()
+	{
+		return ToColor(this);
+	}
 }
