@@ -39,7 +39,7 @@ namespace CaldeVik.TouchControls {
     /// <see cref="VerrouImages"/> images ne sont pas passées et que la durée
     /// du verrou n'est pas écoulée.
     /// </summary>
-    public sealed class ViseeTactile {
+    public sealed partial class ViseeTactile {
         /// <summary>Rayon de la zone morte, en millimètres.</summary>
         public const float ZoneMorteMm = 2.5f;
 

@@ -235,10 +235,40 @@ namespace SOLVEDEX.Net.Skeleton
                 }
                 emotes[i] = (string)roue[i];
             }
+            // face_settings: the fifteen face values served flat; absent means the default face.
+            ReglagesDuVisageV30 visage = ReglagesDuVisageV30.Defaut;
+            JToken reglages = objet["face_settings"];
+            if (reglages != null && reglages.Type != JTokenType.Null)
+            {
+                JArray plats = reglages as JArray;
+                if (plats == null)
+                {
+                    return null;
+                }
+                int[] valeursDuVisage = new int[plats.Count];
+                for (int i = 0; i < plats.Count; i++)
+                {
+                    if (plats[i].Type != JTokenType.Integer)
+                    {
+                        return null;
+                    }
+                    long valeur = (long)plats[i];
+                    if (valeur < int.MinValue || valeur > int.MaxValue)
+                    {
+                        return null;
+                    }
+                    valeursDuVisage[i] = (int)valeur;
+                }
+                string raison = null;
+                if (!ReglagesDuVisageV30.TryCreate(valeursDuVisage, ref visage, ref raison))
+                {
+                    return null;
+                }
+            }
             return new SeatRewardsV29(
                 valeurs[0], valeurs[1], valeurs[2], valeurs[3], valeurs[4], valeurs[5], valeurs[6],
                 valeurs[7], valeurs[8], valeurs[9], valeurs[10],
-                !string.IsNullOrEmpty(valeurs[11]), valeurs[11], emotes);
+                !string.IsNullOrEmpty(valeurs[11]), valeurs[11], emotes, visage);
         }
 
         /// <summary>Un id : ASCII imprimable, au plus 255 octets ; null permis quand facultatif.</summary>

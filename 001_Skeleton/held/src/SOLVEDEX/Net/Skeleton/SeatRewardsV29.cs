@@ -28,7 +28,8 @@ namespace SOLVEDEX.Net.Skeleton
             string effetDeVictoire,
             bool disqueConnu,
             string skinDeDisque,
-            string[] emotes)
+            string[] emotes,
+            ReglagesDuVisageV30 visage = default(ReglagesDuVisageV30))
         {
             Icone = icone ?? string.Empty;
             Cadre = cadre ?? string.Empty;
@@ -43,6 +44,7 @@ namespace SOLVEDEX.Net.Skeleton
             EffetDeVictoire = effetDeVictoire ?? string.Empty;
             DisqueConnu = disqueConnu;
             SkinDeDisque = disqueConnu ? skinDeDisque ?? string.Empty : string.Empty;
+            Visage = visage;
             this.emotes = new string[EmplacementsDeRoue];
             for (int i = 0; i < EmplacementsDeRoue; i++)
             {
@@ -67,6 +69,9 @@ namespace SOLVEDEX.Net.Skeleton
         public bool DisqueConnu { get; }
 
         public string SkinDeDisque { get; }
+
+        /// <summary>Les réglages du visage portés par le siège ; le visage par défaut quand le backend n'en sert pas.</summary>
+        public ReglagesDuVisageV30 Visage { get; }
 
         /// <summary>La clé de l'emote à cet emplacement de roue, ou la chaîne vide.</summary>
         public string Emote(int emplacement)
