@@ -114,10 +114,10 @@ namespace SOLVEDEX.UI2 {
         public void SuivreMaintenant() { Suivre(true); }
         /// <summary>
         /// Glow width in pixels. It pulses between 18 and 22 over a 1.6 s cosine cycle only while
-        /// playing and in the LesDeux motion mode, and is a steady 18 otherwise.
+        /// playing and in the Complet motion mode, and is a steady 18 otherwise.
         /// </summary>
         public static float LueurA(float temps) {
-            if (!Application.isPlaying || UI2Motion.RegimeClair != UI2Motion.Regime.LesDeux) return 18f;
+            if (!Application.isPlaying || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) return 18f;
             float marche = 0.5f - 0.5f * Mathf.Cos(temps * Mathf.PI * 2f / Mathf.Max(0.01f, 1.6f));
             return Mathf.Lerp(18f, 22f, marche);
         }

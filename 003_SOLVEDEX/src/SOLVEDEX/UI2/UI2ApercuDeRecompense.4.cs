@@ -1,13 +1,6 @@
 using DG.Tweening;
-using SOLVEDEX.Items;
-using UI2Clair.Controles;
-using UI2Clair.CollectionRecompenses;
+using static SOLVEDEX.UI2.UI2Clair.CollectionRecompenses;
 using SOLVEDEX.Recompenses;
-using SOLVEDEX.UI.Emotes;
-using SOLVEDEX.FX;
-using UI2Clair.CollectionsFiches;
-using SOLVEDEX.ApparenceTextes;
-using SOLVEDEX.ApparenceProfil;
 using UnityEngine;
 
 namespace SOLVEDEX.UI2
@@ -590,7 +583,7 @@ namespace SOLVEDEX.UI2
             racineDePartie=null; traineeDuJeu=null;
             if(materiauDuDisque!=null) { DetruireObjet(materiauDuDisque); materiauDuDisque=null; }
             // Only a bubble that is not already off is released.
-            if(bulle!=null && bulle.EtatCourant!=SOLVEDEX.UI.Emotes.UI2BulleDEmote.Etat.Eteinte) bulle.Liberer();
+            if(bulle!=null && bulle.EtatCourant!=UI2BulleDEmote.Etat.Eteinte) bulle.Liberer();
             bulle=null; systemes.Clear(); rendus.Clear();
             systemesDeLInstance=systemesDeLEtincelle=AucunSysteme; traineesDeLInstance=traineesDeLEtincelle=AucuneTrainee;
             cadenceDuPonctuel=2.8f;
@@ -629,7 +622,7 @@ namespace SOLVEDEX.UI2
             LacherLOmbreDeLaCreature();
             RendreLaCreatureALaScene();
             RendreLeModele();
-            if(bulle!=null && bulle.EtatCourant!=SOLVEDEX.UI.Emotes.UI2BulleDEmote.Etat.Eteinte) bulle.Liberer();
+            if(bulle!=null && bulle.EtatCourant!=UI2BulleDEmote.Etat.Eteinte) bulle.Liberer();
         }
         void OnDestroy() { Demonter(); }
 

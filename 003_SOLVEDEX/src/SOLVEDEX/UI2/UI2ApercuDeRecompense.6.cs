@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using SOLVEDEX.Recompenses;
 using DG.Tweening;
-using UI2Clair;
+using static SOLVEDEX.UI2.UI2Clair;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using SOLVEDEX.Net.Persistence;
-using SOLVEDEX.Net.Skins;
 using SOLVEDEX.Recompenses;
 using SOLVEDEX.Replays;
-using Character = SOLVEDEX.Net.Skeleton.Character;
-using SocleSOLVEDEX;
 using UnityEngine;
 using UnityEngine.Rendering;
 

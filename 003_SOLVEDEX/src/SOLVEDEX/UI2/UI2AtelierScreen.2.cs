@@ -102,7 +102,7 @@ namespace SOLVEDEX.UI2
             {
                 suite = refusDEnvoi == "ui2_at_refus_compte" || refusDEnvoi == "ui2_at_refus_compte_bloque"
                     ? UI2AtelierPresentation.SuiteDuRefus.Compte
-                    : UI2AtelierPresentation.SuiteDuRefus.Ferme;
+                    : UI2AtelierPresentation.SuiteDuRefus.Modifier;
                 certain = true;
                 return refusDEnvoi;
             }

@@ -50,7 +50,7 @@ namespace SOLVEDEX.UI2
                 // Demandée, sans raison d'attente encore servie : plutôt
                 // qu'une ligne vide, un mot de route.
                 if (motif.Length == 0
-                    && d.instantane.phase == UI2CreationContrat.Phase.EnAttente
+                    && d.instantane.phase == UI2CreationContrat.Phase.Admise
                     && UI2AtelierPresentation.TermeDEtat(d) == "ui2_at_etat_en_attente")
                     motif = Texte("ui2_at_demande_recue");
             }
@@ -90,7 +90,7 @@ namespace SOLVEDEX.UI2
                 // The record is loaded only if it was never requested. Every later redraw just
                 // reads its state, so a redraw never sends a second load.
                 if (UI2Creation.EtatDuDossierDemande(entree.dossierId)
-                        == UI2Creation.EtatDUnDossierDemande.NonDemande)
+                        == UI2Creation.EtatDUnDossierDemande.Inconnu)
                     UI2Creation.ChargerLeDossier(entree.dossierId);
                 var terme = UI2Creation.EtatDuDossierDemande(entree.dossierId);
                 // Any state other than error or absent, including still loading, shows the loading

@@ -533,7 +533,7 @@ namespace SOLVEDEX.UI2
         private void PoserLEtatDeLaVitrine(UI2Creation.Dossier d, UI2AccordDeVitrine.Vitrine etat)
         {
             vitrinePosee = etat;
-            var enAttente = etat == UI2AccordDeVitrine.Vitrine.Attente || etat == UI2AccordDeVitrine.Vitrine.Assemblage;
+            var enAttente = etat == UI2AccordDeVitrine.Vitrine.Chargement || etat == UI2AccordDeVitrine.Vitrine.Assemblage;
             // The Piece state uses the error card for its unavailability message, with a date when
             // UI2Atelier.Echeance gives one. Retry appears only for a real Erreur.
             var panne = etat == UI2AccordDeVitrine.Vitrine.Erreur || etat == UI2AccordDeVitrine.Vitrine.Piece;
@@ -953,11 +953,11 @@ namespace SOLVEDEX.UI2
         /// 30 s, la capsule dit l’erreur.</summary>
         private void ActualiserLaSceneEnAttente()
         {
-            // During review the drawing covers the body only while the state is Attente or
+            // During review the drawing covers the body only while the state is Chargement or
             // Assemblage. On the reveal or gift pages it needs a requested body that is not yet
             // posed. Both cases require mode Sur.
             var encore3D = pagePosee == PagePosee.Avis
-                && (vitrinePosee == UI2AccordDeVitrine.Vitrine.Attente || vitrinePosee == UI2AccordDeVitrine.Vitrine.Assemblage);
+                && (vitrinePosee == UI2AccordDeVitrine.Vitrine.Chargement || vitrinePosee == UI2AccordDeVitrine.Vitrine.Assemblage);
             var finale3D = pagePosee == PagePosee.Revelation || pagePosee == PagePosee.Cadeau;
             var actif = (encore3D || finale3D) && modeDeVitrine == ModeDeVitrine.Sur
                 && !TroisDPosee() && (encore3D || identifiantDemande.Length > 0);

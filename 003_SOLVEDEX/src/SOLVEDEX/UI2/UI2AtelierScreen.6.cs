@@ -85,7 +85,7 @@ namespace SOLVEDEX.UI2
             // L'état du contenu décide si l'équipement est empêché, avec sa propre phrase.
             UI2Resultat.EtatDuContenu etat = UI2Resultat.EtatDuContenuDe(identifiant);
             bool empeche = UI2Resultat.EquipementEmpeche(etat);
-            bool enPartie = UI2Matchmaking.Courant != UI2Matchmaking.Etat.Idle;
+            bool enPartie = UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif;
             bool retiree = d != null && d.retireeParLaModeration;
 
             // Le bouton de ligne change de rôle : il équipe, ou donne accès aux

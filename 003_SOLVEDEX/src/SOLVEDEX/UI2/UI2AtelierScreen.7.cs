@@ -318,7 +318,7 @@ namespace SOLVEDEX.UI2
             // The "ligne:" prefix must match what RetrouverLeFocus strips. Rows are found by key
             // because row objects are pooled and their names repeat.
             sommet.focus = ligne != null ? "ligne:" + ligne.Cle : selectionne.name; // un nom qui ne se retrouve pas retombe sur le premier coup
-            if (sommet.sorte == UI2AtelierPile.Sorte.Liste)
+            if (sommet.sorte == UI2AtelierPile.Sorte.Formulaire)
                 sommet.rubrique = rubriqueCourante;
         }
 

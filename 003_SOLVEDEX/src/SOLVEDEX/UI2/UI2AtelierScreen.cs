@@ -249,9 +249,9 @@ namespace SOLVEDEX.UI2
             IList<UI2Creation.Brouillon> brouillons = UI2Creation.Brouillons;
             for (int i = 0; i < brouillons.Count; i++)
             {
-                // Only drafts in the Curiosite state count for the drafts tab. Envoi drafts count
+                // Only drafts in the Edition state count for the drafts tab. Envoi drafts count
                 // as in progress, unless the server already lists them under the same key.
-                if (brouillons[i].etat == UI2CreationContrat.EtatDeBrouillon.Curiosite)
+                if (brouillons[i].etat == UI2CreationContrat.EtatDeBrouillon.Edition)
                 {
                     comptes[(int)UI2CreationContrat.Rubrique.Brouillons]++;
                 }
@@ -339,7 +339,7 @@ namespace SOLVEDEX.UI2
                     IList<UI2Creation.Brouillon> brouillons = UI2Creation.Brouillons;
                     for (int i = 0; i < brouillons.Count; i++)
                     {
-                        if (brouillons[i].etat == UI2CreationContrat.EtatDeBrouillon.Curiosite)
+                        if (brouillons[i].etat == UI2CreationContrat.EtatDeBrouillon.Edition)
                         {
                             brouillonsDeLaRubrique.Add(brouillons[i]);
                         }

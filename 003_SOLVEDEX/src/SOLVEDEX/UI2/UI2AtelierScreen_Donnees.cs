@@ -514,7 +514,7 @@ public sealed partial class UI2AtelierScreen : UI2MenuBase
     /// </summary>
     private static bool DemandeRelisable(UI2Creation.Brouillon b)
     {
-        if (b == null || b.etat != UI2CreationContrat.EtatDeBrouillon.Brouillon)
+        if (b == null || b.etat != UI2CreationContrat.EtatDeBrouillon.Edition)
         {
             return false;
         }

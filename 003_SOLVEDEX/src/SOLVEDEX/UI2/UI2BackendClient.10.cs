@@ -97,7 +97,7 @@ public sealed partial class UI2BackendClient : MonoBehaviour, SOLVEDEX.CreationD
         // either field is reported as its own reason, so the UI can say more than "too weak".
         if (((UI2Auth.ConfirmationExigeUnMotDePasse(parcours) && UI2Auth.JugerUnNouveauMotDePasse(nouveauMotDePasse) != 0) || (UI2Auth.FormeDeLaConfirmation(parcours) == UI2Auth.FormeDeConfirmation.AdresseCodeMotDePasseEtCession && porteur != null && UI2Auth.JugerUnNouveauMotDePasse(porteur.MotDePasse) != 0))) {
             var multilignes = UI2Auth.ContientUnRetourALaLigne(nouveauMotDePasse) || (porteur != null && UI2Auth.ContientUnRetourALaLigne(porteur.MotDePasse));
-            Rendre(fini, UI2Auth.Resultat.Refus(multilignes ? UI2Auth.Motif.MotDePasseMultilignes : UI2Auth.Motif.MotDePasseTropFaible, 0, "mot-de-passe-hors-politique"), "confirmation-de-code");
+            Rendre(fini, UI2Auth.Resultat.Refus(multilignes ? UI2Auth.Motif.MotDePasseAvecRetourALaLigne : UI2Auth.Motif.MotDePasseTropFaible, 0, "mot-de-passe-hors-politique"), "confirmation-de-code");
             yield break;
         }
 
@@ -716,7 +716,7 @@ public sealed partial class UI2BackendClient : MonoBehaviour, SOLVEDEX.CreationD
         return false;
     }
 
-    private static UI2Auth.Resultat Refus(HttpResult reponse, bool creation) => Refus(reponse, creation ? GenreDeGeste.Creation : GenreDeGeste.Neutre);
+    private static UI2Auth.Resultat Refus(HttpResult reponse, bool creation) => Refus(reponse, creation ? GenreDeGeste.Creation : GenreDeGeste.Connexion);
 
     private static UI2Auth.Resultat RefusDeReconnexion(HttpResult reponse) => Refus(reponse, GenreDeGeste.ReconnexionInvitee);
 

@@ -715,7 +715,7 @@ namespace SOLVEDEX.UI2
             string nomDAffichage = s != null && s.AccountLoaded ? s.DisplayName ?? string.Empty : string.Empty;
             bool nouveau = session.created;
             RendreLaConclusion(fini, UI2ParcoursSocial.Verdict.Reussite(
-                nouveau ? UI2ParcoursSocial.Issue.Cree : UI2ParcoursSocial.Issue.Connecte, fournisseur, nomDAffichage),
+                nouveau ? UI2ParcoursSocial.Issue.NouveauCompte : UI2ParcoursSocial.Issue.Connecte, fournisseur, nomDAffichage),
                 etat, jeton);
         }
     }

@@ -266,7 +266,7 @@ namespace SOLVEDEX.UI2
             UI2Auth.Motif politique = UI2Auth.JugerUnNouveauMotDePasse(nouveauMotDePasse);
             // The local policy is checked before any proof or persistence work, so a rejected
             // password leaves the file and session untouched.
-            if (politique != UI2Auth.Motif.Aucun)
+            if (politique != UI2Auth.Motif.Ok)
             {
                 Rendre(fini, UI2Auth.Resultat.Refus(politique, 0, "local-policy"), "choix-du-mot-de-passe");
                 yield break;

@@ -276,7 +276,7 @@ namespace SOLVEDEX.UI2
             }
             // Un contenu sans forme connue ne peut PAS être signalé : l'échec
             // est typé et définitif.
-            if (UI2ContenuDescripteur.SorteDeLIdentifiant(rapport.identifiant) == UI2ContenuDescripteur.Sorte.Inconnue)
+            if (UI2ContenuDescripteur.SorteDeLIdentifiant(rapport.identifiant) == UI2ContenuDescripteur.Sorte.Aucune)
             {
                 // An identifier of unknown kind is refused with no request sent, and the refusal
                 // is not retryable.

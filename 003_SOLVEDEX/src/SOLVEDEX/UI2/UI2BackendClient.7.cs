@@ -352,7 +352,7 @@ namespace SOLVEDEX.UI2
                     corps = JsonUtility.ToJson(new AchatDeJetonRequest
                     {
                         tier = cible,
-                        currency = article.monnaie == UI2Boutique.MonnaieDUnArticle.Soft ? "soft" : "premium"
+                        currency = article.monnaie == UI2Boutique.Monnaie.Or ? "soft" : "premium"
                     });
                     return true;
                 // An unknown origin returns false with an empty route and body, so the caller

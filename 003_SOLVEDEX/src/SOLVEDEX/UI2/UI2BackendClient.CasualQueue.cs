@@ -196,7 +196,7 @@ namespace SOLVEDEX.UI2
             else
                 fileCasualEchecsIllisibles = 0;
             verdict = UI2FileCasual.JugerLEchecDuConsentement(raison, fileCasualEchecsIllisibles);
-            if (verdict == UI2FileCasual.VerdictDuConsentement.RelireLaFile)
+            if (verdict == UI2FileCasual.VerdictDuConsentement.RepollSilencieux)
             {
                 // Clearing the candidate blocks any further answers to a stale ready check until a
                 // poll serves a new one.
@@ -326,7 +326,7 @@ namespace SOLVEDEX.UI2
             else
                 fileCasualEchecsIllisibles = 0;
             verdict = UI2FileCasual.JugerLEchecDuConsentement(raison, fileCasualEchecsIllisibles);
-            if (verdict == UI2FileCasual.VerdictDuConsentement.RelireLaFile)
+            if (verdict == UI2FileCasual.VerdictDuConsentement.RepollSilencieux)
             {
                 return true;
             }

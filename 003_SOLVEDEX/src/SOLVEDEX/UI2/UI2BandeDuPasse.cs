@@ -1,4 +1,4 @@
-using UI2Clair;
+using static SOLVEDEX.UI2.UI2Clair;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -181,7 +181,7 @@ namespace SOLVEDEX.UI2
             borneVerifiee = true;
 
             ContentSizeFitter fit = GetComponent<ContentSizeFitter>();
-            if (fit == null || fit.horizontalFit != ContentSizeFitter.FitMode.Preferred)
+            if (fit == null || fit.horizontalFit != ContentSizeFitter.FitMode.PreferredSize)
             {
                 return;
             }

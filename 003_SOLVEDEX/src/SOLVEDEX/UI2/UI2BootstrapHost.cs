@@ -302,7 +302,7 @@ namespace SOLVEDEX.UI2
             // Returns true to keep waiting and false only after Abandon has destroyed the host;
             // the caller must stop on false.
             UI2Bootstrap.Patience etat = attente.Juger();
-            if (etat == UI2Bootstrap.Patience.Attendre)
+            if (etat == UI2Bootstrap.Patience.Nominale)
             {
                 return true;
             }

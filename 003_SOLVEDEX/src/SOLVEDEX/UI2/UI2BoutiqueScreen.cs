@@ -1647,7 +1647,7 @@ namespace SOLVEDEX.UI2
 
             UI2GabaritsDeCreations.Etat etat = UI2GabaritsDeCreations.EtatDe(a.reference);
             // Nothing is said when the template is ready or will still arrive.
-            if (etat == UI2GabaritsDeCreations.Etat.Disponible
+            if (etat == UI2GabaritsDeCreations.Etat.Prete
                 || UI2ModeleDeLaBoutique.PieceCliqueeViendra(a.reference))
             {
                 return;
@@ -1782,7 +1782,7 @@ namespace SOLVEDEX.UI2
         {
             UI2Boutique.Article a = offre.article;
             string qui = CreatureQuiEssaie;
-            if (a.support == UI2Boutique.SupportDEffet.Tenue
+            if (a.support == UI2Boutique.SupportDArticle.Cosmetique3D
                 || a.nature == UI2Boutique.NatureDArticle.PieceDeStudio)
             {
                 UI2Cosmetiques.DemanderLEquipementDeduit(qui, a.reference, verdict =>
@@ -2154,7 +2154,7 @@ namespace SOLVEDEX.UI2
             UI2RaccourcisDeLaBoutique.Geste geste = UI2RaccourcisDeLaBoutique.DeLaPage(
                 appuis, fiche != null && fiche.ActionActive, arreterSurLeBas: false);
 
-            if (geste == UI2RaccourcisDeLaBoutique.Geste.Rien)
+            if (geste == UI2RaccourcisDeLaBoutique.Geste.Aucun)
             {
                 return;
             }

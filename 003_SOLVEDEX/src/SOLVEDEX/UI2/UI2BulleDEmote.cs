@@ -99,7 +99,7 @@ namespace SOLVEDEX.UI2
             // Without content settings, images default to the stick-on entry and everything else
             // to the push entry.
             entree = contenu != null ? contenu.entree
-                   : forme == FormeDEmote.Image ? UI2EmoteDeContenu.Entree.Colle : UI2EmoteDeContenu.Entree.Pousse;
+                   : forme == FormeDEmote.Image ? UI2EmoteDeContenu.Entree.Colle : UI2EmoteDeContenu.Entree.Pop;
             rebond = contenu != null ? contenu.rebond : 1f;
             balance = contenu != null ? contenu.balance : 1f;
             eclatsForce = contenu != null ? contenu.eclats : 1f;

@@ -1251,7 +1251,7 @@ public sealed class UI2CarteBoutique : MonoBehaviour, ISelectHandler, IDeselectH
 
     void PoserLeDetourageDesPieces(bool vide)
     {
-        UI2PieceDetouree.Style style = PieceCourante ? UI2PieceDetouree.Style.Courante : PiecePremium ? UI2PieceDetouree.Style.Premium : UI2PieceDetouree.Style.Normal;
+        UI2PieceDetouree.Style style = PieceCourante ? UI2PieceDetouree.Style.Elu : PiecePremium ? UI2PieceDetouree.Style.Premium : UI2PieceDetouree.Style.Sticker;
         if (vignette != null)
             UI2PieceDetouree.Poser(vignette, style, !vide && vignette.enabled && vignette.sprite != null);
         if (cosmetique != null && cosmetique.miniature != null)
@@ -2210,7 +2210,7 @@ public sealed class UI2CarteBoutique : MonoBehaviour, ISelectHandler, IDeselectH
 
     void PeindreLaPossession()
     {
-        UI2Prix.Peindre(prix, null, possessionDite ? UI2Prix.Etat.Possede : UI2Prix.Etat.Normal, null);
+        UI2Prix.Peindre(prix, null, possessionDite ? UI2Prix.Etat.Possede : UI2Prix.Etat.EnVente, null);
         if (devise != null) devise.color = Color.white;
         if (piluleDePrix != null) piluleDePrix.color = TeinteDeLaPiluleDePrix();
     }
@@ -2427,7 +2427,7 @@ public sealed class UI2CarteBoutique : MonoBehaviour, ISelectHandler, IDeselectH
             if (surface != null && (surface.preset != presetDuBandeau || !surface.pilule))
                 surface.PoserLePreset(presetDuBandeau, true);
             UI2EtiquetteDeRarete.Peindre(rareteChip, rareteTexte, rangDeRareteClair,
-                bandeauMarque ? UI2EtiquetteDeRarete.Variante.Pleine : UI2EtiquetteDeRarete.Variante.Douce);
+                bandeauMarque ? UI2EtiquetteDeRarete.Variante.Pleine : UI2EtiquetteDeRarete.Variante.Claire);
             float echelleDOffre = EchelleDOffre(tailleDeLaCase);
             float echelleBandeau = Mathf.Min(echelleDOffre, 1.3f);
             float hauteurDuBandeau = Mathf.Round(25f * echelleBandeau);

@@ -333,7 +333,7 @@ namespace SOLVEDEX.UI2
             regime = allure;
             afficheTerminee = false;
             // Hors mouvement entier ou hors jeu, pas de clip : l'affiche suffit.
-            clipTermine = regime != UI2Motion.Regime.Entier || !AvecLectureVideo;
+            clipTermine = regime != UI2Motion.Regime.Complet || !AvecLectureVideo;
             preparationExpiree = false;
             if (ecranAffiche != null)
             {
@@ -561,7 +561,7 @@ namespace SOLVEDEX.UI2
 
         // -- Allure du clair --
         //  Hors mouvement entier, le clip n'est pas chargé et l'affiche tient le cadre.
-        private UI2Motion.Regime regime = UI2Motion.Regime.Entier;
+        private UI2Motion.Regime regime = UI2Motion.Regime.Complet;
 
         /// <summary>
         /// Only one card plays at a time. Starting a clip stops the one already playing and frees
@@ -576,7 +576,7 @@ namespace SOLVEDEX.UI2
             get
             {
                 if (!isActiveAndEnabled || !AvecLectureVideo || !OccupeSaPlace) return false;
-                if (UI2Motion.RegimeClair != UI2Motion.Regime.Entier) return false;
+                if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet) return false;
                 if (ecranHote == null)
                     ecranHote = GetComponentInParent<UI2MenuBase>(true)
                                 ?? UI2CoucheModale.EcranDOrigineDe(transform);

@@ -161,7 +161,7 @@ namespace SOLVEDEX.UI2
             bool possede = UI2Boutique.EstPossede(a);
             // An owned article is never shown as unaffordable; a zero price is always Ok, whatever
             // the balance.
-            UI2Prix.Etat etat = possede ? UI2Prix.Etat.Possede : (a.prix > 0 && UI2Boutique.Solde(a.monnaie) < a.prix ? UI2Prix.Etat.Insuffisant : UI2Prix.Etat.Ok);
+            UI2Prix.Etat etat = possede ? UI2Prix.Etat.Possede : (a.prix > 0 && UI2Boutique.Solde(a.monnaie) < a.prix ? UI2Prix.Etat.PasAssez : UI2Prix.Etat.EnVente);
             // The coin is picked before UI2Prix.Peindre so the painter works on the right currency
             // icon; for an owned article the check icon then overrides it.
             if (piece != null) piece.sprite = a.monnaie == UI2Boutique.Monnaie.CristalViolet ? pieceCristal : pieceOr;
@@ -447,7 +447,7 @@ namespace SOLVEDEX.UI2
             if (leve != null) { leve.Kill(); leve = null; }
             // With animation off, in a still motion regime, or on an inactive object, the scale
             // jumps to its end value, since no tween can run there.
-            if (!anime || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Anime || !isActiveAndEnabled)
+            if (!anime || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet || !isActiveAndEnabled)
             {
                 s.localScale = Vector3.one * echelle;
                 return;
@@ -599,7 +599,7 @@ namespace SOLVEDEX.UI2
             UnityEngine.Transform s = visuel != null ? visuel : transform;
             float cible = levee ? UI2Motion.EchelleClaire(1.03f) : 1f;
             if (leve != null) { leve.Kill(); leve = null; }
-            if (!anime || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Anime)
+            if (!anime || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 s.localScale = UnityEngine.Vector3.one * cible;
                 return;

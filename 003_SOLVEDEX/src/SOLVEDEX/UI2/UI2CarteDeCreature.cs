@@ -259,7 +259,7 @@ namespace SOLVEDEX.UI2
             RectTransform rect = coche.rectTransform;
             // Resets the scale so an interrupted punch does not leave the tick enlarged.
             rect.localScale = Vector3.one;
-            if (UI2Motion.RegimeClair != UI2Motion.Regime.Disponible)
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 // Reduced motion fades in to the tick's own alpha instead of bouncing.
                 Color deBase = coche.color;
@@ -273,7 +273,7 @@ namespace SOLVEDEX.UI2
         /// <summary>Le secouement de refus, cosmétique — seulement en mouvement complet.</summary>
         public void Secouer()
         {
-            if (!UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Disponible)
+            if (!UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 return;
             }

@@ -1570,7 +1570,7 @@ namespace SOLVEDEX.UI2
             // The value is clamped before the comparison, so an out-of-range value matching the
             // current filter is also a no-op.
             filtre = Mathf.Clamp(filtre, (int)UI2EditeurDeCarte.Filtre.Tous,
-                                         (int)UI2EditeurDeCarte.Filtre.EnVente);
+                                         (int)UI2EditeurDeCarte.Filtre.Boutique);
             if (!enVitrine || filtre == filtreDuPanneau) return;
             filtreDuPanneau = filtre;
             indexTouche = -1;

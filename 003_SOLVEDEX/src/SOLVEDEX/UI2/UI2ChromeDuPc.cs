@@ -1024,7 +1024,7 @@ namespace SOLVEDEX.UI2
             // Progress t is in the range 0 to 1. Outside the game motion regime, or for a hover
             // gesture, every visual jumps: f is 1 as soon as t is above 0. Otherwise f follows the
             // motion curve.
-            bool sec = UI2Motion.RegimeClair != UI2Motion.Regime.Jeu || gesteAuSurvol;
+            bool sec = UI2Motion.RegimeClair != UI2Motion.Regime.Complet || gesteAuSurvol;
             float f = sec
                 ? (avancement > 0f ? 1f : 0f)
                 : UI2Motion.Progression(avancement);
@@ -1075,7 +1075,7 @@ namespace SOLVEDEX.UI2
         {
             // Durations pass through UI2Motion.Duree, so the motion settings can scale them. The
             // base is 0.16 s for a dry or hover gesture and 0.22 s otherwise.
-            if (UI2Motion.RegimeClair != UI2Motion.Regime.Jeu || parSurvol)
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet || parSurvol)
                 return UI2Motion.Duree(0.16f);
             return UI2Motion.Duree(0.22f);
         }

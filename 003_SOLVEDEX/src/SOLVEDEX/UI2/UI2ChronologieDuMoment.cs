@@ -79,8 +79,8 @@ namespace SOLVEDEX.UI2
                 e.phase = UI2PhaseDuMoment.Anticipation;
                 e.halo = 0f;
                 e.sujetOpacite = 0f;
-                e.sujetEchelle = regime == UI2Motion.Regime.Accessible ? 0.5f : 1f;
-                e.objetEchelle = regime == UI2Motion.Regime.Accessible ? 0.5f : 1f;
+                e.sujetEchelle = regime == UI2Motion.Regime.Complet ? 0.5f : 1f;
+                e.objetEchelle = regime == UI2Motion.Regime.Complet ? 0.5f : 1f;
                 // Skip is offered only when the moment lasts over 0.6 s, and under Reduit (0.35 s)
                 // never.
                 e.passer = total > 0.6f;

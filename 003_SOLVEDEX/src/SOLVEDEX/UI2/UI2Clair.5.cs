@@ -581,6 +581,8 @@ namespace SOLVEDEX.UI2
             public const float BandeauFonduFin = 0.56f;
 
             public const float BanniereRetrait = 2f;
+            /// <summary>Le verre du fondu du bandeau.</summary>
+            public static readonly Color BandeauVerre = SurfaceVerre;
 
             public const float TitreHauteur = 28f;
             public const float TitreMarge = 14f;
@@ -614,6 +616,9 @@ namespace SOLVEDEX.UI2
             public const float EditeurFiletY = 80f;
             public const float EditeurSectionPlaqueY = 116f;
             public const float EditeurPlaqueHaut = 140f;
+            /// <summary>La plaque de l'éditeur ; l'inspection la pose au même coin.</summary>
+            public static readonly Vector2 EditeurPlaque = new Vector2(EditeurSelectionLargeur, 176f);
+            public static readonly Vector2 InspectionPlaqueCoin = new Vector2(EditeurMarge, EditeurPlaqueHaut);
             public const float EditeurSectionBasY = 346f;
             public const float EditeurCarteHaut = 372f;
             /// <summary>
@@ -658,6 +663,8 @@ namespace SOLVEDEX.UI2
             public const float EditeurBoutonEquiper = 256f;
 
 
+            /// <summary>La tuile de la grille de l'éditeur.</summary>
+            public static readonly Vector2 EditeurTuile = new Vector2(188f, 240f);
             public const float TuileApercuY = 84f;
             public const float TuileNomY = 170f;
             public const float TuileStatutY = 204f;

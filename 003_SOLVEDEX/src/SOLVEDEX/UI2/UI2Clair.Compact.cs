@@ -10,6 +10,9 @@ namespace SOLVEDEX.UI2
     {
         public static partial class Compact
         {
+            /// <summary>La toile de conception compacte : la reference ramenee a 600 de haut.</summary>
+            public static readonly Vector2 ToileDeConception = UI2Build.ReferenceResolution * (600f / UI2Build.ReferenceResolution.y);
+
             /// <summary>Presentation avant : titre, chips, annonce et panneaux.</summary>
             public static class Presentation
             {

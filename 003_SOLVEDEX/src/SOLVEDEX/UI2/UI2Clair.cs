@@ -6,7 +6,7 @@ namespace SOLVEDEX.UI2
     /// rebuilt too. Members defined from other members are evaluated at compile time in the same
     /// way. Members with the same number are still separate, so editing one never moves the others.
     /// </summary>
-    public static class UI2Clair
+    public static partial class UI2Clair
     {
         public const string MarqueV2c = "v2c-1";
         public const float BlasonDeModeLarge = 224f;

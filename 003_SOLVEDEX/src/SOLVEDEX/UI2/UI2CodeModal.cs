@@ -393,8 +393,8 @@ namespace SOLVEDEX.UI2
             // Resuming never lowers the count. The larger of the current and resumed values is
             // kept, and negative input counts as 0.
             echecs = Mathf.Max(echecs, Mathf.Max(0, echecsRepris));
-            // Aucun means there is no reason to show, so the message area is left as it is.
-            if (motifRepris != UI2Auth.Motif.Aucun) Dire(UI2Auth.Phrase(
+            // Ok means there is no reason to show, so the message area is left as it is.
+            if (motifRepris != UI2Auth.Motif.Ok) Dire(UI2Auth.Phrase(
                 motifRepris, 0, UI2Strings.CurrentLanguageCode()));
             PoserLeRenvoi();
             RafraichirLeBouton();

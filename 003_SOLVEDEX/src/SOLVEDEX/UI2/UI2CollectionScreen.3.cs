@@ -589,7 +589,7 @@ namespace SOLVEDEX.UI2
             {
                 return;
             }
-            float duree = Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Fluide
+            float duree = Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Complet
                 ? UI2Motion.DureeClaire(0.3f) * Mathf.Abs(cible - depuis) : 0f;
             if (duree <= 0f)
             {
@@ -708,7 +708,7 @@ namespace SOLVEDEX.UI2
             essayageEnCours = false;
             ReinitialiserLeRegard();
             filtreRecompenses = 0;
-            if (f.monde == UI2FamillesDeVitrine.Monde.Collection)
+            if (f.monde == UI2FamillesDeVitrine.Monde.Accessoire)
             {
                 groupe = Groupe.Accessoires;
                 categorie = f.categorie;
@@ -733,7 +733,7 @@ namespace SOLVEDEX.UI2
             int active = enVitrine ? familleOuverte : -1;
             // Opening runs up to 0.30 s and closing up to 0.18 s, each scaled by the remaining
             // distance.
-            float duree = anime && Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Fluide
+            float duree = anime && Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Complet
                 ? UI2Motion.DureeClaire(cible > 0.5f ? 0.30f : 0.18f) * Mathf.Abs(cible - etat) : 0f;
             if (duree <= 0f)
             {

@@ -199,7 +199,7 @@ namespace SOLVEDEX.UI2
                 if (filtreDuPanneau != FiltreDuPanneau.EnBoutique) articles.Add(new Article { accessoire = true, aucun = true });
                 // Les familles d'atelier ajoutent l'article Creer.
                 if (UI2FamillesDeVitrine.Collection[familleOuverte].atelier
-                    && (filtreDuPanneau == FiltreDuPanneau.ToutVoir || filtreDuPanneau == FiltreDuPanneau.CreesParToi))
+                    && (filtreDuPanneau == FiltreDuPanneau.Tous || filtreDuPanneau == FiltreDuPanneau.CreesParToi))
                     articles.Add(new Article { accessoire = true, aucun = true, creer = true });
                 foreach (UI2Stubs.Cosmetique c in InventaireOrdonne())
                 {

@@ -394,7 +394,7 @@ namespace SOLVEDEX.UI2
         private void PeindreUneTuileDuCasier(UI2EmplacementDeVitrine tuile, UI2FamillesDeVitrine.Famille f,
             string creature, UI2CarteDeJoueur ma, bool servi, UI2RecompensesDuCompte.Equipement equipe, string langue)
         {
-            if (f.monde == UI2FamillesDeVitrine.Monde.Accessoires)
+            if (f.monde == UI2FamillesDeVitrine.Monde.Accessoire)
             {
                 // La projection locale d’abord, sinon la création servie équipée.
                 string cle = UI2Cosmetiques.ObjetDe(creature, f.categorie);

@@ -26,7 +26,7 @@ namespace SOLVEDEX.UI2
             var etat = UI2GabaritsDeCreations.EtatDe(regarde);
             // Nothing is said while the piece can still arrive or has no state, so the fallback
             // reason comes only from a settled state.
-            if (LaPieceViendra(etat) || etat == UI2GabaritsDeCreations.Etat.Aucun) return;
+            if (LaPieceViendra(etat) || etat == UI2GabaritsDeCreations.Etat.Absente) return;
             repliDitPour = regarde;
             refusDuGeste = UI2GabaritsDeCreations.RaisonDuRepli(regarde, true);
             Debug.Log("[BBBUI2] UI2_COLLECTION_GESTE resultat=repli piece=" + regarde + " etat=" + etat

@@ -8,8 +8,44 @@ namespace SOLVEDEX.UI2
 {
 	public sealed partial class UI2CollectionScreen : UI2HubScreen, UI2ISourceDeBande
 	{
+		/// <summary>
+		/// L'ouverture de la collection par unites : grille, melange, entree, puis recompenses.
+		/// </summary>
+		private IEnumerable<bool> AppliquerLaCollectionParUnites()
+		{
+			axu enumerateur = new axu(-2);
+			enumerateur.ixt = this;
+			return enumerateur;
+		}
+
 		private sealed partial class axu : IEnumerable<bool>, IEnumerable, IEnumerator<bool>, IEnumerator, IDisposable
 		{
+			// L'etape courante : -2 avant la premiere enumeration, -3 pendant le melange.
+			private int ixq;
+			private bool ixr;
+			private readonly int ixs;
+			public UI2CollectionScreen ixt;
+			private IEnumerator<bool> ixu;
+
+			[DebuggerHidden]
+			public axu(int etat)
+			{
+				ixq = etat;
+				ixs = Environment.CurrentManagedThreadId;
+			}
+
+			[DebuggerHidden]
+			void IDisposable.Dispose()
+			{
+				// Le melange encore ouvert est libere ; la sequence est close.
+				int etat = ixq;
+				if (etat == -3 || etat == 1)
+				{
+					ixv();
+				}
+				ixq = -2;
+			}
+
 			/// <summary>
 			/// Each call advances one opening step: grid, one unit-mixing step per call, entry
 			/// position, then rewards; Current is true after every step that ran.

@@ -388,7 +388,7 @@ namespace SOLVEDEX.UI2
         {
             string creature = UI2Cosmetiques.CreatureRegardee;
             foreach (UI2FamillesDeVitrine.Famille f in UI2FamillesDeVitrine.Collection)
-                if (f.monde == UI2FamillesDeVitrine.Monde.Habillage)
+                if (f.monde == UI2FamillesDeVitrine.Monde.Accessoire)
                 {
                     string porte = UI2Cosmetiques.ObjetDe(creature, f.categorie);
                     if (string.IsNullOrEmpty(porte)) porte = UI2CreationsServies.EquipeeDans(creature, f.categorie);
@@ -425,7 +425,7 @@ namespace SOLVEDEX.UI2
             // Data is refreshed before checking the receipt, so even a null receipt updates the
             // screen.
             ApplyData();
-            if (recu == null || recu.offre == null || recu.offre.genre != UI2Boutique.GenreDOffre.Article) return;
+            if (recu == null || recu.offre == null || recu.offre.genre != UI2ShopOffer.Genre.Article) return;
             UI2Boutique.Article article = recu.offre.article;
             string nom = recu.offre.Nom;
             // Already equipped by the purchase: only the toast. Otherwise only equipment-type
@@ -435,7 +435,7 @@ namespace SOLVEDEX.UI2
                 DireQueCestPorte(nom, creature);
                 return;
             }
-            if (article.support != UI2Boutique.SupportDurable.Equipement) return;
+            if (article.support != UI2Boutique.SupportDArticle.Cosmetique3D) return;
             UI2Cosmetiques.DemanderLEquipementDeduit(creature, article.reference, verdict =>
             {
                 if (this == null) return;

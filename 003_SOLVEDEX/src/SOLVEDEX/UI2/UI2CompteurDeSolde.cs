@@ -235,7 +235,7 @@ namespace SOLVEDEX.UI2
             }
 
             var duree = UI2Motion.DureeClaire(0.5f);
-            var vieux = UI2Motion.RegimeClair == UI2Motion.Regime.Vieux;
+            var vieux = UI2Motion.RegimeClair == UI2Motion.Regime.Complet;
             // The pulse fires when the roll starts, not when it arrives, and only for a gain.
             Pulser(cible > depart);
             if (duree <= 0f)
@@ -317,7 +317,7 @@ namespace SOLVEDEX.UI2
             // the new one starts.
             if (pulsation != null) pulsation.Kill(true);
             if (pulsationIcone != null) pulsationIcone.Kill(true);
-            if (UI2Motion.RegimeClair != UI2Motion.Regime.Vieux)
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 texte.color = UI2Clair.Primaire;
                 pulsation = texte.DOColor(couleurDeRepos, 0.12f)

@@ -683,12 +683,12 @@ namespace SOLVEDEX.UI2
             {
                 // D'abord la creature se libere, puis l'objet s'estompe.
                 TenirLaRetenue(false);
-                fonduDeLaBascule = Suivre(groupeDeLObjet.DOFade(apres, 0.1f).SetEase(Ease.OutQuad)
-                    .Preparer(gameObject).OnComplete(() => fonduDeLaBascule = null));
+                fonduDeLaBascule = Suivre(UI2Mouvement.Preparer(groupeDeLObjet.DOFade(apres, 0.1f).SetEase(Ease.OutQuad),
+                    gameObject).OnComplete(() => fonduDeLaBascule = null));
             }
             else
             {
-                fonduDeLaBascule = Suivre(groupeDeLObjet.DOFade(apres, 0.16f).SetEase(Ease.OutQuart).Preparer(gameObject).OnComplete(() =>
+                fonduDeLaBascule = Suivre(UI2Mouvement.Preparer(groupeDeLObjet.DOFade(apres, 0.16f).SetEase(Ease.OutQuart), gameObject).OnComplete(() =>
                 {
                     fonduDeLaBascule = null;
                     // La 3D n'est retenue qu'une fois la 2D revenue.

@@ -538,7 +538,7 @@ namespace SOLVEDEX.UI2
             entier = 0;
             SolvedexJsonValue v = objet.Member(cle);
             // Numbers outside the int range are refused instead of being truncated.
-            if (v == null || v.Kind != SolvedexJsonKind.Number ||
+            if (v == null || v.Kind != SolvedexJsonKind.Integer ||
                 v.Integer < int.MinValue || v.Integer > int.MaxValue) return false;
             entier = (int)v.Integer;
             return true;

@@ -915,7 +915,7 @@ namespace SOLVEDEX.UI2
                 { fini(Conflit("creation_revision_conflict")); return; }
                 etat.phase = UI2CreationContrat.Phase.Echec;
                 etat.reservation = UI2CreationContrat.EtatDeReservation.Liberee;
-                etat.motif = UI2CreationContrat.MotsDeMotifDEchec[(int)UI2CreationContrat.MotifDEchec.DevieRefusee];
+                etat.motif = UI2CreationContrat.MotsDeMotifDEchec[(int)UI2CreationContrat.MotifDEchec.RefuseeParLeJoueur];
                 etat.revision++;
                 string corps = Ecrire(etat);
                 instantanes[etat.creationId] = corps;

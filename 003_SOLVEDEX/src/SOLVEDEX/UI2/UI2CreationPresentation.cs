@@ -90,7 +90,7 @@ namespace SOLVEDEX.UI2
                 return TermeDeRaison(porte);
             }
             if (!UI2Creation.Droits.servis
-                || UI2Creation.Etat == UI2Creation.EtatDuModele.Inconnu)
+                || UI2Creation.Etat == UI2Creation.EtatDuModele.Chargement)
             {
                 return "ui2_u1_chargement";
             }

@@ -47,7 +47,7 @@ namespace SOLVEDEX.UI2
             for (int i = 0; i < dossiers.Count; i++)
             {
                 UI2Creation.Dossier d = dossiers[i];
-                if (d == null || !d.instantane.servi || d.Sujet != UI2Creation.Sujet.Rapport) continue;
+                if (d == null || !d.instantane.servi || d.Sujet != UI2Creation.Sujet.Creature) continue;
                 if (UI2NotificationsDeCreation.LivraisonNonVue(d)) return true;
             }
             return false;

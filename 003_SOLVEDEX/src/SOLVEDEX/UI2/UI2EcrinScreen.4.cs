@@ -531,7 +531,7 @@ namespace SOLVEDEX.UI2
             // The rest runs only on a real device change.
             if (appareil == appareilPose) return;
             appareilPose = appareil;
-            bool clavier = appareil == (int)UI2Peripherique.Genre.Clavier;
+            bool clavier = appareil == (int)UI2Peripherique.Genre.ClavierSouris;
             bool manette = appareil == (int)UI2Peripherique.Genre.Manette;
             PoserActif(touchesDuClavier, clavier);
             PoserActif(glyphesDeLaManette, manette);

@@ -26,7 +26,7 @@ namespace SOLVEDEX.UI2
             string touche = termeTouche != null ? UI2Strings.Resolve(termeTouche, code, repliTouche) : repliTouche;
             // Only keyboard shows the key; gamepad and others get the action text alone, the
             // gamepad key being drawn as a badge.
-            if (appareil != UI2Peripherique.Genre.Clavier || string.IsNullOrEmpty(touche))
+            if (appareil != UI2Peripherique.Genre.ClavierSouris || string.IsNullOrEmpty(touche))
                 return action;
             return ToucheClaireEnTexte(touche) + EspaceApresLaTouche + action;
         }

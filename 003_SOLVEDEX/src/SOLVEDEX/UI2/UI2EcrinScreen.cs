@@ -325,7 +325,7 @@ namespace SOLVEDEX.UI2
             // The welcome sheet itself does not count as busy, so the offer stays stable while
             // that sheet is open; any other sheet suppresses every offer except resuming.
             if (FeuilleOuverte && !FeuilleDAccueilOuverte) return false;
-            if (UI2Matchmaking.IntentionActive || UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactive) return false;
+            if (UI2Matchmaking.IntentionActive || UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif) return false;
             // Outside play mode the stack is not consulted, so the editor previews the card as if
             // the screen were on top.
             return !Application.isPlaying || EstAuSommetDeLaPile;

@@ -165,7 +165,7 @@ namespace SOLVEDEX.UI2
             {
                 // Any nonzero progress already counts as hover for the surface, and its strength
                 // follows the progress.
-                surfaceDEtat.PoserLEtat(progression > 0f ? UI2Relief.Etat.Survol : UI2Relief.Etat.Repos);
+                surfaceDEtat.PoserLEtat(progression > 0f ? UI2Relief.Etat.Survol : UI2Relief.Etat.Normal);
                 surfaceDEtat.PoserLaForceDeLEtat(progression);
             }
         }

@@ -98,7 +98,7 @@ namespace SOLVEDEX.UI2
 
             // Shop items count as forgable only when RetrouverArticle finds the article or the
             // offer is a set. Any other kind of offer always counts as forgable.
-            bool forgable = offre.genre != UI2ShopOffer.Genre.Boutique ||
+            bool forgable = offre.genre != UI2ShopOffer.Genre.Article ||
                 UI2ShopOffer.RetrouverArticle(offre.article) >= 0 || offre.EstSet;
 
             // An owned item carries no refusal reason.
@@ -125,7 +125,7 @@ namespace SOLVEDEX.UI2
                 UI2EtiquetteDeRarete.Peindre(etiquette, etiquetteMot, rarete, UI2EtiquetteDeRarete.Variante.Pleine);
             }
 
-            string famille = offre.genre != UI2ShopOffer.Genre.Boutique
+            string famille = offre.genre != UI2ShopOffer.Genre.Article
                 ? UI2ModeleDeLaBoutique.Capitaliser(offre.Surtitre)
                 : UI2ModeleDeLaBoutique.Famille(offre.article, langue);
             string nomCreature = UI2Cosmetiques.NomDeLaCreature(creature);
@@ -143,7 +143,7 @@ namespace SOLVEDEX.UI2
 
         private static bool Ajustable(UI2ShopOffer offre)
         {
-            return offre.genre == UI2ShopOffer.Genre.Boutique &&
+            return offre.genre == UI2ShopOffer.Genre.Article &&
                 offre.article.support == UI2Boutique.SupportDArticle.Cosmetique3D;
         }
 
@@ -152,7 +152,7 @@ namespace SOLVEDEX.UI2
         {
             // An offer that is not from the shop gets a muted source, because it has no article to
             // look up.
-            if (offre.genre != UI2ShopOffer.Genre.Boutique)
+            if (offre.genre != UI2ShopOffer.Genre.Article)
                 return new UI2SourcesDesObjets.SourceDObjet { muette = true };
             UI2Boutique.Article article = offre.article;
             bool reliee = UI2ShopOffer.RetrouverArticle(article) >= 0;

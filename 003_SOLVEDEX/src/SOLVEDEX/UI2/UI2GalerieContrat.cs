@@ -208,7 +208,7 @@ namespace SOLVEDEX.UI2
             descripteur.packageUrl = string.Empty;
             descripteur.portraitUrl = string.Empty;
             descripteur.sorte = sorte == UI2Galerie.Sorte.Corps
-                ? UI2ContenuDescripteur.Sorte.Corps
+                ? UI2ContenuDescripteur.Sorte.Personnage
                 : UI2ContenuDescripteur.Sorte.Cosmetique;
 
             string objet = (brut ?? string.Empty).Trim();

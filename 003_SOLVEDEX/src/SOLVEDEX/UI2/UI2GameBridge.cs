@@ -160,7 +160,7 @@ namespace SOLVEDEX.UI2
         // Deux présentations d'une même source de vérité. La campagne est un état ; les
         // issues de la tentative sont autant de messages que l'interface délivre.
 
-        private OnlineRejoinStage retourStageVu = OnlineRejoinStage.Inactive;
+        private OnlineRejoinStage retourStageVu = OnlineRejoinStage.Idle;
         private OnlineRejoinOutcome retourIssueVue = OnlineRejoinOutcome.None;
 
         /// Vrai quand la campagne a commencé depuis l'accueil.
@@ -204,15 +204,15 @@ namespace SOLVEDEX.UI2
             if (coordinateur == null)
             {
                 FermerLaModaleDuRetour("coordinateur-absent");
-                retourStageVu = OnlineRejoinStage.Inactive;
+                retourStageVu = OnlineRejoinStage.Idle;
                 return;
             }
 
             var stage = coordinateur.Stage;
             // The origin (home vs loss) is read only on the Inactive to active edge and kept for
             // the whole campaign.
-            if (retourStageVu == OnlineRejoinStage.Inactive &&
-                stage != OnlineRejoinStage.Inactive)
+            if (retourStageVu == OnlineRejoinStage.Idle &&
+                stage != OnlineRejoinStage.Idle)
             {
                 retourDepuisLAccueil = string.Equals(
                     coordinateur.Cause, "accueil", StringComparison.Ordinal);
@@ -516,8 +516,8 @@ namespace SOLVEDEX.UI2
                 // wait for the next pass. The last open/close in the batch wins.
                 while (ecoutes++ < AvisMaximumParPasse && runtime.TryConsumeServerNotice(out avis))
                 {
-                    if (avis == ServerNoticeCode.VictoryClaimOpen) PoserLOffre(true);
-                    else if (avis == ServerNoticeCode.VictoryClaimCloseNotice) PoserLOffre(false);
+                    if (avis == ServerNoticeCode.VictoryOffered) PoserLOffre(true);
+                    else if (avis == ServerNoticeCode.VictoryOfferWithdrawn) PoserLOffre(false);
                 }
             }
             // L'offre s'éteint aussi hors de la partie.
@@ -592,7 +592,7 @@ namespace SOLVEDEX.UI2
                 return false;
             }
 
-            bool envoyee = runtime.ClientSendIntentNow(ClientIntentCode.VictoryClaim);
+            bool envoyee = runtime.ClientSendIntentNow(ClientIntentCode.ClaimVictory);
             // Closes the offer only once the send went out. With no bridge the flag is cleared
             // directly, as nothing else would repaint.
             if (envoyee && pont != null) pont.PoserLOffre(false);
@@ -613,7 +613,7 @@ namespace SOLVEDEX.UI2
             var runtime = PlayableOnlineRuntime.Instance;
             bool siegeBrut = runtime != null && UI2RetourEnPartie.BotJouePourMoi(
                 phase, runtime.LocalSlot, runtime.BotControlledMask,
-                coordinateur != null ? coordinateur.Stage : OnlineRejoinStage.Inactive,
+                coordinateur != null ? coordinateur.Stage : OnlineRejoinStage.Idle,
                 coordinateur != null && coordinateur.Reconnecting);
 
             double maintenant = UnityEngine.Time.realtimeSinceStartupAsDouble;
@@ -1215,7 +1215,7 @@ namespace SOLVEDEX.UI2
             // code breaks this branch.
             bool annule = string.Equals(statutDuClient, StatutLancementAnnule, StringComparison.Ordinal);
             // In lobby, a non-launchable roster wins over the not-host wording.
-            if (etat == InteractiveLobbyClientState.InLobby && !annule)
+            if (etat == InteractiveLobbyClientState.Joined && !annule)
             {
                 if (!lancable) return UI2Strings.Resolve("ui2_lobby_statut_attente", langue, statutDuClient);
                 if (!autorite) return UI2Strings.Resolve("ui2_lobby_statut_hote_lance", langue, statutDuClient);
@@ -2190,7 +2190,7 @@ namespace SOLVEDEX.UI2
                    (lobbyClient != null &&
                     lobbyClient.State != InteractiveLobbyClientState.Idle &&
                     lobbyClient.State != InteractiveLobbyClientState.Failed &&
-                    lobbyClient.State != InteractiveLobbyClientState.Closed);
+                    lobbyClient.State != InteractiveLobbyClientState.Cancelled);
         }
 
         // -------- Jouer, héberger, rejoindre --------

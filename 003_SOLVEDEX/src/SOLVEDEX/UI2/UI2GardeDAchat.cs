@@ -82,8 +82,8 @@ namespace SOLVEDEX.UI2
             if (offre == null)
                 return De(string.Empty, UI2Boutique.Monnaie.Or, 0, 0, default);
             Recapitulatif r = De(
-                offre.genre, offre.genre == UI2ShopOffer.Genre.Boutique
-                    ? offre.article.origine : UI2Boutique.OrigineDArticle.Natif,
+                offre.genre, offre.genre == UI2ShopOffer.Genre.Article
+                    ? offre.article.origine : UI2Boutique.OrigineDArticle.Locale,
                 offre.Clef, offre.Monnaie, offre.Prix, UI2Boutique.Solde(offre.Monnaie),
                 UI2TauxDAffichage.Courant);
             // The wallet balance is read here. If it is not displayable, the recap is marked
@@ -97,9 +97,9 @@ namespace SOLVEDEX.UI2
         {
             Recapitulatif r = De(clef, monnaie, prix, soldeAvant, taux);
             r.genre = genre;
-            // Outside the shop the origin is forced to Natif, so two recaps of the same offer
+            // Outside the shop the origin is forced to Locale, so two recaps of the same offer
             // compare equal whatever article data is attached.
-            r.origine = genre == UI2ShopOffer.Genre.Boutique ? origine : UI2Boutique.OrigineDArticle.Natif;
+            r.origine = genre == UI2ShopOffer.Genre.Article ? origine : UI2Boutique.OrigineDArticle.Locale;
             r.natureConnue = true;
             return r;
         }
@@ -187,7 +187,7 @@ namespace SOLVEDEX.UI2
                 return "boutique_article_expire";
             }
             if (!r.natureConnue ||
-                r.genre != (depuisJeton ? UI2ShopOffer.Genre.Passe : UI2ShopOffer.Genre.Boutique) ||
+                r.genre != (depuisJeton ? UI2ShopOffer.Genre.Passe : UI2ShopOffer.Genre.Article) ||
                 !depuisJeton && r.origine != article.origine)
             {
                 return "boutique_article_expire";

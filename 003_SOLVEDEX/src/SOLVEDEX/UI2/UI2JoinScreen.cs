@@ -198,8 +198,8 @@ namespace SOLVEDEX.UI2
                 raisonAffichee = RefusDeLaTentative;
             }
             PoserLeTonDeLaRaison(attendre
-                ? UI2BlocDeRefus.Ton.Attente
-                : UI2BlocDeRefus.Ton.Refus);
+                ? UI2BlocDeRefus.Ton.Information
+                : UI2BlocDeRefus.Ton.Danger);
             if (plaqueRejoindre != null)
             {
                 // The plate darkens on any reason, including "code_incomplet", even when no text

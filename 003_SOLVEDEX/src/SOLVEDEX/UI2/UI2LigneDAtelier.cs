@@ -283,10 +283,10 @@ namespace SOLVEDEX.UI2
                 case UI2AtelierPresentation.Presentation.Cadeau:
                     return "Gift";
                 default:
-                    // The pause glyph needs a served snapshot waiting on a user vote; everything
+                    // The pause glyph needs a served snapshot whose workshop is paused; everything
                     // else still pending shows the hourglass.
                     return dossier != null && dossier.instantane.servi
-                           && dossier.instantane.attente == UI2CreationContrat.Attente.VoteUtilisateur
+                           && dossier.instantane.attente == UI2CreationContrat.RaisonDAttente.AtelierEteint
                         ? "Pause"
                         : "Hourglass";
             }

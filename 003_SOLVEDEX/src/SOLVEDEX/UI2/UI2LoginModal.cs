@@ -848,14 +848,14 @@ namespace SOLVEDEX.UI2
             var motif = UI2Auth.ValiderLaSaisie(email, mdp, mode != Mode.Connexion);
             // The new-password rules apply only after the basic checks pass, and only in the two
             // modes that set a password.
-            if (motif == UI2Auth.Motif.Aucun && (mode == Mode.Inscription || mode == Mode.Liaison))
+            if (motif == UI2Auth.Motif.Ok && (mode == Mode.Inscription || mode == Mode.Liaison))
             {
                 motif = UI2Auth.JugerUnNouveauMotDePasse(mdp);
             }
             // This is recorded before any refusal, so the callback can tell whether a rejected
             // password contained a line break, which suggests it was pasted.
             saisieAvecRetour = UI2Auth.ContientUnRetourALaLigne(mdp);
-            if (motif != UI2Auth.Motif.Aucun)
+            if (motif != UI2Auth.Motif.Ok)
             {
                 if (boutonValider != null) boutonValider.Refuse();
                 Dire(UI2Auth.Phrase(motif, 0, UI2Strings.CurrentLanguageCode()));

@@ -109,7 +109,7 @@ namespace SOLVEDEX.UI2
         /// Un cosmétique, hors pièce de studio — ou une pièce de studio possédée.
         /// </summary>
         public static bool SEssaieSurLaCreature(UI2Boutique.Article a, bool possede)
-            => a.support == UI2Boutique.SupportDArticle.Cosmetique
+            => a.support == UI2Boutique.SupportDArticle.Cosmetique3D
                && (a.nature != UI2Boutique.NatureDArticle.PieceDeStudio || possede);
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace SOLVEDEX.UI2
                     && EstUneFamillePortable(cat);
             }
 
-            if (a.support != UI2Boutique.SupportDArticle.Cosmetique) return false;
+            if (a.support != UI2Boutique.SupportDArticle.Cosmetique3D) return false;
             // Generated pieces whose nature is not PieceDeStudio are refused here instead of being
             // looked up as ordinary cosmetics.
             if (UI2Cosmetiques.EstUnePieceGeneree(a.reference)) return false;
@@ -746,7 +746,7 @@ namespace SOLVEDEX.UI2
         public static string Famille(UI2Boutique.Article a, string langue)
         {
             string c = !string.IsNullOrEmpty(a.familleDeRecompense) ? a.familleDeRecompense : a.categorieServie;
-            if (string.IsNullOrEmpty(c) && a.support == UI2Boutique.SupportDArticle.Cosmetique
+            if (string.IsNullOrEmpty(c) && a.support == UI2Boutique.SupportDArticle.Cosmetique3D
                 && !string.IsNullOrEmpty(a.reference)
                 && UI2Stubs.TryGetCosmetique(a.reference, out UI2Stubs.Cosmetique ca))
                 c = ca.categorie;

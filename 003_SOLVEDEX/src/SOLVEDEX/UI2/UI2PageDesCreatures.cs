@@ -860,7 +860,7 @@ namespace SOLVEDEX.UI2
         {
             bool manette = UI2Peripherique.Courant == UI2Peripherique.Genre.Manette;
             // On a phone, the key labels are never shown, whatever the device.
-            bool clavier = UI2Peripherique.Courant == UI2Peripherique.Genre.Clavier && !telephone;
+            bool clavier = UI2Peripherique.Courant == UI2Peripherique.Genre.ClavierSouris && !telephone;
             PoserLaTouche(toucheCategoriePrecedente, manette ? "LT" : "Q");
             PoserLaTouche(toucheCategorieSuivante, manette ? "RT" : "E");
             AllumerLaTouche(toucheCategoriePrecedente, (manette || clavier) && !telephone);

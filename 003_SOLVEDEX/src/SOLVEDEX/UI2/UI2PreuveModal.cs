@@ -232,10 +232,10 @@ namespace SOLVEDEX.UI2
             // motif monte dans le texte de la modale, là où le joueur s'attend à le lire.
             UI2Auth.Motif motif = politiqueDeMotDePasseDemandee && !enConfirmation
                 ? UI2Auth.JugerUnNouveauMotDePasse(Saisie)
-                : UI2Auth.Motif.Aucun;
+                : UI2Auth.Motif.Ok;
             // The rules are checked only on the first entry. The second entry is only compared
             // with the first one.
-            if (motif != UI2Auth.Motif.Aucun)
+            if (motif != UI2Auth.Motif.Ok)
             {
                 if (boutonConfirmer != null)
                 {

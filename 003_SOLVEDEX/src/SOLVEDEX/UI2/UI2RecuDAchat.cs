@@ -41,7 +41,7 @@ namespace SOLVEDEX.UI2
         {
             List<UI2Moment> moments = new List<UI2Moment>();
             // A replayed purchase, or an offer from outside the shop, yields no moments.
-            if (rejoue || offre == null || offre.genre != UI2ShopOffer.Genre.Boutique)
+            if (rejoue || offre == null || offre.genre != UI2ShopOffer.Genre.Article)
             {
                 return moments;
             }
@@ -63,9 +63,9 @@ namespace SOLVEDEX.UI2
             UI2Boutique.NatureDArticle nature = article.nature;
             // Only these three kinds of article produce a moment; any other single article returns
             // an empty list.
-            if (nature == UI2Boutique.NatureDArticle.SkinDeMonture
+            if (nature == UI2Boutique.NatureDArticle.Cosmetique
                 || nature == UI2Boutique.NatureDArticle.PieceDeStudio
-                || nature == UI2Boutique.NatureDArticle.MonturePuzzle)
+                || nature == UI2Boutique.NatureDArticle.Recompense)
             {
                 moments.Add(MomentDe(article.reference, article, true));
             }

@@ -540,7 +540,7 @@ namespace SOLVEDEX.UI2
             string premier = champPremier != null ? champPremier.text : string.Empty;
             string second = champSecond != null ? champSecond.text : string.Empty;
             UI2Auth.Motif motif = UI2Auth.JugerUnNouveauMotDePasse(premier);
-            if (motif != UI2Auth.Motif.OK)
+            if (motif != UI2Auth.Motif.Ok)
             {
                 Refuser(motif);
                 return;

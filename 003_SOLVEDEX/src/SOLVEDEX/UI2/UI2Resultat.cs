@@ -415,7 +415,7 @@ namespace SOLVEDEX.UI2
                 }
             }
 
-            if (dossier == null || dossier.instantane.genre != UI2Creation.Genre.Personnage || dossier.retireeParLaModeration)
+            if (dossier == null || dossier.instantane.genre != UI2CreationContrat.Genre.Creature || dossier.retireeParLaModeration)
             {
                 return personnage;
             }

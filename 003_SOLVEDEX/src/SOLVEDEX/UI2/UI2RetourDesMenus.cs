@@ -56,7 +56,7 @@ namespace SOLVEDEX.UI2
 
         public static Evenement EvenementDAppui(UI2ButtonStyle.Variant variante)
         {
-            return variante == UI2ButtonStyle.Variant.Primary ? Evenement.AppuiPrincipal : Evenement.Appui;
+            return variante == UI2ButtonStyle.Variant.Primaire ? Evenement.AppuiPrincipal : Evenement.Appui;
         }
 
         /// <summary>

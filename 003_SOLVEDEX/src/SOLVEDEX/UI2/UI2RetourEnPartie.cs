@@ -300,7 +300,7 @@ namespace SOLVEDEX.UI2
                 return false;
             }
 
-            if (reconnexion || etapeDeRetour != OnlineRejoinStage.Inactive)
+            if (reconnexion || etapeDeRetour != OnlineRejoinStage.Idle)
             {
                 return false;
             }

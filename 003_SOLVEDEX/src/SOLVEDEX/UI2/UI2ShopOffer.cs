@@ -71,7 +71,7 @@ namespace SOLVEDEX.UI2
         {
             // 2D surface articles always load their thumbnail from the cosmetic's hat, overriding
             // the visual passed in.
-            if (article.support == UI2Boutique.SupportDArticle.Surface2D)
+            if (article.support == UI2Boutique.SupportDArticle.Cosmetique3D)
                 // D20/D24 — le chapeau visible DOIT venir du même chemin que la pastille de
                 // l'inventaire : les entrées 2D/Item bundlent chapeau ET corps, le corps seul
                 // s'affiche étalé sur la pastille.
@@ -126,7 +126,7 @@ namespace SOLVEDEX.UI2
             get { return genre == Genre.Article ? article.monnaie : genre == Genre.Jeton && jetonEnBaps ? UI2Boutique.Monnaie.Or : UI2Boutique.Monnaie.CristalViolet; }
         }
         public int Rarete { get { return genre == Genre.Article ? article.rarete : 0; } }
-        public bool EstPortable { get { return genre == Genre.Article && (article.support == UI2Boutique.SupportDArticle.Surface2D || article.support == UI2Boutique.SupportDArticle.Creature3D); } }
+        public bool EstPortable { get { return genre == Genre.Article && (article.support == UI2Boutique.SupportDArticle.Cosmetique3D || article.support == UI2Boutique.SupportDArticle.Creature3D); } }
         public bool Possede
         {
             get

@@ -378,7 +378,7 @@ namespace SOLVEDEX.Net.Skeleton
     public enum InteractiveLobbyClientState
     {
         Idle, Connecting, Handshaking, Selecting,
-        WaitingForMatch, MatchReady, Failed, Cancelled
+        WaitingForMatch, MatchReady, Failed, Cancelled, Resolving
     }
 
     /// <summary>
