@@ -6,8 +6,8 @@ using System.Text;
 using SOLVEDEX.Online;
 using SOLVEDEX.CreationDerivatives;
 using SOLVEDEX.UI2;
-using UI2Paiement;
-using UI2ParcoursDePaiement;
+using static SOLVEDEX.UI2.UI2Paiement;
+using static SOLVEDEX.UI2.UI2ParcoursDePaiement;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -4,24 +4,16 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using SOLVEDEX.AlliancesDeComptes;
-using SOLVEDEX.AppPresence;
-using SOLVEDEX.Cosmetics;
 using SOLVEDEX.CreationDerivatives;
-using SOLVEDEX.Credibilite;
-using SOLVEDEX.Mod;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Online;
-using SOLVEDEX.Platform;
-using SOLVEDEX.Progression;
 using SOLVEDEX.Replays;
-using SOLVEDEX.Replays.WebGL;
 using SOLVEDEX.Simulation.Motor;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
-using UI2Paiement;
-using UI2ParcoursDePaiement;
+using static SOLVEDEX.UI2.UI2Paiement;
+using static SOLVEDEX.UI2.UI2ParcoursDePaiement;
 
 namespace SOLVEDEX.UI2
 {

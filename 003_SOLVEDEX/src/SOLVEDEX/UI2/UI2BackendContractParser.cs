@@ -1,8 +1,7 @@
 using System;
-using SOLVEDEX.Progression;
 using SOLVEDEX.Replays;
-using UI2Paiement;
-using UI2ParcoursDePaiement;
+using static SOLVEDEX.UI2.UI2Paiement;
+using static SOLVEDEX.UI2.UI2ParcoursDePaiement;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using UnityEngine;

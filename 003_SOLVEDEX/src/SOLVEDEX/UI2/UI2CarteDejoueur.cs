@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Skeleton;
-using SOLVEDEX.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

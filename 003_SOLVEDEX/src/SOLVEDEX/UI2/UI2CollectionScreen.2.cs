@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SOLVEDEX.Recompenses;
-using SOLVEDEX.Sfx;
 using DG.Tweening;
 using TMPro;
 using UnityEngine;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using SOLVEDEX.Core;
-using SOLVEDEX.Simulation.Timeline;
 using DG.Tweening;
 using DG.Tweening.Core;
 using TMPro;

@@ -1,4 +1,3 @@
-using SOLVEDEX.Shared.Catalog;
 using TMPro;
 using DG.Tweening;
 using System.Collections;

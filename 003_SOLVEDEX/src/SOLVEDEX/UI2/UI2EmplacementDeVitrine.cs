@@ -1,5 +1,4 @@
 using SOLVEDEX.Net;
-using SOLVEDEX.Progression.Client;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using SOLVEDEX.Progression.Client;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
