@@ -115,7 +115,7 @@ namespace SOLVEDEX.UI2
                 {
                     // After a notice the reread is not forced, so it can be skipped if a read has
                     // just happened.
-                    client.RelireApresUnRetrait(forcer: false, raison: "avis");
+                    client.RelireApresUnRetrait(avecCapacites: false, raison: "avis");
                 }
             }
             return changement;
@@ -130,7 +130,7 @@ namespace SOLVEDEX.UI2
             UI2BackendClient client = UI2BackendClient.Courant;
             // The result is false when no backend client exists, and the log then reports the
             // reread as ignored.
-            bool partie = client != null && client.RelireApresUnRetrait(forcer: true, raison: raison);
+            bool partie = client != null && client.RelireApresUnRetrait(avecCapacites: true, raison: raison);
             Debug.Log($"[BBBUI2] {Tag} relecture=" + (partie ? "demandee" : "ignoree") + " raison=" + (raison ?? "(aucune)"));
         }
 

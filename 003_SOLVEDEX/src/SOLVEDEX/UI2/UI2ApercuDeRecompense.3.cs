@@ -11,7 +11,7 @@ namespace SOLVEDEX.UI2
         private void SceneDuLancer(Character m, Vector3 repos, float h, float v, bool avecRicochet)
         {
             const float dureeBouclier = 0.2f;
-            if (!Lancer(v, dureeBouclier, avecDeclenchement: true))
+            if (!Lancer(v, dureeBouclier, avecLeVerbe: true))
                 return;
             // Flight starts 0.03 s after the shield phase ends.
             float d0 = dureeBouclier + 0.03f;
@@ -147,7 +147,7 @@ namespace SOLVEDEX.UI2
             }
 
             const float dureeBouclier = 0.35f;
-            if (!Lancer(v, dureeBouclier, avecDeclenchement: true))
+            if (!Lancer(v, dureeBouclier, avecLeVerbe: true))
                 return;
 
             float d0 = dureeBouclier + 0.03f;
@@ -239,7 +239,7 @@ namespace SOLVEDEX.UI2
             // From 1.75 s the disc is shown back in hand, whatever stage the throw is at.
             if (v >= 1.75f)
                 PoserLeDisqueEnMain(true);
-            if (!Lancer(v, dureeBouclier, avecDeclenchement: true))
+            if (!Lancer(v, dureeBouclier, avecLeVerbe: true))
                 return;
 
             float d0 = dureeBouclier + 0.03f;
@@ -359,7 +359,7 @@ namespace SOLVEDEX.UI2
             // 2.34 s the body hides again and at 2.45 s it returns home.
             if (v < 1f)
             {
-                if (!Lancer(v, dureeBouclier, avecDeclenchement: true))
+                if (!Lancer(v, dureeBouclier, avecLeVerbe: true))
                     return;
                 float t = v - d0;
                 PoserLeDisqueEnVol(
@@ -487,7 +487,7 @@ namespace SOLVEDEX.UI2
         private void SceneDeLaTelekinesie(Character m, Vector3 repos, float h, float v, EtapeDuDisque e)
         {
             const float dureeBouclier = 0.25f;
-            if (!Lancer(v, dureeBouclier, avecDeclenchement: true))
+            if (!Lancer(v, dureeBouclier, avecLeVerbe: true))
                 return;
 
             float d0 = dureeBouclier + 0.03f;

@@ -133,7 +133,7 @@ namespace SOLVEDEX.UI2
                 etincelle = MonterUnePieceDuSkin(etincelleDuSkin.gameObject, dansLeCanvas, disque.transform.position, vue, PieceVfx.EtincelleDuFrisbee, echelleDuCorps, corps);
                 if (etincelle != null)
                 {
-                    MonteurDeVfx.Arreter(etincelle, immediat: true);
+                    MonteurDeVfx.Arreter(etincelle, vider: true);
                 }
             }
 
@@ -222,7 +222,7 @@ namespace SOLVEDEX.UI2
                 GameObject morceau = Instantiate(piece.gameObject, telekinesie ? disque.transform.position : corps.transform.position, explosion ? mondeDuJeu : vue);
                 morceau.hideFlags = HideFlags.DontSave;
                 morceau.transform.SetParent(sousLaVitrine, true);
-                MonteurDeVfx.Arreter(morceau, immediat: true);
+                MonteurDeVfx.Arreter(morceau, vider: true);
                 // Size rule: an explosion takes the disc scale times the showcase radius, a bubble
                 // piece is sized from the creature's height, and every other piece takes the
                 // creature scale times the capped catalogue scale.
@@ -241,7 +241,7 @@ namespace SOLVEDEX.UI2
 
                 // The piece is stopped again once tint, layer and sorting are set, so it only
                 // plays when its event is played.
-                MonteurDeVfx.Arreter(morceau, immediat: true);
+                MonteurDeVfx.Arreter(morceau, vider: true);
                 foreach (Renderer rendu in morceau.GetComponentsInChildren<Renderer>(true))
                 {
                     if (!rendus.Contains(rendu))
@@ -403,7 +403,7 @@ namespace SOLVEDEX.UI2
             GameObject morceau = Instantiate(piece, position, rotation);
             morceau.hideFlags = HideFlags.DontSave;
             morceau.transform.SetParent(parent, true);
-            MonteurDeVfx.Arreter(morceau, immediat: true);
+            MonteurDeVfx.Arreter(morceau, vider: true);
             MonteurDeVfx.PoserLEchelle(morceau.transform, echelleDuCorps * PlafondsVfx.Echelle(vfx.echelle, plafond));
             MonteurDeVfx.Appliquer(morceau, piece, plafond);
             // Distance-based emission is scaled to the disc scale, the creature scale divided by

@@ -351,9 +351,9 @@ namespace SOLVEDEX.UI2
                     var suivie = requete;
                     var idDuSuivi = personnage.characterId;
                     yield return SolvedexTransfertSurveille.Envoyer(requete,
-                        maxDurationMs: -1L,
-                        plafondOctets: 67108864,
-                        refus: () =>
+                        tailleConnue: -1L,
+                        plafondDeReception: 67108864,
+                        abandonDemande: () =>
                         {
                             // Les octets retirés par ce foyer vont dans la pastille :
                             // l'état correspond au paquet de CE personnage, jamais
@@ -383,7 +383,7 @@ namespace SOLVEDEX.UI2
                             }
                             return recepetionDepassee; // recoupe immédiat : pas de 64 Mio à charge
                         },
-                        quandIssue: v => issue = v);
+                        fini: v => issue = v);
                     motifDeTransfert = SolvedexTransfertSurveille.Motif(issue);
                     if (motifDeTransfert != null)
                         Debug.LogWarning("[BBBUI2] UI2_LOADOUT_PAQUET_TRANSFERT"

@@ -428,7 +428,7 @@ namespace SOLVEDEX.UI2
             // Before sending, an interruption is marked as not voluntary. After the reply, the
             // same check is marked voluntary, and any interruption it returns replaces the server
             // reply.
-            var rupt = UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, volontaire: false);
+            var rupt = UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, envoyee: false);
             if (rupt != null) { Rendre(fini, rupt); yield break; }
             if (!SessionVivante)
             {
@@ -441,13 +441,13 @@ namespace SOLVEDEX.UI2
             yield return Get(route, (value) => { resultat = value; });
             Rendre(
                 fini,
-                UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, volontaire: true)
+                UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, envoyee: true)
                     ?? Traduire(resultat));
         }
 
         private IEnumerator CreationDeCommande(string corps, string cle, long generation, Action<UI2PaiementContrat.Reponse> fini)
         {
-            var rupt = UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, volontaire: false);
+            var rupt = UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, envoyee: false);
             if (rupt != null)
             {
                 UnityEngine.Debug.Log("[BBBUI2] UI2_PAIEMENT creation-interrompue cause=session-changee envoyee=0");
@@ -467,7 +467,7 @@ namespace SOLVEDEX.UI2
             yield return SendAvecRotation("POST", "/payments/orders", corps, cle, (value) => { resultat = value; }, () => generation == IdentiteDeSession);
             Rendre(
                 fini,
-                UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, volontaire: true)
+                UI2PaiementContrat.InterruptionDeSession(generation, IdentiteDeSession, envoyee: true)
                     ?? Traduire(resultat));
         }
 

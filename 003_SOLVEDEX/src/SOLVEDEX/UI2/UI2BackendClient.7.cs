@@ -218,14 +218,14 @@ namespace SOLVEDEX.UI2
             {
                 Debug.LogWarning("[BBBUI2] UI2_BOUTIQUE_ACHAT_SERVEUR article=" + article.clef
                     + " origine=" + article.origine + " raison=origine-sans-route consequence=aucun-achat");
-                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_refus_inconnu"));
+                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_refus_inconnu", false));
                 yield break;
             }
             if (string.IsNullOrEmpty(accessToken))
             {
                 // Without a token nothing is sent; it is reported as a transport failure so the
                 // caller may retry with the same key.
-                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_hors_ligne", saufQueLeTransportAEchoue: true));
+                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_hors_ligne", retentable: true));
                 yield break;
             }
 
@@ -237,7 +237,7 @@ namespace SOLVEDEX.UI2
             {
                 Debug.LogWarning("[BBBUI2] UI2_BOUTIQUE_ACHAT_SERVEUR article=" + article.clef
                     + " route=" + route + " raison=transport consequence=aucun-verdict (rejeu SUR)");
-                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_hors_ligne", saufQueLeTransportAEchoue: true));
+                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_hors_ligne", retentable: true));
                 yield break;
             }
 
@@ -253,7 +253,7 @@ namespace SOLVEDEX.UI2
                         + " consequence=aucun-achat (meme clef au rejeu)");
                     RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus(
                         panneReseau ? "boutique_hors_ligne" : "boutique_session_expiree",
-                        saufQueLeTransportAEchoue: true));
+                        retentable: true));
                     yield break;
                 }
 
@@ -281,7 +281,7 @@ namespace SOLVEDEX.UI2
                 if (string.Equals(raison, "insufficient_funds", StringComparison.Ordinal)
                     || string.Equals(raison, "boutique_dette_de_reprise", StringComparison.Ordinal))
                     yield return RelireLePortefeuille();
-                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus(raison));
+                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus(raison, false));
                 yield break;
             }
 
@@ -294,7 +294,7 @@ namespace SOLVEDEX.UI2
             {
                 Debug.LogWarning("[BBBUI2] UI2_BOUTIQUE_ACHAT_SERVEUR article=" + article.clef
                     + " statut=" + reponse.Status + " raison=recu-incomplet consequence=resultat-inconnu");
-                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_hors_ligne", saufQueLeTransportAEchoue: true));
+                RendreLeVerdict(fini, UI2Boutique.VerdictDAchat.Refus("boutique_hors_ligne", retentable: true));
                 yield break;
             }
             // The general refresh runs for every successful receipt, refunded or acquired.
@@ -302,7 +302,7 @@ namespace SOLVEDEX.UI2
             // Une récompense ou un SET complet change la collection des récompenses.
             if (article.nature == UI2Boutique.NatureDArticle.Recompense
                 || article.nature == UI2Boutique.NatureDArticle.SetComplet)
-                yield return LireLesRecompensesRoutine();
+                yield return LireLesRecompensesRoutine(null);
             Debug.Log("[BBBUI2] UI2_BOUTIQUE_ACHAT_SERVEUR article=" + article.clef
                 + " route=" + route + " purchase_id=" + recu.identifiant
                 + " idempotent_replay=" + (recu.rejoue ? 1 : 0)
@@ -509,7 +509,7 @@ namespace SOLVEDEX.UI2
             }
             // Retired content is forwarded for any successful read, even when the body is invalid
             // or there is no snapshot.
-            UI2ContenuRetire.Recevoir(capacites.Body, "ui2-relecture", resultatSain: true);
+            UI2ContenuRetire.Recevoir(capacites.Body, "ui2-relecture", avecAvis: true);
             if (snapshot == null || !valides)
             {
                 return false;
@@ -640,12 +640,12 @@ namespace SOLVEDEX.UI2
             if (item.Length == 0)
             {
                 Debug.LogWarning("[BBBUI2] UI2_COURRIER_RECLAMATION raison=item-sans-identifiant consequence=aucune-reclamation");
-                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_refus_inconnu"));
+                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_refus_inconnu", false));
                 yield break;
             }
             if (string.IsNullOrEmpty(accessToken))
             {
-                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_offline", saufQueLeTransportAEchoue: true));
+                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_offline", retentable: true));
                 yield break;
             }
 
@@ -659,7 +659,7 @@ namespace SOLVEDEX.UI2
             {
                 Debug.LogWarning("[BBBUI2] UI2_COURRIER_RECLAMATION item=" + item
                     + " raison=transport consequence=aucun-verdict (rejeu SUR)");
-                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_offline", saufQueLeTransportAEchoue: true));
+                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_offline", retentable: true));
                 yield break;
             }
 
@@ -671,7 +671,7 @@ namespace SOLVEDEX.UI2
                         + " raison=" + RaisonDuJournalDuRefusDeJeton + " consequence=aucun-credit");
                     RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus(
                         RefusDeJetonEnPanne ? "mailbox_claim_offline" : "mailbox_claim_session",
-                        saufQueLeTransportAEchoue: true));
+                        retentable: true));
                     yield break;
                 }
 
@@ -681,7 +681,7 @@ namespace SOLVEDEX.UI2
                     + " statut=" + reponse.Status + " raison=" + raison);
                 if (string.Equals(raison, "mailbox_item_not_found", StringComparison.Ordinal))
                     yield return RelireLaBoite();
-                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus(raison));
+                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus(raison, false));
                 yield break;
             }
 
@@ -702,7 +702,7 @@ namespace SOLVEDEX.UI2
                 Debug.LogWarning("[BBBUI2] UI2_COURRIER_RECLAMATION item=" + item
                     + " statut=" + reponse.Status + " raison=" + defaut
                     + " consequence=refus-honnete");
-                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_refus_inconnu"));
+                RendreLaReclamation(fini, UI2Social.VerdictDeReclamation.Refus("mailbox_claim_refus_inconnu", false));
                 yield break;
             }
 

@@ -184,7 +184,7 @@ namespace SOLVEDEX.UI2
                 UI2CourrierEnDirect.Journaliser("lecture=refus item=" + identifiant + " statut=" + reponse.Status + " cause=" + FailureOf(reponse, "refus"));
             }
 
-            if (relire) yield return RelireLeCourrierSelon(false, false);
+            if (relire) yield return RelireLeCourrierSelon(false, false, null);
             UI2CourrierEnDirect.Journaliser(
                 "lecture=fin marques=" + marques + "/" + lot.Count + " relu=" + (relire ? "1" : "0"));
             // Order matters here. A pending delay is reported first, so a partly marked batch

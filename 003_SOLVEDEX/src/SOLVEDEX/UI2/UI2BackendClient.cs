@@ -466,7 +466,7 @@ namespace SOLVEDEX.UI2
             int ticket;
             // When Commencer declines, a read is already under way. The caller still gets true
             // because the read it asked for is happening.
-            if (!UI2CalendrierRetour.Commencer(instantane.AccountId, receptionSeule: false, out ticket))
+            if (!UI2CalendrierRetour.Commencer(instantane.AccountId, ecriture: false, out ticket))
             {
                 return true;
             }
@@ -486,7 +486,7 @@ namespace SOLVEDEX.UI2
                 yield break;
             }
             int ticket;
-            if (!UI2CalendrierRetour.Commencer(snapshot.AccountId, receptionSeule: false, out ticket))
+            if (!UI2CalendrierRetour.Commencer(snapshot.AccountId, ecriture: false, out ticket))
             {
                 yield break;
             }
@@ -544,7 +544,7 @@ namespace SOLVEDEX.UI2
             {
                 // Ending the ticket in the finally block releases it even when the routine exits
                 // early or is stopped.
-                UI2CalendrierRetour.Terminer(ticket, receptionSeule: false);
+                UI2CalendrierRetour.Terminer(ticket, ecriture: false);
             }
         }
 
@@ -594,9 +594,9 @@ namespace SOLVEDEX.UI2
             // calendar moved on to another program.
             string programme = UI2CalendrierRetour.Courant.programmeId;
             int ticket;
-            // This uses receptionSeule: true, a separate slot from the plain calendar read. Unlike
+            // This uses ecriture: true, a separate slot from the plain calendar read. Unlike
             // the read request, a claim already in flight is refused and false is returned.
-            if (!UI2CalendrierRetour.Commencer(instantane.AccountId, receptionSeule: true, out ticket))
+            if (!UI2CalendrierRetour.Commencer(instantane.AccountId, ecriture: true, out ticket))
             {
                 return false;
             }
@@ -707,7 +707,7 @@ namespace SOLVEDEX.UI2
                 // The verdict is posted and the reception ended before the callback runs, so the
                 // callback already sees the claim as finished.
                 UI2CalendrierRetour.PoserVerdict(ticket, verdict);
-                UI2CalendrierRetour.Terminer(ticket, receptionSeule: true);
+                UI2CalendrierRetour.Terminer(ticket, ecriture: true);
                 UI2EtatsDeDomaine.SignalerUnChangement();
                 if (fini != null)
                 {
@@ -716,7 +716,7 @@ namespace SOLVEDEX.UI2
             }
             finally
             {
-                UI2CalendrierRetour.Terminer(ticket, receptionSeule: true);
+                UI2CalendrierRetour.Terminer(ticket, ecriture: true);
             }
         }
 

@@ -324,7 +324,7 @@ namespace SOLVEDEX.UI2
             if (UI2Invitations.Ouvertes
                 && UI2Invitations.TryLaPlusRecente(maintenant, out plusRecente))
             {
-                UI2ToastInvitation.Montrer(plusRecente);
+                UI2ToastInvitation.Montrer(plusRecente, null);
             }
         }
 
@@ -341,7 +341,7 @@ namespace SOLVEDEX.UI2
             foreach (UI2Escouade.Invitation invitation in UI2Escouade.InvitationsRecues)
             {
                 if (invitation != null && invitation.Vivante
-                    && UI2ToastInvitation.MontrerLEscouade(invitation))
+                    && UI2ToastInvitation.MontrerLEscouade(invitation, null))
                 {
                     // The sound plays only when NoterToast reports the invitation as new, so the
                     // toast shown again on each frame stays silent.

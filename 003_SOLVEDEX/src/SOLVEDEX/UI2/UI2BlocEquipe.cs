@@ -305,12 +305,12 @@ namespace SOLVEDEX.UI2
                     objectif,
                     diametre: diametreReel,
                     pas: diametreReel * JetonRapport,
-                    teinteAcquis: UI2Clair.Primaire,
-                    cerne: UI2Clair.TeinteBord,
-                    sprite: jetonPlein,
-                    spriteVide: jetonVide,
-                    spriteLueur: null,
-                    teinteLueur: default);
+                    teintePlein: UI2Clair.Primaire,
+                    teinteVide: UI2Clair.TeinteBord,
+                    piecePlein: jetonPlein,
+                    pieceVide: jetonVide,
+                    lueur: null,
+                    lueurTeinte: default);
                 return;
             }
 
@@ -329,12 +329,12 @@ namespace SOLVEDEX.UI2
                 objectif,
                 diametre: diametre,
                 pas: diametre * JetonRapport,
-                teinteAcquis: couleur,
-                cerne: palette.goldHairline,
-                sprite: jetonPlein,
-                spriteVide: jetonVide,
-                spriteLueur: jetonLueur,
-                teinteLueur: new Color(couleur.r, couleur.g, couleur.b, LueurDeJetonAlpha));
+                teintePlein: couleur,
+                teinteVide: palette.goldHairline,
+                piecePlein: jetonPlein,
+                pieceVide: jetonVide,
+                lueur: jetonLueur,
+                lueurTeinte: new Color(couleur.r, couleur.g, couleur.b, LueurDeJetonAlpha));
         }
 
         // Une acquisition partielle de manche montre sa couleur d'équipe dans la rangée,

@@ -839,7 +839,7 @@ namespace SOLVEDEX.UI2
                     {
                         // N1984 : la signalétique officielle doit déjà connaître ses deux langues avant une
                         // ouverture Accueil ou Création d'espace.
-                        reserves += settingsScreen.PrechaufferLaReserve();
+                        reserves += settingsScreen.PrechaufferLaReserve(1);
                     }
 
                     UI2PageDesCreatures creaturePage = UI2Menus.Get("UI2PageDesCreatures") as UI2PageDesCreatures;
@@ -851,7 +851,7 @@ namespace SOLVEDEX.UI2
                     {
                         // B2602 — Préparer l'écran réserve aussi le DOM compilé de son art : le tapis
                         // ne part plus du Tests² GO forclos par le titre.
-                        reserves += playerPage.PrechaufferLaReserve();
+                        reserves += playerPage.PrechaufferLaReserve(1);
                     }
                     if (ReserveSuivante(debutDesReserves, ref reserves))
                     {
@@ -874,14 +874,14 @@ namespace SOLVEDEX.UI2
                     UI2SocialScreen preparationAmis = UI2Menus.Get("UI2SocialScreen") as UI2SocialScreen;
                     if (preparationAmis != null && ReserveSuivante(debutDesReserves, ref reserves))
                     {
-                        reserves += preparationAmis.PrechaufferLesDemandes();
+                        reserves += preparationAmis.PrechaufferLesDemandes(1);
                     }
                     UI2MailboxScreen mailboxScreen = UI2Menus.Get("UI2MailboxScreen") as UI2MailboxScreen;
                     if (mailboxScreen != null && ReserveSuivante(debutDesReserves, ref reserves))
                     {
                         // N1228 : déjà recopiée derrière le titre, une carte peut être peinte avant
                         // le premier rideau jeté ; seule la lecture d'état se prolonge, aucun achat.
-                        reserves += mailboxScreen.PrechaufferLesDemandes();
+                        reserves += mailboxScreen.PrechaufferLesDemandes(1);
                     }
                     // N1931 : l'Accueil et Collection sont les seuls propriétaires autorisés du préchargement derrière
                     // le titre. Page des créatures possède une réserve propre, montée seulement ouverte.
@@ -890,33 +890,33 @@ namespace SOLVEDEX.UI2
                         // B53 : Page des créatures — le décor 3D et le titre neutres derrière le titre. Le
                         // TabsHeader pose une image de repli statique entre les résolutions ; le titre reste hors
                         // écran tant que Désaimante_Page ne l'a pas livré. Désactivé après son passage neutre.
-                        reserves += creaturePage.Prechauffer();
+                        reserves += creaturePage.Prechauffer(0, 1);
                     }
                     if (collectionScreen != null && ReserveSuivante(debutDesReserves, ref reserves))
                     {
                         // N1179 — cache d'état des six onglets : l'image et le compteur attendus au premier rendu.
-                        reserves += collectionScreen.PrechaufferLaReserve();
+                        reserves += collectionScreen.PrechaufferLaReserve(1);
                         // N1197 : même snapshot local, seulement pour les premières vignettes du Sac.
-                        reserves += collectionScreen.PrechaufferLesVignettes();
+                        reserves += collectionScreen.PrechaufferLesVignettes(1);
                     }
                     UI2PassScreen passScreen = UI2Menus.Get("UI2PassScreen") as UI2PassScreen;
                     if (passScreen != null && ReserveSuivante(debutDesReserves, ref reserves))
                     {
-                        reserves += passScreen.PrechaufferLesPaliers();
+                        reserves += passScreen.PrechaufferLesPaliers(1);
                     }
                     UI2AtelierScreen atelierScreen = UI2Menus.Get("UI2AtelierScreen") as UI2AtelierScreen;
                     if (atelierScreen != null && ReserveSuivante(debutDesReserves, ref reserves))
                     {
                         // N2128 : copie de l'état autorisé de l'Atelier avant l'ouverture du tapis. Les composants
                         // sont seulement préparés ; le bouton d'achat reste jusqu'au mandat réel de SOLVEDEX3 échangé.
-                        reserves += atelierScreen.PrechaufferLaReserve();
+                        reserves += atelierScreen.PrechaufferLaReserve(1);
                     }
                     UI2ApercuAtelierScreen apercuAtelierScreen = UI2Menus.Get("UI2ApercuAtelierScreen") as UI2ApercuAtelierScreen;
                     if (apercuAtelierScreen != null && ReserveSuivante(debutDesReserves, ref reserves))
                     {
                         // B55 : Catalogue local + Enumerable.Count + Resources.Load + Instantiate du studio 3D + pieds ombre
                         // — déplacés du premier frame du tapis vers le titre, comme UI2DesaimantationPage ci-dessus.
-                        reserves += apercuAtelierScreen.PrechaufferLaReserve();
+                        reserves += apercuAtelierScreen.PrechaufferLaReserve(1);
                     }
 
                     // B120.3 — Studio UI2 de miniatures : rendu hors écran, plein cadre uniquement. Le billet Atelier

@@ -425,7 +425,7 @@ namespace SOLVEDEX.UI2
             RectTransform cedant = creditsActif ? panneauCredits : panneau;
             if (cedant != null)
             {
-                pieces.Add(new UI2RechercheVisible.PieceQuiCede(cedant, flexible: true));
+                pieces.Add(new UI2RechercheVisible.PieceQuiCede(cedant, raccourcit: true));
             }
 
             RectTransform roulant = creditsActif
@@ -433,7 +433,7 @@ namespace SOLVEDEX.UI2
                 : defilement != null ? defilement.transform as RectTransform : null;
             if (roulant != null && roulant != cedant)
             {
-                pieces.Add(new UI2RechercheVisible.PieceQuiCede(roulant, flexible: false, colonneDeTenue: true));
+                pieces.Add(new UI2RechercheVisible.PieceQuiCede(roulant, raccourcit: false, basRemonte: true));
             }
         }
 
@@ -975,7 +975,7 @@ namespace SOLVEDEX.UI2
                 {
                     contenuDesCredits.Poser(
                         UI2ContenuDesCredits.Visee.Aucune, 0,
-                        compact: !telephone);
+                        avecLeSolde: !telephone);
                 }
                 PoserLesTouches();
                 RecoudreLaNavigation();
@@ -1592,7 +1592,7 @@ namespace SOLVEDEX.UI2
                     return null;
                 }
 
-                UI2ShopOffer offre = UI2ShopOffer.DArticle(designee.Article);
+                UI2ShopOffer offre = UI2ShopOffer.DArticle(designee.Article, null, null, null);
                 offre.creatureCible = CreatureQuiEssaie;
                 return offre;
             }
@@ -1654,7 +1654,7 @@ namespace SOLVEDEX.UI2
             }
 
             repliDitPour = a.clef;
-            string raison = UI2GabaritsDeCreations.RaisonDuRepli(a.reference, enUtilisation: true);
+            string raison = UI2GabaritsDeCreations.RaisonDuRepli(a.reference, pieceDeStudio: true);
             Debug.Log("[BBBUI2] UI2_BOUTIQUE_ESSAI resultat=repli piece=" + a.reference + " etat=" + etat
                       + " raison=" + raison + " consequence=tenue-reelle", this);
             UI2Bandeau.AnnoncerLaRaison(raison, Wrapper);
@@ -1754,12 +1754,12 @@ namespace SOLVEDEX.UI2
                     string emplacement = UI2Cosmetiques.EmplacementConnu(CategorieDe(offre.article));
                     if (!string.IsNullOrEmpty(emplacement) && UI2Menus.Has("UI2AjustementScreen"))
                     {
-                        UI2AjustementScreen.DemanderLEmplacement(CreatureQuiEssaie, emplacement, backendDansLaSession: true);
+                        UI2AjustementScreen.DemanderLEmplacement(CreatureQuiEssaie, emplacement, strict: true);
                         UI2Menus.Open("UI2AjustementScreen");
                     }
                     break;
                 case UI2ModeleDeLaBoutique.ActionDeLaFiche.VoirAuPasse:
-                    UI2PassScreen.DemanderLePalier(fiche.Jugement.palier);
+                    UI2PassScreen.DemanderLePalier(fiche.Jugement.palier, false);
                     if (UI2Menus.Has("UI2PassScreen"))
                     {
                         UI2Menus.Open("UI2PassScreen");
@@ -2152,7 +2152,7 @@ namespace SOLVEDEX.UI2
             }
 
             UI2RaccourcisDeLaBoutique.Geste geste = UI2RaccourcisDeLaBoutique.DeLaPage(
-                appuis, fiche != null && fiche.ActionActive, arreterSurLeBas: false);
+                appuis, fiche != null && fiche.ActionActive, entreeAuFocus: false);
 
             if (geste == UI2RaccourcisDeLaBoutique.Geste.Aucun)
             {

@@ -172,7 +172,7 @@ namespace SOLVEDEX.UI2
 
             var banniere = UI2BanniereDeCarte.Assurer(hoteBanniere);
             banniere.Poser(carte.banniere, UI2FormatDeBanniere.Plaque, haut,
-                rayonCoin: 28f, demiEpaisseur: 2f);
+                rayonDeLaForme: 28f, retraitDeLaForme: 2f, figee: false, dephasageDeLInstance: 0f);
             banniere.PoserLeFondu(false, 0.16f, 0.33f, 0.78f, 0.56f, UI2Clair.CarteDeJoueur.BandeauVerre);
 
             var icone = UI2IconeCadree.Assurer(hoteIcone);
@@ -287,7 +287,7 @@ namespace SOLVEDEX.UI2
 
             // Le vrai cadre : un calque procédural en mode bord, débordant de
             // 16 px autour de la plaque.
-            var cadre = UI2CalquesDeCarte.Procedural("Cadre", rt, UI2CalqueAnime.Mode.Bord);
+            var cadre = UI2CalquesDeCarte.Procedural("Cadre", rt, UI2CalqueAnime.Mode.Bord, UI2Clair.TeinteBord);
             // The negative inset makes the frame overflow the plaque by 16 px on every side,
             // matching bordMarge below so the glow has room.
             UI2CalquesDeCarte.Etirer(cadre.rectTransform, -16f);
@@ -363,11 +363,11 @@ namespace SOLVEDEX.UI2
             {
                 var banniere = UI2BanniereDeCarte.Assurer(hoteBanniere);
                 banniere.Poser(carte.banniere, UI2FormatDeBanniere.Plaque, haut,
-                    rayonCoin: rayon,
-                    demiEpaisseur: 2f,
+                    rayonDeLaForme: rayon,
+                    retraitDeLaForme: 2f,
                     figee: figee,
-                    dephasage: dephasage,
-                    aPoseLeContenu: contenu => PeindreLeCadre());
+                    dephasageDeLInstance: dephasage,
+                    montee: contenu => PeindreLeCadre());
                 if (fonduLeger)
                     banniere.PoserLeFondu(false, 0.38f, 0.60f, 0.28f, 2.2f, UI2Clair.Blanc);
                 else
@@ -465,11 +465,11 @@ namespace SOLVEDEX.UI2
             {
                 var banniere = UI2BanniereDeCarte.Assurer(hoteBanniere);
                 banniere.Poser(carte.banniere, UI2FormatDeBanniere.Carte, haut,
-                    rayonCoin: rayon,
-                    demiEpaisseur: 2f,
+                    rayonDeLaForme: rayon,
+                    retraitDeLaForme: 2f,
                     figee: figee,
-                    dephasage: dephasage,
-                    aPoseLeContenu: contenu => PeindreLeCadre());
+                    dephasageDeLInstance: dephasage,
+                    montee: contenu => PeindreLeCadre());
                 banniere.PoserLeFondu(true, 0.5f, 0.62f, 0.88f, 0.68f, UI2Clair.Blanc);
             }
 

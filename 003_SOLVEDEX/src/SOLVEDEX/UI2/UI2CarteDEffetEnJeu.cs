@@ -162,7 +162,7 @@ namespace SOLVEDEX.UI2
             Etirer(verso, 0f);
             verso.gameObject.AddComponent<Image>().raycastTarget = false;
             verre = verso.gameObject.AddComponent<UI2Surface>();
-            verre.PoserLePreset(UI2Surface.Preset.CarteVoileLiseree, visual: false);
+            verre.PoserLePreset(UI2Surface.Preset.CarteVoileLiseree, enPilule: false);
 
             var zoneDuCadre = Enfant("Cadre", racine);
             Etirer(zoneDuCadre, 0f);
@@ -183,7 +183,7 @@ namespace SOLVEDEX.UI2
             etiquette.pivot = new Vector2(0f, 1f);
             var fond = etiquette.gameObject.AddComponent<Image>();
             fond.raycastTarget = false;
-            etiquette.gameObject.AddComponent<UI2Surface>().PoserLePreset(UI2Surface.Preset.ChipPeint, visual: true);
+            etiquette.gameObject.AddComponent<UI2Surface>().PoserLePreset(UI2Surface.Preset.ChipPeint, enPilule: true);
             var blanc = UI2Clair.Blanc;
             blanc.a = 0.94f;
             fond.color = blanc;

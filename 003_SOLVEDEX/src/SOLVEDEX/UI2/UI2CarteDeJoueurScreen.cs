@@ -474,7 +474,7 @@ namespace SOLVEDEX.UI2
             if (!OffreDuChoix(out UI2Boutique.Article article)) return;
             if (UI2ConfirmationDAchat.Disponible)
                 UI2ConfirmationDAchat.Demander(
-                    UI2ShopOffer.DArticle(article), null,
+                    UI2ShopOffer.DArticle(article, null, null, null), null,
                     (UI2RecuDAchat recu) => { if (this != null) Rafraichir(forcer: true); });
         }
         [NonSerialized] private string texteDuNomPose;
@@ -558,7 +558,7 @@ namespace SOLVEDEX.UI2
                 var mep = miseEnPage;
                 // A rebuild is done only in the display; on the locker the band is rebuilt when a
                 // family opens.
-                System.Action reconstruire = () => { if (bande != null && enVitrine) bande.Reconstruire(bande.IndexCentre); };
+                System.Action reconstruire = () => { if (bande != null && enVitrine) bande.Reconstruire(bande.IndexCentre, false); };
                 // Subscribe and unsubscribe are paired under one key, so the handler is not added
                 // twice.
                 LierEvenement("carte-taille-des-cartes", () => mep.TailleDesCartesChangee += reconstruire, () => mep.TailleDesCartesChangee -= reconstruire);
@@ -703,7 +703,7 @@ namespace SOLVEDEX.UI2
             AssurerLesSources();
             PeindreLesRecents();
 
-            if (bande != null) bande.Reconstruire(pointDuDepart);
+            if (bande != null) bande.Reconstruire(pointDuDepart, false);
             // An empty list views nothing, since `IndexAOuvrir` returns 0 even for an empty list.
             Regarder(pointDuDepart >= 0 && pointDuDepart < entrees.Count ? entrees[pointDuDepart] : null);
 
@@ -713,7 +713,7 @@ namespace SOLVEDEX.UI2
             PeindreLEtat();
             // The entry slides only when switching families inside an open display. A first
             // opening is carried by the transition instead.
-            if (miseEnPage != null) miseEnPage.MontrerLEntree(index, animer: !d_abord && anime);
+            if (miseEnPage != null) miseEnPage.MontrerLEntree(index, anime: !d_abord && anime);
             Debug.Log("[BBBUI2] " + Tag + " vitrine=ouverte famille=" + UI2FamillesDeVitrine.Carte[index].id + " objets=" + entrees.Count);
 
             // The locker-to-display transition plays only when the display was closed.
@@ -1148,7 +1148,7 @@ namespace SOLVEDEX.UI2
                     // The band is rebuilt when its count, its centre or the Recents band's
                     // footprint changes. Otherwise its cards are repainted in place.
                     if (nombreAvant != entrees.Count || bande.IndexCentre != index || recentsChanges)
-                        bande.Reconstruire(index);
+                        bande.Reconstruire(index, false);
                     else
                         bande.Rafraichir();
                 }
@@ -1579,7 +1579,7 @@ namespace SOLVEDEX.UI2
             int pointDuDepart = IndexAOuvrir(null);
             AssurerLesSources();
             PeindreLesRecents();
-            if (bande != null) bande.Reconstruire(pointDuDepart);
+            if (bande != null) bande.Reconstruire(pointDuDepart, false);
             Regarder(pointDuDepart >= 0 && pointDuDepart < entrees.Count ? entrees[pointDuDepart] : null);
             PeindreLesFiltresDuPanneau();
             PeindreLEtat();

@@ -64,7 +64,7 @@ namespace SOLVEDEX.UI2
             {
                 if (pose)
                 {
-                    art.PoserUnAccessoire(cosmetique.cle, cosmetique.chapeau);
+                    art.PoserUnAccessoire(cosmetique.cle, cosmetique.chapeau, null);
                 }
                 else
                 {

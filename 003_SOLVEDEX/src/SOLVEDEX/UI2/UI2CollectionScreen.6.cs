@@ -439,7 +439,7 @@ namespace SOLVEDEX.UI2
                     // spans yMax - offset - height to yMax - offset.
                     Rect candidateRecto = Rect.MinMaxRect(place.xMin + deplacementSousLeNom, place.yMax - positionXRecto - hauteurDAt,
                         place.xMin + deplacementSousLeNom + largeurTotale, place.yMax - positionXRecto);
-                    if (Touche(candidateRecto)) continue;
+                    if (Touche(candidateRecto, 0f)) continue;
                     Vector4 touchableCandidate = Vector4.zero;
                     if (iHorsLigne)
                     {
@@ -483,7 +483,7 @@ namespace SOLVEDEX.UI2
                 }
                 Rect fenetreDuIHorsLigne = Rect.MinMaxRect(place.xMin + deplacementDuI, place.yMax - positionXDuI - hauteurDuI,
                     place.xMin + deplacementDuI + largeurDuI, place.yMax - positionXDuI);
-                if (Touche(fenetreDuIHorsLigne)) continue;
+                if (Touche(fenetreDuIHorsLigne, 0f)) continue;
                 Vector4 touchableDuIHorsLigne;
                 if (!PlacerLaZoneDuI(fenetreDuIHorsLigne, glypheDansLaSource, touchableDuI, couloirDuI, place.xMin, out touchableDuIHorsLigne))
                     continue;

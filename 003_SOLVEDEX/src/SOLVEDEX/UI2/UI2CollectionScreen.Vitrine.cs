@@ -286,7 +286,7 @@ namespace SOLVEDEX.UI2
             else if (pastilleDesCreations.transform.parent != panneau.transform)
                 pastilleDesCreations.transform.SetParent(panneau.transform, false);
             compteurDesCreationsPose = en;
-            UI2Pastille.Poser(pastilleDesCreations, en, "creations-en-cours");
+            UI2Pastille.Poser(pastilleDesCreations, en, "creations-en-cours", false);
             UI2HubScreen.SetText(pastilleDesCreationsTexte, en > 0 ? en.ToString() : string.Empty);
         }
 
@@ -305,7 +305,7 @@ namespace SOLVEDEX.UI2
             // started.
             if (recopie != null || !Application.isPlaying || !isActiveAndEnabled) return recopie;
             if (UI2PortraitsDeCreations.AChargerPour(objet.cle))
-                UI2PortraitsDeCreations.Charger(objet.cle);
+                UI2PortraitsDeCreations.Charger(objet.cle, null);
             if (UI2PortraitsDeCreations.EnVol(objet.cle))
             {
                 AttenteDePortrait attente = LierUneAttente(objet.cle, UI2Cosmetiques.CreatureRegardee);

@@ -69,7 +69,7 @@ namespace SOLVEDEX.UI2
         private void SuivreLAnnonce()
         {
             UI2BackendClient client = UI2BackendClient.Courant;
-            if (client != null) client.LireLAnnonce();
+            if (client != null) client.LireLAnnonce(false, null);
 
             UI2Annonce.Etat actuel = UI2Annonce.Courant;
             // The message is compared ordinally, so even a difference in case triggers a repaint.
@@ -104,7 +104,7 @@ namespace SOLVEDEX.UI2
                 feuilleDAnnonce.corps.text = etat.message ?? string.Empty;
                 feuilleDAnnonce.corps.color = EncreDeLAnnonce(etat.severite);
             }
-            feuilleDAnnonce.MettreEnPage(animer: false);
+            feuilleDAnnonce.MettreEnPage(separerLaDerniere: false);
         }
 
         /// <summary>La phrase de la porte. Fermée ou hors ligne : la raison. Sinon le terme de
@@ -254,7 +254,7 @@ namespace SOLVEDEX.UI2
             UI2ChromeDuPc chromeOuvrant = ChromeDeLEcrin();
             // The chrome is folded without animation before leaving, so the next screen does not
             // see a fold in progress.
-            if (chromeOuvrant != null) chromeOuvrant.Replier(animer: false);
+            if (chromeOuvrant != null) chromeOuvrant.Replier(sec: true);
             bool apercu = LaPorteMeneALApercu(ResumeDeLAtelier());
             // The destination is recorded even outside play mode, where no screen is opened. Test
             // benches can read it there.
@@ -501,10 +501,10 @@ namespace SOLVEDEX.UI2
 
                 UI2Progression.Defi defi = quotidiens[i];
                 bool vu = UI2DefisVus.Termine(defi);
-                int cible = UI2TextesDesDefis.EnUniteDeConsigne(defi.metrique, defi.cible, terminee: true);
+                int cible = UI2TextesDesDefis.EnUniteDeConsigne(defi.metrique, defi.cible, objectif: true);
                 // The counter is converted into the unit of the instruction and capped at the
                 // target, so it never reads above it.
-                int courant = Mathf.Min(UI2TextesDesDefis.EnUniteDeConsigne(defi.metrique, defi.courant), cible);
+                int courant = Mathf.Min(UI2TextesDesDefis.EnUniteDeConsigne(defi.metrique, defi.courant, false), cible);
                 // The bar uses the raw values rather than the converted ones. A target of zero or
                 // less gives an empty bar.
                 float progression = defi.cible > 0 ? Mathf.Clamp01((float)defi.courant / defi.cible) : 0f;

@@ -449,7 +449,7 @@ namespace SOLVEDEX.UI2
                     continue;
                 }
                 string terme = UI2CasseDePhrase.EnPhrase(UI2Strings.Resolve(TermesDesLignesDEscouade[i], langue, ReplisDesLignesDEscouade[i]));
-                ligne.Poser(null, Color.clear, terme, null);
+                ligne.Poser(null, Color.clear, terme, null, false, false);
             }
             feuilleDEscouade.MettreEnPage(true);
         }
@@ -541,7 +541,7 @@ namespace SOLVEDEX.UI2
                         accountId = ami.solvedex_id, displayName = ami.display_name, handle = ami.handle,
                         characterId = ami.selected_creature ?? string.Empty, anonymise = ami.anonymized
                     });
-                    Ouvrir("UI2InspectScreen");
+                    Ouvrir("UI2InspectScreen", false);
                     break;
                 case ActionDEscouade.NommerMeneur:
                     UI2EscouadeActions.Executer(client => client.NommerMeneurEscouade(cible, (verdict) => UI2EscouadeActions.Verdict(verdict, hote)), hote);

@@ -153,7 +153,7 @@ namespace SOLVEDEX.UI2 {
                 go.transform.position = ancre.position + ancre.up * (parametres.hauteur * facteurParent);
                 // Stopped right after creation so nothing plays before scale, palette, layer and
                 // sorting are applied.
-                MonteurDeVfx.Arreter(go, retirerLesSystemes: true);
+                MonteurDeVfx.Arreter(go, vider: true);
                 MonteurDeVfx.PoserLEchelle(go.transform, echelleBase);
                 MonteurDeVfx.Appliquer(go, prefab, plafond);
                 PresenterCommeEnPartie(go, scene);

@@ -76,7 +76,7 @@ namespace SOLVEDEX.UI2
                 {
                     UI2Surface.Preset preset = courant ? UI2Surface.Preset.ContourClair
                         : passe ? UI2Surface.Preset.Or : UI2Surface.Preset.VoileSur;
-                    pastilles[i].PoserLePreset(preset, facultative: true);
+                    pastilles[i].PoserLePreset(preset, enPilule: true);
                 }
                 if (numeros != null && i < numeros.Length && numeros[i] != null)
                     numeros[i].color = enPilules && i > courante ? UI2Clair.Blanc : teinteLibelle;
@@ -118,7 +118,7 @@ namespace SOLVEDEX.UI2
         private static void Peindre(UI2Surface surface, UI2Surface.Preset preset,
             UnityEngine.Color teinte)
         {
-            surface.PoserLePreset(preset, facultative: true);
+            surface.PoserLePreset(preset, enPilule: true);
             if (surface.TryGetComponent(out Image image)) image.color = teinte;
         }
         /// <summary>

@@ -310,7 +310,7 @@ namespace SOLVEDEX.UI2
         private void AppliquerLeTitre(string langue)
         {
             SetText(titre, UI2Strings.Format("ui2_lobby_titre", langue, titre != null ? titre.text : null,
-                UI2Strings.Resolve(UI2ModesScreen.TermeDuMode(UI2LobbySession.Disposition), langue)));
+                UI2Strings.Resolve(UI2ModesScreen.TermeDuMode(UI2LobbySession.Disposition), langue, string.Empty)));
             AfficherLeCode(UI2LobbySession.Code, langue);
 
             AppliquerLEntreeDesReglages();
@@ -390,15 +390,15 @@ namespace SOLVEDEX.UI2
                 case "mode":
                     // The lexicon key is built from the session layout. For example, "duos" gives
                     // "ui2_mode_duos_format".
-                    return UI2Strings.Resolve("ui2_mode_" + UI2LobbySession.Disposition + "_format", langue);
+                    return UI2Strings.Resolve("ui2_mode_" + UI2LobbySession.Disposition + "_format", langue, string.Empty);
                 case "objectif":
                     // Culture invariante : pas de séparateur de milliers.
                     return UI2Strings.Format("ui2_lobby_objectif_valeur", langue, string.Empty,
                         UI2LobbySession.Objectif.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 case "pouvoirs":
-                    return UI2Strings.Resolve(TermeDeFrequence(UI2LobbySession.FrequenceDesPouvoirs), langue);
+                    return UI2Strings.Resolve(TermeDeFrequence(UI2LobbySession.FrequenceDesPouvoirs), langue, string.Empty);
                 case "tir_allie":
-                    return UI2Strings.Resolve(UI2LobbySession.TirAllie ? "ui2_lobby_actif" : "ui2_lobby_inactif", langue);
+                    return UI2Strings.Resolve(UI2LobbySession.TirAllie ? "ui2_lobby_actif" : "ui2_lobby_inactif", langue, string.Empty);
                 case "arenes":
                     return UI2Strings.Format("ui2_lobby_rotation_valeur", langue, string.Empty,
                         ArenesDuTirageEnLigne().ToString(System.Globalization.CultureInfo.InvariantCulture));
