@@ -73,6 +73,13 @@ namespace TMPro
             return true;
         }
 
+        public bool TryAddCharacters(string characters, out string missingCharacters, bool includeFontFeatures = false)
+        {
+            // Every character is taken, so none is missing.
+            missingCharacters = string.Empty;
+            return TryAddCharacters(characters);
+        }
+
         public bool TryAddCharacters(string characters)
         {
             foreach (char c in characters)

@@ -97,6 +97,8 @@ namespace UnityEngine
         public override string ToString() => ToString("F3");
         public string ToString(string format)
             => "RGBA(" + r.ToString(format, CultureInfo.InvariantCulture) + ", " + g.ToString(format, CultureInfo.InvariantCulture) + ", " + b.ToString(format, CultureInfo.InvariantCulture) + ", " + a.ToString(format, CultureInfo.InvariantCulture) + ")";
+        public string ToString(string format, IFormatProvider formatProvider)
+            => "RGBA(" + r.ToString(format, formatProvider) + ", " + g.ToString(format, formatProvider) + ", " + b.ToString(format, formatProvider) + ", " + a.ToString(format, formatProvider) + ")";
     }
 
     [Serializable]

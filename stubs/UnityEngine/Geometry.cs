@@ -50,6 +50,10 @@ namespace UnityEngine
         public override int GetHashCode() => m_XMin.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_YMin.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);
         public override string ToString()
             => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", m_XMin, m_YMin, m_Width, m_Height);
+        public string ToString(string format) => ToString(format, CultureInfo.InvariantCulture);
+        public string ToString(string format, IFormatProvider provider)
+            => "(x:" + m_XMin.ToString(format, provider) + ", y:" + m_YMin.ToString(format, provider)
+               + ", width:" + m_Width.ToString(format, provider) + ", height:" + m_Height.ToString(format, provider) + ")";
     }
 
     [Serializable]

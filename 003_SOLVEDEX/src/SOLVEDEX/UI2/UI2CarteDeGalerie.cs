@@ -92,7 +92,7 @@ namespace SOLVEDEX.UI2
                 }
                 else
                 {
-                    artDePiece.PoserUnAccessoire(fiche.Identifiant, TypeDeLaPiece(fiche.Identifiant));
+                    artDePiece.PoserUnAccessoire(fiche.Identifiant, TypeDeLaPiece(fiche.Identifiant), null);
                 }
             }
             if (portrait != null)

@@ -98,7 +98,7 @@ namespace SOLVEDEX.UI2
             ClePosee = cle;
             if (art != null)
             {
-                if (aucun) art.PoserUneVignette(glypheDuVide, entiere: true);
+                if (aucun) art.PoserUneVignette(glypheDuVide, glypheDuVide: true);
                 else
                 {
                     art.margeHauteDeLaMiniScene = 8f;
@@ -119,7 +119,7 @@ namespace SOLVEDEX.UI2
         public void PoserUneCreature(string id, string nomAffiche, Sprite portrait, bool regardee)
         {
             ClePosee = id;
-            if (art != null) art.PoserUneVignette(portrait, entiere: false);
+            if (art != null) art.PoserUneVignette(portrait, glypheDuVide: false);
             SetTexte(nom, nomAffiche);
             Allumer(nom != null ? nom.gameObject : null, !artSeul);
             PoserLaZoneDeLArt(false, false, creature: true);

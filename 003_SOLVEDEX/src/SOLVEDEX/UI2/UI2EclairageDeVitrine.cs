@@ -269,7 +269,7 @@ namespace SOLVEDEX.UI2
             }
 
             // Queues past GeometryLast, such as transparent ones, keep their own material.
-            if (source.renderQueue > UnityEngine.Rendering.RenderQueue.GeometryLast)
+            if (source.renderQueue > (int)UnityEngine.Rendering.RenderQueue.GeometryLast)
             {
                 matieres[source] = null;
                 return source;

@@ -326,7 +326,7 @@ namespace SOLVEDEX.UI2
             if (!UI2Toasts.Montrer(UI2Toast.Type.Succes,
                     UI2Strings.Resolve("ui2_toast_succes", langue, "Success!"),
                     UI2Strings.Resolve(TermeEnvoye, langue, RepliEnvoye)))
-                UI2Bandeau.Annoncer(TermeEnvoye, RepliEnvoye);
+                UI2Bandeau.Annoncer(TermeEnvoye, RepliEnvoye, false, null);
         }
 
         /// <summary>Vrai si l'écran est ouvert et que le bloc de refus est

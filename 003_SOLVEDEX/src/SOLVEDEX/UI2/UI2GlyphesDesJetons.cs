@@ -65,7 +65,7 @@ namespace SOLVEDEX.UI2
                 }
                 // The waiting list is copied and cleared before any callback runs. A callback that
                 // calls Demander again then adds to a fresh list instead of the one being walked.
-                UI2GlyphesDesJetons[] prets = enAttente.ToArray();
+                Action<UI2GlyphesDesJetons>[] prets = enAttente.ToArray();
                 enAttente.Clear();
                 for (int i = 0; i < prets.Length; i++) { prets[i](charge); }
             };
