@@ -438,7 +438,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         {
             // Any alert already showing is hidden at once so the powerup alert replaces it for 2
             // seconds.
-            if (collector.alertBar.currentAlert != AlertBar.Alert.None) collector.alertBar.HideAlert(0f);
+            if (collector.alertBar.currentAlert != AlertBar.AlertType.None) collector.alertBar.HideAlert(0f);
             flashColor = collector.alertBar.GetPowerupColor(power);
             collector.alertBar.ShowPowerup(power, 2f);
         }
@@ -729,7 +729,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         // seconds pass with no wipe.
         if (winnerSlot >= 0 && puppets.TryGetValue(winnerSlot, out PlayableOnlinePuppet winnerPuppet)
             && winnerPuppet != null && winnerPuppet.PresentationPlayer != null
-            && winnerPuppet.PresentationPlayer.actorState == Actor.State.Alive)
+            && winnerPuppet.PresentationPlayer.actorState == Actor.ActorState.Alive)
         {
             winner = winnerPuppet.PresentationPlayer;
             winner.WinMatch();

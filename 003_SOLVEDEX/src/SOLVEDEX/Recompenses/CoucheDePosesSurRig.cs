@@ -239,7 +239,7 @@ namespace SOLVEDEX.Recompenses
         {
             if (acteur == null) return false;
             // Le perso bouge, dashe, vise, est etourdi, gele ou n'est plus dans l'etat normal : le gameplay reprend la main.
-            if (acteur.velocity.magnitude > 2.2f || acteur.IsDashing || acteur.IsAiming || acteur.IsStunned || acteur.IsFrozen || acteur.actorState != Actor.ActorState.Normal) return true;
+            if (acteur.velocity.magnitude > 2.2f || acteur.IsDashing || acteur.IsAiming || acteur.IsStunned || acteur.IsFrozen || acteur.actorState != Actor.ActorState.Alive) return true;
             var p = acteur as Player;
             if (p != null && EmotesEnPartie.DoitSeTaire(p)) return true;
             if (anim != null && anim.isActiveAndEnabled && anim.runtimeAnimatorController != null)
@@ -335,7 +335,7 @@ namespace SOLVEDEX.Recompenses
                 for (int i = 0; i < poses.pistes.Count; i++)
                 {
                     var piste = poses.pistes[i];
-                    if (piste == null || piste.grandeur != GrandeurDePose.Main || !CreatureMotor.BrasConcerne(piste.canal, gauche)) continue;
+                    if (piste == null || piste.grandeur != GrandeurDePose.Main || !CreatureMotor.BrasConcerne(piste.canal, gauche, 2)) continue;
                     var offset = piste.Evaluer(t);
                     // Target offsets are in arm lengths from the shoulder, with x mirrored by
                     // side.

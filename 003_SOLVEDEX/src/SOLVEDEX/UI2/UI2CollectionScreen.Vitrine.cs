@@ -286,7 +286,7 @@ namespace SOLVEDEX.UI2
             else if (pastilleDesCreations.transform.parent != panneau.transform)
                 pastilleDesCreations.transform.SetParent(panneau.transform, false);
             compteurDesCreationsPose = en;
-            UI2Pastille.Poser(pastilleDesCreations, en, "creations-en-cours");
+            UI2Pastille.Poser(pastilleDesCreations, en, "creations-en-cours", false);
             UI2HubScreen.SetText(pastilleDesCreationsTexte, en > 0 ? en.ToString() : string.Empty);
         }
 
@@ -305,7 +305,7 @@ namespace SOLVEDEX.UI2
             // started.
             if (recopie != null || !Application.isPlaying || !isActiveAndEnabled) return recopie;
             if (UI2PortraitsDeCreations.AChargerPour(objet.cle))
-                UI2PortraitsDeCreations.Charger(objet.cle);
+                UI2PortraitsDeCreations.Charger(objet.cle, null);
             if (UI2PortraitsDeCreations.EnVol(objet.cle))
             {
                 AttenteDePortrait attente = LierUneAttente(objet.cle, UI2Cosmetiques.CreatureRegardee);
@@ -388,7 +388,7 @@ namespace SOLVEDEX.UI2
         {
             string creature = UI2Cosmetiques.CreatureRegardee;
             foreach (UI2FamillesDeVitrine.Famille f in UI2FamillesDeVitrine.Collection)
-                if (f.monde == UI2FamillesDeVitrine.Monde.Habillage)
+                if (f.monde == UI2FamillesDeVitrine.Monde.Accessoire)
                 {
                     string porte = UI2Cosmetiques.ObjetDe(creature, f.categorie);
                     if (string.IsNullOrEmpty(porte)) porte = UI2CreationsServies.EquipeeDans(creature, f.categorie);
@@ -425,7 +425,7 @@ namespace SOLVEDEX.UI2
             // Data is refreshed before checking the receipt, so even a null receipt updates the
             // screen.
             ApplyData();
-            if (recu == null || recu.offre == null || recu.offre.genre != UI2Boutique.GenreDOffre.Article) return;
+            if (recu == null || recu.offre == null || recu.offre.genre != UI2ShopOffer.Genre.Article) return;
             UI2Boutique.Article article = recu.offre.article;
             string nom = recu.offre.Nom;
             // Already equipped by the purchase: only the toast. Otherwise only equipment-type
@@ -435,7 +435,7 @@ namespace SOLVEDEX.UI2
                 DireQueCestPorte(nom, creature);
                 return;
             }
-            if (article.support != UI2Boutique.SupportDurable.Equipement) return;
+            if (article.support != UI2Boutique.SupportDArticle.Cosmetique3D) return;
             UI2Cosmetiques.DemanderLEquipementDeduit(creature, article.reference, verdict =>
             {
                 if (this == null) return;
