@@ -129,7 +129,7 @@ public class CharacterBlanco : CharacterPlayer
 
 				// In survival matches without team revives, a lifetime of zero is set on each
 				// decal.
-				if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.Survival)
+				if (Singleton<SettingsManager>.Instance.GetVictoryCondition == VictoryCondition.Survival)
 				{
 					if (!Singleton<SettingsManager>.Instance.teamMatch || !Singleton<SettingsManager>.Instance.MatchSettings.teamRevives)
 					{

@@ -74,7 +74,7 @@ public class CharacterDuetto : CharacterMoka
 				milkDecal.SetLocalScale(milkDecalPositions[i].localScale);
 				milkDecal.SetScaleInDuration(0.6f);
 
-				if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.Survival)
+				if (Singleton<SettingsManager>.Instance.GetVictoryCondition == VictoryCondition.Survival)
 				{
 					if (!Singleton<SettingsManager>.Instance.teamMatch || !Singleton<SettingsManager>.Instance.MatchSettings.teamRevives)
 					{
@@ -96,7 +96,7 @@ public class CharacterDuetto : CharacterMoka
 				pepperDecal.SetLocalScale(pepperDecalPositions[i].localScale);
 				pepperDecal.SetScaleInDuration(0.5f);
 
-				if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.Survival)
+				if (Singleton<SettingsManager>.Instance.GetVictoryCondition == VictoryCondition.Survival)
 				{
 					if (!Singleton<SettingsManager>.Instance.teamMatch || !Singleton<SettingsManager>.Instance.MatchSettings.teamRevives)
 					{

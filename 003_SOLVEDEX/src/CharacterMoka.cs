@@ -183,7 +183,7 @@ public class CharacterMoka : CharacterPlayer
 				milkDecal.SetLocalScale(milkDecalPositions[i].localScale);
 				milkDecal.SetScaleInDuration(0.85f);
 
-				if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.Survival)
+				if (Singleton<SettingsManager>.Instance.GetVictoryCondition == VictoryCondition.Survival)
 				{
 					if (!Singleton<SettingsManager>.Instance.teamMatch || !Singleton<SettingsManager>.Instance.MatchSettings.teamRevives)
 					{

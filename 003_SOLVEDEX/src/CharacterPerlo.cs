@@ -57,7 +57,7 @@ public class CharacterPerlo : CharacterBlanco
                 decal.SetScaleInDuration(0.85f);
                 // In single player, unless team revives are on in a team match, decals get
                 // lifetime 0.
-                if (SettingsManager.Instance.matchType == SettingsManager.MatchType.SinglePlayer && (!SettingsManager.Instance.teamMatch || !SettingsManager.Instance.MatchSettings.teamRevives))
+                if (SettingsManager.Instance.GetVictoryCondition == VictoryCondition.Survival && (!SettingsManager.Instance.teamMatch || !SettingsManager.Instance.MatchSettings.teamRevives))
                 {
                     decal.lifetime = 0f;
                 }
