@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using GLTFast;
 using Refonte.Hermes;
+using SOLVEDEX.Net.Skeleton;
 using UnityEngine;
 
 /// <summary>
