@@ -26,7 +26,7 @@ namespace SOLVEDEX.UI2
             string touche = termeTouche != null ? UI2Strings.Resolve(termeTouche, code, repliTouche) : repliTouche;
             // Only keyboard shows the key; gamepad and others get the action text alone, the
             // gamepad key being drawn as a badge.
-            if (appareil != UI2Peripherique.Genre.Clavier || string.IsNullOrEmpty(touche))
+            if (appareil != UI2Peripherique.Genre.ClavierSouris || string.IsNullOrEmpty(touche))
                 return action;
             return ToucheClaireEnTexte(touche) + EspaceApresLaTouche + action;
         }
@@ -449,7 +449,7 @@ namespace SOLVEDEX.UI2
                     continue;
                 }
                 string terme = UI2CasseDePhrase.EnPhrase(UI2Strings.Resolve(TermesDesLignesDEscouade[i], langue, ReplisDesLignesDEscouade[i]));
-                ligne.Poser(null, Color.clear, terme, null);
+                ligne.Poser(null, Color.clear, terme, null, false, false);
             }
             feuilleDEscouade.MettreEnPage(true);
         }
@@ -541,7 +541,7 @@ namespace SOLVEDEX.UI2
                         accountId = ami.solvedex_id, displayName = ami.display_name, handle = ami.handle,
                         characterId = ami.selected_creature ?? string.Empty, anonymise = ami.anonymized
                     });
-                    Ouvrir("UI2InspectScreen");
+                    Ouvrir("UI2InspectScreen", false);
                     break;
                 case ActionDEscouade.NommerMeneur:
                     UI2EscouadeActions.Executer(client => client.NommerMeneurEscouade(cible, (verdict) => UI2EscouadeActions.Verdict(verdict, hote)), hote);
