@@ -28,7 +28,7 @@ namespace SOLVEDEX.MiseAJour
 
         public static string SignaturePreparee(string version)
         {
-            return Preparation(version) + "/manifest.sig";
+            return Preparation(version) + "/manifest.json.sig";
         }
 
         /// <summary>Le plan que le programme d'échange exécute.</summary>
