@@ -748,7 +748,7 @@ public sealed class UI2CarteBoutique : MonoBehaviour, ISelectHandler, IDeselectH
             // The rank seal is created once and reused. "S" and "A" have their own badge and any
             // other letter takes the third one.
             if (sceauInventaire == null) sceauInventaire = CreerMarque("SceauRang", new Vector2(0.5f, 0f), new Vector2(0f, -12f), new Vector2(36f, 40f));
-            sceauInventaire.sprite = UI2Theme.Sprite(rangAffiche == "S" ? UI2Role.BadgeScellement : rangAffiche == "A" ? UI2Role.BadgeHeroique : UI2Role.BadgeVictoire);
+            sceauInventaire.sprite = UI2Theme.Sprite(rangAffiche == "S" ? UI2Role.SceauRangS : rangAffiche == "A" ? UI2Role.SceauRangA : UI2Role.SceauRang);
             sceauInventaire.color = Color.white;
             sceauInventaire.gameObject.SetActive(true);
         }

@@ -763,7 +763,7 @@ namespace SOLVEDEX.UI2
             int active = enVitrine ? familleOuverte : -1;
             // The duration scales with the distance still to travel. For example, opening from a
             // position of 0.5 takes half of the 0.30 base, before `DureeClaire`.
-            float duree = anime && Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Normal
+            float duree = anime && Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Complet
                 ? UI2Motion.DureeClaire(cible > 0.5f ? 0.30f : 0.18f) * Mathf.Abs(cible - etat) : 0f;
             // Without animation, the end state and the after-steps are applied at once.
             if (duree <= 0f)

@@ -673,7 +673,7 @@ namespace SOLVEDEX.UI2
             float apres = basculeDisponible && surLaCreature ? 0f : 1f;
             // Jumps straight to the end state when not animated, when there is no group, or when
             // motion is reduced.
-            if (!anime || groupeDeLObjet == null || UI2Motion.RegimeClair != UI2Motion.RegimeAChaud.Normal)
+            if (!anime || groupeDeLObjet == null || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 if (groupeDeLObjet != null) groupeDeLObjet.alpha = apres;
                 TenirLaRetenue(!creatureVisible);

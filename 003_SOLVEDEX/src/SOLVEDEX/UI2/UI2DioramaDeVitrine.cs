@@ -341,7 +341,7 @@ namespace SOLVEDEX.UI2
             }
 
             // Breathing runs only while motion is animated, ticking is Direct and there are orbs.
-            float respirant = UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.RegimeTickage.Direct && orbes != null && orbes.Length != 0 ? 1f : 0f;
+            float respirant = UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Complet && orbes != null && orbes.Length != 0 ? 1f : 0f;
             if (Mathf.Abs(respirant - respirationPosee) < 0.001f)
             {
                 return;

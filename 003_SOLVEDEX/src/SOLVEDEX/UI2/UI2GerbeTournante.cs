@@ -21,7 +21,7 @@ namespace SOLVEDEX.UI2
             if (hoteDEcran.EstCache(this)) return;
             // In any non-normal motion mode the burst snaps back to rest and stays still. It is
             // rewritten only when the angle actually differs.
-            if (UI2Motion.RegimeClair != UI2Motion.RegimeSimulation.Normal)
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 if (!Mathf.Approximately(angle, angleDeRepos))
                 {

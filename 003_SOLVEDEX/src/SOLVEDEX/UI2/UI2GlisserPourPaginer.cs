@@ -189,7 +189,7 @@ namespace SOLVEDEX.UI2
         {
             // Refused outside play mode, in reduced-motion modes, or when the width is too small.
             if (!PretAGlisser() || !Application.isPlaying ||
-                UI2Motion.RegimeClair != UI2Motion.RegimeSimulation.Normal)
+                UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 return false;
             }
@@ -306,7 +306,7 @@ namespace SOLVEDEX.UI2
             // Outside play, at zero duration, or in reduced motion, the move is applied
             // immediately through Terminer.
             if (!Application.isPlaying || duree <= 0f ||
-                UI2Motion.RegimeClair != UI2Motion.RegimeSimulation.Normal)
+                UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 animPage = page;
                 anime = true;

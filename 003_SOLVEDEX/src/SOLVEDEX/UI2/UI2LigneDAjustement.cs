@@ -122,7 +122,7 @@ namespace SOLVEDEX.UI2
             float duree = UI2Motion.DureeClaire(0.12f);
             // The bubble alpha snaps instead of fading when the change is immediate, in edit mode,
             // with a zero duration, or outside the animated mode.
-            if (immediat || !Application.isPlaying || duree <= 0f || UI2Motion.RegimeClair != UI2RegimeClair.Anime) bulleAlpha = alpha;
+            if (immediat || !Application.isPlaying || duree <= 0f || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) bulleAlpha = alpha;
             else bulleAlpha = Mathf.MoveTowards(bulleAlpha, alpha, Time.unscaledDeltaTime / duree);
             // The bubble is deactivated once it has faded below this threshold, and it is
             // positioned only while visible.
@@ -186,7 +186,7 @@ namespace SOLVEDEX.UI2
             // surGesteTermine is not raised.
             geste = Geste.Aucun;
 
-            float proposee = UI2Motion.RegimeClair == UI2RegimeClair.Anime ? UI2Motion.DureeClaire(duree) : 0f;
+            float proposee = UI2Motion.RegimeClair == UI2Motion.Regime.Complet ? UI2Motion.DureeClaire(duree) : 0f;
             // The value is set at once when no animation applies, outside play mode, or when it is
             // already at the target.
             if (curseur == null || proposee <= 0f || !Application.isPlaying || ValeurAffichee == cible)

@@ -261,7 +261,7 @@ namespace SOLVEDEX.UI2
             if (!UI2FileDesMoments.PeutSOuvrir(
                     UI2Matchmaking.IntentionActive
                     || UI2Matchmaking.Courant
-                       != UI2EtatDeMatchmaking.PasAuQueue,
+                       != UI2Matchmaking.Etat.Inactif,
                     false))
             {
                 return false;
@@ -1106,7 +1106,7 @@ namespace SOLVEDEX.UI2
 
             bool silhouetteChargee = false;
             if (objetSeul != null && m.genre == UI2GenreDeMoment.ObjetPorte
-                && UI2Motion.RegimeClair == UI2Motion.Regime.Principal)
+                && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 // The grey silhouette stage exists only for a worn item under the main motion
                 // regime, and only if its silhouette actually loaded. Otherwise the timeline is
@@ -1348,7 +1348,7 @@ namespace SOLVEDEX.UI2
             }
             salveJouee = true;
             UI2Rarete.Reglage cadence = UI2Rarete.Juice(moment.rarete);
-            if (UI2Motion.RegimeClair == UI2Motion.Regime.Principal && halo != null)
+            if (UI2Motion.RegimeClair == UI2Motion.Regime.Complet && halo != null)
             {
                 // Dans le cadre du téléphone, la salve prend sa quantité de particules.
                 if (cadreDuTelephone != null)

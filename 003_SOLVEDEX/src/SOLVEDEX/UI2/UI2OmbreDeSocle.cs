@@ -1,6 +1,5 @@
 namespace SOLVEDEX.UI2 {
   using System.Collections.Generic;
-  using SOLVEDEX.UI2.Composants.Ombres;
   using UnityEngine;
   using UnityEngine.UI;
 

@@ -447,7 +447,7 @@ namespace SOLVEDEX.UI2
                 // whenever the motion regime is not the animated start.
                 bool poserImmediat = dernierVise < 0 ||
                     !UnityEngine.Application.isPlaying ||
-                    UI2Motion.RegimeClair != UI2GestionnaireMenu.ModeDrapeau.DemarrageAnime;
+                    UI2Motion.RegimeClair != UI2Motion.Regime.Complet;
                 dernierVise = viseReelle;
 
                 if (!pilule.gameObject.activeSelf)
@@ -483,7 +483,7 @@ namespace SOLVEDEX.UI2
         {
             RectTransform zone = pilule.parent as RectTransform;
             bool anime = UnityEngine.Application.isPlaying &&
-                UI2Motion.RegimeClair == UI2GestionnaireMenu.ModeDrapeau.DemarrageAnime && zone != null;
+                UI2Motion.RegimeClair == UI2Motion.Regime.Complet && zone != null;
             Vector2 centreMin = zone != null
                 ? zone.rect.min + Vector2.Scale(pilule.anchorMin, zone.rect.size)
                 : Vector2.zero;

@@ -1610,7 +1610,7 @@ namespace SOLVEDEX.UI2
             pastilleDeLOnglet.blocksRaycasts = false;
             // The bounce plays only when the badge goes from hidden (0 or the initial -1) to
             // shown, not each time the count changes.
-            if (montree && pastilleMontree <= 0 && UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Intégral)
+            if (montree && pastilleMontree <= 0 && UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 // L'apparition de la pastille : un court rebond.
                 Transform t = pastilleDeLOnglet.transform;
@@ -1629,7 +1629,7 @@ namespace SOLVEDEX.UI2
             UI2CarteDeSucces carte = cartesDeSucces[i];
             CanvasGroup lueur = carte != null ? carte.groupeDeLaJauge : null;
             if (lueur == null) return;
-            if (!allumee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Intégral)
+            if (!allumee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 // Turning the glow off kills the loop and puts the alpha back to full.
                 if (lueurs[i] != null) { DG.Tweening.TweenExtensions.Kill(lueurs[i]); lueurs[i] = null; }
@@ -1651,7 +1651,7 @@ namespace SOLVEDEX.UI2
 
         private void JouerLaCascadeDesSucces()
         {
-            if (cascadeJouee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Intégral) return;
+            if (cascadeJouee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) return;
             cascadeJouee = true;
             int ligne = telephone ? 6 : 8;
             const float duree = 0.22f;
@@ -1713,7 +1713,7 @@ namespace SOLVEDEX.UI2
         private void Celebrer(UI2CarteDeSucces carte, UI2ButtonStyle bouton, int baps)
         {
             Celebrations++;
-            if (UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Intégral)
+            if (UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 UI2Mouvement.Preparer(UI2CompteurDeSolde.Battre(carte.transform as RectTransform, 1.04f, 0.16f), gameObject);
             }

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
-using SOLVEDEX.Backoffice;
 using SOLVEDEX.Online;
-using SOLVEDEX.OnlineMenu;
 using UnityEngine;
 
 namespace SOLVEDEX.UI2

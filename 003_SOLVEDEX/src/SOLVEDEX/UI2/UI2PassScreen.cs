@@ -1387,7 +1387,7 @@ namespace SOLVEDEX.UI2 {
             }
             // With reduced motion only a highlight is shown; any other non-normal regime shows
             // nothing.
-            if (!UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Normal) {
+            if (!UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) {
                 UI2StationDuPasse station = boite != null
                     ? boite.GetComponentInParent<UI2StationDuPasse>()
                     : null;

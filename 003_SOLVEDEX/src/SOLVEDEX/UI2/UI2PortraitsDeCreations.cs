@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SOLVEDEX.Online.Skin;
 using UnityEngine;
 using UnityEngine.Networking;
 

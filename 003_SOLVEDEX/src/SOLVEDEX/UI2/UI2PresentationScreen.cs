@@ -672,11 +672,11 @@ namespace SOLVEDEX.UI2
                 return "nue";
             }
             System.Text.StringBuilder clefs = new System.Text.StringBuilder();
-            if (tenue.principale != UI2CosmeticType.None)
+            if (tenue.principale != HatType.None)
             {
                 clefs.Append(tenue.principale);
             }
-            if (tenue.secondaire != UI2CosmeticType.None)
+            if (tenue.secondaire != HatType.None)
             {
                 if (clefs.Length > 0) { clefs.Append('+'); }
                 clefs.Append(tenue.secondaire);
@@ -1116,7 +1116,7 @@ namespace SOLVEDEX.UI2
             reboursPilule.localScale = Vector3.one;
             // The pulse plays only in the nominal motion regime; any other regime or a
             // no-animation request keeps the pill still at scale 1.
-            if (UI2Motion.RegimeClair != UI2Motion.Clair.Nominal
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet
                 || UI2Motion.PoserSansAnimer(0.18f))
             {
                 return;

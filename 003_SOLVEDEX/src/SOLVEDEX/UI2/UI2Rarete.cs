@@ -146,7 +146,7 @@ namespace SOLVEDEX.UI2
             // The caller always gets a sequence back, even if it is empty, except when objet is
             // null. With motion reduced but a duration still set, the fade still plays while the
             // scale is set at once.
-            if (duree <= 0f || UI2Motion.RegimeClair != UI2Motion.Regime.Actif)
+            if (duree <= 0f || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 objet.localScale = Vector3.one;
                 if (duree <= 0f && fondu != null)
@@ -209,7 +209,7 @@ namespace SOLVEDEX.UI2
         /// </summary>
         public static GameObject Couronne(RectTransform ancre, Reglage r, GameObject proprietaire, float etendue = 1f)
         {
-            if (ancre == null || !r.rayons || !Application.isPlaying || UI2Motion.RegimeClair != UI2Motion.Regime.Actif)
+            if (ancre == null || !r.rayons || !Application.isPlaying || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 return null;
             }

@@ -405,7 +405,7 @@ namespace SOLVEDEX.UI2
             // button is disabled at once without a tween.
             float duree = UI2Motion.DureeClaire(0.13f);
             Transform puce = boutonAccepter.transform;
-            if (!Application.isPlaying || duree <= 0f || UI2Motion.RegimeClair != UI2MotionRegistry.Regime.Entier)
+            if (!Application.isPlaying || duree <= 0f || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 boutonAccepter.gameObject.SetActive(false);
                 return;
@@ -455,7 +455,7 @@ namespace SOLVEDEX.UI2
             battement = UI2Motion.Tuer(battement);
             reboursBattant.localScale = Vector3.one;
             // In reduced motion the scale stays at 1 with no tween.
-            if (UI2Motion.RegimeClair != UI2MotionRegistry.Regime.Entier || UI2Motion.PoserSansAnimer(0.18f)) return;
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet || UI2Motion.PoserSansAnimer(0.18f)) return;
             // Un THUMP d'accent court (180 ms, 1.00 -> 1.08 -> 1.00).
             reboursBattant.localScale = Vector3.one * 1.08f;
             battement = UI2Motion.Sequence(gameObject);

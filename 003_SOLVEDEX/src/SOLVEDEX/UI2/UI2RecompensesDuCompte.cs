@@ -428,7 +428,7 @@ namespace SOLVEDEX.UI2 {
             if (hoteDEcran.EstCache(this)) return;
             // Any off condition restores a tinted mesh before returning, so the text is never left
             // stuck half-white.
-            if (!actif || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2PlanClair.Vif) { if (salie) Rendre(); return; }
+            if (!actif || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) { if (salie) Rendre(); return; }
             if (texte == null) texte = GetComponent<TMPro.TMP_Text>();
             if (texte == null) return;
             const float Periode = 5.5f, Balayage = 0.7f; // 0,7 s de balayage toutes les 5,5 s

@@ -154,7 +154,7 @@ namespace SOLVEDEX.UI2
             // Une seule instance change de facette SUR PLACE : un titre déjà affiché glisse vers son successeur,
             // jamais un second panneau.
             if (bascule && titre != null && !string.IsNullOrEmpty(MotAffiche)
-                && !UI2Motion.PoserSansAnimer(0.12f) && UI2Motion.RegimeClair == AccessibilityReduceMotionLevel.Standard)
+                && !UI2Motion.PoserSansAnimer(0.12f) && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 JouerLaBascule(mot);
             }

@@ -758,7 +758,7 @@ namespace SOLVEDEX.UI2
             // The animation runs only in play mode and when the motion regime is Normal. Otherwise
             // every piece is put back to its base opacity once, and auRepos keeps this from
             // repeating every frame.
-            bool animer = SOLVEDEX.UI2.UI2Motion.RegimeClair == SOLVEDEX.UI2.UI2Motion.Regime.Normal
+            bool animer = SOLVEDEX.UI2.UI2Motion.RegimeClair == SOLVEDEX.UI2.UI2Motion.Regime.Complet
                 && Application.isPlaying;
             if (!animer)
             {

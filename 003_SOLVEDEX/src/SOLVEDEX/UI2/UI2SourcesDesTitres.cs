@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SOLVEDEX.UI2.Cloud;
 
 namespace SOLVEDEX.UI2
 {

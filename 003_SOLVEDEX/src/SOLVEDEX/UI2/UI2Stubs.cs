@@ -1009,7 +1009,7 @@ namespace SOLVEDEX.UI2
                     // served, it is ready, and moderation has not withdrawn it. Its result
                     // identifier must also have the generated form.
                     if (dossier == null || !dossier.instantane.servi ||
-                        dossier.instantane.genre != UI2BackendCreationGenre.The3d ||
+                        dossier.instantane.genre != UI2CreationContrat.Genre.Creature ||
                         !dossier.instantane.resultat.servi ||
                         dossier.Etat != UI2Creation.EtatDeDossier.Prete ||
                         dossier.retireeParLaModeration) continue;

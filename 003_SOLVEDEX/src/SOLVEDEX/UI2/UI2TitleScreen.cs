@@ -5,7 +5,6 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using SOLVEDEX.Context;
 using RectTransform = UnityEngine.RectTransform;
 using DG.Tweening;
 

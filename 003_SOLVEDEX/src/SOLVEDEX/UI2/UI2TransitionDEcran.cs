@@ -80,7 +80,7 @@ namespace SOLVEDEX.UI2
             float duree = UI2Motion.DureeClaire(0.22f);
             // No tween is built when the motion settings ask for an instant result.
             if (UI2Motion.PoserSansAnimer(duree)) return;
-            if (UI2Motion.RegimeClair != EModeMouvementClair.Complet) return;
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet) return;
             demarrage = UI2Mouvement.Lancer(this, DemarrerALaFrameSuivante(duree));
         }
 
@@ -146,7 +146,7 @@ namespace SOLVEDEX.UI2
 
             float duree = UI2Motion.DureeClaire(0.13f);
             if (UI2Motion.PoserSansAnimer(duree)) return;
-            if (UI2Motion.RegimeClair != EModeMouvementClair.Complet || SAbstient) return;
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet || SAbstient) return;
             if (contenu == null) contenu = ecran.Wrapper;
             if (contenu == null) return;
             // Sortie avant tout passage par l'entrée : la valeur nominale

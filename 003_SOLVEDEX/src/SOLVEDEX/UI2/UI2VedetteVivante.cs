@@ -178,7 +178,7 @@ namespace SOLVEDEX.UI2
         // Au repos complet seulement.
         private bool PeutVivre()
         {
-            if (!autorisee || UI2Motion.RegimeClair != UI2Motion.Regime.CENTRE_ECRIN) return false;
+            if (!autorisee || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) return false;
             if (selectable != null &&
                 (!selectable.interactable || !selectable.isActiveAndEnabled)) return false;
             // Ni survolé, ni sélectionné, ni enfoncé.

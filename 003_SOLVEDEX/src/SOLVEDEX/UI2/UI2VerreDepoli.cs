@@ -1,4 +1,3 @@
-using SOLVEDEX.Systems.Audio;
 using UnityEngine;
 
 namespace SOLVEDEX.UI2

@@ -1,4 +1,3 @@
-using SOLVEDEX.UI2.Widgets;
 using UnityEngine;
 using UnityEngine.UI;
 
