@@ -98,6 +98,25 @@ namespace SOLVEDEX.UI2
         private static float ResteDeRetenue(UI2Monnaie monnaie)
             => Mathf.Max(0f, finDesRetenues[(int)monnaie] - Time.unscaledTime);
 
+        /// <summary>
+        /// Le champ d'un compteur vivant de cette monnaie, affiché à l'écran ; null sinon. C'est la
+        /// cible du vol de la monnaie (UI2VolDeMonnaie).
+        /// </summary>
+        public static TextMeshProUGUI TexteVisible(UI2Monnaie monnaie)
+        {
+            for (var i = vivants.Count - 1; i >= 0; i--)
+            {
+                var compteur = vivants[i];
+                if (compteur.monnaie == monnaie && compteur.texte != null
+                    && compteur.texte.gameObject.activeInHierarchy)
+                {
+                    return compteur.texte;
+                }
+            }
+
+            return null;
+        }
+
         public void Poser(TextMeshProUGUI champ, int valeur, string libelle)
         {
             // A new field resets the counter: old tweens are stopped and the next number is

@@ -1,20 +1,13 @@
 namespace SOLVEDEX.UI2
 {
-    /// Ce qui se passe sur ce montage.
-    public enum UI2GenreDeMoment : byte
-    {
-        Objet,    // un objet montré
-        Pieces,   // des baps seuls
-        Succes,   // un succès révélé par la partie
-    }
-
     /// D'où vient le moment.
     public enum UI2SourceDuMoment : byte
     {
         Partie,  // la récompense d'une partie
         Niveau,  // un jalon versé — ses baps se montrent avec son premier objet
-        Achat,
-        Reprise // le bonus de reprise
+        Boutique, // un achat de la boutique
+        Reprise, // le bonus de reprise
+        Passe    // une récompense du passe de saison
     }
 
     /// Un moment à montrer.

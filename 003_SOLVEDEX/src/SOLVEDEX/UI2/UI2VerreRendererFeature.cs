@@ -1,0 +1,6 @@
+namespace SOLVEDEX.UI2
+{
+    public class UI2VerreRendererFeature : UnityEngine.MonoBehaviour
+    {
+    }
+}
