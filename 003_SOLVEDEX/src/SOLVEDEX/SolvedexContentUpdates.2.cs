@@ -326,7 +326,7 @@ namespace SOLVEDEX
             Debug.Log($"[SolvedexContentUpdates] POLITIQUE_COQUILLE verdict={decision.Verdict} cause={decision.Cause} blocage={UI2.UI2MiseAJour.BlocageEnCours} lien={(string.IsNullOrEmpty(decision.Lien) ? "(aucun)" : "servi")}");
             // Only the out-of-date-shell verdict counts as below the minimum. Every other verdict
             // lets the shell through.
-            return decision.Verdict == SolvedexVerdictDeMiseAJour.CoquillePerimee;
+            return decision.Verdict == SolvedexVerdictDeMiseAJour.Obsolete && decision.Cause == SolvedexCauseDeMiseAJour.Coquille;
         }
     }
 

@@ -64,8 +64,8 @@ namespace SOLVEDEX
             // Checks run in a fixed order and the first failing one names the reason, so a refused
             // verdict is reported before a missing key or an older version.
             string destination = decision.VersionProposee;
-            if (decision.Verdict != SolvedexVerdictDeMiseAJour.MiseAJourObligatoire
-                && decision.Verdict != SolvedexVerdictDeMiseAJour.MiseAJourRecommandee)
+            if (decision.Verdict != SolvedexVerdictDeMiseAJour.Obsolete
+                && decision.Verdict != SolvedexVerdictDeMiseAJour.Disponible)
             { raison = "verdict"; return false; }
             if (!codeActif)
             { raison = "canal"; return false; }

@@ -315,8 +315,8 @@ namespace SOLVEDEX.UI2
 
         private static bool AppelleUneMiseAJour(SolvedexDecisionDeMiseAJour decision)
         {
-            return decision.Verdict == SolvedexVerdictDeMiseAJour.Installable
-                   || decision.Verdict == SolvedexVerdictDeMiseAJour.EspeceSeule;
+            return decision.Verdict == SolvedexVerdictDeMiseAJour.Obsolete
+                   || decision.Verdict == SolvedexVerdictDeMiseAJour.Disponible;
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace SOLVEDEX.UI2
             SolvedexDecisionDeMiseAJour courante = DecisionTenue();
             // When no update remains, the retry is dropped instead of replaying an outdated
             // decision from the notice.
-            if (courante.Verdict == SolvedexVerdictDeMiseAJour.PasDeMiseAJour)
+            if (courante.Verdict == SolvedexVerdictDeMiseAJour.AJour)
             {
                 Debug.Log("[BBBUI2] " + Tag + " geste=reessayer issue=plus-de-mise-a-jour"
                           + " consequence=rien-ne-part");
