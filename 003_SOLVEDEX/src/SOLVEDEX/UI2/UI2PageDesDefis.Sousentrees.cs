@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static SOLVEDEX.UI2.UI2UiSound;
 
 namespace SOLVEDEX.UI2
 {
