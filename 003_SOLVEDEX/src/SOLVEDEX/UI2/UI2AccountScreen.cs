@@ -2342,7 +2342,7 @@ namespace SOLVEDEX.UI2
         public void Copier()
         {
             UI2MonIdentifiant.Copie copie = UI2MonIdentifiant.Copier();
-            if (copie == UI2MonIdentifiant.Copie.Echec)
+            if (copie == UI2MonIdentifiant.Copie.Rien)
             {
                 if (boutonCopier != null)
                 {

@@ -42,14 +42,14 @@ namespace SOLVEDEX.UI2
                 if (cabochonDuKit)
                 {
                     if (!RappelsActifs) return false;
-                    if (UI2Peripherique.Courant == UI2Peripherique.Source.Clavier) return !seulementManette;
+                    if (UI2Peripherique.Courant == UI2Peripherique.Genre.ClavierSouris) return !seulementManette;
                     if (!UI2Peripherique.ManetteActive) return false;
                     return invite != null && invite.glypheManette != null
                         && UI2PadGlyphes.Current.SpritePourAction(cleAction) != null;
                 }
                 // The "valider" action never shows a non-kit hint.
                 if (cleAction == "valider") return false;
-                if (UI2Peripherique.Courant != UI2Peripherique.Source.Clavier || !RappelsActifs) return false;
+                if (UI2Peripherique.Courant != UI2Peripherique.Genre.ClavierSouris || !RappelsActifs) return false;
                 if (controle != null)
                 {
                     if (!controle.IsActive() || !controle.IsInteractable()) return false;

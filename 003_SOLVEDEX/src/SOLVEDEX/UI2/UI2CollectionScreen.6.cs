@@ -210,7 +210,7 @@ namespace SOLVEDEX.UI2
     {
         // Adjust is hidden whenever the see-all grid is open. In the showcase it only shows when
         // the current item has a secondary action.
-        bool actif = !toutVoirOuvert && (!enVitrine || ActionSecondaireCourante != UI2ModeleDEquipement.ActionSecondaire.AucuneAction);
+        bool actif = !toutVoirOuvert && (!enVitrine || ActionSecondaireCourante != UI2ModeleDEquipement.ActionSecondaire.Aucune);
         Allumer(boutonAjuster != null ? boutonAjuster.gameObject : null, actif);
         if (actif && boutonAjuster != null && boutonAjuster.label != null)
             SetText(boutonAjuster.label, enVitrine && ActionSecondaireCourante == UI2ModeleDEquipement.ActionSecondaire.EquiperEtAjuster

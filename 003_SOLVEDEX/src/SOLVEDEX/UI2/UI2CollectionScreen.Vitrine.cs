@@ -206,7 +206,7 @@ namespace SOLVEDEX.UI2
             for (int i = 0; roster != null && i < roster.Count; i++)
             {
                 // Only created creatures with an id, without duplicates (case-sensitive here).
-                if (roster[i].etat != UI2Stubs.EtatDeLaCreature.Creee || string.IsNullOrEmpty(roster[i].identifiant)) continue;
+                if (roster[i].etat != UI2Stubs.EtatDeVignette.Possedee || string.IsNullOrEmpty(roster[i].identifiant)) continue;
                 if (!creaturesDeLaFeuille.Contains(roster[i].identifiant)) creaturesDeLaFeuille.Add(roster[i].identifiant);
             }
             string regardee = UI2Cosmetiques.CreatureRegardee;

@@ -1142,7 +1142,7 @@ namespace SOLVEDEX.UI2
             var roster = UI2Stubs.Roster;
             for (var i = 0; i < roster.Count; i++)
             {
-                if (roster[i].etat == UI2Stubs.EtatDeCreature.Possedee
+                if (roster[i].etat == UI2Stubs.EtatDeVignette.Possedee
                     && string.Equals(roster[i].identifiant, nom, StringComparison.OrdinalIgnoreCase))
                 {
                     return roster[i].identifiant;

@@ -1015,7 +1015,7 @@ namespace SOLVEDEX.UI2
             ///  premier dossier non terminal qui peut avancer.</summary>
             public void Avancer(float deltaSecondes)
             {
-                if (deltaSecondes <= 0f || UI2Stubs.Current == UI2Stubs.AtelierState.Off) return;
+                if (deltaSecondes <= 0f || UI2Stubs.Current == UI2Stubs.Profile.Off) return;
                 secondesEcoulees += deltaSecondes;
                 // One step per 24 accumulated seconds. Example: ten calls of 2.5 s add up to 25 s,
                 // which gives one step.

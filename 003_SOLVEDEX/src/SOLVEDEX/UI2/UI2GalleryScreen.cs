@@ -857,8 +857,8 @@ namespace SOLVEDEX.UI2
                 return;
             var fenetre = grille.fenetre != null ? grille.fenetre : (RectTransform)grille.transform;
             source.placement = UI2PageDesCreatures.EstSurLaPremiereRangee((RectTransform)carte.transform, fenetre)
-                ? UI2TooltipSource.Placement.AuDessousDuCurseur
-                : UI2TooltipSource.Placement.DessusCentre;
+                ? UI2TooltipSource.Placement.AuDessous
+                : UI2TooltipSource.Placement.AuDessus;
         }
 
         public void SuivreLeFocus()

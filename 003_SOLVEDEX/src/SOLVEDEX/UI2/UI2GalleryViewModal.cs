@@ -438,7 +438,7 @@ namespace SOLVEDEX.UI2
             bool lePersonnage = fiche.sorte == UI2Galerie.Sorte.Corps;
             UI2Resultat.EtatDuContenu etat = repertoriee
                 ? UI2Galerie.EtatDuSujet(fiche)
-                : UI2Resultat.EtatDuContenu.Absent;
+                : UI2Resultat.EtatDuContenu.Inconnu;
 
             // Any served subject that is not ready is requested again on every compose. Gallery
             // changes then call Poser once more, which lets the scene appear when it is ready.

@@ -667,8 +667,8 @@ namespace SOLVEDEX.UI2
             OnlineSeatNoticeKind kind, int slot)
         {
             var avis = kind == OnlineSeatNoticeKind.SeatRestored
-                ? UI2RetourEnPartie.Avis.SiegeRevenu
-                : UI2RetourEnPartie.Avis.SiegeParti;
+                ? UI2RetourEnPartie.Avis.JoueurDeRetour
+                : UI2RetourEnPartie.Avis.BotRemplace;
             string langue = UI2Strings.CurrentLanguageCode();
             bool montre = UI2AnnoncesDePartie.Montrer(avis,
                 UI2RetourEnPartie.TitreDeLAvis(avis, NomDuSiege(slot, langue), slot, langue),

@@ -81,9 +81,9 @@ namespace SOLVEDEX.UI2
         {
             Partie = e;
             string quandCourt = QuandCourt(e.occurredAt, maintenant, langue);
-            bool gagnant = e.resultat == UI2Profil.ResultatDePartie.Win
+            bool gagnant = e.resultat == UI2Profil.ResultatDePartie.Top1
                 || e.resultat == UI2Profil.ResultatDePartie.SquadWin;
-            string leResultat = e.resultat == UI2Profil.ResultatDePartie.Win
+            string leResultat = e.resultat == UI2Profil.ResultatDePartie.Top1
                 ? UI2Strings.Resolve("ui2_v9_res_premier", langue, "1st")
                 : e.resultat == UI2Profil.ResultatDePartie.SquadWin
                     ? UI2Strings.Resolve("ui2_v9_res_victoire", langue, "Victory")

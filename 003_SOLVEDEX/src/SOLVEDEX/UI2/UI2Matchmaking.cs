@@ -439,7 +439,7 @@ namespace SOLVEDEX.UI2
             ResoudreLeForcageUneFois();
             // On device, with no adapter attached to open the queue, launching is refused with a
             // reason instead of showing a search that nothing backs.
-            if (UI2Stubs.Current == UI2Stubs.Etat.Device && OuvertureDeLaFile == null)
+            if (UI2Stubs.Current == UI2Stubs.Profile.Off && OuvertureDeLaFile == null)
             {
                 SignalerUnRefusSansQuitter("casual_queue_unavailable");
                 return false;

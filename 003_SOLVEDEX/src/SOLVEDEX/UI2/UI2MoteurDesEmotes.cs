@@ -268,7 +268,7 @@ namespace SOLVEDEX.UI2
             {
                 UI2BulleDEmote precedente = bulles[i];
                 if (precedente == null) continue;
-                if (precedente.EtatCourant == UI2BulleDEmote.Etat.Eteinte) continue;
+                if (precedente.EtatCourant == UI2BulleDEmote.Etat.Libre) continue;
                 if (precedente.Siege != siege) continue;
                 precedente.Congedier(0.12f, 0.7f, maintenant);
                 congediees++;
@@ -294,7 +294,7 @@ namespace SOLVEDEX.UI2
             {
                 UI2BulleDEmote bulle = bulles[i];
                 if (bulle == null) continue;
-                if (bulle.EtatCourant == UI2BulleDEmote.Etat.Eteinte) return bulle;
+                if (bulle.EtatCourant == UI2BulleDEmote.Etat.Libre) return bulle;
                 if (bulle.EtatCourant == UI2BulleDEmote.Etat.Sortie
                     && (aRendre == null || bulle.Debut < aRendre.Debut)) aRendre = bulle;
             }
@@ -678,7 +678,7 @@ namespace SOLVEDEX.UI2
             for (int i = 0; i < bulles.Count; i++)
             {
                 UI2BulleDEmote bulle = bulles[i];
-                if (bulle == null || bulle.EtatCourant == UI2BulleDEmote.Etat.Eteinte) continue;
+                if (bulle == null || bulle.EtatCourant == UI2BulleDEmote.Etat.Libre) continue;
 
                 suivis.TryGetValue(bulle, out Suivi suivi);
                 Player joueur = suivi != null ? suivi.joueur : null;

@@ -364,13 +364,13 @@ namespace SOLVEDEX.UI2
                 // Round and size-change events, and life or round changes of the tracked seat,
                 // rearm at this id; the next snapshot must re-establish the baseline first.
                 if (evt.Type == PlayableOnlineEventType.RoundStarted ||
-                    evt.Type == PlayableOnlineEventType.GettingBiggerStart ||
-                    evt.Type == PlayableOnlineEventType.GettingBiggerEnd ||
+                    evt.Type == PlayableOnlineEventType.LevelBoundaryShrinkStarted ||
+                    evt.Type == PlayableOnlineEventType.LevelBoundaryShrinkStopped ||
                     (evt.SubjectSlot == Siege &&
-                     (evt.Type == PlayableOnlineEventType.Death ||
-                      evt.Type == PlayableOnlineEventType.Respawned ||
+                     (evt.Type == PlayableOnlineEventType.PlayerDied ||
+                      evt.Type == PlayableOnlineEventType.PlayerRespawned ||
                       evt.Type == PlayableOnlineEventType.RoundEnded ||
-                      evt.Type == PlayableOnlineEventType.GameEnded)))
+                      evt.Type == PlayableOnlineEventType.MatchEnded)))
                 {
                     Reamorcer(evt.EventId);
                     return Actions.Aucune;
@@ -386,9 +386,9 @@ namespace SOLVEDEX.UI2
                     !Vivant || evt.SubjectSlot != Siege || evt.RoundNumber != Manche ||
                     evt.ServerTick <= tickAmorcage || evt.ServerTick < dernierServeur)
                     return Actions.Aucune;
-                if (evt.Type == PlayableOnlineEventType.ThrowReleased)
+                if (evt.Type == PlayableOnlineEventType.DiscThrown)
                     return Actions.Lancer;
-                if (evt.Type == PlayableOnlineEventType.MeleeStarted)
+                if (evt.Type == PlayableOnlineEventType.PlayerAttacked)
                     return Actions.Frapper;
                 return Actions.Aucune;
             }

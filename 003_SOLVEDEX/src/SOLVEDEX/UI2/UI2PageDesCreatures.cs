@@ -1926,7 +1926,7 @@ namespace SOLVEDEX.UI2
             if (s == null || grille == null || grille.fenetre == null) return;
             s.placement = EstSurLaPremiereRangee(
                 (RectTransform)carte.transform, grille.fenetre)
-                ? UI2TooltipSource.Placement.EnDessous
+                ? UI2TooltipSource.Placement.AuDessous
                 : UI2TooltipSource.Placement.AuDessus;
         }
 

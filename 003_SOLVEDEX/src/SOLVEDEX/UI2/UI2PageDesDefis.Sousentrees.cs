@@ -105,8 +105,8 @@ namespace SOLVEDEX.UI2
 
                 UI2CalendrierRetour.Recompense recompense = donnees.recompenses[i];
                 UI2CarteDeJourDeRetour.Etat etat = recompense.recue
-                    ? UI2CarteDeJourDeRetour.Etat.Recue
-                    : i == duJour ? UI2CarteDeJourDeRetour.Etat.DuJour : UI2CarteDeJourDeRetour.Etat.AVenir;
+                    ? UI2CarteDeJourDeRetour.Etat.Reclame
+                    : i == duJour ? UI2CarteDeJourDeRetour.Etat.Du : UI2CarteDeJourDeRetour.Etat.AVenir;
                 string dans = string.Empty;
                 // The delay shows only when the next unlock is later than the server time; a
                 // negative remaining time is shown as 0 s, which Duree rounds up to 1 h.

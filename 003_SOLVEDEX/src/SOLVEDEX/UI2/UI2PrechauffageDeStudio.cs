@@ -354,7 +354,7 @@ namespace SOLVEDEX.UI2
                 phase = NetworkMenuSessionRuntime.Phase,
                 // Une recherche en cours veut le réseau, les connexions et les téléchargements
                 // autant qu'une partie : elle passe donc par le même frein au lieu de s'y ajouter.
-                rechercheDePartie = UI2Matchmaking.Courant != UI2Matchmaking.MatchEtat.Inactif,
+                rechercheDePartie = UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif,
                 contenuEnCours = ContentUpdateService.ExecutionEnCours || ContentUpdateBarriere.RetientLeDemarrage,
                 miseAJourBloquante = UI2MiseAJour.BlocageEnCours,
                 chargementEnVol = UI2CreatureCatalog.ChargementEnVol,

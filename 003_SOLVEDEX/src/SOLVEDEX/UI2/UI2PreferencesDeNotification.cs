@@ -43,8 +43,8 @@ namespace SOLVEDEX.UI2
         /// </summary>
         public static bool Allumee(UI2CategorieDeToast categorie)
         {
-            // Annuaire toasts always show and skip the settings lookup.
-            if (categorie == UI2CategorieDeToast.Annuaire)
+            // Geste toasts always show and skip the settings lookup.
+            if (categorie == UI2CategorieDeToast.Geste)
             {
                 return true;
             }

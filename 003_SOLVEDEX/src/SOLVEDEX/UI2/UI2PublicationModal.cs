@@ -329,10 +329,10 @@ namespace SOLVEDEX.UI2
                         bloc.libelle.text = UI2CreationPresentation.Texte(
                             publier ? "ui2_u5_publier_etiquette" : "ui2_u5_retirer_etiquette");
                     }
-                    // A server refusal uses the workshop tone; a pre-send block or the moderation
-                    // notice uses the leather tone.
+                    // A server refusal uses the danger tone; a pre-send block or the moderation
+                    // notice uses the information tone.
                     bloc.PoserLeTon(RefusPose != null && RefusPose.Length > 0
-                        ? UI2BlocDeRefus.Ton.Atelier : UI2BlocDeRefus.Ton.Cuir);
+                        ? UI2BlocDeRefus.Ton.Danger : UI2BlocDeRefus.Ton.Information);
                     bloc.Appliquer();
                 }
             }

@@ -197,7 +197,7 @@ namespace SOLVEDEX.UI2
                 }
                 bloc.PoserLeTon(terme == "ui2_u4_renommer_echec"
                     ? UI2BlocDeRefus.Ton.Danger
-                    : UI2BlocDeRefus.Ton.Servant);
+                    : UI2BlocDeRefus.Ton.Information);
                 bloc.Appliquer();
             }
             if (boutonConfirmer != null)

@@ -23,18 +23,18 @@ namespace SOLVEDEX.UI2
                 return Etat.Reconnexion;
             }
 
-            if (instantane.Stage != OnlineRejoinStage.ClientResume)
+            if (instantane.Stage != OnlineRejoinStage.Waiting)
             {
                 return Etat.Aucun;
             }
 
             switch (instantane.Phase)
             {
-                case OnlineRejoinClientPhase.Reconciling:
-                case OnlineRejoinClientPhase.RejoiningRoom:
-                case OnlineRejoinClientPhase.WaitingForSnapshot:
+                case OnlineRejoinClientPhase.Invited:
+                case OnlineRejoinClientPhase.Loading:
+                case OnlineRejoinClientPhase.Loaded:
                     return Etat.Chargement;
-                case OnlineRejoinClientPhase.Resolved:
+                case OnlineRejoinClientPhase.Seated:
                     return Etat.Aucun;
                 default:
                     return Etat.Attente;
@@ -97,20 +97,20 @@ namespace SOLVEDEX.UI2
 
             int secondes = SecondesAffichees(instantane);
 
-            if (instantane.Stage == OnlineRejoinStage.BackoffWaiting && secondes > 0)
+            if (instantane.Stage == OnlineRejoinStage.Scheduled && secondes > 0)
             {
                 string prochain = Math.Max(1, instantane.AttemptsStarted + 1)
                     .ToString(CultureInfo.InvariantCulture);
                 return UI2Strings.Format("ui2_retour_statut_essai", langue, "Attempt {0} in {1} s", prochain, secondes.ToString(CultureInfo.InvariantCulture));
             }
 
-            int essai = instantane.Stage == OnlineRejoinStage.BackoffWaiting ? instantane.AttemptsStarted + 1 : instantane.AttemptsStarted;
+            int essai = instantane.Stage == OnlineRejoinStage.Scheduled ? instantane.AttemptsStarted + 1 : instantane.AttemptsStarted;
             return UI2Strings.Format("ui2_retour_statut_connexion", langue, "Attempt {0} · connecting…", Math.Max(1, essai).ToString(CultureInfo.InvariantCulture));
         }
 
         public static int SecondesAffichees(Instantane instantane)
         {
-            if (instantane.Stage != OnlineRejoinStage.BackoffWaiting || double.IsNaN(instantane.SecondsUntilNextAttempt) || instantane.SecondsUntilNextAttempt <= 0d)
+            if (instantane.Stage != OnlineRejoinStage.Scheduled || double.IsNaN(instantane.SecondsUntilNextAttempt) || instantane.SecondsUntilNextAttempt <= 0d)
             {
                 return 0;
             }
@@ -174,9 +174,9 @@ namespace SOLVEDEX.UI2
             {
                 case OnlineRejoinOutcome.Resumed:
                     return Suite.AvisDeMainReprise;
-                case OnlineRejoinOutcome.Declined:
+                case OnlineRejoinOutcome.Abandoned:
                     return Suite.ToastAbandon;
-                case OnlineRejoinOutcome.Consumed:
+                case OnlineRejoinOutcome.Departed:
                     return Suite.ToastDepart;
                 default:
                     return Suite.Rien;

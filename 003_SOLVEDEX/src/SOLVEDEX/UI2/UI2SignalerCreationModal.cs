@@ -161,9 +161,9 @@ namespace SOLVEDEX.UI2
         /// <summary>Reaffiche la creation, le motif choisi, la precision, le refus et l'etat du bouton.</summary>
         public void Poser()
         {
-            // Despite its name, this flag selects the cosmetic-piece thumbnail; Developpement
+            // Despite its name, this flag selects the cosmetic-piece thumbnail; Corps
             // items use the creature stage instead.
-            bool servie = fiche.Servie && fiche.sorte != UI2Galerie.Sorte.Developpement;
+            bool servie = fiche.Servie && fiche.sorte != UI2Galerie.Sorte.Corps;
             bool deja = UI2Galerie.DejaSignalee(fiche.Identifiant);
             string precision = champPrecision != null ? champPrecision.text : string.Empty;
             string refusDEnvoi = UI2Signalement.RefusDEnvoi(motif, precision);
@@ -302,14 +302,14 @@ namespace SOLVEDEX.UI2
             {
                 return;
             }
-            // Only a posted send failure uses the waiting tone; already-reported and validation
-            // reasons use the blocking tone.
+            // Only a posted send failure uses the information tone; already-reported and validation
+            // reasons use the danger tone.
             bool honnete = !string.IsNullOrEmpty(RefusPose);
             if (bloc.libelle != null)
             {
                 bloc.libelle.text = UI2CreationPresentation.Texte(honnete ? "ui2_u5_signaler_etiquette" : "ui2_u3_rassure_etiquette");
             }
-            bloc.PoserLeTon(honnete ? UI2BlocDeRefus.Ton.EnAttente : UI2BlocDeRefus.Ton.Empechement);
+            bloc.PoserLeTon(honnete ? UI2BlocDeRefus.Ton.Information : UI2BlocDeRefus.Ton.Danger);
             bloc.Appliquer();
         }
 

@@ -203,8 +203,8 @@ namespace SOLVEDEX.UI2
                     quantite = item.RewardAmount,
                     reference = item.RewardReference ?? string.Empty,
                     support = NatureDeLaRecompense(item) == UI2Progression.NatureDeValeur.Cosmetique
-                        ? UI2Progression.Support.Icone
-                        : UI2Progression.Support.Texte,
+                        ? UI2Progression.Support.Cosmetique3D
+                        : UI2Progression.Support.Ornement,
                 });
             }
             return livraisons;

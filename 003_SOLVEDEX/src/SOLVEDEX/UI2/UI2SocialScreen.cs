@@ -2431,7 +2431,7 @@ namespace SOLVEDEX.UI2
                 {
                     if (gabaritSeparateur == null) continue;
                     objet = Instantiate(gabaritSeparateur.gameObject, filDeConversation, false);
-                    objet.name = rangee.genre == UI2FilDeChat.Genre.Historique ? "MarqueDHistorique" : "SeparateurDeJour";
+                    objet.name = rangee.genre == UI2FilDeChat.Genre.Marque ? "MarqueDHistorique" : "SeparateurDeJour";
                     PreparerBriqueNee(objet);
                     objet.SetActive(true);
                     rangeesNees.Add(objet);
@@ -2441,7 +2441,7 @@ namespace SOLVEDEX.UI2
                 {
                     UI2SeparateurDeFil separateur = objet.GetComponent<UI2SeparateurDeFil>();
                     if (separateur != null)
-                        separateur.Montrer(rangee.genre == UI2FilDeChat.Genre.Historique
+                        separateur.Montrer(rangee.genre == UI2FilDeChat.Genre.Marque
                             ? UI2Strings.Resolve("ui2_dm_historique_borne", langue, "Older messages aren't available.")
                             : UI2FilDeChat.LibelleDuJour(rangee.jour, maintenant, langue));
                 }
@@ -3314,7 +3314,7 @@ namespace SOLVEDEX.UI2
         public void CopierMonId()
         {
             UI2MonIdentifiant.Copie copie = UI2MonIdentifiant.Copier();
-            if (copie == UI2MonIdentifiant.Copie.Echec)
+            if (copie == UI2MonIdentifiant.Copie.Rien)
             {
                 if (boutonCopierMonId != null) boutonCopierMonId.Refuse();
                 return;

@@ -734,7 +734,7 @@ namespace SOLVEDEX.UI2
         public static bool LeCompteFaitFoi =>
             BackendEnLigne ||
             UI2Portefeuille.SourceBackend ||
-            UI2EtatsDeDomaine.EtatDu("account") != UI2EtatsDeDomaine.Etat.Attente ||
+            UI2EtatsDeDomaine.EtatDu("account") != UI2EtatsDeDomaine.Etat.Inconnu ||
             UI2CompteAppareil.CompteConnuCetteExecution;
 
         /// <summary>

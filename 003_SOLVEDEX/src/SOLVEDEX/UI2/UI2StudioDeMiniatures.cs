@@ -322,7 +322,7 @@ public static class UI2StudioDeMiniatures
         if (etat == UI2GabaritsDeCreations.Etat.EnVol) return Chargement.Attente;
         // If the template has gone away, the hold is renewed and the template requested again
         // once. The view then waits rather than being removed.
-        if (etat == UI2GabaritsDeCreations.Etat.Rien)
+        if (etat == UI2GabaritsDeCreations.Etat.Absente)
         {
             TenirLesPiecesDeStudio();
             etat = UI2GabaritsDeCreations.DemanderPourLesMiniScenes(piece);

@@ -50,7 +50,7 @@ namespace SOLVEDEX.UI2
         public float hauteurDeLigneMax = 64f;
         public float hauteurRejouer;
 
-        private UI2ReplayDeLaPartie.Etat etatDuReplay = UI2ReplayDeLaPartie.Etat.Indisponible;
+        private UI2ReplayDeLaPartie.Etat etatDuReplay = UI2ReplayDeLaPartie.Etat.Absent;
         private UI2ReplayDeLaPartie.Releve releve;
 
         public UI2ReplayDeLaPartie.Etat EtatDuReplay { get { return etatDuReplay; } }
