@@ -2402,7 +2402,7 @@ public sealed class UI2CarteBoutique : MonoBehaviour, ISelectHandler, IDeselectH
         }
         if (PeinturesHub == null || Mode == ModeDeCarte.Offre || Mode == ModeDeCarte.Recompense) return null;
         if (designee) return UI2Surface.Preset.CarteCosmetiqueElue;
-        return Mode == ModeDeCarte.Verrouille ? UI2Surface.Preset.CarteCosmetiqueVerrouillee : UI2Surface.Preset.CarteCosmetique;
+        return Mode == ModeDeCarte.Verrouille ? UI2Surface.Preset.CarteCosmetiqueVerrou : UI2Surface.Preset.CarteCosmetique;
     }
 
     void RecomposerEtiquettesClaires()

@@ -380,11 +380,11 @@ namespace SOLVEDEX.UI2
             bool destructif = EstUnGesteDestructif(termeTitreDemande);
 
             Repeindre(boutonConfirmer,
-                destructif ? UI2Surface.Preset.PiluleDanger : UI2Surface.Preset.PilulePrimaire,
+                destructif ? UI2Surface.Preset.PiluleDanger : UI2Surface.Preset.PiluleJaune,
                 destructif ? UI2Clair.DangerTexte : UI2Clair.Encre);
 
             Repeindre(boutonAnnuler,
-                destructif ? UI2Surface.Preset.PilulePrimaire : UI2Surface.Preset.BoutonBudgets,
+                destructif ? UI2Surface.Preset.PiluleJaune : UI2Surface.Preset.PiluleSecondaire,
                 UI2Clair.Encre);
 
             if (glypheDanger != null && glypheDanger.gameObject.activeSelf != destructif)

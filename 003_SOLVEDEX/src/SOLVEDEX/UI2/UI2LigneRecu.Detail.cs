@@ -93,8 +93,8 @@ namespace SOLVEDEX.UI2
             if (lay != null) lay.minHeight = lay.preferredHeight = targetHeight;
             // Les surfaces sans preset reçoivent la pilule.
             foreach (UI2Surface surface in GetComponentsInChildren<UI2Surface>())
-                if (surface.preset == UI2Surface.Preset.Aucun)
-                    surface.PoserLePreset(UI2Surface.Preset.Pilule, appliquerGeometrie: true);
+                if (surface.preset == UI2Surface.Preset.Carte)
+                    surface.PoserLePreset(UI2Surface.Preset.Pilule, enPilule: true);
 
             // Only odd indices draw the background, so rows 0, 2, 4 stay bare and 1, 3, 5 get the
             // band; the same rule closes every display method, so a row reused across kinds keeps
@@ -263,8 +263,8 @@ namespace SOLVEDEX.UI2
             }
 
             foreach (UI2Surface surface in GetComponentsInChildren<UI2Surface>())
-                if (surface.preset == UI2Surface.Preset.Aucun)
-                    surface.PoserLePreset(UI2Surface.Preset.Pilule, appliquerGeometrie: true);
+                if (surface.preset == UI2Surface.Preset.Carte)
+                    surface.PoserLePreset(UI2Surface.Preset.Pilule, enPilule: true);
 
             // Le montant se cale à droite, l'emblème et le glyphe à gauche.
             if (pastilles != null && pastilles.Length > 0)

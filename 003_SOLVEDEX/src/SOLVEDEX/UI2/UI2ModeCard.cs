@@ -430,9 +430,9 @@ namespace SOLVEDEX.UI2
             }
             if (cadreClair != null)
             {
-                cadreClair.PoserLePreset(choisi ? UI2Surface.Preset.ModeChoiceCard : UI2Surface.Preset.ModeCard, false);
+                cadreClair.PoserLePreset(choisi ? UI2Surface.Preset.CarteModeElue : UI2Surface.Preset.CarteMode, false);
                 if (boutonFond != null)
-                    boutonFond.PoserLePreset(choisi ? UI2Surface.Preset.ButtonPrimary : UI2Surface.Preset.MenuItemActive, true);
+                    boutonFond.PoserLePreset(choisi ? UI2Surface.Preset.PiluleJaune : UI2Surface.Preset.PiluleSecondaire, true);
                 // A light surface is the whole selected state; the selection frame and colour
                 // paths below are skipped.
                 return;

@@ -73,7 +73,7 @@ namespace SOLVEDEX.UI2
             if (colonneChutes != null) colonneChutes.text = UI2Strings.Resolve("ui2_resultats_colonne_chutes", langue, "Falls");
 
             var classement = m.classement ?? new UI2ModeleDesResultats.Joueur[0];
-            float tete = DisposerLaTete(etat != UI2ReplayDeLaPartie.Etat.Indisponible);
+            float tete = DisposerLaTete(etat != UI2ReplayDeLaPartie.Etat.Absent);
 
             // La rangée du bouton d'action du bas prend sa place avant les
             // lignes, pour que rien ne se chevauche.
@@ -257,7 +257,7 @@ namespace SOLVEDEX.UI2
         private void PoserLeReplay(UI2ReplayDeLaPartie.Etat etat, UI2ReplayDeLaPartie.Releve r,
                                    string langue)
         {
-            bool visible = etat != UI2ReplayDeLaPartie.Etat.Indisponible;
+            bool visible = etat != UI2ReplayDeLaPartie.Etat.Absent;
             if (rangeeReplay != null) rangeeReplay.gameObject.SetActive(visible);
             if (!visible) return;
 
