@@ -732,7 +732,7 @@ namespace SOLVEDEX.UI2
                 // The player is matched by account id with an ordinal comparison, not by name.
                 bool estMoi = page.moi != null && string.Equals(entree.AccountId, page.moi.AccountId, StringComparison.Ordinal);
                 moiDansLaFenetre |= estMoi;
-                rangee.Peindre(entree, estMoi, langue, this);
+                rangee.Peindre(entree, estMoi, langue, this, -1);
             }
 
             // Ta rangée : hors du top, le joueur est la ligne du bas.
@@ -1221,7 +1221,7 @@ namespace SOLVEDEX.UI2
             if (plaque != null)
             {
                 plaque.bordFonduSiDeBase = true;
-                plaque.Poser(UI2CartesDeJoueurs.Locale.AvecLePortraitSiIconeDeBase(UI2Stubs.CreatureNom), PseudoRiche());
+                plaque.Poser(UI2CartesDeJoueurs.Locale.AvecLePortraitSiIconeDeBase(UI2Stubs.CreatureNom), PseudoRiche(), 0f, false);
             }
 
             Ecrire(niveau, UI2Strings.Format("ui2_pc_niveau", langue, "Level {0}", Nombre(Mathf.Max(1, UI2Stubs.Rang))));
@@ -1718,7 +1718,7 @@ namespace SOLVEDEX.UI2
                 UI2Mouvement.Preparer(UI2CompteurDeSolde.Battre(carte.transform as RectTransform, 1.04f, 0.16f), gameObject);
             }
             UI2Reclamation.Feter(bouton.transform as RectTransform, carte.piece != null ? carte.piece.rectTransform : null,
-                pieceDesSucces, UI2Monnaie.Or, baps);
+                pieceDesSucces, UI2Monnaie.Or, baps, null);
         }
 
         private UI2CarteDeSucces CarteDeLaFamille(string id)

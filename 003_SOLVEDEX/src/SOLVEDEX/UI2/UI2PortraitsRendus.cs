@@ -693,7 +693,7 @@ namespace SOLVEDEX.UI2
                 if (agent == null)
                 {
                     rendu = HermesRuntimePortraitRenderer.RenderCreation(
-                        clone, Cote(vue), vue == VueDePortrait.EnPied, animateur);
+                        clone, Cote(vue), vue == VueDePortrait.EnPied, animateur, false);
                 }
                 else
                 {

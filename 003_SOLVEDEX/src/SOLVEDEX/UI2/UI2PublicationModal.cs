@@ -286,7 +286,7 @@ namespace SOLVEDEX.UI2
                 vignettePiece.gameObject.SetActive(piece);
                 if (piece)
                 {
-                    vignettePiece.Poser(identifiant);
+                    vignettePiece.Poser(identifiant, HatType.None);
                 }
                 else
                 {

@@ -167,7 +167,7 @@ namespace SOLVEDEX.UI2
                 int j = racine.gameObject.activeSelf ? IndiceAuReleve(roles[i], BoiteDansLeWrapper(racine)) : -1;
                 if (j < 0) continue;
 
-                UI2ChromeTenue signal = UI2ChromeTenue.Tenir(racine, wrapper, nominale, ecran, relever: false);
+                UI2ChromeTenue signal = UI2ChromeTenue.Tenir(racine, wrapper, nominale, ecran, pourLaSortie: false);
                 if (signal == null) continue;
 
                 // The surveyed piece on the outgoing screen is also held, if that screen is still
@@ -270,7 +270,7 @@ namespace SOLVEDEX.UI2
 
                 if (leDessousLaPart)
                 {
-                    if (UI2ChromeTenue.Tenir(racine, wrapper, nominale, sortant, relever: true) != null)
+                    if (UI2ChromeTenue.Tenir(racine, wrapper, nominale, sortant, pourLaSortie: true) != null)
                         tenues++;
                     continue;
                 }
@@ -401,7 +401,7 @@ namespace SOLVEDEX.UI2
             if (!UI2Transitions.PoseNominaleDuContenu(fantome, out Vector2 nominale))
                 nominale = wrapper.anchoredPosition;
 
-            UI2ChromeTenue signal = UI2ChromeTenue.Tenir(piece, wrapper, nominale, fantome, relever: true);
+            UI2ChromeTenue signal = UI2ChromeTenue.Tenir(piece, wrapper, nominale, fantome, pourLaSortie: true);
             if (signal == null) return -1;
 
             for (int i = 0; i < tenuesDuFantome.Count; i++)

@@ -34,7 +34,8 @@ namespace SOLVEDEX.UI2
                 "ui2_smoke_titre",
                 "ECRAN DE FUMEE UI2",
                 54f,
-                p.goldText);
+                p.goldText,
+                TextAlignmentOptions.Center);
             UI2Build.SetAnchoredBox(title.rectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0f, -70f), new Vector2(-80f, 80f));
             screen.boutons = new UI2ButtonStyle[5];
             screen.boutons[0] = CreateButton(panel.rectTransform, "BtnPrimaire", UI2ButtonStyle.Variant.Primaire, "ui2_smoke_primaire", "JOUER", new Vector2(0f, 190f), true);
@@ -65,7 +66,8 @@ namespace SOLVEDEX.UI2
                 term,
                 fallback,
                 34f,
-                p.goldText);
+                p.goldText,
+                TextAlignmentOptions.Center);
             UI2Build.Stretch(label.rectTransform);
             Button button = background.gameObject.AddComponent<Button>();
             button.targetGraphic = background;

@@ -380,7 +380,7 @@ namespace SOLVEDEX.UI2
             // change are dropped instead of painting stale data.
             int generation = UI2Stubs.GenerationDeSession;
             var client = UI2BackendClient.Courant;
-            if (client != null && UI2Invitations.Ouvertes) client.LireLesInvitations();
+            if (client != null && UI2Invitations.Ouvertes) client.LireLesInvitations(null);
             UI2SocialEnDirect.Demander("escouade-invitations");
             if (client != null && UI2MessagesPrives.DoitLireLaListe)
             {
@@ -412,8 +412,8 @@ namespace SOLVEDEX.UI2
                 SurChangementDuModele();
             });
             // Both request directions are read, false then true.
-            client.LireLesDemandesDAmitie(false);
-            client.LireLesDemandesDAmitie(true);
+            client.LireLesDemandesDAmitie(false, null);
+            client.LireLesDemandesDAmitie(true, null);
         }
 
         public override void Cleanup()

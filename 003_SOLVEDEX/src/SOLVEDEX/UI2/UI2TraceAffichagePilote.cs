@@ -9,7 +9,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace SOLVEDEX.UI2
 {
-    struct UI2TraceImage
+    public struct UI2TraceImage
     {
         public int frame;
         public double ms;

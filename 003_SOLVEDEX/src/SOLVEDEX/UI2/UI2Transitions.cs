@@ -133,7 +133,7 @@ namespace SOLVEDEX.UI2
                 if( f == null || f.ecran == null || ReferenceEquals( f.ecran, entrant )
                     || !EstUnEcranPlein( f.ecran ) )
                     continue;
-                UI2PassageDeSection.PrendreLeSortant( f.ecran, f.groupe, masquerLeFond: true );
+                UI2PassageDeSection.PrendreLeSortant( f.ecran, f.groupe, entrantVenu: true );
             }
             UI2PassageDeSection.AttendreLeSortant( entrant );
         }
@@ -749,7 +749,7 @@ namespace SOLVEDEX.UI2
                 ( ( retourOmis && EstUnEcranPlein( retourmoteur ) ) ||
                 UI2PassageDeSection.Relie( ecran, retourmoteur ) ) )
             {
-                UI2PassageDeSection.PrendreLeSortant( ecran, etat.groupe, masquerLeFond: false );
+                UI2PassageDeSection.PrendreLeSortant( ecran, etat.groupe, entrantVenu: false );
             }
             Sequence seq = UI2Motion.Sequence( ecran.gameObject );
             seq.Insert( 0, etat.groupe.DOFade( 0, dureeDuContenu )
