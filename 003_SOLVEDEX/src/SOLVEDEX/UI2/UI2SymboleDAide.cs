@@ -10,7 +10,6 @@ namespace SOLVEDEX.UI2
         Triangle,
         TroisTraits,
         DeuxCarres,
-        DeuxRectangles,
         Partager,
         Plus,
         SourisGauche,

@@ -347,8 +347,8 @@ namespace SOLVEDEX.UI2
                         pieces, mots, n);
                 case UI2PadElement.Vue:
                     return Poser(new UI2PieceDAide(UI2FormeDAide.BoutonDeVue,
-                        string.Empty, ps ? UI2SymboleDAide.DeuxRectangles
-                            : UI2SymboleDAide.Carres, string.Empty),
+                        string.Empty, ps ? UI2SymboleDAide.Partager
+                            : UI2SymboleDAide.DeuxCarres, string.Empty),
                         Mot(ps ? "ui2_t2_partager" : "ui2_t2_vue", langue),
                         pieces, mots, n);
                 case UI2PadElement.Menu:
