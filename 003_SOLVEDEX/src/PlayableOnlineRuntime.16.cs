@@ -96,7 +96,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         string label)
     {
         DataStreamWriter writer = default;
-        int status = transport.BeginSendControlReliable(connection, ref writer);
+        int status = transport.BeginSendControlReliable(connection, out writer);
         var disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
             PlayableOnlineSendLane.ControlHeartbeat, status);
         // Drop comes first: it is the expected backpressure outcome and must not reach the throw
@@ -156,7 +156,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         int pairSlot)
     {
         DataStreamWriter writer = default;
-        int status = transport.BeginSendControlReliable(connection, ref writer);
+        int status = transport.BeginSendControlReliable(connection, out writer);
         var disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
             PlayableOnlineSendLane.ControlHeartbeat, status);
         if (disposition == PlayableOnlineSendDisposition.Drop)
@@ -208,7 +208,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     private bool TrySendClientCapabilities()
     {
         DataStreamWriter writer = default;
-        int status = transport.BeginSendControlReliable(serverConnection, ref writer);
+        int status = transport.BeginSendControlReliable(serverConnection, out writer);
         var disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
             PlayableOnlineSendLane.ControlHeartbeat, status);
         if (disposition == PlayableOnlineSendDisposition.Drop)
@@ -266,7 +266,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         int pairSlot)
     {
         DataStreamWriter writer = default;
-        int status = transport.BeginSendControlReliable(connection, ref writer);
+        int status = transport.BeginSendControlReliable(connection, out writer);
         var disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
             PlayableOnlineSendLane.ControlHeartbeat, status);
         if (disposition == PlayableOnlineSendDisposition.Drop)

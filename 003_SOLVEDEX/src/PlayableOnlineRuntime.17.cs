@@ -772,7 +772,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             // Events that are not Disconnect are counted and dropped; a closing seat's data must
             // not reach the simulation.
             while ((eventType = transport.PopEventForConnection(
-                       zone.Connection, ref reader, ref pipeline))
+                       zone.Connection, out reader, out pipeline))
                    != NetworkEvent.Type.Empty)
             {
                 if (eventType == NetworkEvent.Type.Disconnect)

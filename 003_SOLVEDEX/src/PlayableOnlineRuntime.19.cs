@@ -15,7 +15,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         DataStreamReader reader = default(DataStreamReader);
         NetworkPipeline pipeline = default(NetworkPipeline);
         NetworkEvent.Type eventType;
-        while ((eventType = transport.PopEventForConnection(entry.Connection, ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+        while ((eventType = transport.PopEventForConnection(entry.Connection, out reader, out pipeline)) != NetworkEvent.Type.Empty)
         {
             if (eventType == NetworkEvent.Type.Disconnect)
             {

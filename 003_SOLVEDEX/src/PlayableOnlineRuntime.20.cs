@@ -424,7 +424,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour {
             };
             PlayableOnlineSendDisposition sendDisposition;
             int writeStatus = transport.BeginSendControlReliable(
-                peer.Connection, ref writer);
+                peer.Connection, out writer);
             sendDisposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
                 PlayableOnlineSendLane.ControlSeatHandback, writeStatus);
             // When capacity is short the send is deferred, and HandbackPending stays set so the

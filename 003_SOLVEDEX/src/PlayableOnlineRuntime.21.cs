@@ -123,7 +123,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     private bool TrySendClientIntent(ClientIntentCode code)
     {
         DataStreamWriter writer = default;
-        int begin = transport.BeginSendControlReliable(serverConnection, ref writer);
+        int begin = transport.BeginSendControlReliable(serverConnection, out writer);
         PlayableOnlineSendDisposition beginDisposition =
             PlayableOnlineBackpressurePolicy.ResolveBegin(PlayableOnlineSendLane.InstantControl, begin);
 

@@ -224,8 +224,8 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             // peer.Connected is checked again on each pass, so events stop being read as soon as a
             // disconnect or malformed message closes the peer.
             while (peer.Connected
-                   && (networkEvent = transport.PopEventForConnection(connection, ref reader,
-                       ref pipeline)) != NetworkEvent.Type.Empty)
+                   && (networkEvent = transport.PopEventForConnection(connection, out reader,
+                       out pipeline)) != NetworkEvent.Type.Empty)
             {
                 if (networkEvent == NetworkEvent.Type.Disconnect)
                 {
@@ -393,7 +393,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                     break;
                 }
 
-                beginResult = transport.BeginSendControlReliable(peer.Connection, ref writer);
+                beginResult = transport.BeginSendControlReliable(peer.Connection, out writer);
                 disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
                     PlayableOnlineSendLane.CriticalEvent, beginResult);
                 if (disposition != PlayableOnlineSendDisposition.Sent)

@@ -94,7 +94,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     private const float StartupGrace = 30f;
     private const float LevelTransitionTimeout = 60f;
     private const int AllowedButtons = 127;
-    private PlayableOnlineTransport transport;
+    private SOLVEDEX.Net.Transport.UtpDriverOwner transport;
     private DedicatedServerEmptyShutdownPolicy emptyShutdownPolicy;
     private PlayableOnlineCustomGameSnapshot customGame;
     private PlayableOnlineParticipantRoster participantRoster;
@@ -730,7 +730,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         DataStreamWriter writer = default;
         // Best-effort messages use the reliable control send path. Only the drop policy below
         // makes them best-effort.
-        int begin = transport.BeginSendControlReliable(connection, ref writer);
+        int begin = transport.BeginSendControlReliable(connection, out writer);
         PlayableOnlineSendDisposition beginDisposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
             PlayableOnlineSendLane.BestEffort,
             begin);
