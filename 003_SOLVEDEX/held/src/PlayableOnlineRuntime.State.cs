@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Simulation.Motor;
+using Unity.Collections;
 using Unity.Networking.Transport;
 using UnityEngine;
 
@@ -442,6 +443,90 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         PlayableOnlineMatchFrame match = CaptureMatchFrame(GameManager.Instance);
         AppendServerEvent(PlayableOnlineEventType.DiscThrown, 0u, owner, discSlot - 1, id, match,
             (byte)movement, 0f, 0f, aimPower);
+    }
+
+    /// <summary>
+    /// Sends ready bytes on the reliable control pipeline to a connection that holds no seat. A
+    /// full send queue is backpressure; a connection the transport no longer knows is
+    /// unreachable; anything else is a transport fault.
+    /// </summary>
+    JoinAdmissionSendResult TrySendRejoinBytes(NetworkConnection connection, NativeArray<byte> payload,
+        int length, PlayableOnlineSendLane lane)
+    {
+        if (transport == null || !transport.IsCreated || length <= 0 || length > payload.Length)
+        {
+            return JoinAdmissionSendResult.RefusedBeforeSend;
+        }
+        DataStreamWriter writer;
+        int begin = transport.BeginSendControlReliable(connection, out writer);
+        JoinAdmissionSendResult beginResult = RejoinSendResult(
+            PlayableOnlineBackpressurePolicy.ResolveBegin(lane, begin));
+        if (beginResult != JoinAdmissionSendResult.Sent) return beginResult;
+        writer.WriteBytes(payload.GetSubArray(0, length));
+        if (writer.HasFailedWrites)
+        {
+            transport.AbortSend(writer);
+            return JoinAdmissionSendResult.RefusedBeforeSend;
+        }
+        int end = transport.EndSend(writer);
+        JoinAdmissionSendResult endResult = RejoinSendResult(
+            PlayableOnlineBackpressurePolicy.ResolveEnd(lane, end));
+        if (endResult == JoinAdmissionSendResult.Sent) rejoinFlushRequested = true;
+        return endResult;
+    }
+
+    static JoinAdmissionSendResult RejoinSendResult(PlayableOnlineSendDisposition disposition)
+    {
+        if (disposition == PlayableOnlineSendDisposition.Sent) return JoinAdmissionSendResult.Sent;
+        if (disposition == PlayableOnlineSendDisposition.RetainAndRetry ||
+            disposition == PlayableOnlineSendDisposition.DropBestEffort)
+        {
+            return JoinAdmissionSendResult.Backpressure;
+        }
+        if (disposition == PlayableOnlineSendDisposition.FailPeer) return JoinAdmissionSendResult.PeerUnreachable;
+        return JoinAdmissionSendResult.TransportFault;
+    }
+
+    /// <summary>
+    /// Sends the lobby messages an admitted returnee needs before the runtime traffic, in order.
+    /// A message goes out whole or stays at the head for the next tick; once all are sent the
+    /// queue is dropped. A connection that cannot take them ends its attempt.
+    /// </summary>
+    void SendRejoinLaunchPacket(RejoinConnection entry, ref bool sendPending)
+    {
+        while (entry.LaunchMessages != null && entry.LaunchMessages.Count > 0)
+        {
+            byte[] message = entry.LaunchMessages.Peek();
+            JoinAdmissionSendResult result;
+            NativeArray<byte> payload = new NativeArray<byte>(message, Allocator.Temp);
+            try
+            {
+                result = TrySendRejoinBytes(entry.Connection, payload, message.Length,
+                    PlayableOnlineSendLane.ControlReliable);
+            }
+            finally
+            {
+                payload.Dispose();
+            }
+            if (result == JoinAdmissionSendResult.Backpressure) return;
+            if (result != JoinAdmissionSendResult.Sent)
+            {
+                EndRejoinWaiting(entry, "paquet-de-lancement", true, false);
+                return;
+            }
+            entry.LaunchMessages.Dequeue();
+            sendPending = true;
+        }
+        entry.LaunchMessages = null;
+    }
+
+    /// <summary>Frees the admission of an attempt that ends without taking its seat.</summary>
+    void ReleaseRejoinAttempt(RejoinConnection entry)
+    {
+        if (entry.Attempt == null) return;
+        JoinAdmissionRegistry registry = RejoinRegistry;
+        if (registry != null) registry.Release(entry.Attempt);
+        entry.Attempt = null;
     }
 
     /// <summary>
