@@ -1,0 +1,44 @@
+using SOLVEDEX.Net.Skeleton;
+using Xunit;
+
+namespace Solvedex.Tests.Runtime
+{
+    public class RuntimePoliciesTests
+    {
+        [Theory]
+        [InlineData(null, true, 2)]
+        [InlineData("5", true, 5)]
+        [InlineData("9", false, 2)]
+        [InlineData("", false, 2)]
+        [InlineData("-1", false, 2)]
+        public void The_command_burst_comes_from_its_environment_value(string value, bool accepted, int maximum)
+        {
+            Assert.Equal(accepted, PlayableOnlineCommandBurstPolicy.TryResolve(value, out int resolved));
+            Assert.Equal(maximum, resolved);
+        }
+
+        [Fact]
+        public void Only_a_client_without_prediction_caps_its_command_burst()
+        {
+            Assert.Equal(5, PlayableOnlineCommandBurstPolicy.Emissions(5, 2, true));
+            Assert.Equal(2, PlayableOnlineCommandBurstPolicy.Emissions(5, 2, false));
+        }
+
+        [Fact]
+        public void Entity_ids_never_repeat_and_an_instance_ends_once()
+        {
+            var ledger = new OnlineMonotonicEntityLifecycleLedger();
+            uint first = ledger.RegisterSpawn(10, out bool created);
+            Assert.True(created);
+            Assert.Equal(first, ledger.RegisterSpawn(10, out created));
+            Assert.False(created);
+            Assert.True(ledger.TryBeginCollection(10, out uint collected));
+            Assert.Equal(first, collected);
+            Assert.False(ledger.TryBeginTerminal(10, out _));
+
+            ledger.ResetRound();
+            Assert.False(ledger.TryResolve(10, out _));
+            Assert.NotEqual(first, ledger.RegisterSpawn(10, out created));
+        }
+    }
+}
