@@ -74,6 +74,9 @@ public enum PlayableOnlineEventType : byte
     StunCollision = 33,
     CarrierDetached = 34,
     DiscCaught = 35,
+    DiscEvaluated = 36,
+    DiscDropped = 37,
+    GrappleFired = 38,
     Bounce = DiscRicochet,
     DiscPickup = DiscPickedUp,
     DiscCollected = DiscPickedUp,
@@ -84,6 +87,17 @@ public enum PlayableOnlineEventType : byte
     GameOver = MatchEnded,
     /// <summary>The attack a seat starts, whether a bot or a human drives it.</summary>
     BotAction = PlayerAttacked,
+    WorldState = ObstacleStateChanged,
+    FloorState = FloorStateChanged,
+    Death = PlayerDied,
+    Respawn = PlayerRespawned,
+    Teleport = PlayerTeleported,
+    Attack = PlayerAttacked,
+    Throw = DiscThrown,
+    DiscCatch = DiscPickedUp,
+    /// <summary>The disc leaves its carrier's path; Throw is the thrower's own animation.</summary>
+    DiscRelease = 40,
+    PickupExpiredBeforeClaim = 41,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte
@@ -96,6 +110,10 @@ public enum PlayableOnlineMeleeFeedbackState : byte
     Disarmed = 5,
     /// <summary>No feedback state: the event carries none.</summary>
     None = 255,
+    Shield = ShieldHit,
+    Dash = DashSlam,
+    Disarm = Disarmed,
+    MeleeDeflected = 6,
 }
 
 public enum PlayableOnlinePlayerTeleportState : byte

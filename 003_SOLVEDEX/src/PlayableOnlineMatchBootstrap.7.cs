@@ -189,9 +189,9 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         for (int i = 0; i < floorActionScratch.Count; i++)
         {
             PlayableOnlineFloorPresentationActionV15 action = floorActionScratch[i];
-            // The barrier-lowered action has no actor and needs no seat lookup, so it is skipped
+            // The floor-state action has no actor and needs no seat lookup, so it is skipped
             // before the puppet check.
-            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.RoundEndBarrierLowered)
+            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.FloorState)
             {
                 continue;
             }
@@ -199,12 +199,12 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             {
                 throw new InvalidOperationException("floor-action-presentation-seat");
             }
-            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.Falling)
+            if (action.Kind == PlayableOnlineFloorPresentationActionKindV15.ActorFalling)
             {
                 puppet.ApplyAuthoritativeFloorFalling(action.EventId, action.ServerTick);
                 continue;
             }
-            if (action.Kind != PlayableOnlineFloorPresentationActionKindV15.Dead)
+            if (action.Kind != PlayableOnlineFloorPresentationActionKindV15.PlayerDied)
             {
                 throw new InvalidOperationException("floor-action-presentation-kind");
             }
@@ -438,7 +438,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         {
             // Any alert already showing is hidden at once so the powerup alert replaces it for 2
             // seconds.
-            if (collector.alertBar.currentAlert != AlertBar.Alert.None) collector.alertBar.HideAlert(0f);
+            if (collector.alertBar.currentAlert != AlertBar.AlertType.None) collector.alertBar.HideAlert(0f);
             flashColor = collector.alertBar.GetPowerupColor(power);
             collector.alertBar.ShowPowerup(power, 2f);
         }
@@ -462,8 +462,8 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         Vector2 position = new Vector2(evt.StatePositionX, evt.StatePositionY);
         // Hazard effects play only for out-of-bounds and crushing-floor removals; the puppet is
         // removed for every reason.
-        if (reason == PlayableOnlinePowerupDestroyReason.OutOfBounds
-            || reason == PlayableOnlinePowerupDestroyReason.CrushingFloor)
+        if (reason == PlayableOnlinePowerupDestroyReason.Hazard
+            || reason == PlayableOnlinePowerupDestroyReason.MovingObstacle)
         {
             if (Singleton<ParticleManager>.InstanceExists)
             {
@@ -729,7 +729,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         // seconds pass with no wipe.
         if (winnerSlot >= 0 && puppets.TryGetValue(winnerSlot, out PlayableOnlinePuppet winnerPuppet)
             && winnerPuppet != null && winnerPuppet.PresentationPlayer != null
-            && winnerPuppet.PresentationPlayer.actorState == Actor.State.Alive)
+            && winnerPuppet.PresentationPlayer.actorState == Actor.ActorState.Alive)
         {
             winner = winnerPuppet.PresentationPlayer;
             winner.WinMatch();

@@ -1,4 +1,3 @@
-using SOLVEDEX.Shared.Catalog;
 using TMPro;
 using DG.Tweening;
 using System.Collections;
@@ -210,7 +209,7 @@ namespace SOLVEDEX.UI2
     {
         // Adjust is hidden whenever the see-all grid is open. In the showcase it only shows when
         // the current item has a secondary action.
-        bool actif = !toutVoirOuvert && (!enVitrine || ActionSecondaireCourante != UI2ModeleDEquipement.ActionSecondaire.AucuneAction);
+        bool actif = !toutVoirOuvert && (!enVitrine || ActionSecondaireCourante != UI2ModeleDEquipement.ActionSecondaire.Aucune);
         Allumer(boutonAjuster != null ? boutonAjuster.gameObject : null, actif);
         if (actif && boutonAjuster != null && boutonAjuster.label != null)
             SetText(boutonAjuster.label, enVitrine && ActionSecondaireCourante == UI2ModeleDEquipement.ActionSecondaire.EquiperEtAjuster
@@ -440,7 +439,7 @@ namespace SOLVEDEX.UI2
                     // spans yMax - offset - height to yMax - offset.
                     Rect candidateRecto = Rect.MinMaxRect(place.xMin + deplacementSousLeNom, place.yMax - positionXRecto - hauteurDAt,
                         place.xMin + deplacementSousLeNom + largeurTotale, place.yMax - positionXRecto);
-                    if (Touche(candidateRecto)) continue;
+                    if (Touche(candidateRecto, 0f)) continue;
                     Vector4 touchableCandidate = Vector4.zero;
                     if (iHorsLigne)
                     {
@@ -484,7 +483,7 @@ namespace SOLVEDEX.UI2
                 }
                 Rect fenetreDuIHorsLigne = Rect.MinMaxRect(place.xMin + deplacementDuI, place.yMax - positionXDuI - hauteurDuI,
                     place.xMin + deplacementDuI + largeurDuI, place.yMax - positionXDuI);
-                if (Touche(fenetreDuIHorsLigne)) continue;
+                if (Touche(fenetreDuIHorsLigne, 0f)) continue;
                 Vector4 touchableDuIHorsLigne;
                 if (!PlacerLaZoneDuI(fenetreDuIHorsLigne, glypheDansLaSource, touchableDuI, couloirDuI, place.xMin, out touchableDuIHorsLigne))
                     continue;

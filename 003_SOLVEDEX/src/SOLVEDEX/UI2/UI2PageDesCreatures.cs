@@ -860,7 +860,7 @@ namespace SOLVEDEX.UI2
         {
             bool manette = UI2Peripherique.Courant == UI2Peripherique.Genre.Manette;
             // On a phone, the key labels are never shown, whatever the device.
-            bool clavier = UI2Peripherique.Courant == UI2Peripherique.Genre.Clavier && !telephone;
+            bool clavier = UI2Peripherique.Courant == UI2Peripherique.Genre.ClavierSouris && !telephone;
             PoserLaTouche(toucheCategoriePrecedente, manette ? "LT" : "Q");
             PoserLaTouche(toucheCategorieSuivante, manette ? "RT" : "E");
             AllumerLaTouche(toucheCategoriePrecedente, (manette || clavier) && !telephone);
@@ -1926,7 +1926,7 @@ namespace SOLVEDEX.UI2
             if (s == null || grille == null || grille.fenetre == null) return;
             s.placement = EstSurLaPremiereRangee(
                 (RectTransform)carte.transform, grille.fenetre)
-                ? UI2TooltipSource.Placement.EnDessous
+                ? UI2TooltipSource.Placement.AuDessous
                 : UI2TooltipSource.Placement.AuDessus;
         }
 

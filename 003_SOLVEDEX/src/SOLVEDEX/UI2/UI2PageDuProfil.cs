@@ -732,7 +732,7 @@ namespace SOLVEDEX.UI2
                 // The player is matched by account id with an ordinal comparison, not by name.
                 bool estMoi = page.moi != null && string.Equals(entree.AccountId, page.moi.AccountId, StringComparison.Ordinal);
                 moiDansLaFenetre |= estMoi;
-                rangee.Peindre(entree, estMoi, langue, this);
+                rangee.Peindre(entree, estMoi, langue, this, -1);
             }
 
             // Ta rangée : hors du top, le joueur est la ligne du bas.
@@ -1221,7 +1221,7 @@ namespace SOLVEDEX.UI2
             if (plaque != null)
             {
                 plaque.bordFonduSiDeBase = true;
-                plaque.Poser(UI2CartesDeJoueurs.Locale.AvecLePortraitSiIconeDeBase(UI2Stubs.CreatureNom), PseudoRiche());
+                plaque.Poser(UI2CartesDeJoueurs.Locale.AvecLePortraitSiIconeDeBase(UI2Stubs.CreatureNom), PseudoRiche(), 0f, false);
             }
 
             Ecrire(niveau, UI2Strings.Format("ui2_pc_niveau", langue, "Level {0}", Nombre(Mathf.Max(1, UI2Stubs.Rang))));
@@ -1610,7 +1610,7 @@ namespace SOLVEDEX.UI2
             pastilleDeLOnglet.blocksRaycasts = false;
             // The bounce plays only when the badge goes from hidden (0 or the initial -1) to
             // shown, not each time the count changes.
-            if (montree && pastilleMontree <= 0 && UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Intégral)
+            if (montree && pastilleMontree <= 0 && UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 // L'apparition de la pastille : un court rebond.
                 Transform t = pastilleDeLOnglet.transform;
@@ -1629,7 +1629,7 @@ namespace SOLVEDEX.UI2
             UI2CarteDeSucces carte = cartesDeSucces[i];
             CanvasGroup lueur = carte != null ? carte.groupeDeLaJauge : null;
             if (lueur == null) return;
-            if (!allumee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Intégral)
+            if (!allumee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 // Turning the glow off kills the loop and puts the alpha back to full.
                 if (lueurs[i] != null) { DG.Tweening.TweenExtensions.Kill(lueurs[i]); lueurs[i] = null; }
@@ -1651,7 +1651,7 @@ namespace SOLVEDEX.UI2
 
         private void JouerLaCascadeDesSucces()
         {
-            if (cascadeJouee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Intégral) return;
+            if (cascadeJouee || !UI2Mouvement.Anime || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) return;
             cascadeJouee = true;
             int ligne = telephone ? 6 : 8;
             const float duree = 0.22f;
@@ -1713,12 +1713,12 @@ namespace SOLVEDEX.UI2
         private void Celebrer(UI2CarteDeSucces carte, UI2ButtonStyle bouton, int baps)
         {
             Celebrations++;
-            if (UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Intégral)
+            if (UI2Mouvement.Anime && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 UI2Mouvement.Preparer(UI2CompteurDeSolde.Battre(carte.transform as RectTransform, 1.04f, 0.16f), gameObject);
             }
             UI2Reclamation.Feter(bouton.transform as RectTransform, carte.piece != null ? carte.piece.rectTransform : null,
-                pieceDesSucces, UI2Monnaie.Or, baps);
+                pieceDesSucces, UI2Monnaie.Or, baps, null);
         }
 
         private UI2CarteDeSucces CarteDeLaFamille(string id)
