@@ -1,6 +1,0 @@
-namespace SOLVEDEX.Net.Skeleton
-{
-    public static class OnlinePowerupReplicationPolicy
-    {
-    }
-}
