@@ -86,6 +86,7 @@ public class GameManager : Singleton<GameManager>
 	public Canvas UIGameplay;
 	public PowerupReworkIconCatalog powerupReworkIcons;
 	public UICircleWipe victoryCircleWipe;
+	public UICircleWipe roundTransitionWipe;
 
 	HideAndSeekPhase hideAndSeekPhase;
 	int seekerIndex = -1;
@@ -178,7 +179,7 @@ public class GameManager : Singleton<GameManager>
 		seekerIndex = -1;
 		if (!rematch || players.Count == 0)
 		{
-			ClearPlayers();
+			CleanUpPlayers();
 			SpawnSeats();
 		}
 		for (int i = 0; i < players.Count; i++)
@@ -253,6 +254,10 @@ public class GameManager : Singleton<GameManager>
 		{
 			hideAndSeekPhase = HideAndSeekPhase.None;
 		}
+		if (Singleton<UIManager>.Instance.gameplayCanvas != null)
+		{
+			Singleton<UIManager>.Instance.gameplayCanvas.enabled = true;
+		}
 		UIMenuBase roundTitles = Singleton<UIManager>.Instance.GetMenu(UIMenuBase.MenuType.RoundTitles);
 		if (roundTitles != null)
 		{
@@ -262,6 +267,10 @@ public class GameManager : Singleton<GameManager>
 		Singleton<LevelManager>.Instance.StartMovingObjects();
 		Singleton<LevelManager>.Instance.StartSpawningPowerups();
 		gameState = GameState.Playing;
+		if (gifRecorder != null && Singleton<SettingsManager>.Instance.GameOptions.recordReplays)
+		{
+			gifRecorder.StartRecording();
+		}
 	}
 
 	/// <summary>
@@ -390,11 +399,46 @@ public class GameManager : Singleton<GameManager>
 		}
 		EchauffementSignal();
 		yield return new WaitForSecondsRealtime(1.5f);
-		if (matchWinners.Count == 1)
+		bool matchComplete = matchWinners.Count == 1;
+		if (matchComplete)
 		{
 			yield return StartCoroutine(EndMatch());
 		}
+		PauseRecording();
+		// Only a mid-match round freezes time, silences the world and plays the wipe.
+		if (!matchComplete)
+		{
+			Singleton<TimeKeeper>.Instance.SetTimeScale(0f);
+			gameState = GameState.Menu;
+			Singleton<AudioManager>.Instance.StopAllWorldSounds();
+			yield return StartCoroutine(PlayRoundTransitionWipeIn());
+		}
+		gameState = GameState.Menu;
+		Singleton<TimeKeeper>.Instance.SetTimeScale(1f);
+		Singleton<UIManager>.Instance.DisableGameplayCanvas();
+		CleanUpRound();
+		yield return null;
 		PushRoundEnd();
+	}
+
+	public void PauseRecording()
+	{
+		if (gifRecorder != null)
+		{
+			gifRecorder.PauseRecording();
+		}
+	}
+
+	/// <summary>
+	/// The wipe that covers the arena between two rounds.
+	/// </summary>
+	public IEnumerator PlayRoundTransitionWipeIn()
+	{
+		if (roundTransitionWipe == null)
+		{
+			yield break;
+		}
+		yield return StartCoroutine(roundTransitionWipe.TransitionIn(null, 1f));
 	}
 
 	void EchauffementSignal()
@@ -497,7 +541,7 @@ public class GameManager : Singleton<GameManager>
 	{
 		abortLoading = true;
 		CleanUpRound();
-		ClearPlayers();
+		CleanUpPlayers();
 		matchWinners.Clear();
 		matchScores.Clear();
 		roundNumber = 0;
@@ -541,7 +585,7 @@ public class GameManager : Singleton<GameManager>
 
 	#region Players
 
-	void ClearPlayers()
+	public void CleanUpPlayers()
 	{
 		for (int i = 0; i < players.Count; i++)
 		{
