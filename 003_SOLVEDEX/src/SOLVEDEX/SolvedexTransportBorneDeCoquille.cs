@@ -84,6 +84,11 @@ namespace SOLVEDEX
         public SolvedexAgencementMac Mac;
         public Action FermerAvantLEchange;
         public ISolvedexRelanceurMac Relanceur;
+        /// <summary>
+        /// Appelé avec la version dont le manifeste est absent, rejeté ou incohérent : elle n'est
+        /// plus proposée.
+        /// </summary>
+        public Action<string> IgnorerCetteVersion;
     }
 
 }
