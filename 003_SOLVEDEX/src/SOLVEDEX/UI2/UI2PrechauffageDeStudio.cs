@@ -336,7 +336,7 @@ namespace SOLVEDEX.UI2
         public static string RaisonDAttendre(Contexte contexte)
         {
             if (!contexte.sessionVivante) return AttenteHorsSession;
-            if (contexte.phase != NetworkMenuSessionRuntime.SessionPhase.backendMenuReady) return AttentePartieOuSalon;
+            if (contexte.phase != NetworkMenuSessionRuntime.SessionPhase.Inactive) return AttentePartieOuSalon;
             if (contexte.rechercheDePartie) return AttenteRechercheDePartie;
             if (contexte.contenuEnCours) return AttenteContenu;
             if (contexte.miseAJourBloquante) return AttenteMiseAJour;
@@ -354,7 +354,7 @@ namespace SOLVEDEX.UI2
                 phase = NetworkMenuSessionRuntime.Phase,
                 // Une recherche en cours veut le réseau, les connexions et les téléchargements
                 // autant qu'une partie : elle passe donc par le même frein au lieu de s'y ajouter.
-                rechercheDePartie = UI2Matchmaking.Courant != UI2Matchmaking.MatchEtat.Inactif,
+                rechercheDePartie = UI2Matchmaking.Courant != UI2Matchmaking.Etat.Inactif,
                 contenuEnCours = ContentUpdateService.ExecutionEnCours || ContentUpdateBarriere.RetientLeDemarrage,
                 miseAJourBloquante = UI2MiseAJour.BlocageEnCours,
                 chargementEnVol = UI2CreatureCatalog.ChargementEnVol,
@@ -436,7 +436,7 @@ namespace SOLVEDEX.UI2
             get
             {
                 var contexte = LireLeContexte();
-                return contexte.rechercheDePartie || contexte.phase != NetworkMenuSessionRuntime.SessionPhase.backendMenuReady;
+                return contexte.rechercheDePartie || contexte.phase != NetworkMenuSessionRuntime.SessionPhase.Inactive;
             }
         }
 

@@ -78,13 +78,19 @@ public enum PlayableOnlineTelemetryCorrectionBand : byte
 {
     Retained,
     Adopted,
-    Teleport
+    Teleport,
+    Silent = Retained,
+    Smooth = Adopted,
+    Hard = Teleport
 }
 
 public enum PlayableOnlineTelemetryHotPath : byte
 {
     RuntimeFrame,
-    PresentationFrame
+    PresentationFrame,
+    Runtime = RuntimeFrame,
+    RuntimeUpdate = RuntimeFrame,
+    Presentation = PresentationFrame
 }
 
 public struct PlayableOnlineWallClockSchedule
@@ -104,7 +110,16 @@ public enum PlayableOnlineWorldState : byte
     PlantDisturbed,
     PlantCut,
     SwitchActivated,
-    PlantBurned
+    PlantBurned,
+    DoorOpening,
+    DoorClosing,
+    DoorFailClose,
+    CullingOpening,
+    CullingClosed,
+    PlantSway,
+    ObstacleInteraction = Interacted,
+    ObstacleDestroyed = Destroyed,
+    ObstacleSunk = Sunk
 }
 
 public struct PlayableSyntheticCombatInputSample
@@ -182,7 +197,11 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Historique,
         AmorcageUn,
-        Fraicheur
+        Fraicheur,
+        /// <summary>A server whose inputs are not configured yet serves none.</summary>
+        RejectAll,
+        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
+        Base = Historique
     }
 
     public enum OnlineRejoinStage : byte
@@ -192,7 +211,8 @@ namespace SOLVEDEX.Net.Skeleton
         RequestingTicket,
         ResolvingEndpoint,
         Connecting,
-        Waiting
+        Waiting,
+        WaitingOrdinarySeat = Waiting
     }
 
     public enum OnlineRejoinVerdict : byte
@@ -217,7 +237,13 @@ namespace SOLVEDEX.Net.Skeleton
         Invited,
         Loading,
         Loaded,
-        Seated
+        Seated,
+        RematchLobby,
+        WaitingForInvitation = Waiting,
+        InvitationStored = Invited,
+        ConsumingInvitation = Loading,
+        AwaitingRoundStart = Loaded,
+        Normal = None
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -227,7 +253,9 @@ namespace SOLVEDEX.Net.Skeleton
         Terminal,
         TerminalUpdate,
         Abandoned,
-        Departed
+        Departed,
+        VersionMismatch,
+        NoLongerParticipating
     }
 
     public enum OnlineRejoinAcceptVerdict : byte
@@ -236,7 +264,8 @@ namespace SOLVEDEX.Net.Skeleton
         AdmitReplacingSameAddress,
         AdmitEvictingOldest,
         RefuseSameAddressEngaged,
-        RefuseTableFull
+        RefuseTableFull,
+        Accepted = Admit
     }
 
     public struct RejoinInviteV28
@@ -267,7 +296,10 @@ namespace SOLVEDEX.Net.Skeleton
         Empty,
         TerminalTwoPlayerSession,
         BotTakeoverContinue,
-        BotTakeoverFinish
+        BotTakeoverFinish,
+        WaitForRejoin = Empty,
+        EndMatch = TerminalTwoPlayerSession,
+        KeepAndNotify = BotTakeoverContinue
     }
 
     public enum PartieDesRecompensesV29 : byte
@@ -283,14 +315,20 @@ namespace SOLVEDEX.Net.Skeleton
         Cache,
         DansLOmbre,
         Deguise,
-        Leurre
+        Leurre,
+        Normal = Montrable,
+        Inconnu = Absent,
+        Transparent = Cache,
+        DansLeNoir = DansLOmbre,
+        ContreUnLeurre = Leurre
     }
 
     public enum OnlineReturneeBarrierVerdict : byte
     {
         Proceed,
         HoldForReturnees,
-        StationWithoutHuman
+        StationWithoutHuman,
+        Hold = HoldForReturnees
     }
 
     public enum OnlineRematchBarrierDecision : byte
@@ -300,7 +338,9 @@ namespace SOLVEDEX.Net.Skeleton
         HoldEpochChanged,
         HoldConnectedGrewSinceArming,
         HoldNotAllReady,
-        HoldInvalidMask
+        HoldInvalidMask,
+        Wait,
+        Full
     }
 
     public struct OnlinePromotionFacts
@@ -315,14 +355,16 @@ namespace SOLVEDEX.Net.Skeleton
     {
         NotHandled,
         Reconnect,
-        Ended
+        Ended,
+        StartedAttempt = Reconnect,
+        SessionEnded = Ended
     }
 
     public enum OnlineRoundEntryVerdict : byte
     {
-        Awaiting,
+        Wait,
         Entered,
-        EndedBeforeObservation
+        Abandoned
     }
 
     public enum OnlineSeatPresence : byte
@@ -331,13 +373,26 @@ namespace SOLVEDEX.Net.Skeleton
         Paused,
         Absent,
         Left,
-        Ai
+        Ai,
+        Connected = Present,
+        HumanConnected = Present,
+        InkhavenPaused = Paused,
+        HeldApart = Paused,
+        Suspended = Paused,
+        NotPresent = Absent,
+        AwaitingRejoin = Absent,
+        Quit = Left,
+        Released = Left,
+        MatchmadeAi = Ai
     }
 
     public enum OnlineSeatLossKind : byte
     {
         Absence,
-        Departure
+        Departure,
+        AbsenceGrace = Absence,
+        SelfDepart = Departure,
+        Quit = Departure
     }
 
     /// <summary>
@@ -346,7 +401,13 @@ namespace SOLVEDEX.Net.Skeleton
     public enum ServerNoticeCode : byte
     {
         Unknown = 0, VictoryOffered = 1, VictoryOfferWithdrawn = 2, ReturnDeferred = 3,
-        WaitingClosed = 4, AbsencePronounced = 5
+        WaitingClosed = 4, AbsencePronounced = 5,
+        VictoryOfferOpened = VictoryOffered, VictoryClaimOpen = VictoryOffered,
+        VictoryWithdrawn = VictoryOfferWithdrawn, VictoryOfferClosed = VictoryOfferWithdrawn,
+        VictoryClaimCloseNotice = VictoryOfferWithdrawn,
+        RejoinDeferred = ReturnDeferred, RejoinResumable = ReturnDeferred,
+        WaitingRoomClosed = WaitingClosed, Closing = WaitingClosed,
+        AbsenceEffective = AbsencePronounced, ClosingCaptureSignal = AbsencePronounced
     }
 
     public struct EmoteJoueeV29
@@ -378,7 +439,9 @@ namespace SOLVEDEX.Net.Skeleton
     public enum InteractiveLobbyClientState
     {
         Idle, Connecting, Handshaking, Selecting,
-        WaitingForMatch, MatchReady, Failed, Cancelled, Resolving
+        WaitingForMatch, MatchReady, Failed, Cancelled,
+        Resolving, Identifying, Joining, Joined, ConfigurationFrozen, ReadyForRuntime, Closed,
+        InLobby = Joined
     }
 
     /// <summary>
@@ -389,7 +452,15 @@ namespace SOLVEDEX.Net.Skeleton
         Background = 1,
         Foreground = 2,
         Quit = 3,
-        ClaimVictory = 4
+        ClaimVictory = 4,
+        WindowHidden = Background,
+        WindowVisible = Foreground,
+        LeaveMatch = Quit,
+        Depart = Quit,
+        DepartureRequest = Quit,
+        RequestMatchQuit = Quit,
+        VictorySelfReport = ClaimVictory,
+        DepartPartie = Quit
     }
 
     public interface IOnlineRejoinEffects
@@ -419,7 +490,11 @@ namespace SOLVEDEX.Net.Skeleton
         Sent,
         Backpressure,
         PeerUnreachable,
-        TransportFault
+        TransportFault,
+        /// <summary>The message was refused before any send was attempted.</summary>
+        RefusedBeforeSend,
+        BackPressure = Backpressure,
+        SendFailure = PeerUnreachable
     }
 
     /// <summary>
@@ -466,6 +541,7 @@ namespace SOLVEDEX.Net.Skeleton
 
     public static class PlayableOnlineActorStatus
     {
+        public const byte None = 0;
         public const byte Hidden = 1;
         public const byte Squished = 2;
         public const byte Burnt = 4;
@@ -499,7 +575,8 @@ namespace SOLVEDEX.Net.Skeleton
         Pending,
         CommittedNextFrame,
         CommittedDelayed,
-        Missed
+        Missed,
+        OverflowNoTransition
     }
 
     /// <summary>
@@ -509,7 +586,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Predicted = 1,
         EarlyReliable = 2,
-        AuthoritativeDeferred = 3
+        AuthoritativeDeferred = 3,
+        LocalExactBodyBoundaryDispatch = 4
     }
 
     public enum PlayableOnlineBenchBotSeatResolution : byte
@@ -517,7 +595,9 @@ namespace SOLVEDEX.Net.Skeleton
         Disabled,
         Armed,
         RefusedHostedProduction,
-        RefusedInvalidMask
+        RefusedInvalidMask,
+        Configured = Armed,
+        RefusedProduction = RefusedHostedProduction
     }
 
     public static class PlayableOnlineDiscPowerupStateFlagsV14
@@ -572,7 +652,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Off,
         Movement,
-        Full
+        Full,
+        Disabled = Off
     }
 
     public enum SolvedexJsonKind : byte
@@ -856,7 +937,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Discarded,
         Incomplete,
-        Complete
+        Complete,
+        Buffered = Incomplete
     }
 
     public enum OnlineDiscPagePublication : byte
@@ -864,7 +946,10 @@ namespace SOLVEDEX.Net.Skeleton
         WaitForMorePages,
         PublishAssembled,
         CarryOverLastComplete,
-        DropTick
+        DropTick,
+        Publish = PublishAssembled,
+        CompleteFirstPageWithCarryOver = CarryOverLastComplete,
+        DropCannotBound = DropTick
     }
 
     public struct SeatAppearanceHttpReponseV27
@@ -896,6 +981,9 @@ namespace SOLVEDEX.Net.Skeleton
         PostMatchEmpty,
         MatchAllLeft,
         MatchFinished,
-        ServerError
+        ServerError,
+        SessionEnded,
+        AllHumansLeft = MatchAllLeft,
+        PostMatchAbandon = PostMatchEmpty
     }
 }

@@ -4,7 +4,7 @@ namespace SOLVEDEX.Net.Skeleton
     /// Seat arithmetic shared by the lobby and the match: an online match seats 2 to 6 actors,
     /// packed from seat 0, one bit per seat.
     /// </summary>
-    public static class OnlineSessionPolicy
+    public static partial class OnlineSessionPolicy
     {
         public const int MinimumPlayerCount = 2;
         public const int MaximumPlayerCount = 6;
