@@ -23,6 +23,28 @@ namespace SOLVEDEX.MiseAJour
         public string Executable { get; private set; }
 
         /// <summary>
+        /// Vrai pour l'exécutable du jeu à la racine : un seul nom en <c>.exe</c>, sans séparateur,
+        /// ni « . » ni « .. », ni caractère de contrôle, 255 octets au plus.
+        /// </summary>
+        public static bool EstUnExecutableALaRacine(string nom)
+        {
+            if (string.IsNullOrEmpty(nom) || nom == "." || nom == ".."
+                || !nom.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase)
+                || Encoding.UTF8.GetByteCount(nom) > 255)
+            {
+                return false;
+            }
+            foreach (char c in nom)
+            {
+                if (c == '/' || c == '\\' || c == ':' || char.IsControl(c))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Le plan écrit ; une valeur qui porterait un saut de ligne changerait ce qui se relit,
         /// elle est refusée.
         /// </summary>
