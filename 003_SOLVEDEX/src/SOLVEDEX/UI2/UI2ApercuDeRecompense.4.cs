@@ -583,7 +583,7 @@ namespace SOLVEDEX.UI2
             racineDePartie=null; traineeDuJeu=null;
             if(materiauDuDisque!=null) { DetruireObjet(materiauDuDisque); materiauDuDisque=null; }
             // Only a bubble that is not already off is released.
-            if(bulle!=null && bulle.EtatCourant!=UI2BulleDEmote.Etat.Eteinte) bulle.Liberer();
+            if(bulle!=null && bulle.EtatCourant!=UI2BulleDEmote.Etat.Libre) bulle.Liberer();
             bulle=null; systemes.Clear(); rendus.Clear();
             systemesDeLInstance=systemesDeLEtincelle=AucunSysteme; traineesDeLInstance=traineesDeLEtincelle=AucuneTrainee;
             cadenceDuPonctuel=2.8f;
@@ -622,7 +622,7 @@ namespace SOLVEDEX.UI2
             LacherLOmbreDeLaCreature();
             RendreLaCreatureALaScene();
             RendreLeModele();
-            if(bulle!=null && bulle.EtatCourant!=UI2BulleDEmote.Etat.Eteinte) bulle.Liberer();
+            if(bulle!=null && bulle.EtatCourant!=UI2BulleDEmote.Etat.Libre) bulle.Liberer();
         }
         void OnDestroy() { Demonter(); }
 

@@ -329,7 +329,7 @@ namespace SOLVEDEX.UI2
                 return;
             }
             // Rien en cours : pas d'avance.
-            if (bulle.EtatCourant == BulleDialogue.Etat.Vide)
+            if (bulle.EtatCourant == UI2BulleDEmote.Etat.Libre)
             {
                 return;
             }

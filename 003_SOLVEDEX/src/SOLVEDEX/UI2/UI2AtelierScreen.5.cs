@@ -342,7 +342,7 @@ namespace SOLVEDEX.UI2
             // describes a character. Callers test Length, so null is never returned from this
             // path.
             if (d == null || !d.instantane.servi || !d.instantane.accord.servi
-                || d.instantane.accord.paquet.genre != LivraisonCosmetique.GenreCreature.Personnage)
+                || d.instantane.accord.paquet.genre != UI2CreationContrat.Genre.Creature)
             {
                 return string.Empty;
             }

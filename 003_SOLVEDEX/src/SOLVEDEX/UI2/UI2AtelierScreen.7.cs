@@ -145,7 +145,7 @@ namespace SOLVEDEX.UI2
             if (AideOuverte()) { contenu.alpha = 0f; return; }
             // Outside play mode, or when motion is not integral, the content shows at once at full
             // alpha.
-            if (!Application.isPlaying || UI2Motion.RegimeClair != RegimeClair.Integral) { contenu.alpha = 1f; return; }
+            if (!Application.isPlaying || UI2Motion.RegimeClair != UI2Motion.Regime.Complet) { contenu.alpha = 1f; return; }
             contenu.alpha = 0f;
             // SetUpdate(true) runs the fade on unscaled time, so it still plays while the game is
             // paused.
@@ -429,7 +429,7 @@ namespace SOLVEDEX.UI2
             racine.transform.SetAsLastSibling();
             // Une surface apparait en fondu quand le mouvement est integral ; sinon elle est pleine d'emblee.
             CanvasGroup fondu = racine.GetComponent<CanvasGroup>();
-            if (fondu != null && Application.isPlaying && UI2Motion.RegimeClair == RegimeClair.Integral)
+            if (fondu != null && Application.isPlaying && UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 fondu.alpha = 0f;
                 Suivre(fondu.DOFade(1f, 0.2f).SetUpdate(true));

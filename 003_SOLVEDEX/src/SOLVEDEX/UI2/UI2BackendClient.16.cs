@@ -388,7 +388,7 @@ namespace SOLVEDEX.UI2
         }
 
         // Lecture pure de la demande de suppression : un seul rejeu après un échec de transport.
-        IEnumerator ConsulterLaSuppression(Action<UI2SuppressionDeCompte.Resultat> fini)
+        IEnumerator ConsultationDeSuppressionRoutine(Action<UI2SuppressionDeCompte.Resultat> fini)
         {
             // Refused locally before any send, with zero attempts reported, so the caller can tell
             // this refusal from a server answer.

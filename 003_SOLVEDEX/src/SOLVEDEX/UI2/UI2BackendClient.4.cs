@@ -9,8 +9,6 @@ using SOLVEDEX.Online;
 using UnityEngine;
 using UnityEngine.Networking;
 using UI2Loadout = SOLVEDEX.UI2.UI2Loadout;
-using UI2AudioGlissoirs = SOLVEDEX.UI2.UI2Audio.Glissoirs;
-using UI2AudioBibliotheque = SOLVEDEX.UI2.UI2Audio.Bibliotheque;
 using UI2Paiement = SOLVEDEX.UI2.UI2Paiement;
 using UI2PaiementContrat = SOLVEDEX.UI2.UI2PaiementContrat;
 using System.Threading.Tasks;

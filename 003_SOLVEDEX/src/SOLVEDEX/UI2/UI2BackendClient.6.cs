@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 
 namespace SOLVEDEX.UI2
 {
-    public sealed partial class UI2BackendClient : MonoBehaviour, IContexteDesDerives, UI2Paiement.ITransport, global::UI2ParcoursDePaiement.ITransport, UI2Paiement.ITransportDesFactures
+    public sealed partial class UI2BackendClient : MonoBehaviour, IContexteDesDerives, UI2Paiement.ITransport, UI2ParcoursDePaiement.ITransport, UI2Paiement.ITransportDesFactures
     {
         /// <summary>
         /// Restores a session at start-up, in this order: a saved account session is renewed,

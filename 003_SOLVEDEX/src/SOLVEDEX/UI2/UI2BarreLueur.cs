@@ -161,7 +161,7 @@ namespace SOLVEDEX.UI2
             }
             // Any regime other than Normal replaces the sweep with a group fade, and no level
             // callback is invoked there.
-            if (UI2Motion.RegimeClair != global::SOLVEDEX.UI2.Sim.AccessibiliteRegime.Normal)
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 // Hors régime normal : le balayage est remplacé par un fondu du groupe.
                 return FondreVers(depart, cible, proprietaire);

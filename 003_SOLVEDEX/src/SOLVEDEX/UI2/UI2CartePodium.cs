@@ -833,7 +833,7 @@ namespace SOLVEDEX.UI2
             racine.anchoredPosition = repos;
             float duree = UI2Motion.DureeClaire(0.42f);
             // When motion is not animated, the column simply stays at rest.
-            if (UI2Motion.RegimeClair != UI2RegimeDeMouvement.Ferme || UI2Motion.PoserSansAnimer(duree))
+            if (UI2Motion.RegimeClair != UI2Motion.Regime.Complet || UI2Motion.PoserSansAnimer(duree))
                 return;
             racine.anchoredPosition = new Vector2(repos.x, -48f);
             montee = UI2Motion.Sequence(gameObject)
@@ -849,7 +849,7 @@ namespace SOLVEDEX.UI2
             compteur = null;
             // For zero, negative scores or no animation, nothing is counted; the caller has
             // already written the final total.
-            if (cible == null || valeur <= 0 || UI2Motion.RegimeClair != UI2RegimeDeMouvement.Ferme || UI2Motion.PoserSansAnimer(0.5f))
+            if (cible == null || valeur <= 0 || UI2Motion.RegimeClair != UI2Motion.Regime.Complet || UI2Motion.PoserSansAnimer(0.5f))
                 return;
             float courant = 0f;
             compteur = DOTween.To(() => courant, v =>

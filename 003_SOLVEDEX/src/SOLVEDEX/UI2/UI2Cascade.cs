@@ -213,7 +213,7 @@ namespace SOLVEDEX.UI2
             DG.Tweening.Sequence sequence = DOTween.Sequence().SetUpdate(true).SetLink(element.gameObject);
             sequence.Join(DOTweenModuleUI.DOFade(groupe, 0f, duree).SetEase(Ease.InQuad));
             // La hauteur réservée se replie pour que les voisins remontent.
-            if (UI2Motion.RegimeClair == UI2RegimeDeMarche.ClaireHorlogeDeCalcul)
+            if (UI2Motion.RegimeClair == UI2Motion.Regime.Complet)
             {
                 LayoutElement mesure = element.GetComponent<LayoutElement>();
                 if (mesure == null) mesure = element.gameObject.AddComponent<LayoutElement>();

@@ -209,7 +209,7 @@ namespace SOLVEDEX.UI2
             }
             // While the collection is not shown yet, the reward list is emptied and the row stays
             // empty.
-            if (EtatDesLectures() != UI2Cold.StatutDeLaCollection.Affichee) { entreesRecompenses = new List<UI2EditeurDeCarte.Entree>(); return; }
+            if (EtatDesLectures() != EtatDesRecompenses.Grille) { entreesRecompenses = new List<UI2EditeurDeCarte.Entree>(); return; }
             List<UI2EditeurDeCarte.Entree> entrees = ConstruireLaFamille(FamilleDeRecompense, filtreRecompenses);
             foreach (UI2EditeurDeCarte.Entree e in entrees) articles.Add(new Article { entree = e });
             entreesRecompenses = new List<UI2EditeurDeCarte.Entree>(articles.Count);

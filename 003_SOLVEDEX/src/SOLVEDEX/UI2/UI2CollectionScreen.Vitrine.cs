@@ -250,7 +250,7 @@ namespace SOLVEDEX.UI2
                 : id;
             foreach (UI2Boutique.Article a in UI2Boutique.Vitrine)
             {
-                if (a.nature == UI2Genre.Familles.Cosmetique &&
+                if (a.nature == UI2Boutique.NatureDArticle.Cosmetique &&
                     (string.Equals(a.reference, id, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(a.reference, identifiantServeur, StringComparison.OrdinalIgnoreCase)))
                 {

@@ -511,7 +511,7 @@ namespace SOLVEDEX.UI2
         /// </summary>
         private static bool GrosPlanDeLaTete(UI2FamillesDeVitrine.Famille f)
         {
-            return f != null && (f.monde == SOLVEDEX.Tenues.Monde.Cat ? f.categorie != "shoes" : f.kind == "faceplate");
+            return f != null && (f.monde == UI2FamillesDeVitrine.Monde.Accessoire ? f.categorie != "shoes" : f.kind == "faceplate");
         }
 
         /// <summary>
@@ -522,7 +522,7 @@ namespace SOLVEDEX.UI2
             UI2FamillesDeVitrine.Famille[] familles = UI2FamillesDeVitrine.Collection;
             if (index < 0 || index >= familles.Length) return false;
             UI2FamillesDeVitrine.Famille famille = familles[index];
-            return famille.monde == SOLVEDEX.Tenues.Monde.Cat
+            return famille.monde == UI2FamillesDeVitrine.Monde.Accessoire
                 || famille.kind == "faceplate";
         }
         #endregion

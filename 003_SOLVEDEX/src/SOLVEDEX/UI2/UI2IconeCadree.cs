@@ -145,7 +145,7 @@ public sealed class UI2IconeCadree : MonoBehaviour
     private void LateUpdate()
     {
         // Only animated frame content needs shader values published every frame.
-        if (contenu != null && contenu.RegimeCourant == UI2RegimeVisuel.Anime) UI2Motion.PublierAuxShaders();
+        if (contenu != null && contenu.RegimeCourant == UI2CadreDeContenu.Regime.Anime) UI2Motion.PublierAuxShaders();
     }
 
     private void Assembler()
