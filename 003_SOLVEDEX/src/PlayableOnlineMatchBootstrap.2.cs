@@ -1,4 +1,3 @@
-using SOLVEDEX.Core.UI;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Skeleton;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SOLVEDEX.Net;
 using SOLVEDEX.UI2;
 using Rewired;
-using UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Keyboard = UnityEngine.InputSystem.Keyboard;

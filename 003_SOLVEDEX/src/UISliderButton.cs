@@ -1,4 +1,3 @@
-using SOLVEDEX.Platform;
 using SOLVEDEX.Replays;
 using I2.Loc;
 using TMPro;

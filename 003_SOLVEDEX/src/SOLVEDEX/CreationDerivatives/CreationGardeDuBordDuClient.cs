@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Character = SOLVEDEX.Gameplay.Motor.Character;
-using CosmeticAnchors = SOLVEDEX.Net.Cosmetics.CosmeticAnchors;
-using CosmeticAttach = SOLVEDEX.Net.Cosmetics.CosmeticAttach;
-using CosmeticGardeDuBord = SOLVEDEX.Net.Cosmetics.CosmeticGardeDuBord;
 using Debug = UnityEngine.Debug;
 using GameObject = UnityEngine.GameObject;
 using Object = UnityEngine.Object;
