@@ -63,6 +63,41 @@ public enum PlayableOnlineEventType : byte
     /// </summary>
     BotControlled = 22,
     SeatRestored = 23,
+    MatchStarted = 24,
+    DashStarted = 25,
+    ScoreChanged = 26,
+    PauseState = 27,
+    ControlIntent = 28,
+    DiscDeath = 29,
+    MovingFloorCrush = 30,
+    PassRejected = 32,
+    StunCollision = 33,
+    CarrierDetached = 34,
+    DiscCaught = 35,
+    DiscEvaluated = 36,
+    DiscDropped = 37,
+    GrappleFired = 38,
+    Bounce = DiscRicochet,
+    DiscPickup = DiscPickedUp,
+    DiscCollected = DiscPickedUp,
+    DiscTeleport = DiscTeleported,
+    BoundaryShrink = LevelBoundaryShrinkStarted,
+    BoundaryShrinkStop = LevelBoundaryShrinkStopped,
+    AttackWindupStarted = PlayerAttacked,
+    GameOver = MatchEnded,
+    /// <summary>The attack a seat starts, whether a bot or a human drives it.</summary>
+    BotAction = PlayerAttacked,
+    WorldState = ObstacleStateChanged,
+    FloorState = FloorStateChanged,
+    Death = PlayerDied,
+    Respawn = PlayerRespawned,
+    Teleport = PlayerTeleported,
+    Attack = PlayerAttacked,
+    Throw = DiscThrown,
+    DiscCatch = DiscPickedUp,
+    /// <summary>The disc leaves its carrier's path; Throw is the thrower's own animation.</summary>
+    DiscRelease = 40,
+    PickupExpiredBeforeClaim = 41,
 }
 
 public enum PlayableOnlineMeleeFeedbackState : byte
@@ -73,6 +108,12 @@ public enum PlayableOnlineMeleeFeedbackState : byte
     ShieldHit = 3,
     DashSlam = 4,
     Disarmed = 5,
+    /// <summary>No feedback state: the event carries none.</summary>
+    None = 255,
+    Shield = ShieldHit,
+    Dash = DashSlam,
+    Disarm = Disarmed,
+    MeleeDeflected = 6,
 }
 
 public enum PlayableOnlinePlayerTeleportState : byte

@@ -107,7 +107,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
                 catch (Exception cleanupException) { Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_CLEANUP_FAILED slot=" + runtime.LocalSlot + " type=" + cleanupException.GetType().Name + " message=" + cleanupException.Message); }
                 try { roundEnd.gameObject.SetActive(false); }
                 catch (Exception deactivateException) { Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_DEACTIVATE_FAILED slot=" + runtime.LocalSlot + " type=" + deactivateException.GetType().Name + " message=" + deactivateException.Message); }
-                Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_FAILED slot=" + runtime.LocalSlot + " round=" + scoreFrame.RoundNumber + " matchComplete=" + (matchComplete ? 1 : 0) + " type=" + exception.GetType().Name + " message=" + exception.Message + " site=" + FormatExceptionSite(exception) + " session=continuing");
+                Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_SCORE_UI_FAILED slot=" + runtime.LocalSlot + " round=" + scoreFrame.RoundNumber + " matchComplete=" + (matchComplete ? 1 : 0) + " type=" + exception.GetType().Name + " message=" + exception.Message + " site=" + FormatExceptionSite(exception, 3) + " session=continuing");
             }
         }
         if (restoreLocalPresentation)
@@ -549,7 +549,7 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
         for (int index = 0; index < snapshot.Discs.Length; index++)
         {
             PlayableOnlineDiscFrame disc = snapshot.Discs[index];
-            if ((disc.Movement == Projectile.Movement.Normal || disc.Movement == Projectile.Movement.Returning
+            if ((disc.Movement == Projectile.Movement.Throwing || disc.Movement == Projectile.Movement.Returning
                     || disc.Movement == Projectile.Movement.Free || disc.Movement == Projectile.Movement.Controlled)
                 && disc.Velocity.sqrMagnitude >= 1f)
             {

@@ -205,7 +205,7 @@ namespace SOLVEDEX.UI2
             }
             // A piece counts as adjustable if either the hat table or the catalogue knows it. It
             // is refused only when both lookups come up empty.
-            if (UI2Stubs.ChapeauDuCosmetique(piece) == HatType.NONE
+            if (UI2Stubs.ChapeauDuCosmetique(piece) == HatType.None
                 && CosmeticsCatalog.TypeDe(piece).Length == 0)
             {
                 raison = RaisonPieceInconnue;
@@ -1142,7 +1142,7 @@ namespace SOLVEDEX.UI2
             var roster = UI2Stubs.Roster;
             for (var i = 0; i < roster.Count; i++)
             {
-                if (roster[i].etat == UI2Stubs.EtatDeCreature.Possedee
+                if (roster[i].etat == UI2Stubs.EtatDeVignette.Possedee
                     && string.Equals(roster[i].identifiant, nom, StringComparison.OrdinalIgnoreCase))
                 {
                     return roster[i].identifiant;
@@ -1289,7 +1289,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// L'objet réellement porté, en type de chapeau — <see cref="HatType.NONE"/>
+        /// L'objet réellement porté, en type de chapeau — <see cref="HatType.None"/>
         /// pour rien ou pour un objet qui n'est pas un chapeau.
         /// </summary>
         public static HatType ObjetReelDe(string creature, string emplacement)
