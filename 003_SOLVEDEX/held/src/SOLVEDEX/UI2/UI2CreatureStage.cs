@@ -217,6 +217,8 @@ namespace SOLVEDEX.UI2
             Habiller(tenue);
             PoserLaTeinte();
             Cadrer();
+            UI2CreatureRotation rotationDeLaVitrine = Rotation;
+            if (rotationDeLaVitrine != null) rotationDeLaVitrine.Reprendre(corps.transform, corps.transform.localRotation, boite);
             AppliquerLaVisibilite();
             Debug.Log("[BBBUI2] " + PoseTag + " creature=" + identifiant + " gabarit=" + gabarit + " tenue=" + tenue);
             PoseChangee?.Invoke();
@@ -245,6 +247,8 @@ namespace SOLVEDEX.UI2
                 UI2GabaritsDeCreations.Lacher(modele.gameObject);
                 GameObject corps = modele.gameObject;
                 modele = null;
+                UI2CreatureRotation rotation = Rotation;
+                if (rotation != null && rotation.modele == corps.transform) rotation.Reprendre(null, Quaternion.identity, Boite());
                 if (Application.isPlaying) Destroy(corps); else DestroyImmediate(corps);
             }
             identifiantPose = string.Empty;
@@ -429,8 +433,19 @@ namespace SOLVEDEX.UI2
             }
             Transform t = modele.transform;
             t.localScale = Vector3.one * echelle;
-            t.localRotation = UI2PoseVitrine.AvecLacet(UI2PoseVitrine.PourRig(), lacetDeRepos)
+            Quaternion pose = UI2PoseVitrine.AvecLacet(UI2PoseVitrine.PourRig(), lacetDeRepos)
                 * Quaternion.Euler(inclinaisonDegres, 0f, 0f);
+            // La rotation de la vitrine tourne le modèle autour de cette pose de repos.
+            UI2CreatureRotation rotation = Rotation;
+            if (rotation != null && rotation.modele == t)
+            {
+                rotation.poseDOrigine = pose;
+                t.localRotation = UI2PoseVitrine.AvecLacet(pose, rotation.Angle);
+            }
+            else
+            {
+                t.localRotation = pose;
+            }
             Vector2 pied = racine + decalage;
             t.localPosition = new Vector3(pied.x, pied.y - emprise.min.y * echelle, 0f);
         }
