@@ -39,7 +39,7 @@ namespace SOLVEDEX.UI2
         static bool EssayerDePresenter(GameManager source)
         {
             if (source == null || NetMode.IsServer || source.roundNumber < 1 || source.players.Count == 0) return false;
-            if (source.gameState != GameManager.GameState.Tabbing) return false;
+            if (source.gameState != GameManager.GameState.TransitionOut) return false;
             // The same game and round never rebuild the overlay; the call only reports whether it
             // is still open. Reinitialiser clears this guard.
             if (ReferenceEquals(dernierJeu, source) && derniereManche == source.roundNumber) return EstOuvert;
@@ -169,8 +169,8 @@ namespace SOLVEDEX.UI2
         {
             if (!EstOuvert) return;
             // The overlay closes itself when another screen takes over or the game leaves the
-            // Tabbing state.
-            if (ecran == null || UI2TabOverlay.EcranOuvert != ecran || (jeu != null && jeu.gameState != GameManager.GameState.Tabbing))
+            // round-end TransitionOut state.
+            if (ecran == null || UI2TabOverlay.EcranOuvert != ecran || (jeu != null && jeu.gameState != GameManager.GameState.TransitionOut))
             {
                 Fermer();
                 return;
