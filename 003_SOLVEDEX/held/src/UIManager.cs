@@ -5,101 +5,82 @@ using System.Diagnostics;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
 
 /// <summary>
-/// Drives the menus: a stack of UIMenuBase screens (the top one is current), overlay menus shown
-/// above the stack, the event system's selection, and the UI root that shakes and zooms.
+/// The menu stack of the legacy menus (and the UI2 screens built on them), the overlays shown
+/// above it, and the event system with the players who drive it.
 /// </summary>
 public class UIManager : Singleton<UIManager>
 {
 	public EventSystem eventSystem;
-
 	public UIEventSystemPlayerSwapper eventSystemPlayerSwapper;
-
-	public UILoadingOverlay uiLoadingOverlay;
-
-	public Camera mainMenuBGCamera;
-
-	/// <summary>
-	/// Root of every menu; CameraShake, ZoomFrom and ZoomTo move and scale it.
-	/// </summary>
-	public RectTransform shakeRoot;
-
 	public UIMenuBase.MenuType initialMenu = UIMenuBase.MenuType.Splash;
-
+	public List<UIMenuBase> menus = new List<UIMenuBase>();
+	public RectTransform shakeRoot;
+	public Camera mainMenuBGCamera;
+	public UILoadingOverlay uiLoadingOverlay;
 	public Canvas gameplayCanvas;
-
 	public Canvas screenTransitionCanvas;
-
 	public ParticleSystem buttonSubmitPFX;
 
-	/// <summary>
-	/// Asked before a menu is switched off; answering true means the hook took the menu (UI2
-	/// lets it leave as a ghost) and it must not be switched off here.
-	/// </summary>
-	public static Func<UIMenuBase, bool> DesactivationDifferee;
-
-	/// <summary>Called with the current menu just before an overlay menu opens above it.</summary>
+	/// <summary>Before a legacy menu opens as an overlay, with the menu on top of the stack.</summary>
 	public static Action<UIMenuBase> AvantUnMenuEnSurimpression;
 
-	/// <summary>Tells whether an object lies under a hidden screen, where a selection is dead.</summary>
-	public static Func<GameObject, bool> SelectionCachee;
+	/// <summary>True when the hook takes the menu that would be hidden (it hides it itself).</summary>
+	public static Func<UIMenuBase, bool> DesactivationDifferee;
 
-	/// <summary>Gives the entry of the focus region that holds an object, or null.</summary>
+	/// <summary>The object that is really selected when the given one is asked for.</summary>
 	public static Func<GameObject, GameObject> EntreeDeRegionDeFocus;
+
+	/// <summary>True when the object lives under a hidden screen, where a selection is dead.</summary>
+	public static Func<GameObject, bool> SelectionCachee;
 
 	public static event Action<GameObject> OnSelectionChanged;
 
-	/// <summary>Frame of the last QuitMatch, and what its steps took, in milliseconds.</summary>
+	/// <summary>Frame and timings of the last QuitMatch, in milliseconds.</summary>
 	public static int DernierQuitMatchImage = -1;
 	public static double DernierQuitMatchMs;
 	public static double DernierExitMatchMs;
 	public static double DernierCleanUpPlayersMs;
 	public static double DernierPopAllMenusMs;
 
+	readonly List<UIMenuBase> menuStack = new List<UIMenuBase>();
+	readonly List<UIMenuBase> overlayMenus = new List<UIMenuBase>();
+	GameObject lastSelected;
+	bool settingSelection;
+
 	/// <summary>
-	/// False while the selection is set from code, so OnSelect handlers only react to the user's
-	/// own moves.
+	/// False while the code itself sets the selection, true for a change the player made.
 	/// </summary>
-	public bool UserChangedSelection { get; private set; } = true;
+	public bool UserChangedSelection
+	{
+		get { return !settingSelection; }
+	}
 
-	private readonly Dictionary<UIMenuBase.MenuType, UIMenuBase> menus = new Dictionary<UIMenuBase.MenuType, UIMenuBase>();
-
-	private readonly List<UIMenuBase> menuStack = new List<UIMenuBase>();
-
-	private readonly List<UIMenuBase> overlayMenus = new List<UIMenuBase>();
-
-	private GameObject lastSelectedGameObject;
-
-	private void Awake()
+	/// <summary>
+	/// Called once GameManager is set up: every menu is set up and hidden, then the initial menu
+	/// opens.
+	/// </summary>
+	public void Init()
 	{
 		if (eventSystem == null)
 		{
 			eventSystem = EventSystem.current;
 		}
-	}
-
-	/// <summary>
-	/// Finds and sets up every menu below this object, hides them, then opens the initial menu.
-	/// </summary>
-	public void Init()
-	{
-		menus.Clear();
-		foreach (UIMenuBase menu in GetComponentsInChildren<UIMenuBase>(true))
+		for (int i = 0; i < menus.Count; i++)
 		{
-			// UI2 screens carry MenuType.None and are set up by their own bootstrap.
-			if (menu.MenuID == UIMenuBase.MenuType.None || menus.ContainsKey(menu.MenuID))
+			if (menus[i] != null)
 			{
-				continue;
+				menus[i].Setup();
+				menus[i].gameObject.SetActive(false);
 			}
-			menus.Add(menu.MenuID, menu);
-			menu.Setup();
-			menu.gameObject.SetActive(false);
 		}
-		if (HasMenu(initialMenu))
+		UIMenuBase first = GetMenu(initialMenu);
+		if (first != null)
 		{
-			PushMenu(GetMenu(initialMenu), true);
+			PushMenu(first, true);
 		}
 	}
 
@@ -110,39 +91,49 @@ public class UIManager : Singleton<UIManager>
 			return;
 		}
 		GameObject selected = eventSystem.currentSelectedGameObject;
-		if (selected != lastSelectedGameObject)
+		if (selected != lastSelected)
 		{
-			lastSelectedGameObject = selected;
-			OnSelectionChanged?.Invoke(selected);
+			lastSelected = selected;
+			if (OnSelectionChanged != null)
+			{
+				OnSelectionChanged(selected);
+			}
 		}
 	}
 
 	#region Menus
 
-	/// <summary>Registers a menu built at run time, set up and hidden like the scene's own.</summary>
 	public void RegisterRuntimeMenu(UIMenuBase menu)
 	{
-		if (menu == null || menu.MenuID == UIMenuBase.MenuType.None)
+		if (menu == null || menus.Contains(menu))
 		{
 			return;
 		}
-		menus[menu.MenuID] = menu;
+		menus.Add(menu);
 		menu.Setup();
 		menu.gameObject.SetActive(false);
 	}
 
 	public bool HasMenu(UIMenuBase.MenuType menuType)
 	{
-		return menus.ContainsKey(menuType);
+		return GetMenu(menuType) != null;
 	}
 
 	public UIMenuBase GetMenu(UIMenuBase.MenuType menuType)
 	{
-		UIMenuBase menu;
-		return menus.TryGetValue(menuType, out menu) ? menu : null;
+		for (int i = 0; i < menus.Count; i++)
+		{
+			if (menus[i] != null && menus[i].MenuID == menuType)
+			{
+				return menus[i];
+			}
+		}
+		return null;
 	}
 
-	/// <summary>The top overlay if one is open, else the top of the stack, else null.</summary>
+	/// <summary>
+	/// The top overlay when one is open, else the top of the stack, else null.
+	/// </summary>
 	public UIMenuBase GetCurrentMenu()
 	{
 		if (overlayMenus.Count > 0)
@@ -152,14 +143,22 @@ public class UIManager : Singleton<UIManager>
 		return menuStack.Count > 0 ? menuStack[menuStack.Count - 1] : null;
 	}
 
+	UIMenuBase TopOfStack()
+	{
+		return menuStack.Count > 0 ? menuStack[menuStack.Count - 1] : null;
+	}
+
 	public int GetNumMenusInStack()
 	{
 		return menuStack.Count;
 	}
 
+	/// <summary>
+	/// True for the menu on top of the stack.
+	/// </summary>
 	public bool IsMenu(UIMenuBase menu)
 	{
-		return menu != null && menuStack.Contains(menu);
+		return menu != null && TopOfStack() == menu;
 	}
 
 	public bool IsOverlayMenu(UIMenuBase menu)
@@ -167,9 +166,18 @@ public class UIManager : Singleton<UIManager>
 		return menu != null && overlayMenus.Contains(menu);
 	}
 
+	void Hide(UIMenuBase menu, bool definitivement)
+	{
+		if (DesactivationDifferee != null && DesactivationDifferee(menu))
+		{
+			return;
+		}
+		menu.QuitterLAffichage(definitivement);
+	}
+
 	/// <summary>
-	/// Opens a menu on top of the stack. The menu below is suspended, and switched off unless
-	/// <paramref name="hidePrevious"/> is false (a modal over what is there).
+	/// The menu goes on top. The one below is suspended, and hidden unless the new menu is shown
+	/// over it (hidePrevious false, as for a modal).
 	/// </summary>
 	public void PushMenu(UIMenuBase menu, bool hidePrevious = true)
 	{
@@ -177,98 +185,120 @@ public class UIManager : Singleton<UIManager>
 		{
 			return;
 		}
-		UIMenuBase previous = menuStack.Count > 0 ? menuStack[menuStack.Count - 1] : null;
+		UIMenuBase previous = TopOfStack();
+		if (previous == menu)
+		{
+			return;
+		}
 		if (previous != null)
 		{
 			previous.Suspend();
 			if (hidePrevious)
 			{
-				SwitchOff(previous, false);
+				Hide(previous, false);
 			}
 		}
+		menuStack.Remove(menu);
 		menuStack.Add(menu);
-		OpenMenu(menu);
+		menu.RevenirALAffichage();
+		menu.Init();
 	}
 
-	/// <summary>Closes the top menu; the one below it comes back when <paramref name="resumePrevious"/> is set.</summary>
+	/// <summary>
+	/// The top menu closes; the one below comes back when asked.
+	/// </summary>
 	public void PopMenu(bool resumePrevious = true)
 	{
-		if (menuStack.Count == 0)
+		UIMenuBase top = TopOfStack();
+		if (top == null)
 		{
 			return;
 		}
-		UIMenuBase top = menuStack[menuStack.Count - 1];
 		menuStack.RemoveAt(menuStack.Count - 1);
-		CloseMenu(top);
-		UIMenuBase next = menuStack.Count > 0 ? menuStack[menuStack.Count - 1] : null;
-		if (next != null && resumePrevious)
+		top.Cleanup();
+		Hide(top, true);
+		UIMenuBase previous = TopOfStack();
+		if (resumePrevious && previous != null)
 		{
-			next.RevenirALAffichage();
-			next.Resume();
+			previous.RevenirALAffichage();
+			previous.Resume();
 		}
 	}
 
-	/// <summary>Closes the top menu and opens another in its place, leaving the menus below as they are.</summary>
+	/// <summary>
+	/// The top menu is closed and the given one takes its place; the menus below stay as they are.
+	/// </summary>
 	public void ReplaceTopMenu(UIMenuBase menu)
 	{
 		if (menu == null)
 		{
 			return;
 		}
-		if (menuStack.Count > 0)
+		UIMenuBase top = TopOfStack();
+		if (top != null && top != menu)
 		{
-			UIMenuBase top = menuStack[menuStack.Count - 1];
 			menuStack.RemoveAt(menuStack.Count - 1);
-			CloseMenu(top);
+			top.Cleanup();
+			Hide(top, true);
 		}
+		menuStack.Remove(menu);
 		menuStack.Add(menu);
-		OpenMenu(menu);
+		menu.RevenirALAffichage();
+		menu.Init();
+	}
+
+	public bool PeutRetirerDeLaPile(UIMenuBase menu)
+	{
+		return menu != null && menuStack.Contains(menu);
 	}
 
 	/// <summary>
-	/// Takes a menu out of the stack wherever it sits. False when it is not in the stack.
+	/// Takes a menu out of the stack wherever it stands; false when it is not there.
 	/// </summary>
 	public bool RetirerDeLaPile(UIMenuBase menu)
 	{
-		int index = menu != null ? menuStack.IndexOf(menu) : -1;
-		if (index < 0)
+		if (!PeutRetirerDeLaPile(menu))
 		{
 			return false;
 		}
-		if (index == menuStack.Count - 1)
-		{
-			PopMenu(true);
-			return true;
-		}
-		menuStack.RemoveAt(index);
-		CloseMenu(menu);
+		menuStack.Remove(menu);
+		menu.Cleanup();
+		Hide(menu, true);
 		return true;
-	}
-
-	/// <summary>Whether RetirerDeLaPile would take this menu out.</summary>
-	public bool PeutRetirerDeLaPile(UIMenuBase menu)
-	{
-		return IsMenu(menu);
 	}
 
 	public void PopAllMenus()
 	{
+		Stopwatch chrono = Stopwatch.StartNew();
+		for (int i = overlayMenus.Count - 1; i >= 0; i--)
+		{
+			RemoveOverlayMenu(overlayMenus[i]);
+		}
 		while (menuStack.Count > 0)
 		{
-			UIMenuBase top = menuStack[menuStack.Count - 1];
-			menuStack.RemoveAt(menuStack.Count - 1);
-			CloseMenu(top);
+			PopMenu(false);
 		}
+		DernierPopAllMenusMs = chrono.Elapsed.TotalMilliseconds;
 	}
 
-	/// <summary>Shows a menu above the stack without suspending it.</summary>
+	/// <summary>
+	/// An overlay opens above the stack without changing it.
+	/// </summary>
 	public void AddOverlayMenu(UIMenuBase menu)
 	{
 		if (menu == null || overlayMenus.Contains(menu))
 		{
 			return;
 		}
-		AvantUnMenuEnSurimpression?.Invoke(GetCurrentMenu());
+		UIMenuBase below = GetCurrentMenu();
+		if (AvantUnMenuEnSurimpression != null)
+		{
+			AvantUnMenuEnSurimpression(TopOfStack());
+		}
+		if (below != null)
+		{
+			below.Suspend();
+		}
 		overlayMenus.Add(menu);
 		menu.RevenirALAffichage();
 		menu.Init();
@@ -280,60 +310,56 @@ public class UIManager : Singleton<UIManager>
 		{
 			return;
 		}
-		CloseMenu(menu);
-		UIMenuBase current = GetCurrentMenu();
-		if (current != null)
-		{
-			current.Resume();
-		}
-	}
-
-	private void OpenMenu(UIMenuBase menu)
-	{
-		SetSelectedGameObject(null);
-		// Navigation is turned on before Init, so a menu that blocks it during its intro keeps it
-		// blocked.
-		if (eventSystem != null)
-		{
-			eventSystem.sendNavigationEvents = true;
-		}
-		menu.RevenirALAffichage();
-		menu.Init();
-	}
-
-	private void CloseMenu(UIMenuBase menu)
-	{
 		menu.Cleanup();
-		SwitchOff(menu, true);
+		Hide(menu, true);
+		UIMenuBase below = GetCurrentMenu();
+		if (below != null)
+		{
+			below.Resume();
+		}
 	}
 
-	private static void SwitchOff(UIMenuBase menu, bool definitivement)
+	/// <summary>
+	/// Menus whose remembered selection lies under the root forget it.
+	/// </summary>
+	public void OublierLaSelectionSous(Transform root)
 	{
-		Func<UIMenuBase, bool> hook = DesactivationDifferee;
-		if (hook != null && hook(menu))
+		if (root == null)
 		{
 			return;
 		}
-		menu.QuitterLAffichage(definitivement);
+		for (int i = 0; i < menus.Count; i++)
+		{
+			UIMenuBase menu = menus[i];
+			if (menu != null && menu.lastSelection != null && menu.lastSelection.transform.IsChildOf(root))
+			{
+				menu.lastSelection = null;
+			}
+		}
 	}
 
-	/// <summary>The round-end screen keeps the gameplay mouse capture between rounds.</summary>
-	public static bool PreservesGameplayMouseCapture(UIMenuBase menu)
+	/// <summary>
+	/// Where the selection goes when the selected object is under a hidden screen: the current
+	/// menu's remembered or initial selection, when that one is alive.
+	/// </summary>
+	public GameObject RepliPourUneSelectionCachee(GameObject cachee)
 	{
-		UIMenuRoundEnd roundEnd = menu as UIMenuRoundEnd;
-		return roundEnd != null && roundEnd.PreservesGameplayMouseCaptureForThisScore;
+		UIMenuBase menu = GetCurrentMenu();
+		if (menu == null)
+		{
+			return null;
+		}
+		GameObject[] candidates = { menu.lastSelection, menu.initialSelection };
+		for (int i = 0; i < candidates.Length; i++)
+		{
+			GameObject candidate = candidates[i];
+			if (candidate != null && candidate != cachee && candidate.activeInHierarchy && (SelectionCachee == null || !SelectionCachee(candidate)))
+			{
+				return candidate;
+			}
+		}
+		return null;
 	}
-
-	/// <summary>True once the match has a winner: the round that ended was the last one.</summary>
-	public static bool IsFinalMatchRoundEnd()
-	{
-		return Singleton<GameManager>.InstanceExists && Singleton<GameManager>.Instance.matchWinners != null
-			&& Singleton<GameManager>.Instance.matchWinners.Count > 0;
-	}
-
-	#endregion
-
-	#region Selection
 
 	public void SetSelectedGameObject(GameObject selection)
 	{
@@ -341,84 +367,54 @@ public class UIManager : Singleton<UIManager>
 		{
 			return;
 		}
-		if (selection != null)
+		if (selection != null && EntreeDeRegionDeFocus != null)
 		{
-			// A selection inside a focus region goes to the entry that region resolves.
-			Func<GameObject, GameObject> entree = EntreeDeRegionDeFocus;
-			GameObject entreeDeRegion = entree != null ? entree(selection) : null;
-			if (entreeDeRegion != null)
+			GameObject entree = EntreeDeRegionDeFocus(selection);
+			if (entree != null)
 			{
-				selection = entreeDeRegion;
-			}
-			Func<GameObject, bool> cachee = SelectionCachee;
-			if (cachee != null && cachee(selection))
-			{
-				selection = RepliPourUneSelectionCachee(selection);
+				selection = entree;
 			}
 		}
-		UserChangedSelection = false;
+		if (selection != null && SelectionCachee != null && SelectionCachee(selection))
+		{
+			selection = RepliPourUneSelectionCachee(selection);
+		}
+		settingSelection = true;
 		try
 		{
 			eventSystem.SetSelectedGameObject(selection);
 		}
 		finally
 		{
-			UserChangedSelection = true;
+			settingSelection = false;
 		}
 	}
 
 	/// <summary>
-	/// Where a selection under a hidden screen falls back to: the current menu's last or initial
-	/// selection when it is alive, or null.
+	/// Gameplay keeps its mouse capture under the round titles, and under a round score that is
+	/// not the last of the match.
 	/// </summary>
-	public GameObject RepliPourUneSelectionCachee(GameObject cachee)
+	public static bool PreservesGameplayMouseCapture(UIMenuBase menu)
 	{
-		UIMenuBase current = GetCurrentMenu();
-		if (current == null)
+		UIMenuRoundEnd roundEnd = menu as UIMenuRoundEnd;
+		if (roundEnd != null)
 		{
-			return null;
+			return roundEnd.PreservesGameplayMouseCaptureForThisScore;
 		}
-		GameObject[] candidats = { current.lastSelection, current.initialSelection };
-		Func<GameObject, bool> estCachee = SelectionCachee;
-		foreach (GameObject candidat in candidats)
-		{
-			if (candidat == null || candidat == cachee || !candidat.activeInHierarchy)
-			{
-				continue;
-			}
-			if (estCachee != null && estCachee(candidat))
-			{
-				continue;
-			}
-			return candidat;
-		}
-		return null;
+		return menu is UIMenuRoundTitles;
 	}
 
-	/// <summary>Forgets any selection held under a transform: the event system's and the menus' remembered ones.</summary>
-	public void OublierLaSelectionSous(Transform racine)
+	/// <summary>
+	/// True when the round that just ended decided the match.
+	/// </summary>
+	public static bool IsFinalMatchRoundEnd()
 	{
-		if (racine == null)
-		{
-			return;
-		}
-		if (eventSystem != null && eventSystem.currentSelectedGameObject != null
-			&& eventSystem.currentSelectedGameObject.transform.IsChildOf(racine))
-		{
-			SetSelectedGameObject(null);
-		}
-		foreach (UIMenuBase menu in menuStack)
-		{
-			if (menu != null && menu.lastSelection != null && menu.lastSelection.transform.IsChildOf(racine))
-			{
-				menu.lastSelection = null;
-			}
-		}
+		return Singleton<GameManager>.InstanceExists && Singleton<GameManager>.Instance.matchWinners.Count == 1;
 	}
 
 	#endregion
 
-	#region Players and input
+	#region Event system players
 
 	public Rewired.Player GetCurrentMasterPlayer()
 	{
@@ -433,19 +429,19 @@ public class UIManager : Singleton<UIManager>
 		}
 	}
 
-	public void AssignSpecificPlayerToEventSystem(Rewired.Player rwPlayer)
+	public void AssignSpecificPlayerToEventSystem(Rewired.Player rewiredPlayer)
 	{
 		if (eventSystemPlayerSwapper != null)
 		{
-			eventSystemPlayerSwapper.AssignSpecificPlayerToEventSystem(rwPlayer);
+			eventSystemPlayerSwapper.AssignSpecificPlayerToEventSystem(rewiredPlayer);
 		}
 	}
 
-	public void RemoveSpecificPlayerFromEventSystem(Rewired.Player rwPlayer)
+	public void RemoveSpecificPlayerFromEventSystem(Rewired.Player rewiredPlayer)
 	{
 		if (eventSystemPlayerSwapper != null)
 		{
-			eventSystemPlayerSwapper.RemoveSpecificPlayerFromEventSystem(rwPlayer);
+			eventSystemPlayerSwapper.RemoveSpecificPlayerFromEventSystem(rewiredPlayer);
 		}
 	}
 
@@ -457,7 +453,6 @@ public class UIManager : Singleton<UIManager>
 		}
 	}
 
-	/// <summary>An action pressed this frame by the player who drives the menus.</summary>
 	public bool GetButtonDownFromEventSystem(string action)
 	{
 		Rewired.Player master = GetCurrentMasterPlayer();
@@ -476,91 +471,164 @@ public class UIManager : Singleton<UIManager>
 		return master != null && eventSystemPlayerSwapper != null && eventSystemPlayerSwapper.GetAnyUIButtonOrAxisInput(master);
 	}
 
-	/// <summary>A joystick held on the Switch, whose face buttons swap confirm and back.</summary>
-	public bool DoesPlayerHaveASwitchJoystick(Rewired.Player rwPlayer)
+	public void VibrateMasterPlayer(int motorIndex, float motorLevel, float duration)
 	{
-		return rwPlayer != null && Singleton<SettingsManager>.Instance.currentPlatform == SettingsManager.Platform.Switch
-			&& rwPlayer.controllers.Joysticks.Count > 0;
+		Rewired.Player master = GetCurrentMasterPlayer();
+		if (master != null)
+		{
+			master.SetVibration(motorIndex, motorLevel, duration);
+		}
 	}
 
 	/// <summary>
-	/// The Switch controller applet; true when it was shown. No Switch system is present here.
+	/// Switch controllers exist only on the Switch.
+	/// </summary>
+	public bool DoesPlayerHaveASwitchJoystick(Rewired.Player rewiredPlayer)
+	{
+		return rewiredPlayer != null && Singleton<SettingsManager>.Instance.currentPlatform == SettingsManager.Platform.Switch && rewiredPlayer.controllers.joystickCount > 0;
+	}
+
+	/// <summary>
+	/// The Switch controller applet; false where there is none.
 	/// </summary>
 	public bool ShowSwitchControllerApplet(int maxPlayers)
 	{
-		if (Singleton<SettingsManager>.Instance.currentPlatform != SettingsManager.Platform.Switch)
-		{
-			return false;
-		}
-		Debug.Log("Switch controller applet not available (players: " + maxPlayers + ")");
 		return false;
 	}
 
-	public void VibrateMasterPlayer(int motorIndex, float motorLevel, float duration)
+	public void ShowWishlistPrompt()
 	{
-		if (!Singleton<SettingsManager>.Instance.GameOptions.vibrationEnabled)
-		{
-			return;
-		}
-		Rewired.Player master = GetCurrentMasterPlayer();
-		if (master == null)
-		{
-			return;
-		}
-		foreach (Rewired.Joystick joystick in master.controllers.Joysticks)
-		{
-			if (joystick.supportsVibration)
-			{
-				joystick.SetVibration(motorIndex, motorLevel, duration);
-			}
-		}
+		Debug.Log("Wishlist indisponible sur cette plateforme.");
 	}
 
 	#endregion
 
-	#region Effects
+	#region Match
 
-	/// <summary>Punches the UI root by <paramref name="strength"/>, with <paramref name="vibrato"/> shakes over <paramref name="duration"/> seconds.</summary>
-	public void CameraShake(Vector2 strength, float vibrato, float duration)
+	/// <summary>
+	/// Gameplay pauses and the pause menu opens for the player who asked.
+	/// </summary>
+	public void Pause(Rewired.Player rewiredPlayer)
 	{
-		if (shakeRoot == null)
+		UIMenuBase pause = GetMenu(UIMenuBase.MenuType.Pause);
+		if (pause == null || NetMode.PlayableOnline)
 		{
 			return;
 		}
-		shakeRoot.DOComplete(false);
-		shakeRoot.DOPunchAnchorPos(strength, duration, (int)vibrato).SetUpdate(true);
+		if (eventSystemPlayerSwapper != null && rewiredPlayer != null)
+		{
+			eventSystemPlayerSwapper.ForceSpecificPlayerToMasterPlayer(rewiredPlayer);
+		}
+		Singleton<AudioManager>.Instance.SetMusicFilter(1f);
+		Singleton<GameManager>.Instance.Pause();
+		Singleton<CameraFX>.Instance.Blur();
+		PushMenu(pause, false);
 	}
 
-	/// <summary>Scales the UI root from <paramref name="scale"/> back to its size.</summary>
-	public void ZoomFrom(float scale, float duration)
+	public void Unpause()
 	{
-		if (shakeRoot == null)
-		{
-			return;
-		}
-		shakeRoot.localScale = Vector3.one;
-		shakeRoot.DOScale(scale, duration).From().SetUpdate(true);
+		Singleton<AudioManager>.Instance.SetMusicFilter(0f);
+		Singleton<CameraFX>.Instance.UnBlur();
+		Singleton<GameManager>.Instance.Unpause();
 	}
 
-	public void ZoomTo(float scale, float duration)
+	/// <summary>
+	/// Starts the match behind the loading overlay (players, playlist, first level), closes the
+	/// menus, and starts the first round.
+	/// </summary>
+	public IEnumerator WaitForMatchStartThenClose(UIButton button, bool rematch = true)
 	{
-		if (shakeRoot == null)
+		GameManager gameManager = Singleton<GameManager>.Instance;
+		if (eventSystem != null)
 		{
-			return;
+			eventSystem.sendNavigationEvents = false;
 		}
-		shakeRoot.DOScale(scale, duration).SetUpdate(true);
+		if (uiLoadingOverlay != null)
+		{
+			uiLoadingOverlay.gameObject.SetActive(true);
+			yield return StartCoroutine(uiLoadingOverlay.TransitionIn(button));
+		}
+		if (!NetMode.PlayableOnline)
+		{
+			Singleton<AudioManager>.Instance.StopMenuMusic();
+		}
+		yield return gameManager.StartCoroutine(gameManager.StartMatch(rematch));
+		if (gameManager.abortLoading)
+		{
+			if (uiLoadingOverlay != null)
+			{
+				uiLoadingOverlay.Close();
+			}
+			yield break;
+		}
+		PopAllMenus();
+		if (mainMenuBGCamera != null)
+		{
+			mainMenuBGCamera.enabled = false;
+		}
+		if (gameplayCanvas != null)
+		{
+			gameplayCanvas.enabled = true;
+		}
+		if (uiLoadingOverlay != null)
+		{
+			uiLoadingOverlay.Close();
+		}
+		if (!NetMode.PlayableOnline)
+		{
+			Singleton<AudioManager>.Instance.PlayGameplayMusic();
+			gameManager.StartRound(rematch);
+		}
+		if (eventSystem != null)
+		{
+			eventSystem.sendNavigationEvents = true;
+		}
 	}
 
-	public void PlayButtonSubmitPFX(RectTransform button, Color color)
+	/// <summary>
+	/// Leaves the match for the main menu. The steps are timed for the return log of UI2.
+	/// </summary>
+	public void QuitMatch()
 	{
-		if (buttonSubmitPFX == null || button == null)
+		Stopwatch total = Stopwatch.StartNew();
+		DernierQuitMatchImage = Time.frameCount;
+		Stopwatch step = Stopwatch.StartNew();
+		Singleton<GameManager>.Instance.ExitMatch();
+		DernierExitMatchMs = step.Elapsed.TotalMilliseconds;
+		step.Restart();
+		AssignAllPlayersToEventSystem();
+		DernierCleanUpPlayersMs = step.Elapsed.TotalMilliseconds;
+		PopAllMenus();
+		DisableGameplayCanvas();
+		Singleton<TimeKeeper>.Instance.ResetTimeScale();
+		Singleton<CameraFX>.Instance.UnBlur();
+		Singleton<AudioManager>.Instance.SetMusicFilter(0f);
+		Singleton<AudioManager>.Instance.StopGameplayMusic();
+		Singleton<AudioManager>.Instance.PlayMenuMusic();
+		UIMenuBase main = GetMenu(UIMenuBase.MenuType.Main);
+		if (main != null)
 		{
-			return;
+			PushMenu(main, true);
 		}
-		buttonSubmitPFX.transform.position = button.position;
-		ParticleSystem.MainModule main = buttonSubmitPFX.main;
-		main.startColor = color;
-		buttonSubmitPFX.Play();
+		DernierQuitMatchMs = total.Elapsed.TotalMilliseconds;
+	}
+
+	/// <summary>
+	/// The screen as it is now becomes the still of the round end screen (when replays are off).
+	/// </summary>
+	public void SaveScreenshotToReplayScreen()
+	{
+		StartCoroutine(SaveScreenshotAtEndOfFrame());
+	}
+
+	IEnumerator SaveScreenshotAtEndOfFrame()
+	{
+		yield return new WaitForEndOfFrame();
+		UIMenuRoundEnd roundEnd = GetMenu(UIMenuBase.MenuType.RoundEnd) as UIMenuRoundEnd;
+		if (roundEnd != null && roundEnd.replayScreen != null)
+		{
+			roundEnd.replayScreen.texture = ScreenCapture.CaptureScreenshotAsTexture();
+		}
 	}
 
 	public void DisableGameplayCanvas()
@@ -587,149 +655,57 @@ public class UIManager : Singleton<UIManager>
 		}
 	}
 
-	/// <summary>
-	/// With replays off, the round-end screen shows a still of the last kill instead: the screen is
-	/// captured at the end of this frame.
-	/// </summary>
-	public void SaveScreenshotToReplayScreen()
-	{
-		StartCoroutine(CaptureToReplayScreen());
-	}
-
-	private IEnumerator CaptureToReplayScreen()
-	{
-		yield return new WaitForEndOfFrame();
-		UIMenuRoundEnd roundEnd = GetMenu(UIMenuBase.MenuType.RoundEnd) as UIMenuRoundEnd;
-		if (roundEnd != null && roundEnd.replayScreen != null)
-		{
-			roundEnd.replayScreen.texture = ScreenCapture.CaptureScreenshotAsTexture();
-		}
-	}
-
-	/// <summary>No store platform is present, so the wishlist page cannot be opened.</summary>
-	public void ShowWishlistPrompt()
-	{
-		Debug.Log("Wishlist: no store platform available");
-	}
-
 	#endregion
 
-	#region Match
+	#region Effects
 
-	/// <summary>
-	/// Pauses the match for the player who asked: the music is muffled, the scene blurred, and the
-	/// pause menu opens with that player driving it.
-	/// </summary>
-	public void Pause(Rewired.Player pausingPlayer)
+	public void CameraShake(Vector2 strength, float vibrato, float duration)
 	{
-		Singleton<AudioManager>.Instance.SetMusicFilter(1f);
-		Singleton<GameManager>.Instance.Pause();
-		Singleton<CameraFX>.Instance.Blur();
-		if (eventSystemPlayerSwapper != null && pausingPlayer != null)
+		if (shakeRoot == null)
 		{
-			eventSystemPlayerSwapper.ForceSpecificPlayerToMasterPlayer(pausingPlayer);
+			return;
 		}
-		PushMenu(GetMenu(UIMenuBase.MenuType.Pause), true);
-	}
-
-	public void Unpause()
-	{
-		Singleton<AudioManager>.Instance.SetMusicFilter(0f);
-		Singleton<CameraFX>.Instance.UnBlur();
-		Singleton<GameManager>.Instance.Unpause();
+		shakeRoot.DOKill(true);
+		shakeRoot.DOPunchAnchorPos(strength, duration, Mathf.RoundToInt(vibrato)).SetUpdate(true);
 	}
 
 	/// <summary>
-	/// Covers the screen with the loading overlay (growing from <paramref name="button"/>), starts
-	/// the match offline (online, the match bootstrap loads and starts the rounds), waits until it
-	/// plays, then closes every menu and the overlay.
+	/// The menus zoom from the given scale back to 1.
 	/// </summary>
-	public IEnumerator WaitForMatchStartThenClose(UIButton button, bool textTransition = false)
+	public void ZoomFrom(float scale, float duration)
 	{
-		if (eventSystem != null)
+		if (shakeRoot == null)
 		{
-			eventSystem.sendNavigationEvents = false;
+			return;
 		}
-		if (uiLoadingOverlay != null)
-		{
-			yield return StartCoroutine(uiLoadingOverlay.TransitionIn(button, textTransition));
-		}
-		GameManager gameManager = Singleton<GameManager>.Instance;
-		if (!NetMode.PlayableOnline)
-		{
-			Singleton<LevelManager>.Instance.BuildMatchPlaylist();
-			yield return gameManager.StartCoroutine(gameManager.LoadNextRound());
-			if (gameManager.abortLoading)
-			{
-				if (uiLoadingOverlay != null)
-				{
-					uiLoadingOverlay.Close();
-				}
-				if (eventSystem != null)
-				{
-					eventSystem.sendNavigationEvents = true;
-				}
-				yield break;
-			}
-			PopAllMenus();
-			gameManager.StartRound(false);
-		}
-		while (gameManager.gameState != GameManager.GameState.Playing)
-		{
-			yield return null;
-		}
-		PopAllMenus();
-		if (uiLoadingOverlay != null)
-		{
-			uiLoadingOverlay.Close();
-		}
-		if (eventSystem != null)
-		{
-			eventSystem.sendNavigationEvents = true;
-		}
+		shakeRoot.localScale = Vector3.one * scale;
+		shakeRoot.DOScale(1f, duration).SetUpdate(true);
 	}
 
-	/// <summary>
-	/// Leaves the match for the main menu. The steps are timed for the UI2 return log.
-	/// </summary>
-	public void QuitMatch()
+	public void ZoomTo(float scale, float duration)
 	{
-		long debut = Stopwatch.GetTimestamp();
-		DernierQuitMatchImage = Time.frameCount;
-		StopAllCoroutines();
-		GameManager gameManager = Singleton<GameManager>.Instance;
-
-		long etape = Stopwatch.GetTimestamp();
-		gameManager.ExitMatch();
-		DernierExitMatchMs = MsDepuis(etape);
-
-		etape = Stopwatch.GetTimestamp();
-		gameManager.CleanUpPlayers();
-		DernierCleanUpPlayersMs = MsDepuis(etape);
-
-		etape = Stopwatch.GetTimestamp();
-		while (overlayMenus.Count > 0)
+		if (shakeRoot == null)
 		{
-			RemoveOverlayMenu(overlayMenus[overlayMenus.Count - 1]);
+			return;
 		}
-		PopAllMenus();
-		DernierPopAllMenusMs = MsDepuis(etape);
-
-		if (uiLoadingOverlay != null)
+		if (duration <= 0f)
 		{
-			uiLoadingOverlay.Close();
+			shakeRoot.localScale = Vector3.one * scale;
+			return;
 		}
-		if (eventSystem != null)
-		{
-			eventSystem.sendNavigationEvents = true;
-		}
-		PushMenu(GetMenu(UIMenuBase.MenuType.Main), true);
-		DernierQuitMatchMs = MsDepuis(debut);
+		shakeRoot.DOScale(scale, duration).SetUpdate(true);
 	}
 
-	private static double MsDepuis(long debut)
+	public void PlayButtonSubmitPFX(RectTransform button, Color color)
 	{
-		return (Stopwatch.GetTimestamp() - debut) * 1000d / Stopwatch.Frequency;
+		if (buttonSubmitPFX == null || button == null)
+		{
+			return;
+		}
+		ParticleSystem pfx = buttonSubmitPFX.Spawn(button, Vector3.zero, Quaternion.identity);
+		ParticleSystem.MainModule main = pfx.main;
+		main.startColor = color;
+		pfx.Play();
 	}
 
 	#endregion

@@ -110,7 +110,16 @@ public enum PlayableOnlineWorldState : byte
     PlantDisturbed,
     PlantCut,
     SwitchActivated,
-    PlantBurned
+    PlantBurned,
+    DoorOpening,
+    DoorClosing,
+    DoorFailClose,
+    CullingOpening,
+    CullingClosed,
+    PlantSway,
+    ObstacleInteraction = Interacted,
+    ObstacleDestroyed = Destroyed,
+    ObstacleSunk = Sunk
 }
 
 public struct PlayableSyntheticCombatInputSample
@@ -189,10 +198,10 @@ namespace SOLVEDEX.Net.Skeleton
         Historique,
         AmorcageUn,
         Fraicheur,
-        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
-        Base = Historique,
         /// <summary>A server whose inputs are not configured yet serves none.</summary>
-        RejectAll
+        RejectAll,
+        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
+        Base = Historique
     }
 
     public enum OnlineRejoinStage : byte
@@ -202,7 +211,8 @@ namespace SOLVEDEX.Net.Skeleton
         RequestingTicket,
         ResolvingEndpoint,
         Connecting,
-        Waiting
+        Waiting,
+        WaitingOrdinarySeat = Waiting
     }
 
     public enum OnlineRejoinVerdict : byte
@@ -228,11 +238,12 @@ namespace SOLVEDEX.Net.Skeleton
         Loading,
         Loaded,
         Seated,
+        RematchLobby,
         WaitingForInvitation = Waiting,
         InvitationStored = Invited,
         ConsumingInvitation = Loading,
         AwaitingRoundStart = Loaded,
-        RematchLobby
+        Normal = None
     }
 
     public enum OnlineRejoinOutcome : byte
@@ -242,7 +253,9 @@ namespace SOLVEDEX.Net.Skeleton
         Terminal,
         TerminalUpdate,
         Abandoned,
-        Departed
+        Departed,
+        VersionMismatch,
+        NoLongerParticipating
     }
 
     public enum OnlineRejoinAcceptVerdict : byte
@@ -284,9 +297,9 @@ namespace SOLVEDEX.Net.Skeleton
         TerminalTwoPlayerSession,
         BotTakeoverContinue,
         BotTakeoverFinish,
-        WaitForRejoin,
-        EndMatch,
-        KeepAndNotify
+        WaitForRejoin = Empty,
+        EndMatch = TerminalTwoPlayerSession,
+        KeepAndNotify = BotTakeoverContinue
     }
 
     public enum PartieDesRecompensesV29 : byte
@@ -342,14 +355,16 @@ namespace SOLVEDEX.Net.Skeleton
     {
         NotHandled,
         Reconnect,
-        Ended
+        Ended,
+        StartedAttempt = Reconnect,
+        SessionEnded = Ended
     }
 
     public enum OnlineRoundEntryVerdict : byte
     {
-        Awaiting,
+        Wait,
         Entered,
-        EndedBeforeObservation
+        Abandoned
     }
 
     public enum OnlineSeatPresence : byte
@@ -424,7 +439,9 @@ namespace SOLVEDEX.Net.Skeleton
     public enum InteractiveLobbyClientState
     {
         Idle, Connecting, Handshaking, Selecting,
-        WaitingForMatch, MatchReady, Failed, Cancelled, Resolving
+        WaitingForMatch, MatchReady, Failed, Cancelled,
+        Resolving, Identifying, Joining, Joined, ConfigurationFrozen, ReadyForRuntime, Closed,
+        InLobby = Joined
     }
 
     /// <summary>
@@ -442,7 +459,8 @@ namespace SOLVEDEX.Net.Skeleton
         Depart = Quit,
         DepartureRequest = Quit,
         RequestMatchQuit = Quit,
-        VictorySelfReport = ClaimVictory
+        VictorySelfReport = ClaimVictory,
+        DepartPartie = Quit
     }
 
     public interface IOnlineRejoinEffects
@@ -557,7 +575,8 @@ namespace SOLVEDEX.Net.Skeleton
         Pending,
         CommittedNextFrame,
         CommittedDelayed,
-        Missed
+        Missed,
+        OverflowNoTransition
     }
 
     /// <summary>
@@ -567,7 +586,8 @@ namespace SOLVEDEX.Net.Skeleton
     {
         Predicted = 1,
         EarlyReliable = 2,
-        AuthoritativeDeferred = 3
+        AuthoritativeDeferred = 3,
+        LocalExactBodyBoundaryDispatch = 4
     }
 
     public enum PlayableOnlineBenchBotSeatResolution : byte
@@ -962,6 +982,7 @@ namespace SOLVEDEX.Net.Skeleton
         MatchAllLeft,
         MatchFinished,
         ServerError,
+        SessionEnded,
         AllHumansLeft = MatchAllLeft,
         PostMatchAbandon = PostMatchEmpty
     }
