@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Actor;
+using static Actor;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Skeleton;
 using Unity.Collections;
@@ -375,7 +375,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
   private bool SeatCharacterCanAct(int slot)
   {
     return actorStatesInitialized && previousActorStates != null && slot >= 0 &&
-      slot < previousActorStates.Length && previousActorStates[slot] != ActorState.Dead;
+      slot < previousActorStates.Length && previousActorStates[slot] != Actor.ActorState.Dead;
   }
   /// <summary>
   /// A takeover keeps the connection: the seat is marked abandoned, credit is interrupted, and the
@@ -783,7 +783,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
       catch (Exception internalFailure)
       {
         ReportRejoinInternalFailure("attente", internalFailure);
-        EndRejoinWaiting(entry, "defaillance-interne", release: true);
+        EndRejoinWaiting(entry, "defaillance-interne", true, false);
       }
     }
     if (rejoinFlushRequested) sendPending = true;

@@ -224,8 +224,8 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             // peer.Connected is checked again on each pass, so events stop being read as soon as a
             // disconnect or malformed message closes the peer.
             while (peer.Connected
-                   && (networkEvent = transport.PopEventForConnection(connection, ref reader,
-                       ref pipeline)) != NetworkEvent.Type.Empty)
+                   && (networkEvent = transport.PopEventForConnection(connection, out reader,
+                       out pipeline)) != NetworkEvent.Type.Empty)
             {
                 if (networkEvent == NetworkEvent.Type.Disconnect)
                 {
@@ -383,7 +383,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             {
                 // An empty outbox clears the deferred flag, so the next deferral logs its warning
                 // again.
-                if (!peer.CriticalEvents.TryPeek(ref evt))
+                if (!peer.CriticalEvents.TryPeek(out evt))
                 {
                     peer.CriticalSendDeferred = false;
                     break;
@@ -393,7 +393,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                     break;
                 }
 
-                beginResult = transport.BeginSendControlReliable(peer.Connection, ref writer);
+                beginResult = transport.BeginSendControlReliable(peer.Connection, out writer);
                 disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
                     PlayableOnlineSendLane.CriticalEvent, beginResult);
                 if (disposition != PlayableOnlineSendDisposition.Sent)
@@ -433,7 +433,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 // send leaves it at the head for the next frame. Finding a different id at the
                 // head means the outbox order broke, which is treated as fatal rather than
                 // skipped.
-                if (!peer.CriticalEvents.TryDequeue(ref queuedEvent)
+                if (!peer.CriticalEvents.TryDequeue(out queuedEvent)
                     || queuedEvent.EventId != evt.EventId)
                 {
                     throw new InvalidOperationException("critical-event-outbox-order");

@@ -673,7 +673,7 @@ namespace SOLVEDEX.UI2
             float apres = basculeDisponible && surLaCreature ? 0f : 1f;
             // Jumps straight to the end state when not animated, when there is no group, or when
             // motion is reduced.
-            if (!anime || groupeDeLObjet == null || UI2Motion.RegimeClair != UI2Motion.RegimeAChaud.Normal)
+            if (!anime || groupeDeLObjet == null || UI2Motion.RegimeClair != UI2Motion.Regime.Complet)
             {
                 if (groupeDeLObjet != null) groupeDeLObjet.alpha = apres;
                 TenirLaRetenue(!creatureVisible);
@@ -683,12 +683,12 @@ namespace SOLVEDEX.UI2
             {
                 // D'abord la creature se libere, puis l'objet s'estompe.
                 TenirLaRetenue(false);
-                fonduDeLaBascule = Suivre(groupeDeLObjet.DOFade(apres, 0.1f).SetEase(Ease.OutQuad)
-                    .Preparer(gameObject).OnComplete(() => fonduDeLaBascule = null));
+                fonduDeLaBascule = Suivre(UI2Mouvement.Preparer(groupeDeLObjet.DOFade(apres, 0.1f).SetEase(Ease.OutQuad),
+                    gameObject).OnComplete(() => fonduDeLaBascule = null));
             }
             else
             {
-                fonduDeLaBascule = Suivre(groupeDeLObjet.DOFade(apres, 0.16f).SetEase(Ease.OutQuart).Preparer(gameObject).OnComplete(() =>
+                fonduDeLaBascule = Suivre(UI2Mouvement.Preparer(groupeDeLObjet.DOFade(apres, 0.16f).SetEase(Ease.OutQuart), gameObject).OnComplete(() =>
                 {
                     fonduDeLaBascule = null;
                     // La 3D n'est retenue qu'une fois la 2D revenue.

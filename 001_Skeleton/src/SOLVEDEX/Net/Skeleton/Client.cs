@@ -111,6 +111,12 @@ public enum PlayableOnlineWorldState : byte
     PlantCut,
     SwitchActivated,
     PlantBurned,
+    DoorOpening,
+    DoorClosing,
+    DoorFailClose,
+    CullingOpening,
+    CullingClosed,
+    PlantSway,
     ObstacleInteraction = Interacted,
     ObstacleDestroyed = Destroyed,
     ObstacleSunk = Sunk
@@ -291,9 +297,9 @@ namespace SOLVEDEX.Net.Skeleton
         TerminalTwoPlayerSession,
         BotTakeoverContinue,
         BotTakeoverFinish,
-        WaitForRejoin,
-        EndMatch,
-        KeepAndNotify
+        WaitForRejoin = Empty,
+        EndMatch = TerminalTwoPlayerSession,
+        KeepAndNotify = BotTakeoverContinue
     }
 
     public enum PartieDesRecompensesV29 : byte
@@ -976,6 +982,7 @@ namespace SOLVEDEX.Net.Skeleton
         MatchAllLeft,
         MatchFinished,
         ServerError,
+        SessionEnded,
         AllHumansLeft = MatchAllLeft,
         PostMatchAbandon = PostMatchEmpty
     }
