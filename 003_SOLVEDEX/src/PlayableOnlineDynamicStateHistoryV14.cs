@@ -32,7 +32,7 @@ public sealed class PlayableOnlineDynamicStateHistoryV14
     }
 
     /// <summary>Un état plus ancien que le dernier est ignoré; le même tick remplace l'état.</summary>
-    public void Observe(uint serverTick, PlayableOnlineDynamicStateWireV14 state)
+    public void Observe(uint serverTick, in PlayableOnlineDynamicStateWireV14 state)
     {
         if (count > 0)
         {
@@ -60,6 +60,26 @@ public sealed class PlayableOnlineDynamicStateHistoryV14
     public bool TrySample(uint serverTick, bool collision, out PlayableOnlineDynamicStateWireV14 state)
     {
         return TrySampleBounded(serverTick, collision, collision ? CollisionHorizonTicks : 0, out state);
+    }
+
+    /// <summary>Un tick fractionnaire est interpolé entre ses deux ticks entiers.</summary>
+    public bool TrySample(double serverTick, bool collision, out PlayableOnlineDynamicStateWireV14 state)
+    {
+        state = default(PlayableOnlineDynamicStateWireV14);
+        if (double.IsNaN(serverTick) || double.IsInfinity(serverTick) || serverTick < 0d || serverTick > uint.MaxValue)
+            return false;
+        double floor = System.Math.Floor(serverTick);
+        uint lower = (uint)floor;
+        if (!TrySample(lower, collision, out PlayableOnlineDynamicStateWireV14 lowerState))
+            return false;
+        float fraction = (float)(serverTick - floor);
+        if (fraction <= 0f || !TrySample(unchecked(lower + 1u), collision, out PlayableOnlineDynamicStateWireV14 upperState))
+        {
+            state = lowerState;
+            return true;
+        }
+        state = Interpolate(lowerState, upperState, fraction);
+        return true;
     }
 
     /// <summary>Comme TrySample, mais faux au-delà de l'horizon court de la sonde.</summary>

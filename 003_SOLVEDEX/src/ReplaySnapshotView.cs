@@ -157,7 +157,7 @@ public sealed class ReplaySnapshotView : MonoBehaviour
             if (row.Family == 0)
             {
                 var frame = ReplaySnapshotProjection.DiscFrame(row.Seed);
-                slot.Disc = PlayableOnlineDiscPuppet.CreateForReplay(prefabs, in frame);
+                slot.Disc = PlayableOnlineDiscPuppet.CreateForReplay(prefabs, frame);
                 slot.Root = slot.Disc.gameObject;
             }
             else if (row.Family == 1)
@@ -314,7 +314,7 @@ public sealed class ReplaySnapshotView : MonoBehaviour
         foreach (var row in frame.Dynamics)
         {
             var state = ReplaySnapshotProjection.DynamicFrame(row);
-            dynamics[(int)state.Index].Observe(tick, ref state);
+            dynamics[(int)state.Index].Observe(tick, in state);
         }
     }
 
