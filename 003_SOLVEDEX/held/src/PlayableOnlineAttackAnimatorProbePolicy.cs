@@ -40,10 +40,10 @@ public static class PlayableOnlineAttackAnimatorProbePolicy
     /// plus récente que la demande et pas encore créditée.
     /// </summary>
     public static bool CanCreditFamilyEntry(bool entryObserved, int requestedFrame, int observationFrame,
-        int entryEpochAtRequest, int entryEpoch, int creditedEpoch)
+        uint entryEpochAtRequest, uint entryEpoch, uint creditedEpoch)
     {
-        return entryObserved && observationFrame >= requestedFrame
-            && entryEpoch > entryEpochAtRequest && entryEpoch > creditedEpoch;
+        return entryObserved && observationFrame >= requestedFrame && entryEpoch != 0u
+            && entryEpoch > entryEpochAtRequest && entryEpoch != creditedEpoch;
     }
 
     /// <summary>Faux tant que la demande n'est ni créditée ni échue.</summary>
