@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using SOLVEDEX.CreationDerivatives;
+using SOLVEDEX.Online;
 
 namespace SOLVEDEX.UI2
 {
