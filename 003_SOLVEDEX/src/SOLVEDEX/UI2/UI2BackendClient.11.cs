@@ -44,7 +44,7 @@ namespace SOLVEDEX.UI2
                 Rendre(fini, UI2VerdictSocial.Refus("geste-sans-salon", false));
                 yield break;
             }
-            yield return PresenceDeContexteRoutine(codeDuSalon, characterId, fini);
+            yield return AnnoncerLaPresenceDeContexte(codeDuSalon, characterId, fini);
         }
 
         public void LireLeRosterDeContexte(Action<UI2VerdictSocial> fini)

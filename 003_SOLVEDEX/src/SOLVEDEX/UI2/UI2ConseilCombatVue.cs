@@ -54,11 +54,11 @@ namespace SOLVEDEX.UI2
             string langue = UI2Strings.CurrentLanguageCode();
             string peripherique = UI2Peripherique.Courant == UI2Peripherique.Genre.Tactile ? "doigt" : UI2Peripherique.ManetteActive ? "pad" : "souris";
             titre.text = UI2Strings.Resolve(Terme(action, null), langue, string.Empty);
-            string bouton = action == "dash" ? UI2Commandes.NomDeTouche(UI2Commandes.ToucheDeLAction(SolvedexConfigurationVisuelle.Action.Dash, KeyCode.LeftShift), langue) : string.Empty;
+            string bouton = action == "dash" ? UI2Commandes.NomDeTouche(UI2Commandes.ToucheDeLAction((int)SolvedexConfigurationVisuelle.Action.Dash, KeyCode.LeftShift), langue) : string.Empty;
             if (peripherique == "pad")
             {
                 SolvedexConfigurationVisuelle.Action type = action == "dash" ? SolvedexConfigurationVisuelle.Action.Dash : action == "melee" ? SolvedexConfigurationVisuelle.Action.Melee : SolvedexConfigurationVisuelle.Action.Rappeler;
-                UI2PadElement element = UI2Commandes.ElementDeManette(new UI2Commandes.Carte { action = type });
+                UI2PadElement element = UI2Commandes.ElementDeManette(new UI2Commandes.Carte { action = (int)type });
                 // Sans manette, ni inventer une touche ni laisser une variable vide.
                 bouton = element == UI2PadElement.Aucun ? "—" : element.ToString();
             }
