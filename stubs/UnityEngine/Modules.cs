@@ -48,6 +48,8 @@ namespace UnityEngine.U2D
             Array.Copy(found, sprites, n);
             return n;
         }
+
+        public Sprite GetSprite(string name) => m_Sprites.FirstOrDefault(s => s != null && s.name == name);
     }
 }
 
