@@ -252,10 +252,10 @@ namespace SOLVEDEX.UI2
                             InactiviteSecondes = ContentUpdateService.InactiviteDUnFichierSecondes,
                             Schema = schema,
                         },
-                        maxReprises: 1, pauseAvantSeconds: 1.5f,
-                        quandOctetsRetires: octets =>
+                        essaisMax: 2, attenteInitialeSecondes: 1.5f,
+                        progres: octets =>
                             UI2PaquetsDePersonnage.NoterLaProgression(idDuRoster, octets),
-                        arreter: () =>
+                        abandonDemande: () =>
                         {
                             if (UI2PaquetsDePersonnage.DoitCeder(idDuRoster))
                             {
@@ -263,7 +263,7 @@ namespace SOLVEDEX.UI2
                             }
                             return false;
                         },
-                        quandFini: resultat => recuDuRoster = resultat);
+                        fini: resultat => recuDuRoster = resultat);
                     if (interrompuParLeRoster)
                     {
                         NettoyerLeFichier(archive);

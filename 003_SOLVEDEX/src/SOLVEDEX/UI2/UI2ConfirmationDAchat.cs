@@ -31,8 +31,8 @@ namespace SOLVEDEX.UI2
         /// </summary>
         private bool PoserLaCarteDEffet()
         {
-            string grande;
-            string petite;
+            string grande = null;
+            string petite = null;
             bool carte = offre != null && offre.genre == UI2ShopOffer.Genre.Article &&
                 studio != null && UI2ModeleDeLaBoutique.EstUnEffetFilme(offre.article, out grande, out petite);
 
