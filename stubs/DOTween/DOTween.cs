@@ -339,7 +339,7 @@ namespace DG.Tweening
         public static Tween DelayedCall(float delay, TweenCallback callback, bool ignoreTimeScale = true)
         {
             Sequence s = DOTween.Sequence();
-            s.AppendInterval(delay);
+            s.ExtendBy(delay);
             s.AddCallback(delay, callback);
             s.isIndependentUpdate = ignoreTimeScale;
             return s;

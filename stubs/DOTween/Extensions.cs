@@ -191,13 +191,13 @@ namespace DG.Tweening
 
         public static Sequence Append(this Sequence s, Tween t)
         {
-            if (s != null && s.active) s.Append(t);
+            if (s != null && s.active) s.AddAtEnd(t);
             return s;
         }
 
         public static Sequence Join(this Sequence s, Tween t)
         {
-            if (s != null && s.active) s.Join(t);
+            if (s != null && s.active) s.AddWithLast(t);
             return s;
         }
 
@@ -209,19 +209,19 @@ namespace DG.Tweening
 
         public static Sequence Prepend(this Sequence s, Tween t)
         {
-            if (s != null && s.active && t != null) s.Prepend(t.delay + t.duration * System.Math.Max(1, t.loops), t);
+            if (s != null && s.active && t != null) s.ShiftAndAddAtStart(t.delay + t.duration * System.Math.Max(1, t.loops), t);
             return s;
         }
 
         public static Sequence AppendInterval(this Sequence s, float interval)
         {
-            if (s != null && s.active) s.AppendInterval(interval);
+            if (s != null && s.active) s.ExtendBy(interval);
             return s;
         }
 
         public static Sequence PrependInterval(this Sequence s, float interval)
         {
-            if (s != null && s.active) s.Prepend(interval, null);
+            if (s != null && s.active) s.ShiftAndAddAtStart(interval, null);
             return s;
         }
 

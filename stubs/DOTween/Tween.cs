@@ -422,11 +422,11 @@ namespace DG.Tweening
             duration = Math.Max(duration, at);
         }
 
-        internal void Append(Tween t) { Add(duration, t); }
-        internal void Join(Tween t) { Add(lastTweenStart, t); }
-        internal void AppendInterval(float interval) { duration += interval; }
+        internal void AddAtEnd(Tween t) { Add(duration, t); }
+        internal void AddWithLast(Tween t) { Add(lastTweenStart, t); }
+        internal void ExtendBy(float interval) { duration += interval; }
 
-        internal void Prepend(float shift, Tween t)
+        internal void ShiftAndAddAtStart(float shift, Tween t)
         {
             foreach (Item item in items)
             {
