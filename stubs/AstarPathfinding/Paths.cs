@@ -198,6 +198,11 @@ namespace Pathfinding
     }
 
     /// <summary>The A* singleton: holds the graphs (none here) and runs the work items it is given at once.</summary>
+    public interface IWorkItemContext
+    {
+        void QueueFloodFill();
+    }
+
     public class AstarPath : MonoBehaviour
     {
         public static AstarPath active;
@@ -227,6 +232,17 @@ namespace Pathfinding
         public void Scan(NavGraph graphToScan) { }
         public void FlushGraphUpdates() { }
         public void FlushWorkItems() { }
+
+        /// <summary>No search ever runs here, so a work item runs at once.</summary>
+        public void AddWorkItem(System.Action<IWorkItemContext> item)
+        {
+            item?.Invoke(new WorkItemContext());
+        }
+
+        private sealed class WorkItemContext : IWorkItemContext
+        {
+            public void QueueFloodFill() { }
+        }
 
         public void UpdateGraphs(GraphUpdateObject ob)
         {

@@ -185,6 +185,12 @@ namespace Rewired
                 return action != null ? action.id : -1;
             }
 
+            /// <summary>A keyboard map of the category and layout as shipped: no keyboard is connected here, so it binds no key.</summary>
+            public ControllerMap GetKeyboardMapInstance(int categoryId, int layoutId)
+            {
+                return new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
+            }
+
             /// <summary>Stick to movement, and the buttons the touch controls write (4 Dash, 5 Back, 7 Swipe, 8 Throw, 15 Start).</summary>
             internal ControllerMap DefaultGamepadMap()
             {
