@@ -209,19 +209,19 @@ namespace DG.Tweening
 
         public static Sequence Prepend(this Sequence s, Tween t)
         {
-            if (s != null && s.active && t != null) s.ShiftAndAddAtStart(t.delay + t.duration * System.Math.Max(1, t.loops), t);
+            if (s != null && s.active && t != null) s.ShiftAndAddFirst(t.delay + t.duration * System.Math.Max(1, t.loops), t);
             return s;
         }
 
         public static Sequence AppendInterval(this Sequence s, float interval)
         {
-            if (s != null && s.active) s.ExtendBy(interval);
+            if (s != null && s.active) s.AddInterval(interval);
             return s;
         }
 
         public static Sequence PrependInterval(this Sequence s, float interval)
         {
-            if (s != null && s.active) s.ShiftAndAddAtStart(interval, null);
+            if (s != null && s.active) s.ShiftAndAddFirst(interval, null);
             return s;
         }
 

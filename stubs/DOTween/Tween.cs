@@ -424,9 +424,9 @@ namespace DG.Tweening
 
         internal void AddAtEnd(Tween t) { Add(duration, t); }
         internal void AddWithLast(Tween t) { Add(lastTweenStart, t); }
-        internal void ExtendBy(float interval) { duration += interval; }
+        internal void AddInterval(float interval) { duration += interval; }
 
-        internal void ShiftAndAddAtStart(float shift, Tween t)
+        internal void ShiftAndAddFirst(float shift, Tween t)
         {
             foreach (Item item in items)
             {
