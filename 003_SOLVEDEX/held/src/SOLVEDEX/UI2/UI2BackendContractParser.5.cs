@@ -142,23 +142,25 @@ namespace SOLVEDEX.UI2
             JArray produits = Tableau(o, "token_products");
             if (lots == null || produits == null || snapshot == null) return false;
             snapshot.CreditPacks.Clear();
+            // Un lot suit le contrat des offres de paiement : sku, prix en centimes, crédits de
+            // base, bonus et total ; un lot sans sku, sans prix ou sans crédits n'est pas affichable.
             for (int i = 0; i < lots.Count; i++)
             {
                 JObject p = lots[i] as JObject;
-                string id = ChaineOuVide(p, "id");
-                if (p == null || id.Length == 0) continue;
-                int base_ = Math.Max(0, Entier(p, "base_credits", 0));
-                int bonus = Math.Max(0, Entier(p, "bonus_credits", 0));
+                string sku = ChaineOuVide(p, "sku");
+                JObject prix = SousObjet(p, "price");
+                JObject credits = SousObjet(p, "credits");
+                int centimes = Entier(prix, "amount_cents", 0);
+                int total = Entier(credits, "total", 0);
+                if (p == null || sku.Length == 0 || centimes <= 0 || total <= 0) continue;
                 snapshot.CreditPacks.Add(new UI2Boutique.Offre
                 {
-                    clef = id,
-                    cristaux = Math.Max(0, Entier(p, "credits", base_ + bonus)),
-                    centimes = Math.Max(0, Entier(p, "price_cents", 0)),
-                    tas = ChaineOuVide(p, "pile"),
-                    meilleureValeur = Booleen(p, "best_value", false),
-                    creditsDeBase = base_,
-                    creditsBonus = bonus,
-                    offreDeDepart = Booleen(p, "starter_offer", false),
+                    clef = sku,
+                    cristaux = total,
+                    centimes = centimes,
+                    creditsDeBase = Entier(credits, "base", 0),
+                    creditsBonus = Entier(credits, "bonus", 0),
+                    offreDeDepart = false,
                     autoritaire = true,
                 });
             }
@@ -179,10 +181,9 @@ namespace SOLVEDEX.UI2
                     centimesIndicatifs = Math.Max(0, Entier(p, "indicative_cents", 0)),
                 });
             }
-            JObject taux = SousObjet(o, "display_rate");
-            int credits = Entier(taux, "credits", 0);
-            int centimes = Entier(taux, "eur_cents", 0);
-            snapshot.TauxDAffichage = credits > 0 && centimes > 0 ? new UI2TauxDAffichage(credits, centimes) : default(UI2TauxDAffichage);
+            SOLVEDEX.MiseAJour.SolvedexValeurJson racine;
+            snapshot.TauxDAffichage = SolvedexJsonStrict.TryLire(corps, out racine, out _)
+                ? UI2PaiementContrat.LireLeTaux(racine) : default(UI2TauxDAffichage);
             snapshot.StarterOfferEligible = Booleen(Objet(corpsDEligibilite), "eligible", false);
             snapshot.CatalogLoaded = true;
             return true;
