@@ -47,7 +47,7 @@ namespace SOLVEDEX.UI2
         public static bool SansTenue(UI2GenreDeMoment genre, bool sceneDObjet)
         {
             return genre == UI2GenreDeMoment.ObjetDeCarte
-                || (genre == UI2GenreDeMoment.Recompense && !sceneDObjet);
+                || (genre == UI2GenreDeMoment.Effet && !sceneDObjet);
         }
 
         /// <summary>
