@@ -182,7 +182,7 @@ public class AudioManager : Singleton<AudioManager>
         // Attaching also runs when the instance is invalid.
         if (tf != null)
         {
-            RuntimeManager.AttachInstanceToGameObject(loopInstance, tf);
+            RuntimeManager.AttachInstanceToGameObject(loopInstance, tf, null);
         }
 
         return loopInstance;

@@ -1347,7 +1347,7 @@ public sealed class PlayableOnlinePuppet : MonoBehaviour
         int completedTicks = OnlineWorldPresentationPolicy.ConsumeWholeTicks(
             ref debrisSweepTickCursor,
             renderServerTick,
-            ref requestedClampedTick);
+            out requestedClampedTick);
         // A clamped tick request re-anchors the sweep start without sweeping, so a large jump does
         // not push debris along its whole path.
         if (requestedClampedTick)

@@ -1771,7 +1771,7 @@ public class Player : Actor
         }
 
         //Give all powerup's at start
-        if (SettingsManager.Instance.debugMode && SettingsManager.Instance.currentPlatform != RuntimePlatform.OSXEditor && SettingsManager.Instance.MatchSettings.availablePowerups != Powerup.AllPowerups())
+        if (SettingsManager.Instance.debugMode && Application.platform != RuntimePlatform.OSXEditor && SettingsManager.Instance.MatchSettings.availablePowerups != Powerup.AllPowerups())
         {
             foreach (PowerupType power in (LevelManager.Instance.possiblePowerups))
             {

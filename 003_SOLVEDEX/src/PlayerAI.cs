@@ -796,13 +796,13 @@ public class PlayerAI : AI, IBotBrain
         };
         playerInput.WillReplayOnServerTick(
             out frame.AttackRetry, out frame.ThrowRetry, out frame.DashRetry);
-        BotSeatActions requested = BotPersonaActionGate.Requested(ref frame, ref personaGateMemory);
+        BotSeatActions requested = BotPersonaActionGate.Requested(in frame, in personaGateMemory);
         bool hesitating = personaHesitating;
         bool rescue = BotPersonaActionGate.NeedsRescue(requested, true, hesitating) && PersonaInRescueNow();
         bool refusesContact = BotPersonaActionGate.NeedsContactDecision(
-            ref frame, ref personaGateMemory, true, hesitating) && PersonaRefusesMelee();
+            in frame, in personaGateMemory, true, hesitating) && PersonaRefusesMelee();
         var state = new BotSeatGateState(true, hesitating, rescue, refusesContact);
-        BotSeatGateVerdict verdict = BotPersonaActionGate.Apply(ref frame, ref personaGateMemory, ref state);
+        BotSeatGateVerdict verdict = BotPersonaActionGate.Apply(in frame, in personaGateMemory, in state);
         personaGateMemory = verdict.Memory;
         personaGateCounters.Note(in verdict, in state);
         if (!verdict.ChangesInputs)
@@ -981,7 +981,7 @@ public class PlayerAI : AI, IBotBrain
             return;
         }
 
-        SetSeatLevel(profile.Level);
+        SetSeatLevel((SettingsManager.BotDifficulty)profile.Level);
         seatProfile = profile;
 
         if (!profile.IsPersona)
@@ -2624,7 +2624,7 @@ public class PlayerAI : AI, IBotBrain
             foreach(InteractiveObstacle obstacle in LevelManager.Instance.level.allInteractiveObstacles)
             { 
                 if(obstacle != null && obstacle.gameObject.activeSelf && obstacle.disguiseType != Player.DisguiseType.None &&
-                    LevelManager.Instance.IsInBounds(obstacle.gameObject.transform.position) && !LevelManager.Instance.IsPositionOverHazard(obstacle.transform.position))
+                    LevelManager.Instance.IsInBounds(obstacle.gameObject.transform.position) && !LevelManager.Instance.IsPositionOverHazard(obstacle.transform.position, 0f))
                 {
                     hideAndSeekPotentialTargets.Add(obstacle.gameObject);
                 }

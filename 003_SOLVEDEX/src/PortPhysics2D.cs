@@ -4,8 +4,8 @@ public static class PortPhysics2D
 {
     public static ContactFilter2D CreateLegacyFilter(
         int layerMask,
-        float minDepth,
-        float maxDepth)
+        float minDepth = float.NegativeInfinity,
+        float maxDepth = float.PositiveInfinity)
     {
         ContactFilter2D result = new ContactFilter2D();
         // Copies the global trigger setting at build time; later changes do not reach this filter.

@@ -158,7 +158,7 @@ public sealed class PushableObstacle : InteractiveObstacle
         // Only the authority rescans, freeing the area the obstacle used to block.
         if (rescanPathfindingWhenPushed && (!NetMode.PlayableOnline || NetMode.IsServer) && Singleton<LevelManager>.InstanceExists && Singleton<LevelManager>.Instance.level != null)
         {
-            Singleton<LevelManager>.Instance.RescanGraphArea(previousBounds, updateObstacles: true, freezeLocalNodes: true);
+            Singleton<LevelManager>.Instance.RescanGraphArea(previousBounds);
             Singleton<LevelManager>.Instance.level.UpdateObstacles();
         }
 

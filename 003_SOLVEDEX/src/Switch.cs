@@ -313,7 +313,7 @@ public class Switch : MonoBehaviour
             Quaternion.LookRotation(Vector3.forward, sparkDirection));
         if (gameManager.newVFXRico != null)
         {
-            gameManager.newVFXRico.Emit(sparkColor);
+            gameManager.newVFXRico.Emit(sparkColor, 90f);
         }
     }
 
@@ -385,7 +385,7 @@ public class Switch : MonoBehaviour
                 Singleton<GameManager>.Instance.newVFXRico = Singleton<GameManager>.Instance.VFXRico.Spawn(
                     transform.position,
                     Quaternion.LookRotation(Vector3.forward, (col.transform.position - transform.position).normalized));
-                Singleton<GameManager>.Instance.newVFXRico.Emit(color);
+                Singleton<GameManager>.Instance.newVFXRico.Emit(color, 90f);
             }
         }
         else
@@ -401,7 +401,7 @@ public class Switch : MonoBehaviour
                 Singleton<GameManager>.Instance.newVFXRico = Singleton<GameManager>.Instance.VFXRico.Spawn(
                     transform.position,
                     Quaternion.LookRotation(Vector3.forward, (col.transform.position - transform.position).normalized));
-                Singleton<GameManager>.Instance.newVFXRico.Emit(color);
+                Singleton<GameManager>.Instance.newVFXRico.Emit(color, 90f);
             }
         }
     }

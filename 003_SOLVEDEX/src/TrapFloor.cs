@@ -141,7 +141,7 @@ public class TrapFloor : MonoBehaviour
                 gameObject.layer = LayerMask.NameToLayer("Default");
                 PlayableOnlineWorldReplication.NotifyTrapFloorStateChanged(this, fallState);
                 // The area is rescanned so pathing treats the tile as gone.
-                LevelManager.Instance.RescanGraphArea(floorCollider.bounds, updatePhysics: true, updateErosion: false);
+                LevelManager.Instance.RescanGraphArea(floorCollider.bounds);
                 AudioManager.Instance.PlayOneShotAt(sinkSoundEventName, transform.position);
 
                 if (floorCrackingLoop.isValid())
@@ -269,7 +269,7 @@ public class TrapFloor : MonoBehaviour
                 PlayableOnlineWorldReplication.NotifyTrapFloorStateChanged(this, fallState);
 
                 // The tile is walkable again only once it is fully back at rest.
-                LevelManager.Instance.RescanGraphArea(GetComponent<Collider2D>().bounds, updatePhysics: true, updateErosion: false);
+                LevelManager.Instance.RescanGraphArea(GetComponent<Collider2D>().bounds);
             }
             else if (risingTimer >= risingSolidThreshold && !risingSolidThresholdReached)
             {

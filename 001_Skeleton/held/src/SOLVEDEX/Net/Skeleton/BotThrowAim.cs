@@ -115,18 +115,18 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         /// <summary>A standard normal draw (Box-Muller), two draws of the bot's own stream.</summary>
-        public static float StandardNormal(BotPrivateRandom random)
+        public static double StandardNormal(BotPrivateRandom random)
         {
-            float u1 = Mathf.Max(random.Value(), 1e-7f);
-            float u2 = random.Value();
-            return (float)(Math.Sqrt(-2.0 * Math.Log(u1)) * Math.Cos(2.0 * Math.PI * u2));
+            double u1 = Math.Max(random.Value(), 1e-7);
+            double u2 = random.Value();
+            return Math.Sqrt(-2.0 * Math.Log(u1)) * Math.Cos(2.0 * Math.PI * u2);
         }
 
         /// <summary>
         /// The aim error of a level, in degrees, for one normal draw: wider for weaker levels and
         /// for fuller charges.
         /// </summary>
-        public static float AngularErrorDegrees(BotSeatLevel level, float charge, float normal)
+        public static float AngularErrorDegrees(BotSeatLevel level, float charge, double normal)
         {
             float spread;
             switch (level)
@@ -136,7 +136,7 @@ namespace SOLVEDEX.Net.Skeleton
                 case BotSeatLevel.Hard: spread = 4f; break;
                 default: spread = 1.5f; break;
             }
-            return spread * (1f + 0.5f * Mathf.Clamp01(charge)) * normal;
+            return (float)(spread * (1f + 0.5f * Mathf.Clamp01(charge)) * normal);
         }
     }
 }

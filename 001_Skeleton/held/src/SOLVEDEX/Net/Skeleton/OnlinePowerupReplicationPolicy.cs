@@ -84,9 +84,9 @@ namespace SOLVEDEX.Net.Skeleton
         /// Dash and attack pressed together with no disc in hand under the teleport disc: the
         /// teleport dash (which brings a disc back) goes first.
         /// </summary>
-        public static bool ShouldPrioritizeTeleportDash(bool dash, bool attack, bool hasDiscs, int activePowerup)
+        public static bool ShouldPrioritizeTeleportDash(bool dash, bool attack, int heldDiscs, int activePowerup)
         {
-            return dash && attack && !hasDiscs && (activePowerup & (int)PowerupType.TeleportDisc) != 0;
+            return dash && attack && heldDiscs <= 0 && (activePowerup & (int)PowerupType.TeleportDisc) != 0;
         }
 
         /// <summary>
