@@ -96,6 +96,7 @@ public class GameManager : Singleton<GameManager>
 	bool pendingPlayableOnlineEndMatch;
 	int pendingPlayableOnlineWinnerRow = -1;
 	bool pendingPlayableOnlineRoundClose;
+	int goldenRoundWinnerRow = -1;
 
 	/// <summary>
 	/// Called once GameScene is loaded: names and colours of the characters, the menu state and
@@ -231,6 +232,7 @@ public class GameManager : Singleton<GameManager>
 	public void StartRound(bool rematch)
 	{
 		roundEnding = false;
+		goldenRoundWinnerRow = -1;
 		roundTimer = 0f;
 		suddenDeathStarted = false;
 		pendingPlayableOnlineRoundClose = false;
@@ -331,24 +333,12 @@ public class GameManager : Singleton<GameManager>
 		{
 			case SettingsManager.MatchType.GoldenDisc:
 			case SettingsManager.MatchType.KingOfTheHill:
-				return GetRowWithScore(settings.matchScoreGoal) >= 0;
+				return goldenRoundWinnerRow >= 0;
 			case SettingsManager.MatchType.HideAndSeek:
 				return hideAndSeekPhase == HideAndSeekPhase.Seeking && (HidersLeftStandingNow() == 0 || hideAndSeekPhaseTimer <= 0f);
 			default:
 				return players.Count > 1 ? OpponentsLeftStandingNow() <= 1 : players[0].actorState == Actor.ActorState.Dead;
 		}
-	}
-
-	int GetRowWithScore(int goal)
-	{
-		foreach (KeyValuePair<int, MatchScore> score in matchScores)
-		{
-			if (score.Value.Points >= goal)
-			{
-				return score.Key;
-			}
-		}
-		return -1;
 	}
 
 	/// <summary>
@@ -371,6 +361,10 @@ public class GameManager : Singleton<GameManager>
 					GetScore(rowID).Points++;
 				}
 			}
+		}
+		else if ((settings.matchType == SettingsManager.MatchType.GoldenDisc || settings.matchType == SettingsManager.MatchType.KingOfTheHill) && goldenRoundWinnerRow >= 0)
+		{
+			GetScore(goldenRoundWinnerRow).Points++;
 		}
 		else if (settings.matchType == SettingsManager.MatchType.HideAndSeek)
 		{
@@ -918,23 +912,18 @@ public class GameManager : Singleton<GameManager>
 	}
 
 	/// <summary>
-	/// Golden Disc and King of the Hill: the row's points follow the holder's progress.
+	/// Golden Disc: the first holder whose hold (or golden kills) reaches goldenGoalScore wins
+	/// the round for their row.
 	/// </summary>
 	public void UpdateGoldenDiscScore(Player player, float value, bool isHolding)
 	{
-		if (player == null || !isHolding)
+		if (player == null || !isHolding || goldenRoundWinnerRow >= 0 || gameState != GameState.Playing)
 		{
 			return;
 		}
-		MatchScore score = GetScore(GetRowID(player));
-		int points = Mathf.FloorToInt(value);
-		if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.GoldenDisc)
+		if (value >= goldenGoalScore)
 		{
-			points = value >= goldenGoalScore ? Singleton<SettingsManager>.Instance.matchScoreGoal : score.Points;
-		}
-		if (points > score.Points)
-		{
-			score.Points = points;
+			goldenRoundWinnerRow = GetRowID(player);
 		}
 	}
 
