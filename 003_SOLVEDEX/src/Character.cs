@@ -14,6 +14,7 @@ public class Character : MonoBehaviour {
     internal System.Action<GameObject, Hat> PresentationDesPiecesLegacy;
 
     public enum CharacterMode {
+        None,
         Gameplay,
         UI
     }
@@ -670,7 +671,6 @@ public class Character : MonoBehaviour {
     [HideInInspector]
     public float hipJointPosZ = 0.889f; // The value of the character's aorta joint. Used for adjusting the character's position wile falling
 
-    [HideInInspector]
     public virtual Color Color {
         get {
             // Teams 1 and 2 use the serialized colours. Higher teams use ColorManager when

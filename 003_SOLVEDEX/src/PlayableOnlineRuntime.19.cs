@@ -15,7 +15,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         DataStreamReader reader = default(DataStreamReader);
         NetworkPipeline pipeline = default(NetworkPipeline);
         NetworkEvent.Type eventType;
-        while ((eventType = transport.PopEventForConnection(entry.Connection, ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+        while ((eventType = transport.PopEventForConnection(entry.Connection, out reader, out pipeline)) != NetworkEvent.Type.Empty)
         {
             if (eventType == NetworkEvent.Type.Disconnect)
             {
@@ -100,7 +100,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             // A valid acknowledgement is strictly newer than the last one acknowledged and never
             // beyond the last heartbeat sent, so sequence 0, replays and sequences not yet sent
             // all end the attempt.
-            if (!PlayableOnlineQualityFeedbackWireV15.TryRead(ref reader, ref feedback)
+            if (!PlayableOnlineQualityFeedbackWireV15.TryRead(ref reader, out feedback)
                 || sequence == 0u || sequence <= entry.LastHeartbeatAcknowledged || sequence > entry.HeartbeatSequence)
             {
                 EndRejoinWaiting(entry, "server-heartbeat-ack-payload", false, false);
@@ -118,7 +118,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         {
             // Capabilities are accepted once per connection; a second capabilities message ends
             // the attempt just as a malformed one does.
-            if (entry.ClientCapabilitiesReceived || !ClientCapabilitiesWireV28.TryRead(ref reader, ref capabilities, ref signature))
+            if (entry.ClientCapabilitiesReceived || !ClientCapabilitiesWireV28.TryRead(ref reader, out capabilities, out signature))
             {
                 EndRejoinWaiting(entry, "client-capabilities", false, false);
                 return false;
@@ -160,7 +160,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         if (messageType == 97)
         {
             /* Exactly one authority incarnation owns gameplay commands. */
-            if (!ClientIntentWireV28.TryRead(ref reader, ref code, ref summary))
+            if (!ClientIntentWireV28.TryRead(ref reader, out code, out summary))
             {
                 EndRejoinWaiting(entry, "client-intent", false, false);
                 return false;
@@ -765,7 +765,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         try
         {
             DataStreamWriter writer = new DataStreamWriter(payload);
-            PlayableOnlineLevelTransitionWireV15.Write(ref writer, ref frame);
+            PlayableOnlineLevelTransitionWireV15.Write(ref writer, in frame);
             if (writer.HasFailedWrites)
             {
                 return JoinAdmissionSendResult.RefusedBeforeSend;

@@ -19,8 +19,6 @@ using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Simulation.Motor;
 using SOLVEDEX.Replays;
 
-namespace SOLVEDEX.Online
-{
     public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
     {
         /// <summary>
@@ -197,7 +195,7 @@ namespace SOLVEDEX.Online
             string estimatorValue = Environment.GetEnvironmentVariable("SOLVEDEX_NET_CUSHION");
             PlayableOnlineCushionEstimator cushionEstimator;
             // When TryResolve fails, the estimator out-value is still passed to ConfigureEstimator
-            // below. The warning names P99 as the fallback.
+            // below. The warning names Historique as the fallback.
             bool estimatorRequested = PlayableOnlineCushionEstimatorPolicy.TryResolve(
                 estimatorValue,
                 out cushionEstimator);
@@ -208,7 +206,7 @@ namespace SOLVEDEX.Online
                     (estimatorValue.Length == 0 ? "empty" : "invalid") +
                     " fallback=" +
                     PlayableOnlineCushionEstimatorPolicy.LogToken(
-                        PlayableOnlineCushionEstimator.P99));
+                        PlayableOnlineCushionEstimator.Historique));
             }
 
             adaptivePresentationClock.ConfigureEstimator(
@@ -640,8 +638,8 @@ namespace SOLVEDEX.Online
             {
                 ResetPredictedActionPresentation(
                     "bootstrap-destroy",
-                    destroyPresentation: true,
-                    scheduleRestore: false);
+                    restoreAuthoritativeSnapshot: true,
+                    preserveLedger: false);
             }
 
             foreach (KeyValuePair<int, PlayableOnlinePuppet> entry in puppets)
@@ -867,4 +865,3 @@ namespace SOLVEDEX.Online
             return FormatVector3(position) + "@" + F(rotationDegrees);
         }
     }
-}

@@ -6,8 +6,8 @@ using System.Text;
 using SOLVEDEX.Online;
 using SOLVEDEX.CreationDerivatives;
 using SOLVEDEX.UI2;
-using UI2Paiement;
-using UI2ParcoursDePaiement;
+using static SOLVEDEX.UI2.UI2Paiement;
+using static SOLVEDEX.UI2.UI2ParcoursDePaiement;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -715,7 +715,7 @@ namespace SOLVEDEX.UI2
             string nomDAffichage = s != null && s.AccountLoaded ? s.DisplayName ?? string.Empty : string.Empty;
             bool nouveau = session.created;
             RendreLaConclusion(fini, UI2ParcoursSocial.Verdict.Reussite(
-                nouveau ? UI2ParcoursSocial.Issue.Cree : UI2ParcoursSocial.Issue.Connecte, fournisseur, nomDAffichage),
+                nouveau ? UI2ParcoursSocial.Issue.NouveauCompte : UI2ParcoursSocial.Issue.Connecte, fournisseur, nomDAffichage),
                 etat, jeton);
         }
     }

@@ -4,24 +4,16 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using SOLVEDEX.AlliancesDeComptes;
-using SOLVEDEX.AppPresence;
-using SOLVEDEX.Cosmetics;
 using SOLVEDEX.CreationDerivatives;
-using SOLVEDEX.Credibilite;
-using SOLVEDEX.Mod;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Online;
-using SOLVEDEX.Platform;
-using SOLVEDEX.Progression;
 using SOLVEDEX.Replays;
-using SOLVEDEX.Replays.WebGL;
 using SOLVEDEX.Simulation.Motor;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
-using UI2Paiement;
-using UI2ParcoursDePaiement;
+using static SOLVEDEX.UI2.UI2Paiement;
+using static SOLVEDEX.UI2.UI2ParcoursDePaiement;
 
 namespace SOLVEDEX.UI2
 {
@@ -396,7 +388,7 @@ namespace SOLVEDEX.UI2
         }
 
         // Lecture pure de la demande de suppression : un seul rejeu après un échec de transport.
-        IEnumerator ConsulterLaSuppression(Action<UI2SuppressionDeCompte.Resultat> fini)
+        IEnumerator ConsultationDeSuppressionRoutine(Action<UI2SuppressionDeCompte.Resultat> fini)
         {
             // Refused locally before any send, with zero attempts reported, so the caller can tell
             // this refusal from a server answer.

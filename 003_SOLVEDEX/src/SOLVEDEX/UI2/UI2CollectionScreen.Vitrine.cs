@@ -206,7 +206,7 @@ namespace SOLVEDEX.UI2
             for (int i = 0; roster != null && i < roster.Count; i++)
             {
                 // Only created creatures with an id, without duplicates (case-sensitive here).
-                if (roster[i].etat != UI2Stubs.EtatDeLaCreature.Creee || string.IsNullOrEmpty(roster[i].identifiant)) continue;
+                if (roster[i].etat != UI2Stubs.EtatDeVignette.Possedee || string.IsNullOrEmpty(roster[i].identifiant)) continue;
                 if (!creaturesDeLaFeuille.Contains(roster[i].identifiant)) creaturesDeLaFeuille.Add(roster[i].identifiant);
             }
             string regardee = UI2Cosmetiques.CreatureRegardee;
@@ -250,7 +250,7 @@ namespace SOLVEDEX.UI2
                 : id;
             foreach (UI2Boutique.Article a in UI2Boutique.Vitrine)
             {
-                if (a.nature == UI2Genre.Familles.Cosmetique &&
+                if (a.nature == UI2Boutique.NatureDArticle.Cosmetique &&
                     (string.Equals(a.reference, id, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(a.reference, identifiantServeur, StringComparison.OrdinalIgnoreCase)))
                 {
@@ -286,7 +286,7 @@ namespace SOLVEDEX.UI2
             else if (pastilleDesCreations.transform.parent != panneau.transform)
                 pastilleDesCreations.transform.SetParent(panneau.transform, false);
             compteurDesCreationsPose = en;
-            UI2Pastille.Poser(pastilleDesCreations, en, "creations-en-cours");
+            UI2Pastille.Poser(pastilleDesCreations, en, "creations-en-cours", false);
             UI2HubScreen.SetText(pastilleDesCreationsTexte, en > 0 ? en.ToString() : string.Empty);
         }
 
@@ -305,7 +305,7 @@ namespace SOLVEDEX.UI2
             // started.
             if (recopie != null || !Application.isPlaying || !isActiveAndEnabled) return recopie;
             if (UI2PortraitsDeCreations.AChargerPour(objet.cle))
-                UI2PortraitsDeCreations.Charger(objet.cle);
+                UI2PortraitsDeCreations.Charger(objet.cle, null);
             if (UI2PortraitsDeCreations.EnVol(objet.cle))
             {
                 AttenteDePortrait attente = LierUneAttente(objet.cle, UI2Cosmetiques.CreatureRegardee);
@@ -388,7 +388,7 @@ namespace SOLVEDEX.UI2
         {
             string creature = UI2Cosmetiques.CreatureRegardee;
             foreach (UI2FamillesDeVitrine.Famille f in UI2FamillesDeVitrine.Collection)
-                if (f.monde == UI2FamillesDeVitrine.Monde.Habillage)
+                if (f.monde == UI2FamillesDeVitrine.Monde.Accessoire)
                 {
                     string porte = UI2Cosmetiques.ObjetDe(creature, f.categorie);
                     if (string.IsNullOrEmpty(porte)) porte = UI2CreationsServies.EquipeeDans(creature, f.categorie);
@@ -425,7 +425,7 @@ namespace SOLVEDEX.UI2
             // Data is refreshed before checking the receipt, so even a null receipt updates the
             // screen.
             ApplyData();
-            if (recu == null || recu.offre == null || recu.offre.genre != UI2Boutique.GenreDOffre.Article) return;
+            if (recu == null || recu.offre == null || recu.offre.genre != UI2ShopOffer.Genre.Article) return;
             UI2Boutique.Article article = recu.offre.article;
             string nom = recu.offre.Nom;
             // Already equipped by the purchase: only the toast. Otherwise only equipment-type
@@ -435,7 +435,7 @@ namespace SOLVEDEX.UI2
                 DireQueCestPorte(nom, creature);
                 return;
             }
-            if (article.support != UI2Boutique.SupportDurable.Equipement) return;
+            if (article.support != UI2Boutique.SupportDArticle.Cosmetique3D) return;
             UI2Cosmetiques.DemanderLEquipementDeduit(creature, article.reference, verdict =>
             {
                 if (this == null) return;
