@@ -29,6 +29,7 @@ namespace SOLVEDEX.Net.Bootstrap
             new GameObject("DataManager").AddComponent<DataManager>();
             new GameObject("AudioManager").AddComponent<AudioManager>();
             new GameObject("TimeKeeper").AddComponent<TimeKeeper>();
+            new GameObject("AchievementManager").AddComponent<SteamAchievementManager>();
 
             SceneManager.sceneLoaded += OnSceneLoaded;
 
