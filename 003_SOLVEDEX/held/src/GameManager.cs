@@ -1551,6 +1551,7 @@ public class GameManager : Singleton<GameManager>
 			bot = player.gameObject.AddComponent<PlayerAI>();
 			bot.InitPathSettings();
 		}
+		bot.SetSeatLevel(SettingsManager.BotDifficulty.medium);
 		player.playerType = PlayerType.Bot;
 		initNow = IsLevelAliveForAiInit();
 		return true;
