@@ -453,8 +453,8 @@ public class GameManager : Singleton<GameManager>
 	}
 
 	/// <summary>
-	/// Rows that reached the score goal win; with several, the best total wins, and a tie is kept
-	/// for a tie breaker round. Ranks follow the points.
+	/// Among the rows that reached the score goal, the most points win; a tie leaves several
+	/// winners, for a tie breaker round. Ranks follow the points.
 	/// </summary>
 	void DecideMatchWinners()
 	{
