@@ -61,7 +61,10 @@ public sealed class ObjectPool : MonoBehaviour
 		List<GameObject> list;
 		if (!Instance.pooledObjects.TryGetValue(prefab, out list))
 		{
-			return Object.Instantiate(prefab, position, rotation, parent);
+			GameObject plain = Object.Instantiate(prefab, parent, false);
+			plain.transform.localPosition = position;
+			plain.transform.localRotation = rotation;
+			return plain;
 		}
 		GameObject obj = null;
 		// Instances destroyed by someone else while pooled are dropped.
