@@ -530,6 +530,39 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     }
 
     /// <summary>
+    /// The server's fixed-step hooks, called by the player loop before and after each physics
+    /// step. They reach the live server runtime, and a failure inside a step fails the runtime
+    /// as one in Update does.
+    /// </summary>
+    static void DispatchServerFixedTickBegin()
+    {
+        PlayableOnlineRuntime r = Instance;
+        if (!r || !r.isServer || !r.initialized || r.failed) return;
+        try
+        {
+            r.BeginServerFixedTick();
+        }
+        catch (Exception exception)
+        {
+            r.FailRuntime(exception.GetType().Name + ":" + exception.Message, exception);
+        }
+    }
+
+    static void DispatchServerFixedTickEndCapture()
+    {
+        PlayableOnlineRuntime r = Instance;
+        if (!r || !r.isServer || !r.initialized || r.failed) return;
+        try
+        {
+            r.EndServerFixedTickAndCapture();
+        }
+        catch (Exception exception)
+        {
+            r.FailRuntime(exception.GetType().Name + ":" + exception.Message, exception);
+        }
+    }
+
+    /// <summary>
     /// Message type bytes on the reliable control pipeline. They share one byte space with the
     /// lobby messages that can still arrive on the same connection (Ping 4, Pong 5, team
     /// configuration 15) and with OnlineProtocolV28 (94 to 99).
