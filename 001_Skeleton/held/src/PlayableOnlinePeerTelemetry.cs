@@ -228,10 +228,10 @@ public sealed class PlayableOnlinePeerTelemetry
     }
 
     /// <summary>
-    /// The window so far. The metric summaries sort their samples, so a frequent capture can skip
-    /// them.
+    /// The window so far, with the summaries of its samples. With resetAfterCapture a new window
+    /// starts at once, so the next capture covers only what follows.
     /// </summary>
-    public PlayableOnlinePeerTelemetrySnapshot Capture(double nowSeconds, bool includeSummaries)
+    public PlayableOnlinePeerTelemetrySnapshot Capture(double nowSeconds, bool resetAfterCapture)
     {
         var snapshot = new PlayableOnlinePeerTelemetrySnapshot
         {
@@ -252,7 +252,6 @@ public sealed class PlayableOnlinePeerTelemetry
             AdoptedCorrections = adoptedCorrections,
             TeleportCorrections = teleportCorrections
         };
-        if (!includeSummaries) return snapshot;
         snapshot.RawLatenessMilliseconds = rawLateness.Summarize();
         snapshot.ReadyLatenessMilliseconds = readyLateness.Summarize();
         snapshot.ReadyDelayMilliseconds = readyDelay.Summarize();
@@ -266,6 +265,7 @@ public sealed class PlayableOnlinePeerTelemetry
         snapshot.RuntimeAllocatedBytes = runtimeAllocated.Summarize();
         snapshot.PresentationAllocatedBytes = presentationAllocated.Summarize();
         snapshot.RttMilliseconds = rtt.Summarize();
+        if (resetAfterCapture) Reset(nowSeconds);
         return snapshot;
     }
 
