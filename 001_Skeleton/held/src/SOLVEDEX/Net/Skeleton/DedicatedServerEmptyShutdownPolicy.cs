@@ -55,16 +55,17 @@ namespace SOLVEDEX.Net.Skeleton
 
         public bool TryRequestShutdown(out DedicatedServerEmptyShutdownReason reason, out double uptimeSeconds)
         {
-            return TryRequestShutdown(out reason, out uptimeSeconds, 0d);
+            return TryRequestShutdown(out reason, out uptimeSeconds, true);
         }
 
         /// <summary>
-        /// A rejoin window keeps an emptied server up for at least that long.
+        /// An emptied server waits the all-left timeout only while that delay applies (the
+        /// runtime's rejoin window); otherwise it may close as soon as it is empty.
         /// </summary>
         public bool TryRequestShutdown(
             out DedicatedServerEmptyShutdownReason reason,
             out double uptimeSeconds,
-            double rejoinWindowSeconds)
+            bool allLeftDelayApplies)
         {
             double now = clock();
             uptimeSeconds = now;
@@ -82,7 +83,7 @@ namespace SOLVEDEX.Net.Skeleton
                 reason = DedicatedServerEmptyShutdownReason.NeverJoined;
                 return true;
             }
-            if (now - emptySinceSeconds < Math.Max(AllLeftTimeout, rejoinWindowSeconds))
+            if (now - emptySinceSeconds < (allLeftDelayApplies ? AllLeftTimeout : 0d))
             {
                 return false;
             }
