@@ -65,6 +65,10 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
 
     private const int MaximumWallClockTicksPerFrame = MaxTicksPerFrame;
 
+    public int CriticalInboxCapacity => criticalEventInbox.Capacity;
+    public int CriticalInboxPeakCount => criticalEventInbox.PeakCount;
+    public int DiscTransitionTapPeakCount => discTransitionTapPeak;
+
     public long CommandsSent { get; private set; }
     public long CommandsCoalesced { get; private set; }
     public long CommandsReceived { get; private set; }

@@ -339,8 +339,8 @@ namespace SOLVEDEX.Net.Skeleton
         HoldConnectedGrewSinceArming,
         HoldNotAllReady,
         HoldInvalidMask,
-        Wait,
-        Full
+        Wait = NoRecipient,
+        Full = Send
     }
 
     public struct OnlinePromotionFacts
