@@ -68,8 +68,6 @@ public enum PlayableOnlineEventType : byte
     ScoreChanged = 26,
     PauseState = 27,
     ControlIntent = 28,
-    DiscDeath = 29,
-    MovingFloorCrush = 30,
     PassRejected = 32,
     StunCollision = 33,
     CarrierDetached = 34,
@@ -89,6 +87,10 @@ public enum PlayableOnlineEventType : byte
     BotAction = PlayerAttacked,
     WorldState = ObstacleStateChanged,
     FloorState = FloorStateChanged,
+    /// <summary>A player killed by a disc: a death whose entity is the disc.</summary>
+    DiscDeath = PlayerDied,
+    /// <summary>A floor state that can crush the actors it names: the floor state event.</summary>
+    MovingFloorCrush = FloorStateChanged,
     Death = PlayerDied,
     Respawn = PlayerRespawned,
     Teleport = PlayerTeleported,

@@ -20,8 +20,11 @@ public enum PlayableOnlineFloorPhaseV15 : byte
     /// Fallen comes last numerically but is not necessarily reached after Rising.
     /// </summary>
     Fallen = 5,
-    /// <summary>The runtime's name for a floor that has gone.</summary>
-    NoFloor = Fallen,
+    /// <summary>
+    /// The runtime's name for the phase in which the floor gives way under the actors on it, the
+    /// only phase whose state event may name them as crushed.
+    /// </summary>
+    NoFloor = Falling,
     /// <summary>The floor gives way: the actors on it are captured as its cause.</summary>
     Collapsing = Falling,
 }

@@ -200,8 +200,8 @@ namespace SOLVEDEX.Net.Skeleton
         Fraicheur,
         /// <summary>A server whose inputs are not configured yet serves none.</summary>
         RejectAll,
-        /// <summary>The runtime's name for the historical serving, the base of the priming policy.</summary>
-        Base = Historique
+        /// <summary>The serving a server uses when its match tuning asks for no other.</summary>
+        Base
     }
 
     public enum OnlineRejoinStage : byte
