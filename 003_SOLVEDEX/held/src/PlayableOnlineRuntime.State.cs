@@ -567,6 +567,356 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     }
 
     /// <summary>
+    /// One handshake message of a connection without a seat. A proof waits its turn in the
+    /// verification budget; anything else goes through the join admission at once.
+    /// </summary>
+    void HandleRejoinHandshakeMessage(RejoinConnection entry, byte messageType,
+        ref DataStreamReader stream, double now)
+    {
+        if (messageType == JoinAdmissionHandshake.ClientProofMessage && !entry.VerificationPending)
+        {
+            int length = stream.Length - stream.GetBytesRead();
+            if (length > 0 && length <= JoinAdmissionHandshake.MaximumProofLength)
+            {
+                var proof = new byte[length];
+                for (int i = 0; i < length; i++) proof[i] = stream.ReadByte();
+                entry.PendingProof = proof;
+                entry.VerificationPending = true;
+                entry.VerificationOrder = ++rejoinVerificationOrder;
+                return;
+            }
+        }
+        var connection = new RejoinAdmissionConnection(this, entry, now);
+        JoinAdmissionHandshake.Process(ref connection, RejoinRegistry, 35, rejoinCatalogFingerprint,
+            messageType, ref stream);
+    }
+
+    /// <summary>
+    /// Verifies the waiting proofs oldest first, as far as the verification budget allows; a
+    /// proof the budget refuses stays for a later tick.
+    /// </summary>
+    void ServiceRejoinVerifications(double now)
+    {
+        while (true)
+        {
+            RejoinConnection next = null;
+            foreach (RejoinConnection entry in rejoinHandshakes)
+            {
+                if (entry.Outcome == RejoinOutcome.None && entry.VerificationPending &&
+                    (next == null || entry.VerificationOrder < next.VerificationOrder))
+                {
+                    next = entry;
+                }
+            }
+            if (next == null || !rejoinVerificationBudget.TryTake(now)) return;
+            byte[] proof = next.PendingProof;
+            next.PendingProof = null;
+            next.VerificationPending = false;
+            NativeArray<byte> payload = new NativeArray<byte>(proof, Allocator.Temp);
+            try
+            {
+                var reader = new DataStreamReader(payload);
+                var connection = new RejoinAdmissionConnection(this, next, now);
+                JoinAdmissionHandshake.Process(ref connection, RejoinRegistry, 35,
+                    rejoinCatalogFingerprint, JoinAdmissionHandshake.ClientProofMessage, ref reader);
+            }
+            catch (Exception internalFailure)
+            {
+                ReportRejoinInternalFailure("verification", internalFailure);
+                if (next.Outcome == RejoinOutcome.None)
+                {
+                    next.Outcome = RejoinOutcome.Release;
+                    next.OutcomeReason = "defaillance-interne";
+                }
+            }
+            finally
+            {
+                payload.Dispose();
+            }
+            SettleRejoinHandshake(next, now);
+        }
+    }
+
+    /// <summary>
+    /// Expires the attempts past their admission deadline (they are refused) and the
+    /// connections that sent no hello within the handshake timeout (they are released).
+    /// </summary>
+    void ExpireRejoinHandshakes(double now)
+    {
+        JoinAdmissionRegistry registry = RejoinRegistry;
+        for (int i = rejoinHandshakes.Count - 1; i >= 0; i--)
+        {
+            if (i >= rejoinHandshakes.Count) continue;
+            RejoinConnection entry = rejoinHandshakes[i];
+            if (entry.Outcome != RejoinOutcome.None) continue;
+            var connection = new RejoinAdmissionConnection(this, entry, now);
+            if (JoinAdmissionHandshake.ExpireIfNeeded(ref connection, registry))
+            {
+                RejoinHandshakesExpired++;
+            }
+            else if (entry.Attempt == null && !entry.VerificationPending &&
+                now - entry.AcceptedAtSeconds >= JoinAdmissionRegistry.HandshakeTimeoutMilliseconds / 1000d)
+            {
+                RejoinHandshakesExpired++;
+                entry.Outcome = RejoinOutcome.Release;
+                entry.OutcomeReason = "poignee-expiree";
+            }
+            SettleRejoinHandshake(entry, now);
+        }
+    }
+
+    void RefuseRejoinHandshake(RejoinConnection entry, JoinAdmissionReason reason, string detail, double now)
+    {
+        // The first sixteen refusals are logged in full, then one in a hundred.
+        long refusal = ++rejoinRefusalLogCount;
+        if (refusal <= 16 || refusal % 100 == 0)
+        {
+            Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_REJOIN_HANDSHAKE_REFUSED reason=" +
+                JoinAdmissionReasonCode.Describe(reason) + " detail=" + detail + " count=" + refusal);
+        }
+        var connection = new RejoinAdmissionConnection(this, entry, now);
+        JoinAdmissionHandshake.Reject(ref connection, reason);
+    }
+
+    /// <summary>
+    /// Acts on a handshake's outcome once it has one: an admitted connection takes its seat on
+    /// the waiting list, a refused one lingers in the closing list so its rejection is delivered,
+    /// a released or dead one is dropped. Its admission is freed unless it was admitted.
+    /// </summary>
+    void SettleRejoinHandshake(RejoinConnection entry, double now)
+    {
+        if (entry.Outcome == RejoinOutcome.None) return;
+        rejoinHandshakes.Remove(entry);
+        if (entry.Outcome == RejoinOutcome.Admitted)
+        {
+            JoinAdmissionReason refusal;
+            if (TryPlaceAdmittedReturnee(entry, now, out refusal))
+            {
+                RejoinAdmissions++;
+                return;
+            }
+            entry.Outcome = RejoinOutcome.None;
+            RefuseRejoinHandshake(entry, refusal, "siege", now);
+        }
+        ReleaseRejoinAttempt(entry);
+        if (entry.Outcome == RejoinOutcome.Refused)
+        {
+            RejoinHandshakesRefused++;
+            closingConnections.Add(new ClosingConnection
+            {
+                Connection = entry.Connection,
+                Slot = entry.Seat,
+                NoticePending = false,
+                RejoinRejection = true,
+                DisconnectAtSeconds = now + 0.5,
+                Reason = "poignee:" + FirstToken(entry.OutcomeReason ?? "refus")
+            });
+            return;
+        }
+        DisconnectRejoinQuietly(entry.Connection);
+    }
+
+    /// <summary>
+    /// The seat of an admitted returnee is the one its account held. It must still be a human
+    /// seat that is gone and may come back; a newer return for the same seat displaces the one
+    /// already waiting. The returnee then waits, counted, with the launch messages to replay.
+    /// </summary>
+    bool TryPlaceAdmittedReturnee(RejoinConnection entry, double now, out JoinAdmissionReason refusal)
+    {
+        refusal = JoinAdmissionReason.None;
+        if (!ServerRejoinPossible || serverRejoinFoundations == null)
+        {
+            refusal = JoinAdmissionReason.RejoinMatchOver;
+            return false;
+        }
+        int seat = -1;
+        for (int slot = 0; slot < ActorCount && entry.Attempt != null; slot++)
+        {
+            JoinAdmissionAttempt held = serverRejoinFoundations.GetSeatAdmission(slot);
+            if (held != null && held.AccountId == entry.Attempt.AccountId)
+            {
+                seat = slot;
+                break;
+            }
+        }
+        if (seat < 0)
+        {
+            refusal = JoinAdmissionReason.RejoinNotParticipant;
+            return false;
+        }
+        ServerPeer peer = serverPeers[seat];
+        if (peer.Presence == OnlineSeatPresence.Quit)
+        {
+            refusal = JoinAdmissionReason.RejoinSeatLeft;
+            return false;
+        }
+        if (peer.Connected || !IsHumanSeat(peer))
+        {
+            refusal = JoinAdmissionReason.RejoinSeatBusy;
+            return false;
+        }
+        for (int i = rejoinWaiting.Count - 1; i >= 0; i--)
+        {
+            if (rejoinWaiting[i].Seat != seat) continue;
+            RejoinHandshakesDisplaced++;
+            EndRejoinWaiting(rejoinWaiting[i], "deplace-par-un-retour-plus-recent", false, true);
+        }
+        entry.Seat = seat;
+        entry.Phase = RejoinPhase.Waiting;
+        entry.LastActivity = now;
+        entry.Telemetry = new PlayableOnlinePeerTelemetry(now);
+        entry.LaunchMessages = BuildRejoinLaunchMessages(seat);
+        entry.Counted = true;
+        serverAdmittedWaitingCount++;
+        emptyShutdownPolicy?.PeerJoined();
+        rejoinWaiting.Add(entry);
+        Debug.Log("[SOLVEDEXNet] PLAYABLE_REJOIN_ADMITTED slot=" + seat +
+            " launchMessages=" + entry.LaunchMessages.Count + " waiting=" + rejoinWaiting.Count);
+        return true;
+    }
+
+    /// <summary>
+    /// RejoinAccepted for the seat, then the launch as the lobby sent it: roster, tuning,
+    /// appearances, rewards, names and MatchStart.
+    /// </summary>
+    Queue<byte[]> BuildRejoinLaunchMessages(int seat)
+    {
+        var messages = new Queue<byte[]>();
+        var accepted = new byte[RejoinAcceptedWireV28.MessageBytes];
+        NativeArray<byte> buffer = new NativeArray<byte>(accepted.Length, Allocator.Temp);
+        try
+        {
+            var writer = new DataStreamWriter(buffer);
+            bool matchmade = customGame != null && customGame.Matchmade;
+            if (!RejoinAcceptedWireV28.TryWrite(ref writer, seat, ActorCount, matchmade))
+                throw new InvalidOperationException("rejoin-accepted-unwritable");
+            buffer.CopyTo(accepted);
+        }
+        finally
+        {
+            buffer.Dispose();
+        }
+        messages.Enqueue(accepted);
+        PlayableOnlineLaunchPacket packet = serverRejoinFoundations.Packet;
+        Enqueue(messages, packet.RosterMessage);
+        Enqueue(messages, packet.MatchTuningMessage);
+        EnqueueAll(messages, packet.SeatAppearanceMessages);
+        EnqueueAll(messages, packet.SeatRewardsV27Messages);
+        EnqueueAll(messages, packet.SeatRewardsV28Messages);
+        Enqueue(messages, packet.SeatNamesMessage);
+        Enqueue(messages, packet.MatchStartMessage);
+        return messages;
+    }
+
+    static void Enqueue(Queue<byte[]> messages, byte[] message)
+    {
+        if (message != null && message.Length > 0) messages.Enqueue(message);
+    }
+
+    static void EnqueueAll(Queue<byte[]> messages, byte[][] batch)
+    {
+        if (batch == null) return;
+        for (int i = 0; i < batch.Length; i++) Enqueue(messages, batch[i]);
+    }
+
+    /// <summary>The join admission's view of a connection without a seat.</summary>
+    struct RejoinAdmissionConnection : IJoinAdmissionConnection
+    {
+        readonly PlayableOnlineRuntime runtime;
+        readonly RejoinConnection entry;
+        readonly double now;
+
+        public RejoinAdmissionConnection(PlayableOnlineRuntime runtime, RejoinConnection entry, double now)
+        {
+            this.runtime = runtime;
+            this.entry = entry;
+            this.now = now;
+        }
+
+        public string LogTag { get { return "PLAYABLE_REJOIN"; } }
+
+        public JoinAdmissionAttempt Attempt
+        {
+            get { return entry.Attempt; }
+            set { entry.Attempt = value; }
+        }
+
+        public JoinAdmissionSendResult SendVersionRejected(byte expectedVersion, byte receivedVersion)
+        {
+            return Send(new byte[] { JoinAdmissionHandshake.VersionRejectedMessage, expectedVersion, receivedVersion });
+        }
+
+        public JoinAdmissionSendResult SendCatalogRejected()
+        {
+            return Send(new byte[] { JoinAdmissionHandshake.CatalogRejectedMessage });
+        }
+
+        public JoinAdmissionSendResult SendServerChallenge(byte[] nonce)
+        {
+            NativeArray<byte> buffer = new NativeArray<byte>(1 + JoinAdmissionRegistry.NonceLength, Allocator.Temp);
+            try
+            {
+                var writer = new DataStreamWriter(buffer);
+                if (!JoinAdmissionHandshake.TryWriteServerChallenge(ref writer, nonce))
+                    return JoinAdmissionSendResult.RefusedBeforeSend;
+                return runtime.TrySendRejoinBytes(entry.Connection, buffer, writer.Length,
+                    PlayableOnlineSendLane.Dead);
+            }
+            finally
+            {
+                buffer.Dispose();
+            }
+        }
+
+        public JoinAdmissionSendResult SendAdmissionRejected(JoinAdmissionReason reason)
+        {
+            return Send(new byte[] { JoinAdmissionHandshake.AdmissionRejectedMessage, (byte)reason });
+        }
+
+        public void FlushSend()
+        {
+            runtime.rejoinFlushRequested = true;
+        }
+
+        public void BeginRejectionLinger()
+        {
+            entry.Outcome = RejoinOutcome.Refused;
+            if (entry.OutcomeReason == null) entry.OutcomeReason = "refus";
+        }
+
+        public void ReleaseUnreachable(byte message)
+        {
+            entry.Outcome = RejoinOutcome.Dead;
+            entry.OutcomeReason = "injoignable-" + message;
+        }
+
+        public void RequestRelease(string reason)
+        {
+            entry.Outcome = RejoinOutcome.Release;
+            entry.OutcomeReason = reason;
+        }
+
+        public void Admit()
+        {
+            entry.Outcome = RejoinOutcome.Admitted;
+        }
+
+        JoinAdmissionSendResult Send(byte[] message)
+        {
+            NativeArray<byte> buffer = new NativeArray<byte>(message, Allocator.Temp);
+            try
+            {
+                return runtime.TrySendRejoinBytes(entry.Connection, buffer, message.Length,
+                    PlayableOnlineSendLane.Dead);
+            }
+            finally
+            {
+                buffer.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
     /// Message type bytes on the reliable control pipeline. They share one byte space with the
     /// lobby messages that can still arrive on the same connection (Ping 4, Pong 5, team
     /// configuration 15) and with OnlineProtocolV28 (94 to 99).
@@ -640,12 +990,19 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
 
     enum RejoinPhase : byte
     {
-        Handshake
+        Handshake,
+        Waiting
     }
 
+    /// <summary>
+    /// How a handshake ended: not yet, admitted to the waiting list, refused with a rejection
+    /// that lingers to be delivered, released on request, or dead (unreachable or disconnected).
+    /// </summary>
     enum RejoinOutcome : byte
     {
         None,
+        Admitted,
+        Refused,
         Release,
         Dead
     }
@@ -757,6 +1114,8 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         public RejoinOutcome Outcome;
         public string OutcomeReason;
         public bool VerificationPending;
+        public byte[] PendingProof;
+        public long VerificationOrder;
         public JoinAdmissionAttempt Attempt;
         public int Seat = -1;
         public bool Counted;
