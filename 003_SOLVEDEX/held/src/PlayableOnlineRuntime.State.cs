@@ -917,6 +917,53 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     }
 
     /// <summary>
+    /// Sends one snapshot page to one peer on the snapshot stream: the wire frame is built and
+    /// checked for the peer, backpressure drops it (the next sample supersedes it), a failure of
+    /// the peer's connection closes that peer, anything else fails the runtime. pageSent is true
+    /// for the first peer of a page.
+    /// </summary>
+    bool SendCapturedSnapshot(ServerPeer peer, in PlayableOnlineSnapshotFrame page, bool pageSent,
+        ref bool sendPending)
+    {
+        if (!TryBuildSnapshotWireV28(peer, in page, out PlayableOnlineSnapshotWireFrameV28 wire))
+            return false;
+        int begin = transport.BeginSendSnapshotStream(peer.Connection, out DataStreamWriter writer);
+        PlayableOnlineSendDisposition disposition = PlayableOnlineBackpressurePolicy.ResolveBegin(
+            PlayableOnlineSendLane.SimulationSnapshot, begin);
+        if (disposition == PlayableOnlineSendDisposition.Drop)
+        {
+            RecordBestEffortBackpressureDrop(PlayableOnlineSendLane.SimulationSnapshot,
+                peer.Telemetry, "begin", begin, peer.Slot);
+            return false;
+        }
+        if (disposition == PlayableOnlineSendDisposition.FailAbsentPeerOrTransientBacklog &&
+            TryAbsorbPeerScopedSendFailure(peer.Slot, PlayableOnlineSendLane.SimulationSnapshot,
+                "begin", begin))
+        {
+            return false;
+        }
+        if (disposition != PlayableOnlineSendDisposition.Proceed)
+        {
+            throw new InvalidOperationException("snapshot-begin-send:" +
+                PlayableOnlineBackpressurePolicy.DescribeUtpStatus(begin));
+        }
+        PlayableOnlineSnapshotWireV28.Write(ref writer, ref wire, ActorCount);
+        int bytes = writer.Length;
+        if (!TryCompleteBestEffortSend(writer, PlayableOnlineSendLane.SimulationSnapshot,
+                "snapshot", peer.Slot, out int endStatus))
+        {
+            RecordBestEffortBackpressureDrop(PlayableOnlineSendLane.SimulationSnapshot,
+                peer.Telemetry, "end", endStatus, peer.Slot);
+            return false;
+        }
+        SnapshotsSent++;
+        SnapshotBytesSent += bytes;
+        EventsSent += wire.EventCount;
+        sendPending = true;
+        return true;
+    }
+
+    /// <summary>
     /// Message type bytes on the reliable control pipeline. They share one byte space with the
     /// lobby messages that can still arrive on the same connection (Ping 4, Pong 5, team
     /// configuration 15) and with OnlineProtocolV28 (94 to 99).
