@@ -1,8 +1,6 @@
 using System;
-using SOLVEDEX.Cinematics;
 using SOLVEDEX.Simulation.Motor;
 using SOLVEDEX.Net.Bootstrap;
-using SOLVEDEX.Net.Bootstrap.Playable;
 using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Skeleton;
 using SOLVEDEX.Replays;
