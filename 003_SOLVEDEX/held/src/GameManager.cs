@@ -86,6 +86,7 @@ public class GameManager : Singleton<GameManager>
 	public Canvas UIGameplay;
 	public PowerupReworkIconCatalog powerupReworkIcons;
 	public UICircleWipe victoryCircleWipe;
+	public UICircleWipe roundTransitionWipe;
 
 	HideAndSeekPhase hideAndSeekPhase;
 	int seekerIndex = -1;
@@ -95,6 +96,7 @@ public class GameManager : Singleton<GameManager>
 	bool pendingPlayableOnlineEndMatch;
 	int pendingPlayableOnlineWinnerRow = -1;
 	bool pendingPlayableOnlineRoundClose;
+	int goldenRoundWinnerRow = -1;
 
 	/// <summary>
 	/// Called once GameScene is loaded: names and colours of the characters, the menu state and
@@ -178,7 +180,7 @@ public class GameManager : Singleton<GameManager>
 		seekerIndex = -1;
 		if (!rematch || players.Count == 0)
 		{
-			ClearPlayers();
+			CleanUpPlayers();
 			SpawnSeats();
 		}
 		for (int i = 0; i < players.Count; i++)
@@ -230,6 +232,7 @@ public class GameManager : Singleton<GameManager>
 	public void StartRound(bool rematch)
 	{
 		roundEnding = false;
+		goldenRoundWinnerRow = -1;
 		roundTimer = 0f;
 		suddenDeathStarted = false;
 		pendingPlayableOnlineRoundClose = false;
@@ -253,6 +256,10 @@ public class GameManager : Singleton<GameManager>
 		{
 			hideAndSeekPhase = HideAndSeekPhase.None;
 		}
+		if (Singleton<UIManager>.Instance.gameplayCanvas != null)
+		{
+			Singleton<UIManager>.Instance.gameplayCanvas.enabled = true;
+		}
 		UIMenuBase roundTitles = Singleton<UIManager>.Instance.GetMenu(UIMenuBase.MenuType.RoundTitles);
 		if (roundTitles != null)
 		{
@@ -262,6 +269,10 @@ public class GameManager : Singleton<GameManager>
 		Singleton<LevelManager>.Instance.StartMovingObjects();
 		Singleton<LevelManager>.Instance.StartSpawningPowerups();
 		gameState = GameState.Playing;
+		if (gifRecorder != null && Singleton<SettingsManager>.Instance.GameOptions.recordReplays)
+		{
+			gifRecorder.StartRecording();
+		}
 	}
 
 	/// <summary>
@@ -322,24 +333,12 @@ public class GameManager : Singleton<GameManager>
 		{
 			case SettingsManager.MatchType.GoldenDisc:
 			case SettingsManager.MatchType.KingOfTheHill:
-				return GetRowWithScore(settings.matchScoreGoal) >= 0;
+				return goldenRoundWinnerRow >= 0;
 			case SettingsManager.MatchType.HideAndSeek:
 				return hideAndSeekPhase == HideAndSeekPhase.Seeking && (HidersLeftStandingNow() == 0 || hideAndSeekPhaseTimer <= 0f);
 			default:
 				return players.Count > 1 ? OpponentsLeftStandingNow() <= 1 : players[0].actorState == Actor.ActorState.Dead;
 		}
-	}
-
-	int GetRowWithScore(int goal)
-	{
-		foreach (KeyValuePair<int, MatchScore> score in matchScores)
-		{
-			if (score.Value.Points >= goal)
-			{
-				return score.Key;
-			}
-		}
-		return -1;
 	}
 
 	/// <summary>
@@ -362,6 +361,10 @@ public class GameManager : Singleton<GameManager>
 					GetScore(rowID).Points++;
 				}
 			}
+		}
+		else if ((settings.matchType == SettingsManager.MatchType.GoldenDisc || settings.matchType == SettingsManager.MatchType.KingOfTheHill) && goldenRoundWinnerRow >= 0)
+		{
+			GetScore(goldenRoundWinnerRow).Points++;
 		}
 		else if (settings.matchType == SettingsManager.MatchType.HideAndSeek)
 		{
@@ -390,11 +393,46 @@ public class GameManager : Singleton<GameManager>
 		}
 		EchauffementSignal();
 		yield return new WaitForSecondsRealtime(1.5f);
-		if (matchWinners.Count == 1)
+		bool matchComplete = matchWinners.Count == 1;
+		if (matchComplete)
 		{
 			yield return StartCoroutine(EndMatch());
 		}
+		PauseRecording();
+		// Only a mid-match round freezes time, silences the world and plays the wipe.
+		if (!matchComplete)
+		{
+			Singleton<TimeKeeper>.Instance.SetTimeScale(0f);
+			gameState = GameState.Menu;
+			Singleton<AudioManager>.Instance.StopAllWorldSounds();
+			yield return StartCoroutine(PlayRoundTransitionWipeIn());
+		}
+		gameState = GameState.Menu;
+		Singleton<TimeKeeper>.Instance.SetTimeScale(1f);
+		Singleton<UIManager>.Instance.DisableGameplayCanvas();
+		CleanUpRound();
+		yield return null;
 		PushRoundEnd();
+	}
+
+	public void PauseRecording()
+	{
+		if (gifRecorder != null)
+		{
+			gifRecorder.PauseRecording();
+		}
+	}
+
+	/// <summary>
+	/// The wipe that covers the arena between two rounds.
+	/// </summary>
+	public IEnumerator PlayRoundTransitionWipeIn()
+	{
+		if (roundTransitionWipe == null)
+		{
+			yield break;
+		}
+		yield return StartCoroutine(roundTransitionWipe.TransitionIn(null, 1f));
 	}
 
 	void EchauffementSignal()
@@ -415,8 +453,8 @@ public class GameManager : Singleton<GameManager>
 	}
 
 	/// <summary>
-	/// Rows that reached the score goal win; with several, the best total wins, and a tie is kept
-	/// for a tie breaker round. Ranks follow the points.
+	/// Among the rows that reached the score goal, the most points win; a tie leaves several
+	/// winners, for a tie breaker round. Ranks follow the points.
 	/// </summary>
 	void DecideMatchWinners()
 	{
@@ -497,7 +535,7 @@ public class GameManager : Singleton<GameManager>
 	{
 		abortLoading = true;
 		CleanUpRound();
-		ClearPlayers();
+		CleanUpPlayers();
 		matchWinners.Clear();
 		matchScores.Clear();
 		roundNumber = 0;
@@ -541,7 +579,7 @@ public class GameManager : Singleton<GameManager>
 
 	#region Players
 
-	void ClearPlayers()
+	public void CleanUpPlayers()
 	{
 		for (int i = 0; i < players.Count; i++)
 		{
@@ -874,23 +912,18 @@ public class GameManager : Singleton<GameManager>
 	}
 
 	/// <summary>
-	/// Golden Disc and King of the Hill: the row's points follow the holder's progress.
+	/// Golden Disc: the first holder whose hold (or golden kills) reaches goldenGoalScore wins
+	/// the round for their row.
 	/// </summary>
 	public void UpdateGoldenDiscScore(Player player, float value, bool isHolding)
 	{
-		if (player == null || !isHolding)
+		if (player == null || !isHolding || goldenRoundWinnerRow >= 0 || gameState != GameState.Playing)
 		{
 			return;
 		}
-		MatchScore score = GetScore(GetRowID(player));
-		int points = Mathf.FloorToInt(value);
-		if (Singleton<SettingsManager>.Instance.matchType == SettingsManager.MatchType.GoldenDisc)
+		if (value >= goldenGoalScore)
 		{
-			points = value >= goldenGoalScore ? Singleton<SettingsManager>.Instance.matchScoreGoal : score.Points;
-		}
-		if (points > score.Points)
-		{
-			score.Points = points;
+			goldenRoundWinnerRow = GetRowID(player);
 		}
 	}
 
@@ -1518,6 +1551,7 @@ public class GameManager : Singleton<GameManager>
 			bot = player.gameObject.AddComponent<PlayerAI>();
 			bot.InitPathSettings();
 		}
+		bot.SetSeatLevel(SettingsManager.BotDifficulty.medium);
 		player.playerType = PlayerType.Bot;
 		initNow = IsLevelAliveForAiInit();
 		return true;
