@@ -221,7 +221,8 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
         }
         if (State == InteractiveLobbyClientState.Identifying || State == InteractiveLobbyClientState.Joining)
         {
-            if (now - handshakeStartedAt >= HandshakeTimeoutSeconds && LocalSlot < 0)
+            // A reserved rejoin waits for its seat under the connect bound, not the lobby handshake's.
+            if (LocalSlot < 0 && now - handshakeStartedAt >= (rejoin ? ConnectTimeoutSeconds : HandshakeTimeoutSeconds))
             {
                 Fail("handshake-timeout");
                 return;
@@ -310,6 +311,8 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
                     CustomGame = current;
                     if (State == InteractiveLobbyClientState.Joined || State == InteractiveLobbyClientState.ConfigurationFrozen)
                         RefreshLobbyState();
+                    else if (rejoin && RejoinAcceptedSeen)
+                        TryHandOff(CustomGame);
                     return;
                 }
             case MsgPong:

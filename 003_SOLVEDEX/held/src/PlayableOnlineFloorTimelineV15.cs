@@ -181,7 +181,7 @@ public sealed class PlayableOnlineFloorTimelineV15
             return false;
         if (state.Current.EventId < eventId)
             return false;
-        serverTick = state.Current.EventId == eventId ? state.Current.ServerTick : state.Current.ServerTick;
+        serverTick = state.Current.ServerTick;
         return true;
     }
 
