@@ -37,6 +37,7 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
     private const byte MsgCatalogRejected = 19;
     private const byte MsgMatchPresentation = 20;
     private const byte MsgMatchPresentationAcknowledged = 21;
+    private const byte MsgMatchmadeSeatLoadout = 22;
     private const byte MsgCustomSeatNames = 24;
     private const byte MsgMatchTuning = 25;
     private const byte MsgRejoinAccepted = 26;
@@ -74,6 +75,7 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
     private MatchTuningV28 matchTuning = MatchTuningV28.Base;
     private readonly string[] seatNames = new string[PlayableOnlineCustomGameSnapshot.SeatCount];
     private readonly string[] seatAccounts = new string[PlayableOnlineCustomGameSnapshot.SeatCount];
+    private readonly MatchmadeSeatLoadoutV26[] seatLoadouts = new MatchmadeSeatLoadoutV26[PlayableOnlineCustomGameSnapshot.SeatCount];
 
     public InteractiveLobbyClientState State { get; private set; } = InteractiveLobbyClientState.Idle;
     public int LocalSlot { get; private set; } = -1;
@@ -352,6 +354,9 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
             case MsgCustomSeatNames:
                 ReadSeatNames(ref reader);
                 return;
+            case MsgMatchmadeSeatLoadout:
+                ReadSeatLoadout(ref reader);
+                return;
             case MsgRejoinAccepted:
                 {
                     if (!RejoinAcceptedWireV28.TryRead(ref reader, out RejoinAcceptedV28 accepted, out string rejoinRefusal))
@@ -378,8 +383,8 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
                     return;
                 }
             default:
-                // Matchmade seat loadouts, appearances, rewards and emote wheels are not read by
-                // this client; their bytes are left unread.
+                // Seat appearances, rewards and emote wheels are not read by this client; their
+                // bytes are left unread.
                 Debug.Log("[SOLVEDEXNet] LOBBY_CLIENT_MESSAGE_IGNORED type=" + message + " bytes=" + reader.Length);
                 return;
         }
@@ -558,6 +563,35 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
         }
         if (reader.HasFailedReads)
             throw new InvalidOperationException("CustomSeatNames is truncated.");
+    }
+
+    /// <summary>
+    /// Le loadout servi d'un siège (MatchmadeSeatLoadoutWireV26) : siège, servi, puis créature,
+    /// chapeaux, lunettes, chaussures, disques, personnage et empreinte du paquet. La table des
+    /// sièges est republiée à chaque loadout reçu.
+    /// </summary>
+    private void ReadSeatLoadout(ref DataStreamReader reader)
+    {
+        int seat = reader.ReadByte();
+        bool served = reader.ReadByte() != 0;
+        if (seat < 0 || seat >= seatLoadouts.Length)
+            throw new InvalidOperationException("MatchmadeSeatLoadout seat is invalid.");
+        MatchmadeSeatLoadoutV26 loadout = MatchmadeSeatLoadoutV26.Absent;
+        if (served)
+        {
+            loadout.Servi = true;
+            loadout.CreatureSlug = ReadShortString(ref reader);
+            loadout.Hats = ReadShortString(ref reader);
+            loadout.Glasses = ReadShortString(ref reader);
+            loadout.Shoes = ReadShortString(ref reader);
+            loadout.Boomerangs = ReadShortString(ref reader);
+            loadout.CharacterId = ReadShortString(ref reader);
+            loadout.PackageSha256 = ReadShortString(ref reader);
+        }
+        if (reader.HasFailedReads)
+            throw new InvalidOperationException("MatchmadeSeatLoadout is truncated.");
+        seatLoadouts[seat] = loadout;
+        OnlineMatchmadeLoadouts.PublishFromCustomLaunch((MatchmadeSeatLoadoutV26[])seatLoadouts.Clone());
     }
 
     private static string ReadShortString(ref DataStreamReader reader)
