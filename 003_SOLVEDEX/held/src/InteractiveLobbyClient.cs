@@ -344,7 +344,8 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
                 {
                     Presentation = presentation;
                     PresentationReceivedAtRealtime = now;
-                    SendSingleByte(MsgMatchPresentationAcknowledged);
+                    if (LocalSlot >= 0)
+                        SendBytes(MsgMatchPresentationAcknowledged, (byte)LocalSlot);
                 }
                 else
                 {
@@ -630,6 +631,15 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
         writer.WriteByte(first);
         writer.WriteByte(second);
         writer.WriteByte(third);
+        return Complete(writer, "type-" + message);
+    }
+
+    private bool SendBytes(byte message, byte first)
+    {
+        if (owner.BeginSendControlReliable(connection, out DataStreamWriter writer) != 0)
+            return false;
+        writer.WriteByte(message);
+        writer.WriteByte(first);
         return Complete(writer, "type-" + message);
     }
 
