@@ -523,6 +523,10 @@ public sealed class InteractiveLobbyClient : MonoBehaviour
     /// <summary>Le défi du serveur est signé avec la clé éphémère, pour la partie et le compte du billet.</summary>
     private void AnswerChallenge(ref DataStreamReader reader)
     {
+        // A resent hello draws the same challenge again; only the first one is answered, since
+        // a seated peer may not send a second proof.
+        if (State == InteractiveLobbyClientState.Joining)
+            return;
         if (joinKey == null || string.IsNullOrEmpty(joinTicket))
             throw new InvalidOperationException("ServerChallenge without a join ticket.");
         int length = reader.Length - reader.GetBytesRead();
