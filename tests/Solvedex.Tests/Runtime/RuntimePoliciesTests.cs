@@ -40,5 +40,28 @@ namespace Solvedex.Tests.Runtime
             Assert.False(ledger.TryResolve(10, out _));
             Assert.NotEqual(first, ledger.RegisterSpawn(10, out created));
         }
+
+        [Fact]
+        public void Causal_edges_repeat_until_acknowledged_and_expire_with_age()
+        {
+            var ledger = new PlayableOnlineCausalEdgeLedger();
+            var idle = new PlayableOnlineCausalEdgeRecord { Tick = 1, Buttons = 0 };
+            Assert.True(ledger.TryCapture(ref idle, out bool captured));
+            Assert.False(captured);
+            var dash = new PlayableOnlineCausalEdgeRecord { Tick = 2, Buttons = 1 };
+            var attack = new PlayableOnlineCausalEdgeRecord { Tick = 5, Buttons = 2 };
+            Assert.True(ledger.TryCapture(ref dash, out captured) && captured);
+            Assert.True(ledger.TryCapture(ref attack, out captured) && captured);
+
+            var scratch = new PlayableOnlineCausalEdgeRecord[64];
+            Assert.Equal(2, ledger.CopyForCommand(6, scratch));
+            Assert.Equal(1, ledger.Acknowledge(3));
+            Assert.Equal(1, ledger.CopyForCommand(7, scratch));
+            Assert.Equal(5u, scratch[0].Tick);
+
+            Assert.Equal(0, ledger.CopyForCommand(5 + 128, scratch));
+            Assert.Equal(1, ledger.ExpiredCount);
+            Assert.Equal(0, ledger.PendingCount);
+        }
     }
 }
