@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using SOLVEDEX.MiseAJour;
 
 namespace SOLVEDEX
 {
@@ -55,5 +56,14 @@ namespace SOLVEDEX
         /// fini receives the result.
         /// </summary>
         IEnumerator Recevoir(SolvedexDemandeDeCoquille demande, Action<long> progres, Func<bool> abandon, Action<SolvedexReceptionDeCoquille> fini);
+
+        /// <summary>Le manifeste signé de la version, reçu dans un fichier (<see cref="SolvedexReceptionDeCoquille.Chemin"/>).</summary>
+        IEnumerator RecevoirLeManifeste(string shellId, Action<SolvedexReceptionDeCoquille> fini);
+
+        /// <summary>La signature du manifeste de la version, reçue dans un fichier.</summary>
+        IEnumerator RecevoirLaSignature(string shellId, Action<SolvedexReceptionDeCoquille> fini);
+
+        /// <summary>Un objet du manifeste, reçu à sa place <paramref name="prepare"/> dans la préparation.</summary>
+        IEnumerator RecevoirLObjet(string shellId, SolvedexFichierDeCoquille fichier, string prepare, int delaiSecondes, Action<long> progres, Action<SolvedexReceptionDeCoquille> fini);
     }
 }

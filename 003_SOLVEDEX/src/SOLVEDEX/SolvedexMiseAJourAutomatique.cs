@@ -174,18 +174,20 @@ namespace SOLVEDEX
                 pid = courant.Id;
                 executable = Path.GetFileName(courant.MainModule.FileName);
             }
-            return new SolvedexEnvironnementDeMiseAJourAuto
+            var env = new SolvedexEnvironnementDeMiseAJourAuto
             {
                 Racine = racine,
                 CoquilleLocale = Application.version,
                 ExecutableActuel = executable,
                 Pid = pid,
                 Cle = SolvedexCleDeCoquille.Production,
-                Transport = new SolvedexTransportBorneDeCoquille(),
                 Lancer = LancerLeProgrammeDEchange,
                 Quitter = SolvedexSortiePourMiseAJour.Quitter,
                 EnPartie = UI2Enpartie,
             };
+            // Le transport lit la base embarquée et la préparation de cet environnement.
+            env.Transport = new SolvedexTransportBorneDeCoquille(env);
+            return env;
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace SOLVEDEX
             using (Process processusCourant = Process.GetCurrentProcess())
                 pid = processusCourant.Id;
 
-            return new SolvedexEnvironnementDeMiseAJourAuto
+            var env = new SolvedexEnvironnementDeMiseAJourAuto
             {
                 Racine = bundle,
                 CoquilleLocale = Application.version,
@@ -80,7 +80,6 @@ namespace SOLVEDEX
                 Pid = pid,
                 BaseEmbarquee = "https://objectstorage.eu-frankfurt-1.oraclecloud.com/n/OCI_NAMESPACE_PLACEHOLDER/b/solvedex-public-releases/o/releases/shell/macos/",
                 Cle = SolvedexCleDeCoquille.Production,
-                Transport = new SolvedexTransportBorneDeCoquille(),
                 Quitter = () => SolvedexSortiePourMiseAJour.Quitter(),
                 // Pendant une partie : ne pas redémarrer.
                 EnPartie = () => UI2MiseAJour.FenetresRetenuesEnPartie,
@@ -93,6 +92,9 @@ namespace SOLVEDEX
                 FermerAvantLEchange = () => SolvedexSortiePourMiseAJour.FermerAvantLEchange(),
                 Relanceur = new SolvedexRelanceurMacNatif(travail),
             };
+            // Le transport lit la base embarquée et la préparation de cet environnement.
+            env.Transport = new SolvedexTransportBorneDeCoquille(env);
+            return env;
         }
 
         /// <summary>

@@ -22,6 +22,8 @@ namespace SOLVEDEX
     {
         public bool Reussie;
         public string Echec;
+        /// <summary>Le fichier reçu.</summary>
+        public string Chemin;
     }
 
     /// <summary>
@@ -29,6 +31,57 @@ namespace SOLVEDEX
     /// </summary>
     public sealed class SolvedexTransportBorneDeCoquille : ISolvedexTransportDeCoquille
     {
+        private readonly SolvedexEnvironnementDeMiseAJourAuto env;
+
+        /// <summary>Les adresses viennent de la base embarquée de l'environnement, les fichiers
+        /// reçus vont dans sa préparation.</summary>
+        public SolvedexTransportBorneDeCoquille(SolvedexEnvironnementDeMiseAJourAuto env)
+        {
+            this.env = env;
+        }
+
+        // Reçus à côté du manifeste préparé : seul un manifeste vérifié est réécrit sous ce nom.
+        public IEnumerator RecevoirLeManifeste(string shellId, Action<SolvedexReceptionDeCoquille> fini)
+        {
+            return Recevoir(AcoteDe(env.Mac != null
+                    ? env.Mac.ManifestePrepare(shellId)
+                    : SolvedexCheminDeCoquille.Joindre(env.Racine, SolvedexDossierDeMiseAJour.ManifestePrepare(shellId)),
+                Url(shellId, "manifest.json"), 1048576L), null, null, fini);
+        }
+
+        public IEnumerator RecevoirLaSignature(string shellId, Action<SolvedexReceptionDeCoquille> fini)
+        {
+            return Recevoir(AcoteDe(env.Mac != null
+                    ? env.Mac.SignaturePreparee(shellId)
+                    : SolvedexCheminDeCoquille.Joindre(env.Racine, SolvedexDossierDeMiseAJour.SignaturePreparee(shellId)),
+                Url(shellId, "manifest.json.sig"), 4096L), null, null, fini);
+        }
+
+        public IEnumerator RecevoirLObjet(string shellId, SolvedexFichierDeCoquille fichier, string prepare,
+            int delaiSecondes, Action<long> progres, Action<SolvedexReceptionDeCoquille> fini)
+        {
+            return Recevoir(new SolvedexDemandeDeCoquille
+            {
+                Url = Url(shellId, fichier.Chemin),
+                Destination = prepare,
+                PlafondOctets = fichier.Taille,
+                LongueurExacte = fichier.Taille,
+                DelaiSecondes = delaiSecondes
+            }, progres, null, fini);
+        }
+
+        private static SolvedexDemandeDeCoquille AcoteDe(string prepare, string url, long plafond)
+        {
+            return new SolvedexDemandeDeCoquille { Url = url, Destination = prepare + ".recu", PlafondOctets = plafond };
+        }
+
+        /// <summary><c>&lt;base embarquée&gt;&lt;version&gt;/&lt;chemin&gt;</c>, chaque segment échappé.</summary>
+        private string Url(string shellId, string chemin)
+        {
+            return env.BaseEmbarquee + Uri.EscapeDataString(shellId) + "/" +
+                   string.Join("/", Array.ConvertAll(chemin.Split('/'), Uri.EscapeDataString));
+        }
+
         public System.Collections.IEnumerator Recevoir(
             SolvedexDemandeDeCoquille demande, Action<long> progres, Func<bool> abandon,
             Action<SolvedexReceptionDeCoquille> fini)
@@ -42,7 +95,8 @@ namespace SOLVEDEX
             fini(new SolvedexReceptionDeCoquille
             {
                 Reussie = resultat != null && resultat.Reussi,
-                Echec = resultat == null ? "transport-ou-delai" : resultat.Echec
+                Echec = resultat == null ? "transport-ou-delai" : resultat.Echec,
+                Chemin = demande.Destination
             });
         }
 
