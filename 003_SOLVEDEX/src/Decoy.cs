@@ -253,7 +253,7 @@ public class Decoy : Actor
         //play powerup puff
         Singleton<AudioManager>.Instance.PlayOneShotAttached("event:/powerups/decoy_spawn", gameObject);
         // SOLVEDEX-recompenses : remplace la bouffée DecoyPuff spawn seulement (pas la poussée d'invulnérabilité).
-        if (!SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(SOLVEDEX.Recompenses.EvenementVfx.DecoySpawn, this, transform.position))
+        if (!SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(SOLVEDEX.Recompenses.EvenementVfx.LeurreNaissance, this, transform.position))
         {
             Singleton<ParticleManager>.Instance.PlayPFXFor(this, PFXType.DecoyPuff, transform.position, character.Color);
         }
@@ -687,7 +687,7 @@ public class Decoy : Actor
             character.IsVisible = false;
             Singleton<AudioManager>.Instance.PlayOneShotAt("event:/powerups/decoy_die", transform.position);
             // SOLVEDEX-recompenses : remplace seulement la bouffée de mort du leurre.
-            if (!SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(SOLVEDEX.Recompenses.EvenementVfx.DecoyDeath, this, transform.position))
+            if (!SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(SOLVEDEX.Recompenses.EvenementVfx.LeurreMort, this, transform.position))
             {
                 Singleton<ParticleManager>.Instance.PlayPFXFor(this, PFXType.DecoyPuff, transform.position, character.Color);
             }

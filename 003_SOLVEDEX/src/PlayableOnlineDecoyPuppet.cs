@@ -148,7 +148,7 @@ public sealed class PlayableOnlineDecoyPuppet : MonoBehaviour
         // The default puff plays only when no cosmetic effect handled the creation event.
         if (!replay &&
             !VfxCosmetiques.Evenement(
-                EvenementVfx.DecoyCreation, decoy, transform.position) &&
+                EvenementVfx.LeurreNaissance, decoy, transform.position) &&
             Singleton<ParticleManager>.InstanceExists)
         {
             Singleton<ParticleManager>.Instance.PlayPFX(
@@ -458,7 +458,7 @@ public sealed class PlayableOnlineDecoyPuppet : MonoBehaviour
             Singleton<AudioManager>.Instance.PlayOneShotAt(
                 "event:/powerups/decoy_die", transform.position);
             if (!VfxCosmetiques.Evenement(
-                    EvenementVfx.DecoyDepart, decoy, transform.position) &&
+                    EvenementVfx.LeurreMort, decoy, transform.position) &&
                 Singleton<ParticleManager>.InstanceExists)
             {
                 Singleton<ParticleManager>.Instance.PlayPFX(

@@ -674,9 +674,9 @@ public sealed partial class PlayableOnlineMatchBootstrap : MonoBehaviour
             // queuing fails does the general death presentation apply.
             bool hasFloorDeathCause = frame.Type == PlayableOnlineEventType.PlayerDied &&
                 PlayableOnlineEventProtocolV11.TryGetFloorDeathCause(
-                    ref frame,
-                    ref floorDeathCauseCode,
-                    ref floorDeathCauseValue);
+                    in frame,
+                    out floorDeathCauseCode,
+                    out floorDeathCauseValue);
             // Only logged for a death that names a disc and has no floor cause.
             if (frame.Type == PlayableOnlineEventType.PlayerDied &&
                 frame.EntityId != 0 && !hasFloorDeathCause)

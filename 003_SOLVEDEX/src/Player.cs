@@ -3127,7 +3127,7 @@ public class Player : Actor
         }
 
         if (!SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(
-                SOLVEDEX.Recompenses.EvenementVfx.Teleport, this, transform.position))
+                SOLVEDEX.Recompenses.EvenementVfx.TeleportDepart, this, transform.position))
             ParticleManager.Instance.PlayPFXFor(this, PFXType.Teleport,
                 transform.position, character.Color);
         transform.SetParent(null, true);
@@ -3138,7 +3138,7 @@ public class Player : Actor
         interpolatedTransform.ForgetPreviousTransforms();
         SOLVEDEX.Recompenses.VfxCosmetiques.Teleporte(this);
         if (!SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(
-                SOLVEDEX.Recompenses.EvenementVfx.TeleportExit, this, transform.position))
+                SOLVEDEX.Recompenses.EvenementVfx.TeleportArrivee, this, transform.position))
             ParticleManager.Instance.PlayPFXFor(this, PFXType.TeleportExit,
                 transform.position, character.Color);
         dustTrail.Play();
@@ -3207,9 +3207,9 @@ public class Player : Actor
             && moveFasterPFX.gameObject.activeSelf;
         if (wasMoveFasterTrail) moveFasterPFX.Stop();
         bool departureCosmetic = SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(
-            SOLVEDEX.Recompenses.EvenementVfx.Teleport, this, from);
+            SOLVEDEX.Recompenses.EvenementVfx.TeleportDepart, this, from);
         bool arrivalCosmetic = SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(
-            SOLVEDEX.Recompenses.EvenementVfx.TeleportExit, this, to);
+            SOLVEDEX.Recompenses.EvenementVfx.TeleportArrivee, this, to);
         if (ParticleManager.InstanceExists)
         {
             if (!departureCosmetic)
@@ -3865,7 +3865,7 @@ public class Player : Actor
                 bool cosmeticOwnsSpark = playSpawnSound
                     ? false
                     : SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(
-                        SOLVEDEX.Recompenses.EvenementVfx.Sparkle, this,
+                        SOLVEDEX.Recompenses.EvenementVfx.Rattrapage, this,
                         visualArm.transform.position, visualArm.transform);
                 if (!cosmeticOwnsSpark)
                     ParticleManager.Instance.PlayPFX(PFXType.DiscSpawn,
@@ -4133,7 +4133,7 @@ public class Player : Actor
         Transform visualArm = (HasDiscs + pendingDiscs == 1 ? character.leftDisc.transform : character.rightDisc.transform);
         bool cosmeticOwnsSpark = disc == null ? false
             : SOLVEDEX.Recompenses.VfxCosmetiques.Evenement(
-                SOLVEDEX.Recompenses.EvenementVfx.Sparkle, this,
+                SOLVEDEX.Recompenses.EvenementVfx.Rattrapage, this,
                 visualArm.position, visualArm);
         if (!cosmeticOwnsSpark)
             ParticleManager.Instance.PlayPFX(PFXType.DiscSpawn, visualArm.position,
