@@ -331,6 +331,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         botSeatAttackCounts = new int[ActorCount];
         botActionAnchors = new uint[ActorCount];
         lastDeathTypeCodes = new byte[ActorCount];
+        seatAckPublicationLedger = new OnlineSeatAckPublicationLedger(ActorCount);
         lastKillerSlots = new int[ActorCount];
         ClearKillerSlots();
         floorCauseEntityIds = new uint[ActorCount];
