@@ -51,7 +51,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         // snapshot tick is still passed along for the transition check and the logs.
         reseedState.fixedTick = clientTick;
         var transition = clientSimulation.ApplyAuthoritativeState(
-            ref reseedState, in authoritativeAction, clientTick,
+            in reseedState, in authoritativeAction, clientTick,
             clientTick, snapshotServerTick);
         // A rejected transition or an unseeded simulation both leave prediction suspended. Reset
         // clears the partial seed so that no half-applied state is predicted from later.
