@@ -340,6 +340,13 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         rawPointsScratch = new int[ActorCount];
         previousRawPoints = new int[ActorCount];
         rejoinSeatAccountScratch = new string[ActorCount];
+        clientActorFramePool = new PlayableOnlineExactArrayPool<PlayableOnlineActorFrame>(ActorCount, 256);
+        clientSnapshotReception = new PlayableOnlineSnapshotReceptionV28();
+        // One owned sample: a capture not yet drained gives way to the newest one (counted).
+        serverSnapshotOutbox = new PlayableOnlineSnapshotOutbox<PlayableOnlineMatchFrame, PlayableOnlineActorFrame,
+            PlayableOnlineDiscFrame, PlayerMotorState, PlayableOnlineActionState, PlayableOnlineEventFrame>(1);
+        serverDiscFrameCache = new PlayableOnlineExactArrayCache<PlayableOnlineDiscFrame>(MaxDiscCount);
+        serverDecoyFrameCache = new PlayableOnlineExactArrayCache<PlayableOnlineSnapshotDecoyWireV14>(6);
     }
 
     /// <summary>
