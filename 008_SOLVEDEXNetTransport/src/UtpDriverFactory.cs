@@ -486,6 +486,24 @@ namespace SOLVEDEX.Net.Transport
             }
         }
 
+        /// <summary>
+        /// A paused peer's reliable pipeline resends at one fixed, longer interval: the minimum and
+        /// the maximum both take the given time.
+        /// </summary>
+        public bool TrySetPausedReliableResendTime(NetworkConnection connection, int resendMs)
+        {
+            return TrySetControlReliableResendTimes(connection, resendMs, resendMs);
+        }
+
+        /// <summary>
+        /// Puts the profile's resend times back on the connection's reliable pipeline.
+        /// </summary>
+        public bool TryRestoreReliableResendTimes(NetworkConnection connection)
+        {
+            return TrySetControlReliableResendTimes(connection, Profile.ReliableMinimumResendTimeMs,
+                Profile.ReliableMaximumResendTimeMs);
+        }
+
         public bool TryReadControlReliableStatistics(NetworkConnection connection, out ReliableUtility.Statistics statistics,
             out int minimumResendMs, out int maximumResendMs)
         {
