@@ -56,31 +56,38 @@ public sealed partial class PlayableOnlineRuntime
             frame.Put(seat);
             if (player == null)
             {
-                // An empty seat: anchor 255 and every other value zero.
+                // An empty seat: state 255, no disguise, every other value zero.
                 frame.Put(255);
-                for (int i = 2; i < 20; i++) frame.Put(0);
+                for (int i = 2; i < 20; i++) frame.Put(i == 13 ? -1 : 0);
                 sink.EndRow(frame);
                 continue;
             }
+            // The columns ReplaySnapshotProjection.ActorFrame reads back.
+            world.TryGetWireActor(seat, out uint ackedInputTick, out uint _);
+            PlayableOnlineActorFrame actor = CaptureServerActorFrame(player, seat, ackedInputTick);
             MatchTraceStateReader.FixedPose(player.transform, wallClock, out Vector3 position, out float rotation);
-            world.TryGetWireActor(seat, out uint ackedInputTick, out uint teleportTargetDisc);
-            frame.Put(player.isOutOfBounds ? 1 : 0);
+            int status = actor.StatusFlags;
+            int flags = (actor.IsDashing ? 1 : 0) | (actor.IsStunned ? 2 : 0) | (actor.IsAiming ? 4 : 0)
+                        | (actor.CharacterVisible ? 8 : 0) | (actor.IsInvulnerable ? 16 : 0) | (actor.IsSlimeTiming ? 32 : 0)
+                        | ((status & 15) << 6) | ((status & 32) != 0 ? 1024 : 0) | ((status & 128) != 0 ? 4096 : 0)
+                        | ((status & 64) != 0 ? 8192 : 0);
+            frame.Put(Math.Min(2, Math.Max(0, (int)actor.ActorState)));
             frame.Put(position.x); frame.Put(position.y);
-            frame.Put(player.velocity.x); frame.Put(player.velocity.y);
+            frame.Put(actor.Velocity.x); frame.Put(actor.Velocity.y);
             frame.Put(rotation);
-            frame.Put(Clamp(player.aimPower, 0, 1));
-            frame.Put(MatchTraceStateReader.ActorFlags(player, player.character) & 0x3FFF);
-            frame.Put((int)player.actorState & 0xFF);
-            frame.Put((uint)(int)player.activePowerup);
-            frame.Put(Clamp(player.retrieveCharge, 0, 1.4));
-            frame.Put(Math.Min(255, Math.Max(0, player.HasDiscs)));
-            frame.Put(teleportTargetDisc > 65535 ? -1 : (int)teleportTargetDisc);
-            frame.Put(Math.Min(255, player.thrownDiscs != null ? player.thrownDiscs.Count : 0));
-            frame.Put(Clamp(player.outOfBoundsTimer, 0, 600));
-            frame.Put(player.IsShielded ? 1 : 0);
-            frame.Put(player.IsHidden ? 1 : 0);
-            frame.Put(Clamp(player.ReviveProgressNormalized, 0, 1));
-            frame.Put(ackedInputTick);
+            frame.Put(Clamp(actor.AimPower, 0, 1));
+            frame.Put(flags);
+            frame.Put(Math.Min(255, Math.Max(0, actor.HeldDiscCount)));
+            frame.Put((uint)(int)actor.ActivePowerup);
+            frame.Put(DequantizeRetrieveCharge(actor.RetrieveCharge));
+            frame.Put(actor.ReversePowerupTimer);
+            frame.Put(Math.Min(65535, Math.Max(-1, actor.DisguiseIndex)));
+            frame.Put(actor.DisguiseSeed);
+            frame.Put(Clamp(actor.CounterchargeRemaining, 0, 600));
+            frame.Put(actor.RescueSpentThisRound ? 1 : 0);
+            frame.Put(actor.DecoySpentThisRound ? 1 : 0);
+            frame.Put(Clamp(actor.ReviveProgressNormalized, 0, 1));
+            frame.Put(actor.TeleportTargetDiscId);
             sink.EndRow(frame);
         }
         sink.EndGroup();
@@ -143,7 +150,8 @@ public sealed partial class PlayableOnlineRuntime
                 frame.Put(position.x); frame.Put(position.y);
                 frame.Put(decoy.velocity.x); frame.Put(decoy.velocity.y);
                 frame.Put(rotation);
-                frame.Put(MatchTraceStateReader.ActorFlags(decoy, decoy.character) & 0xFFF);
+                int wire = DecoyWireFlags(decoy);
+                frame.Put((wire & 3) | ((wire & 4) << 1) | ((wire & 8) << 8) | ((wire & 16) << 2) | ((wire & 32) << 5) | ((wire & 64) >> 1));
                 frame.Put((uint)(int)decoy.activePowerup);
                 frame.Put(Math.Min(255, Math.Max(0, decoy.HasDiscs)));
                 sink.EndRow(frame);
@@ -198,6 +206,8 @@ public sealed partial class PlayableOnlineRuntime
         readonly ReplayCaptureFrame scratch = new ReplayCaptureFrame();
         readonly StringBuilder row = new StringBuilder();
         PlayableOnlineDynamicStateWireV14[] dynamics = new PlayableOnlineDynamicStateWireV14[16];
+        string lastFrameBody;
+        int framePrefix;
 
         public ReplayCaptureSink(int protocol, string release, int seats)
         {
@@ -220,6 +230,7 @@ public sealed partial class PlayableOnlineRuntime
             tickOpen = false;
             haveScore = false;
             current = null;
+            lastFrameBody = null;
         }
 
         public void BeginTick(uint tick)
@@ -234,8 +245,9 @@ public sealed partial class PlayableOnlineRuntime
             }
             else
             {
-                // Ticks follow one another; an even tick left without a frame breaks the package.
-                Need(tick == Tick + 1 && (Tick % 2 != 0 || captured));
+                // Ticks follow one another.
+                Need(tick == Tick + 1);
+                CloseTick();
             }
             if (current == null || tick - current.FirstTick >= BlockTicks) OpenBlock(tick);
             Need(++totalTicks <= MaximumTicks);
@@ -244,6 +256,19 @@ public sealed partial class PlayableOnlineRuntime
             current.LastTick = tick;
             tickOpen = true;
             captured = false;
+        }
+
+        /// <summary>
+        /// An even tick closed without a frame repeats the round's previous frame; with none
+        /// before it, the package cannot be written.
+        /// </summary>
+        void CloseTick()
+        {
+            if (!tickOpen || Tick % 2 != 0 || captured) return;
+            Need(lastFrameBody != null);
+            if (current.Frames.Length > 0) current.Frames.Append(',');
+            current.Frames.Append('[').Append(Tick).Append(',').Append(lastFrameBody);
+            captured = true;
         }
 
         void OpenBlock(uint tick)
@@ -260,7 +285,9 @@ public sealed partial class PlayableOnlineRuntime
             scratch.Length = 0;
             tail = 0;
             row.Clear();
-            row.Append('[').Append(Tick).Append(',').Append(Math.Min(5, Math.Max(0, gameState))).Append(',');
+            row.Append('[').Append(Tick).Append(',');
+            framePrefix = row.Length;
+            row.Append(Math.Min(5, Math.Max(0, gameState))).Append(',');
             Number(row, Clamp(roundTimer, 0, 100000));
             return scratch;
         }
@@ -321,6 +348,7 @@ public sealed partial class PlayableOnlineRuntime
             row.Append("]]");
             if (current.Frames.Length > 0) current.Frames.Append(',');
             current.Frames.Append(row);
+            lastFrameBody = row.ToString(framePrefix, row.Length - framePrefix);
             row.Clear();
             captured = true;
         }
@@ -392,7 +420,8 @@ public sealed partial class PlayableOnlineRuntime
 
         public void EndRound()
         {
-            Need(Recording && roundOpen && current != null && (Tick % 2 != 0 || captured));
+            Need(Recording && roundOpen && current != null);
+            CloseTick();
             current.Close();
             current = null;
             roundOpen = false;
