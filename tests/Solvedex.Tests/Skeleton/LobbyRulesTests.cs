@@ -59,6 +59,15 @@ namespace Solvedex.Tests.Skeleton
         }
 
         [Fact]
+        public void HeartbeatsAndHelloRepliesAreBudgeted()
+        {
+            Assert.Equal(LobbyProducerDisposition.Serve, OnlineLobbyProducerBudget.ClassifyHeartbeat(1.0, double.NegativeInfinity));
+            Assert.Equal(LobbyProducerDisposition.Ignore, OnlineLobbyProducerBudget.ClassifyHeartbeat(1.0005, 1.0));
+            Assert.Equal(LobbyProducerDisposition.Refuse,
+                OnlineLobbyProducerBudget.ClassifySeatedHelloReplay(OnlineLobbyProducerBudget.MaximumSeatedHelloReplies, 9.0, 0.0));
+        }
+
+        [Fact]
         public void CatalogFingerprintIsEightBytesOfTheOrderedCatalog()
         {
             byte[] a = OnlineCastCatalogFingerprint.Compute(new[] { "violo", "noyo" }, new[] { "hat:0=None" });

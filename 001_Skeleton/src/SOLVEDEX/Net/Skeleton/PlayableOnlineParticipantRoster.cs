@@ -3,73 +3,56 @@ using System;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// The accounts seated when a match was frozen, one entry per seat. A seat without an
-    /// account (an AI seat, or a lobby without attestation) makes the roster unattestable.
+    /// The participants seated when a match was frozen, one entry per seat: the account of a
+    /// person, the persona of a bot, or nothing for a seat nobody can attest. A roster with an
+    /// unknown seat cannot attest the match result.
     /// </summary>
     public sealed class PlayableOnlineParticipantRoster
     {
-        private readonly string[] accounts;
-        private readonly bool[] abandoned;
+        private readonly PlayableOnlineParticipant[] participants;
 
-        private PlayableOnlineParticipantRoster(string[] accounts, bool attestable)
+        private PlayableOnlineParticipantRoster(PlayableOnlineParticipant[] participants, bool attestable)
         {
-            this.accounts = accounts;
-            abandoned = new bool[accounts.Length];
+            this.participants = participants;
             IsAttestable = attestable;
         }
 
         public int Count
         {
-            get { return accounts.Length; }
+            get { return participants.Length; }
         }
 
         public bool IsAttestable { get; }
 
+        /// <summary>Null for a seat nobody can attest.</summary>
+        public PlayableOnlineParticipant Get(int seat)
+        {
+            return participants[seat];
+        }
+
         /// <summary>
-        /// With requiresAccountIds every seat must carry a distinct account id; otherwise missing
-        /// accounts are allowed and the roster is not attestable.
+        /// With requiresAccountIds every seat must carry a distinct account id; otherwise a seat
+        /// without an account stays unknown and the roster is not attestable.
         /// </summary>
         public static PlayableOnlineParticipantRoster Freeze(string[] occupancyPresentedAccounts, int actorCount, bool requiresAccountIds)
         {
-            if (!OnlineSessionPolicy.IsSupportedPlayerCount(actorCount))
-            {
-                throw new ArgumentOutOfRangeException(nameof(actorCount));
-            }
-            if (occupancyPresentedAccounts == null || occupancyPresentedAccounts.Length != actorCount)
-            {
-                throw new ArgumentException("One account entry per seat is required.", nameof(occupancyPresentedAccounts));
-            }
-            string[] accounts = (string[])occupancyPresentedAccounts.Clone();
-            bool complete = true;
-            for (int seat = 0; seat < accounts.Length; seat++)
-            {
-                if (string.IsNullOrEmpty(accounts[seat]))
-                {
-                    if (requiresAccountIds)
-                    {
-                        throw new ArgumentException("Seat " + seat + " has no account.", nameof(occupancyPresentedAccounts));
-                    }
-                    accounts[seat] = null;
-                    complete = false;
-                    continue;
-                }
-                for (int other = 0; other < seat; other++)
-                {
-                    if (string.Equals(accounts[other], accounts[seat], StringComparison.Ordinal))
-                    {
-                        throw new ArgumentException("Account seated twice.", nameof(occupancyPresentedAccounts));
-                    }
-                }
-            }
-            return new PlayableOnlineParticipantRoster(accounts, complete && requiresAccountIds);
+            return Freeze(occupancyPresentedAccounts, new string[actorCount], actorCount, requiresAccountIds);
         }
 
         /// <summary>
         /// A matchmade roster with persona seats: each seat holds either an account or a persona
-        /// id, never both and never neither. Persona seats carry no account, so the roster is not
-        /// attestable as a whole.
+        /// id, never both and never neither.
         /// </summary>
         public static PlayableOnlineParticipantRoster Freeze(string[] accountIds, string[] personaIds, int actorCount)
+        {
+            return Freeze(accountIds, personaIds, actorCount, true);
+        }
+
+        private static PlayableOnlineParticipantRoster Freeze(
+            string[] accountIds,
+            string[] personaIds,
+            int actorCount,
+            bool everySeatKnown)
         {
             if (!OnlineSessionPolicy.IsSupportedPlayerCount(actorCount))
             {
@@ -79,19 +62,38 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new ArgumentException("One account and one persona entry per seat are required.");
             }
-            string[] accounts = new string[actorCount];
+            PlayableOnlineParticipant[] frozen = new PlayableOnlineParticipant[actorCount];
+            bool complete = true;
             for (int seat = 0; seat < actorCount; seat++)
             {
                 bool human = !string.IsNullOrEmpty(accountIds[seat]);
                 bool persona = !string.IsNullOrEmpty(personaIds[seat]);
-                if (human == persona)
+                if (human && persona)
                 {
-                    throw new ArgumentException("Seat " + seat + " must hold an account or a persona.");
+                    throw new ArgumentException("Seat " + seat + " holds an account and a persona.");
                 }
-                accounts[seat] = human ? accountIds[seat] : null;
+                if (!human && !persona)
+                {
+                    if (everySeatKnown)
+                    {
+                        throw new ArgumentException("Seat " + seat + " has no participant.");
+                    }
+                    complete = false;
+                    continue;
+                }
+                for (int other = 0; other < seat; other++)
+                {
+                    if (frozen[other] != null
+                        && string.Equals(frozen[other].ParticipantId, human ? accountIds[seat] : personaIds[seat], StringComparison.Ordinal))
+                    {
+                        throw new ArgumentException("Participant seated twice.");
+                    }
+                }
+                frozen[seat] = human
+                    ? new PlayableOnlineParticipant(accountIds[seat], PlayableOnlineParticipantType.Human)
+                    : new PlayableOnlineParticipant(personaIds[seat], PlayableOnlineParticipantType.Bot);
             }
-            Freeze(accounts, actorCount, false);
-            return new PlayableOnlineParticipantRoster(accounts, false);
+            return new PlayableOnlineParticipantRoster(frozen, complete);
         }
 
         /// <summary>A roster of the right size whose results can never be attested.</summary>
@@ -101,17 +103,69 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 actorCount = 0;
             }
-            return new PlayableOnlineParticipantRoster(new string[actorCount], false);
+            return new PlayableOnlineParticipantRoster(new PlayableOnlineParticipant[actorCount], false);
         }
 
+        /// <summary>Only a person can abandon, and only once.</summary>
         public bool TryMarkAbandoned(int seat)
         {
-            if (seat < 0 || seat >= abandoned.Length || abandoned[seat])
+            PlayableOnlineParticipant participant = HumanAt(seat);
+            if (participant == null || participant.Abandoned)
             {
                 return false;
             }
-            abandoned[seat] = true;
+            participant.Abandoned = true;
             return true;
+        }
+
+        /// <summary>A returning person is no longer counted as having abandoned.</summary>
+        public bool TryClearAbandoned(int seat)
+        {
+            PlayableOnlineParticipant participant = HumanAt(seat);
+            if (participant == null || !participant.Abandoned)
+            {
+                return false;
+            }
+            participant.Abandoned = false;
+            return true;
+        }
+
+        /// <summary>Marks every person not yet marked; returns how many were marked now.</summary>
+        public int MarkAllAccountsAbandoned()
+        {
+            int marked = 0;
+            for (int seat = 0; seat < participants.Length; seat++)
+            {
+                if (TryMarkAbandoned(seat))
+                {
+                    marked++;
+                }
+            }
+            return marked;
+        }
+
+        /// <summary>The same participants for the next match of the session, none abandoned.</summary>
+        public PlayableOnlineParticipantRoster RefreezeForNextMatch()
+        {
+            PlayableOnlineParticipant[] next = new PlayableOnlineParticipant[participants.Length];
+            for (int seat = 0; seat < participants.Length; seat++)
+            {
+                if (participants[seat] != null)
+                {
+                    next[seat] = new PlayableOnlineParticipant(participants[seat].ParticipantId, participants[seat].ParticipantType);
+                }
+            }
+            return new PlayableOnlineParticipantRoster(next, IsAttestable);
+        }
+
+        private PlayableOnlineParticipant HumanAt(int seat)
+        {
+            if (seat < 0 || seat >= participants.Length)
+            {
+                return null;
+            }
+            PlayableOnlineParticipant participant = participants[seat];
+            return participant != null && participant.ParticipantType == PlayableOnlineParticipantType.Human ? participant : null;
         }
     }
 }
