@@ -28,7 +28,6 @@ namespace SOLVEDEX.Net.Bootstrap
             new GameObject("SettingsManager").AddComponent<SettingsManager>();
             new GameObject("DataManager").AddComponent<DataManager>();
             new GameObject("AudioManager").AddComponent<AudioManager>();
-            new GameObject("TimeKeeper").AddComponent<TimeKeeper>();
             new GameObject("AchievementManager").AddComponent<SteamAchievementManager>();
 
             SceneManager.sceneLoaded += OnSceneLoaded;
@@ -52,6 +51,7 @@ namespace SOLVEDEX.Net.Bootstrap
             SceneManager.sceneLoaded -= OnSceneLoaded;
 
             Create<GameManager>(scene);
+            Create<TimeKeeper>(scene);
             Create<LevelManager>(scene);
             Create<ParticleManager>(scene);
             Create<CellManager>(scene);
