@@ -484,6 +484,8 @@ namespace SOLVEDEX.Net.Skeleton
                     if (message == LobbyMessage.RosterSnapshot)
                     {
                         var snapshot = ReadCustomGameSnapshot(ref reader, message, false, maximumCastIndex);
+                        // A seat whose own Ready completed the roster has already launched it.
+                        var wasReady = lobbySnapshot != null && lobbySnapshot.IsReady(slot);
                         AcceptCustomGameSnapshot(ref lobbySnapshot, snapshot);
                         var launchGeneralityPolicyReady =
                             OnlineLobbyExpectedSeatsPolicy.AllowsLaunch(ExpectedLobbySeats, lobbySnapshot);
@@ -493,7 +495,7 @@ namespace SOLVEDEX.Net.Skeleton
                         readyDeclaredThisPump = launchGeneralityPolicyReady &&
                             lobbySnapshot.HasSelection(slot) && !lobbySnapshot.IsReady(slot);
                         launchOrderedThisPump =
-                            !readyDeclaredThisPump &&
+                            !readyDeclaredThisPump && wasReady &&
                             OnlineLobbyLaunchPolicy.CanOrderLaunch(slot, lobbySnapshot) &&
                             launchGeneralityPolicyReady;
                     }
