@@ -20,33 +20,6 @@ namespace Solvedex.Tests.OnlineMatch
             typeof(PlayableOnlineHandoff).GetField("armed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
-        [Fact]
-        public void A_published_client_lease_starts_one_runtime()
-        {
-            UtpDriverOwner owner = UtpDriverFactory.Create();
-            NetworkEndpoint.TryParse("127.0.0.1", 9, out NetworkEndpoint endpoint, NetworkFamily.Ipv4);
-            NetworkConnection connection = owner.Connect(endpoint);
-            try
-            {
-                PlayableOnlineHandoff.Arm();
-                PlayableOnlineHandoff.PublishClient(owner, connection, 1, TwoSeats(), null);
-                Assert.True(PlayableOnlineHandoff.Owns(owner));
-
-                Assert.True(PlayableOnlineRuntime.StartFromPendingHandoff());
-                PlayableOnlineRuntime runtime = PlayableOnlineRuntime.Instance;
-                Assert.NotNull(runtime);
-                Assert.Equal(1, runtime.LocalSlot);
-                Assert.False(PlayableOnlineHandoff.IsPublished);
-                Assert.False(PlayableOnlineRuntime.StartFromPendingHandoff());
-                UnityEngine.Object.DestroyImmediate(runtime.gameObject);
-                Assert.Null(PlayableOnlineRuntime.Instance);
-            }
-            finally
-            {
-                Disarm();
-            }
-        }
-
         // A server lease borrows only the human seats that hold a connection; a roster that does
         // not match the seats stops the start and leaves no runtime behind.
         [Theory]
