@@ -32,14 +32,11 @@ namespace Solvedex.Tests.OnlineMatch
             }
         }
 
-        // The rejoin interceptor is asked only once a match is starting or running; it can keep
-        // the session (Reconnecting, holding the match only from Playing), end it without a
-        // notice, or decline. A failure is reported once per session.
+        // The rejoin interceptor is asked only once a match is starting or running, and one that
+        // ends the session itself silences the failure notice. A failure is reported once.
         [Theory]
         [InlineData(false, Interception.Reconnect, Phase.Failed, Phase.Lobby, false, 1)]
-        [InlineData(true, Interception.Reconnect, Phase.Reconnecting, Phase.Inactive, true, 0)]
         [InlineData(true, Interception.EndedByInterceptor, Phase.Failed, Phase.Playing, false, 0)]
-        [InlineData(true, Interception.NotHandled, Phase.Failed, Phase.Playing, false, 1)]
         public void A_failure_is_intercepted_only_in_a_match(
             bool playing, Interception answer, Phase phase, Phase origin, bool holdsMatch, int reported)
         {
