@@ -49,7 +49,7 @@ namespace Solvedex.Tests.OnlineMatch
                 Disarm();
             }
         }
-   
+
         // A matchmade server asked for a trace records it only into a rooted local folder when
         // it is not a hosted match.
         [Theory]
