@@ -82,6 +82,7 @@ public class UIManager : Singleton<UIManager>
 		{
 			PushMenu(first, true);
 		}
+		NetworkRuntimeMenus.Install(this);
 	}
 
 	private void Update()
