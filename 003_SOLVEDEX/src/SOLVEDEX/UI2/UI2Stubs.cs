@@ -1092,10 +1092,11 @@ namespace SOLVEDEX.UI2
         /// already hold.</summary>
         public static bool OctroyerLaCreature(string identifiant)
         {
-            // Refuses empty identifiers, creatures the roster already owns, names outside the
-            // catalogue (which would have no model), and any grant beyond the fifth. Matching
-            // ignores case.
+            // Refuses empty identifiers, any grant while the account is authoritative, creatures
+            // the roster already owns, names outside the catalogue (which would have no model),
+            // and any grant beyond the fifth. Matching ignores case.
             if (string.IsNullOrEmpty(identifiant)) return false;
+            if (OctroiLocalRefuse("creature", $"identifiant={identifiant}")) return false;
             if (RosterPossede(identifiant)) return false;
             var noms = UI2CreatureCatalog.NomsConnus();
             bool connue = false;
