@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using SOLVEDEX.UI2;
+using Xunit;
+
+namespace Solvedex.Tests.UI2Area8
+{
+    [Collection("Environment")]
+    public sealed class UI2DemarrageTests : IDisposable
+    {
+        public UI2DemarrageTests()
+        {
+            UI2Capabilities.ResetForTests();
+            UI2Presence.ResetForTests();
+        }
+
+        public void Dispose()
+        {
+            UI2Presence.ResetForTests();
+            UI2Capabilities.ResetForTests();
+        }
+
+        // The boot's JIT prewarm walks the UI2 types' IL a bounded step at a time until every queue
+        // is drained, and compiles what it reached, home opening first.
+        [Fact]
+        public void LePrechauffageDuJitFinitEnPasBornesSansEchec()
+        {
+            var montre = Stopwatch.StartNew();
+            int pas = 0;
+            while (UI2PrechauffageDuJit.Etape() && montre.Elapsed < TimeSpan.FromSeconds(90)) pas++;
+
+            Assert.True(UI2PrechauffageDuJit.Fini);
+            Assert.True(pas > 10);
+            Assert.InRange(UI2PrechauffageDuJit.MethodesCompilees, 1000, int.MaxValue);
+            Assert.Equal(0, UI2PrechauffageDuJit.Echecs);
+            Assert.True(UI2PrechauffageDuJit.AccueilFini);
+            Assert.InRange(UI2PrechauffageDuJit.MethodesDeLAccueil, 1, UI2PrechauffageDuJit.MethodesCompilees - 1);
+            Assert.True(UI2PrechauffageDuJit.AEteAtteinte(typeof(UI2Menus).GetMethod(nameof(UI2Menus.Open))));
+            Assert.False(UI2PrechauffageDuJit.Etape());
+        }
+
+        // /me/presence beats at once on a change of state, otherwise at the served cadence; a refusal
+        // backs off (doubling, or the server's Retry-After) before anything else goes out.
+        [Fact]
+        public void LaPresenceBatAuChangementEtReculeSurUnRefus()
+        {
+            Assert.False(UI2Presence.DoitBattreMaintenant(0, UI2Presence.EtatMenu, null));
+            UI2Capabilities.SetSource(new Dictionary<string, bool> { { UI2Presence.Capabilite, true } });
+            Assert.False(UI2Presence.DoitBattreMaintenant(0, "ailleurs", null));
+            Assert.True(UI2Presence.DoitBattreMaintenant(0, UI2Presence.EtatMenu, null));
+
+            UI2Presence.NoterLeBattement(UI2Presence.EtatMenu, "", true, 30f, 0);
+            Assert.False(UI2Presence.DoitBattreMaintenant(29, UI2Presence.EtatMenu, ""));
+            Assert.True(UI2Presence.DoitBattreMaintenant(30, UI2Presence.EtatMenu, ""));
+            Assert.True(UI2Presence.DoitBattreMaintenant(1, UI2Presence.EtatSalon, ""));
+
+            UI2Presence.NoterUnRefus(10, 0);
+            UI2Presence.NoterUnRefus(10, 0);
+            Assert.Equal(4f, UI2Presence.ReculCourant);
+            Assert.False(UI2Presence.DoitBattreMaintenant(13.9, UI2Presence.EtatSalon, ""));
+            Assert.True(UI2Presence.DoitBattreMaintenant(14, UI2Presence.EtatSalon, ""));
+            UI2Presence.NoterUnRefus(20, 300);
+            Assert.False(UI2Presence.DoitBattreMaintenant(319, UI2Presence.EtatEnPartie, ""));
+        }
+    }
+}
