@@ -14,7 +14,7 @@ namespace Solvedex.Tests.UI2Area8
 {
     // The backend is a listener on 127.0.0.1, set through the game's own SOLVEDEX_ONLINE_URL.
     [Collection("Environment")]
-    public sealed class UI2TelemetrieEnvoiTests : IDisposable
+    public sealed class UI2BackendLocalTests : IDisposable
     {
         private readonly string dossier = Path.Combine(Path.GetTempPath(), "t8-envoi-" + Guid.NewGuid().ToString("N"));
         private readonly string adresseAvant = Environment.GetEnvironmentVariable("SOLVEDEX_ONLINE_URL");
@@ -22,9 +22,12 @@ namespace Solvedex.Tests.UI2Area8
         private readonly HttpListener ecoute = new HttpListener();
         private readonly List<string> lots = new List<string>();
         private readonly List<string> jetons = new List<string>();
+        private readonly List<string> suppressions = new List<string>();
+        private long statutDeSuppression;
+        private string corpsDeSuppression;
         private GameObject hote;
 
-        public UI2TelemetrieEnvoiTests()
+        public UI2BackendLocalTests()
         {
             var sonde = new TcpListener(IPAddress.Loopback, 0);
             sonde.Start();
@@ -71,6 +74,12 @@ namespace Solvedex.Tests.UI2Area8
                     contexte.Response.StatusCode = 200;
                     reponse = "{\"access_token\":\"acces-1\",\"refresh_token\":\"rafraichi-1\"}";
                 }
+                else if (route == "POST /me/deletion")
+                {
+                    lock (lots) suppressions.Add(contexte.Request.Headers["Idempotency-Key"] + " " + corps);
+                    contexte.Response.StatusCode = (int)statutDeSuppression;
+                    reponse = corpsDeSuppression;
+                }
                 else if (route == "POST /me/telemetry/events")
                 {
                     lock (lots)
@@ -88,23 +97,68 @@ namespace Solvedex.Tests.UI2Area8
             }
         }
 
-        // At exit the collector sends one batch, under the player's session, to POST /me/telemetry/events;
-        // the accepted batch leaves the queue file.
-        [Fact]
-        public void ALaSortieLeLotPartSousLaSessionDuJoueurEtQuitteLaFile()
+        private UI2BackendClient SeConnecter()
         {
             hote = new GameObject("UI2Backend");
             UI2BackendClient client = UI2BackendClient.Attach(hote);
             UI2Auth.Resultat? issue = null;
             client.Connexion("joueur@exemple.invalid", "mot-de-passe", r => issue = r);
+            Pomper(() => issue != null);
+            Assert.True(issue.HasValue && issue.Value.Reussi);
+            Assert.True(client.ASessionJoueur);
+            return client;
+        }
+
+        private static void Pomper(Func<bool> fini)
+        {
             var montre = Stopwatch.StartNew();
-            while (issue == null && montre.Elapsed < TimeSpan.FromSeconds(20))
+            while (!fini() && montre.Elapsed < TimeSpan.FromSeconds(20))
             {
                 PlayerLoopDriver.RunFrame();
                 Thread.Sleep(5);
             }
-            Assert.True(issue.HasValue && issue.Value.Reussi);
-            Assert.True(client.ASessionJoueur);
+        }
+
+        // The deletion request goes to POST /me/deletion with the password proof and its idempotency
+        // key; the named refusal code, not the bare status, decides the outcome.
+        [Theory]
+        [InlineData(202L, "{\"request_id\":\"adr_0123456789abcdef0123456789abcdef\",\"state\":\"pending\",\"due_at\":\"2026-04-01T10:00:00Z\",\"days_remaining\":30}", UI2SuppressionDeCompte.Issue.Programmee)]
+        [InlineData(200L, "{\"request_id\":\"adr_0123456789abcdef0123456789abcdef\",\"state\":\"cancelled\",\"due_at\":\"2026-04-01T10:00:00Z\"}", UI2SuppressionDeCompte.Issue.ReponseInvalide)]
+        [InlineData(401L, "{\"detail\":{\"reason_code\":\"reauthentication_required\"}}", UI2SuppressionDeCompte.Issue.MotDePasseRefuse)]
+        [InlineData(409L, "{\"detail\":{\"reason_code\":\"deletion_already_pending\"}}", UI2SuppressionDeCompte.Issue.DejaProgrammee)]
+        [InlineData(503L, "{}", UI2SuppressionDeCompte.Issue.ServeurIndisponible)]
+        public void LaDemandeDeSuppressionPartAvecSaPreuveEtSaClef(long statut, string corps, UI2SuppressionDeCompte.Issue attendue)
+        {
+            statutDeSuppression = statut;
+            corpsDeSuppression = corps;
+            UI2BackendClient client = SeConnecter();
+            string clef = UI2SuppressionDeCompte.NouvelleClef();
+            UI2SuppressionDeCompte.Resultat resultat = null;
+            client.DemanderLaSuppression("Joueur", "mot-de-passe", clef, r => resultat = r);
+            Pomper(() => resultat != null);
+
+            Assert.NotNull(resultat);
+            Assert.Equal(attendue, resultat.issue);
+            lock (lots)
+            {
+                Assert.Single(suppressions);
+                Assert.StartsWith(clef + " {", suppressions[0]);
+                Assert.Contains("\"confirm\":\"Joueur\"", suppressions[0]);
+                Assert.Contains("\"password\":\"mot-de-passe\"", suppressions[0]);
+            }
+            if (attendue == UI2SuppressionDeCompte.Issue.Programmee)
+            {
+                Assert.Equal(30, resultat.joursRestants);
+                Assert.Equal(new DateTime(2026, 4, 1, 10, 0, 0, DateTimeKind.Utc), resultat.echeanceUtc);
+            }
+        }
+
+        // At exit the collector sends one batch, under the player's session, to POST /me/telemetry/events;
+        // the accepted batch leaves the queue file.
+        [Fact]
+        public void ALaSortieLeLotPartSousLaSessionDuJoueurEtQuitteLaFile()
+        {
+            UI2BackendClient client = SeConnecter();
 
             UI2Capabilities.SetSource(new Dictionary<string, bool> { { "telemetry", true } });
             UI2TelemetrieCollecteur collecteur = UI2TelemetrieCollecteur.Courant;
