@@ -1,0 +1,92 @@
+using SOLVEDEX.UI2;
+using Xunit;
+using Destination = SOLVEDEX.UI2.UI2TokenInfoModal.DestinationDObtention;
+
+namespace Solvedex.Tests.UI2Area8
+{
+    [Collection("Environment")]
+    public sealed class UI2ParcoursDeMenusTests : System.IDisposable
+    {
+        public UI2ParcoursDeMenusTests()
+        {
+            UI2FileDesMoments.ResetForTests();
+            UI2MatchmadeHandoff.Vider();
+            UI2MatchmadeHandoff.TryPrendreLAbandon(out _);
+        }
+
+        public void Dispose()
+        {
+            UI2FileDesMoments.ResetForTests();
+            UI2MatchmadeHandoff.Vider();
+            UI2MatchmadeHandoff.TryPrendreLAbandon(out _);
+        }
+
+        private static UI2Moment Moment(UI2GenreDeMoment genre, UI2SourceDuMoment source, string objet, int rarete = 0)
+            => new UI2Moment { genre = genre, source = source, objet = objet, rarete = rarete };
+
+        // The reward reveal shows the match's rewards first and achievements last, each moment once:
+        // neither a shown moment nor one dropped on closing comes back.
+        [Fact]
+        public void LesMomentsSeMontrentDansLeurOrdreEtUneSeuleFois()
+        {
+            Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.Succes, UI2SourceDuMoment.Partie, "premier-ko")));
+            Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Boutique, "hat_cap")));
+            Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Partie, "glasses_snorkel")));
+            Assert.False(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Partie, "glasses_snorkel", 3)));
+            Assert.True(UI2FileDesMoments.PeutSOuvrir(false, false));
+            Assert.False(UI2FileDesMoments.PeutSOuvrir(true, false));
+            Assert.False(UI2FileDesMoments.PeutSOuvrir(false, true));
+
+            Assert.True(UI2FileDesMoments.Prendre(out UI2Moment premier));
+            Assert.Equal("glasses_snorkel", premier.objet);
+            Assert.Equal("hat_cap", UI2FileDesMoments.A(0).objet);
+            Assert.Equal("premier-ko", UI2FileDesMoments.A(1).objet);
+
+            UI2FileDesMoments.Fermer();
+            Assert.False(UI2FileDesMoments.PeutSOuvrir(false, false));
+            Assert.False(UI2FileDesMoments.Ajouter(premier));
+            Assert.False(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Boutique, "hat_cap")));
+            Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Passe, "hat_cap")));
+        }
+
+        // Where the token sheet sends the player: an account to verify first, then a shop that sells
+        // tokens, then the pass; an unreachable first choice sends nowhere rather than further down.
+        [Theory]
+        [InlineData(true, true, true, true, true, Destination.Compte)]
+        [InlineData(true, false, true, true, true, Destination.Aucune)]
+        [InlineData(false, true, true, true, true, Destination.Boutique)]
+        [InlineData(false, true, true, false, true, Destination.Aucune)]
+        [InlineData(false, true, false, true, true, Destination.Passe)]
+        [InlineData(false, true, false, true, false, Destination.Aucune)]
+        public void LaFicheDesJetonsMeneAuPremierChoixJoignable(bool aVerifier, bool compte, bool vend, bool boutique, bool passe, Destination attendue)
+        {
+            Assert.Equal(attendue, UI2TokenInfoModal.Destination(aVerifier, compte, vend, boutique, passe));
+        }
+
+        // The matchmade relay hands the queue's connection to the match launch once; the queue
+        // conversation may close only once the match start was received for a served match.
+        [Fact]
+        public void LeRelaisDeFilePasseLaChargeUneSeuleFois()
+        {
+            UI2MatchmadeHandoff.Deposer(new UI2MatchmadeHandoff.Charge("ABCD", "127.0.0.1", 7777, "billet", null));
+            Assert.True(UI2MatchmadeHandoff.EnAttente);
+            UI2MatchmadeHandoff.MarquerConnexionEngagee("ABCD");
+            Assert.False(UI2MatchmadeHandoff.LaConversationDeFilePeutSeFermer(true));
+            UI2MatchmadeHandoff.MarquerMatchStartRecu("ABCD");
+            Assert.False(UI2MatchmadeHandoff.LaConversationDeFilePeutSeFermer(false));
+            Assert.True(UI2MatchmadeHandoff.LaConversationDeFilePeutSeFermer(true));
+
+            Assert.True(UI2MatchmadeHandoff.TryPrendre(out UI2MatchmadeHandoff.Charge charge));
+            Assert.Equal(7777, charge.Port);
+            Assert.False(UI2MatchmadeHandoff.TryPrendre(out _));
+
+            UI2MatchmadeHandoff.Deposer(new UI2MatchmadeHandoff.Charge("EFGH", "127.0.0.1", 7778, "billet", null));
+            Assert.False(UI2MatchmadeHandoff.LaConversationDeFilePeutSeFermer(true));
+            UI2MatchmadeHandoff.DemanderLAbandon(null);
+            Assert.False(UI2MatchmadeHandoff.TryPrendre(out _));
+            Assert.True(UI2MatchmadeHandoff.TryPrendreLAbandon(out string cause));
+            Assert.Equal("file", cause);
+            Assert.False(UI2MatchmadeHandoff.TryPrendreLAbandon(out _));
+        }
+    }
+}
