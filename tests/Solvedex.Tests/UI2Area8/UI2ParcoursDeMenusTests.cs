@@ -1,4 +1,6 @@
+using System.Reflection;
 using SOLVEDEX.UI2;
+using UnityEngine;
 using Xunit;
 using Destination = SOLVEDEX.UI2.UI2TokenInfoModal.DestinationDObtention;
 
@@ -12,10 +14,13 @@ namespace Solvedex.Tests.UI2Area8
             UI2FileDesMoments.ResetForTests();
             UI2MatchmadeHandoff.Vider();
             UI2MatchmadeHandoff.TryPrendreLAbandon(out _);
+            UI2Recus.ResetForTests();
         }
 
         public void Dispose()
         {
+            OnlineMatchIdentity.Clear("test");
+            UI2Recus.ResetForTests();
             UI2FileDesMoments.ResetForTests();
             UI2MatchmadeHandoff.Vider();
             UI2MatchmadeHandoff.TryPrendreLAbandon(out _);
@@ -87,6 +92,32 @@ namespace Solvedex.Tests.UI2Area8
             Assert.True(UI2MatchmadeHandoff.TryPrendreLAbandon(out string cause));
             Assert.Equal("file", cause);
             Assert.False(UI2MatchmadeHandoff.TryPrendreLAbandon(out _));
+        }
+
+        // The end-of-match receipt belongs to the match identity the network publishes (the load
+        // hook subscribes once, even when run again): a rematch drops the previous match's receipt.
+        [Fact]
+        public void LeRecuDeLaPartieSuitLIdentiteDuMatchPubliee()
+        {
+            var accroche = typeof(UI2Recus).GetMethod("SAbonnerALIdentiteDuReseau", BindingFlags.Static | BindingFlags.NonPublic);
+            Assert.NotNull(accroche.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>());
+            accroche.Invoke(null, null);
+            accroche.Invoke(null, null);
+            const string Base = "mth_0123456789abcdef0123456789abcdef";
+
+            OnlineMatchIdentity.PublishAtMatchEnd(Base, 0);
+            Assert.Equal(Base, UI2Recus.MatchIdDeLaPartie);
+            UI2Recus.PublierLeRecuDeLaPartie(" " + Base + " ", new UI2Recus.Recu { servi = true, placement = 1, participants = 6 });
+            Assert.True(UI2Recus.TryRecuDeLaPartie(out UI2Recus.Recu recu));
+            Assert.Equal(1, recu.placement);
+
+            OnlineMatchIdentity.PublishAtMatchEnd(Base, 0);
+            Assert.True(UI2Recus.TryRecuDeLaPartie(out _));
+            OnlineMatchIdentity.PublishAtMatchEnd(Base, 1);
+            Assert.Equal(Base + "#2", UI2Recus.MatchIdDeLaPartie);
+            Assert.False(UI2Recus.TryRecuDeLaPartie(out _));
+            UI2Recus.PublierLeRecuDeLaPartie(Base, new UI2Recus.Recu { servi = true });
+            Assert.False(UI2Recus.TryRecuDeLaPartie(out _));
         }
     }
 }
