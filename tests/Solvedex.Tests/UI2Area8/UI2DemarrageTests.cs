@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using SOLVEDEX.UI2;
+using UnityEngine;
 using Xunit;
 
 namespace Solvedex.Tests.UI2Area8
@@ -62,6 +63,37 @@ namespace Solvedex.Tests.UI2Area8
             Assert.True(UI2Presence.DoitBattreMaintenant(14, UI2Presence.EtatSalon, ""));
             UI2Presence.NoterUnRefus(20, 300);
             Assert.False(UI2Presence.DoitBattreMaintenant(319, UI2Presence.EtatEnPartie, ""));
+        }
+
+        // The matchmaking bench signs in with credentials from the environment: a player build stays
+        // inert even when it is armed, and its refusal never logs the credentials.
+        [Fact]
+        public void LeBancDAppariementResteInerteHorsBuildDeDeveloppement()
+        {
+            string[] noms = { UI2MatchmadeBench.ArmementEnvironmentVariable, UI2MatchmadeBench.IdentifiantEnvironmentVariable, UI2MatchmadeBench.MotDePasseEnvironmentVariable };
+            string[] avant = Array.ConvertAll(noms, Environment.GetEnvironmentVariable);
+            var journal = new List<string>();
+            Application.LogCallback ecoute = (texte, pile, genre) => journal.Add(texte);
+            var hote = new GameObject("UI2BootstrapHost");
+            Application.logMessageReceived += ecoute;
+            try
+            {
+                Environment.SetEnvironmentVariable(noms[0], "1");
+                Environment.SetEnvironmentVariable(noms[1], "banc@exemple.invalid");
+                Environment.SetEnvironmentVariable(noms[2], "secret-du-banc");
+
+                Assert.Null(UI2MatchmadeBench.Installer(hote));
+                Assert.Null(hote.GetComponent<UI2MatchmadeBench>());
+                Assert.Contains(journal, l => l.Contains("UI2_MATCHMADE_BENCH_REFUSE"));
+                Assert.DoesNotContain(journal, l => l.Contains("secret-du-banc") || l.Contains("banc@exemple.invalid"));
+                Assert.True(UI2MatchmadeBench.DoitSArmer("1", "banc", "secret", true));
+            }
+            finally
+            {
+                Application.logMessageReceived -= ecoute;
+                UnityEngine.Object.DestroyImmediate(hote);
+                for (int i = 0; i < noms.Length; i++) Environment.SetEnvironmentVariable(noms[i], avant[i]);
+            }
         }
     }
 }
