@@ -95,5 +95,41 @@ namespace Solvedex.Tests.UI2Area8
                 for (int i = 0; i < noms.Length; i++) Environment.SetEnvironmentVariable(noms[i], avant[i]);
             }
         }
+
+        // The boot veil covers the switch from the boot camera in opaque black without taking input,
+        // then lifts on real time from 1 down to 0 and goes away.
+        [Fact]
+        public void LeVoileDeBootSeLeveEnFonduPuisSeRetire()
+        {
+            UI2VoileDeBoot.ResetForTests();
+            UI2VoileDeBoot.DureeDeLaLevee = 0.15f;
+            try
+            {
+                GameObject porteur = UI2VoileDeBoot.Poser();
+                Assert.Equal(1f, UI2VoileDeBoot.Alpha);
+                Assert.False(porteur.GetComponent<CanvasGroup>().blocksRaycasts);
+                Assert.Same(porteur, UI2VoileDeBoot.Poser());
+
+                var alphas = new List<float>();
+                var levee = UI2VoileDeBoot.Lever();
+                var montre = Stopwatch.StartNew();
+                while (levee.MoveNext() && montre.Elapsed < TimeSpan.FromSeconds(5))
+                {
+                    alphas.Add(UI2VoileDeBoot.Alpha);
+                    System.Threading.Thread.Sleep(10);
+                    PlayerLoopDriver.RunFrame();
+                }
+                Assert.False(UI2VoileDeBoot.EstPose);
+                Assert.Equal(1f, alphas[0]);
+                Assert.True(alphas.Count >= 3);
+                for (int i = 1; i < alphas.Count; i++) Assert.True(alphas[i] <= alphas[i - 1]);
+                Assert.True(alphas[alphas.Count - 1] < 1f);
+                Assert.Equal(0f, UI2VoileDeBoot.AlphaAuTemps(0f, float.NaN));
+            }
+            finally
+            {
+                UI2VoileDeBoot.ResetForTests();
+            }
+        }
     }
 }
