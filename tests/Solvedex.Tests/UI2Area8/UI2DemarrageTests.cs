@@ -102,7 +102,7 @@ namespace Solvedex.Tests.UI2Area8
         public void LeVoileDeBootSeLeveEnFonduPuisSeRetire()
         {
             UI2VoileDeBoot.ResetForTests();
-            UI2VoileDeBoot.DureeDeLaLevee = 0.15f;
+            UI2VoileDeBoot.DureeDeLaLevee = 0.5f;
             try
             {
                 GameObject porteur = UI2VoileDeBoot.Poser();
@@ -110,6 +110,8 @@ namespace Solvedex.Tests.UI2Area8
                 Assert.False(porteur.GetComponent<CanvasGroup>().blocksRaycasts);
                 Assert.Same(porteur, UI2VoileDeBoot.Poser());
 
+                // A frame just ran, as in the splash: the fade counts real frame time from here.
+                PlayerLoopDriver.RunFrame();
                 var alphas = new List<float>();
                 var levee = UI2VoileDeBoot.Lever();
                 var montre = Stopwatch.StartNew();
