@@ -595,7 +595,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
       if (((matchmadeAiSeatMask | personaSeatMask) & (1 << slot)) != 0) continue;
       if ((benchBotSeatMask & (1 << slot)) != 0) continue;
       PlayableOnlineParticipant entry = participantRoster.Get(slot);
-      if (entry.ParticipantType != PlayableOnlineParticipantType.Human) continue;
+      if (entry == null || entry.ParticipantType != PlayableOnlineParticipantType.Human) continue;
       if (!MatchSeatEventCanonicalizer.IsAccountId(entry.ParticipantId))
       {
         // Identities outside the backend account format get no seat event.
@@ -619,7 +619,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
     if (!isServer || !serverRejoinEnabled || participantRoster == null || slot < 0 ||
         slot >= ActorCount || slot >= participantRoster.Count) return;
     PlayableOnlineParticipant entry = participantRoster.Get(slot);
-    if (entry.ParticipantType != PlayableOnlineParticipantType.Human ||
+    if (entry == null || entry.ParticipantType != PlayableOnlineParticipantType.Human ||
         !MatchSeatEventCanonicalizer.IsAccountId(entry.ParticipantId)) return;
     HostedMatchSeatEventEmitter.TryReport(
       MatchSeatEventKind.SeatLeft,

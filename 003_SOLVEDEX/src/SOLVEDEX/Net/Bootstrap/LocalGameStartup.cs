@@ -13,7 +13,7 @@ namespace SOLVEDEX.Net.Bootstrap
     /// </summary>
     public static class LocalGameStartup
     {
-        private const string GameSceneName = "GameScene";
+        internal const string GameSceneName = "GameScene";
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void StartLocalGame()
@@ -25,11 +25,7 @@ namespace SOLVEDEX.Net.Bootstrap
                 return;
             }
 
-            new GameObject("SettingsManager").AddComponent<SettingsManager>();
-            new GameObject("DataManager").AddComponent<DataManager>();
-            new GameObject("AudioManager").AddComponent<AudioManager>();
-            new GameObject("TimeKeeper").AddComponent<TimeKeeper>();
-            new GameObject("AchievementManager").AddComponent<SteamAchievementManager>();
+            CreateBootManagers();
 
             SceneManager.sceneLoaded += OnSceneLoaded;
 
@@ -43,6 +39,16 @@ namespace SOLVEDEX.Net.Bootstrap
             splash.SetActive(true);
         }
 
+        /// <summary>The managers the Boot scene holds.</summary>
+        internal static void CreateBootManagers()
+        {
+            new GameObject("SettingsManager").AddComponent<SettingsManager>();
+            new GameObject("DataManager").AddComponent<DataManager>();
+            new GameObject("AudioManager").AddComponent<AudioManager>();
+            new GameObject("TimeKeeper").AddComponent<TimeKeeper>();
+            new GameObject("AchievementManager").AddComponent<SteamAchievementManager>();
+        }
+
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             if (scene.name != GameSceneName)
@@ -50,7 +56,12 @@ namespace SOLVEDEX.Net.Bootstrap
                 return;
             }
             SceneManager.sceneLoaded -= OnSceneLoaded;
+            FillGameScene(scene);
+        }
 
+        /// <summary>What "GameScene" holds: its managers, camera, event system and UI.</summary>
+        internal static void FillGameScene(Scene scene)
+        {
             Create<GameManager>(scene);
             Create<LevelManager>(scene);
             Create<ParticleManager>(scene);

@@ -42,6 +42,7 @@ namespace SOLVEDEX.Net.Bootstrap
             if (PlayableOnlineHandoff.IsPublished)
             {
                 Debug.Log("[SOLVEDEXNet] PLAYABLE_HANDOFF_PENDING result=" + exitCode);
+                PlayableOnlineHandoffStartup.Start();
                 return;
             }
             Application.Quit(exitCode);
