@@ -11,7 +11,7 @@ namespace Solvedex.Tests.Creatures
         internal static string Sha(byte[] octets) => Convert.ToHexString(SHA256.HashData(octets)).ToLowerInvariant();
 
         internal static string Ecrire(string dossier, string slug = "fizz", string glb = "glb-octets",
-            string bande = "\"y_center\": 0.5, \"y_lo\": 0.4, \"y_hi\": 0.6, \"confidence\": 0.9", string shaDuContrat = null)
+            string bande = "\"y_center\": 0.5, \"y_lo\": 0.4, \"y_hi\": 0.6, \"confidence\": 0.9", string shaDuContrat = null, string autres = "")
         {
             Directory.CreateDirectory(dossier);
             var octetsGlb = Encoding.ASCII.GetBytes(glb);
@@ -20,7 +20,7 @@ namespace Solvedex.Tests.Creatures
                 + "}, \"provenance\": {\"glb_sha256\": \"" + Sha(octetsGlb) + "\"}}");
             File.WriteAllBytes(Path.Combine(dossier, "face_anchor.json"), contrat);
             File.WriteAllText(Path.Combine(dossier, "manifest.json"), "{\"slug\": \"" + slug + "\", \"display_name\": \"Fizz\", \"face_anchor\": {\"contract_sha256\": \""
-                + (shaDuContrat ?? Sha(contrat)) + "\"}}");
+                + (shaDuContrat ?? Sha(contrat)) + "\"}" + autres + "}");
             return dossier;
         }
     }
