@@ -105,6 +105,24 @@ namespace Solvedex.Tests.Cosmetics
         }
 
         [Theory]
+        [InlineData("", null)]
+        [InlineData("\"buffers\":[{\"byteLength\":44}]|\"buffers\":[{\"byteLength\":44,\"uri\":\"piece.bin\"}]", "URI externe interdite")]
+        [InlineData("\"buffers\":[{\"byteLength\":44}]|\"buffers\":[{\"byteLength\":48}]", "pour un chunk binaire de 44")]
+        [InlineData("\"count\":3,\"type\":\"VEC3\"|\"count\":4,\"type\":\"VEC3\"", "accessor sort de son bufferView")]
+        [InlineData("\"count\":3,\"type\":\"VEC3\"|\"count\":0,\"type\":\"VEC3\"", "accessor.count hors budget")]
+        [InlineData("\"indices\":1}|\"indices\":1,\"extensions\":{\"KHR_draco_mesh_compression\":{\"bufferView\":0}}}", "compression sans budget")]
+        public void ThePreCheckRefusesAGlbBeyondWhatItsBytesAndBudgetsHold(string remplacement, string refus)
+        {
+            Directory.CreateDirectory(dossier);
+            var parties = remplacement.Split('|');
+            var chemin = Path.Combine(dossier, "piece.runtime.glb");
+            File.WriteAllBytes(chemin, Glb(parties.Length == 2 ? Triangle.Replace(parties[0], parties[1]) : Triangle, BinDuTriangle()));
+            var erreur = Record.Exception(() => HermesGlbPreControle.Verifier(chemin, CosmeticPieceRuntimeFactory.LesBudgetsDuGlb));
+            if (refus == null) Assert.Null(erreur);
+            else Assert.Contains(refus, Assert.IsType<InvalidOperationException>(erreur).Message);
+        }
+
+        [Theory]
         [InlineData("extra-file", CosmeticPackageCode.PACKAGE_LAYOUT)]
         [InlineData("draft", CosmeticPackageCode.PACKAGE_NOT_READY)]
         [InlineData("other-slot", CosmeticPackageCode.SLOT_MISMATCH)]
