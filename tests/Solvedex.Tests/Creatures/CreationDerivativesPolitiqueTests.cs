@@ -38,11 +38,33 @@ namespace Solvedex.Tests.Creatures
                 CreationDerivativesGarde.Entree(CreationDerivativesGarde.Porte.FabriqueDeCorps));
             Assert.Equal(CreationDerivativesGarde.Porte.FabriqueDeCorps, refus.Porte);
             Assert.Equal(1, CreationDerivativesGarde.FactoryCalls);
+            Assert.Equal("3", Annonce("/me/characters", "1.4.12"));
 
             CreationDerivativesPolitique.NoterLeCorpsDesCapacites(Corps("required", raison: "\"creation_derivatives_maintenance\""));
             Assert.Equal(1, CreationDerivativesPolitique.BlocsIllisibles);
             Assert.Equal("legacy", CreationDerivativesPolitique.Derniere.Mode);
             Assert.Equal(1048576, CreationDerivativesPolitique.Derniere.PlafondDuFab);
+        }
+
+        static string Annonce(string chemin, string coquille)
+        {
+            using var requete = UnityEngine.Networking.UnityWebRequest.Get("http://127.0.0.1:9" + chemin);
+            CreationDerivativesPolitique.PoserSiBesoin(requete, chemin, coquille);
+            Assert.Equal(requete.GetRequestHeader("X-SOLVEDEX-Client-Shell") == null ? null : coquille, requete.GetRequestHeader("X-SOLVEDEX-Client-Shell"));
+            return requete.GetRequestHeader("X-SOLVEDEX-Creation-Derivatives");
+        }
+
+        [Theory]
+        [InlineData("/capabilities?client=1", "1.4.12", "3")]
+        [InlineData("/content/c1/derivatives/descriptor", "1.4.12", "3")]
+        [InlineData("/creations/v1/c1/derivatives/fab", "1.4.12", "3")]
+        [InlineData("/capabilities/x", "1.4.12", null)]
+        [InlineData("/derivatives/descriptor", "1.4.12", null)]
+        [InlineData("/me/characters", "1.4.12", null)]
+        [InlineData("/capabilities", "1.4", null)]
+        public void BeforeTheSwitchOnlyTheReaderRoutesCarryTheAnnouncementOfAValidShell(string chemin, string coquille, string protocole)
+        {
+            Assert.Equal(protocole, Annonce(chemin, coquille));
         }
 
         [Theory]
