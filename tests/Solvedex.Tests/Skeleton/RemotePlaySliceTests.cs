@@ -12,6 +12,8 @@ using Xunit;
 
 namespace Solvedex.Tests.Skeleton
 {
+    // Real sockets with the game's 3-second peer timeout: run alone, away from the parallel suite's load.
+    [Collection("Environment")]
     public class RemotePlaySliceTests
     {
         [Fact]

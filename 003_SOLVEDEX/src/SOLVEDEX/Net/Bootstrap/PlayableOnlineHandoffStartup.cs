@@ -39,7 +39,14 @@ namespace SOLVEDEX.Net.Bootstrap
                 || !PlayableOnlineMatchBootstrap.StartForActiveSession())
             {
                 PlayableOnlineDedicatedServerExit.Quit(StartFailedExitCode, "playable-handoff-start-failed");
+                return;
             }
+            // A hosted dedicated server reports the match it hosts; elsewhere these stay off.
+            GameObject host = PlayableOnlineRuntime.Instance.gameObject;
+            HostedMatchResultEmitter.EnsureOn(host);
+            HostedMatchLogEmitter.EnsureOn(host);
+            HostedMatchNetworkEmitter.EnsureOn(host);
+            HostedMatchSeatEventEmitter.EnsureOn(host);
         }
     }
 }
