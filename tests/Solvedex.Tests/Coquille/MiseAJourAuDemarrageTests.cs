@@ -106,6 +106,24 @@ namespace Solvedex.Tests.Coquille
             Assert.False(File.Exists(Chemin("Depannage/maj/resultat.json")));
         }
 
+        // Un abandon n'est levé que si le journal, lisible, ne nomme pas la coquille qui tourne.
+        [Theory]
+        [InlineData("shell_id=1.4.0\nancien_shell_id=1.3.0", true)]
+        [InlineData("shell_id=1.5.0\nancien_shell_id=1.4.0", false)]
+        [InlineData("shell_id=1.4.0\nancien_shell_id=1.5.0", false)]
+        [InlineData("shell_id=1.4.0", false)]
+        [InlineData("deplacement=../dehors|SOLVEDEX.exe\nshell_id=1.4.0\nancien_shell_id=1.3.0", false)]
+        public void UnAbandonCaducEstMisDeCoteEtLesAutresRestentAnnonces(string journal, bool leve)
+        {
+            Ecrire("Depannage/maj/echange-abandonne.txt", "solvedex-shell-swap-journal-v1\n" + journal + "\n");
+
+            SolvedexBilanDeDemarrage bilan = SolvedexMiseAJourAuDemarrage.Traiter(Env());
+
+            Assert.Equal((leve, !leve), (bilan.AbandonLeve, bilan.EchangeAbandonne));
+            Assert.Equal(!leve, File.Exists(Chemin("Depannage/maj/echange-abandonne.txt")));
+            Assert.Equal(leve ? 1 : 0, Directory.GetFiles(Chemin("Depannage/maj"), "echange-abandonne-leve-*.txt").Length);
+        }
+
         [Fact]
         public void UnePoseInterrompueRemetLAncienProgramme()
         {
