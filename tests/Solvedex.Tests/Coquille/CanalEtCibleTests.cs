@@ -74,7 +74,7 @@ namespace Solvedex.Tests.Coquille
         [Theory]
         [InlineData(RuntimePlatform.Android, SolvedexCanal.Site, null, null, "android", "site", null)]
         [InlineData(RuntimePlatform.IPhonePlayer, SolvedexCanal.Site, null, null, "ios", "appstore", null)]
-        [InlineData(RuntimePlatform.Android, SolvedexCanal.AppStore, null, null, "android", "appstore", null)]
+        [InlineData(RuntimePlatform.Android, SolvedexCanal.GooglePlay, null, null, "android", "googleplay", null)]
         [InlineData(RuntimePlatform.LinuxPlayer, SolvedexCanal.GooglePlay, null, null, "windows", "site", null)]
         [InlineData(RuntimePlatform.OSXPlayer, SolvedexCanal.Steam, null, null, "macos", "steam", null)]
         [InlineData(RuntimePlatform.WindowsPlayer, SolvedexCanal.Steam, "android", null, "android", "googleplay", null)]

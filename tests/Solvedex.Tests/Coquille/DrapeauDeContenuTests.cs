@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
 using SOLVEDEX;
 using Xunit;
 
@@ -25,6 +28,47 @@ namespace Solvedex.Tests.Coquille
             finally
             {
                 Environment.SetEnvironmentVariable(ContentUpdateFlag.EnvironmentVariable, avant);
+                ContentUpdateFlag.ResetForTests();
+            }
+        }
+
+        private static void Derouler(IEnumerator routine)
+        {
+            var pile = new Stack<IEnumerator>();
+            pile.Push(routine);
+            DateTime limite = DateTime.UtcNow.AddSeconds(20);
+            while (pile.Count > 0 && DateTime.UtcNow < limite)
+            {
+                IEnumerator haut = pile.Peek();
+                if (!haut.MoveNext()) pile.Pop();
+                else if (haut.Current is IEnumerator sous) pile.Push(sous);
+                else Thread.Sleep(1);
+            }
+        }
+
+        [Fact]
+        public void SansBackendLeBootRendUnVerdictEtLaBarriereLaisseDemarrer()
+        {
+            string url = Environment.GetEnvironmentVariable("SOLVEDEX_ONLINE_URL");
+            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", null);
+            ContentUpdateFlag.ForceForTests(true);
+            ContentUpdateBoot.ArmerPourTests(true);
+            try
+            {
+                ContentUpdateService.ReinitialiserLEtat();
+                Assert.True(ContentUpdateBarriere.RetientLeDemarrage);
+
+                Derouler(ContentUpdateBoot.RoutineDeBoot());
+
+                Assert.True(ContentUpdateBarriere.EstUnVerdict(ContentUpdateService.Etat.Etat));
+                Assert.True(ContentUpdateBarriere.Franchie);
+                Assert.False(ContentUpdateBarriere.RetientLeDemarrage);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", url);
+                ContentUpdateService.ReinitialiserLEtat();
+                ContentUpdateBoot.ArmerPourTests(false);
                 ContentUpdateFlag.ResetForTests();
             }
         }
