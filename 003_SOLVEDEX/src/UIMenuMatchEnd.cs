@@ -180,9 +180,9 @@ public class UIMenuMatchEnd : UIMenuBase
 		};
 		Singleton<SettingsManager>.Instance.UnlockedItems.totalProgress += progressGain;
 		Singleton<GameManager>.Instance.ClearNextItemsToUnlock();
-		// Counts the whole-number thresholds crossed. Going from 2.7 to 3.5 (a gain of 800) gives
-		// floor(0.7 + 3.5 - 2.7) = 1 item.
-		int itemsToUnlock = Mathf.FloorToInt(prevProgress % 1f + (float)Singleton<SettingsManager>.Instance.UnlockedItems.totalProgress / 1000f - prevProgress);
+		// Counts the whole-number thresholds crossed, in whole thousandths. Going from 2700 to 3500
+		// (a gain of 800) gives (700 + 800) / 1000 = 1 item.
+		int itemsToUnlock = ((Singleton<SettingsManager>.Instance.UnlockedItems.totalProgress - progressGain) % 1000 + progressGain) / 1000;
 		Debug.Log("Number of items to unlock this match: " + itemsToUnlock);
 		areAnyItemsAvailableToUnlock = true;
 		for (int i = 0; i < itemsToUnlock; i++)
