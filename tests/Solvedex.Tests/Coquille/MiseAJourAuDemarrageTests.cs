@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using SOLVEDEX;
 using SOLVEDEX.MiseAJour;
 using Xunit;
@@ -97,7 +99,7 @@ namespace Solvedex.Tests.Coquille
         {
             byte[] octets = cas == "autre-coquille"
                 ? new SolvedexResultatDEchange("installee", "1.6.0", "1.5.0", "", DateTime.UtcNow).EnOctets()
-                : cas == "trop-long" ? new byte[16385] : System.Text.Encoding.UTF8.GetBytes("{\"issue\":");
+                : cas == "trop-long" ? new byte[16385] : Encoding.UTF8.GetBytes("{\"issue\":");
             File.WriteAllBytes(Chemin("Depannage/maj/resultat.json"), octets);
 
             SolvedexBilanDeDemarrage bilan = SolvedexMiseAJourAuDemarrage.Traiter(Env());
@@ -122,6 +124,31 @@ namespace Solvedex.Tests.Coquille
             Assert.Equal((leve, !leve), (bilan.AbandonLeve, bilan.EchangeAbandonne));
             Assert.Equal(!leve, File.Exists(Chemin("Depannage/maj/echange-abandonne.txt")));
             Assert.Equal(leve ? 1 : 0, Directory.GetFiles(Chemin("Depannage/maj"), "echange-abandonne-leve-*.txt").Length);
+        }
+
+        [Theory]
+        [InlineData(true, "pose", "neuf")]
+        [InlineData(false, "refuse", "actuel")]
+        public void LeProgrammeNeufNEstPoseQueSIlCorrespondAuManifesteInstalleSigne(bool conforme, string issue, string programme)
+        {
+            byte[] neuf = Encoding.UTF8.GetBytes("neuf");
+            byte[] manifeste = Encoding.UTF8.GetBytes("{\"shell_id\":\"1.5.0\",\"files\":[{\"path\":\"SolvedexMiseAJour.exe\",\"size\":4,\"sha256\":\""
+                + Convert.ToHexString(SHA256.HashData(neuf)).ToLowerInvariant() + "\"}]}");
+            using (var rsa = RSA.Create(2048))
+            {
+                File.WriteAllBytes(Chemin("manifest.json"), manifeste);
+                File.WriteAllBytes(Chemin("manifest.json.sig"), rsa.SignData(manifeste,
+                    HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+                Ecrire("SolvedexMiseAJour.exe", "actuel");
+                Ecrire("SolvedexMiseAJour.exe.nouveau", conforme ? "neuf" : "NEUF");
+
+                string rendu = SolvedexMiseAJourAuDemarrage.PoserLeProgrammeNeuf(racine,
+                    new SolvedexClePubliqueDeCoquille(rsa.ExportSubjectPublicKeyInfo()), null, "1.5.0");
+
+                Assert.Equal(issue, rendu);
+                Assert.Equal(programme, File.ReadAllText(Chemin("SolvedexMiseAJour.exe")));
+                Assert.False(File.Exists(Chemin("SolvedexMiseAJour.exe.nouveau")) || File.Exists(Chemin("SolvedexMiseAJour.exe.ancien")));
+            }
         }
 
         [Fact]
