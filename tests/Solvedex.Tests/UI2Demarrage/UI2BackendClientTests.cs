@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using SOLVEDEX.UI2;
+using UnityEngine;
+using Xunit;
+
+namespace Solvedex.Tests.UI2Demarrage
+{
+    [Collection("Environment")]
+    public sealed class UI2BackendClientTests : IDisposable
+    {
+        private const string Compte = "solvedex_000000000000000000000000001";
+        private readonly string dossier = Path.Combine(Path.GetTempPath(), "t7-backend-" + Guid.NewGuid().ToString("N"));
+        private readonly string adresseAvant = Environment.GetEnvironmentVariable("SOLVEDEX_ONLINE_URL");
+
+        public UI2BackendClientTests()
+        {
+            Directory.CreateDirectory(dossier);
+            UI2CompteAppareil.DeclarerLaRacinePourLesBancs(dossier);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", adresseAvant);
+            UI2CompteAppareil.DeclarerLaRacinePourLesBancs(null);
+            Directory.Delete(dossier, true);
+        }
+
+        private static void TournerJusqua(Func<bool> fini)
+        {
+            var montre = Stopwatch.StartNew();
+            while (!fini() && montre.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                PlayerLoopDriver.RunFrame();
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
+        // Boot with a stored account session: the client renews it at /auth/refresh and keeps the
+        // rotated token on disk; a definitive refusal forgets the session, a server fault keeps it.
+        [Theory]
+        [InlineData(200, "{\"access_token\":\"acces-2\",\"refresh_token\":\"renouv-2\"}", "renouv-2")]
+        [InlineData(401, "{\"detail\":{\"reason_code\":\"auth_session_invalid\"}}", null)]
+        [InlineData(503, "{\"detail\":\"down\"}", "renouv-1")]
+        public void LeDemarrageReprendLaSessionEnregistreeParSonRefresh(int statut, string corps, string refreshApres)
+        {
+            Assert.True(UI2CompteAppareil.TryEnregistrerLaSession(Compte, "full", "renouv-1", out _));
+            using var serveur = new ServeurDeBouclage(r =>
+                r.Route == "/auth/refresh" ? (statut, corps) : (404, null));
+            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+
+            var hote = new GameObject("UI2BackendClientTest");
+            try
+            {
+                UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
+                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/auth/refresh") && !client.OperationEnCours);
+
+                var refresh = serveur.Recues.Single(r => r.Route == "/auth/refresh");
+                Assert.Equal("POST", refresh.Methode);
+                Assert.Contains("\"renouv-1\"", refresh.Corps);
+                Assert.StartsWith("solvedex_", refresh.Appareil);
+                Assert.Equal(statut == 200, client.SessionVivante);
+
+                var etat = UI2CompteAppareil.LireLaSession(out string compte, out _, out string jeton, out _);
+                if (refreshApres == null)
+                {
+                    Assert.Equal(UI2CompteAppareil.EtatDeSession.Absente, etat);
+                }
+                else
+                {
+                    Assert.Equal(UI2CompteAppareil.EtatDeSession.Lue, etat);
+                    Assert.Equal(Compte, compte);
+                    Assert.Equal(refreshApres, jeton);
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(hote);
+            }
+        }
+    }
+}
