@@ -80,5 +80,35 @@ namespace Solvedex.Tests.UI2Demarrage
                 UnityEngine.Object.DestroyImmediate(hote);
             }
         }
+
+        // A device that kept a guest companion reopens its guest session at /auth/guest.
+        [Fact]
+        public void LeDemarrageRouvreLaSessionInviteeDeLAppareil()
+        {
+            const string jeton = "jeton-invite-0123456789abcdefghijkl";
+            File.WriteAllText(UI2CompteAppareil.CheminSessionInvitee,
+                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + jeton + "\"}");
+            using var serveur = new ServeurDeBouclage(r => r.Route == "/auth/guest"
+                ? (200, "{\"access_token\":\"acces-1\",\"refresh_token\":\"renouv-1\",\"account_id\":\"" + Compte
+                        + "\",\"account_type\":\"guest\",\"device_token\":\"" + jeton + "\"}")
+                : (404, null));
+            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+
+            var hote = new GameObject("UI2BackendClientTest");
+            try
+            {
+                UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
+                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/auth/guest") && !client.OperationEnCours);
+
+                Assert.Contains(jeton, serveur.Recues.Single(r => r.Route == "/auth/guest").Corps);
+                Assert.True(client.SessionVivante);
+                Assert.Equal("guest", client.TypeDeCompte);
+                Assert.Contains(serveur.Recues, r => r.Autorisation == "Bearer acces-1");
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(hote);
+            }
+        }
     }
 }

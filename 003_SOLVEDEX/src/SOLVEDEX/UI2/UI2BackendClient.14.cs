@@ -344,9 +344,8 @@ namespace SOLVEDEX.UI2
             // Accepted ids are exactly 36 characters and start with "solvedex_".
             if (string.IsNullOrEmpty(value) || value.Length != 36 || !value.StartsWith("solvedex_", StringComparison.Ordinal))
                 return false;
-            // The scan starts at index 4, inside the prefix, so any character past the first four
-            // must be 0-9 or a-f.
-            for (int i = 4; i < value.Length; i++) {
+            // Every character after the prefix must be 0-9 or a-f.
+            for (int i = "solvedex_".Length; i < value.Length; i++) {
                 char c = value[i];
                 bool chiffre = c >= '0' && c <= '9';
                 bool hexa = c >= 'a' && c <= 'f';
