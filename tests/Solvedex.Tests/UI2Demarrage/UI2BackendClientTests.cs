@@ -85,13 +85,9 @@ namespace Solvedex.Tests.UI2Demarrage
         [Fact]
         public void LeDemarrageRouvreLaSessionInviteeDeLAppareil()
         {
-            const string jeton = "jeton-invite-0123456789abcdefghijkl";
             File.WriteAllText(UI2CompteAppareil.CheminSessionInvitee,
-                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + jeton + "\"}");
-            using var serveur = new ServeurDeBouclage(r => r.Route == "/auth/guest"
-                ? (200, "{\"access_token\":\"acces-1\",\"refresh_token\":\"renouv-1\",\"account_id\":\"" + Compte
-                        + "\",\"account_type\":\"guest\",\"device_token\":\"" + jeton + "\"}")
-                : (404, null));
+                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + JetonInvite + "\"}");
+            using var serveur = new ServeurDeBouclage(r => r.Route == "/auth/guest" ? SessionInvitee(r) : (404, null));
             Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
 
             var hote = new GameObject("UI2BackendClientTest");
@@ -100,10 +96,52 @@ namespace Solvedex.Tests.UI2Demarrage
                 UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
                 TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/auth/guest") && !client.OperationEnCours);
 
-                Assert.Contains(jeton, serveur.Recues.Single(r => r.Route == "/auth/guest").Corps);
+                Assert.Contains(JetonInvite, serveur.Recues.Single(r => r.Route == "/auth/guest").Corps);
                 Assert.True(client.SessionVivante);
                 Assert.Equal("guest", client.TypeDeCompte);
                 Assert.Contains(serveur.Recues, r => r.Autorisation == "Bearer acces-1");
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(hote);
+            }
+        }
+
+        private const string JetonInvite = "jeton-invite-0123456789abcdefghijkl";
+
+        private static (int, string) SessionInvitee(ServeurDeBouclage.Requete r) =>
+            (200, "{\"access_token\":\"acces-1\",\"refresh_token\":\"renouv-1\",\"account_id\":\"" + Compte
+                  + "\",\"account_type\":\"guest\",\"device_token\":\"" + JetonInvite + "\"}");
+
+        // Served capabilities open Play's casual queue; Play posts the join with the client's key,
+        // and the server's refusal ends the search with its own reason.
+        [Fact]
+        public void JouerEntreEnFileSelonLesCapacitesServiesEtRendLeRefusDuServeur()
+        {
+            File.WriteAllText(UI2CompteAppareil.CheminSessionInvitee,
+                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + JetonInvite + "\"}");
+            using var serveur = new ServeurDeBouclage(r =>
+                r.Route == "/auth/guest" ? SessionInvitee(r)
+                : r.Route == "/capabilities" ? (200, "{\"auth\":true,\"casual_queue\":true,\"economy\":false}")
+                : r.Route == "/queue/casual" ? (409, "{\"detail\":{\"reason_code\":\"queue_abandon_cooldown\"}}")
+                : (404, null));
+            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+
+            var hote = new GameObject("UI2BackendClientTest");
+            try
+            {
+                UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
+                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/capabilities") && !client.OperationEnCours);
+                Assert.True(UI2Capabilities.IsAvailable("casual_queue"));
+                Assert.False(UI2Capabilities.IsAvailable("shop"));
+
+                Assert.True(UI2Matchmaking.Lancer());
+                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/queue/casual") && UI2Matchmaking.Courant == UI2Matchmaking.Etat.Inactif);
+
+                var jointure = serveur.Recues.Single(r => r.Route == "/queue/casual");
+                Assert.Contains("\"join_pubkey\"", jointure.Corps);
+                Assert.Equal("Bearer acces-1", jointure.Autorisation);
+                Assert.Equal("queue_abandon_cooldown", UI2Matchmaking.DerniereRaison);
             }
             finally
             {
