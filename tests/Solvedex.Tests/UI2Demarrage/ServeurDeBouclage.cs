@@ -13,7 +13,7 @@ namespace Solvedex.Tests.UI2Demarrage
     {
         public sealed class Requete
         {
-            public string Methode, Route, Corps, Appareil, Autorisation;
+            public string Methode, Route, Corps, Appareil, Autorisation, Idempotence;
         }
 
         private readonly HttpListener ecoute = new HttpListener();
@@ -48,6 +48,7 @@ namespace Solvedex.Tests.UI2Demarrage
                     Corps = new StreamReader(contexte.Request.InputStream).ReadToEnd(),
                     Appareil = contexte.Request.Headers["X-SOLVEDEX-Device-ID"],
                     Autorisation = contexte.Request.Headers["Authorization"],
+                    Idempotence = contexte.Request.Headers["Idempotency-Key"],
                 };
                 Recues.Enqueue(requete);
                 (int statut, string corps) = reponse(requete);

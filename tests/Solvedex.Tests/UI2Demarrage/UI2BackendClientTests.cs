@@ -2,18 +2,24 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using SOLVEDEX.Online;
 using SOLVEDEX.UI2;
 using UnityEngine;
 using Xunit;
+using Requete = Solvedex.Tests.UI2Demarrage.ServeurDeBouclage.Requete;
 
 namespace Solvedex.Tests.UI2Demarrage
 {
+    /// <summary>The UI2 backend client as the boot attaches it, against a backend on 127.0.0.1 (SOLVEDEX_ONLINE_URL).</summary>
     [Collection("Environment")]
     public sealed class UI2BackendClientTests : IDisposable
     {
         private const string Compte = "solvedex_000000000000000000000000001";
+        private const string JetonInvite = "jeton-invite-0123456789abcdefghijkl";
         private readonly string dossier = Path.Combine(Path.GetTempPath(), "t7-backend-" + Guid.NewGuid().ToString("N"));
         private readonly string adresseAvant = Environment.GetEnvironmentVariable("SOLVEDEX_ONLINE_URL");
+        private ServeurDeBouclage serveur;
+        private GameObject hote;
 
         public UI2BackendClientTests()
         {
@@ -23,6 +29,8 @@ namespace Solvedex.Tests.UI2Demarrage
 
         public void Dispose()
         {
+            if (hote != null) UnityEngine.Object.DestroyImmediate(hote);
+            serveur?.Dispose();
             Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", adresseAvant);
             UI2CompteAppareil.DeclarerLaRacinePourLesBancs(null);
             Directory.Delete(dossier, true);
@@ -38,6 +46,30 @@ namespace Solvedex.Tests.UI2Demarrage
             }
         }
 
+        private bool Recu(string route) => serveur.Recues.Any(r => r.Route == route);
+
+        /// <summary>Starts the client and runs frames until its boot has read the capabilities.</summary>
+        private UI2BackendClient Demarrer(Func<Requete, (int, string)> routes)
+        {
+            serveur = new ServeurDeBouclage(routes);
+            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+            hote = new GameObject("UI2BackendClientTest");
+            UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
+            TournerJusqua(() => Recu("/capabilities") && !client.OperationEnCours);
+            return client;
+        }
+
+        private static void GarderLaSessionInvitee() =>
+            File.WriteAllText(UI2CompteAppareil.CheminSessionInvitee,
+                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + JetonInvite + "\"}");
+
+        private static Func<Requete, (int, string)> EnInvite(string capacites, Func<Requete, (int, string)> autres = null) => r =>
+            r.Route == "/auth/guest"
+                ? (200, "{\"access_token\":\"acces-1\",\"refresh_token\":\"renouv-1\",\"account_id\":\"" + Compte
+                        + "\",\"account_type\":\"guest\",\"device_token\":\"" + JetonInvite + "\"}")
+                : r.Route == "/capabilities" ? (200, capacites)
+                : autres != null ? autres(r) : (404, null);
+
         // Boot with a stored account session: the client renews it at /auth/refresh and keeps the
         // rotated token on disk; a definitive refusal forgets the session, a server fault keeps it.
         [Theory]
@@ -47,106 +79,98 @@ namespace Solvedex.Tests.UI2Demarrage
         public void LeDemarrageReprendLaSessionEnregistreeParSonRefresh(int statut, string corps, string refreshApres)
         {
             Assert.True(UI2CompteAppareil.TryEnregistrerLaSession(Compte, "full", "renouv-1", out _));
-            using var serveur = new ServeurDeBouclage(r =>
-                r.Route == "/auth/refresh" ? (statut, corps) : (404, null));
-            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+            UI2BackendClient client = Demarrer(r => r.Route == "/auth/refresh" ? (statut, corps) : (404, null));
 
-            var hote = new GameObject("UI2BackendClientTest");
-            try
+            var refresh = serveur.Recues.Single(r => r.Route == "/auth/refresh");
+            Assert.Equal("POST", refresh.Methode);
+            Assert.Contains("\"renouv-1\"", refresh.Corps);
+            Assert.StartsWith("solvedex_", refresh.Appareil);
+            Assert.Equal(statut == 200, client.SessionVivante);
+
+            var etat = UI2CompteAppareil.LireLaSession(out string compte, out _, out string jeton, out _);
+            if (refreshApres == null)
             {
-                UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
-                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/auth/refresh") && !client.OperationEnCours);
-
-                var refresh = serveur.Recues.Single(r => r.Route == "/auth/refresh");
-                Assert.Equal("POST", refresh.Methode);
-                Assert.Contains("\"renouv-1\"", refresh.Corps);
-                Assert.StartsWith("solvedex_", refresh.Appareil);
-                Assert.Equal(statut == 200, client.SessionVivante);
-
-                var etat = UI2CompteAppareil.LireLaSession(out string compte, out _, out string jeton, out _);
-                if (refreshApres == null)
-                {
-                    Assert.Equal(UI2CompteAppareil.EtatDeSession.Absente, etat);
-                }
-                else
-                {
-                    Assert.Equal(UI2CompteAppareil.EtatDeSession.Lue, etat);
-                    Assert.Equal(Compte, compte);
-                    Assert.Equal(refreshApres, jeton);
-                }
+                Assert.Equal(UI2CompteAppareil.EtatDeSession.Absente, etat);
+                return;
             }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(hote);
-            }
+            Assert.Equal(UI2CompteAppareil.EtatDeSession.Lue, etat);
+            Assert.Equal(Compte, compte);
+            Assert.Equal(refreshApres, jeton);
         }
 
         // A device that kept a guest companion reopens its guest session at /auth/guest.
         [Fact]
         public void LeDemarrageRouvreLaSessionInviteeDeLAppareil()
         {
-            File.WriteAllText(UI2CompteAppareil.CheminSessionInvitee,
-                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + JetonInvite + "\"}");
-            using var serveur = new ServeurDeBouclage(r => r.Route == "/auth/guest" ? SessionInvitee(r) : (404, null));
-            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+            GarderLaSessionInvitee();
+            UI2BackendClient client = Demarrer(EnInvite("{\"auth\":true}"));
 
-            var hote = new GameObject("UI2BackendClientTest");
-            try
-            {
-                UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
-                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/auth/guest") && !client.OperationEnCours);
-
-                Assert.Contains(JetonInvite, serveur.Recues.Single(r => r.Route == "/auth/guest").Corps);
-                Assert.True(client.SessionVivante);
-                Assert.Equal("guest", client.TypeDeCompte);
-                Assert.Contains(serveur.Recues, r => r.Autorisation == "Bearer acces-1");
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(hote);
-            }
+            Assert.Contains(JetonInvite, serveur.Recues.Single(r => r.Route == "/auth/guest").Corps);
+            Assert.True(client.SessionVivante);
+            Assert.Equal("guest", client.TypeDeCompte);
+            Assert.Equal("Bearer acces-1", serveur.Recues.First(r => r.Route == "/capabilities").Autorisation);
         }
 
-        private const string JetonInvite = "jeton-invite-0123456789abcdefghijkl";
+        // An unreadable session file is no sign-out: it goes to a sealed quarantine and the
+        // device is not reopened as a guest behind the account's back.
+        [Fact]
+        public void UneSessionIllisibleAuDemarragePartEnQuarantaineSansRepliInvite()
+        {
+            Assert.True(UI2CompteAppareil.TryEnregistrerLaSession(Compte, "full", "renouv-1", out _));
+            string scellee = File.ReadAllText(UI2CompteAppareil.CheminSession);
+            File.WriteAllText(UI2CompteAppareil.CheminSession, scellee.Substring(0, scellee.Length / 2));
+            GarderLaSessionInvitee();
+            UI2BackendClient client = Demarrer(EnInvite("{\"auth\":true}"));
 
-        private static (int, string) SessionInvitee(ServeurDeBouclage.Requete r) =>
-            (200, "{\"access_token\":\"acces-1\",\"refresh_token\":\"renouv-1\",\"account_id\":\"" + Compte
-                  + "\",\"account_type\":\"guest\",\"device_token\":\"" + JetonInvite + "\"}");
+            Assert.DoesNotContain(serveur.Recues, r => r.Route.StartsWith("/auth/"));
+            Assert.False(client.SessionVivante);
+            Assert.False(File.Exists(UI2CompteAppareil.CheminSession));
+            Assert.True(SolvedexCoffreLocal.EstUneEnveloppe(File.ReadAllText(UI2CompteAppareil.CheminSessionEnQuarantaine)));
+        }
 
         // Served capabilities open Play's casual queue; Play posts the join with the client's key,
         // and the server's refusal ends the search with its own reason.
         [Fact]
         public void JouerEntreEnFileSelonLesCapacitesServiesEtRendLeRefusDuServeur()
         {
-            File.WriteAllText(UI2CompteAppareil.CheminSessionInvitee,
-                "{\"account_id\":\"" + Compte + "\",\"device_token\":\"" + JetonInvite + "\"}");
-            using var serveur = new ServeurDeBouclage(r =>
-                r.Route == "/auth/guest" ? SessionInvitee(r)
-                : r.Route == "/capabilities" ? (200, "{\"auth\":true,\"casual_queue\":true,\"economy\":false}")
-                : r.Route == "/queue/casual" ? (409, "{\"detail\":{\"reason_code\":\"queue_abandon_cooldown\"}}")
-                : (404, null));
-            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", serveur.Adresse);
+            GarderLaSessionInvitee();
+            Demarrer(EnInvite("{\"auth\":true,\"casual_queue\":true,\"economy\":false}", r =>
+                r.Route == "/queue/casual" ? (409, "{\"detail\":{\"reason_code\":\"queue_abandon_cooldown\"}}") : (404, null)));
+            Assert.True(UI2Capabilities.IsAvailable("casual_queue"));
+            Assert.False(UI2Capabilities.IsAvailable("shop"));
 
-            var hote = new GameObject("UI2BackendClientTest");
-            try
-            {
-                UI2BackendClient client = hote.AddComponent<UI2BackendClient>();
-                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/capabilities") && !client.OperationEnCours);
-                Assert.True(UI2Capabilities.IsAvailable("casual_queue"));
-                Assert.False(UI2Capabilities.IsAvailable("shop"));
+            Assert.True(UI2Matchmaking.Lancer());
+            TournerJusqua(() => Recu("/queue/casual") && UI2Matchmaking.Courant == UI2Matchmaking.Etat.Inactif);
 
-                Assert.True(UI2Matchmaking.Lancer());
-                TournerJusqua(() => serveur.Recues.Any(r => r.Route == "/queue/casual") && UI2Matchmaking.Courant == UI2Matchmaking.Etat.Inactif);
+            var jointure = serveur.Recues.Single(r => r.Route == "/queue/casual");
+            Assert.Contains("\"join_pubkey\"", jointure.Corps);
+            Assert.Equal("Bearer acces-1", jointure.Autorisation);
+            Assert.Equal("queue_abandon_cooldown", UI2Matchmaking.DerniereRaison);
+        }
 
-                var jointure = serveur.Recues.Single(r => r.Route == "/queue/casual");
-                Assert.Contains("\"join_pubkey\"", jointure.Corps);
-                Assert.Equal("Bearer acces-1", jointure.Autorisation);
-                Assert.Equal("queue_abandon_cooldown", UI2Matchmaking.DerniereRaison);
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(hote);
-            }
+        // Feedback goes to /me/feedback with an idempotency key; the service's switch-off closes
+        // the capability on the client, a rate limit is worth a retry.
+        [Theory]
+        [InlineData(201, "{\"feedback_id\":\"fb_1\"}", true, null, false, true)]
+        [InlineData(403, "{\"detail\":{\"reason_code\":\"feedback_disabled\"}}", false, "feedback_disabled", false, false)]
+        [InlineData(429, "{\"detail\":{\"reason_code\":\"feedback_rate_limited\"}}", false, "feedback_rate_limited", true, true)]
+        public void UnAvisSeDeposeAuService(int statut, string corps, bool reussi, string raison, bool retentable, bool capaciteApres)
+        {
+            GarderLaSessionInvitee();
+            Demarrer(EnInvite("{\"auth\":true,\"feedback_submit\":true}", r =>
+                r.Route == "/me/feedback" ? (statut, corps) : (404, null)));
+
+            UI2Feedback.Verdict? verdict = null;
+            UI2Feedback.Deposer("bug", "Le disque traverse le mur", "UI2FeedbackScreen", v => verdict = v);
+            TournerJusqua(() => verdict.HasValue);
+
+            var depot = serveur.Recues.Single(r => r.Route == "/me/feedback");
+            Assert.Contains("Le disque traverse le mur", depot.Corps);
+            Assert.False(string.IsNullOrEmpty(depot.Idempotence));
+            Assert.Equal(reussi, verdict.Value.reussi);
+            Assert.Equal(raison, verdict.Value.raison);
+            Assert.Equal(retentable, verdict.Value.retentable);
+            Assert.Equal(capaciteApres, UI2Capabilities.IsAvailable(UI2Feedback.Capabilite));
         }
     }
 }
