@@ -196,5 +196,32 @@ namespace Solvedex.Tests.UI2Demarrage
             Assert.Equal(statut == 200, lue);
             if (lue) Assert.Equal(("full", "renouv-9"), (type, jeton));
         }
+
+        // The bot-training consent is read for the signed-in account during the boot, written by
+        // the settings toggle to /me/bot-training, and its copy kept in the sealed local vault.
+        [Fact]
+        public void LeConsentementDEntrainementDesBotsSeLitSeBasculeEtSeGarde()
+        {
+            UI2EntrainementDesBots.ResetForTests();
+            GarderLaSessionInvitee();
+            Demarrer(EnInvite("{\"auth\":true}", r =>
+                r.Route == "/me" ? (200, "{\"solvedex_id\":\"" + Compte + "\",\"display_name\":\"Lea\",\"account_type\":\"guest\"}")
+                : r.Route == "/me/bot-training" && r.Methode == "GET"
+                    ? (200, "{\"allowed\":null,\"basis\":null,\"text_version\":null,\"current_text_version\":1,\"default_allowed\":false}")
+                : r.Route == "/me/bot-training"
+                    ? (200, "{\"allowed\":true,\"basis\":\"toggle\",\"text_version\":1,\"current_text_version\":1}")
+                : (404, null)));
+            Assert.True(UI2EntrainementDesBots.Affichable);
+            Assert.False(UI2EntrainementDesBots.ValeurAffichee);
+
+            Assert.True(UI2EntrainementDesBots.Basculer(true));
+            TournerJusqua(() => !UI2EntrainementDesBots.EcritureEnVol);
+
+            Assert.Contains("\"allowed\":true", serveur.Recues.Single(r => r.Methode == "PUT").Corps);
+            Assert.True(UI2EntrainementDesBots.ValeurAffichee);
+            Assert.True(UI2EntrainementDesBots.TryChargerLaCopie(Compte, out var copie, out _));
+            Assert.True(copie.Value.autorisee);
+            Assert.True(SolvedexCoffreLocal.EstUneEnveloppe(File.ReadAllText(UI2EntrainementDesBots.CheminDuCoffre)));
+        }
     }
 }

@@ -108,7 +108,7 @@ namespace SOLVEDEX.UI2
                 return false;
             }
 
-            for (int i = 4; i < compte.Length; i++)
+            for (int i = "solvedex_".Length; i < compte.Length; i++)
             {
                 char c = compte[i];
                 bool chiffre = c >= '0' && c <= '9';
