@@ -223,5 +223,42 @@ namespace Solvedex.Tests.UI2Demarrage
             Assert.True(copie.Value.autorisee);
             Assert.True(SolvedexCoffreLocal.EstUneEnveloppe(File.ReadAllText(UI2EntrainementDesBots.CheminDuCoffre)));
         }
+
+        private static (int, string) Moi(Requete r) =>
+            (200, "{\"solvedex_id\":\"" + Compte + "\",\"display_name\":\"Lea\",\"account_type\":\"guest\"}");
+
+        internal const string CalendrierActif =
+            "{\"active\":true,\"status\":\"active\",\"program_id\":\"retour_1\",\"server_time\":\"2026-12-13T10:00:00Z\","
+            + "\"triggered_at\":\"2026-12-12T10:00:00Z\",\"expires_at\":\"2026-12-20T10:00:00Z\",\"next_claim_at\":\"2026-12-13T10:00:00Z\","
+            + "\"claimed_rewards\":0,\"next_reward_index\":1,\"rewards\":["
+            + "{\"reward_index\":1,\"soft\":50,\"bonus_boards\":0,\"cosmetic_item_id\":null,\"claimed\":false,\"claimable\":true},"
+            + "{\"reward_index\":2,\"soft\":80,\"bonus_boards\":1,\"cosmetic_item_id\":null,\"claimed\":false,\"claimable\":false}]}";
+
+        // The return calendar is read with the account at boot; claiming the day posts once under
+        // a key naming account, programme and day, and hands back the server's receipt.
+        [Fact]
+        public void LeCalendrierDeRetourSeLitEtSaJourneeSeReclame()
+        {
+            UI2CalendrierRetour.ResetForTests();
+            GarderLaSessionInvitee();
+            Demarrer(EnInvite("{\"auth\":true}", r =>
+                r.Route == "/me" ? Moi(r)
+                : r.Route == "/me/return-calendar" ? (200, CalendrierActif)
+                : r.Route == "/me/return-calendar/claim"
+                    ? (200, "{\"program_id\":\"retour_1\",\"reward_index\":1,\"soft\":50,\"bonus_boards\":0,\"idempotent_replay\":false,"
+                          + "\"day\":\"2026-12-13\",\"claimed_at\":\"2026-12-13T10:00:05Z\",\"cosmetic\":null}")
+                : (404, null)));
+            Assert.True(UI2CalendrierRetour.Courant.servi);
+            Assert.Equal(1, UI2CalendrierRetour.Courant.prochainIndex);
+
+            UI2CalendrierRetour.Verdict? verdict = null;
+            UI2CalendrierRetour.DemanderRecompense(1, v => verdict = v);
+            TournerJusqua(() => verdict.HasValue);
+
+            var reclamation = serveur.Recues.Single(r => r.Route == "/me/return-calendar/claim");
+            Assert.Equal("return:" + Compte + ":retour_1:1", reclamation.Idempotence);
+            Assert.True(verdict.Value.reussi);
+            Assert.Equal(50, verdict.Value.recu.baps);
+        }
     }
 }
