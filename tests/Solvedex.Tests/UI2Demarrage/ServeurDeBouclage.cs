@@ -17,6 +17,7 @@ namespace Solvedex.Tests.UI2Demarrage
         }
 
         private readonly HttpListener ecoute = new HttpListener();
+        private readonly ConcurrentQueue<HttpListenerResponse> flux = new ConcurrentQueue<HttpListenerResponse>();
         private readonly Func<Requete, (int Statut, string Corps)> reponse;
         public readonly ConcurrentQueue<Requete> Recues = new ConcurrentQueue<Requete>();
         public readonly string Adresse;
@@ -54,12 +55,24 @@ namespace Solvedex.Tests.UI2Demarrage
                 (int statut, string corps) = reponse(requete);
                 byte[] octets = Encoding.UTF8.GetBytes(corps ?? "{\"detail\":\"not found\"}");
                 contexte.Response.StatusCode = statut;
-                contexte.Response.ContentType = "application/json";
+                // An event stream (a body starting with "event:") stays open until the server is disposed.
+                bool evenements = corps != null && corps.StartsWith("event:", StringComparison.Ordinal);
+                contexte.Response.ContentType = evenements ? "text/event-stream" : "application/json";
+                if (evenements) contexte.Response.SendChunked = true;
                 contexte.Response.OutputStream.Write(octets, 0, octets.Length);
-                contexte.Response.Close();
+                contexte.Response.OutputStream.Flush();
+                if (evenements) flux.Enqueue(contexte.Response);
+                else contexte.Response.Close();
             }
         }
 
-        public void Dispose() => ecoute.Close();
+        public void Dispose()
+        {
+            while (flux.TryDequeue(out HttpListenerResponse ouverte))
+            {
+                try { ouverte.Abort(); } catch (Exception) { }
+            }
+            ecoute.Close();
+        }
     }
 }

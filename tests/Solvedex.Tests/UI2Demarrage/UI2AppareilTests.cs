@@ -18,6 +18,5 @@ namespace Solvedex.Tests.UI2Demarrage
         {
             Assert.Equal(attendu, UI2Appareil.Decider(mobile, dpi, largeur, hauteur));
         }
-
     }
 }

@@ -291,5 +291,24 @@ namespace Solvedex.Tests.UI2Demarrage
                 Assert.Equal("pending", verdict.Value.Statut);
             }
         }
+
+        // With the realtime capability the channel opens the event stream with the session's
+        // bearer; a topic is covered once the hello serves it and its own capability is open.
+        [Fact]
+        public void LeCanalTempsReelSOuvreEtCouvreLesSujetsDuHello()
+        {
+            GarderLaSessionInvitee();
+            Demarrer(EnInvite("{\"auth\":true,\"realtime\":true,\"social_mailbox\":true}", r =>
+                r.Route == "/realtime/events" ? (200, "event: hello\ndata: {\"topics\":[\"mailbox\",\"friends\"]}\n\n")
+                : (404, null)));
+            Assert.False(UI2CanalTempsReel.CouvreLeSujet("mailbox"));
+            UI2CanalTempsReel.Attach(hote);
+            TournerJusqua(() => UI2CanalTempsReel.CouvreLeSujet("mailbox"));
+
+            Assert.Equal("Bearer acces-1", serveur.Recues.Single(r => r.Route == "/realtime/events").Autorisation);
+            Assert.True(UI2CanalTempsReel.CouvreLeSujet("mailbox"));
+            Assert.False(UI2CanalTempsReel.CouvreLeSujet("friends"));
+            Assert.False(UI2CanalTempsReel.CouvreLeSujet("chat"));
+        }
     }
 }
