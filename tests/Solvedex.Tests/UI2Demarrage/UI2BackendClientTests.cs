@@ -310,5 +310,22 @@ namespace Solvedex.Tests.UI2Demarrage
             Assert.False(UI2CanalTempsReel.CouvreLeSujet("friends"));
             Assert.False(UI2CanalTempsReel.CouvreLeSujet("chat"));
         }
+
+        // A deletion the player asked for (mark confirmed, not yet due) keeps the device from
+        // reopening its guest session at boot; once due, the mark is purged and nothing is resumed.
+        [Theory]
+        [InlineData(7)]
+        [InlineData(-1)]
+        public void UneMarqueDeSuppressionEmpecheLaRepriseInvitee(int joursAvantEcheance)
+        {
+            GarderLaSessionInvitee();
+            Assert.True(UI2CompteAppareil.TryPoserLaMarqueDeSuppressionEnDoute(Compte, out _));
+            Assert.True(UI2CompteAppareil.TryConfirmerLaMarqueDeSuppression(Compte, DateTime.UtcNow.AddDays(joursAvantEcheance), out _));
+            UI2BackendClient client = Demarrer(EnInvite("{\"auth\":true}"));
+
+            Assert.DoesNotContain(serveur.Recues, r => r.Route == "/auth/guest");
+            Assert.False(client.SessionVivante);
+            Assert.Equal(joursAvantEcheance > 0, UI2CompteAppareil.LireLaMarqueDeSuppression().Existe);
+        }
     }
 }
