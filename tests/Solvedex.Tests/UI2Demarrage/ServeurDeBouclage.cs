@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace Solvedex.Tests.UI2Demarrage
 {
     /// <summary>A backend on 127.0.0.1 that answers the routes a test gives and 404 for the rest.</summary>
-    internal sealed class ServeurDeBouclage : IDisposable
+    public sealed class ServeurDeBouclage : IDisposable
     {
         public sealed class Requete
         {

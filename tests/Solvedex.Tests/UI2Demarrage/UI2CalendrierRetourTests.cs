@@ -16,7 +16,7 @@ namespace Solvedex.Tests.UI2Demarrage
         [InlineData("\"soft\":50", "\"soft\":-50", false)]
         public void LaReponseDuCalendrierSeLitSelonSonContrat(string avant, string apres, bool lue)
         {
-            string json = avant == null ? UI2BackendClientTests.CalendrierActif : UI2BackendClientTests.CalendrierActif.Replace(avant, apres);
+            string json = avant == null ? BancDuBackend.CalendrierActif : BancDuBackend.CalendrierActif.Replace(avant, apres);
             Assert.Equal(lue, UI2CalendrierRetour.EssayerLire(json, out var donnees));
             if (lue) Assert.Equal(2, donnees.recompenses.Count);
         }
