@@ -9,21 +9,7 @@ public static class PlayableOnlineInterpolationPolicy
     /// </summary>
     public static bool TryResolve(string value, out bool enabled)
     {
-        enabled = true;
-        if (value == null)
-        {
-            return true;
-        }
-        switch (value.Trim())
-        {
-            case "1":
-                return true;
-            case "0":
-                enabled = false;
-                return true;
-            default:
-                return false;
-        }
+        return PlayableOnlineAdaptivePresentationClock.TryParseSwitch(value, out enabled);
     }
 
     /// <summary>
