@@ -93,6 +93,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
     private bool automationSettingsSubmitted;
     private bool automationReadySubmitted;
     private bool automationReadyObserved;
+    private uint automationReadyObservedRevision;
     private bool automationOnlineResolveRequested;
     private bool automationOnlineSlotAssigned;
     private uint automationReadySubmissionRevision;
@@ -1150,6 +1151,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
         automationSettingsSubmitted = false;
         automationReadySubmitted = false;
         automationReadyObserved = false;
+        automationReadyObservedRevision = 0U;
         automationReadySubmissionRevision = 0U;
         automationLaunchOrderedRevision = 0U;
         automationConflictSelectionSubmitted = false;

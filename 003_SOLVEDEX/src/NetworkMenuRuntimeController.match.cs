@@ -154,6 +154,10 @@ public sealed partial class NetworkMenuRuntimeController
         }
         if (snapshot.IsReady(slot))
         {
+            if (!automationReadyObserved)
+            {
+                automationReadyObservedRevision = snapshot.Revision;
+            }
             automationReadyObserved = true;
         }
         else if (automationReadySubmitted
@@ -223,8 +227,10 @@ public sealed partial class NetworkMenuRuntimeController
                 + " scoreGoal=" + snapshot.ScoreGoal);
         }
 
-        // The launch is ordered at most once per revision, whatever RequestMatchLaunch returns.
+        // The launch is ordered at most once per revision, whatever RequestMatchLaunch returns,
+        // and never on the roster that first shows this seat ready: that Ready has launched it.
         if (automationReadySubmitted
+            && snapshot.Revision > automationReadyObservedRevision
             && automationLaunchOrderedRevision != snapshot.Revision
             && OnlineLobbyLaunchPolicy.CanOrderLaunch(slot, snapshot))
         {
