@@ -81,7 +81,7 @@ namespace Solvedex.Tests.Transport
         [Fact]
         public void DualListenerServesUdpAndWebSocketClients()
         {
-            ushort port = FreePort();
+            ushort port = FreeUdpAndTcpPort();
             using (UtpDriverOwner server = UtpDriverFactory.CreateServer(true))
             using (UtpDriverOwner udp = UtpDriverFactory.Create(TransportKind.Udp))
             using (UtpDriverOwner webSocket = UtpDriverFactory.Create(TransportKind.WebSocket))
@@ -244,6 +244,20 @@ namespace Solvedex.Tests.Transport
             {
                 udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 return (ushort)((IPEndPoint)udp.LocalEndPoint).Port;
+            }
+        }
+
+        /// <summary>A port free for UDP and for TCP alike, as the dual listener binds both.</summary>
+        private static ushort FreeUdpAndTcpPort()
+        {
+            while (true)
+            {
+                ushort port = FreePort();
+                using (Socket tcp = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    try { tcp.Bind(new IPEndPoint(IPAddress.Loopback, port)); return port; }
+                    catch (SocketException) { }
+                }
             }
         }
 
