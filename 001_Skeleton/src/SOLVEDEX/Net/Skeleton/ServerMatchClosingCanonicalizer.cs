@@ -44,33 +44,12 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new ArgumentException(refus);
             }
-
-            // Ids and reasons admit only lowercase letters, digits, underscore and hyphen, so they
-            // go in unescaped. The key order is what gets signed.
-            string json = "{\"domain\":\"" + Domain
-                + "\",\"match_id\":\"" + matchId
-                + "\",\"reason\":\"" + reason
-                + "\",\"occurred_at\":\"" + MatchResultCanonicalizer.FormatOccurredAt(occurredAt)
-                + "\"}";
-            return StrictUtf8.GetBytes(json);
+            return SerializeCanonical(Domain, matchId, "reason", reason, occurredAt);
         }
 
         public static string Sign(byte[] secretUtf8, string matchId, string reason, DateTimeOffset occurredAt)
         {
-            if (secretUtf8 == null || secretUtf8.Length == 0)
-            {
-                throw new ArgumentException("attestation-secret-empty", "secretUtf8");
-            }
-
-            byte[] mac;
-            using (HMACSHA256 hmac = new HMACSHA256(secretUtf8))
-            {
-                mac = hmac.ComputeHash(SerializeCanonical(matchId, reason, occurredAt));
-            }
-
-            string result = Hex(mac);
-            Array.Clear(mac, 0, mac.Length);
-            return result;
+            return Sign(secretUtf8, SerializeCanonical(matchId, reason, occurredAt));
         }
 
         public static bool TryCreateBody(
@@ -81,19 +60,68 @@ namespace SOLVEDEX.Net.Skeleton
             out byte[] body,
             out string refus)
         {
+            return TryCreateBody(secretUtf8, Domain, "reason", "server-match-closing", Valider(matchId, reason),
+                matchId, reason, occurredAt, out body, out refus);
+        }
+
+        /// <summary>
+        /// The signed body of a hosted report that carries one field beside match_id and
+        /// occurred_at: canonical form {domain, match_id, field, occurred_at}.
+        /// </summary>
+        internal static byte[] SerializeCanonical(
+            string domain, string matchId, string field, string value, DateTimeOffset occurredAt)
+        {
+            // Ids and the carried values admit only lowercase letters, digits, underscore and
+            // hyphen, so they go in unescaped. The key order is what gets signed.
+            string json = "{\"domain\":\"" + domain
+                + "\",\"match_id\":\"" + matchId
+                + "\",\"" + field + "\":\"" + value
+                + "\",\"occurred_at\":\"" + MatchResultCanonicalizer.FormatOccurredAt(occurredAt)
+                + "\"}";
+            return StrictUtf8.GetBytes(json);
+        }
+
+        internal static string Sign(byte[] secretUtf8, byte[] canonical)
+        {
+            if (secretUtf8 == null || secretUtf8.Length == 0)
+            {
+                throw new ArgumentException("attestation-secret-empty", "secretUtf8");
+            }
+
+            byte[] mac;
+            using (HMACSHA256 hmac = new HMACSHA256(secretUtf8))
+            {
+                mac = hmac.ComputeHash(canonical);
+            }
+
+            string result = Hex(mac);
+            Array.Clear(mac, 0, mac.Length);
+            return result;
+        }
+
+        internal static bool TryCreateBody(
+            byte[] secretUtf8,
+            string domain,
+            string field,
+            string refusalPrefix,
+            string validation,
+            string matchId,
+            string value,
+            DateTimeOffset occurredAt,
+            out byte[] body,
+            out string refus)
+        {
             body = null;
-            refus = null;
+            refus = validation;
+            if (refus != null)
+            {
+                return false;
+            }
             try
             {
-                refus = Valider(matchId, reason);
-                if (refus != null)
-                {
-                    return false;
-                }
-
-                string signature = Sign(secretUtf8, matchId, reason, occurredAt);
+                string signature = Sign(secretUtf8, SerializeCanonical(domain, matchId, field, value, occurredAt));
                 string json = "{\"match_id\":\"" + matchId
-                    + "\",\"reason\":\"" + reason
+                    + "\",\"" + field + "\":\"" + value
                     + "\",\"occurred_at\":\"" + MatchResultCanonicalizer.FormatOccurredAt(occurredAt)
                     + "\",\"attestation\":{\"version\":\"" + AttestationVersion
                     + "\",\"signature\":\"" + signature + "\"}}";
@@ -103,7 +131,7 @@ namespace SOLVEDEX.Net.Skeleton
             catch (Exception exception)
             {
                 body = null;
-                refus = "server-match-closing-request-invalid:" + exception.GetType().Name;
+                refus = refusalPrefix + "-request-invalid:" + exception.GetType().Name;
                 return false;
             }
         }

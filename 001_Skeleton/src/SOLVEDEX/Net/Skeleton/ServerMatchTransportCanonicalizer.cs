@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using SOLVEDEX.Net.Attestation;
 
@@ -14,10 +12,9 @@ namespace SOLVEDEX.Net.Skeleton
     public static class ServerMatchTransportCanonicalizer
     {
         public const string Domain = "solvedex.server-match-transport.v1";
-        public const string AttestationVersion = "hmac-sha256-v2";
+        public const string AttestationVersion = ServerMatchClosingCanonicalizer.AttestationVersion;
         public const string RoutePath = "/server/match-transport";
 
-        private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
         private static readonly Regex MatchIdPattern = new Regex("^mth_[0-9a-f]{32}$", RegexOptions.CultureInvariant);
         private static readonly Regex FingerprintPattern = new Regex("^[0-9a-f]{64}$", RegexOptions.CultureInvariant);
 
@@ -44,31 +41,13 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new ArgumentException(refus);
             }
-
-            string json = "{\"domain\":\"" + Domain
-                + "\",\"match_id\":\"" + matchId
-                + "\",\"transport_sha256\":\"" + transportSha256
-                + "\",\"occurred_at\":\"" + MatchResultCanonicalizer.FormatOccurredAt(occurredAt)
-                + "\"}";
-            return StrictUtf8.GetBytes(json);
+            return ServerMatchClosingCanonicalizer.SerializeCanonical(
+                Domain, matchId, "transport_sha256", transportSha256, occurredAt);
         }
 
         public static string Sign(byte[] secretUtf8, string matchId, string transportSha256, DateTimeOffset occurredAt)
         {
-            if (secretUtf8 == null || secretUtf8.Length == 0)
-            {
-                throw new ArgumentException("attestation-secret-empty", "secretUtf8");
-            }
-
-            byte[] mac;
-            using (HMACSHA256 hmac = new HMACSHA256(secretUtf8))
-            {
-                mac = hmac.ComputeHash(SerializeCanonical(matchId, transportSha256, occurredAt));
-            }
-
-            string result = ServerMatchClosingCanonicalizer.Hex(mac);
-            Array.Clear(mac, 0, mac.Length);
-            return result;
+            return ServerMatchClosingCanonicalizer.Sign(secretUtf8, SerializeCanonical(matchId, transportSha256, occurredAt));
         }
 
         public static bool TryCreateBody(
@@ -79,31 +58,9 @@ namespace SOLVEDEX.Net.Skeleton
             out byte[] body,
             out string refus)
         {
-            body = null;
-            refus = null;
-            try
-            {
-                refus = Valider(matchId, transportSha256);
-                if (refus != null)
-                {
-                    return false;
-                }
-
-                string signature = Sign(secretUtf8, matchId, transportSha256, occurredAt);
-                string json = "{\"match_id\":\"" + matchId
-                    + "\",\"transport_sha256\":\"" + transportSha256
-                    + "\",\"occurred_at\":\"" + MatchResultCanonicalizer.FormatOccurredAt(occurredAt)
-                    + "\",\"attestation\":{\"version\":\"" + AttestationVersion
-                    + "\",\"signature\":\"" + signature + "\"}}";
-                body = StrictUtf8.GetBytes(json);
-                return true;
-            }
-            catch (Exception exception)
-            {
-                body = null;
-                refus = "server-match-transport-request-invalid:" + exception.GetType().Name;
-                return false;
-            }
+            return ServerMatchClosingCanonicalizer.TryCreateBody(secretUtf8, Domain, "transport_sha256",
+                "server-match-transport", Valider(matchId, transportSha256), matchId, transportSha256, occurredAt,
+                out body, out refus);
         }
     }
 }
