@@ -92,17 +92,24 @@ namespace SOLVEDEX.UI2
             return true;
         }
 
+        /// <summary>The served articles of a list, those that read, in order.</summary>
+        private static List<UI2Boutique.Article> ArticlesServis(JArray items, UI2Boutique.OrigineDArticle origine)
+        {
+            var articles = new List<UI2Boutique.Article>(items.Count);
+            for (int i = 0; i < items.Count; i++)
+            {
+                UI2Boutique.Article article;
+                if (ArticleServi(items[i] as JObject, origine, out article)) articles.Add(article);
+            }
+            return articles;
+        }
+
         public static bool ParseShop(string corps, UI2BackendSnapshot snapshot)
         {
             JObject o = Objet(corps);
             JArray items = Tableau(o, "items");
             if (items == null || snapshot == null) return false;
-            var articles = new List<UI2Boutique.Article>(items.Count);
-            for (int i = 0; i < items.Count; i++)
-            {
-                UI2Boutique.Article article;
-                if (ArticleServi(items[i] as JObject, UI2Boutique.OrigineDArticle.BoutiquePremium, out article)) articles.Add(article);
-            }
+            List<UI2Boutique.Article> articles = ArticlesServis(items, UI2Boutique.OrigineDArticle.BoutiquePremium);
             snapshot.ShopArticles.Clear();
             snapshot.ShopArticles.AddRange(articles);
             snapshot.ShopItemCount = articles.Count;
@@ -118,12 +125,7 @@ namespace SOLVEDEX.UI2
             JObject o = Objet(corps);
             JArray items = Tableau(o, "items");
             if (items == null || snapshot == null) return false;
-            var articles = new List<UI2Boutique.Article>(items.Count);
-            for (int i = 0; i < items.Count; i++)
-            {
-                UI2Boutique.Article article;
-                if (ArticleServi(items[i] as JObject, UI2Boutique.OrigineDArticle.RotationDouce, out article)) articles.Add(article);
-            }
+            List<UI2Boutique.Article> articles = ArticlesServis(items, UI2Boutique.OrigineDArticle.RotationDouce);
             snapshot.Rotation.Clear();
             snapshot.Rotation.AddRange(articles);
             snapshot.RotationEndsAtLoaded = Instant(Chaine(o, "ends_at"), out snapshot.RotationEndsAtUtc);
