@@ -20,6 +20,9 @@ namespace Solvedex.Player
                 Console.SetError(shared);
             }
 
+#if DEBUG
+            UnityEngine.EngineHost.DevelopmentBuild = true;
+#endif
             Assembly game = Assembly.Load("Assembly-CSharp");
             int exitCode = UnityEngine.EngineHost.Run(game, args);
             Console.Out.Flush();

@@ -98,7 +98,7 @@ namespace UnityEngine
 
         public static ILogger unityLogger { get; } = new Logger(new ConsoleLogHandler());
 
-        public static bool isDebugBuild => false;
+        public static bool isDebugBuild => EngineHost.DevelopmentBuild;
 
         public static bool developerConsoleVisible { get; set; }
 

@@ -17,6 +17,9 @@ namespace UnityEngine
             RuntimeInitializeLoadType.BeforeSceneLoad,
         };
 
+        /// <summary>The engine's Development Build: the player published in the Debug configuration says so (Debug.isDebugBuild).</summary>
+        public static bool DevelopmentBuild { get; set; }
+
         /// <summary>Runs the game held by <paramref name="game"/> until Application.Quit, and returns its exit code.</summary>
         public static int Run(Assembly game, string[] args)
         {

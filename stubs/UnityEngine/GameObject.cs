@@ -205,6 +205,7 @@ namespace UnityEngine
             }
 
             var component = (Component)Cloner.CreateLike(componentType);
+            Cloner.FillSerializedDefaults(component);
             component.m_GameObject = this;
             m_Components.Add(component);
             component.OnAttachedToGameObject();

@@ -277,6 +277,7 @@ namespace UnityEngine
                 Object copy = (Object)CreateLike(original.GetType());
                 map[original] = copy;
                 CopyFields(original, copy, map, true);
+                FillSerializedDefaults(copy);
                 copy.name = original.name + "(Clone)";
                 if (copy is ScriptableObject so)
                 {
@@ -296,6 +297,7 @@ namespace UnityEngine
                 if (pair.Key is Component sourceComponent && !(pair.Key is Transform))
                 {
                     CopyFields(sourceComponent, pair.Value, mapping, true);
+                    FillSerializedDefaults(pair.Value);
                 }
             }
 
@@ -465,6 +467,74 @@ namespace UnityEngine
             }
 
             return t.IsSerializable || (t.IsValueType && t.Assembly == typeof(Object).Assembly);
+        }
+
+        /// <summary>
+        /// As the engine's serializer does: a serialized array, list or [Serializable] class field of the game's own
+        /// types is never null once the object is loaded, instantiated or added (an empty array or list, a new instance).
+        /// </summary>
+        internal static void FillSerializedDefaults(object target, int depth = 0)
+        {
+            if (target == null || depth > 7)
+            {
+                return;
+            }
+
+            foreach (FieldInfo f in SerializedFields(target.GetType()))
+            {
+                if (f.DeclaringType.Assembly == typeof(Object).Assembly || f.IsDefined(typeof(SerializeReference), true))
+                {
+                    continue;
+                }
+
+                Type t = f.FieldType;
+                object value = f.GetValue(target);
+                if (value == null)
+                {
+                    if (t.IsArray)
+                    {
+                        value = Array.CreateInstance(t.GetElementType(), 0);
+                    }
+                    else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+                    {
+                        value = Activator.CreateInstance(t);
+                    }
+                    else if (t.IsClass && !t.IsAbstract && t != typeof(string) && !typeof(Object).IsAssignableFrom(t))
+                    {
+                        value = CreateLike(t);
+                    }
+                    else
+                    {
+                        continue;
+                    }
+
+                    f.SetValue(target, value);
+                }
+
+                if (value is IList items)
+                {
+                    for (int i = 0; i < items.Count; i++)
+                    {
+                        object item = items[i];
+                        if (item != null && !(item is Object) && !(item is string) && !item.GetType().IsPrimitive && !item.GetType().IsEnum)
+                        {
+                            FillSerializedDefaults(item, depth + 1);
+                            if (item.GetType().IsValueType)
+                            {
+                                items[i] = item;
+                            }
+                        }
+                    }
+                }
+                else if (!(value is Object) && !(value is string) && !t.IsPrimitive && !t.IsEnum)
+                {
+                    FillSerializedDefaults(value, depth + 1);
+                    if (t.IsValueType)
+                    {
+                        f.SetValue(target, value);
+                    }
+                }
+            }
         }
 
         internal static void CopyFields(object source, object target, Dictionary<object, object> map, bool topLevel)

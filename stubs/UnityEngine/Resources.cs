@@ -277,6 +277,11 @@ namespace UnityEngine
                 var references = new List<(Component, JObject)>();
                 GameObject prefab = BuildPrefab(JObject.Parse(text), null, references);
                 ResolveReferences(prefab, references);
+                foreach ((Component component, JObject _) in references)
+                {
+                    Cloner.FillSerializedDefaults(component);
+                }
+
                 return typeof(Component).IsAssignableFrom(type) ? prefab.GetComponent(type) : prefab;
             }
 
@@ -299,6 +304,7 @@ namespace UnityEngine
                 instance.Register();
                 JsonUtility.FromJsonOverwrite(data.ToString(), instance);
                 ResolveFields(null, instance, data);
+                Cloner.FillSerializedDefaults(instance);
                 instance.Call("Awake");
                 instance.Call("OnEnable");
                 return instance;

@@ -28,6 +28,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var instance = (ScriptableObject)Cloner.CreateLike(type);
+            Cloner.FillSerializedDefaults(instance);
             instance.Register();
             instance.Call("Awake");
             instance.Call("OnEnable");
