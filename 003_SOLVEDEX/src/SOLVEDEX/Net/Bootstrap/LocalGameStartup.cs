@@ -1,7 +1,9 @@
+using Pathfinding;
 using SOLVEDEX.Net.Contracts;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace SOLVEDEX.Net.Bootstrap
 {
@@ -58,19 +60,47 @@ namespace SOLVEDEX.Net.Bootstrap
             FillGameScene(scene);
         }
 
-        /// <summary>What "GameScene" holds: its managers, camera, event system and UI.</summary>
+        /// <summary>The legacy menus GameScene holds, as views under Resources/Menus (the network menu is built from Main's).</summary>
+        internal static readonly string[] Menus =
+        {
+            "UIMenuSplash", "UIMenuMain", "UIMenuOptions", "UIMenuLobby", "UIMenuMatchSettings", "UIMenuPause",
+            "UIMenuRoundTitles", "UIMenuRoundEnd", "UIMenuMatchEnd", "UIMenuInstructions", "UIMenuCredits",
+            "UIMenuAlert", "UIMenuUnlocked"
+        };
+
+        /// <summary>What "GameScene" holds: its managers, cameras, event system, UI and menus.</summary>
         internal static void FillGameScene(Scene scene)
         {
-            Create<GameManager>(scene);
+            GameManager gameManager = Create<GameManager>(scene);
+            // The cast is installed into it once the lobby is there (below).
+            gameManager.characters = new Character[0];
             Create<TimeKeeper>(scene);
-            Create<LevelManager>(scene);
+            LevelManager levelManager = Create<LevelManager>(scene);
+            levelManager.pathfinder = Create<AstarPath>(scene);
+            levelManager.levelBoundary = new GameObject("LevelBoundary").AddComponent<BoxCollider2D>();
+            levelManager.levelBoundary.isTrigger = true;
+            levelManager.levelBoundary.transform.SetParent(levelManager.transform, false);
+            levelManager.floorLayers = LayerMask.GetMask("Floor", "WetFloor", "MovingFloor");
+            levelManager.extinguishingLayers = LayerMask.GetMask("Water", "WetFloor");
+            levelManager.powerupSpawnAvoidLayersClose = LayerMask.GetMask("Obstacle", "Destructables", "Hazard", "Collectables");
+            levelManager.powerupSpawnAvoidLayersFar = LayerMask.GetMask("Player");
+            levelManager.shrinkCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
             Create<ParticleManager>(scene);
             Create<CellManager>(scene);
             Create<DecalManager>(scene);
             Create<ColorManager>(scene);
-            Create<CameraFX>(scene);
+
             Camera3D camera3D = Create<Camera3D>(scene);
             camera3D.gameObject.AddComponent<Camera>();
+            camera3D.focusPoint = new GameObject("FocusPoint").transform;
+            camera3D.focusPoint.SetParent(camera3D.transform.parent, false);
+            SceneManager.MoveGameObjectToScene(camera3D.focusPoint.gameObject, scene);
+            camera3D.rainPFX = new GameObject("RainPFX");
+            camera3D.rainPFX.AddComponent<ParticleSystem>();
+            camera3D.rainPFX.transform.SetParent(camera3D.transform, false);
+            camera3D.gameObject.AddComponent<CameraFX>();
+            camera3D.uiCamera = new GameObject("UICamera").AddComponent<Camera>();
+            SceneManager.MoveGameObjectToScene(camera3D.uiCamera.gameObject, scene);
 
             GameObject events = new GameObject("EventSystem");
             EventSystem eventSystem = events.AddComponent<EventSystem>();
@@ -78,7 +108,13 @@ namespace SOLVEDEX.Net.Bootstrap
             SceneManager.MoveGameObjectToScene(events, scene);
 
             GameObject canvas = new GameObject("UI", typeof(RectTransform));
-            canvas.AddComponent<Canvas>();
+            Canvas uiCanvas = canvas.AddComponent<Canvas>();
+            uiCanvas.renderMode = RenderMode.ScreenSpaceCamera;
+            uiCanvas.worldCamera = camera3D.uiCamera;
+            CanvasScaler scaler = canvas.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            canvas.AddComponent<GraphicRaycaster>();
             GameObject shakeRoot = new GameObject("ShakeRoot", typeof(RectTransform));
             shakeRoot.transform.SetParent(canvas.transform, false);
             SceneManager.MoveGameObjectToScene(canvas, scene);
@@ -87,6 +123,24 @@ namespace SOLVEDEX.Net.Bootstrap
             uiManager.eventSystem = eventSystem;
             uiManager.eventSystemPlayerSwapper = swapper;
             uiManager.shakeRoot = (RectTransform)shakeRoot.transform;
+            uiManager.mainMenuBGCamera = new GameObject("MainMenuBGCamera").AddComponent<Camera>();
+            SceneManager.MoveGameObjectToScene(uiManager.mainMenuBGCamera.gameObject, scene);
+            // Active when made, as in the scene; UIManager.Init sets each up and hides it.
+            foreach (string name in Menus)
+            {
+                GameObject view = Resources.Load<GameObject>("Menus/" + name);
+                if (view == null)
+                {
+                    Debug.LogError("[LocalGame] menu view missing: Menus/" + name);
+                    continue;
+                }
+                GameObject menu = Object.Instantiate(view, shakeRoot.transform, false);
+                menu.name = name;
+                uiManager.menus.Add(menu.GetComponent<UIMenuBase>());
+            }
+
+            // The cast's own scene-load hook ran before this scene held its lobby.
+            Refonte.Hermes.HermesCastRuntime.ReinstallerApresMontage(scene);
         }
 
         private static T Create<T>(Scene scene) where T : MonoBehaviour
