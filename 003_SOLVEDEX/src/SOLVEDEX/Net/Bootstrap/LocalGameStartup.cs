@@ -17,19 +17,35 @@ namespace SOLVEDEX.Net.Bootstrap
     {
         internal const string GameSceneName = "GameScene";
 
+        private static bool IsLocalGame()
+        {
+            ProcessBootstrapDecision decision = NetBootstrap.Decision;
+            return decision != null && decision.Config != null && !decision.Config.WalkingSkeleton
+                && decision.Facade == ProcessBootstrapFacade.Local && decision.LegacyGameplayAllowed;
+        }
+
+        /// <summary>
+        /// GameScene's objects are there before its load is announced, as a scene's are: this handler
+        /// goes before the scene hooks subscribed at BeforeSceneLoad (the cast's install reads the lobby).
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSplashScreen)]
+        private static void FillGameSceneFirst()
+        {
+            if (IsLocalGame())
+            {
+                SceneManager.sceneLoaded += OnSceneLoaded;
+            }
+        }
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void StartLocalGame()
         {
-            ProcessBootstrapDecision decision = NetBootstrap.Decision;
-            if (decision == null || decision.Config == null || decision.Config.WalkingSkeleton
-                || decision.Facade != ProcessBootstrapFacade.Local || !decision.LegacyGameplayAllowed)
+            if (!IsLocalGame())
             {
                 return;
             }
 
             CreateBootManagers();
-
-            SceneManager.sceneLoaded += OnSceneLoaded;
 
             GameObject bootCamera = new GameObject("BootCamera");
             bootCamera.AddComponent<Camera>();
@@ -74,6 +90,16 @@ namespace SOLVEDEX.Net.Bootstrap
             GameManager gameManager = Create<GameManager>(scene);
             // The cast is installed into it once the lobby is there (below).
             gameManager.characters = new Character[0];
+            gameManager.playerPrefab = Resources.Load<Player>("Prefabs/Player");
+            gameManager.discPrefab = Resources.Load<Disc>("Prefabs/Disc");
+            gameManager.decoyPrefab = Resources.Load<Decoy>("Prefabs/Decoy");
+            gameManager.powerupPrefab = Resources.Load<GameObject>("Prefabs/Powerup");
+            gameManager.VFXRico = Resources.Load<VFXRico>("Prefabs/VFXRico");
+            gameManager.impactLine = Resources.Load<GameObject>("Prefabs/ImpactLine");
+            gameManager.impactLineMini = Resources.Load<GameObject>("Prefabs/ImpactLineMini");
+            gameManager.explosionPrefab = Resources.Load<Explosion>("Prefabs/Explosion");
+            gameManager.explosionFirePrefab = Resources.Load<Explosion>("Prefabs/ExplosionFire");
+            gameManager.explosionFreezePrefab = Resources.Load<Explosion>("Prefabs/ExplosionFreeze");
             Create<TimeKeeper>(scene);
             LevelManager levelManager = Create<LevelManager>(scene);
             levelManager.pathfinder = Create<AstarPath>(scene);
@@ -85,9 +111,12 @@ namespace SOLVEDEX.Net.Bootstrap
             levelManager.powerupSpawnAvoidLayersClose = LayerMask.GetMask("Obstacle", "Destructables", "Hazard", "Collectables");
             levelManager.powerupSpawnAvoidLayersFar = LayerMask.GetMask("Player");
             levelManager.shrinkCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
+            levelManager.powerupPrefab = gameManager.powerupPrefab;
             Create<ParticleManager>(scene);
             Create<CellManager>(scene);
-            Create<DecalManager>(scene);
+            DecalManager decals = Create<DecalManager>(scene);
+            decals.splatDecal = Resources.Load<SplatDecal>("Prefabs/SplatDecal");
+            decals.iceDecal = Resources.Load<IceDecal>("Prefabs/IceDecal");
             Create<ColorManager>(scene);
 
             Camera3D camera3D = Create<Camera3D>(scene);
@@ -139,7 +168,7 @@ namespace SOLVEDEX.Net.Bootstrap
                 uiManager.menus.Add(menu.GetComponent<UIMenuBase>());
             }
 
-            // The cast's own scene-load hook ran before this scene held its lobby.
+            // Where the scene was announced before it was filled (a scene loaded at once), the cast goes in now.
             Refonte.Hermes.HermesCastRuntime.ReinstallerApresMontage(scene);
         }
 
