@@ -122,7 +122,6 @@ namespace SOLVEDEX.Net.Bootstrap
             Camera3D camera3D = Create<Camera3D>(scene);
             camera3D.gameObject.AddComponent<Camera>();
             camera3D.focusPoint = new GameObject("FocusPoint").transform;
-            camera3D.focusPoint.SetParent(camera3D.transform.parent, false);
             SceneManager.MoveGameObjectToScene(camera3D.focusPoint.gameObject, scene);
             camera3D.rainPFX = new GameObject("RainPFX");
             camera3D.rainPFX.AddComponent<ParticleSystem>();
