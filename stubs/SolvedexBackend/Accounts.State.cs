@@ -1,0 +1,137 @@
+// Stand-in for the game's backend: the accounts and their tokens, kept in memory for the life of the process.
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+
+namespace SolvedexBackend
+{
+    /// <summary>One account. Other files add their own fields in their own piece of this partial class.</summary>
+    public sealed partial class Account
+    {
+        /// <summary>"solvedex_" + 27 hex digits (36 chars), as the client checks it.</summary>
+        public string Id;
+        /// <summary>Subject of the join tickets of this account ("solvedex_" + 32 hex, 41 chars): set by the play routes when first needed.</summary>
+        public string TicketSubject;
+        public string Type = "guest";
+        public string DeviceToken;
+        public string Identifier;
+        public string PasswordHash;
+        public string DisplayName;
+        public string Handle;
+        public string Tag;
+        public DateTime CreatedAt = DateTime.UtcNow;
+        public DateTime? DeletionRequestedAt;
+        public DateTime DeletionDue;
+    }
+
+    public sealed partial class Backend
+    {
+        public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> accessTokens = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> refreshTokens = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> deviceTokens = new Dictionary<string, string>(StringComparer.Ordinal);
+
+        public static string Hex(int digits)
+        {
+            byte[] bytes = RandomNumberGenerator.GetBytes((digits + 1) / 2);
+            return Convert.ToHexString(bytes).ToLowerInvariant().Substring(0, digits);
+        }
+
+        public static string Iso(DateTime t) => t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+
+        public Account AccountFromAccessToken(string token) =>
+            token != null && accessTokens.TryGetValue(token, out string id) && Accounts.TryGetValue(id, out Account a) ? a : null;
+
+        public Account AccountById(string id) => id != null && Accounts.TryGetValue(id, out Account a) ? a : null;
+
+        public Account NewAccount(string type)
+        {
+            var account = new Account { Id = "solvedex_" + Hex(27), Type = type };
+            account.Tag = (1000 + RandomNumberGenerator.GetInt32(9000)).ToString();
+            account.DisplayName = "Player" + account.Tag;
+            account.Handle = NewHandle(account.DisplayName);
+            Accounts[account.Id] = account;
+            return account;
+        }
+
+        private string NewHandle(string name)
+        {
+            string stem = new string(Array.FindAll(name.ToLowerInvariant().ToCharArray(), char.IsLetterOrDigit));
+            if (stem.Length == 0) stem = "player";
+            string handle = stem;
+            for (int n = 2; HandleTaken(handle); n++) handle = stem + n;
+            return handle;
+        }
+
+        private bool HandleTaken(string handle)
+        {
+            foreach (Account a in Accounts.Values) if (string.Equals(a.Handle, handle, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
+
+        public Account AccountByHandle(string handle)
+        {
+            if (string.IsNullOrEmpty(handle)) return null;
+            string bare = handle.TrimStart('@');
+            foreach (Account a in Accounts.Values)
+                if (string.Equals(a.Handle, bare, StringComparison.OrdinalIgnoreCase) || string.Equals(a.Handle + "#" + a.Tag, bare, StringComparison.OrdinalIgnoreCase))
+                    return a;
+            return null;
+        }
+
+        public string NewDeviceToken(Account account)
+        {
+            string token = "dev_" + Hex(40);
+            account.DeviceToken = token;
+            deviceTokens[token] = account.Id;
+            return token;
+        }
+
+        public Account AccountFromDeviceToken(string token) =>
+            token != null && deviceTokens.TryGetValue(token, out string id) ? AccountById(id) : null;
+
+        /// <summary>A new access/refresh pair for the account.</summary>
+        public (string Access, string Refresh) IssueTokens(Account account)
+        {
+            string access = "acc_" + Hex(40), refresh = "ref_" + Hex(40);
+            accessTokens[access] = account.Id;
+            refreshTokens[refresh] = account.Id;
+            return (access, refresh);
+        }
+
+        /// <summary>Rotation: the refresh token is spent, the account's earlier access tokens stop, a new pair is issued.</summary>
+        public Account SpendRefreshToken(string refresh)
+        {
+            if (refresh == null || !refreshTokens.TryGetValue(refresh, out string id)) return null;
+            refreshTokens.Remove(refresh);
+            RevokeAccessTokens(id);
+            return AccountById(id);
+        }
+
+        public void RevokeAccessTokens(string accountId)
+        {
+            foreach (string t in new List<string>(accessTokens.Keys)) if (accessTokens[t] == accountId) accessTokens.Remove(t);
+        }
+
+        public void RevokeAllTokens(string accountId)
+        {
+            RevokeAccessTokens(accountId);
+            foreach (string t in new List<string>(refreshTokens.Keys)) if (refreshTokens[t] == accountId) refreshTokens.Remove(t);
+        }
+
+        public static string HashPassword(string password)
+        {
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 10000, HashAlgorithmName.SHA256, 32);
+            return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
+        }
+
+        public static bool CheckPassword(string password, string stored)
+        {
+            if (password == null || stored == null) return false;
+            string[] parts = stored.Split(':');
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[0]), 10000, HashAlgorithmName.SHA256, 32);
+            return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[1]));
+        }
+    }
+}
