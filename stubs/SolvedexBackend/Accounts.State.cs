@@ -17,8 +17,9 @@ namespace SolvedexBackend
         public string Identifier;
         public string PasswordHash;
         public string DisplayName;
-        public string Handle;
+        /// <summary>Four digits; with the display name it makes the handle others find the account by.</summary>
         public string Tag;
+        public string Handle => DisplayName + "#" + Tag;
         public DateTime CreatedAt = DateTime.UtcNow;
         public DateTime? DeletionRequestedAt;
         public DateTime DeletionDue;
@@ -27,7 +28,7 @@ namespace SolvedexBackend
     public sealed partial class Backend
     {
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.Ordinal);
-        private readonly Dictionary<string, string> accessTokens = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, (string Account, DateTime Expires)> accessTokens = new Dictionary<string, (string, DateTime)>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> refreshTokens = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> deviceTokens = new Dictionary<string, string>(StringComparer.Ordinal);
 
@@ -39,43 +40,39 @@ namespace SolvedexBackend
 
         public static string Iso(DateTime t) => t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
 
+        /// <summary>Lifetime of an access token (option --access-token-seconds, 900 by default); the client refreshes on the 401.</summary>
+        private TimeSpan AccessTokenLifetime => TimeSpan.FromSeconds(int.TryParse(Option("access-token-seconds"), out int s) && s > 0 ? s : 900);
+
         public Account AccountFromAccessToken(string token) =>
-            token != null && accessTokens.TryGetValue(token, out string id) && Accounts.TryGetValue(id, out Account a) ? a : null;
+            token != null && accessTokens.TryGetValue(token, out var t) && t.Expires > DateTime.UtcNow && Accounts.TryGetValue(t.Account, out Account a) ? a : null;
 
         public Account AccountById(string id) => id != null && Accounts.TryGetValue(id, out Account a) ? a : null;
 
         public Account NewAccount(string type)
         {
             var account = new Account { Id = "solvedex_" + Hex(27), Type = type };
-            account.Tag = (1000 + RandomNumberGenerator.GetInt32(9000)).ToString();
-            account.DisplayName = "Player" + account.Tag;
-            account.Handle = NewHandle(account.DisplayName);
+            account.DisplayName = "Player" + RandomNumberGenerator.GetInt32(10000).ToString("D4");
+            account.Tag = FreeTag(account.DisplayName, null);
             Accounts[account.Id] = account;
             return account;
         }
 
-        private string NewHandle(string name)
+        /// <summary>A tag no other account holds with this display name.</summary>
+        public string FreeTag(string name, Account self)
         {
-            string stem = new string(Array.FindAll(name.ToLowerInvariant().ToCharArray(), char.IsLetterOrDigit));
-            if (stem.Length == 0) stem = "player";
-            string handle = stem;
-            for (int n = 2; HandleTaken(handle); n++) handle = stem + n;
-            return handle;
-        }
-
-        private bool HandleTaken(string handle)
-        {
-            foreach (Account a in Accounts.Values) if (string.Equals(a.Handle, handle, StringComparison.OrdinalIgnoreCase)) return true;
-            return false;
+            while (true)
+            {
+                string tag = RandomNumberGenerator.GetInt32(10000).ToString("D4");
+                if (AccountByHandle(name + "#" + tag) is Account holder && holder != self) continue;
+                return tag;
+            }
         }
 
         public Account AccountByHandle(string handle)
         {
             if (string.IsNullOrEmpty(handle)) return null;
-            string bare = handle.TrimStart('@');
             foreach (Account a in Accounts.Values)
-                if (string.Equals(a.Handle, bare, StringComparison.OrdinalIgnoreCase) || string.Equals(a.Handle + "#" + a.Tag, bare, StringComparison.OrdinalIgnoreCase))
-                    return a;
+                if (string.Equals(a.Handle, handle.Trim(), StringComparison.OrdinalIgnoreCase)) return a;
             return null;
         }
 
@@ -94,7 +91,7 @@ namespace SolvedexBackend
         public (string Access, string Refresh) IssueTokens(Account account)
         {
             string access = "acc_" + Hex(40), refresh = "ref_" + Hex(40);
-            accessTokens[access] = account.Id;
+            accessTokens[access] = (account.Id, DateTime.UtcNow + AccessTokenLifetime);
             refreshTokens[refresh] = account.Id;
             return (access, refresh);
         }
@@ -110,7 +107,7 @@ namespace SolvedexBackend
 
         public void RevokeAccessTokens(string accountId)
         {
-            foreach (string t in new List<string>(accessTokens.Keys)) if (accessTokens[t] == accountId) accessTokens.Remove(t);
+            foreach (string t in new List<string>(accessTokens.Keys)) if (accessTokens[t].Account == accountId) accessTokens.Remove(t);
         }
 
         public void RevokeAllTokens(string accountId)
