@@ -61,7 +61,6 @@ namespace SolvedexBackend
             {
                 Account account = SpendRefreshToken(call.Str("refresh_token"));
                 if (account == null) return Reply.Error(401, "auth_session_invalid");
-                CloseStreams(account.Id);
                 var (access, refresh) = IssueTokens(account);
                 return Reply.Ok(new { access_token = access, refresh_token = refresh, deletion_request_cancelled = false });
             });
