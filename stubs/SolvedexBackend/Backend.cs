@@ -36,6 +36,8 @@ namespace SolvedexBackend
         /// <summary>Every handler runs under this lock (streaming handlers take it themselves), so state needs no other guard.</summary>
         public readonly object Gate = new object();
         public readonly IReadOnlyDictionary<string, string> Options;
+        /// <summary>"METHOD path status" of each request answered, in order (also printed).</summary>
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Served = new System.Collections.Concurrent.ConcurrentQueue<string>();
         public readonly int Port;
         public string Address => "http://127.0.0.1:" + Port;
 
@@ -106,6 +108,7 @@ namespace SolvedexBackend
             }
             if (reply == null) return; // a stream answered (and will close) its response itself
             Console.WriteLine("SOLVEDEX_BACKEND " + request.HttpMethod + " " + request.Url.PathAndQuery + " -> " + reply.Status);
+            Served.Enqueue(request.HttpMethod + " " + call.Path + " " + reply.Status);
             Write(context.Response, reply);
         }
 

@@ -45,7 +45,9 @@ namespace SolvedexBackend
             List<Stream> open;
             lock (streams) open = streams.FindAll(s => s.AccountId == accountId && !s.Closed);
             string data = Reply.Json(new { topic, reason, room });
-            foreach (Stream s in open) Send(s, topic, data);
+            int sent = 0;
+            foreach (Stream s in open) if (Send(s, topic, data)) sent++;
+            Console.WriteLine("SOLVEDEX_BACKEND nudge account=" + accountId + " topic=" + topic + " reason=" + reason + " streams=" + sent);
         }
 
         /// <summary>Closes the account's streams with no more events (its tokens changed; the client reconnects with new ones).</summary>
