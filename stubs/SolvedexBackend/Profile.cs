@@ -26,10 +26,12 @@ namespace SolvedexBackend
         public int Soft, Premium, GenerationTokens, Xp;
         /// <summary>Items held (cosmetics and rewards), by id, with when they came.</summary>
         public readonly Dictionary<string, DateTime> Owned = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        /// <summary>Equipped item per cosmetic slot (hat, glasses, ...).</summary>
+        /// <summary>Equipped item per "creature/slot" (hats, glasses, shoes, boomerangs), with its placement values and each creature's face settings.</summary>
         public readonly Dictionary<string, string> Equipped = new Dictionary<string, string>(StringComparer.Ordinal);
+        public readonly Dictionary<string, JToken> Placements = new Dictionary<string, JToken>(StringComparer.Ordinal);
+        public readonly Dictionary<string, JToken> FaceSettings = new Dictionary<string, JToken>(StringComparer.Ordinal);
         /// <summary>Equipped reward per group (card, effects, creature, boomerang, emote-wheel, disc-skin, disc-trail) as the client wrote it.</summary>
-        public readonly Dictionary<string, JToken> EquippedRewards = new Dictionary<string, JToken>(StringComparer.Ordinal);
+        public readonly Dictionary<string, JObject> EquippedRewards = new Dictionary<string, JObject>(StringComparer.Ordinal);
         /// <summary>Finished matches (newest last): the play routes add them; stats are computed from them.</summary>
         public readonly List<HistoryEntry> History = new List<HistoryEntry>();
         public readonly List<MailItem> Mailbox = new List<MailItem>();
@@ -46,7 +48,7 @@ namespace SolvedexBackend
     {
         private const int XpPerLevel = 1000;
         private const int CombatGuideMatchLimit = 3;
-        private static readonly string[] CosmeticSlots = { "hat", "glasses", "shoes", "boomerang" };
+        private static readonly string[] CosmeticSlots = { "hats", "glasses", "shoes", "boomerangs" };
         private static readonly Dictionary<string, int> CombatSkills = new Dictionary<string, int> { ["throw"] = 1, ["recall"] = 2, ["dash"] = 4, ["melee"] = 8 };
 
         [Routes]
@@ -75,23 +77,56 @@ namespace SolvedexBackend
             });
 
             On("GET", "/me/inventory", Access.Account, call =>
-                Reply.Ok(new JArray(call.Account.Owned.Select(o => new JObject { ["id"] = o.Key, ["acquired_at"] = Iso(o.Value) }))));
-            On("GET", "/me/cosmetics", Access.Account, call => Reply.Ok(new
+                Reply.Ok(new JArray(call.Account.Owned.Select(o => new JObject { ["item_id"] = o.Key, ["title"] = o.Key, ["acquired_at"] = Iso(o.Value) }))));
+            On("GET", "/me/cosmetics", Access.Account, call =>
             {
-                items = call.Account.Owned.Keys.Select(id => new { id, owned = true, equipped = call.Account.Equipped.ContainsValue(id), retired = false }),
-            }));
+                Account a = call.Account;
+                string creature = call.Q("creature_id") ?? "";
+                var placements = new JObject();
+                foreach (string slot in CosmeticSlots)
+                    if (a.Placements.TryGetValue(creature + "/" + slot, out JToken v)) placements[slot] = v.DeepClone();
+                return Reply.Ok(new
+                {
+                    items = a.Owned.Keys.Select(id => new { id, owned = true, equipped = CosmeticSlots.Any(s => a.Equipped.TryGetValue(creature + "/" + s, out string e) && e == id), retired = false }),
+                    placements,
+                    face_settings = a.FaceSettings.TryGetValue(creature, out JToken face) ? face.DeepClone() : null,
+                });
+            });
             On("POST", "/me/cosmetics/{item}/equip", Access.Account, call =>
             {
-                string item = call.P("item"), slot = call.Str("slot");
+                string item = call.P("item"), slot = call.Str("slot"), creature = call.Str("creature_id") ?? "";
                 if (!call.Account.Owned.ContainsKey(item)) return Reply.Error(403, "cosmetic_not_owned");
-                if (string.IsNullOrEmpty(slot) || !CosmeticSlots.Contains(slot)) return Reply.Error(422, "slot_invalid");
-                call.Account.Equipped[slot] = item;
-                return Reply.Ok(new { cosmetic_id = item, slot, creature_id = call.Str("creature_id"), equipped = true });
+                if (string.IsNullOrEmpty(slot) || !CosmeticSlots.Contains(slot)) return Reply.Error(422, "cosmetic_slot_unknown");
+                call.Account.Equipped[creature + "/" + slot] = item;
+                call.Account.Placements.Remove(creature + "/" + slot);
+                return Reply.Ok(new { equip_id = "eqp_" + Hex(32), creature_id = creature, slot, cosmetic_id = item, equipped_at = Iso(DateTime.UtcNow), idempotent_replay = false });
             });
             On("POST", "/me/cosmetics/slots/{slot}/unequip", Access.Account, call =>
             {
-                call.Account.Equipped.Remove(call.P("slot"));
-                return Reply.Ok(new { slot = call.P("slot"), equipped = false });
+                string slot = call.P("slot"), creature = call.Str("creature_id") ?? "";
+                if (!call.Account.Equipped.Remove(creature + "/" + slot)) return Reply.Error(409, "cosmetic_not_equipped");
+                call.Account.Placements.Remove(creature + "/" + slot);
+                return Reply.Ok(new { equip_id = "eqp_" + Hex(32), creature_id = creature, slot, unequipped_at = Iso(DateTime.UtcNow), idempotent_replay = false });
+            });
+            On("PUT", "/me/creatures/{creature}/cosmetic-placements", Access.Account, call =>
+            {
+                string creature = call.P("creature");
+                if (!(call.Body["placements"] is JObject asked)) return Reply.Error(422, "invalid_placement");
+                foreach (JProperty p in asked.Properties())
+                {
+                    if (!CosmeticSlots.Contains(p.Name) || !(p.Value["values"] is JArray)) return Reply.Error(422, "invalid_placement");
+                    if (!call.Account.Equipped.TryGetValue(creature + "/" + p.Name, out string on) || on != (string)p.Value["cosmetic_id"])
+                        return Reply.Error(409, "cosmetic_not_equipped");
+                }
+                foreach (JProperty p in asked.Properties()) call.Account.Placements[creature + "/" + p.Name] = p.Value["values"].DeepClone();
+                return Reply.Ok(new { creature_id = creature, placements = asked });
+            });
+            On("PUT", "/me/creatures/{creature}/face-settings", Access.Account, call =>
+            {
+                if (!(call.Body["face"] is JObject face) || face.Properties().Count() != 3 || face.Properties().Any(p => !(p.Value is JArray v) || v.Count != 5))
+                    return Reply.Error(422, "invalid_face_settings");
+                call.Account.FaceSettings[call.P("creature")] = face.DeepClone();
+                return Reply.Ok(new { creature_id = call.P("creature"), face_settings = face });
             });
 
             On("GET", "/me/rewards", Access.Account, call => Reply.Ok(Rewards(call.Account)));
@@ -103,7 +138,7 @@ namespace SolvedexBackend
                     // Every item named in the body must be held.
                     foreach (JToken v in call.Body.Descendants().Where(t => t.Type == JTokenType.String))
                         if (((string)v).Length > 0 && !call.Account.Owned.ContainsKey((string)v)) return Reply.Error(403, "reward_not_owned");
-                    call.Account.EquippedRewards[g] = g == "boomerang" || g == "disc-skin" || g == "disc-trail" ? call.Body["id"] ?? call.Body.Properties().FirstOrDefault()?.Value : call.Body;
+                    call.Account.EquippedRewards[g] = call.Body;
                     return Reply.Ok(new { equipped = Equipped(call.Account) });
                 });
             }
@@ -234,19 +269,25 @@ namespace SolvedexBackend
             };
         }
 
+        /// <summary>What the account wears, from the bodies it last wrote per group (PUT /me/rewards/{group}).</summary>
         private static JObject Equipped(Account a)
         {
-            JObject card = a.EquippedRewards.TryGetValue("card", out JToken c) && c is JObject co ? (JObject)co.DeepClone() : new JObject();
-            foreach (string f in new[] { "icon", "frame", "banner", "title", "medal", "palette" }) if (card[f] == null) card[f] = "";
+            JToken Written(string group, string field) => a.EquippedRewards.TryGetValue(group, out JObject body) ? body[field]?.DeepClone() : null;
+            JObject Group(string group, params string[] fields)
+            {
+                var o = new JObject();
+                foreach (string f in fields) o[f] = Written(group, f) ?? "";
+                return o;
+            }
             return new JObject
             {
-                ["card"] = card,
-                ["effects"] = a.EquippedRewards.TryGetValue("effects", out JToken e) ? e.DeepClone() : new JObject(),
-                ["creature"] = a.EquippedRewards.TryGetValue("creature", out JToken f2) ? f2.DeepClone() : new JObject(),
-                ["boomerang"] = a.EquippedRewards.TryGetValue("boomerang", out JToken b) ? b?.DeepClone() : null,
-                ["emote_wheel"] = a.EquippedRewards.TryGetValue("emote-wheel", out JToken w) && w["emote_wheel"] is JArray wa ? wa.DeepClone() : new JArray(),
-                ["disc_skin"] = a.EquippedRewards.TryGetValue("disc-skin", out JToken s) ? s?.DeepClone() : null,
-                ["disc_trail"] = a.EquippedRewards.TryGetValue("disc-trail", out JToken t) ? t?.DeepClone() : null,
+                ["card"] = Group("card", "icon", "frame", "banner", "title", "medal", "palette"),
+                ["effects"] = Group("effects", "aura", "dash_trail", "spawn_effect", "victory_effect", "palette"),
+                ["creature"] = Group("creature", "faceplate"),
+                ["boomerang"] = Written("boomerang", "boomerang"),
+                ["emote_wheel"] = Written("emote-wheel", "slots") ?? new JArray(),
+                ["disc_skin"] = Written("disc-skin", "disc_skin"),
+                ["disc_trail"] = Written("disc-trail", "disc_trail"),
             };
         }
 
