@@ -144,7 +144,7 @@ namespace SolvedexBackend
                 Account other = AccountById(call.P("id"));
                 if (other == null || !call.Account.Friends.ContainsKey(other.Id)) return Reply.Error(404, "account_not_found");
                 string code = (call.Str("code") ?? "").Trim().ToUpperInvariant();
-                if (code.Length < 4 || code.Length > 12) return Reply.Error(422, "lobby_code_invalid");
+                if (code.Length < 4 || code.Length > 12) return Reply.Error(422, "invitation_lobby_invalid");
                 LobbyInvitations.RemoveAll(i => i.From == call.Account.Id && i.To == other.Id);
                 var invitation = new LobbyInvitation { Id = "inv_" + Hex(32), From = call.Account.Id, To = other.Id, Code = code };
                 LobbyInvitations.Add(invitation);
