@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.UI2;
-using Solvedex.Tests.UI2Demarrage;
+using Solvedex.Tests.Backend;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -75,10 +75,10 @@ namespace Solvedex.Tests.UI2Views
         }
     }
 
-    // The title leads to the home: its guest sign-in, against a backend on 127.0.0.1, replaces the title by
-    // the screen its view names next (UI2EcrinScreen).
+    // The title leads to the home: its guest sign-in, against the backend stand-in on 127.0.0.1, replaces the
+    // title by the screen its view names next (UI2EcrinScreen).
     [Collection("Environment")]
-    public sealed class UI2TitreVersLAccueilTests : BancDuBackend, IDisposable
+    public sealed class UI2TitreVersLAccueilTests : BancDuStandIn, IDisposable
     {
         private readonly SceneDesVues scene = new SceneDesVues();
 
@@ -91,7 +91,8 @@ namespace Solvedex.Tests.UI2Views
         [Fact]
         public void LInviteDuTitreMeneALAccueil()
         {
-            Demarrer(EnInvite("{\"auth\":true}", Moi));
+            Lancer();
+            Demarrer();
             Assert.True(UI2Bootstrap.Install(scene.Manager));
             Assert.True(UI2Menus.Open("UI2TitleScreen"));
             PlayerLoopDriver.RunFrame();
@@ -100,7 +101,7 @@ namespace Solvedex.Tests.UI2Views
             titre.lienJouerEnInvite.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             TournerJusqua(() => UI2Menus.SommetOuvert() is UI2EcrinScreen);
 
-            Assert.True(Recu("/auth/guest"));
+            Assert.Contains(backend.Served, r => r.StartsWith("POST /auth/guest ", StringComparison.Ordinal));
             Assert.IsType<UI2EcrinScreen>(UI2Menus.SommetOuvert());
             Assert.False(UI2Menus.IsScreenOpen(titre));
         }
