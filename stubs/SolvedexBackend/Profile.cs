@@ -54,7 +54,7 @@ namespace SolvedexBackend
         [Routes]
         private void ProfileRoutes()
         {
-            foreach (string flag in new[] { "inventory", "economy", "season", "profile_stats", "match_history", "social_mailbox", "cosmetics_catalog_complete" })
+            foreach (string flag in new[] { "inventory", "economy", "season", "profile_stats", "match_history", "social_mailbox" })
                 CapabilityFlags[flag] = true;
 
             On("GET", "/me/wallet", Access.Account, call => Reply.Ok(Wallet(call.Account)));
