@@ -126,19 +126,17 @@ namespace SolvedexBackend
             On("POST", "/me/deletion", Access.Account, call =>
             {
                 Account a = call.Account;
-                if (!string.Equals((call.Str("confirm") ?? "").Trim(), a.DisplayName, StringComparison.Ordinal)) return Reply.Error(422, "confirmation_mismatch");
-                bool proven = a.Type == "full" ? CheckPassword(call.Str("password"), a.PasswordHash) : call.Str("device_token") == a.DeviceToken && a.DeviceToken != null;
-                if (!proven) return Reply.Error(401, "reauthentication_required");
-                bool replay = a.DeletionRequestedAt != null;
-                if (!replay)
-                {
-                    a.DeletionRequestId = "adr_" + Hex(32);
-                    a.DeletionRequestedAt = DateTime.UtcNow;
-                    a.DeletionDue = a.DeletionRequestedAt.Value.AddDays(DeletionGraceDays);
-                }
-                int revoked = 0;
-                if (!replay) { revoked = 1; RevokeAllTokens(a.Id); CloseStreams(a.Id); }
-                return Reply.With(replay ? 200 : 202, DeletionBody(a, replay, revoked));
+                string confirm = (call.Str("confirm") ?? "").Trim();
+                if (confirm != a.DisplayName && confirm != a.Handle) return Reply.Error(422, "deletion_confirmation_mismatch");
+                if (a.Type == "full" ? !CheckPassword(call.Str("password"), a.PasswordHash) : a.DeviceToken == null || call.Str("device_token") != a.DeviceToken)
+                    return Reply.Error(401, a.Type == "full" ? "reauthentication_required" : "guest_device_token_invalid");
+                if (a.DeletionRequestedAt != null) return Reply.Error(409, "deletion_already_pending");
+                a.DeletionRequestId = "adr_" + Hex(32);
+                a.DeletionRequestedAt = DateTime.UtcNow;
+                a.DeletionDue = a.DeletionRequestedAt.Value.AddDays(DeletionGraceDays);
+                RevokeAllTokens(a.Id);
+                CloseStreams(a.Id);
+                return Reply.With(202, DeletionBody(a, false, 1));
             });
 
             On("GET", "/me/deletion", Access.Account, call =>

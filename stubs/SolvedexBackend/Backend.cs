@@ -168,7 +168,7 @@ namespace SolvedexBackend
             if (header != null && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
                 call.Account = AccountFromAccessToken(header.Substring(7).Trim());
             if (access == Access.Public) return null;
-            if (call.Account == null) return Reply.Error(401, header == null ? "authentication_required" : "auth_session_invalid");
+            if (call.Account == null) return Reply.Error(401, header == null ? "bearer_token_required" : "auth_session_invalid");
             if (call.Account.DeletionRequestedAt != null && call.Account.DeletionDue <= DateTime.UtcNow) return Reply.Error(401, "account_deleted");
             if (access == Access.Full && call.Account.Type != "full") return Reply.Error(403, "account_required");
             return null;
