@@ -24,7 +24,7 @@ namespace Solvedex.Tests.Skeleton
             CopyTree(Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"), store);
             if (tampered)
             {
-                File.AppendAllText(Path.Combine(store, "releases", "skeleton-cast-1", "StandaloneLinux64", "HermesCastCatalog.asset.json"), " ");
+                File.AppendAllText(Path.Combine(store, "releases", "local-match-1", "StandaloneLinux64", "HermesCastCatalog.asset.json"), " ");
             }
             string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
             string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
