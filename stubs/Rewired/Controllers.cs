@@ -1,4 +1,4 @@
-// Stand-in for Rewired: controllers. No device is connected; a virtual joystick holds the values the game writes, seen from the next frame on.
+// Stand-in for Rewired: controllers. No device is connected but the scripted gamepad of SOLVEDEX_PLAYER_INPUT; a virtual joystick holds the values the game writes, seen from the next frame on.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -14,6 +14,9 @@ namespace Rewired
         private int snapshotFrame = -1;
         private float snapshotTime;
         private float previousSnapshotTime;
+
+        /// <summary>The presses a scripted gamepad plays; null for the others.</summary>
+        internal PlayerInputFile script;
 
         protected Controller(int id, string name, ControllerType type, int elementCount)
         {
@@ -53,6 +56,10 @@ namespace Rewired
                 return;
             }
             snapshotFrame = frame;
+            if (script != null && this is Joystick pad)
+            {
+                script.Play(pad, frame, Time.unscaledTime);
+            }
             previousSnapshotTime = snapshotTime;
             snapshotTime = Time.unscaledTime;
             float[] swap = previous;

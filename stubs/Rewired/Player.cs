@@ -283,7 +283,7 @@ namespace Rewired
                     .SelectMany(m => m.ElementMapsWithAction(actionId)).ToArray();
             }
 
-            /// <summary>Puts back the default maps: the keyboard has none here; a virtual joystick gets the gamepad map.</summary>
+            /// <summary>Puts back the default maps: the keyboard has none here; a joystick gets the gamepad map.</summary>
             public void LoadDefaultMaps(ControllerType controllerType)
             {
                 maps.RemoveAll(m => m.controllerType == controllerType);
@@ -296,7 +296,7 @@ namespace Rewired
             internal void LoadDefaultMaps(Controller controller)
             {
                 ClearMaps(controller.type, controller.id);
-                if (controller is Joystick joystick && joystick.isVirtual)
+                if (controller is Joystick)
                 {
                     AddMap(ControllerType.Joystick, controller.id, ReInput.mapping.DefaultGamepadMap());
                 }

@@ -1,4 +1,4 @@
-// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard and a mouse, no joystick unless the game creates one.
+// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard and a mouse, no joystick unless the game creates one or SOLVEDEX_PLAYER_INPUT names the person's gamepad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +13,11 @@ namespace Rewired
         public static readonly ControllerHelper controllers = new ControllerHelper();
         public static readonly ConfigHelper configuration = new ConfigHelper();
         public static readonly MappingHelper mapping = new MappingHelper();
+
+        static ReInput()
+        {
+            PlayerInputFile.ConnectFromEnvironment();
+        }
 
         public static event Action<ControllerStatusChangedEventArgs> ControllerConnectedEvent;
         public static event Action<ControllerStatusChangedEventArgs> ControllerPreDisconnectEvent;
@@ -90,6 +95,15 @@ namespace Rewired
                     all.AddRange(joysticks);
                     return all.AsReadOnly();
                 }
+            }
+
+            /// <summary>A gamepad connected from the start (the person's, played from a file).</summary>
+            internal Joystick ConnectJoystick(string name)
+            {
+                var joystick = new Joystick(nextJoystickId++, name);
+                joysticks.Add(joystick);
+                RaiseConnected(joystick);
+                return joystick;
             }
 
             /// <summary>A joystick that the game feeds itself; it counts as connected.</summary>
@@ -191,7 +205,7 @@ namespace Rewired
                 return new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
             }
 
-            /// <summary>Stick to movement, and the buttons the touch controls write (4 Dash, 5 Back, 7 Swipe, 8 Throw, 15 Start).</summary>
+            /// <summary>Stick to movement and UI moves, and the buttons the touch controls write (4 Dash and UI submit, 5 Back and UI cancel, 7 Swipe, 8 Throw, 15 Start).</summary>
             internal ControllerMap DefaultGamepadMap()
             {
                 var map = new ControllerMap(ControllerType.Joystick, 0, 0);
@@ -202,6 +216,10 @@ namespace Rewired
                 map.Add(new ActionElementMap { elementIdentifierId = 7, actionId = 3, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 1" });
                 map.Add(new ActionElementMap { elementIdentifierId = 8, actionId = 4, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 2" });
                 map.Add(new ActionElementMap { elementIdentifierId = 15, actionId = 6, elementType = ControllerElementType.Button, elementIdentifierName = "Center 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 0, actionId = 16, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick X" });
+                map.Add(new ActionElementMap { elementIdentifierId = 1, actionId = 17, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick Y" });
+                map.Add(new ActionElementMap { elementIdentifierId = 4, actionId = 18, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 1" });
+                map.Add(new ActionElementMap { elementIdentifierId = 5, actionId = 19, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 2" });
                 return map;
             }
         }

@@ -1,0 +1,147 @@
+// Stand-in for the person's gamepad: with SOLVEDEX_PLAYER_INPUT=<file>, a gamepad connected to player 0 from the start plays that file's presses.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+namespace Rewired
+{
+    /// <summary>
+    /// The file holds one press a line: <c>&lt;when&gt; &lt;action&gt; [= &lt;value&gt;] [for &lt;seconds&gt;]</c>.
+    /// <c>when</c> is seconds since the start (<c>12.5</c>) or a frame (<c>300f</c>); the action is named as
+    /// the game's input configuration names it (<c>UISubmit</c>, <c>Dash</c>, <c>Move Horizontal</c>…); the
+    /// value (default 1) is for an axis; a press lasts 0.1 s unless <c>for</c> says. Blank lines and
+    /// lines starting with <c>#</c> are skipped. The pad presses the gamepad element its map binds to
+    /// the action, as the person would.
+    /// </summary>
+    public sealed class PlayerInputFile
+    {
+        public const string EnvironmentVariable = "SOLVEDEX_PLAYER_INPUT";
+        private const float DefaultHold = 0.1f;
+
+        private static readonly Regex Line = new Regex(
+            @"^(?<when>\d+(\.\d+)?)(?<frame>f)?\s+(?<action>.+?)(\s*=\s*(?<value>-?\d+(\.\d+)?))?(\s+for\s+(?<hold>\d+(\.\d+)?))?$",
+            RegexOptions.CultureInvariant);
+
+        public sealed class Press
+        {
+            public float Seconds = -1f;
+            public int Frame = -1;
+            public string Action;
+            public float Value = 1f;
+            public float Hold = DefaultHold;
+            internal float startedAt = -1f;
+        }
+
+        private readonly List<Press> presses;
+        private readonly HashSet<Press> announced = new HashSet<Press>();
+        private ControllerMap layout;
+
+        private PlayerInputFile(List<Press> presses)
+        {
+            this.presses = presses;
+        }
+
+        public IList<Press> Presses => presses.AsReadOnly();
+
+        /// <summary>Reads the presses; a line that is not a press, or names an action that no gamepad element drives, is an error with its line number.</summary>
+        public static PlayerInputFile Parse(string text)
+        {
+            var presses = new List<Press>();
+            string[] lines = text.Replace("\r", string.Empty).Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string line = lines[i].Trim();
+                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+                Match m = Line.Match(line);
+                if (!m.Success)
+                {
+                    throw new FormatException("line " + (i + 1) + ": expected '<seconds|frame>f <action> [= <value>] [for <seconds>]', got '" + line + "'");
+                }
+                var press = new Press { Action = m.Groups["action"].Value };
+                if (ReInput.mapping.GetAction(press.Action) == null)
+                {
+                    throw new FormatException("line " + (i + 1) + ": unknown action '" + press.Action + "'");
+                }
+                if (!ReInput.mapping.DefaultGamepadMap().ContainsAction(ReInput.mapping.ActionId(press.Action)))
+                {
+                    throw new FormatException("line " + (i + 1) + ": no gamepad button or stick drives '" + press.Action + "'");
+                }
+                float when = float.Parse(m.Groups["when"].Value, CultureInfo.InvariantCulture);
+                if (m.Groups["frame"].Success) press.Frame = (int)when;
+                else press.Seconds = when;
+                if (m.Groups["value"].Success) press.Value = float.Parse(m.Groups["value"].Value, CultureInfo.InvariantCulture);
+                if (m.Groups["hold"].Success) press.Hold = float.Parse(m.Groups["hold"].Value, CultureInfo.InvariantCulture);
+                presses.Add(press);
+            }
+            return new PlayerInputFile(presses);
+        }
+
+        /// <summary>Connects the pad to player 0 when the setting names a file; a file that cannot be read or parsed connects nothing.</summary>
+        internal static void ConnectFromEnvironment()
+        {
+            string path = Environment.GetEnvironmentVariable(EnvironmentVariable);
+            if (string.IsNullOrEmpty(path))
+            {
+                return;
+            }
+            PlayerInputFile file;
+            try
+            {
+                file = Parse(File.ReadAllText(path));
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException)
+            {
+                Debug.LogError("[PlayerInput] " + EnvironmentVariable + "=" + path + " refused: " + e.Message);
+                return;
+            }
+            Joystick pad = ReInput.controllers.ConnectJoystick("Gamepad (" + Path.GetFileName(path) + ")");
+            pad.script = file;
+            ReInput.players.GetPlayer(0).controllers.AddController(pad, true);
+            Debug.Log("[PlayerInput] gamepad for Player0 plays " + file.presses.Count + " presses from " + path);
+        }
+
+        /// <summary>Writes the elements of the pad for this frame: each action pressed now presses the element that the gamepad's layout binds to it.</summary>
+        internal void Play(Joystick pad, int frame, float now)
+        {
+            if (layout == null)
+            {
+                layout = ReInput.mapping.DefaultGamepadMap();
+            }
+            var values = new Dictionary<int, float>();
+            foreach (ActionElementMap element in layout.AllMaps)
+            {
+                values[element.elementIdentifierId] = 0f;
+            }
+            foreach (Press press in presses)
+            {
+                if (press.startedAt < 0f && (press.Frame >= 0 ? frame >= press.Frame : now >= press.Seconds))
+                {
+                    press.startedAt = now;
+                }
+                if (press.startedAt < 0f || now >= press.startedAt + press.Hold)
+                {
+                    continue;
+                }
+                if (announced.Add(press))
+                {
+                    Debug.Log("[PlayerInput] " + press.Action + (press.Value != 1f ? " = " + press.Value.ToString(CultureInfo.InvariantCulture) : string.Empty)
+                        + " at " + now.ToString("F2", CultureInfo.InvariantCulture) + "s frame " + frame);
+                }
+                foreach (ActionElementMap element in layout.ElementMapsWithAction(ReInput.mapping.ActionId(press.Action)))
+                {
+                    values[element.elementIdentifierId] = element.elementType == ControllerElementType.Axis ? press.Value : (press.Value != 0f ? 1f : 0f);
+                }
+            }
+            foreach (KeyValuePair<int, float> value in values)
+            {
+                pad.Write(value.Key, value.Value);
+            }
+        }
+    }
+}
