@@ -224,6 +224,9 @@ public class GameManager : Singleton<GameManager>
 		}
 		yield return StartCoroutine(levelManager.InitNewLevel(roundNumber - 1));
 		PlacePlayers(roundNumber - 1);
+		// The camera frames the new level, then follows its moving scenery.
+		Singleton<CameraFX>.Instance.ResetCamera();
+		Singleton<Camera3D>.Instance.AddAllSceneryToCamera();
 	}
 
 	/// <summary>
@@ -260,15 +263,22 @@ public class GameManager : Singleton<GameManager>
 		{
 			Singleton<UIManager>.Instance.gameplayCanvas.enabled = true;
 		}
-		UIMenuBase roundTitles = Singleton<UIManager>.Instance.GetMenu(UIMenuBase.MenuType.RoundTitles);
+		UIMenuRoundTitles roundTitles = Singleton<UIManager>.Instance.GetMenu(UIMenuBase.MenuType.RoundTitles) as UIMenuRoundTitles;
 		if (roundTitles != null)
 		{
+			// Ready then Go: the round plays from Go on; the titles menu closes itself when its
+			// sequence ends.
 			Singleton<UIManager>.Instance.PushMenu(roundTitles, true);
+			roundTitles.ShowRoundTitles();
+			while (roundTitles.titlesShowing)
+			{
+				yield return null;
+			}
 		}
-		yield return new WaitForSeconds(0.5f);
 		Singleton<LevelManager>.Instance.StartMovingObjects();
 		Singleton<LevelManager>.Instance.StartSpawningPowerups();
 		gameState = GameState.Playing;
+		Debug.Log("[GameManager] ROUND_START round=" + roundNumber + " players=" + players.Count);
 		if (gifRecorder != null && Singleton<SettingsManager>.Instance.GameOptions.recordReplays)
 		{
 			gifRecorder.StartRecording();
@@ -300,6 +310,7 @@ public class GameManager : Singleton<GameManager>
 		RecycleAll(activeFires);
 		RecycleAll(activeSlimes);
 		RecycleAll(spawnedPowerups);
+		Singleton<DecalManager>.Instance.CleanUpDecals();
 		for (int i = 0; i < players.Count; i++)
 		{
 			if (players[i] != null)
@@ -592,7 +603,8 @@ public class GameManager : Singleton<GameManager>
 	}
 
 	/// <summary>
-	/// One player per seat: NetRoster.Pending when set, else the ready players of the lobby.
+	/// One player per seat: NetRoster.Pending when set, else the ready players of the lobby, each
+	/// with the character of the roster and the hat chosen in the lobby.
 	/// </summary>
 	void SpawnSeats()
 	{
@@ -602,6 +614,12 @@ public class GameManager : Singleton<GameManager>
 			SpawnSeat(seats[i]);
 		}
 		decoysInMatch = (Singleton<SettingsManager>.Instance.MatchSettings.availablePowerups & PowerupType.Decoy) != 0;
+		string spawned = "";
+		for (int i = 0; i < players.Count; i++)
+		{
+			spawned += " " + players[i].playerID + ":" + players[i].playerType + ":character=" + players[i].characterID;
+		}
+		Debug.Log("[GameManager] MATCH_START seats=" + seats.Count + " spawned=" + players.Count + spawned);
 	}
 
 	List<NetRoster.Seat> LobbySeats()
@@ -625,8 +643,9 @@ public class GameManager : Singleton<GameManager>
 				team = uiPlayer.team,
 				playerType = uiPlayer.playerType,
 				rewiredID = uiPlayer.rewiredPlayer != null ? uiPlayer.rewiredPlayer.id : uiPlayer.playerID,
-				character = uiPlayer.character,
-				equippedHat = uiPlayer.character.equippedHat
+				character = GetCharacterPrefab(uiPlayer.character.characterType),
+				equippedHat = uiPlayer.character.equippedHat,
+				overrideEquippedHat = true
 			});
 		}
 		return seats;
