@@ -104,6 +104,7 @@ namespace SOLVEDEX.Net.Bootstrap
 
             GameObject events = new GameObject("EventSystem");
             EventSystem eventSystem = events.AddComponent<EventSystem>();
+            events.AddComponent<Rewired.Integration.UnityUI.RewiredStandaloneInputModule>();
             UIEventSystemPlayerSwapper swapper = events.AddComponent<UIEventSystemPlayerSwapper>();
             SceneManager.MoveGameObjectToScene(events, scene);
 
