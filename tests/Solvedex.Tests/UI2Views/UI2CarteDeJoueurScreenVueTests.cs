@@ -1,4 +1,5 @@
 using SOLVEDEX.UI2;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Solvedex.Tests.UI2Views
@@ -6,8 +7,8 @@ namespace Solvedex.Tests.UI2Views
     [Collection("Environment")]
     public sealed class UI2CarteDeJoueurScreenVueTests
     {
-        // The card opens on its own title; a family opened from it titles the screen, and without a
-        // session its rewards say so.
+        // The card opens on its own title; the slot pressed in its locker titles the screen with
+        // its family, and without a session its rewards say so.
         [Fact]
         public void UneFamilleDeLaCarteTitreLEcranEtDitLAbsenceDeSession()
         {
@@ -15,7 +16,7 @@ namespace Solvedex.Tests.UI2Views
             {
                 Assert.Equal("My card", vue.Ecran.titreDuSousEcran.text);
 
-                vue.Ecran.OuvrirLaFamille(1, false);
+                vue.Ecran.emplacementsDuCasier[1].bouton.GetComponent<Button>().onClick.Invoke();
 
                 Assert.Equal("Frames", vue.Ecran.titreDuSousEcran.text);
                 Assert.Equal("Not logged in", vue.Ecran.etatRecompensesTitre.text);

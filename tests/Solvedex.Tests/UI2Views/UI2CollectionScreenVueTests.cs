@@ -1,4 +1,5 @@
 using SOLVEDEX.UI2;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Solvedex.Tests.UI2Views
@@ -6,8 +7,8 @@ namespace Solvedex.Tests.UI2Views
     [Collection("Environment")]
     public sealed class UI2CollectionScreenVueTests
     {
-        // The locker shows an empty slot for each accessory family the account has nothing in, and
-        // opening a family titles the screen with it.
+        // The locker shows an empty slot for each accessory family the account has nothing in, and the
+        // family pressed on the rail titles the screen.
         [Fact]
         public void LeCasierEstVideEtUneFamilleOuverteTitreLEcran()
         {
@@ -15,7 +16,7 @@ namespace Solvedex.Tests.UI2Views
             {
                 Assert.Equal("None", vue.Ecran.emplacementsDuCasier[0].nomDeLObjet.text);
 
-                vue.Ecran.OuvrirLaFamille(1, false);
+                vue.Ecran.entreesDuRail[1].bouton.GetComponent<Button>().onClick.Invoke();
 
                 Assert.Equal("Glasses", vue.Ecran.titreDuSousEcran.text);
             }

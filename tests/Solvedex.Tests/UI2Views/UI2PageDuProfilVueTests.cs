@@ -1,4 +1,5 @@
 using SOLVEDEX.UI2;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Solvedex.Tests.UI2Views
@@ -6,8 +7,8 @@ namespace Solvedex.Tests.UI2Views
     [Collection("Environment")]
     public sealed class UI2PageDuProfilVueTests
     {
-        // The profile shows the account's free-for-all counts (none yet) and a chosen tab takes the
-        // upper-case word.
+        // The profile shows the account's free-for-all counts (none yet) and the tab pressed opens
+        // and takes the upper-case word.
         [Fact]
         public void LeProfilMontreSesComptesEtLOngletChoisi()
         {
@@ -17,7 +18,7 @@ namespace Solvedex.Tests.UI2Views
                 Assert.Equal("Matches", vue.Ecran.libellesFfa[0].text);
                 Assert.Equal("PROFILE", vue.Ecran.motsDesOnglets[0].text);
 
-                vue.Ecran.ChoisirLOnglet(UI2PageDuProfil.Onglet.Succes);
+                vue.Ecran.onglets[1].GetComponent<Button>().onClick.Invoke();
 
                 Assert.Equal(UI2PageDuProfil.Onglet.Succes, vue.Ecran.OngletActif);
                 Assert.Equal("ACHIEVEMENTS", vue.Ecran.motsDesOnglets[1].text);
