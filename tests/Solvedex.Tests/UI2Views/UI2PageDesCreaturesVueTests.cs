@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using SOLVEDEX.UI2;
 using Xunit;
 
@@ -11,8 +12,8 @@ namespace Solvedex.Tests.UI2Views
 
         public void Dispose() => UI2Stubs.ForcerLesCreaturesDeBase(null);
 
-        // The page counts the roster by category and shows the player's creature; a creature chosen
-        // becomes the player's and its sheet shows it.
+        // The page counts the roster by category, lays its creatures out as cards in the grid and shows
+        // the player's creature; a creature chosen becomes the player's and its sheet shows it.
         [Fact]
         public void LaPageCompteLeRosterEtLaCreatureChoisieDevientCelleDuJoueur()
         {
@@ -21,6 +22,8 @@ namespace Solvedex.Tests.UI2Views
                 Assert.Equal("2", vue.Ecran.comptesDesCategories[0].text);
                 Assert.Equal("0", vue.Ecran.comptesDesCategories[3].text);
                 Assert.Equal("Alpha", vue.Ecran.ficheNom.text);
+                UI2CarteDeCreature[] cartes = vue.Ecran.grille.contenu.GetComponentsInChildren<UI2CarteDeCreature>(true);
+                Assert.Equal(new[] { "Alpha", "Beta" }, cartes.Select(c => c.nom.text).OrderBy(n => n));
 
                 vue.Ecran.Choisir("Beta", null);
 
