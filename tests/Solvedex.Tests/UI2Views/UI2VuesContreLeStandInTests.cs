@@ -49,7 +49,12 @@ namespace Solvedex.Tests.UI2Views
             finally
             {
                 banc.Dispose();
+                Arreter();
                 UI2Galerie.ResetForTests();
+                UI2Stubs.ResetForTests();
+                UI2EtatsDeDomaine.ResetForTests();
+                UI2Capabilities.ResetForTests();
+                UI2CompteAppareil.DeclareBackendSession(null, false, null);
                 File.Delete(boutique);
             }
         }
