@@ -32,7 +32,8 @@ namespace Solvedex.Tests.UI2Views
         };
 
         // The shop lays out what is served: the first article of the rotation as the featured
-        // card, the next ones on the daily shelf, each with its name and price.
+        // card, the next ones on the daily shelf, each with its name and price; pressing a card
+        // puts it on the offer's sheet.
         [Fact]
         public void LaBoutiqueMontreLaRotationServie()
         {
@@ -49,6 +50,13 @@ namespace Solvedex.Tests.UI2Views
             Assert.Equal("Snorkel", ecran.cartes[0].nom.text);
             Assert.Contains("450", ecran.cartes[0].prix.text);
             Assert.False(ecran.cartes[1].gameObject.activeSelf);
+
+            ecran.cartes[0].bouton.onClick.Invoke();
+            banc.Tourner();
+            Assert.Equal("Snorkel", ecran.fiche.nom.text);
+            ecran.vedette.bouton.onClick.Invoke();
+            banc.Tourner();
+            Assert.Equal("Cap", ecran.fiche.nom.text);
             Assert.Empty(banc.Erreurs);
         }
     }
