@@ -29,5 +29,22 @@ namespace Solvedex.Tests.UI2Views
             banc.Tourner(() => !ecran.IsOpen);
             Assert.False(ecran.IsOpen);
         }
+
+        // The credits "+" brick grafts beside a hub's credits balance once, and stays hidden and
+        // unusable while payments offer no top-up.
+        [Fact]
+        public void LePlusDesCreditsSeGreffeEtResteCacheSansRecharge()
+        {
+            var hub = banc.Installer<UI2CollectionScreen>(UI2CollectionScreen.CatalogName);
+
+            UI2ButtonStyle plus = UI2RechargeBalance.Greffer(hub);
+
+            Assert.NotNull(plus);
+            Assert.Same(hub.bandeauCristalViolet.transform.parent, plus.transform.parent);
+            Assert.Equal("ObtenirCredits", plus.name);
+            Assert.Same(plus, UI2RechargeBalance.Greffer(hub));
+            Assert.Equal(0f, plus.GetComponent<UnityEngine.CanvasGroup>().alpha);
+            Assert.False(plus.GetComponent<Button>().enabled);
+        }
     }
 }
