@@ -11,8 +11,8 @@ namespace Solvedex.Tests.UI2Views
         [Fact]
         public void LaCarteMontreLeCompteRegarde()
         {
-            UI2Inspect.Regarder(new UI2Social.Ami { accountId = "solvedex_0123456789abcdef0123456789a", displayName = "Zed" });
-            using (var vue = new VueDUnEcran<UI2InspectScreen>(UI2InspectScreen.CatalogName))
+            using (var vue = new VueDUnEcran<UI2InspectScreen>(UI2InspectScreen.CatalogName,
+                () => UI2Inspect.Regarder(new UI2Social.Ami { accountId = "solvedex_0123456789abcdef0123456789a", displayName = "Zed" })))
             {
                 Assert.Equal("Zed", vue.Ecran.cartePseudo.text);
                 Assert.Equal("BLOCK", vue.Ecran.boutonBloquer.label.text);

@@ -8,8 +8,6 @@ namespace Solvedex.Tests.UI2Views
     [Collection("Environment")]
     public sealed class UI2PageDesCreaturesVueTests : IDisposable
     {
-        public UI2PageDesCreaturesVueTests() => UI2Stubs.ForcerLesCreaturesDeBase(new[] { "Alpha", "Beta" });
-
         public void Dispose() => UI2Stubs.ForcerLesCreaturesDeBase(null);
 
         // The page counts the roster by category, lays its creatures out as cards in the grid and shows
@@ -17,7 +15,8 @@ namespace Solvedex.Tests.UI2Views
         [Fact]
         public void LaPageCompteLeRosterEtLaCreatureChoisieDevientCelleDuJoueur()
         {
-            using (var vue = new VueDUnEcran<UI2PageDesCreatures>(UI2PageDesCreatures.CatalogName))
+            using (var vue = new VueDUnEcran<UI2PageDesCreatures>(UI2PageDesCreatures.CatalogName,
+                () => UI2Stubs.ForcerLesCreaturesDeBase(new[] { "Alpha", "Beta" })))
             {
                 Assert.Equal("2", vue.Ecran.comptesDesCategories[0].text);
                 Assert.Equal("0", vue.Ecran.comptesDesCategories[3].text);

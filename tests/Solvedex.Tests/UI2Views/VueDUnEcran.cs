@@ -7,15 +7,21 @@ using Object = UnityEngine.Object;
 
 namespace Solvedex.Tests.UI2Views
 {
-    /// <summary>A UI2 screen made from its shipped view (UI2/Prefabs/&lt;name&gt;), set up and opened as the menus do.</summary>
+    /// <summary>
+    /// A UI2 screen made from its shipped view (UI2/Prefabs/&lt;name&gt;), set up and opened as the menus do, with no
+    /// backend snapshot nor domain state left by an earlier test (the test's own state is posed just before it opens).
+    /// </summary>
     internal sealed class VueDUnEcran<T> : IDisposable where T : UI2MenuBase
     {
         private readonly List<GameObject> objets = new List<GameObject>();
 
         public T Ecran { get; }
 
-        public VueDUnEcran(string nom)
+        public VueDUnEcran(string nom, Action avantLOuverture = null)
         {
+            UI2Stubs.ResetForTests();
+            UI2EtatsDeDomaine.ResetForTests();
+            avantLOuverture?.Invoke();
             objets.Add(new GameObject("UIManager").AddComponent<UIManager>().gameObject);
             GameObject vue = Resources.Load<GameObject>("UI2/Prefabs/" + nom);
             GameObject instance = Object.Instantiate(vue);
@@ -27,6 +33,11 @@ namespace Solvedex.Tests.UI2Views
 
         public string Texte(string chemin) => Ecran.transform.Find(chemin).GetComponent<TextMeshProUGUI>().text;
 
-        public void Dispose() => objets.ForEach(Object.DestroyImmediate);
+        public void Dispose()
+        {
+            objets.ForEach(Object.DestroyImmediate);
+            UI2Stubs.ResetForTests();
+            UI2EtatsDeDomaine.ResetForTests();
+        }
     }
 }
