@@ -1,3 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
@@ -7,6 +16,23 @@ namespace SOLVEDEX.Net.Skeleton
     /// </summary>
     public sealed class MatchmakingLobbyEnvironment
     {
+        /// <summary>
+        /// The roster as JSON: {"team_count":N,"seats":[{"account_id","display_name","team",
+        /// "creature","loadout":{"creature","hats","glasses","shoes","boomerangs","character_id",
+        /// "package_sha256"}}]}. The account is the join ticket's subject; "creature" and
+        /// "loadout" may be left out.
+        /// </summary>
+        public const string RosterName = "SOLVEDEX_MATCHMADE_ROSTER";
+        /// <summary>The presentation window in whole seconds.</summary>
+        public const string PresentationSecondsName = "SOLVEDEX_MATCHMADE_PRESENTATION_S";
+
+        private const int MaximumEnvironmentValueLength = 8192;
+        /// <summary>The matchmade lobby itself lasts 600 s at most.</summary>
+        private const int MaximumPresentationSeconds = 600;
+        private static readonly Regex AccountIdPattern =
+            new Regex("^solvedex_[0-9a-f]{32}$", RegexOptions.CultureInvariant);
+        private static readonly object CurrentGate = new object();
+
         private static readonly MatchmakingLobbyEnvironment Inert =
             new MatchmakingLobbyEnvironment(MatchmakingLobbyArmamentState.Inert, null, null, 0);
 
@@ -26,7 +52,166 @@ namespace SOLVEDEX.Net.Skeleton
 
         public static MatchmakingLobbyEnvironment Current
         {
-            get { return current; }
+            get { lock (CurrentGate) { return current; } }
+        }
+
+        /// <summary>Reads the process environment once and publishes it as Current.</summary>
+        public static MatchmakingLobbyEnvironment InitializeCurrentProcess()
+        {
+            MatchmakingLobbyEnvironment captured = Load(Environment.GetEnvironmentVariable);
+            lock (CurrentGate)
+            {
+                current = captured;
+                return current;
+            }
+        }
+
+        /// <summary>
+        /// Inert when neither setting is present, armed when both are valid, invalid otherwise.
+        /// The values are never logged, only the reason.
+        /// </summary>
+        public static MatchmakingLobbyEnvironment Load(Func<string, string> readEnvironment)
+        {
+            if (readEnvironment == null)
+            {
+                throw new ArgumentNullException(nameof(readEnvironment));
+            }
+            try
+            {
+                string rosterText = readEnvironment(RosterName);
+                string secondsText = readEnvironment(PresentationSecondsName);
+                bool hasRoster = !string.IsNullOrEmpty(rosterText);
+                bool hasSeconds = !string.IsNullOrEmpty(secondsText);
+                if (!hasRoster && !hasSeconds)
+                {
+                    return Inert;
+                }
+                if (!hasRoster || !hasSeconds)
+                {
+                    return Invalid("matchmade-environment-partial");
+                }
+                int seconds;
+                if (secondsText.Length > 3
+                    || !int.TryParse(secondsText, NumberStyles.None, CultureInfo.InvariantCulture, out seconds)
+                    || seconds < 1 || seconds > MaximumPresentationSeconds)
+                {
+                    return Invalid("matchmade-presentation-invalid");
+                }
+                if (rosterText.Length > MaximumEnvironmentValueLength)
+                {
+                    return Invalid("matchmade-roster-unreadable");
+                }
+                string reason;
+                MatchmadeRoster roster = ReadRoster(rosterText, out reason);
+                return roster == null
+                    ? Invalid(reason)
+                    : new MatchmakingLobbyEnvironment(MatchmakingLobbyArmamentState.Armed, null, roster, seconds);
+            }
+            catch (Exception)
+            {
+                return Invalid("matchmade-environment-unreadable");
+            }
+        }
+
+        private static MatchmadeRoster ReadRoster(string text, out string reason)
+        {
+            JObject root;
+            try
+            {
+                using (JsonTextReader reader = new JsonTextReader(new StringReader(text)))
+                {
+                    reader.DateParseHandling = DateParseHandling.None;
+                    root = JToken.ReadFrom(reader) as JObject;
+                }
+            }
+            catch (JsonException)
+            {
+                root = null;
+            }
+            JArray seatsJson = root == null ? null : root["seats"] as JArray;
+            JValue teamCountJson = root == null ? null : root["team_count"] as JValue;
+            if (seatsJson == null || teamCountJson == null || teamCountJson.Type != JTokenType.Integer)
+            {
+                reason = "matchmade-roster-unreadable";
+                return null;
+            }
+            if (!OnlineSessionPolicy.IsSupportedPlayerCount(seatsJson.Count))
+            {
+                reason = "matchmade-roster-seat-count";
+                return null;
+            }
+            long teamCount = (long)teamCountJson;
+            if (teamCount != 0 && (teamCount < TeamRosterPolicy.MinimumTeamCount || teamCount > TeamRosterPolicy.MaximumTeamCount))
+            {
+                reason = "matchmade-roster-team-invalid";
+                return null;
+            }
+            var seats = new MatchmadeSeat[seatsJson.Count];
+            var accounts = new HashSet<string>(StringComparer.Ordinal);
+            for (int index = 0; index < seats.Length; index++)
+            {
+                JObject seat = seatsJson[index] as JObject;
+                string accountId = seat == null ? null : Text(seat, "account_id");
+                if (accountId == null || !AccountIdPattern.IsMatch(accountId) || !accounts.Add(accountId))
+                {
+                    reason = "matchmade-roster-account-invalid";
+                    return null;
+                }
+                string displayName = Text(seat, "display_name");
+                if (string.IsNullOrEmpty(displayName)
+                    || Encoding.UTF8.GetByteCount(displayName) > MatchmadePresentationWireV25.MaximumNameBytes)
+                {
+                    reason = "matchmade-roster-name-invalid";
+                    return null;
+                }
+                // Deathmatch seats are on team 0; in team mode every seat is on a team 1..N.
+                JValue teamJson = seat["team"] as JValue;
+                long team = teamJson != null && teamJson.Type == JTokenType.Integer ? (long)teamJson : -1;
+                if (teamCount == 0 ? team != TeamRosterPolicy.NoTeam : team < TeamRosterPolicy.FirstTeam || team > teamCount)
+                {
+                    reason = "matchmade-roster-team-invalid";
+                    return null;
+                }
+                MatchmadeSeatLoadoutV26 loadout = MatchmadeSeatLoadoutV26.Absent;
+                JToken loadoutJson = seat["loadout"];
+                if (loadoutJson != null && loadoutJson.Type != JTokenType.Null)
+                {
+                    JObject served = loadoutJson as JObject;
+                    if (served == null)
+                    {
+                        reason = "matchmade-roster-loadout-invalid";
+                        return null;
+                    }
+                    loadout = new MatchmadeSeatLoadoutV26
+                    {
+                        Servi = true,
+                        CreatureSlug = Text(served, "creature"),
+                        Hats = Text(served, "hats"),
+                        Glasses = Text(served, "glasses"),
+                        Shoes = Text(served, "shoes"),
+                        Boomerangs = Text(served, "boomerangs"),
+                        CharacterId = Text(served, "character_id"),
+                        PackageSha256 = Text(served, "package_sha256"),
+                    };
+                }
+                seats[index] = new MatchmadeSeat(
+                    accountId, displayName, (int)team, Text(seat, "creature"), loadout,
+                    null, false, null, default(BotSeatProfile));
+            }
+            reason = null;
+            return new MatchmadeRoster(seats, (int)teamCount);
+        }
+
+        /// <summary>A string field, or null when it is absent or not a string.</summary>
+        private static string Text(JObject value, string name)
+        {
+            JValue field = value[name] as JValue;
+            return field != null && field.Type == JTokenType.String ? (string)field : null;
+        }
+
+        private static MatchmakingLobbyEnvironment Invalid(string reason)
+        {
+            return new MatchmakingLobbyEnvironment(MatchmakingLobbyArmamentState.Invalid, reason, null, 0);
         }
 
         public MatchmakingLobbyArmamentState State { get; }

@@ -1,5 +1,6 @@
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Contracts;
+using SOLVEDEX.Net.Skeleton;
 using UnityEngine;
 
 namespace SOLVEDEX.Net.Bootstrap
@@ -42,6 +43,7 @@ namespace SOLVEDEX.Net.Bootstrap
             if (Decision.Config.Role == ProcessRole.Server)
             {
                 HostedAttestationEnvironment.InitializeCurrentProcess();
+                MatchmakingLobbyEnvironment.InitializeCurrentProcess();
             }
         }
 
