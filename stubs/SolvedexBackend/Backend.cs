@@ -95,8 +95,9 @@ namespace SolvedexBackend
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
-            string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-            var call = new Call(this, context, body);
+            var bytes = new MemoryStream();
+            request.InputStream.CopyTo(bytes);
+            var call = new Call(this, context, Encoding.UTF8.GetString(bytes.ToArray())) { RawBytes = bytes.ToArray() };
             Reply reply;
             try { reply = Dispatch(call); }
             catch (Exception e)

@@ -16,6 +16,8 @@ namespace SolvedexBackend
         public readonly JObject Body;
         public readonly NameValueCollection Query;
         public Dictionary<string, string> Params;
+        /// <summary>The body as sent (a binary upload is read from here).</summary>
+        public byte[] RawBytes = Array.Empty<byte>();
         /// <summary>The account of the bearer, or null (set before the handler runs).</summary>
         public Account Account;
 

@@ -19,8 +19,8 @@ namespace SOLVEDEX.Net.Skeleton
         /// <summary>
         /// The roster as JSON: {"team_count":N,"seats":[{"account_id","display_name","team",
         /// "creature","loadout":{"creature","hats","glasses","shoes","boomerangs","character_id",
-        /// "package_sha256"}}]}. The account is the join ticket's subject; "creature" and
-        /// "loadout" may be left out.
+        /// "package_sha256"},"persona":{...}}]}. The account is the join ticket's subject; a
+        /// persona seat has no account; "creature", "loadout" and "persona" may be left out.
         /// </summary>
         public const string RosterName = "SOLVEDEX_MATCHMADE_ROSTER";
         /// <summary>The presentation window in whole seconds.</summary>
@@ -151,10 +151,19 @@ namespace SOLVEDEX.Net.Skeleton
             for (int index = 0; index < seats.Length; index++)
             {
                 JObject seat = seatsJson[index] as JObject;
+                JObject persona = seat == null ? null : seat["persona"] as JObject;
                 string accountId = seat == null ? null : Text(seat, "account_id");
-                if (accountId == null || !AccountIdPattern.IsMatch(accountId) || !accounts.Add(accountId))
+                // A persona seat is played by the server and holds no account.
+                if (persona == null
+                    && (accountId == null || !AccountIdPattern.IsMatch(accountId) || !accounts.Add(accountId)))
                 {
                     reason = "matchmade-roster-account-invalid";
+                    return null;
+                }
+                BotSeatProfile profile = default(BotSeatProfile);
+                if (persona != null && !TryReadPersona(persona, out profile))
+                {
+                    reason = "matchmade-roster-persona-invalid";
                     return null;
                 }
                 string displayName = Text(seat, "display_name");
@@ -195,11 +204,60 @@ namespace SOLVEDEX.Net.Skeleton
                     };
                 }
                 seats[index] = new MatchmadeSeat(
-                    accountId, displayName, (int)team, Text(seat, "creature"), loadout,
-                    null, false, null, default(BotSeatProfile));
+                    persona == null ? accountId : null, displayName, (int)team, Text(seat, "creature"), loadout,
+                    null, false, persona == null ? null : Text(persona, "id"), profile);
             }
             reason = null;
             return new MatchmadeRoster(seats, (int)teamCount);
+        }
+
+        /// <summary>
+        /// A persona: {"id","brain","level","style","react","aim","err","emote","seed"}, the
+        /// tokens as BotSeatProfile writes them, the dials 0..3000.
+        /// </summary>
+        private static bool TryReadPersona(JObject persona, out BotSeatProfile profile)
+        {
+            profile = default(BotSeatProfile);
+            BotSeatBrain brain;
+            BotSeatLevel level;
+            BotSeatStyle style;
+            int[] dials = new int[4];
+            string[] dialNames = { "react", "aim", "err", "emote" };
+            JValue seed = persona["seed"] as JValue;
+            if (string.IsNullOrEmpty(Text(persona, "id"))
+                || !TryToken(Text(persona, "brain"), BotSeatProfile.BrainToken, out brain)
+                || !TryToken(Text(persona, "level"), BotSeatProfile.LevelToken, out level)
+                || !TryToken(Text(persona, "style"), BotSeatProfile.StyleToken, out style)
+                || seed == null || seed.Type != JTokenType.Integer || (long)seed < 0 || (long)seed > uint.MaxValue)
+            {
+                return false;
+            }
+            for (int index = 0; index < dials.Length; index++)
+            {
+                JValue dial = persona[dialNames[index]] as JValue;
+                if (dial == null || dial.Type != JTokenType.Integer || (long)dial < 0 || (long)dial > 3000)
+                {
+                    return false;
+                }
+                dials[index] = (int)(long)dial;
+            }
+            profile = new BotSeatProfile(true, brain, level, style, dials[0], dials[1], dials[2], dials[3],
+                (uint)(long)seed, null);
+            return true;
+        }
+
+        private static bool TryToken<T>(string text, Func<T, string> token, out T value) where T : struct, Enum
+        {
+            foreach (T candidate in (T[])Enum.GetValues(typeof(T)))
+            {
+                if (text != null && string.Equals(token(candidate), text, StringComparison.Ordinal))
+                {
+                    value = candidate;
+                    return true;
+                }
+            }
+            value = default(T);
+            return false;
         }
 
         /// <summary>A string field, or null when it is absent or not a string.</summary>

@@ -1,0 +1,131 @@
+// Stand-in for the game's backend: the game's own dedicated server started for each match (the published player given by --player, on 127.0.0.1 and a free port, with the hosted environment), watched until it listens and ended when its match closes.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+namespace SolvedexBackend
+{
+    public sealed class DedicatedServer
+    {
+        public Process Process;
+        public int Port;
+        public string LogPath;
+        public bool Listening, Exited;
+        public int ExitCode;
+    }
+
+    public sealed partial class Backend
+    {
+        private string serverLogRoot;
+
+        /// <summary>Where each server's log goes (--server-logs, a new temporary folder by default).</summary>
+        public string ServerLogRoot => serverLogRoot ??= Option("server-logs") ?? Directory.CreateTempSubdirectory("solvedex-backend-").FullName;
+
+        /// <summary>
+        /// Starts the server of a match: -solvedex-net-role server on 127.0.0.1 and a free port with the content store,
+        /// the four hosted settings, and the matchmade roster when the match came from a queue. Null when no player was given.
+        /// </summary>
+        public DedicatedServer StartServer(HostedMatch match, string rosterJson, int presentationSeconds)
+        {
+            string player = Option("player");
+            if (string.IsNullOrEmpty(player) || !File.Exists(player))
+            {
+                Console.Error.WriteLine("SOLVEDEX_BACKEND no player to start (--player <published Solvedex>): match " + match.Id + " has no server");
+                return null;
+            }
+            string store = Option("content-store") ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(player)), "003_SOLVEDEX", "ContentStore");
+            var server = new DedicatedServer { Port = FreePort() };
+            Directory.CreateDirectory(ServerLogRoot);
+            server.LogPath = Path.Combine(ServerLogRoot, match.Id + ".log");
+            var start = new ProcessStartInfo(player)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(player)),
+            };
+            foreach (string argument in new[]
+                     {
+                         "-batchmode", "-nographics", "-solvedex-net-role", "server", "-solvedex-net-environment", "development",
+                         "-solvedex-net-address", "127.0.0.1", "-solvedex-net-port", server.Port.ToString(), "-solvedex-net-skeleton",
+                         "-solvedex-net-playable", "-solvedex-content-updates", "-solvedex-content-store", store,
+                     })
+                start.ArgumentList.Add(argument);
+            start.Environment["SOLVEDEX_PLAYER_DATA"] = Directory.CreateTempSubdirectory("solvedex-server-").FullName;
+            start.Environment["SOLVEDEX_HOSTED_MATCH_ID"] = match.Id;
+            start.Environment["SOLVEDEX_ONLINE_URL"] = Address;
+            start.Environment["SOLVEDEX_MATCH_ATTESTATION_SECRET"] = AttestationSecret;
+            start.Environment["SOLVEDEX_JOIN_PUBKEYS"] = JoinPublicKeys;
+            start.Environment.Remove("SOLVEDEX_MATCHMADE_ROSTER");
+            start.Environment.Remove("SOLVEDEX_MATCHMADE_PRESENTATION_S");
+            if (rosterJson != null)
+            {
+                start.Environment["SOLVEDEX_MATCHMADE_ROSTER"] = rosterJson;
+                start.Environment["SOLVEDEX_MATCHMADE_PRESENTATION_S"] = presentationSeconds.ToString();
+            }
+            var log = new StreamWriter(server.LogPath) { AutoFlush = true };
+            server.Process = new Process { StartInfo = start, EnableRaisingEvents = true };
+            DataReceivedEventHandler line = (s, e) =>
+            {
+                if (e.Data == null) return;
+                lock (log) log.WriteLine(e.Data);
+                if (!server.Listening && e.Data.Contains("SKELETON_LISTENING"))
+                    lock (Gate) { server.Listening = true; Console.WriteLine("SOLVEDEX_BACKEND server of " + match.Id + " listening on 127.0.0.1:" + server.Port); }
+            };
+            server.Process.OutputDataReceived += line;
+            server.Process.ErrorDataReceived += line;
+            server.Process.Exited += (s, e) =>
+            {
+                server.Process.WaitForExit();
+                lock (log) log.Dispose();
+                lock (Gate)
+                {
+                    server.Exited = true;
+                    server.ExitCode = server.Process.ExitCode;
+                    Console.WriteLine("SOLVEDEX_BACKEND server of " + match.Id + " exited code=" + server.ExitCode);
+                    ServerExited(match);
+                }
+            };
+            server.Process.Start();
+            server.Process.BeginOutputReadLine();
+            server.Process.BeginErrorReadLine();
+            Console.WriteLine("SOLVEDEX_BACKEND started server of " + match.Id + " pid=" + server.Process.Id + " port=" + server.Port
+                + (rosterJson != null ? " matchmade" : " custom") + " log=" + server.LogPath);
+            return server;
+        }
+
+        /// <summary>Ends the server process of a match (its whole tree).</summary>
+        public static void StopServer(DedicatedServer server)
+        {
+            if (server == null || server.Exited) return;
+            try { server.Process.Kill(true); } catch (Exception) { }
+        }
+
+        /// <summary>A port free on 127.0.0.1 for UDP and TCP alike (the server's transport binds both).</summary>
+        private static int FreePort()
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                using var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                int port = ((IPEndPoint)udp.LocalEndPoint).Port;
+                try
+                {
+                    using var tcp = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    tcp.Bind(new IPEndPoint(IPAddress.Loopback, port));
+                    return port;
+                }
+                catch (SocketException) when (attempt < 20) { }
+            }
+        }
+
+        /// <summary>Stops every server still running (the stand-in is stopping).</summary>
+        private void StopAllServers()
+        {
+            List<HostedMatch> all;
+            lock (Gate) all = new List<HostedMatch>(matches.Values);
+            foreach (HostedMatch m in all) StopServer(m.Server);
+        }
+    }
+}

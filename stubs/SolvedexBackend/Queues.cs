@@ -1,0 +1,284 @@
+// Stand-in for the game's backend: the casual and ranked queues: tickets, the pairing of searchers of one mode (bots fill a mode's seats after a wait), the ready check, cancel and decline, then the match and each player's join ticket.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace SolvedexBackend
+{
+    public sealed class QueueTicket
+    {
+        public string Id, Kind, Mode, AccountId, CohortId;
+        public byte[] JoinPubkey;
+        /// <summary>searching, ready_check, starting, matched, cancelled, declined, ready_check_expired, evicted, completed.</summary>
+        public string Status = "searching";
+        public DateTime EnqueuedAt = DateTime.UtcNow, SearchStartedAt = DateTime.UtcNow;
+        public readonly List<(int Seq, string Kind, DateTime At)> Events = new List<(int, string, DateTime)>();
+        public ReadyCheck Check;
+        public string Response;
+        public HostedMatch Match;
+        public JObject Session;
+
+        public void Note(string kind) => Events.Add((Events.Count + 1, kind, DateTime.UtcNow));
+        public bool Active => Status == "searching" || Status == "ready_check" || Status == "starting" || Status == "matched";
+    }
+
+    public sealed class ReadyCheck
+    {
+        public string Id;
+        public DateTime Deadline;
+        public readonly List<QueueTicket> Tickets = new List<QueueTicket>();
+        /// <summary>Seats the humans leave free, played by persona bots.</summary>
+        public int Personas;
+    }
+
+    public sealed partial class Backend
+    {
+        private readonly Dictionary<string, QueueTicket> tickets = new Dictionary<string, QueueTicket>(StringComparer.Ordinal);
+        private static readonly string[] QueueKinds = { "casual", "ranked" };
+
+        private int ReadyCheckSeconds => int.TryParse(Option("ready-check-seconds"), out int s) && s > 0 ? s : 20;
+        /// <summary>After this wait the oldest searcher's group is completed with persona bots (--bot-fill-seconds).</summary>
+        private int BotFillSeconds => int.TryParse(Option("bot-fill-seconds"), out int s) && s >= 0 ? s : 15;
+        private int PresentationSeconds => int.TryParse(Option("presentation-seconds"), out int s) && s > 0 ? s : 10;
+
+        /// <summary>The mode's seats and teams as /capabilities serves them.</summary>
+        private bool TryModeGeometry(string mode, out int players, out int teamCount)
+        {
+            players = teamCount = 0;
+            if (!(CapabilityFlags["casual_queue_modes"]?[mode] is JObject entry) || !(bool)(entry["enabled"] ?? false)) return false;
+            players = (int)entry["players"];
+            teamCount = (int)entry["team_count"];
+            return true;
+        }
+
+        [Routes]
+        private void QueueRoutes()
+        {
+            CapabilityFlags["casual_queue"] = true;
+            CapabilityFlags["casual_queue_modes"] = new JObject
+            {
+                ["ffa"] = new JObject { ["enabled"] = true, ["players"] = 6, ["team_count"] = 0, ["team_size"] = 1 },
+                ["duos"] = new JObject { ["enabled"] = true, ["players"] = 6, ["team_count"] = 3, ["team_size"] = 2 },
+                ["trios"] = new JObject { ["enabled"] = true, ["players"] = 6, ["team_count"] = 2, ["team_size"] = 3 },
+            };
+
+            On("POST", "/queue/{kind}", Access.Account, call =>
+            {
+                string kind = call.P("kind");
+                if (!QueueKinds.Contains(kind)) return Reply.Error(404, "queue_not_found");
+                byte[] spki = ReadJoinPubkey(call.Str("join_pubkey"));
+                if (spki == null) return Reply.Error(422, "join_pubkey_invalid");
+                if (call.Int("protocol_version") != ProtocolVersion) return Reply.Error(409, "protocol_version_unsupported");
+                string mode = call.Str("mode") ?? "ffa";
+                if (!TryModeGeometry(mode, out _, out _)) return Reply.Error(409, "mm_queue_mode_unavailable");
+                if (tickets.Values.Any(t => t.AccountId == call.Account.Id && t.Active && t.Status != "matched"))
+                    return Reply.Error(409, "queue_already_joined");
+                var ticket = new QueueTicket
+                {
+                    Id = "tkt_" + Hex(24), Kind = kind, Mode = mode, AccountId = call.Account.Id, JoinPubkey = spki, CohortId = call.Str("cohort_id"),
+                };
+                ticket.Note("queued");
+                tickets[ticket.Id] = ticket;
+                Matchmake(kind, mode);
+                return Reply.Ok(TicketBody(ticket));
+            });
+            On("GET", "/queue/{kind}/{ticket}", Access.Account, call =>
+            {
+                QueueTicket ticket = OwnTicket(call);
+                if (ticket == null) return Reply.Error(404, "queue_ticket_not_found");
+                Matchmake(ticket.Kind, ticket.Mode);
+                return Reply.Ok(TicketBody(ticket));
+            });
+            On("DELETE", "/queue/{kind}/{ticket}", Access.Account, call =>
+            {
+                QueueTicket ticket = OwnTicket(call);
+                if (ticket == null) return Reply.Error(404, "queue_ticket_not_found");
+                if (ticket.Status == "searching" || ticket.Status == "ready_check")
+                {
+                    LeaveCheck(ticket, "cancelled", "mm_peer_declined");
+                    ticket.Status = "cancelled";
+                    ticket.Note("cancelled");
+                }
+                else if (ticket.Status != "cancelled") return Reply.Error(409, "queue_ticket_not_cancellable");
+                return Reply.Ok(TicketBody(ticket));
+            });
+            On("POST", "/queue/{kind}/{ticket}/ready", Access.Account, call =>
+            {
+                QueueTicket ticket = OwnTicket(call);
+                if (ticket == null) return Reply.Error(404, "queue_ticket_not_found");
+                Matchmake(ticket.Kind, ticket.Mode);
+                string response = call.Str("response");
+                if (ticket.Status != "ready_check" || ticket.Check == null || ticket.Check.Id != call.Str("candidate_id"))
+                    return Reply.Error(409, "ready_check_not_open");
+                if (response == "accept")
+                {
+                    ticket.Response = "accept";
+                    ticket.Note("ready_accepted");
+                }
+                else if (response == "decline")
+                {
+                    ticket.Response = "decline";
+                    LeaveCheck(ticket, "declined", "mm_peer_declined");
+                    ticket.Status = "declined";
+                    ticket.Note("declined");
+                }
+                else return Reply.Error(422, "ready_response_invalid");
+                Matchmake(ticket.Kind, ticket.Mode);
+                return Reply.Ok(TicketBody(ticket));
+            });
+        }
+
+        private QueueTicket OwnTicket(Call call) =>
+            tickets.TryGetValue(call.P("ticket") ?? "", out QueueTicket t) && t.AccountId == call.Account.Id && t.Kind == call.P("kind") ? t : null;
+
+        /// <summary>A ticket leaves its ready check: the others of the check go back to searching, told why.</summary>
+        private static void LeaveCheck(QueueTicket ticket, string status, string othersEvent)
+        {
+            ReadyCheck check = ticket.Check;
+            if (check == null) return;
+            foreach (QueueTicket other in check.Tickets.Where(o => o != ticket && o.Status == "ready_check"))
+            {
+                other.Status = "searching";
+                other.Check = null;
+                other.Response = null;
+                other.Note(othersEvent);
+            }
+            check.Tickets.Clear();
+            ticket.Check = null;
+        }
+
+        /// <summary>
+        /// Moves the tickets of one queue and mode on: expired or complete ready checks, servers that came up or failed,
+        /// then a new ready check when the mode's seats are searching (or the oldest searcher waited past the bot fill).
+        /// </summary>
+        private void Matchmake(string kind, string mode)
+        {
+            DateTime now = DateTime.UtcNow;
+            List<QueueTicket> queue = tickets.Values.Where(t => t.Kind == kind && t.Mode == mode).ToList();
+            foreach (ReadyCheck check in queue.Where(t => t.Status == "ready_check" && t.Check != null).Select(t => t.Check).Distinct().ToList())
+            {
+                if (check.Tickets.All(t => t.Response == "accept")) StartQueuedMatch(check, kind, mode);
+                else if (now > check.Deadline)
+                {
+                    foreach (QueueTicket t in check.Tickets.ToList())
+                    {
+                        t.Check = null;
+                        if (t.Response == "accept") { t.Status = "searching"; t.Response = null; t.Note("mm_peer_timeout"); }
+                        else { t.Status = "ready_check_expired"; t.Note("ready_check_expired"); }
+                    }
+                    check.Tickets.Clear();
+                }
+            }
+            foreach (QueueTicket t in queue.Where(t => t.Status == "starting"))
+            {
+                if (t.Match.Status == "starting" && t.Match.Server.Listening) t.Match.Status = "open";
+                if (t.Match.Status == "open")
+                {
+                    Account account = AccountById(t.AccountId);
+                    t.Session = SessionFor(t.Match, account, t.JoinPubkey);
+                    t.Status = "matched";
+                    t.Note("matched");
+                }
+                else if (!t.Match.Live)
+                {
+                    t.Status = "searching";
+                    t.Match = null;
+                    t.Note("mm_start_failed");
+                }
+            }
+            foreach (QueueTicket t in queue.Where(t => t.Status == "matched" && t.Match != null && !t.Match.Live))
+            {
+                t.Status = "completed";
+                t.Note("completed");
+            }
+            if (!TryModeGeometry(mode, out int seats, out _)) return;
+            List<QueueTicket> searching = queue.Where(t => t.Status == "searching").OrderBy(t => t.SearchStartedAt).ToList();
+            if (searching.Count == 0) return;
+            bool full = searching.Count >= seats;
+            if (!full && (now - searching[0].SearchStartedAt).TotalSeconds < BotFillSeconds) return;
+            var ready = new ReadyCheck { Id = "cand_" + Hex(16), Deadline = now.AddSeconds(ReadyCheckSeconds) };
+            ready.Tickets.AddRange(searching.Take(seats));
+            ready.Personas = seats - ready.Tickets.Count;
+            foreach (QueueTicket t in ready.Tickets)
+            {
+                t.Status = "ready_check";
+                t.Check = ready;
+                t.Response = null;
+                t.Note("ready_check");
+            }
+        }
+
+        /// <summary>Every human accepted: the match starts, its server with the matchmade roster.</summary>
+        private void StartQueuedMatch(ReadyCheck check, string kind, string mode)
+        {
+            TryModeGeometry(mode, out int seats, out int teamCount);
+            var roster = new JArray();
+            for (int seat = 0; seat < seats; seat++)
+            {
+                int team = teamCount == 0 ? 0 : 1 + seat % teamCount;
+                if (seat < check.Tickets.Count)
+                {
+                    Account account = AccountById(check.Tickets[seat].AccountId);
+                    roster.Add(new JObject
+                    {
+                        ["account_id"] = TicketSubject(account), ["display_name"] = account.DisplayName, ["team"] = team,
+                        ["loadout"] = new JObject
+                        {
+                            ["hats"] = Slot(account, "hat"), ["glasses"] = Slot(account, "glasses"),
+                            ["shoes"] = Slot(account, "shoes"), ["boomerangs"] = Slot(account, "boomerang"),
+                        },
+                    });
+                }
+                else
+                {
+                    roster.Add(new JObject
+                    {
+                        ["display_name"] = "Rival" + System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000, 10000), ["team"] = team,
+                        ["persona"] = new JObject
+                        {
+                            ["id"] = "prs_" + Hex(16), ["brain"] = "scripted", ["level"] = "medium", ["style"] = "balanced",
+                            ["react"] = 1000, ["aim"] = 1000, ["err"] = 1000, ["emote"] = 1000,
+                            ["seed"] = System.Security.Cryptography.RandomNumberGenerator.GetInt32(int.MaxValue),
+                        },
+                    });
+                }
+            }
+            string rosterJson = new JObject { ["team_count"] = teamCount, ["seats"] = roster }.ToString(Formatting.None);
+            HostedMatch match = NewMatch(AccountById(check.Tickets[0].AccountId), kind, mode, rosterJson, PresentationSeconds);
+            foreach (QueueTicket t in check.Tickets)
+            {
+                match.Players.Add(t.AccountId);
+                t.Match = match;
+                t.Check = null;
+                t.Status = "starting";
+                t.Note("starting");
+            }
+            check.Tickets.Clear();
+        }
+
+        private static string Slot(Account account, string slot) => account.Equipped.TryGetValue(slot, out string id) ? id : "";
+
+        private JObject TicketBody(QueueTicket t)
+        {
+            DateTime now = DateTime.UtcNow;
+            ReadyCheck check = t.Status == "ready_check" ? t.Check : null;
+            return JObject.FromObject(new
+            {
+                ticket_id = t.Id, status = t.Status, queue = t.Kind, mode = t.Mode, server_now = Iso(now),
+                enqueued_at = Iso(t.EnqueuedAt), search_started_at = Iso(t.SearchStartedAt),
+                waited_seconds = (int)(now - t.SearchStartedAt).TotalSeconds, poll_after_seconds = 1,
+                searchers_count = tickets.Values.Count(o => o.Kind == t.Kind && o.Mode == t.Mode && o.Status == "searching"),
+                can_cancel = t.Status == "searching" || t.Status == "ready_check",
+                events = t.Events.Select(e => new { seq = e.Seq, kind = e.Kind, at = Iso(e.At) }),
+                ready_check = check == null ? null : new
+                {
+                    candidate_id = check.Id, deadline = Iso(check.Deadline), accepted = check.Tickets.Count(o => o.Response == "accept"),
+                    total = check.Tickets.Count, my_response = t.Response,
+                },
+                match = t.Status == "matched" ? t.Session : null,
+            });
+        }
+    }
+}
