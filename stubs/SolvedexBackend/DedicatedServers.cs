@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace SolvedexBackend
 {
@@ -15,6 +17,8 @@ namespace SolvedexBackend
         public string LogPath;
         public bool Listening, Exited;
         public int ExitCode;
+        /// <summary>The server's own TLS identity (base64 DER certificate, named for its match), served to its players.</summary>
+        public string Certificate, Name;
     }
 
     public sealed partial class Backend
@@ -26,9 +30,10 @@ namespace SolvedexBackend
 
         /// <summary>
         /// Starts the server of a match: -solvedex-net-role server on 127.0.0.1 and a free port with the content store,
-        /// the four hosted settings, and the matchmade roster when the match came from a queue. Null when no player was given.
+        /// the four hosted settings and its TLS identity, and the matchmade roster (and its trace marker, when traces are asked for) when the match
+        /// came from a queue. Null when no player was given.
         /// </summary>
-        public DedicatedServer StartServer(HostedMatch match, string rosterJson, int presentationSeconds)
+        public DedicatedServer StartServer(HostedMatch match, string rosterJson, int presentationSeconds, string traceMarker)
         {
             string player = Option("player");
             if (string.IsNullOrEmpty(player) || !File.Exists(player))
@@ -57,8 +62,25 @@ namespace SolvedexBackend
             start.Environment["SOLVEDEX_ONLINE_URL"] = Address;
             start.Environment["SOLVEDEX_MATCH_ATTESTATION_SECRET"] = AttestationSecret;
             start.Environment["SOLVEDEX_JOIN_PUBKEYS"] = JoinPublicKeys;
+            // An armed server listens only with its own identity: a certificate naming mth-<hex>.parties.solvedex.invalid,
+            // valid from 2000-01-01 to 2099-12-31 23:59:59, and its PKCS#8 key.
+            using (ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+            {
+                server.Name = "mth-" + match.Id.Substring(4) + ".parties.solvedex.invalid";
+                var request = new CertificateRequest("CN=" + server.Name, key, HashAlgorithmName.SHA256);
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddDnsName(server.Name);
+                request.CertificateExtensions.Add(names.Build());
+                using X509Certificate2 certificate = request.CreateSelfSigned(
+                    new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2099, 12, 31, 23, 59, 59, TimeSpan.Zero));
+                server.Certificate = Convert.ToBase64String(certificate.RawData);
+                start.Environment["SOLVEDEX_MATCH_TLS_CERT"] = server.Certificate;
+                start.Environment["SOLVEDEX_MATCH_TLS_KEY"] = Convert.ToBase64String(key.ExportPkcs8PrivateKey());
+            }
             start.Environment.Remove("SOLVEDEX_MATCHMADE_ROSTER");
             start.Environment.Remove("SOLVEDEX_MATCHMADE_PRESENTATION_S");
+            start.Environment.Remove("SOLVEDEX_MATCH_TRACE");
+            if (traceMarker != null) start.Environment["SOLVEDEX_MATCH_TRACE"] = traceMarker;
             if (rosterJson != null)
             {
                 start.Environment["SOLVEDEX_MATCHMADE_ROSTER"] = rosterJson;

@@ -30,7 +30,7 @@ namespace SolvedexBackend
         public HostedMatch MatchById(string id) => id != null && matches.TryGetValue(id, out HostedMatch m) ? m : null;
 
         /// <summary>A new match and its server (roster null: a custom lobby).</summary>
-        public HostedMatch NewMatch(Account owner, string queue, string mode, string rosterJson, int presentationSeconds)
+        public HostedMatch NewMatch(Account owner, string queue, string mode, string rosterJson, int presentationSeconds, string traceMarker = null)
         {
             var match = new HostedMatch
             {
@@ -40,7 +40,7 @@ namespace SolvedexBackend
             do match.Code = new string(Enumerable.Range(0, 6).Select(_ => CodeAlphabet[System.Security.Cryptography.RandomNumberGenerator.GetInt32(CodeAlphabet.Length)]).ToArray());
             while (matches.Values.Any(m => m.Live && m.Code == match.Code));
             matches[match.Id] = match;
-            match.Server = StartServer(match, rosterJson, presentationSeconds);
+            match.Server = StartServer(match, rosterJson, presentationSeconds, traceMarker);
             if (match.Server == null) match.Status = "failed";
             return match;
         }
@@ -73,6 +73,7 @@ namespace SolvedexBackend
         }
 
         private static object Endpoint(HostedMatch match) => new { host = "127.0.0.1", port = match.Server.Port };
+        private static object Identity(HostedMatch match) => new { certificate = match.Server.Certificate, name = match.Server.Name };
 
         public string TicketFor(HostedMatch match, Account account, byte[] spki) =>
             MintJoinTicket(match.Id, TicketSubject(account), spki, account.DisplayName, DateTime.UtcNow);
@@ -82,6 +83,7 @@ namespace SolvedexBackend
         {
             code = match.Code, match_id = match.Id, endpoint = Endpoint(match), protocol_version = ProtocolVersion.ToString(),
             expires_at = Iso(DateTime.UtcNow.AddSeconds(JoinTicketSeconds)), join_ticket = TicketFor(match, account, spki),
+            server_identity = Identity(match),
         });
 
         [Routes]
@@ -107,7 +109,7 @@ namespace SolvedexBackend
                 {
                     match_id = match.Id, code = match.Code, endpoint = Endpoint(match), session_id = match.SessionId,
                     expires_at = Iso(match.ExpiresAt), ttl_seconds = (int)(match.ExpiresAt - DateTime.UtcNow).TotalSeconds,
-                    join_ticket = TicketFor(match, call.Account, spki),
+                    join_ticket = TicketFor(match, call.Account, spki), server_identity = Identity(match),
                 });
             });
             On("POST", "/matches/create/abandon", Access.Account, call =>
@@ -147,7 +149,7 @@ namespace SolvedexBackend
                 return Reply.Ok(new
                 {
                     match_id = match.Id, endpoint = Endpoint(match), protocol_version = ProtocolVersion, mode = match.Mode,
-                    join_ticket = TicketFor(match, call.Account, spki), ticket_ttl_seconds = JoinTicketSeconds,
+                    join_ticket = TicketFor(match, call.Account, spki), ticket_ttl_seconds = JoinTicketSeconds, server_identity = Identity(match),
                 });
             });
             On("POST", "/matches/{id}/end", Access.Account, call =>

@@ -246,7 +246,15 @@ namespace SolvedexBackend
                 }
             }
             string rosterJson = new JObject { ["team_count"] = teamCount, ["seats"] = roster }.ToString(Formatting.None);
-            HostedMatch match = NewMatch(AccountById(check.Tickets[0].AccountId), kind, mode, rosterJson, PresentationSeconds);
+            // With --match-trace (or SOLVEDEX_MATCH_TRACE set for the stand-in) the server records the humans' trace and posts it back.
+            string trace = Option("match-trace") != null || Environment.GetEnvironmentVariable("SOLVEDEX_MATCH_TRACE") != null
+                ? new JObject
+                {
+                    ["v"] = 1, ["trace_id"] = "trc_" + Hex(32), ["nature"] = kind, ["scope"] = "players",
+                    ["demo_mask"] = (1 << check.Tickets.Count) - 1,
+                }.ToString(Formatting.None)
+                : null;
+            HostedMatch match = NewMatch(AccountById(check.Tickets[0].AccountId), kind, mode, rosterJson, PresentationSeconds, trace);
             foreach (QueueTicket t in check.Tickets)
             {
                 match.Players.Add(t.AccountId);

@@ -50,6 +50,7 @@ namespace SolvedexBackend
             On("POST", "/server/match-logs", Access.Public, call => Keep(call, "solvedex.match-log.v1"));
             On("POST", "/server/match-seat-events", Access.Public, call => Keep(call, "solvedex.match-seat-event.v1"));
             On("POST", "/server/match-network", Access.Public, call => Keep(call, "solvedex.match-network.v1"));
+            On("POST", "/server/match-transport", Access.Public, call => Keep(call, "solvedex.server-match-transport.v1"));
             On("POST", "/server/match-closing", Access.Public, call =>
             {
                 HostedMatch match = SignedReport(call, "solvedex.server-match-closing.v1", out Reply refused);
