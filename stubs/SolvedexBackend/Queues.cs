@@ -64,26 +64,7 @@ namespace SolvedexBackend
                 ["trios"] = new JObject { ["enabled"] = true, ["players"] = 6, ["team_count"] = 2, ["team_size"] = 3 },
             };
 
-            On("POST", "/queue/{kind}", Access.Account, call =>
-            {
-                string kind = call.P("kind");
-                if (!QueueKinds.Contains(kind)) return Reply.Error(404, "queue_not_found");
-                byte[] spki = ReadJoinPubkey(call.Str("join_pubkey"));
-                if (spki == null) return Reply.Error(422, "join_pubkey_invalid");
-                if (call.Int("protocol_version") != ProtocolVersion) return Reply.Error(409, "protocol_version_unsupported");
-                string mode = call.Str("mode") ?? "ffa";
-                if (!TryModeGeometry(mode, out _, out _)) return Reply.Error(409, "mm_queue_mode_unavailable");
-                if (tickets.Values.Any(t => t.AccountId == call.Account.Id && t.Active && t.Status != "matched"))
-                    return Reply.Error(409, "queue_already_joined");
-                var ticket = new QueueTicket
-                {
-                    Id = "tkt_" + Hex(24), Kind = kind, Mode = mode, AccountId = call.Account.Id, JoinPubkey = spki, CohortId = call.Str("cohort_id"),
-                };
-                ticket.Note("queued");
-                tickets[ticket.Id] = ticket;
-                Matchmake(kind, mode);
-                return Reply.Ok(TicketBody(ticket));
-            });
+            On("POST", "/queue/{kind}", Access.Account, call => JoinQueue(call, call.P("kind")));
             On("GET", "/queue/{kind}/{ticket}", Access.Account, call =>
             {
                 QueueTicket ticket = OwnTicket(call);
@@ -100,6 +81,7 @@ namespace SolvedexBackend
                     LeaveCheck(ticket, "cancelled", "mm_peer_declined");
                     ticket.Status = "cancelled";
                     ticket.Note("cancelled");
+                    LeaveCohort(ticket, "mm_party_cancelled");
                 }
                 else if (ticket.Status != "cancelled") return Reply.Error(409, "queue_ticket_not_cancellable");
                 return Reply.Ok(TicketBody(ticket));
@@ -123,11 +105,37 @@ namespace SolvedexBackend
                     LeaveCheck(ticket, "declined", "mm_peer_declined");
                     ticket.Status = "declined";
                     ticket.Note("declined");
+                    LeaveCohort(ticket, "mm_party_cancelled");
                 }
                 else return Reply.Error(422, "ready_response_invalid");
                 Matchmake(ticket.Kind, ticket.Mode);
                 return Reply.Ok(TicketBody(ticket));
             });
+        }
+
+        /// <summary>A new ticket (alone, or following its party's cohort when the body names one).</summary>
+        private Reply JoinQueue(Call call, string kind)
+        {
+            if (!QueueKinds.Contains(kind)) return Reply.Error(404, "queue_not_found");
+            byte[] spki = ReadJoinPubkey(call.Str("join_pubkey"));
+            if (spki == null) return Reply.Error(422, "join_pubkey_invalid");
+            if (call.Int("protocol_version") != ProtocolVersion) return Reply.Error(409, "protocol_version_unsupported");
+            string mode = call.Str("mode") ?? "ffa";
+            Cohort cohort = CohortById(call.Str("cohort_id"));
+            if (call.Str("cohort_id") != null)
+            {
+                if (cohort == null || cohort.Kind != kind || !cohort.Members.Contains(call.Account.Id) || DateTime.UtcNow > cohort.ExpiresAt)
+                    return Reply.Error(404, "party_queue_cohort_not_found");
+                mode = cohort.Mode;
+            }
+            if (!TryModeGeometry(mode, out _, out _)) return Reply.Error(409, "mm_queue_mode_unavailable");
+            if (tickets.Values.Any(t => t.AccountId == call.Account.Id && t.Active && t.Status != "matched"))
+                return Reply.Error(409, "queue_already_joined");
+            var ticket = new QueueTicket { Id = "tkt_" + Hex(24), Kind = kind, Mode = mode, AccountId = call.Account.Id, JoinPubkey = spki, CohortId = cohort?.Id };
+            ticket.Note("queued");
+            tickets[ticket.Id] = ticket;
+            Matchmake(kind, mode);
+            return Reply.Ok(TicketBody(ticket));
         }
 
         private QueueTicket OwnTicket(Call call) =>
@@ -149,6 +157,20 @@ namespace SolvedexBackend
             ticket.Check = null;
         }
 
+        /// <summary>A party member's ticket left: the cohort's other tickets still waiting leave with it, told why.</summary>
+        private void LeaveCohort(QueueTicket ticket, string reason)
+        {
+            Cohort cohort = CohortById(ticket.CohortId);
+            if (cohort == null) return;
+            cohort.ExpiresAt = DateTime.UtcNow;
+            foreach (QueueTicket other in tickets.Values.Where(o => o != ticket && o.CohortId == cohort.Id && (o.Status == "searching" || o.Status == "ready_check")).ToList())
+            {
+                LeaveCheck(other, "cancelled", "mm_peer_declined");
+                other.Status = "cancelled";
+                other.Note(reason);
+            }
+        }
+
         /// <summary>
         /// Moves the tickets of one queue and mode on: expired or complete ready checks, servers that came up or failed,
         /// then a new ready check when the mode's seats are searching (or the oldest searcher waited past the bot fill).
@@ -168,6 +190,7 @@ namespace SolvedexBackend
                         if (t.Response == "accept") { t.Status = "searching"; t.Response = null; t.Note("mm_peer_timeout"); }
                         else { t.Status = "ready_check_expired"; t.Note("ready_check_expired"); }
                     }
+                    foreach (QueueTicket t in check.Tickets.Where(t => t.Status == "ready_check_expired").ToList()) LeaveCohort(t, "mm_party_incomplete");
                     check.Tickets.Clear();
                 }
             }
@@ -193,14 +216,19 @@ namespace SolvedexBackend
                 t.Status = "completed";
                 t.Note("completed");
             }
-            if (!TryModeGeometry(mode, out int seats, out _)) return;
-            List<QueueTicket> searching = queue.Where(t => t.Status == "searching").OrderBy(t => t.SearchStartedAt).ToList();
-            if (searching.Count == 0) return;
-            bool full = searching.Count >= seats;
-            if (!full && (now - searching[0].SearchStartedAt).TotalSeconds < BotFillSeconds) return;
+            if (!TryModeGeometry(mode, out int seats, out int teamCount)) return;
+            // A party's cohort searches as one unit, once every member follows it.
+            List<List<QueueTicket>> units = queue.Where(t => t.Status == "searching").GroupBy(t => t.CohortId ?? t.Id)
+                .Select(g => g.ToList()).Where(u => u[0].CohortId == null || u.Count == CohortById(u[0].CohortId).Members.Count)
+                .OrderBy(u => u.Min(t => t.SearchStartedAt)).ToList();
+            if (units.Count == 0) return;
+            var chosen = new List<List<QueueTicket>>();
+            foreach (List<QueueTicket> unit in units)
+                if (PlaceTeams(chosen.Append(unit).ToList(), seats, teamCount) != null) chosen.Add(unit);
+            bool full = chosen.Sum(u => u.Count) == seats;
+            if (!full && (now - units[0].Min(t => t.SearchStartedAt)).TotalSeconds < BotFillSeconds) return;
             var ready = new ReadyCheck { Id = "cand_" + Hex(16), Deadline = now.AddSeconds(ReadyCheckSeconds) };
-            ready.Tickets.AddRange(searching.Take(seats));
-            ready.Personas = seats - ready.Tickets.Count;
+            foreach (List<QueueTicket> unit in chosen) ready.Tickets.AddRange(unit);
             foreach (QueueTicket t in ready.Tickets)
             {
                 t.Status = "ready_check";
@@ -210,17 +238,45 @@ namespace SolvedexBackend
             }
         }
 
+        /// <summary>
+        /// The team of each ticket (in order) when the units fit the mode: a unit keeps to one team, the fullest team
+        /// with room first; null when they do not fit. Deathmatch seats are on team 0.
+        /// </summary>
+        private static List<int> PlaceTeams(List<List<QueueTicket>> units, int seats, int teamCount)
+        {
+            if (units.Sum(u => u.Count) > seats) return null;
+            if (teamCount == 0) return units.SelectMany(u => u).Select(_ => 0).ToList();
+            int[] room = Enumerable.Repeat(seats / teamCount, teamCount).ToArray();
+            var teams = new List<int>();
+            foreach (List<QueueTicket> unit in units.OrderByDescending(u => u.Count))
+            {
+                int team = Enumerable.Range(0, teamCount).Where(k => room[k] >= unit.Count).OrderBy(k => room[k]).DefaultIfEmpty(-1).First();
+                if (team < 0) return null;
+                room[team] -= unit.Count;
+                foreach (QueueTicket t in unit) teams.Add(team + 1);
+            }
+            // In the order of the tickets, as the units were given.
+            List<QueueTicket> placed = units.OrderByDescending(u => u.Count).SelectMany(u => u).ToList();
+            return units.SelectMany(u => u).Select(t => teams[placed.IndexOf(t)]).ToList();
+        }
+
         /// <summary>Every human accepted: the match starts, its server with the matchmade roster.</summary>
         private void StartQueuedMatch(ReadyCheck check, string kind, string mode)
         {
             TryModeGeometry(mode, out int seats, out int teamCount);
+            List<int> humanTeams = PlaceTeams(check.Tickets.GroupBy(t => t.CohortId ?? t.Id).Select(g => g.ToList()).ToList(), seats, teamCount);
+            List<QueueTicket> humans = check.Tickets.GroupBy(t => t.CohortId ?? t.Id).SelectMany(g => g).ToList();
+            // Persona bots take the seats left, team by team.
+            var teamsLeft = new List<int>();
+            for (int team = 1; team <= teamCount; team++)
+                for (int free = seats / teamCount - humanTeams.Count(h => h == team); free > 0; free--) teamsLeft.Add(team);
             var roster = new JArray();
             for (int seat = 0; seat < seats; seat++)
             {
-                int team = teamCount == 0 ? 0 : 1 + seat % teamCount;
-                if (seat < check.Tickets.Count)
+                int team = teamCount == 0 ? 0 : seat < humans.Count ? humanTeams[seat] : teamsLeft[seat - humans.Count];
+                if (seat < humans.Count)
                 {
-                    Account account = AccountById(check.Tickets[seat].AccountId);
+                    Account account = AccountById(humans[seat].AccountId);
                     roster.Add(new JObject
                     {
                         ["account_id"] = TicketSubject(account), ["display_name"] = account.DisplayName, ["team"] = team,
@@ -272,6 +328,7 @@ namespace SolvedexBackend
         {
             DateTime now = DateTime.UtcNow;
             ReadyCheck check = t.Status == "ready_check" ? t.Check : null;
+            Cohort cohort = CohortById(t.CohortId);
             return JObject.FromObject(new
             {
                 ticket_id = t.Id, status = t.Status, queue = t.Kind, mode = t.Mode, server_now = Iso(now),
@@ -286,6 +343,8 @@ namespace SolvedexBackend
                     total = check.Tickets.Count, my_response = t.Response,
                 },
                 match = t.Status == "matched" ? t.Session : null,
+                cohort_id = cohort?.Id, party_id = cohort?.PartyId, leader = cohort?.Leader,
+                party_members = cohort?.Members.Select(m => new { solvedex_id = m, status = SeatStatus(cohort, m) }),
             });
         }
     }
