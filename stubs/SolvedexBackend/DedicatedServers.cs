@@ -143,7 +143,7 @@ namespace SolvedexBackend
         }
 
         /// <summary>Stops every server still running (the stand-in is stopping).</summary>
-        private void StopAllServers()
+        public void StopAllServers()
         {
             List<HostedMatch> all;
             lock (Gate) all = new List<HostedMatch>(matches.Values);
