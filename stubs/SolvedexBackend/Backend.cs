@@ -36,6 +36,8 @@ namespace SolvedexBackend
         /// <summary>Every handler runs under this lock (streaming handlers take it themselves), so state needs no other guard.</summary>
         public readonly object Gate = new object();
         public readonly IReadOnlyDictionary<string, string> Options;
+        /// <summary>"METHOD path status" of each request answered, in order (also printed).</summary>
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Served = new System.Collections.Concurrent.ConcurrentQueue<string>();
         public readonly int Port;
         public string Address => "http://127.0.0.1:" + Port;
 
@@ -95,8 +97,9 @@ namespace SolvedexBackend
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
-            string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-            var call = new Call(this, context, body);
+            var bytes = new MemoryStream();
+            request.InputStream.CopyTo(bytes);
+            var call = new Call(this, context, Encoding.UTF8.GetString(bytes.ToArray())) { RawBytes = bytes.ToArray() };
             Reply reply;
             try { reply = Dispatch(call); }
             catch (Exception e)
@@ -106,6 +109,7 @@ namespace SolvedexBackend
             }
             if (reply == null) return; // a stream answered (and will close) its response itself
             Console.WriteLine("SOLVEDEX_BACKEND " + request.HttpMethod + " " + request.Url.PathAndQuery + " -> " + reply.Status);
+            Served.Enqueue(request.HttpMethod + " " + call.Path + " " + reply.Status);
             Write(context.Response, reply);
         }
 
