@@ -26,7 +26,7 @@ namespace SolvedexBackend
         private void EconomyRoutes()
         {
             On("GET", "/shop", Access.Account, call => Reply.Ok(new { items = Shop.Select(i => Article(call.Account, (JObject)i)) }));
-            On("GET", "/shop/rotation", Access.Account, call => Reply.Ok(new { items = new object[0] }));
+            On("GET", "/shop/rotation", Access.Account, call => Reply.Ok(new { items = Shop.Select(i => Article(call.Account, (JObject)i)) }));
             On("GET", "/catalog", Access.Public, call => Reply.Ok(new { credit_packs = new object[0], token_products = new object[0] }));
             On("GET", "/me/starter-offer/eligibility", Access.Account, call => Reply.Ok(new { eligible = false }));
 

@@ -45,6 +45,8 @@ namespace SolvedexBackend
                 social_friends = new { allowed = true, reason = "", until = (string)null },
                 dm = new { allowed = true, reason = "", until = (string)null },
                 party = new { allowed = call.Account.Type == "full", reason = call.Account.Type == "full" ? "" : "account_required", until = (string)null },
+                // Creation is not served here (no generation): the workshop shows it closed.
+                capabilities = new { player_creation_v1 = new { enabled = false, reason_code = "feature_disabled" } },
             }));
 
             On("GET", "/me/friends", Access.Account, call =>
