@@ -25,6 +25,10 @@ namespace SolvedexBackend
     {
         private string serverLogRoot;
 
+        /// <summary>The content store the servers mount (--content-store, by default the one beside the player).</summary>
+        public string ContentStorePath =>
+            Option("content-store") ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(Option("player") ?? ".")), "003_SOLVEDEX", "ContentStore");
+
         /// <summary>Where each server's log goes (--server-logs, a new temporary folder by default).</summary>
         public string ServerLogRoot => serverLogRoot ??= Option("server-logs") ?? Directory.CreateTempSubdirectory("solvedex-backend-").FullName;
 
@@ -41,7 +45,7 @@ namespace SolvedexBackend
                 Console.Error.WriteLine("SOLVEDEX_BACKEND no player to start (--player <published Solvedex>): match " + match.Id + " has no server");
                 return null;
             }
-            string store = Option("content-store") ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(player)), "003_SOLVEDEX", "ContentStore");
+            string store = ContentStorePath;
             var server = new DedicatedServer { Port = FreePort() };
             Directory.CreateDirectory(ServerLogRoot);
             server.LogPath = Path.Combine(ServerLogRoot, match.Id + ".log");

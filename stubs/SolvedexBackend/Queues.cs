@@ -270,6 +270,17 @@ namespace SolvedexBackend
             var teamsLeft = new List<int>();
             for (int team = 1; team <= teamCount; team++)
                 for (int free = seats / teamCount - humanTeams.Count(h => h == team); free > 0; free--) teamsLeft.Add(team);
+            // Every seat plays its own creature (the launch needs distinct casts): the player's chosen one while free,
+            // else the next free one of the cast catalogue.
+            var freeCast = new List<string>(CastSlugs());
+            var creatures = new string[seats];
+            for (int seat = 0; seat < humans.Count; seat++)
+            {
+                string chosen = AccountById(humans[seat].AccountId).SelectedCreature;
+                if (freeCast.Remove(chosen)) creatures[seat] = chosen;
+            }
+            for (int seat = 0; seat < seats; seat++)
+                if (creatures[seat] == null && freeCast.Count > 0) { creatures[seat] = freeCast[0]; freeCast.RemoveAt(0); }
             var roster = new JArray();
             for (int seat = 0; seat < seats; seat++)
             {
@@ -279,7 +290,7 @@ namespace SolvedexBackend
                     Account account = AccountById(humans[seat].AccountId);
                     roster.Add(new JObject
                     {
-                        ["account_id"] = TicketSubject(account), ["display_name"] = account.DisplayName, ["team"] = team,
+                        ["account_id"] = TicketSubject(account), ["display_name"] = account.DisplayName, ["team"] = team, ["creature"] = creatures[seat],
                         ["loadout"] = new JObject
                         {
                             ["hats"] = Slot(account, "hat"), ["glasses"] = Slot(account, "glasses"),
@@ -292,6 +303,7 @@ namespace SolvedexBackend
                     roster.Add(new JObject
                     {
                         ["display_name"] = "Rival" + System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000, 10000), ["team"] = team,
+                        ["creature"] = creatures[seat],
                         ["persona"] = new JObject
                         {
                             ["id"] = "prs_" + Hex(16), ["brain"] = "scripted", ["level"] = "medium", ["style"] = "balanced",
@@ -320,6 +332,20 @@ namespace SolvedexBackend
                 t.Note("starting");
             }
             check.Tickets.Clear();
+        }
+
+        /// <summary>The creatures of the cast catalogue in the content store's active release (the one the servers mount).</summary>
+        private IEnumerable<string> CastSlugs()
+        {
+            try
+            {
+                string store = ContentStorePath;
+                string release = System.IO.Path.Combine(store, "releases", System.IO.File.ReadAllText(System.IO.Path.Combine(store, "active")).Trim());
+                foreach (string file in System.IO.Directory.GetFiles(release, "HermesCastCatalog.asset.json", System.IO.SearchOption.AllDirectories))
+                    return JObject.Parse(System.IO.File.ReadAllText(file))["entries"].Select(e => (string)e["slug"]).ToList();
+            }
+            catch (Exception) { }
+            return new string[0];
         }
 
         private static string Slot(Account account, string slot) => account.Equipped.TryGetValue(slot, out string id) ? id : "";
