@@ -293,8 +293,9 @@ namespace SolvedexBackend
                         ["account_id"] = TicketSubject(account), ["display_name"] = account.DisplayName, ["team"] = team, ["creature"] = creatures[seat],
                         ["loadout"] = new JObject
                         {
-                            ["hats"] = Slot(account, "hat"), ["glasses"] = Slot(account, "glasses"),
-                            ["shoes"] = Slot(account, "shoes"), ["boomerangs"] = Slot(account, "boomerang"),
+                            ["creature"] = creatures[seat],
+                            ["hats"] = Slot(account, creatures[seat], "hats"), ["glasses"] = Slot(account, creatures[seat], "glasses"),
+                            ["shoes"] = Slot(account, creatures[seat], "shoes"), ["boomerangs"] = Slot(account, creatures[seat], "boomerangs"),
                         },
                     });
                 }
@@ -348,7 +349,9 @@ namespace SolvedexBackend
             return new string[0];
         }
 
-        private static string Slot(Account account, string slot) => account.Equipped.TryGetValue(slot, out string id) ? id : "";
+        /// <summary>What the player wears in this slot on this creature ("" when nothing).</summary>
+        private static string Slot(Account account, string creature, string slot) =>
+            account.Equipped.TryGetValue(creature + "/" + slot, out string id) ? id : "";
 
         private JObject TicketBody(QueueTicket t)
         {
