@@ -200,6 +200,9 @@ public class UILobbyPlayer : UIPlayer
     }
 
     public void SetReadyState(ReadyState newState, bool skipAnimation = false) {
+        if(newState != readyState && newState != ReadyState.Disabled) {
+            Debug.Log("[Lobby] PLAYER " + playerID + " " + playerType + " " + readyState + " -> " + newState);
+        }
 
         // Disabling always runs, even when the state is unchanged, so the circle is shrunk or
         // hidden again each time.

@@ -201,6 +201,7 @@ public class UIManager : Singleton<UIManager>
 		}
 		menuStack.Remove(menu);
 		menuStack.Add(menu);
+		Debug.Log("[UIManager] MENU_PUSHED " + menu.MenuID);
 		menu.RevenirALAffichage();
 		menu.Init();
 	}

@@ -12,9 +12,8 @@ namespace Rewired
     /// The file holds one press a line: <c>&lt;when&gt; &lt;action&gt; [= &lt;value&gt;] [for &lt;seconds&gt;]</c>.
     /// <c>when</c> is seconds since the start (<c>12.5</c>) or a frame (<c>300f</c>); the action is named as
     /// the game's input configuration names it (<c>UISubmit</c>, <c>Dash</c>, <c>Move Horizontal</c>…); the
-    /// value (default 1) is for an axis; a press lasts 0.1 s unless <c>for</c> says. Blank lines and
-    /// lines starting with <c>#</c> are skipped. The pad presses the gamepad element its map binds to
-    /// the action, as the person would.
+    /// value (default 1) is for an axis; a press lasts 0.1 s unless <c>for</c> says. A <c>#</c> starts a
+    /// comment. The pad presses the gamepad element its map binds to the action, as the person would.
     /// </summary>
     public sealed class PlayerInputFile
     {
@@ -53,8 +52,10 @@ namespace Rewired
             string[] lines = text.Replace("\r", string.Empty).Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
-                string line = lines[i].Trim();
-                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
+                string line = lines[i];
+                int comment = line.IndexOf('#');
+                line = (comment >= 0 ? line.Substring(0, comment) : line).Trim();
+                if (line.Length == 0)
                 {
                     continue;
                 }
