@@ -123,6 +123,7 @@ public class GameManager : Singleton<GameManager>
 			}
 		}
 		gameState = GameState.Menu;
+		Singleton<DecalManager>.Instance.Setup();
 		ResetRewired();
 	}
 
