@@ -669,18 +669,20 @@ public class GameManager : Singleton<GameManager>
 		{
 			player.character.equippedHat = seat.equippedHat;
 		}
-		if (seat.playerType == PlayerType.Bot)
+		if (player.playerInput.rewiredController != null)
 		{
-			if (player.playerInput.rewiredController != null)
+			player.playerInput.rewiredController.rewiredID = seat.rewiredID;
+			// A bot thinks for itself, and online the match bootstrap binds its own controller to
+			// the local seat: neither keeps the prefab's.
+			if (seat.playerType == PlayerType.Bot || seat.networkDriven)
 			{
 				Object.Destroy(player.playerInput.rewiredController);
 			}
+		}
+		if (seat.playerType == PlayerType.Bot)
+		{
 			PlayerAI bot = player.gameObject.AddComponent<PlayerAI>();
 			bot.InitPathSettings();
-		}
-		else if (!seat.networkDriven && player.playerInput.rewiredController != null)
-		{
-			player.playerInput.rewiredController.rewiredID = seat.rewiredID;
 		}
 		player.gameObject.SetActive(false);
 		players.Add(player);
