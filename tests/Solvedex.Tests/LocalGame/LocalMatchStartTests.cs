@@ -1,0 +1,139 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using SOLVEDEX;
+using SOLVEDEX.Net.Bootstrap;
+using SOLVEDEX.Net.Contracts;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Solvedex.Tests.LocalGame
+{
+    /// <summary>A local match started from GameScene as the local start builds it, with the shipped content store.</summary>
+    [Collection("Environment")]
+    public sealed class LocalMatchStartTests : IDisposable
+    {
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "solvedex-localmatch-" + Guid.NewGuid().ToString("N"));
+        private readonly string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
+        private readonly string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
+        private readonly PropertyInfo decision = typeof(NetBootstrap).GetProperty(nameof(NetBootstrap.Decision));
+        private readonly object savedDecision;
+        private readonly Scene scene;
+        private readonly GameManager game;
+        private readonly UIManager ui;
+
+        public LocalMatchStartTests()
+        {
+            savedDecision = decision.GetValue(null);
+            Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
+            Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
+            ResetContent();
+            ContentUpdateFlag.ForceForTests(true);
+            Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
+            decision.SetValue(null, NetBootstrap.Decide(new string[0], out ProcessRoleParseResult _, out bool _));
+            LocalGameStartup.CreateBootManagers();
+            Singleton<DataManager>.Instance.LoadPlatformData();
+            Singleton<SettingsManager>.Instance.LoadOptions(options => { });
+            scene = SceneManager.LoadScene(LocalGameStartup.GameSceneName, new LoadSceneParameters(LoadSceneMode.Additive));
+            LocalGameStartup.FillGameScene(scene);
+            game = Singleton<GameManager>.Instance;
+            game.Setup();
+            ui = Singleton<UIManager>.Instance;
+            ui.Init();
+        }
+
+        public void Dispose()
+        {
+            foreach (GameObject root in scene.GetRootGameObjects())
+            {
+                Object.DestroyImmediate(root);
+            }
+            foreach (Type manager in new[] { typeof(SettingsManager), typeof(DataManager), typeof(AudioManager), typeof(SteamAchievementManager) })
+            {
+                foreach (Object found in Object.FindObjectsOfType(manager))
+                {
+                    Object.DestroyImmediate(((Component)found).gameObject);
+                }
+            }
+            decision.SetValue(null, savedDecision);
+            Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
+            Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
+            ResetContent();
+            UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
+            if (Directory.Exists(temp))
+            {
+                Directory.Delete(temp, true);
+            }
+        }
+
+        private static void ResetContent()
+        {
+            ContentUpdateFlag.ResetForTests();
+            ContentUpdateServeur.ResetForTests();
+            ContentUpdateService.ReinitialiserLEtat();
+            SolvedexRegistreDeContenu.ResetForTests();
+            foreach (string name in new[] { "s_base", "s_root", "s_rootRelease" })
+            {
+                typeof(ContentStore).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+            typeof(ContentStore).GetField("s_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
+        /// <summary>One human readied in the lobby and two bots: StartMatch spawns each with the index of its character in the roster.</summary>
+        [Fact]
+        public void TheLobbysSeatsReachStartMatchWithTheirCharacterIndex()
+        {
+            ui.PushMenu(ui.GetMenu(UIMenuBase.MenuType.Lobby));
+            UIMenuLobby lobby = (UIMenuLobby)ui.GetMenu(UIMenuBase.MenuType.Lobby);
+            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Selecting);
+            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Ready);
+            lobby.UIResponse_AddBot();
+            lobby.UIResponse_AddBot();
+
+            IEnumerator start = game.StartMatch(false);
+            start.MoveNext();
+
+            Assert.Equal(3, game.players.Count);
+            Assert.Equal(new[] { PlayerType.Human, PlayerType.Bot, PlayerType.Bot }, game.players.ConvertAll(p => p.playerType).ToArray());
+            foreach (Player player in game.players)
+            {
+                UILobbyPlayer seat = Array.Find(lobby.uiPlayers, s => s.playerID == player.playerID);
+                Assert.Equal(Array.IndexOf(game.characters, game.GetCharacterPrefab(seat.character.characterType)), player.characterID);
+                Assert.InRange(player.characterID, 0, game.characters.Length - 1);
+            }
+        }
+
+        /// <summary>The round start plays Ready then Go: the round is Playing from Go on, and the titles menu then closes itself.</summary>
+        [Fact]
+        public void TheRoundStartShowsTheTitles()
+        {
+            Singleton<LevelManager>.Instance.level = new GameObject("Level").AddComponent<Level>();
+            SceneManager.MoveGameObjectToScene(Singleton<LevelManager>.Instance.level.gameObject, scene);
+            UIMenuRoundTitles titles = (UIMenuRoundTitles)ui.GetMenu(UIMenuBase.MenuType.RoundTitles);
+
+            game.StartRound(false);
+            Assert.Same(titles, ui.GetCurrentMenu());
+            Assert.True(titles.titlesShowing);
+            Assert.Equal(GameManager.GameState.TransitionIn, game.gameState);
+
+            Stopwatch clock = Stopwatch.StartNew();
+            while (game.gameState != GameManager.GameState.Playing && clock.Elapsed.TotalSeconds < 5)
+            {
+                Assert.True(titles.titlesShowing || game.gameState == GameManager.GameState.TransitionIn);
+                PlayerLoopDriver.RunFrame();
+            }
+            Assert.Equal(GameManager.GameState.Playing, game.gameState);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0.9, 5);
+            Assert.False(titles.titlesShowing);
+            while (ui.GetCurrentMenu() == titles && clock.Elapsed.TotalSeconds < 5)
+            {
+                PlayerLoopDriver.RunFrame();
+            }
+            Assert.NotSame(titles, ui.GetCurrentMenu());
+        }
+    }
+}
