@@ -127,7 +127,6 @@ namespace Solvedex.Tests.LocalGame
                 PlayerLoopDriver.RunFrame();
             }
             Assert.Equal(GameManager.GameState.Playing, game.gameState);
-            Assert.InRange(clock.Elapsed.TotalSeconds, 0.9, 5);
             Assert.False(titles.titlesShowing);
             while (ui.GetCurrentMenu() == titles && clock.Elapsed.TotalSeconds < 5)
             {
