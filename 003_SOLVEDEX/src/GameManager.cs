@@ -377,6 +377,11 @@ public class GameManager : Singleton<GameManager>
 		else if ((settings.matchType == SettingsManager.MatchType.GoldenDisc || settings.matchType == SettingsManager.MatchType.KingOfTheHill) && goldenRoundWinnerRow >= 0)
 		{
 			GetScore(goldenRoundWinnerRow).Points++;
+			if (settings.matchType == SettingsManager.MatchType.GoldenDisc)
+			{
+				// The golden disc's round ends in slow motion, until the round end sets the time.
+				Singleton<TimeKeeper>.Instance.EndGoldenDiscRound();
+			}
 		}
 		else if (settings.matchType == SettingsManager.MatchType.HideAndSeek)
 		{
