@@ -123,6 +123,7 @@ public class GameManager : Singleton<GameManager>
 			}
 		}
 		gameState = GameState.Menu;
+		Singleton<DecalManager>.Instance.Setup();
 		ResetRewired();
 	}
 
@@ -376,6 +377,11 @@ public class GameManager : Singleton<GameManager>
 		else if ((settings.matchType == SettingsManager.MatchType.GoldenDisc || settings.matchType == SettingsManager.MatchType.KingOfTheHill) && goldenRoundWinnerRow >= 0)
 		{
 			GetScore(goldenRoundWinnerRow).Points++;
+			if (settings.matchType == SettingsManager.MatchType.GoldenDisc)
+			{
+				// The golden disc's round ends in slow motion, until the round end sets the time.
+				Singleton<TimeKeeper>.Instance.EndGoldenDiscRound();
+			}
 		}
 		else if (settings.matchType == SettingsManager.MatchType.HideAndSeek)
 		{
@@ -668,18 +674,20 @@ public class GameManager : Singleton<GameManager>
 		{
 			player.character.equippedHat = seat.equippedHat;
 		}
-		if (seat.playerType == PlayerType.Bot)
+		if (player.playerInput.rewiredController != null)
 		{
-			if (player.playerInput.rewiredController != null)
+			player.playerInput.rewiredController.rewiredID = seat.rewiredID;
+			// A bot thinks for itself, and online the match bootstrap binds its own controller to
+			// the local seat: neither keeps the prefab's.
+			if (seat.playerType == PlayerType.Bot || seat.networkDriven)
 			{
 				Object.Destroy(player.playerInput.rewiredController);
 			}
+		}
+		if (seat.playerType == PlayerType.Bot)
+		{
 			PlayerAI bot = player.gameObject.AddComponent<PlayerAI>();
 			bot.InitPathSettings();
-		}
-		else if (!seat.networkDriven && player.playerInput.rewiredController != null)
-		{
-			player.playerInput.rewiredController.rewiredID = seat.rewiredID;
 		}
 		player.gameObject.SetActive(false);
 		players.Add(player);
