@@ -4,7 +4,8 @@ using Unity.Networking.Transport;
 /// <summary>
 /// Queue d'une commande : les fronts causaux (dash, attaque, lancer) que la commande porte en plus
 /// de ses trames. Un octet de compte, puis par front son tick (uint), ses quatre axes et ses
-/// boutons. Les fronts vont en ordre strict de tick et aucun n'est après le tick de la commande.
+/// boutons, puis le tick de la commande (uint) qui lie la queue à sa commande. Les fronts vont en
+/// ordre strict de tick et aucun n'est après le tick de la commande.
 /// </summary>
 public static class PlayableOnlineCausalEdgeProtocol
 {
@@ -33,11 +34,12 @@ public static class PlayableOnlineCausalEdgeProtocol
             writer.WriteByte(unchecked((byte)edges[i].AimY));
             writer.WriteByte(edges[i].Buttons);
         }
+        writer.WriteUInt(clientTick);
     }
 
     /// <summary>
     /// Lit la queue dans scratch. Faux si le compte dépasse la borne ou l'espace, si un octet
-    /// manque, ou si un front n'est pas valide pour la commande.
+    /// manque, si un front n'est pas valide pour la commande ou si le tick final n'est pas le sien.
     /// </summary>
     public static bool TryRead(ref DataStreamReader reader, uint clientTick, PlayableOnlineCausalEdgeRecord[] scratch, out int count)
     {
@@ -46,7 +48,7 @@ public static class PlayableOnlineCausalEdgeProtocol
         int declared = reader.ReadByte();
         if (declared > MaximumEdgesPerCommand || (declared > 0 && (scratch == null || scratch.Length < declared)))
             return false;
-        if (reader.Length - reader.GetBytesRead() < declared * EdgeBytes) return false;
+        if (reader.Length - reader.GetBytesRead() < declared * EdgeBytes + sizeof(uint)) return false;
         uint previous = 0u;
         for (int i = 0; i < declared; i++)
         {
@@ -64,6 +66,7 @@ public static class PlayableOnlineCausalEdgeProtocol
             scratch[i] = edge;
             previous = edge.Tick;
         }
+        if (reader.ReadUInt() != clientTick || reader.HasFailedReads) return false;
         count = declared;
         return true;
     }
