@@ -63,7 +63,9 @@ public sealed partial class PlayableOnlineRuntime
         PlayableOnlineEventFrame[] events = serverEventFrameCache.Get(eventJournal.Count);
         eventJournal.CopyRecent(events);
 
-        int registrySize = PlayableOnlineWorldReplication.DynamicRegistryCount;
+        // Between levels (the next one still loading) there is no registry to carry.
+        int registrySize = PlayableOnlineWorldReplication.IsDynamicRegistryLevelLive
+            ? PlayableOnlineWorldReplication.DynamicRegistryCount : 0;
         if (serverDynamicRegistryStateScratch == null || serverDynamicRegistryStateScratch.Length < registrySize)
             serverDynamicRegistryStateScratch = new PlayableOnlineDynamicStateWireV14[registrySize];
         uint generation = 0u;

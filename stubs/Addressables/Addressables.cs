@@ -320,8 +320,16 @@ namespace UnityEngine.AddressableAssets
             }
             try
             {
-                SceneManager.LoadScene(scene, loadMode);
-                return Done(new SceneInstance { Scene = SceneManager.GetSceneByName(scene) }, "LoadScene");
+                if (!PlayerLoopDriver.IsSetUp)
+                {
+                    SceneManager.LoadScene(scene, loadMode);
+                    return Done(new SceneInstance { Scene = SceneManager.GetSceneByName(scene) }, "LoadScene");
+                }
+
+                // The scene opens at a later frame; the handle is done once it has.
+                var op = new Operation { Pending = true, DebugName = "LoadScene" };
+                SceneManager.LoadSceneAsync(scene, loadMode).completed += _ => op.Complete(new SceneInstance { Scene = SceneManager.GetSceneByName(scene) });
+                return new AsyncOperationHandle<SceneInstance>(op);
             }
             catch (Exception e)
             {

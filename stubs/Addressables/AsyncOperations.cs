@@ -1,4 +1,4 @@
-// Stand-in for Addressables (ResourceManager): operation handles; every load runs at once from local files, so a handle is done when returned.
+// Stand-in for Addressables (ResourceManager): operation handles; every load runs at once from local files, so a handle is done when returned, except a scene's, done once the scene opens.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -20,6 +20,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public Exception Exception;
         public bool Released;
         public string DebugName;
+        public bool Pending;
+        public Action Finished;
 
         public static Operation Done(object result, string name)
         {
@@ -29,6 +31,16 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public static Operation Failed(Exception e, string name)
         {
             return new Operation { Status = AsyncOperationStatus.Failed, Exception = e, DebugName = name };
+        }
+
+        public void Complete(object result)
+        {
+            Result = result;
+            Status = AsyncOperationStatus.Succeeded;
+            Pending = false;
+            Action finished = Finished;
+            Finished = null;
+            finished?.Invoke();
         }
     }
 
@@ -42,18 +54,18 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public bool IsValid() { return op != null && !op.Released; }
-        public bool IsDone => op != null;
+        public bool IsDone => op != null && !op.Pending;
         public AsyncOperationStatus Status => op?.Status ?? AsyncOperationStatus.None;
         public Exception OperationException => op?.Exception;
         public TObject Result => op != null && op.Result is TObject r ? r : default(TObject);
-        public float PercentComplete => op != null ? 1f : 0f;
+        public float PercentComplete => IsDone ? 1f : 0f;
         public string DebugName => op?.DebugName ?? string.Empty;
         public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
 
-        /// <summary>The operation is already complete, so a handler is called at once.</summary>
+        /// <summary>A handler is called at once if the operation is complete, else when it completes.</summary>
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
-            add { if (op != null) value?.Invoke(this); }
+            add { AsyncOperationHandle<TObject> h = this; if (op != null && op.Pending) op.Finished += () => value?.Invoke(h); else if (op != null) value?.Invoke(this); }
             remove { }
         }
 
@@ -75,15 +87,15 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public bool IsValid() { return op != null && !op.Released; }
-        public bool IsDone => op != null;
+        public bool IsDone => op != null && !op.Pending;
         public AsyncOperationStatus Status => op?.Status ?? AsyncOperationStatus.None;
         public Exception OperationException => op?.Exception;
         public object Result => op?.Result;
-        public float PercentComplete => op != null ? 1f : 0f;
+        public float PercentComplete => IsDone ? 1f : 0f;
 
         public event Action<AsyncOperationHandle> Completed
         {
-            add { if (op != null) value?.Invoke(this); }
+            add { AsyncOperationHandle h = this; if (op != null && op.Pending) op.Finished += () => value?.Invoke(h); else if (op != null) value?.Invoke(this); }
             remove { }
         }
 
