@@ -33,20 +33,21 @@ namespace SOLVEDEX.Net.Bootstrap
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.SetActiveScene(scene);
             Singleton<GameManager>.Instance.Setup();
+            // A hosted dedicated server reports the match it hosts; elsewhere these stay off. They
+            // are there before the runtime starts, which reports the frozen roster as it starts.
+            GameObject host = new GameObject("HostedMatchEmitters");
+            Object.DontDestroyOnLoad(host);
+            HostedMatchResultEmitter.EnsureOn(host);
+            HostedMatchLogEmitter.EnsureOn(host);
+            HostedMatchNetworkEmitter.EnsureOn(host);
+            HostedMatchSeatEventEmitter.EnsureOn(host);
             // StartForActiveSession looks only at the managers already found.
             if (Singleton<LevelManager>.Instance == null || Singleton<SettingsManager>.Instance == null
                 || !PlayableOnlineRuntime.StartFromPendingHandoff()
                 || !PlayableOnlineMatchBootstrap.StartForActiveSession())
             {
                 PlayableOnlineDedicatedServerExit.Quit(StartFailedExitCode, "playable-handoff-start-failed");
-                return;
             }
-            // A hosted dedicated server reports the match it hosts; elsewhere these stay off.
-            GameObject host = PlayableOnlineRuntime.Instance.gameObject;
-            HostedMatchResultEmitter.EnsureOn(host);
-            HostedMatchLogEmitter.EnsureOn(host);
-            HostedMatchNetworkEmitter.EnsureOn(host);
-            HostedMatchSeatEventEmitter.EnsureOn(host);
         }
     }
 }
