@@ -36,8 +36,6 @@ namespace SolvedexBackend
         [Routes]
         private void CapabilityRoutes()
         {
-            // A custom lobby seats the game's own bots: its LAN server plays them.
-            CapabilityFlags["lobby_bot"] = true;
             On("GET", "/capabilities", Access.Public, call => Reply.Ok(CapabilityFlags));
             On("GET", "/health", Access.Public, call => Reply.Ok(new { status = "ok" }));
         }

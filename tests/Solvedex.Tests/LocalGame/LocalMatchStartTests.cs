@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace Solvedex.Tests.LocalGame
 {
-    /// <summary>A local match started from GameScene as the local start builds it, with the shipped content store.</summary>
+    /// <summary>GameScene as the local start builds it, with the shipped content store, and a local match started from it.</summary>
     [Collection("Environment")]
     public sealed class LocalMatchStartTests : IDisposable
     {
@@ -81,6 +81,20 @@ namespace Solvedex.Tests.LocalGame
                 typeof(ContentStore).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }
             typeof(ContentStore).GetField("s_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
+        /// <summary>
+        /// GameScene holds its legacy menus, the cast goes into the lobby, and UIManager.Init opens the
+        /// Splash and builds the network menu from Main's button.
+        /// </summary>
+        [Fact]
+        public void TheLocalStartBuildsGameSceneWithItsMenusAndTheSplashOnTop()
+        {
+            Assert.Equal(31, game.characters.Length);
+            Assert.Equal(14, ui.menus.Count);
+            Assert.True(ui.HasMenu(UIMenuBase.MenuType.Network));
+            Assert.Equal(UIMenuBase.MenuType.Splash, ui.GetCurrentMenu().MenuID);
+            Assert.True(ui.GetCurrentMenu().gameObject.activeInHierarchy);
         }
 
         /// <summary>One human readied in the lobby and two bots: StartMatch spawns each with the index of its character in the roster.</summary>
