@@ -375,9 +375,10 @@ namespace UnityEngine
         public Component[] GetComponentsInParent(Type type, bool includeInactive)
             => EnumerateParents<Component>(this, includeInactive).Where(type.IsInstanceOfType).ToArray();
 
-        private static IEnumerable<T> EnumerateChildren<T>(GameObject go, bool includeInactive)
+        // As in Unity, the object the call is made on is always searched; inactive children are skipped unless asked.
+        private static IEnumerable<T> EnumerateChildren<T>(GameObject go, bool includeInactive, bool root = true)
         {
-            if (!includeInactive && !go.activeInHierarchy)
+            if (!root && !includeInactive && !go.activeInHierarchy)
             {
                 yield break;
             }
@@ -392,7 +393,7 @@ namespace UnityEngine
 
             foreach (Transform child in go.m_Transform.m_Children.ToArray())
             {
-                foreach (T t in EnumerateChildren<T>(child.gameObject, includeInactive))
+                foreach (T t in EnumerateChildren<T>(child.gameObject, includeInactive, false))
                 {
                     yield return t;
                 }
