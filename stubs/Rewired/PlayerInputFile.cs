@@ -1,10 +1,12 @@
-// Stand-in for the person's gamepad: with SOLVEDEX_PLAYER_INPUT=<file>, a gamepad connected to player 0 from the start plays that file's presses.
+// Stand-in for the person's gamepad: with SOLVEDEX_PLAYER_INPUT=<file>, a gamepad connected to player 0 from the start plays that file's presses, seen by Rewired and by the Input System as one pad.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 
 namespace Rewired
 {
@@ -37,6 +39,13 @@ namespace Rewired
         private readonly List<Press> presses;
         private readonly HashSet<Press> announced = new HashSet<Press>();
         private ControllerMap layout;
+        private Gamepad inputSystemPad;
+
+        /// <summary>The Input System's buttons of the pad's elements (Rewired's gamepad template: 4 A, 5 B, 7 X, 8 Y, 15 Start).</summary>
+        private static readonly Dictionary<int, GamepadButton> InputSystemButtons = new Dictionary<int, GamepadButton>
+        {
+            { 4, GamepadButton.South }, { 5, GamepadButton.East }, { 7, GamepadButton.West }, { 8, GamepadButton.North }, { 15, GamepadButton.Start },
+        };
 
         private PlayerInputFile(List<Press> presses)
         {
@@ -103,6 +112,7 @@ namespace Rewired
             }
             Joystick pad = ReInput.controllers.ConnectJoystick("Gamepad (" + Path.GetFileName(path) + ")");
             pad.script = file;
+            file.inputSystemPad = InputSystem.AddDevice<Gamepad>(pad.name);
             ReInput.players.GetPlayer(0).controllers.AddController(pad, true);
             Debug.Log("[PlayerInput] gamepad for Player0 plays " + file.presses.Count + " presses from " + path);
         }
@@ -139,9 +149,17 @@ namespace Rewired
                     values[element.elementIdentifierId] = element.elementType == ControllerElementType.Axis ? press.Value : (press.Value != 0f ? 1f : 0f);
                 }
             }
+            var state = new GamepadState();
             foreach (KeyValuePair<int, float> value in values)
             {
                 pad.Write(value.Key, value.Value);
+                if (InputSystemButtons.TryGetValue(value.Key, out GamepadButton button)) state.WithButton(button, value.Value != 0f);
+            }
+            if (inputSystemPad != null)
+            {
+                values.TryGetValue(0, out state.leftStick.x);
+                values.TryGetValue(1, out state.leftStick.y);
+                InputSystem.QueueStateEvent(inputSystemPad, state);
             }
         }
     }
