@@ -910,7 +910,7 @@ public class Character : MonoBehaviour {
 
     public virtual void InitCharacter(CharacterMode mode) {
         snowShaderPropertyID = Shader.PropertyToID("_SnowThr");
-        anim = GetComponentInChildren<Animator>();
+        anim = GetComponentInChildren<Animator>(true);
         DashThrowOverlayPresentation.Unregister(anim);
         characterMode = mode;
         if (leftDisc != null && rightDisc != null) {
