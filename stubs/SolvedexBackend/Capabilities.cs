@@ -38,6 +38,9 @@ namespace SolvedexBackend
         {
             // A custom lobby seats the game's own bots: its LAN server plays them.
             CapabilityFlags["lobby_bot"] = true;
+            // Custom matches are hosted and joined by code through /matches/create and /sessions/resolve (Matches.cs).
+            CapabilityFlags["matchmaking_custom"] = true;
+            CapabilityFlags["session_directory"] = true;
             On("GET", "/capabilities", Access.Public, call => Reply.Ok(CapabilityFlags));
             On("GET", "/health", Access.Public, call => Reply.Ok(new { status = "ok" }));
         }
