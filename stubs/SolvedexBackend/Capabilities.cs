@@ -36,6 +36,9 @@ namespace SolvedexBackend
         [Routes]
         private void CapabilityRoutes()
         {
+            // Custom matches are hosted and joined by code through /matches/create and /sessions/resolve (Matches.cs).
+            CapabilityFlags["matchmaking_custom"] = true;
+            CapabilityFlags["session_directory"] = true;
             On("GET", "/capabilities", Access.Public, call => Reply.Ok(CapabilityFlags));
             On("GET", "/health", Access.Public, call => Reply.Ok(new { status = "ok" }));
         }
