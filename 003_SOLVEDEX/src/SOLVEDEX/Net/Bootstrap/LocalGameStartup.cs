@@ -74,6 +74,8 @@ namespace SOLVEDEX.Net.Bootstrap
             }
             SceneManager.sceneLoaded -= OnSceneLoaded;
             FillGameScene(scene);
+            // An online match joined from the menus starts its bootstrap only with the managers already found.
+            _ = Singleton<LevelManager>.Instance;
         }
 
         /// <summary>The legacy menus GameScene holds, as views under Resources/Menus (the network menu is built from Main's).</summary>
