@@ -14,6 +14,7 @@ using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Skeleton;
 using UnityEngine;
+using Solvedex.Tests.OnlineMatch;
 using Xunit;
 
 namespace Solvedex.Tests.Backend
@@ -30,7 +31,7 @@ namespace Solvedex.Tests.Backend
         {
             string temp = Path.Combine(Path.GetTempPath(), "solvedex-t19-queue-" + Guid.NewGuid().ToString("N"));
             string store = Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore");
-            string player = Path.Combine(RepositoryRoot(), "stubs", "Player", "bin",
+            string player = Path.Combine(HostServerTests.RepositoryRoot(), "stubs", "Player", "bin",
                 new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Solvedex");
             string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
             string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
@@ -45,7 +46,7 @@ namespace Solvedex.Tests.Backend
                 backend.Start();
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, store);
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", Path.Combine(temp, "client"));
-                ResetContent(true);
+                HostServerTests.ResetContent(true);
                 Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
                 Assert.True(HermesCastOnlineContract.TryLoad(out HermesCastCatalog _, out int maximumCastIndex, out byte[] fingerprint));
 
@@ -111,7 +112,7 @@ namespace Solvedex.Tests.Backend
                 backend.Dispose();
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-                ResetContent(false);
+                HostServerTests.ResetContent(false);
                 UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
                 try { Directory.Delete(temp, true); } catch (IOException) { }
             }
@@ -126,24 +127,6 @@ namespace Solvedex.Tests.Backend
             string text = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, method + " " + route + " " + (int)response.StatusCode + " " + text);
             return JObject.Parse(text);
-        }
-
-        static void ResetContent(bool enabled)
-        {
-            foreach (string name in new[] { "s_base", "s_root", "s_rootRelease" })
-                typeof(ContentStore).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            typeof(ContentStore).GetField("s_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            if (enabled) ContentUpdateFlag.ForceForTests(true); else ContentUpdateFlag.ResetForTests();
-            ContentUpdateServeur.ResetForTests();
-            ContentUpdateService.ReinitialiserLEtat();
-            SolvedexRegistreDeContenu.ResetForTests();
-        }
-
-        static string RepositoryRoot()
-        {
-            var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "Solvedex.sln"))) directory = directory.Parent;
-            return directory.FullName;
         }
     }
 }

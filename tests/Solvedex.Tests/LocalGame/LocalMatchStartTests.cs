@@ -31,7 +31,7 @@ namespace Solvedex.Tests.LocalGame
             savedDecision = decision.GetValue(null);
             Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
             Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
-            ResetContent();
+            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
             ContentUpdateFlag.ForceForTests(true);
             Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
             decision.SetValue(null, NetBootstrap.Decide(new string[0], out ProcessRoleParseResult _, out bool _));
@@ -62,25 +62,12 @@ namespace Solvedex.Tests.LocalGame
             decision.SetValue(null, savedDecision);
             Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
             Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-            ResetContent();
+            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
             UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
             if (Directory.Exists(temp))
             {
                 Directory.Delete(temp, true);
             }
-        }
-
-        private static void ResetContent()
-        {
-            ContentUpdateFlag.ResetForTests();
-            ContentUpdateServeur.ResetForTests();
-            ContentUpdateService.ReinitialiserLEtat();
-            SolvedexRegistreDeContenu.ResetForTests();
-            foreach (string name in new[] { "s_base", "s_root", "s_rootRelease" })
-            {
-                typeof(ContentStore).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            }
-            typeof(ContentStore).GetField("s_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         /// <summary>

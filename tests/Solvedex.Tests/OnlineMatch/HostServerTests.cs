@@ -90,7 +90,7 @@ namespace Solvedex.Tests.OnlineMatch
             catch (IOException) { return false; }
         }
 
-        static void ResetContent(bool enabled)
+        internal static void ResetContent(bool enabled)
         {
             foreach (string name in new[] { "s_base", "s_root", "s_rootRelease" })
                 typeof(ContentStore).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
@@ -101,7 +101,7 @@ namespace Solvedex.Tests.OnlineMatch
             SolvedexRegistreDeContenu.ResetForTests();
         }
 
-        static string RepositoryRoot()
+        internal static string RepositoryRoot()
         {
             var directory = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(directory.FullName, "Solvedex.sln"))) directory = directory.Parent;
