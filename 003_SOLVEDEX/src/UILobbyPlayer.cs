@@ -165,10 +165,10 @@ public class UILobbyPlayer : UIPlayer
 
         if(inputDevice != InputDevice.None) { // we have an input device... 
             if(joinPrompt != null) {
-                joinPrompt.GetComponentInChildren<ButtonPrompt>(true).Init(rewiredPlayer, UIManager.Instance.DoesPlayerHaveASwitchJoystick(rewiredPlayer) ? joinActionSwitch : joinAction);
+                joinPrompt.GetComponentInChildren<ButtonPrompt>().Init(rewiredPlayer, UIManager.Instance.DoesPlayerHaveASwitchJoystick(rewiredPlayer) ? joinActionSwitch : joinAction);
             }
             if(readyPrompt != null) {
-                readyPrompt.GetComponentInChildren<ButtonPrompt>(true).Init(rewiredPlayer, UIManager.Instance.DoesPlayerHaveASwitchJoystick(rewiredPlayer) ? joinActionSwitch : joinAction);
+                readyPrompt.GetComponentInChildren<ButtonPrompt>().Init(rewiredPlayer, UIManager.Instance.DoesPlayerHaveASwitchJoystick(rewiredPlayer) ? joinActionSwitch : joinAction);
             }
         }
     }
