@@ -74,8 +74,6 @@ namespace SOLVEDEX.Net.Bootstrap
             }
             SceneManager.sceneLoaded -= OnSceneLoaded;
             FillGameScene(scene);
-            // An online match joined from the menus starts its bootstrap only with the managers already found.
-            _ = Singleton<LevelManager>.Instance;
         }
 
         /// <summary>The legacy menus GameScene holds, as views under Resources/Menus (the network menu is built from Main's).</summary>
@@ -114,6 +112,8 @@ namespace SOLVEDEX.Net.Bootstrap
             levelManager.powerupSpawnAvoidLayersFar = LayerMask.GetMask("Player");
             levelManager.shrinkCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
             levelManager.powerupPrefab = gameManager.powerupPrefab;
+            // A match bootstrap starts only with the managers already found, as the scene's own lookups leave them.
+            _ = Singleton<LevelManager>.Instance;
             Create<ParticleManager>(scene);
             Create<CellManager>(scene);
             DecalManager decals = Create<DecalManager>(scene);
