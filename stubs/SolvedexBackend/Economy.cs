@@ -25,8 +25,9 @@ namespace SolvedexBackend
         [Routes]
         private void EconomyRoutes()
         {
-            On("GET", "/shop", Access.Account, call => Reply.Ok(new { items = Shop.Select(i => Article(call.Account, (JObject)i)) }));
-            On("GET", "/shop/rotation", Access.Account, call => Reply.Ok(new { items = Shop.Select(i => Article(call.Account, (JObject)i)) }));
+            // The rotation is the whole shop: the shelves and the collection read the same articles.
+            foreach (string route in new[] { "/shop", "/shop/rotation" })
+                On("GET", route, Access.Account, call => Reply.Ok(new { items = Shop.Select(i => Article(call.Account, (JObject)i)) }));
             On("GET", "/catalog", Access.Public, call => Reply.Ok(new { credit_packs = new object[0], token_products = new object[0] }));
             On("GET", "/me/starter-offer/eligibility", Access.Account, call => Reply.Ok(new { eligible = false }));
 
