@@ -20,9 +20,10 @@ public static class PlayableOnlineDedicatedServerExit
         bestEffortBeforeQuit = hook;
     }
 
+    /// <summary>Une sortie sans raison nommée est signalée comme ServerCloseReasonCodes.ForUnnamedExit la nomme.</summary>
     public static void Quit(int exitCode, string marker)
     {
-        QuitCore(exitCode, marker, null);
+        QuitCore(exitCode, marker, ServerCloseReasonCodes.ForUnnamedExit(exitCode));
     }
 
     public static void Quit(int exitCode, string marker, ServerCloseReason reason)
