@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Graphics, GL, ScreenCapture, AsyncGPUReadback and the immediate-mode GUI as holders (no graphics device: nothing is drawn; a GPU readback reports an error).
+// Stand-in for the Unity engine: Graphics, GL, ScreenCapture, AsyncGPUReadback and the immediate-mode GUI as holders (no graphics device: nothing is drawn; a GPU readback reports an error); the clipboard is the process's own, or with SOLVEDEX_CLIPBOARD=<file> kept in that file, shared by the players given the same file as the machine's clipboard is.
 using System;
 using System.Collections.Generic;
 
@@ -263,11 +263,21 @@ namespace UnityEngine
     {
         private static string s_Clipboard = string.Empty;
 
-        /// <summary>The clipboard of the process (no system clipboard is reached).</summary>
+        /// <summary>The clipboard: the file SOLVEDEX_CLIPBOARD names when it is set, otherwise the process's own.</summary>
         public static string systemCopyBuffer
         {
-            get => s_Clipboard;
-            set => s_Clipboard = value ?? string.Empty;
+            get
+            {
+                string file = Environment.GetEnvironmentVariable("SOLVEDEX_CLIPBOARD");
+                if (string.IsNullOrEmpty(file)) return s_Clipboard;
+                return System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : string.Empty;
+            }
+            set
+            {
+                string file = Environment.GetEnvironmentVariable("SOLVEDEX_CLIPBOARD");
+                if (string.IsNullOrEmpty(file)) s_Clipboard = value ?? string.Empty;
+                else System.IO.File.WriteAllText(file, value ?? string.Empty);
+            }
         }
     }
 
