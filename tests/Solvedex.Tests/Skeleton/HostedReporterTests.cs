@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -60,6 +61,39 @@ namespace Solvedex.Tests.Skeleton
             return HostedAttestationEnvironment.Load(name => values.TryGetValue(name, out var v) ? v : null);
         }
 
+        /// <summary>The process's closing is decided once; each test starts from a process that has not closed.</summary>
+        static void ForgetTheClosing()
+        {
+            typeof(ServerCloseReasonReporter).GetField("reported", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
+            typeof(PlayableOnlineDedicatedServerExit).GetField("quitting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
+        // A server that quits with no named reason (a match failing at its start) still reports its
+        // closing, as an error.
+        [Fact]
+        public void AServerExitWithNoNamedReasonReportsItsClosingAsAServerError()
+        {
+            var transport = new RecordingTransport();
+            HostedAttestationEnvironment environment = Armed();
+            Func<bool> stay = () => false;
+            ServerCloseReasonReporter.transportForTests = transport;
+            ServerCloseReasonReporter.environmentForTests = () => environment;
+            UnityEngine.Application.wantsToQuit += stay;
+            ForgetTheClosing();
+            try
+            {
+                PlayableOnlineDedicatedServerExit.Quit(70, "match-startup-playing-timeout");
+                Assert.Contains("\"reason\":\"server-error\"", Assert.Single(transport.Bodies));
+            }
+            finally
+            {
+                UnityEngine.Application.wantsToQuit -= stay;
+                ServerCloseReasonReporter.transportForTests = null;
+                ServerCloseReasonReporter.environmentForTests = null;
+                ForgetTheClosing();
+            }
+        }
+
         [Fact]
         public void TheFirstCloseReasonIsPostedOnceAndLaterOnesOnlyLogged()
         {
@@ -67,6 +101,7 @@ namespace Solvedex.Tests.Skeleton
             HostedAttestationEnvironment environment = Armed();
             ServerCloseReasonReporter.transportForTests = transport;
             ServerCloseReasonReporter.environmentForTests = () => environment;
+            ForgetTheClosing();
             try
             {
                 // A reason without a code is never posted and does not use up the report.
