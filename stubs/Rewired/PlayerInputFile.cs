@@ -40,6 +40,8 @@ namespace Rewired
         private readonly HashSet<Press> announced = new HashSet<Press>();
         private ControllerMap layout;
         private Gamepad inputSystemPad;
+        /// <summary>Each element of the pad's layout and the value it is given this frame.</summary>
+        private readonly Dictionary<int, float> values = new Dictionary<int, float>();
 
         /// <summary>The Input System's buttons of the pad's elements (Rewired's gamepad template: 4 A, 5 B, 7 X, 8 Y, 15 Start).</summary>
         private static readonly Dictionary<int, GamepadButton> InputSystemButtons = new Dictionary<int, GamepadButton>
@@ -124,7 +126,6 @@ namespace Rewired
             {
                 layout = ReInput.mapping.DefaultGamepadMap();
             }
-            var values = new Dictionary<int, float>();
             foreach (ActionElementMap element in layout.AllMaps)
             {
                 values[element.elementIdentifierId] = 0f;

@@ -1,6 +1,7 @@
 // Stand-in for the game's backend: the accounts and their tokens, kept in memory for the life of the process.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 
 namespace SolvedexBackend
@@ -41,12 +42,14 @@ namespace SolvedexBackend
         public static string Iso(DateTime t) => t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
 
         /// <summary>Lifetime of an access token (option --access-token-seconds, 900 by default); the client refreshes on the 401.</summary>
-        private TimeSpan AccessTokenLifetime => TimeSpan.FromSeconds(int.TryParse(Option("access-token-seconds"), out int s) && s > 0 ? s : 900);
+        private TimeSpan AccessTokenLifetime => TimeSpan.FromSeconds(IntOption("access-token-seconds", 900));
 
         public Account AccountFromAccessToken(string token) =>
             token != null && accessTokens.TryGetValue(token, out var t) && t.Expires > DateTime.UtcNow && Accounts.TryGetValue(t.Account, out Account a) ? a : null;
 
         public Account AccountById(string id) => id != null && Accounts.TryGetValue(id, out Account a) ? a : null;
+        public Account AccountByIdentifier(string identifier) =>
+            Accounts.Values.FirstOrDefault(a => string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase));
 
         public Account NewAccount(string type)
         {

@@ -39,7 +39,7 @@ namespace SolvedexBackend
             {
                 string identifier = (call.Str("identifier") ?? "").Trim(), password = call.Str("password");
                 if (identifier.Length < 3 || string.IsNullOrEmpty(password) || password.Length < 8) return Reply.Error(422, "invalid_credentials_format");
-                if (Accounts.Values.Any(a => string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase))) return Reply.Error(409, "identifier_taken");
+                if (AccountByIdentifier(identifier) != null) return Reply.Error(409, "identifier_taken");
                 Account account = NewAccount("full");
                 account.Identifier = identifier;
                 account.PasswordHash = HashPassword(password);
@@ -52,7 +52,7 @@ namespace SolvedexBackend
             On("POST", "/auth/login", Access.Public, call =>
             {
                 string identifier = (call.Str("identifier") ?? "").Trim();
-                Account account = Accounts.Values.FirstOrDefault(a => a.Identifier != null && string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase));
+                Account account = AccountByIdentifier(identifier);
                 if (account == null || !CheckPassword(call.Str("password"), account.PasswordHash)) return Reply.Error(401, "invalid_credentials");
                 return Session(account, new { account_id = account.Id, account_type = account.Type });
             });
@@ -69,7 +69,7 @@ namespace SolvedexBackend
             {
                 RevokeAllTokens(call.Account.Id);
                 CloseStreams(call.Account.Id);
-                SetOnline(call.Account, false);
+                SetOffline(call.Account);
                 return Reply.NoContent();
             });
 

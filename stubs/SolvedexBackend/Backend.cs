@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -44,20 +43,16 @@ namespace SolvedexBackend
         public Backend(int port, IReadOnlyDictionary<string, string> options = null)
         {
             Options = options ?? new Dictionary<string, string>();
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Port = port;
+            Port = port == 0 ? FreePort() : port;
             foreach (MethodInfo m in typeof(Backend).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                          .Where(m => m.GetCustomAttribute<RoutesAttribute>() != null).OrderBy(m => m.Name, StringComparer.Ordinal))
                 m.Invoke(this, null);
         }
 
         public string Option(string name, string fallback = null) => Options.TryGetValue(name, out string v) ? v : fallback;
+
+        /// <summary>A whole-number option of at least <paramref name="min"/>, else the fallback.</summary>
+        private int IntOption(string name, int fallback, int min = 1) => int.TryParse(Option(name), out int v) && v >= min ? v : fallback;
 
         /// <summary>Registers METHOD /path/{param}/...; the handler runs under Gate with call.Account set when access asks for it.</summary>
         public void On(string method, string path, Access access, Func<Call, Reply> handler) => Add(method, path, access, handler, false);
@@ -99,7 +94,8 @@ namespace SolvedexBackend
             HttpListenerRequest request = context.Request;
             var bytes = new MemoryStream();
             request.InputStream.CopyTo(bytes);
-            var call = new Call(this, context, Encoding.UTF8.GetString(bytes.ToArray())) { RawBytes = bytes.ToArray() };
+            byte[] raw = bytes.ToArray();
+            var call = new Call(this, context, Encoding.UTF8.GetString(raw)) { RawBytes = raw };
             Reply reply;
             try { reply = Dispatch(call); }
             catch (Exception e)

@@ -25,7 +25,7 @@ namespace SolvedexBackend
 
         private bool Flag(string name) => CapabilityFlags[name] != null && CapabilityFlags[name].Type == JTokenType.Boolean && (bool)CapabilityFlags[name];
 
-        public string[] RealtimeTopics(Account account)
+        public string[] RealtimeTopics()
         {
             var topics = new List<string>();
             foreach ((string topic, string capability) in TopicCapabilities)

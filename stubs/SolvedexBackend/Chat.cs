@@ -35,7 +35,7 @@ namespace SolvedexBackend
             On("GET", "/chat/rooms/{room}/messages", Access.Account, call =>
             {
                 string room = call.P("room");
-                if (RoomMembers(room) is not List<string> members || !members.Contains(call.Account.Id)) return Reply.Error(404, "chat_room_not_found");
+                if (MemberRoom(call, room) is not List<string> members) return Reply.Error(404, "chat_room_not_found");
                 int limit = Math.Clamp(call.QInt("limit", 50), 1, 100);
                 long before = long.TryParse(call.Q("cursor"), out long c) ? c : long.MaxValue;
                 List<ChatMessage> older = ChatMessages.Where(m => m.Room == room && m.Seq < before).ToList();
@@ -54,7 +54,7 @@ namespace SolvedexBackend
             On("POST", "/chat/rooms/{room}/messages", Access.Account, call =>
             {
                 string room = call.P("room"), body = (call.Str("body") ?? "").Trim();
-                if (RoomMembers(room) is not List<string> members || !members.Contains(call.Account.Id)) return Reply.Error(404, "chat_room_not_found");
+                if (MemberRoom(call, room) is not List<string> members) return Reply.Error(404, "chat_room_not_found");
                 if (body.Length == 0 || body.Length > 500) return Reply.Error(422, "chat_body_invalid");
                 if (room.StartsWith("dm_", StringComparison.Ordinal) && members.Any(m => AccountById(m)?.Blocks.ContainsKey(call.Account.Id) == true))
                     return Reply.Error(403, "recipient_unavailable");
@@ -67,7 +67,7 @@ namespace SolvedexBackend
             On("POST", "/chat/rooms/{room}/read", Access.Account, call =>
             {
                 string room = call.P("room");
-                if (RoomMembers(room) is not List<string> members || !members.Contains(call.Account.Id)) return Reply.Error(404, "chat_room_not_found");
+                if (MemberRoom(call, room) is not List<string> members) return Reply.Error(404, "chat_room_not_found");
                 long seq = long.TryParse(call.Str("cursor"), out long c) ? c
                     : ChatMessages.FirstOrDefault(m => m.Id == call.Str("cursor"))?.Seq ?? ChatMessages.Where(m => m.Room == room).Select(m => m.Seq).DefaultIfEmpty(0).Max();
                 if (!call.Account.ReadMarks.TryGetValue(room, out long was) || seq > was) call.Account.ReadMarks[room] = seq;
@@ -90,7 +90,7 @@ namespace SolvedexBackend
             On("POST", "/chat/messages/{id}/reports", Access.Account, call =>
             {
                 ChatMessage m = ChatMessages.FirstOrDefault(x => x.Id == call.P("id"));
-                if (m == null || !(RoomMembers(m.Room)?.Contains(call.Account.Id) ?? false)) return Reply.Error(404, "chat_message_not_found");
+                if (m == null || MemberRoom(call, m.Room) == null) return Reply.Error(404, "chat_message_not_found");
                 ChatReports.Add((m.Id, call.Account.Id, call.Str("reason_code") ?? "", DateTime.UtcNow));
                 return Reply.With(202, new { status = "received", report_id = "rep_" + Hex(32) });
             });
@@ -110,7 +110,7 @@ namespace SolvedexBackend
                 if (code == null) return Reply.Error(404, "context_not_found");
                 return Reply.Ok(new
                 {
-                    code, members = Accounts.Values.Where(a => InLobby(a) && a.LobbyCode == code)
+                    code, members = LobbyMembers(code)
                         .Select(a => new { solvedex_id = a.Id, display_name = a.DisplayName, handle = a.Handle, is_me = a == call.Account }),
                 });
             });
@@ -127,6 +127,11 @@ namespace SolvedexBackend
         private static string LobbyRoom(string code) => "lobby_" + code;
 
         /// <summary>Who may read and write a room: the two friends of a private room, a party's members, the accounts present in a lobby.</summary>
+        /// <summary>The room's members, when the caller is one of them.</summary>
+        private List<string> MemberRoom(Call call, string room) => RoomMembers(room) is List<string> m && m.Contains(call.Account.Id) ? m : null;
+
+        private IEnumerable<Account> LobbyMembers(string code) => Accounts.Values.Where(a => InLobby(a) && a.LobbyCode == code);
+
         private List<string> RoomMembers(string room)
         {
             if (room == null) return null;
@@ -143,7 +148,7 @@ namespace SolvedexBackend
             if (room.StartsWith("lobby_", StringComparison.Ordinal))
             {
                 string code = room.Substring(6);
-                return Accounts.Values.Where(a => InLobby(a) && a.LobbyCode == code).Select(a => a.Id).ToList();
+                return LobbyMembers(code).Select(a => a.Id).ToList();
             }
             return null;
         }

@@ -16,7 +16,6 @@ namespace SolvedexBackend
         public int Port;
         public string LogPath;
         public bool Listening, Exited;
-        public int ExitCode;
         /// <summary>The server's own TLS identity (base64 DER certificate, named for its match), served to its players.</summary>
         public string Certificate, Name;
     }
@@ -108,8 +107,7 @@ namespace SolvedexBackend
                 lock (Gate)
                 {
                     server.Exited = true;
-                    server.ExitCode = server.Process.ExitCode;
-                    Console.WriteLine("SOLVEDEX_BACKEND server of " + match.Id + " exited code=" + server.ExitCode);
+                    Console.WriteLine("SOLVEDEX_BACKEND server of " + match.Id + " exited code=" + server.Process.ExitCode);
                     ServerExited(match);
                 }
             };

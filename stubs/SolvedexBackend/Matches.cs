@@ -29,6 +29,9 @@ namespace SolvedexBackend
 
         public HostedMatch MatchById(string id) => id != null && matches.TryGetValue(id, out HostedMatch m) ? m : null;
 
+        /// <summary>The match the route names, when the caller holds a seat in it.</summary>
+        private HostedMatch SeatedMatch(Call call) => MatchById(call.P("id")) is HostedMatch m && m.Players.Contains(call.Account.Id) ? m : null;
+
         /// <summary>A new match and its server (roster null: a custom lobby).</summary>
         public HostedMatch NewMatch(Account owner, string queue, string mode, string rosterJson, int presentationSeconds, string traceMarker = null)
         {
@@ -141,8 +144,8 @@ namespace SolvedexBackend
             });
             On("POST", "/matches/{id}/rejoin-ticket", Access.Account, call =>
             {
-                HostedMatch match = MatchById(call.P("id"));
-                if (match == null || !match.Players.Contains(call.Account.Id)) return Reply.Error(404, "match_not_found");
+                HostedMatch match = SeatedMatch(call);
+                if (match == null) return Reply.Error(404, "match_not_found");
                 if (match.Status != "open") return Reply.Error(409, "match_not_active");
                 byte[] spki = ReadJoinPubkey(call.Str("join_pubkey"));
                 if (spki == null) return Reply.Error(422, "join_pubkey_invalid");
@@ -154,16 +157,16 @@ namespace SolvedexBackend
             });
             On("POST", "/matches/{id}/end", Access.Account, call =>
             {
-                HostedMatch match = MatchById(call.P("id"));
-                if (match == null || !match.Players.Contains(call.Account.Id)) return Reply.Error(404, "match_not_found");
+                HostedMatch match = SeatedMatch(call);
+                if (match == null) return Reply.Error(404, "match_not_found");
                 if (match.OwnerId != call.Account.Id) return Reply.Error(403, "match_not_owner");
                 if (match.Live) CloseMatch(match, "ended");
                 return Reply.Ok(new { match_id = match.Id, state = "ended" });
             });
             On("GET", "/matches/{id}/closure", Access.Account, call =>
             {
-                HostedMatch match = MatchById(call.P("id"));
-                if (match == null || !match.Players.Contains(call.Account.Id)) return Reply.Error(404, "match_not_found");
+                HostedMatch match = SeatedMatch(call);
+                if (match == null) return Reply.Error(404, "match_not_found");
                 return Reply.Ok(new { match_id = match.Id, status = match.Live ? "open" : "closed", reason = match.Live ? "" : match.CloseReason });
             });
         }

@@ -38,10 +38,10 @@ namespace SolvedexBackend
         private readonly Dictionary<string, QueueTicket> tickets = new Dictionary<string, QueueTicket>(StringComparer.Ordinal);
         private static readonly string[] QueueKinds = { "casual", "ranked" };
 
-        private int ReadyCheckSeconds => int.TryParse(Option("ready-check-seconds"), out int s) && s > 0 ? s : 20;
+        private int ReadyCheckSeconds => IntOption("ready-check-seconds", 20);
         /// <summary>After this wait the oldest searcher's group is completed with persona bots (--bot-fill-seconds).</summary>
-        private int BotFillSeconds => int.TryParse(Option("bot-fill-seconds"), out int s) && s >= 0 ? s : 15;
-        private int PresentationSeconds => int.TryParse(Option("presentation-seconds"), out int s) && s > 0 ? s : 10;
+        private int BotFillSeconds => IntOption("bot-fill-seconds", 15, min: 0);
+        private int PresentationSeconds => IntOption("presentation-seconds", 10);
 
         /// <summary>The mode's seats and teams as /capabilities serves them.</summary>
         private bool TryModeGeometry(string mode, out int players, out int teamCount)
@@ -76,13 +76,7 @@ namespace SolvedexBackend
             {
                 QueueTicket ticket = OwnTicket(call);
                 if (ticket == null) return Reply.Error(404, "queue_ticket_not_found");
-                if (ticket.Status == "searching" || ticket.Status == "ready_check")
-                {
-                    LeaveCheck(ticket, "cancelled", "mm_peer_declined");
-                    ticket.Status = "cancelled";
-                    ticket.Note("cancelled");
-                    LeaveCohort(ticket, "mm_party_cancelled");
-                }
+                if (ticket.Status == "searching" || ticket.Status == "ready_check") Withdraw(ticket, "cancelled");
                 else if (ticket.Status != "cancelled") return Reply.Error(409, "queue_ticket_not_cancellable");
                 return Reply.Ok(TicketBody(ticket));
             });
@@ -102,10 +96,7 @@ namespace SolvedexBackend
                 else if (response == "decline")
                 {
                     ticket.Response = "decline";
-                    LeaveCheck(ticket, "declined", "mm_peer_declined");
-                    ticket.Status = "declined";
-                    ticket.Note("declined");
-                    LeaveCohort(ticket, "mm_party_cancelled");
+                    Withdraw(ticket, "declined");
                 }
                 else return Reply.Error(422, "ready_response_invalid");
                 Matchmake(ticket.Kind, ticket.Mode);
@@ -141,8 +132,17 @@ namespace SolvedexBackend
         private QueueTicket OwnTicket(Call call) =>
             tickets.TryGetValue(call.P("ticket") ?? "", out QueueTicket t) && t.AccountId == call.Account.Id && t.Kind == call.P("kind") ? t : null;
 
-        /// <summary>A ticket leaves its ready check: the others of the check go back to searching, told why.</summary>
-        private static void LeaveCheck(QueueTicket ticket, string status, string othersEvent)
+        /// <summary>The player leaves the queue (cancelled or declined): its ready check and its party's cohort go on without it.</summary>
+        private void Withdraw(QueueTicket ticket, string status)
+        {
+            LeaveCheck(ticket);
+            ticket.Status = status;
+            ticket.Note(status);
+            LeaveCohort(ticket, "mm_party_cancelled");
+        }
+
+        /// <summary>A ticket leaves its ready check: the others of the check go back to searching, told a peer declined.</summary>
+        private static void LeaveCheck(QueueTicket ticket)
         {
             ReadyCheck check = ticket.Check;
             if (check == null) return;
@@ -151,7 +151,7 @@ namespace SolvedexBackend
                 other.Status = "searching";
                 other.Check = null;
                 other.Response = null;
-                other.Note(othersEvent);
+                other.Note("mm_peer_declined");
             }
             check.Tickets.Clear();
             ticket.Check = null;
@@ -165,7 +165,7 @@ namespace SolvedexBackend
             cohort.ExpiresAt = DateTime.UtcNow;
             foreach (QueueTicket other in tickets.Values.Where(o => o != ticket && o.CohortId == cohort.Id && (o.Status == "searching" || o.Status == "ready_check")).ToList())
             {
-                LeaveCheck(other, "cancelled", "mm_peer_declined");
+                LeaveCheck(other);
                 other.Status = "cancelled";
                 other.Note(reason);
             }
@@ -264,8 +264,9 @@ namespace SolvedexBackend
         private void StartQueuedMatch(ReadyCheck check, string kind, string mode)
         {
             TryModeGeometry(mode, out int seats, out int teamCount);
-            List<int> humanTeams = PlaceTeams(check.Tickets.GroupBy(t => t.CohortId ?? t.Id).Select(g => g.ToList()).ToList(), seats, teamCount);
-            List<QueueTicket> humans = check.Tickets.GroupBy(t => t.CohortId ?? t.Id).SelectMany(g => g).ToList();
+            List<List<QueueTicket>> units = check.Tickets.GroupBy(t => t.CohortId ?? t.Id).Select(g => g.ToList()).ToList();
+            List<int> humanTeams = PlaceTeams(units, seats, teamCount);
+            List<QueueTicket> humans = units.SelectMany(u => u).ToList();
             // Persona bots take the seats left, team by team.
             var teamsLeft = new List<int>();
             for (int team = 1; team <= teamCount; team++)

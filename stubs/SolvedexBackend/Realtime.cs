@@ -26,7 +26,7 @@ namespace SolvedexBackend
             {
                 var stream = new Stream { AccountId = call.Account.Id, Response = call.Context.Response };
                 string[] topics;
-                lock (Gate) topics = RealtimeTopics(call.Account);
+                lock (Gate) topics = RealtimeTopics();
                 stream.Response.StatusCode = 200;
                 stream.Response.ContentType = "text/event-stream";
                 stream.Response.SendChunked = true;

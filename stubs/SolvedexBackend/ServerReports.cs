@@ -12,7 +12,7 @@ namespace SolvedexBackend
     public sealed partial class Backend
     {
         /// <summary>After its closing report a server has this long to post the rest, then it is ended.</summary>
-        private int ClosingGraceSeconds => int.TryParse(Option("closing-grace-seconds"), out int s) && s >= 0 ? s : 30;
+        private int ClosingGraceSeconds => IntOption("closing-grace-seconds", 30, min: 0);
 
         /// <summary>
         /// A signed body {fields...,"attestation":{"version","signature"}} is checked against the HMAC of its canonical
@@ -67,6 +67,7 @@ namespace SolvedexBackend
                 HostedMatch match = SignedReport(call, "solvedex.match-result.v1", out Reply refused);
                 if (match == null) return refused;
                 bool teams = match.Mode == "duos" || match.Mode == "trios";
+                DateTime occurred = DateTime.TryParse(call.Str("finished_at"), out DateTime at) ? at.ToUniversalTime() : DateTime.UtcNow;
                 foreach (JToken p in call.Body["participants"] ?? new JArray())
                 {
                     if ((string)p["participant_type"] != "human") continue;
@@ -78,7 +79,7 @@ namespace SolvedexBackend
                     {
                         HistoryId = "hst_" + Hex(24), MatchId = match.Id, Mode = teams ? "squads" : "free_for_all", Placement = placement,
                         Result = teams ? (placement == 1 ? "squad_win" : "squad_loss") : "placement",
-                        OccurredAt = DateTime.TryParse(call.Str("finished_at"), out DateTime at) ? at.ToUniversalTime() : DateTime.UtcNow,
+                        OccurredAt = occurred,
                     });
                 }
                 return Reply.Ok(new { accepted = true, match_id = match.Id });

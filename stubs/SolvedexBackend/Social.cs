@@ -73,11 +73,7 @@ namespace SolvedexBackend
             On("POST", "/me/friends/requests/{id}/accept", Access.Account, call =>
             {
                 FriendRequest r = FriendRequests.FirstOrDefault(x => x.Id == call.P("id") && x.To == call.Account.Id);
-                if (r == null) return Reply.Error(404, "friend_request_not_found");
-                FriendRequests.Remove(r);
-                Befriend(AccountById(r.From), call.Account);
-                Nudge(r.From, "friends", "request_accepted");
-                return Reply.Ok(new { request_id = r.Id, status = "accepted" });
+                return r == null ? Reply.Error(404, "friend_request_not_found") : AcceptRequest(r, call.Account);
             });
             On("POST", "/me/friends/requests/{id}/decline", Access.Account, call =>
             {
@@ -138,7 +134,7 @@ namespace SolvedexBackend
                 if (!wasOnline) NudgeFriends(a, "friends", "presence");
                 return Reply.Ok(new { presence_id = a.PresenceId, heartbeat_interval_seconds = HeartbeatSeconds, invitations = Invitations(a) });
             });
-            On("DELETE", "/me/presence", Access.Account, call => { SetOnline(call.Account, false); return Reply.NoContent(); });
+            On("DELETE", "/me/presence", Access.Account, call => { SetOffline(call.Account); return Reply.NoContent(); });
 
             On("GET", "/me/invitations", Access.Account, call => Reply.Ok(new { invitations = Invitations(call.Account), server_time = Iso(DateTime.UtcNow) }));
             On("POST", "/me/friends/{id}/invitations", Access.Account, call =>
@@ -164,19 +160,22 @@ namespace SolvedexBackend
             if (from.Friends.ContainsKey(to.Id)) return Reply.Ok(new { request_id = (string)null, status = "already_friends" });
             if (to.Blocks.ContainsKey(from.Id) || from.Blocks.ContainsKey(to.Id)) return Reply.Error(404, "friend_handle_not_found");
             FriendRequest back = FriendRequests.FirstOrDefault(r => r.From == to.Id && r.To == from.Id);
-            if (back != null)
-            {
-                FriendRequests.Remove(back);
-                Befriend(from, to);
-                Nudge(to.Id, "friends", "request_accepted");
-                return Reply.Ok(new { request_id = back.Id, status = "accepted" });
-            }
+            if (back != null) return AcceptRequest(back, from);
             FriendRequest existing = FriendRequests.FirstOrDefault(r => r.From == from.Id && r.To == to.Id);
             if (existing != null) return Reply.Ok(new { request_id = existing.Id, status = "pending" });
             var request = new FriendRequest { Id = "frq_" + Hex(32), From = from.Id, To = to.Id };
             FriendRequests.Add(request);
             Nudge(to.Id, "friends", "request_received");
             return Reply.With(201, new { request_id = request.Id, status = "pending" });
+        }
+
+        /// <summary>The request's receiver accepts it: both are friends, and its sender is told.</summary>
+        private Reply AcceptRequest(FriendRequest r, Account me)
+        {
+            FriendRequests.Remove(r);
+            Befriend(AccountById(r.From), me);
+            Nudge(r.From, "friends", "request_accepted");
+            return Reply.Ok(new { request_id = r.Id, status = "accepted" });
         }
 
         private static void Befriend(Account a, Account b)
@@ -217,9 +216,9 @@ namespace SolvedexBackend
             : new { online = false, state = "offline", detail = "", joinable = false };
 
         /// <summary>Marks the account offline (logout, presence withdrawn) and tells its friends.</summary>
-        public void SetOnline(Account a, bool online)
+        public void SetOffline(Account a)
         {
-            if (online || !Online(a)) return;
+            if (!Online(a)) return;
             a.PresenceState = null;
             NudgeFriends(a, "friends", "presence");
         }
