@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using SOLVEDEX.UI2;
@@ -84,23 +83,17 @@ namespace Solvedex.Tests.Backend
         [Fact]
         public void UnAchatQueLePortefeuilleNePaiePasEstRefuse()
         {
-            string boutique = Path.GetTempFileName();
-            File.WriteAllText(boutique, "[{\"id\":\"hat_comet\",\"price\":300,\"currency\":\"soft\",\"kind\":\"cosmetic\",\"title\":\"Comet hat\"}]");
-            try
-            {
-                Lancer(("shop", boutique));
-                UI2BackendClient client = DemarrerEnInvite();
-                UI2Boutique.Article article = Assert.Single(UI2Stubs.BackendSnapshot.ShopArticles);
+            LancerAvecUnChapeau();
+            UI2BackendClient client = DemarrerEnInvite();
+            UI2Boutique.Article article = Assert.Single(UI2Stubs.BackendSnapshot.ShopArticles);
 
-                UI2Boutique.VerdictDAchat? verdict = null;
-                client.AcheterUnArticle(article, "achat-0001", v => verdict = v);
-                TournerJusqua(() => verdict.HasValue);
+            UI2Boutique.VerdictDAchat? verdict = null;
+            client.AcheterUnArticle(article, "achat-0001", v => verdict = v);
+            TournerJusqua(() => verdict.HasValue);
 
-                Assert.False(verdict.Value.reussi);
-                Assert.Equal("insufficient_funds", verdict.Value.raison);
-                Assert.Empty(backend.Accounts.Values.Single().Owned);
-            }
-            finally { File.Delete(boutique); }
+            Assert.False(verdict.Value.reussi);
+            Assert.Equal("insufficient_funds", verdict.Value.raison);
+            Assert.Empty(backend.Accounts.Values.Single().Owned);
         }
     }
 }

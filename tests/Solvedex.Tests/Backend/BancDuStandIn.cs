@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -12,28 +10,21 @@ using UnityEngine;
 namespace Solvedex.Tests.Backend
 {
     /// <summary>The game's UI2 backend client, as the boot attaches it, against the backend stand-in started on a free loopback port.</summary>
-    public abstract class BancDuStandIn : IDisposable
+    public abstract class BancDuStandIn : Solvedex.Tests.UI2Demarrage.BancDuBackend
     {
-        private readonly string dossier = Path.Combine(Path.GetTempPath(), "t14-backend-" + Guid.NewGuid().ToString("N"));
-        private readonly string adresseAvant = Environment.GetEnvironmentVariable("SOLVEDEX_ONLINE_URL");
         private readonly HttpClient http = new HttpClient();
         protected SolvedexBackend.Backend backend;
-        protected GameObject hote;
 
-        protected BancDuStandIn()
-        {
-            Directory.CreateDirectory(dossier);
-            UI2CompteAppareil.DeclarerLaRacinePourLesBancs(dossier);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             Arreter();
+            UI2Stubs.ResetForTests();
+            UI2EtatsDeDomaine.ResetForTests();
+            UI2Capabilities.ResetForTests();
+            UI2CompteAppareil.DeclareBackendSession(null, false, null);
             backend?.Dispose();
             http.Dispose();
-            Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", adresseAvant);
-            UI2CompteAppareil.DeclarerLaRacinePourLesBancs(null);
-            Directory.Delete(dossier, true);
+            base.Dispose();
         }
 
         protected void Lancer(params (string, string)[] options)
@@ -43,6 +34,14 @@ namespace Solvedex.Tests.Backend
             backend = new SolvedexBackend.Backend(0, lues);
             backend.Start();
             Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", backend.Address);
+        }
+
+        /// <summary>The stand-in selling one article, a 300-soft hat that a new account's wallet cannot pay.</summary>
+        protected void LancerAvecUnChapeau()
+        {
+            string boutique = System.IO.Path.Combine(dossier, "shop.json");
+            System.IO.File.WriteAllText(boutique, "[{\"id\":\"hat_comet\",\"price\":300,\"currency\":\"soft\",\"kind\":\"cosmetic\",\"title\":\"Comet hat\"}]");
+            Lancer(("shop", boutique));
         }
 
         /// <summary>Starts the client (a game start on the data folder) and runs frames until its boot has read the capabilities.</summary>
@@ -59,8 +58,7 @@ namespace Solvedex.Tests.Backend
         protected UI2BackendClient DemarrerEnInvite()
         {
             UI2BackendClient client = Demarrer();
-            UI2Auth.Resultat? resultat = null;
-            if (!client.SessionVivante) UI2Auth.Invite(r => resultat = r);
+            if (!client.SessionVivante) UI2Auth.Invite(_ => { });
             TournerJusqua(() => client.SessionVivante && UI2Stubs.BackendSnapshot != null && UI2Stubs.BackendSnapshot.AccountLoaded && !client.OperationEnCours);
             return client;
         }
@@ -69,16 +67,6 @@ namespace Solvedex.Tests.Backend
         {
             if (hote != null) UnityEngine.Object.DestroyImmediate(hote);
             hote = null;
-        }
-
-        protected static void TournerJusqua(Func<bool> fini)
-        {
-            var montre = Stopwatch.StartNew();
-            while (!fini() && montre.Elapsed < TimeSpan.FromSeconds(20))
-            {
-                PlayerLoopDriver.RunFrame();
-                System.Threading.Thread.Sleep(5);
-            }
         }
 
         /// <summary>Another player, straight over HTTP: its answer as (status, body).</summary>

@@ -31,8 +31,7 @@ namespace Solvedex.Tests.Backend
         {
             string temp = Path.Combine(Path.GetTempPath(), "solvedex-t19-queue-" + Guid.NewGuid().ToString("N"));
             string store = Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore");
-            string player = Path.Combine(HostServerTests.RepositoryRoot(), "stubs", "Player", "bin",
-                new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Solvedex");
+            string player = HostServerTests.PlayerExecutable();
             string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
             string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
             var hosts = new List<GameObject>();

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Refonte.Hermes;
 using SOLVEDEX;
 using UnityEngine;
@@ -26,11 +25,7 @@ namespace Solvedex.Tests.Hermes
             {
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
-                ResetStoreBase();
-                ContentUpdateFlag.ForceForTests(true);
-                ContentUpdateServeur.ResetForTests();
-                ContentUpdateService.ReinitialiserLEtat();
-                SolvedexRegistreDeContenu.ResetForTests();
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
                 Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
 
                 Character shell = HermesCastShells.LoadShellFromAddress("Refonte/HermesCastRoster/HermesCast_0001");
@@ -45,23 +40,10 @@ namespace Solvedex.Tests.Hermes
                 UnityEngine.Object.DestroyImmediate(ferme);
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-                ContentUpdateFlag.ResetForTests();
-                ContentUpdateServeur.ResetForTests();
-                ContentUpdateService.ReinitialiserLEtat();
-                SolvedexRegistreDeContenu.ResetForTests();
-                ResetStoreBase();
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
                 UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
                 if (Directory.Exists(temp)) Directory.Delete(temp, true);
             }
-        }
-
-        private static void ResetStoreBase()
-        {
-            foreach (string name in new[] { "s_base", "s_root", "s_rootRelease" })
-            {
-                typeof(ContentStore).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            }
-            typeof(ContentStore).GetField("s_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
     }
 }

@@ -31,8 +31,7 @@ namespace Solvedex.Tests.LocalGame
             savedDecision = decision.GetValue(null);
             Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
             Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
-            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
-            ContentUpdateFlag.ForceForTests(true);
+            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
             Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
             decision.SetValue(null, NetBootstrap.Decide(new string[0], out ProcessRoleParseResult _, out bool _));
             LocalGameStartup.CreateBootManagers();
@@ -48,6 +47,21 @@ namespace Solvedex.Tests.LocalGame
 
         public void Dispose()
         {
+            TakeDownGameScene(scene);
+            decision.SetValue(null, savedDecision);
+            Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
+            Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
+            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
+            UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
+            if (Directory.Exists(temp))
+            {
+                Directory.Delete(temp, true);
+            }
+        }
+
+        /// <summary>Takes down what FillGameScene and the boot managers made.</summary>
+        internal static void TakeDownGameScene(Scene scene)
+        {
             foreach (GameObject root in scene.GetRootGameObjects())
             {
                 Object.DestroyImmediate(root);
@@ -58,15 +72,6 @@ namespace Solvedex.Tests.LocalGame
                 {
                     Object.DestroyImmediate(((Component)found).gameObject);
                 }
-            }
-            decision.SetValue(null, savedDecision);
-            Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
-            Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
-            UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
-            if (Directory.Exists(temp))
-            {
-                Directory.Delete(temp, true);
             }
         }
 

@@ -28,8 +28,7 @@ namespace Solvedex.Tests.OnlineMatch
             string log = Path.Combine(temp, "host-server.log");
             Directory.CreateDirectory(temp);
             ushort port = FreePort();
-            string executable = Path.Combine(RepositoryRoot(), "stubs", "Player", "bin",
-                new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Solvedex");
+            string executable = PlayerExecutable();
             var start = new ProcessStartInfo(executable,
                 "-batchmode -nographics -logFile " + log + " -solvedex-net-role server -solvedex-net-environment development"
                 + " -solvedex-net-address 127.0.0.1 -solvedex-net-port " + port + " -solvedex-net-skeleton -solvedex-net-playable"
@@ -101,11 +100,13 @@ namespace Solvedex.Tests.OnlineMatch
             SolvedexRegistreDeContenu.ResetForTests();
         }
 
-        internal static string RepositoryRoot()
+        /// <summary>The player built beside the tests, in their configuration.</summary>
+        internal static string PlayerExecutable()
         {
             var directory = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(directory.FullName, "Solvedex.sln"))) directory = directory.Parent;
-            return directory.FullName;
+            return Path.Combine(directory.FullName, "stubs", "Player", "bin",
+                new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Solvedex");
         }
 
         static ushort FreePort()

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Solvedex.Tests.Skeleton
 {
+    [Collection("Environment")]
     public class HostedReporterTests
     {
         internal const string MatchId = "mth_0123456789abcdef0123456789abcdef";

@@ -15,7 +15,7 @@ namespace Solvedex.Tests.UI2Demarrage
     {
         protected const string Compte = "solvedex_000000000000000000000000001";
         protected const string JetonInvite = "jeton-invite-0123456789abcdefghijkl";
-        private readonly string dossier = Path.Combine(Path.GetTempPath(), "t7-backend-" + Guid.NewGuid().ToString("N"));
+        protected readonly string dossier = Path.Combine(Path.GetTempPath(), "t7-backend-" + Guid.NewGuid().ToString("N"));
         private readonly string adresseAvant = Environment.GetEnvironmentVariable("SOLVEDEX_ONLINE_URL");
         protected ServeurDeBouclage serveur;
         protected GameObject hote;
@@ -26,7 +26,7 @@ namespace Solvedex.Tests.UI2Demarrage
             UI2CompteAppareil.DeclarerLaRacinePourLesBancs(dossier);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (hote != null) UnityEngine.Object.DestroyImmediate(hote);
             serveur?.Dispose();

@@ -19,7 +19,7 @@ namespace Solvedex.Tests.UI2Views
         {
             Application.logMessageReceived += Noter;
             canvas = new GameObject("UI", typeof(RectTransform));
-            Canvas source = canvas.AddComponent<Canvas>();
+            canvas.AddComponent<Canvas>();
             var shake = new GameObject("ShakeRoot", typeof(RectTransform));
             shake.transform.SetParent(canvas.transform, false);
             manager = new GameObject("UIManager").AddComponent<UIManager>();

@@ -24,7 +24,7 @@ namespace Solvedex.Tests.UI2Views
             UI2Boutique.ResetForTests();
         }
 
-        private static UI2Boutique.Article Article(string id, string titre, int prix) => new UI2Boutique.Article
+        internal static UI2Boutique.Article Article(string id, string titre, int prix) => new UI2Boutique.Article
         {
             clef = id, identifiantServeur = id, repli = titre, reference = id, prix = prix, autoritaire = true,
             monnaie = UI2Boutique.Monnaie.Or, nature = UI2Boutique.NatureDArticle.Cosmetique,

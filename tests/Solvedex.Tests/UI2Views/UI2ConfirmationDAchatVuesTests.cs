@@ -29,12 +29,7 @@ namespace Solvedex.Tests.UI2Views
             UI2Portefeuille.Installer(new Portefeuille());
             UI2EtatsDeDomaine.DeclarerServi("wallet", "test");
             var ecran = banc.Installer<UI2ConfirmationDAchat>(UI2ConfirmationDAchat.CatalogName);
-            var article = new UI2Boutique.Article
-            {
-                clef = "hat_crown", identifiantServeur = "hat_crown", repli = "Crown", reference = "hat_crown", prix = 300,
-                autoritaire = true, monnaie = UI2Boutique.Monnaie.Or, nature = UI2Boutique.NatureDArticle.Cosmetique,
-                support = UI2Boutique.SupportDArticle.Cosmetique3D, origine = UI2Boutique.OrigineDArticle.RotationDouce,
-            };
+            UI2Boutique.Article article = UI2BoutiqueVuesTests.Article("hat_crown", "Crown", 300);
 
             Assert.True(UI2ConfirmationDAchat.Demander(UI2ShopOffer.DArticle(article, null, null, null), null, recu => { }));
             banc.Tourner();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using SOLVEDEX;
 using SOLVEDEX.UI2;
 using Solvedex.Tests.Backend;
@@ -27,8 +26,8 @@ namespace Solvedex.Tests.UI2Views
             {
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", donnees);
-                OublierLeContenu();
-                ContentUpdateFlag.ForceForTests(true);
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
+                UI2CreatureCatalog.ResetForTests();
                 Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
                 Lancer();
                 DemarrerEnInvite();
@@ -50,32 +49,13 @@ namespace Solvedex.Tests.UI2Views
             finally
             {
                 banc.Dispose();
-                Arreter();
-                UI2Stubs.ResetForTests();
-                UI2EtatsDeDomaine.ResetForTests();
-                UI2Capabilities.ResetForTests();
-                UI2CompteAppareil.DeclareBackendSession(null, false, null);
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, magasinAvant);
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", donneesAvant);
-                OublierLeContenu();
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
+                UI2CreatureCatalog.ResetForTests();
                 UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
                 if (Directory.Exists(donnees)) Directory.Delete(donnees, true);
             }
-        }
-
-        /// <summary>The content state and the store's base are per process: the test starts them again.</summary>
-        private static void OublierLeContenu()
-        {
-            ContentUpdateFlag.ResetForTests();
-            ContentUpdateServeur.ResetForTests();
-            ContentUpdateService.ReinitialiserLEtat();
-            SolvedexRegistreDeContenu.ResetForTests();
-            UI2CreatureCatalog.ResetForTests();
-            foreach (string nom in new[] { "s_base", "s_root", "s_rootRelease" })
-            {
-                typeof(ContentStore).GetField(nom, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            }
-            typeof(ContentStore).GetField("s_rootResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using SOLVEDEX.UI2;
 using Solvedex.Tests.Backend;
 using UnityEngine.UI;
@@ -15,12 +14,10 @@ namespace Solvedex.Tests.UI2Views
         [Fact]
         public void LInviteVoitLeRefusDuStandIn()
         {
-            string boutique = Path.GetTempFileName();
-            File.WriteAllText(boutique, "[{\"id\":\"hat_comet\",\"price\":300,\"currency\":\"soft\",\"kind\":\"cosmetic\",\"title\":\"Comet hat\"}]");
             var banc = new BancDesVues();
             try
             {
-                Lancer(("shop", boutique));
+                LancerAvecUnChapeau();
                 DemarrerEnInvite();
                 UI2Boutique.Article article = Assert.Single(UI2Stubs.BackendSnapshot.ShopArticles);
                 var confirmation = banc.Installer<UI2ConfirmationDAchat>(UI2ConfirmationDAchat.CatalogName);
@@ -49,13 +46,7 @@ namespace Solvedex.Tests.UI2Views
             finally
             {
                 banc.Dispose();
-                Arreter();
                 UI2Galerie.ResetForTests();
-                UI2Stubs.ResetForTests();
-                UI2EtatsDeDomaine.ResetForTests();
-                UI2Capabilities.ResetForTests();
-                UI2CompteAppareil.DeclareBackendSession(null, false, null);
-                File.Delete(boutique);
             }
         }
     }

@@ -32,9 +32,7 @@ namespace Solvedex.Tests.UI2Views
         {
             UI2Menus.Clear();
             UI2Bootstrap.ResetForTests();
-            foreach (GameObject racine in scene.GetRootGameObjects()) Object.DestroyImmediate(racine);
-            foreach (MonoBehaviour m in new MonoBehaviour[] { Object.FindObjectOfType<SettingsManager>(), Object.FindObjectOfType<DataManager>(), Object.FindObjectOfType<AudioManager>(), Object.FindObjectOfType<SteamAchievementManager>() })
-                if (m != null) Object.DestroyImmediate(m.gameObject);
+            Solvedex.Tests.LocalGame.LocalMatchStartTests.TakeDownGameScene(scene);
         }
     }
 
@@ -78,11 +76,11 @@ namespace Solvedex.Tests.UI2Views
     // The title leads to the home: its guest sign-in, against the backend stand-in on 127.0.0.1, replaces the
     // title by the screen its view names next (UI2EcrinScreen).
     [Collection("Environment")]
-    public sealed class UI2TitreVersLAccueilTests : BancDuStandIn, IDisposable
+    public sealed class UI2TitreVersLAccueilTests : BancDuStandIn
     {
         private readonly SceneDesVues scene = new SceneDesVues();
 
-        public new void Dispose()
+        public override void Dispose()
         {
             scene.Dispose();
             base.Dispose();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SOLVEDEX.UI2;
-using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -30,8 +29,6 @@ namespace Solvedex.Tests.UI2Views
             Ecran.Setup();
             Ecran.Init();
         }
-
-        public string Texte(string chemin) => Ecran.transform.Find(chemin).GetComponent<TextMeshProUGUI>().text;
 
         public void Dispose()
         {
