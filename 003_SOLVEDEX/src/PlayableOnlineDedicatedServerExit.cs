@@ -23,21 +23,15 @@ public static class PlayableOnlineDedicatedServerExit
     /// <summary>Une sortie sans raison nommée est signalée comme ServerCloseReasonCodes.ForUnnamedExit la nomme.</summary>
     public static void Quit(int exitCode, string marker)
     {
-        QuitCore(exitCode, marker, ServerCloseReasonCodes.ForUnnamedExit(exitCode));
+        Quit(exitCode, marker, ServerCloseReasonCodes.ForUnnamedExit(exitCode));
     }
 
     public static void Quit(int exitCode, string marker, ServerCloseReason reason)
     {
-        QuitCore(exitCode, marker, reason);
-    }
-
-    private static void QuitCore(int exitCode, string marker, ServerCloseReason? reason)
-    {
         if (quitting)
             return;
         quitting = true;
-        if (reason.HasValue)
-            ServerCloseReasonReporter.ReportOnce(reason.Value);
+        ServerCloseReasonReporter.ReportOnce(reason);
         Action<int, string> hook = bestEffortBeforeQuit;
         bestEffortBeforeQuit = null;
         if (hook != null)
@@ -51,7 +45,7 @@ public static class PlayableOnlineDedicatedServerExit
         }
         Debug.Log("[SOLVEDEXNet] PLAYABLE_DEDICATED_SERVER_EXIT code=" + exitCode
             + " marker=" + marker
-            + " reason=" + (reason.HasValue ? reason.Value.ToString() : "unreported"));
+            + " reason=" + reason);
         Application.Quit(exitCode);
     }
 }
