@@ -196,7 +196,7 @@ namespace TMPro
         {
             base.OnSelect(eventData);
             onSelect.Invoke(m_Text);
-            ActivateInputField();
+            if (shouldActivateOnSelect) ActivateInputField();
         }
 
         public override void OnDeselect(BaseEventData eventData)
