@@ -29,6 +29,8 @@ namespace Solvedex.Tests.UI2Views
             typeof(UI2NavigationDeSecours).GetMethod("Installer", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
             // The content preparation modal is installed under the content updates flag only.
             SOLVEDEX.ContentUpdateFlag.ForceForTests(true);
+            // The pad is in the person's hand.
+            UI2Peripherique.Poser(UI2Peripherique.Genre.Manette);
             systeme = scene.Manager.eventSystem;
             module = systeme.GetComponent<RewiredStandaloneInputModule>();
         }
@@ -37,6 +39,7 @@ namespace Solvedex.Tests.UI2Views
         {
             scene.Dispose();
             SOLVEDEX.ContentUpdateFlag.ResetForTests();
+            UI2Peripherique.ResetForTests();
             UI2Matchmaking.ResetForTests();
             UI2FileDesMoments.ResetForTests();
         }
@@ -54,7 +57,7 @@ namespace Solvedex.Tests.UI2Views
         private static bool Cable(Selectable s) => s is Button b ? Ecoute(b.onClick) : s is Toggle t ? Ecoute(t.onValueChanged) : s is Slider c && Ecoute(c.onValueChanged);
 
         /// <summary>Every object the pad reaches from the selection, a move at a time, as the input module moves it.</summary>
-        private HashSet<GameObject> Atteints(GameObject premiere)
+        private HashSet<GameObject> Atteints(UI2MenuBase ecran, GameObject premiere)
         {
             var atteints = new HashSet<GameObject>();
             var file = new Queue<GameObject>();
@@ -68,8 +71,11 @@ namespace Solvedex.Tests.UI2Views
                     systeme.SetSelectedGameObject(depuis);
                     EnvoyerLeGeste.Invoke(module, new object[] { systeme, sens });
                     EnvoyerLeGeste.Invoke(module, new object[] { systeme, Vector2.zero });
+                    PlayerLoopDriver.RunFrame();
+                    // A text field chosen with the pad opens the pad's keyboard over the screen: it is closed again.
+                    for (int i = 0; i < 10 && UI2Menus.SommetOuvert() != ecran; i++) Fermer();
                     GameObject vers = systeme.currentSelectedGameObject;
-                    if (vers != null && atteints.Add(vers)) file.Enqueue(vers);
+                    if (vers != null && vers.transform.IsChildOf(ecran.transform) && atteints.Add(vers)) file.Enqueue(vers);
                 }
             }
             systeme.SetSelectedGameObject(premiere);
@@ -81,6 +87,12 @@ namespace Solvedex.Tests.UI2Views
             var noms = new List<string>();
             for (; objet != null && objet != ecran; objet = objet.parent) noms.Insert(0, objet.name);
             return string.Join("/", noms);
+        }
+
+        private void Fermer()
+        {
+            UI2Menus.CloseTop();
+            Tourner();
         }
 
         private void Tourner()
@@ -106,11 +118,7 @@ namespace Solvedex.Tests.UI2Views
             var fautes = new List<string>();
             foreach (UI2Catalog.Entry entree in UI2Catalog.Current.ValidEntries())
             {
-                for (int i = 0; i < 20 && UI2Menus.OpenCount > 0; i++)
-                {
-                    UI2Menus.CloseTop();
-                    Tourner();
-                }
+                for (int i = 0; i < 20 && UI2Menus.OpenCount > 0; i++) Fermer();
                 UI2Matchmaking.ResetForTests();
                 UI2FileDesMoments.ResetForTests();
                 if (Donnees.TryGetValue(entree.name, out Action poser)) poser();
@@ -122,7 +130,7 @@ namespace Solvedex.Tests.UI2Views
                 GameObject vue = Resources.Load<GameObject>(entree.prefabResourcePath);
                 var deLaVue = new HashSet<string>(vue.GetComponentsInChildren<Transform>(true).Select(t => Chemin(t, vue.transform)));
                 GameObject premiere = systeme.currentSelectedGameObject;
-                HashSet<GameObject> atteints = Atteints(premiere);
+                HashSet<GameObject> atteints = Atteints(ecran, premiere);
                 var manquants = new List<string>();
                 foreach (Selectable controle in ecran.GetComponentsInChildren<Selectable>(true).Where(Cable))
                 {
@@ -137,7 +145,7 @@ namespace Solvedex.Tests.UI2Views
                     for (Transform t = controle.transform; t != ecran.transform; t = t.parent)
                         if (!t.gameObject.activeSelf) allumes.Add(t.gameObject);
                     allumes.ForEach(o => o.SetActive(true));
-                    if (UI2NavigationDeSecours.Utilisable(controle) && !Atteints(premiere).Contains(controle.gameObject))
+                    if (UI2NavigationDeSecours.Utilisable(controle) && !Atteints(ecran, premiere).Contains(controle.gameObject))
                         manquants.Add(Chemin(controle.transform, ecran.transform) + " (cache)");
                     for (int i = allumes.Count - 1; i >= 0; i--) allumes[i].SetActive(false);
                 }
