@@ -47,7 +47,11 @@ namespace Solvedex.Tests.UI2Views
         /// <summary>The data a screen shows its controls with, posed before it opens: a screen opened without them closes at once.</summary>
         private static readonly Dictionary<string, Action> Donnees = new Dictionary<string, Action>
         {
-            ["UI2ReadyCheckModal"] = () => UI2Matchmaking.AppliquerLEtatForce("trouve"),
+            ["UI2ReadyCheckModal"] = () =>
+            {
+                UI2Matchmaking.AppliquerLEtatForce("trouve");
+                UI2Matchmaking.PoserLeContratDuTicket(new UI2FileCasual.Ticket { Mode = "ffa", PeutAnnuler = true });
+            },
             ["UI2MomentDeRecompenseScreen"] = () => UI2FileDesMoments.Ajouter(new UI2Moment { genre = UI2GenreDeMoment.ObjetPorte, source = UI2SourceDuMoment.Partie, objet = "hat_cap" }),
         };
 
