@@ -61,7 +61,7 @@ namespace Solvedex.Tests.UI2Views
         private static bool Cable(Selectable s) => s is Button b ? Ecoute(b.onClick) : s is Toggle t ? Ecoute(t.onValueChanged) : s is Slider c && Ecoute(c.onValueChanged);
 
         /// <summary>Every object the pad reaches from the selection, a move at a time, as the input module moves it.</summary>
-        private HashSet<GameObject> Atteints(UI2MenuBase ecran, GameObject premiere)
+        private HashSet<GameObject> Atteints(UI2MenuBase ecran, GameObject premiere, List<GameObject> allumes = null)
         {
             var atteints = new HashSet<GameObject>();
             var file = new Queue<GameObject>();
@@ -78,6 +78,8 @@ namespace Solvedex.Tests.UI2Views
                     PlayerLoopDriver.RunFrame();
                     // A text field chosen with the pad opens the pad's keyboard over the screen: it is closed again.
                     for (int i = 0; i < 10 && UI2Menus.SommetOuvert() != ecran; i++) Fermer();
+                    // A control shown for the check stays shown while the screen's frames run.
+                    allumes?.ForEach(o => o.SetActive(true));
                     GameObject vers = systeme.currentSelectedGameObject;
                     if (vers != null && vers.transform.IsChildOf(ecran.transform) && atteints.Add(vers)) file.Enqueue(vers);
                 }
@@ -149,7 +151,7 @@ namespace Solvedex.Tests.UI2Views
                     for (Transform t = controle.transform; t != ecran.transform; t = t.parent)
                         if (!t.gameObject.activeSelf) allumes.Add(t.gameObject);
                     allumes.ForEach(o => o.SetActive(true));
-                    if (UI2NavigationDeSecours.Utilisable(controle) && !Atteints(ecran, premiere).Contains(controle.gameObject))
+                    if (UI2NavigationDeSecours.Utilisable(controle) && !Atteints(ecran, premiere, allumes).Contains(controle.gameObject))
                         manquants.Add(Chemin(controle.transform, ecran.transform) + " (cache)");
                     for (int i = allumes.Count - 1; i >= 0; i--) allumes[i].SetActive(false);
                 }
