@@ -176,7 +176,7 @@ namespace Rewired
     public sealed class Joystick : Controller
     {
         /// <summary>Elements of Rewired's gamepad layout that a virtual joystick has.</summary>
-        internal const int ElementCount = 20;
+        internal const int ElementCount = 23;
 
         private readonly float[] motors = new float[2];
 

@@ -15,7 +15,8 @@ namespace Rewired
     /// <c>when</c> is seconds since the start (<c>12.5</c>) or a frame (<c>300f</c>); the action is named as
     /// the game's input configuration names it (<c>UISubmit</c>, <c>Dash</c>, <c>Move Horizontal</c>…); the
     /// value (default 1) is for an axis; a press lasts 0.1 s unless <c>for</c> says. A <c>#</c> starts a
-    /// comment. The pad presses the gamepad element its map binds to the action, as the person would.
+    /// comment. The pad presses the gamepad element its map binds to the action, as the person would; an
+    /// element that no action drives and the game reads from the pad itself is named instead of an action.
     /// </summary>
     public sealed class PlayerInputFile
     {
@@ -33,6 +34,7 @@ namespace Rewired
             public string Action;
             public float Value = 1f;
             public float Hold = DefaultHold;
+            internal int Element = -1;
             internal float startedAt = -1f;
         }
 
@@ -43,10 +45,19 @@ namespace Rewired
         /// <summary>Each element of the pad's layout and the value it is given this frame.</summary>
         private readonly Dictionary<int, float> values = new Dictionary<int, float>();
 
-        /// <summary>The Input System's buttons of the pad's elements (Rewired's gamepad template: 4 A, 5 B, 7 X, 8 Y, 15 Start).</summary>
+        /// <summary>The Input System's buttons of the pad's elements (Rewired's gamepad template: 4 A, 5 B, 7 X, 8 Y, 10 LB, 11 LT, 12 RB, 13 RT, 14 View, 15 Menu, 17 and 18 the stick clicks, 19 to 22 the d-pad).</summary>
         private static readonly Dictionary<int, GamepadButton> InputSystemButtons = new Dictionary<int, GamepadButton>
         {
             { 4, GamepadButton.South }, { 5, GamepadButton.East }, { 7, GamepadButton.West }, { 8, GamepadButton.North }, { 15, GamepadButton.Start },
+            { 10, GamepadButton.LeftShoulder }, { 11, GamepadButton.LeftTrigger }, { 12, GamepadButton.RightShoulder }, { 13, GamepadButton.RightTrigger },
+            { 14, GamepadButton.Select }, { 17, GamepadButton.LeftStick }, { 18, GamepadButton.RightStick },
+            { 19, GamepadButton.DpadUp }, { 20, GamepadButton.DpadRight }, { 21, GamepadButton.DpadDown }, { 22, GamepadButton.DpadLeft },
+        };
+
+        /// <summary>The elements that no action drives, which the game reads from the pad itself (aim, the screens' triggers and stick clicks).</summary>
+        private static readonly Dictionary<string, int> UnmappedElements = new Dictionary<string, int>
+        {
+            { "Right Stick X", 2 }, { "Right Stick Y", 3 }, { "Left Trigger", 11 }, { "Right Trigger", 13 }, { "Left Stick Button", 17 }, { "Right Stick Button", 18 },
         };
 
         private PlayerInputFile(List<Press> presses)
@@ -76,11 +87,11 @@ namespace Rewired
                     throw new FormatException("line " + (i + 1) + ": expected '<seconds|frame>f <action> [= <value>] [for <seconds>]', got '" + line + "'");
                 }
                 var press = new Press { Action = m.Groups["action"].Value };
-                if (ReInput.mapping.GetAction(press.Action) == null)
+                if (ReInput.mapping.GetAction(press.Action) == null && !UnmappedElements.TryGetValue(press.Action, out press.Element))
                 {
                     throw new FormatException("line " + (i + 1) + ": unknown action '" + press.Action + "'");
                 }
-                if (!ReInput.mapping.DefaultGamepadMap().ContainsAction(ReInput.mapping.ActionId(press.Action)))
+                if (press.Element < 0 && !ReInput.mapping.DefaultGamepadMap().ContainsAction(ReInput.mapping.ActionId(press.Action)))
                 {
                     throw new FormatException("line " + (i + 1) + ": no gamepad button or stick drives '" + press.Action + "'");
                 }
@@ -126,9 +137,9 @@ namespace Rewired
             {
                 layout = ReInput.mapping.DefaultGamepadMap();
             }
-            foreach (ActionElementMap element in layout.AllMaps)
+            for (int element = 0; element < Joystick.ElementCount; element++)
             {
-                values[element.elementIdentifierId] = 0f;
+                values[element] = 0f;
             }
             foreach (Press press in presses)
             {
@@ -145,9 +156,14 @@ namespace Rewired
                     Debug.Log("[PlayerInput] " + press.Action + (press.Value != 1f ? " = " + press.Value.ToString(CultureInfo.InvariantCulture) : string.Empty)
                         + " at " + now.ToString("F2", CultureInfo.InvariantCulture) + "s frame " + frame);
                 }
+                if (press.Element >= 0)
+                {
+                    values[press.Element] = press.Value;
+                }
                 foreach (ActionElementMap element in layout.ElementMapsWithAction(ReInput.mapping.ActionId(press.Action)))
                 {
-                    values[element.elementIdentifierId] = element.elementType == ControllerElementType.Axis ? press.Value : (press.Value != 0f ? 1f : 0f);
+                    if (element.elementType == ControllerElementType.Axis) values[element.elementIdentifierId] = press.Value;
+                    else if (element.axisContribution == Pole.Negative ? press.Value < 0f : press.Value > 0f) values[element.elementIdentifierId] = 1f;
                 }
             }
             var state = new GamepadState();
@@ -160,6 +176,8 @@ namespace Rewired
             {
                 values.TryGetValue(0, out state.leftStick.x);
                 values.TryGetValue(1, out state.leftStick.y);
+                values.TryGetValue(2, out state.rightStick.x);
+                values.TryGetValue(3, out state.rightStick.y);
                 InputSystem.QueueStateEvent(inputSystemPad, state);
             }
         }

@@ -173,10 +173,13 @@ namespace Rewired
                 Add(4, "Throw", InputActionType.Button, 0);
                 Add(5, "Back", InputActionType.Button, 0);
                 Add(6, "Start", InputActionType.Button, 0);
+                Add(7, "L Shoulder", InputActionType.Button, 0);
+                Add(8, "R Shoulder", InputActionType.Button, 0);
                 Add(16, "UIHorizontal", InputActionType.Axis, 1);
                 Add(17, "UIVertical", InputActionType.Axis, 1);
                 Add(18, "UISubmit", InputActionType.Button, 1);
                 Add(19, "UICancel", InputActionType.Button, 1);
+                Add(22, "UISelect", InputActionType.Button, 1);
                 Add(23, "UIRestore", InputActionType.Button, 1);
                 Add(24, "UITabLeft", InputActionType.Button, 1);
                 Add(25, "UITabRight", InputActionType.Button, 1);
@@ -205,7 +208,12 @@ namespace Rewired
                 return new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
             }
 
-            /// <summary>Stick to movement and UI moves, and the buttons the touch controls write (4 Dash and UI submit, 5 Back and UI cancel, 7 Swipe, 8 Throw, 15 Start).</summary>
+            /// <summary>
+            /// Elements as the game's code numbers them (UI2Commandes' glyphs, the touch controls' elements): left stick (0, 1) to
+            /// movement and UI moves, the d-pad (19 up, 20 right, 21 down, 22 left) to UI moves, A (4) Dash and UI submit, B (5)
+            /// Back and UI cancel, X (7) Swipe, Y (8) Throw and UI restore (the keyboard pairs the two), the shoulders (10, 12)
+            /// the tabs and the lobby's L/R Shoulder, View (14) UISelect (the game's action 22), Menu (15) Start.
+            /// </summary>
             internal ControllerMap DefaultGamepadMap()
             {
                 var map = new ControllerMap(ControllerType.Joystick, 0, 0);
@@ -220,6 +228,16 @@ namespace Rewired
                 map.Add(new ActionElementMap { elementIdentifierId = 1, actionId = 17, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick Y" });
                 map.Add(new ActionElementMap { elementIdentifierId = 4, actionId = 18, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 1" });
                 map.Add(new ActionElementMap { elementIdentifierId = 5, actionId = 19, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 20, actionId = 16, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Right" });
+                map.Add(new ActionElementMap { elementIdentifierId = 22, actionId = 16, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Left", axisContribution = Pole.Negative });
+                map.Add(new ActionElementMap { elementIdentifierId = 19, actionId = 17, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Up" });
+                map.Add(new ActionElementMap { elementIdentifierId = 21, actionId = 17, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Down", axisContribution = Pole.Negative });
+                map.Add(new ActionElementMap { elementIdentifierId = 14, actionId = 22, elementType = ControllerElementType.Button, elementIdentifierName = "Center 1" });
+                map.Add(new ActionElementMap { elementIdentifierId = 8, actionId = 23, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 10, actionId = 24, elementType = ControllerElementType.Button, elementIdentifierName = "Left Shoulder" });
+                map.Add(new ActionElementMap { elementIdentifierId = 12, actionId = 25, elementType = ControllerElementType.Button, elementIdentifierName = "Right Shoulder" });
+                map.Add(new ActionElementMap { elementIdentifierId = 10, actionId = 7, elementType = ControllerElementType.Button, elementIdentifierName = "Left Shoulder" });
+                map.Add(new ActionElementMap { elementIdentifierId = 12, actionId = 8, elementType = ControllerElementType.Button, elementIdentifierName = "Right Shoulder" });
                 return map;
             }
         }

@@ -11,7 +11,6 @@ namespace Solvedex.Tests.Menus
         [InlineData("# a gamepad\n1.5 UISubmit  # Play\n\n300f Move Horizontal = -1 for 0.4\n", null)]
         [InlineData("1 UISubmit\n2 Jump\n", "line 2: unknown action 'Jump'")]
         [InlineData("1 UISubmit\nsoon Dash\n", "line 2: expected")]
-        [InlineData("1 UIRestore\n", "line 1: no gamepad button or stick drives 'UIRestore'")]
         public void TheFileGivesOnePressALineOrNamesTheLineItRefuses(string text, string error)
         {
             if (error != null)
