@@ -587,6 +587,15 @@ namespace UnityEngine
 
             if (t.IsValueType)
             {
+                // The object references a struct holds (a Navigation's targets) point at the copies too.
+                foreach (FieldInfo f in SerializedFields(t))
+                {
+                    if (typeof(Object).IsAssignableFrom(f.FieldType))
+                    {
+                        f.SetValue(value, CopyValue(f.GetValue(value), map));
+                    }
+                }
+
                 return value;
             }
 

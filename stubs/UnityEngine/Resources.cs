@@ -433,9 +433,15 @@ namespace UnityEngine
 
                     Type type = field.FieldType;
                     object current = field.GetValue(component);
-                    if (!typeof(Object).IsAssignableFrom(type) && token is JObject nested && !IsReference(nested) && current != null && !type.IsValueType)
+                    if (!typeof(Object).IsAssignableFrom(type) && token is JObject nested && !IsReference(nested) && current != null)
                     {
+                        // A struct (a selectable's Navigation) is filled in its box, then stored back.
                         ResolveFields(root, current, nested);
+                        if (type.IsValueType)
+                        {
+                            field.SetValue(component, current);
+                        }
+
                         continue;
                     }
 
