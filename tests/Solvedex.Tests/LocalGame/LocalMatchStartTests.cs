@@ -7,6 +7,7 @@ using SOLVEDEX;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -87,6 +88,29 @@ namespace Solvedex.Tests.LocalGame
             Assert.True(ui.HasMenu(UIMenuBase.MenuType.Network));
             Assert.Equal(UIMenuBase.MenuType.Splash, ui.GetCurrentMenu().MenuID);
             Assert.True(ui.GetCurrentMenu().gameObject.activeInHierarchy);
+        }
+
+        /// <summary>The network entry that the start puts below Main's Play sits between Play and Options, down and up.</summary>
+        [Fact]
+        public void TheMainMenusNetworkEntrySitsBetweenPlayAndOptions()
+        {
+            UIMenuMain main = (UIMenuMain)ui.GetMenu(UIMenuBase.MenuType.Main);
+            ui.PushMenu(main);
+            GameObject play = main.initialSelection;
+            GameObject network = play.transform.parent.Find("BTN_Network").gameObject;
+            GameObject options = play.transform.parent.Find("BTN_Options").gameObject;
+
+            Assert.Same(network, Move(play, MoveDirection.Down));
+            Assert.Same(options, Move(network, MoveDirection.Down));
+            Assert.Same(network, Move(options, MoveDirection.Up));
+            Assert.Same(play, Move(network, MoveDirection.Up));
+        }
+
+        private GameObject Move(GameObject from, MoveDirection direction)
+        {
+            ui.eventSystem.SetSelectedGameObject(from);
+            ExecuteEvents.Execute(from, new AxisEventData(ui.eventSystem) { moveDir = direction }, ExecuteEvents.moveHandler);
+            return ui.eventSystem.currentSelectedGameObject;
         }
 
         /// <summary>One human readied in the lobby and two bots: StartMatch spawns each with the index of its character in the roster.</summary>
