@@ -125,7 +125,8 @@ namespace UnityEngine
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 JsonProperty property = base.CreateProperty(member, memberSerialization);
-                property.PropertyName = member.Name;
+                // A stand-in value's auto-property (BoneWeight's weight0…) is written under the property's name.
+                property.PropertyName = member.Name.StartsWith("<", StringComparison.Ordinal) ? member.Name.Substring(1, member.Name.IndexOf('>') - 1) : member.Name;
                 property.Ignored = false;
                 property.Readable = true;
                 property.Writable = true;

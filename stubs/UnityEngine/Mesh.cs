@@ -44,18 +44,19 @@ namespace UnityEngine
         public override int GetHashCode() => boneIndex ^ weight.GetHashCode();
     }
 
+    /// <summary>Its arrays, submeshes, UV channels and blend shapes are all fields, so Instantiate copies them.</summary>
     public sealed class Mesh : Object
     {
         private Vector3[] m_Vertices = Array.Empty<Vector3>();
         private Vector3[] m_Normals = Array.Empty<Vector3>();
         private Vector4[] m_Tangents = Array.Empty<Vector4>();
         private Color32[] m_Colors = Array.Empty<Color32>();
-        private readonly List<Vector4>[] m_Uvs = new List<Vector4>[8];
-        private readonly List<int[]> m_SubMeshes = new List<int[]> { Array.Empty<int>() };
-        private readonly List<MeshTopology> m_Topologies = new List<MeshTopology> { MeshTopology.Triangles };
+        private List<Vector4>[] m_Uvs = new List<Vector4>[8];
+        private List<int[]> m_SubMeshes = new List<int[]> { Array.Empty<int>() };
+        private List<MeshTopology> m_Topologies = new List<MeshTopology> { MeshTopology.Triangles };
         private BoneWeight[] m_BoneWeights = Array.Empty<BoneWeight>();
         private Matrix4x4[] m_Bindposes = Array.Empty<Matrix4x4>();
-        private readonly List<(string Name, List<(float Weight, Vector3[] Deltas, Vector3[] Normals, Vector3[] Tangents)> Frames)> m_BlendShapes = new List<(string, List<(float, Vector3[], Vector3[], Vector3[])>)>();
+        private List<(string Name, List<(float Weight, Vector3[] Deltas, Vector3[] Normals, Vector3[] Tangents)> Frames)> m_BlendShapes = new List<(string, List<(float, Vector3[], Vector3[], Vector3[])>)>();
         private int[] m_IndexBuffer = Array.Empty<int>();
 
         public Mesh()

@@ -112,10 +112,28 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
 
+        /// <summary>The world box around the renderer's local shape (its mesh's bounds, or its local bounds).</summary>
         public virtual Bounds bounds
         {
-            get => new Bounds(transform.position, Vector3.Scale(localBounds.size, transform.lossyScale));
+            get
+            {
+                Bounds local = LocalShape(out Transform space);
+                Matrix4x4 toWorld = space.localToWorldMatrix;
+                var world = new Bounds(toWorld.MultiplyPoint3x4(local.min), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                {
+                    world.Encapsulate(toWorld.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z)));
+                }
+
+                return world;
+            }
             set { }
+        }
+
+        internal virtual Bounds LocalShape(out Transform space)
+        {
+            space = transform;
+            return localBounds;
         }
 
         public Bounds localBounds { get; set; }
@@ -138,6 +156,12 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
+        internal override Bounds LocalShape(out Transform space)
+        {
+            space = transform;
+            MeshFilter filter = GetComponent<MeshFilter>();
+            return filter != null && filter.sharedMesh != null ? filter.sharedMesh.bounds : localBounds;
+        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -152,6 +176,19 @@ namespace UnityEngine
         public bool skinnedMotionVectors { get; set; } = true;
 
         public float GetBlendShapeWeight(int index) => m_Weights.TryGetValue(index, out float w) ? w : 0f;
+
+        /// <summary>Its local bounds once set (about the root bone), else its mesh's rest shape.</summary>
+        internal override Bounds LocalShape(out Transform space)
+        {
+            if (localBounds.size != Vector3.zero)
+            {
+                space = rootBone != null ? rootBone : transform;
+                return localBounds;
+            }
+
+            space = transform;
+            return sharedMesh != null ? sharedMesh.bounds : localBounds;
+        }
 
         /// <summary>The mesh as it is posed: here its rest shape (no skinning is computed).</summary>
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);

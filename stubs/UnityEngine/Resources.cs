@@ -15,8 +15,10 @@ namespace UnityEngine
     /// a ScriptableObject (.asset.json or .json: its serialized fields, as JsonUtility writes them), or a prefab
     /// (.prefab.json: {"name", "active", "tag", "layer", "rect", "position", "rotation", "scale", and for a rect
     /// "anchorMin", "anchorMax", "pivot", "sizeDelta", "anchoredPosition"; "components": [{"type": "Namespace.Type",
-    /// "enabled": true, "fields": {…}}], "children": [ … ]}; an object field is {"$ref": "Child/Path"} or
-    /// {"$resource": "path"}).
+    /// "enabled": true, "fields": {…}}], "children": [ … ]}; an object field is {"$ref": "Child/Path"},
+    /// {"$resource": "path"} or, for a shader, {"$shader": "Full/Name"}), or another engine asset (.json: its
+    /// fields and the properties that hold its state, e.g. a Mesh's "vertices", "triangles", "bindposes", a controller's
+    /// "animationClips" as $resource references).
     /// </summary>
     public static class Resources
     {
@@ -313,7 +315,19 @@ namespace UnityEngine
             if (typeof(Object).IsAssignableFrom(type) && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset) && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))
             {
                 var asset = (Object)Cloner.CreateLike(type);
+                JObject data = JObject.Parse(text);
                 JsonUtility.FromJsonOverwrite(text, asset);
+                foreach (JProperty property in data.Properties())
+                {
+                    System.Reflection.PropertyInfo setter = type.GetProperty(property.Name);
+                    Type element = setter == null ? null : setter.PropertyType.IsArray ? setter.PropertyType.GetElementType() : setter.PropertyType;
+                    if (setter != null && setter.CanWrite && setter.DeclaringType.Assembly == typeof(Object).Assembly && !typeof(Object).IsAssignableFrom(element))
+                    {
+                        setter.SetValue(asset, JsonUtility.FromJson(property.Value.ToString(), setter.PropertyType));
+                    }
+                }
+
+                ResolveFields(null, asset, data);
                 return asset;
             }
 
@@ -426,7 +440,9 @@ namespace UnityEngine
             {
                 foreach (System.Reflection.FieldInfo field in Cloner.SerializedFields(component.GetType()))
                 {
-                    if (!fields.TryGetValue(field.Name, out JToken token))
+                    // A stand-in component's property (sharedMesh, bones…) is named by the property's name.
+                    string name = field.Name.StartsWith("<", StringComparison.Ordinal) ? field.Name.Substring(1, field.Name.IndexOf('>') - 1) : field.Name;
+                    if (!fields.TryGetValue(name, out JToken token))
                     {
                         continue;
                     }
@@ -485,10 +501,15 @@ namespace UnityEngine
             }
         }
 
-        private static bool IsReference(JObject o) => o.ContainsKey("$ref") || o.ContainsKey("$resource");
+        private static bool IsReference(JObject o) => o.ContainsKey("$ref") || o.ContainsKey("$resource") || o.ContainsKey("$shader");
 
         private static Object Reference(GameObject root, JObject o, Type type)
         {
+            if (o.TryGetValue("$shader", out JToken shader))
+            {
+                return Shader.Find((string)shader);
+            }
+
             if (o.TryGetValue("$resource", out JToken resource))
             {
                 return Load((string)resource, type);
