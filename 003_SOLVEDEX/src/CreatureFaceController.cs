@@ -230,10 +230,10 @@ public class CreatureFaceController : MonoBehaviour
         if (devant == null) return null;
         float rayon = anchors != null && anchors.faceFitRadius > 0f ? anchors.faceFitRadius : CosmeticAnchors.DonorFaceFitRadius;
 
+        // Le patch est posé en coordonnées monde (ses lecteurs les lisent ainsi) : l'objet reste à l'origine.
         var go = new GameObject("CreatureFace");
-        go.transform.SetParent(racine.transform, false);
-        go.transform.SetPositionAndRotation(devant.position, devant.rotation);
-        var mesh = Patch(rayon);
+        go.transform.SetParent(racine.transform, true);
+        var mesh = Patch(rayon, Matrix4x4.TRS(devant.position, devant.rotation, Vector3.one));
         var face = go.AddComponent<CreatureFaceController>();
         face.faceMesh = mesh;
         Transform tete = avatar != null ? avatar.headBone : null;
@@ -270,8 +270,8 @@ public class CreatureFaceController : MonoBehaviour
         return face;
     }
 
-    /// <summary>Une calotte de (Resolution+1)² sommets, UV 0..1, légèrement bombée vers l'avant.</summary>
-    static Mesh Patch(float rayon)
+    /// <summary>Une calotte de (Resolution+1)² sommets, UV 0..1, légèrement bombée vers l'avant, posée par <paramref name="pose"/>.</summary>
+    static Mesh Patch(float rayon, Matrix4x4 pose)
     {
         int n = Resolution + 1;
         var sommets = new Vector3[n * n];
@@ -283,7 +283,7 @@ public class CreatureFaceController : MonoBehaviour
                 float px = (u - 0.5f) * 2f * rayon, py = (v - 0.5f) * 2f * rayon;
                 // The patch faces +z; its edges fall back toward the head.
                 float pz = -0.35f * (px * px + py * py) / Mathf.Max(rayon, 1e-4f);
-                sommets[y * n + x] = new Vector3(px, py, pz);
+                sommets[y * n + x] = pose.MultiplyPoint3x4(new Vector3(px, py, pz));
                 uv[y * n + x] = new Vector2(u, v);
             }
         var triangles = new int[Resolution * Resolution * 6];

@@ -269,7 +269,7 @@ namespace Refonte.Hermes
 
         /// <summary>
         /// Importe creature.glb (aucune ressource externe), instancie la scène sous une racine
-        /// inactive et retient le premier mesh rendu comme mesh source.
+        /// inactive le temps de l'instanciation et retient le premier mesh rendu comme mesh source.
         /// </summary>
         public static async Task<LoadedPackage> LoadPackageAsync(CharacterPackage package, Transform parent,
             IMaterialGenerator materialGenerator, IDeferAgent deferAgent)
@@ -295,6 +295,8 @@ namespace Refonte.Hermes
                 loaded.source = Source(root);
                 if (loaded.source == null)
                     throw new InvalidOperationException("Character Package : aucun mesh rendu dans le GLB (" + package.slug + ").");
+                // Le niveau A conservé se présente tel quel (le spike le place par ses bornes de rendu).
+                root.SetActive(true);
                 return loaded;
             }
             catch
