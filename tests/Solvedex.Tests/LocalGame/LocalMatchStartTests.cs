@@ -113,6 +113,28 @@ namespace Solvedex.Tests.LocalGame
             }
         }
 
+        /// <summary>Each mode the match settings offer builds its match playlist from the shipped maps.</summary>
+        [Fact]
+        public void EachModeOfTheMatchSettingsBuildsAPlaylistFromTheShippedMaps()
+        {
+            ui.PushMenu(ui.GetMenu(UIMenuBase.MenuType.Lobby));
+            UIMenuLobby lobby = (UIMenuLobby)ui.GetMenu(UIMenuBase.MenuType.Lobby);
+            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Selecting);
+            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Ready);
+            lobby.UIResponse_AddBot();
+            lobby.UIResponse_AddBot();
+            UIMenuMatchSettings settings = (UIMenuMatchSettings)ui.GetMenu(UIMenuBase.MenuType.MatchSettings);
+            ui.PushMenu(settings);
+            FieldInfo playlist = typeof(LevelManager).GetField("matchPlaylist", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            foreach (Action mode in new Action[] { settings.UIResponse_DeathMatch, settings.UIResponse_GoldenFrisbee, settings.UIResponse_HideAndSeek })
+            {
+                mode();
+                game.StartMatch(false).MoveNext();
+                Assert.NotEmpty((System.Collections.Generic.List<LevelAsset>)playlist.GetValue(Singleton<LevelManager>.Instance));
+            }
+        }
+
         /// <summary>The round start plays Ready then Go: the round is Playing from Go on, and the titles menu then closes itself.</summary>
         [Fact]
         public void TheRoundStartShowsTheTitles()
