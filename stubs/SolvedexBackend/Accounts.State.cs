@@ -51,9 +51,12 @@ namespace SolvedexBackend
         public Account AccountByIdentifier(string identifier) =>
             Accounts.Values.FirstOrDefault(a => string.Equals(a.Identifier, identifier, StringComparison.OrdinalIgnoreCase));
 
+        /// <summary>A new account's soft currency (option --starting-soft, 0 by default); premium starts at 0, it is bought with real money.</summary>
+        private int StartingSoft => IntOption("starting-soft", 0, min: 0);
+
         public Account NewAccount(string type)
         {
-            var account = new Account { Id = "solvedex_" + Hex(27), Type = type };
+            var account = new Account { Id = "solvedex_" + Hex(27), Type = type, Soft = StartingSoft };
             account.DisplayName = "Player" + RandomNumberGenerator.GetInt32(10000).ToString("D4");
             account.Tag = FreeTag(account.DisplayName, null);
             Accounts[account.Id] = account;

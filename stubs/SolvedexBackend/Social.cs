@@ -63,7 +63,7 @@ namespace SolvedexBackend
             On("PUT", "/me/friends/requests/by-handle/{handle}", Access.Account, call =>
             {
                 Account target = AccountByHandle(call.P("handle"));
-                return target == null ? Reply.Error(404, "friend_handle_not_found") : AskFriend(call.Account, target);
+                return target == null ? Reply.Error(404, "account_not_found") : AskFriend(call.Account, target);
             });
             On("PUT", "/me/friends/requests/{id}", Access.Account, call =>
             {
@@ -132,7 +132,7 @@ namespace SolvedexBackend
                 a.PresenceSeen = DateTime.UtcNow;
                 a.PresenceId ??= "prs_" + Hex(32);
                 if (!wasOnline) NudgeFriends(a, "friends", "presence");
-                return Reply.Ok(new { presence_id = a.PresenceId, heartbeat_interval_seconds = HeartbeatSeconds, invitations = Invitations(a) });
+                return Reply.Ok(new { presence_id = a.PresenceId, state = a.PresenceState, heartbeat_interval_seconds = HeartbeatSeconds, invitations = Invitations(a) });
             });
             On("DELETE", "/me/presence", Access.Account, call => { SetOffline(call.Account); return Reply.NoContent(); });
 
@@ -158,7 +158,7 @@ namespace SolvedexBackend
         {
             if (from == to) return Reply.Error(422, "friend_request_self");
             if (from.Friends.ContainsKey(to.Id)) return Reply.Ok(new { request_id = (string)null, status = "already_friends" });
-            if (to.Blocks.ContainsKey(from.Id) || from.Blocks.ContainsKey(to.Id)) return Reply.Error(404, "friend_handle_not_found");
+            if (to.Blocks.ContainsKey(from.Id) || from.Blocks.ContainsKey(to.Id)) return Reply.Error(404, "account_not_found");
             FriendRequest back = FriendRequests.FirstOrDefault(r => r.From == to.Id && r.To == from.Id);
             if (back != null) return AcceptRequest(back, from);
             FriendRequest existing = FriendRequests.FirstOrDefault(r => r.From == from.Id && r.To == to.Id);

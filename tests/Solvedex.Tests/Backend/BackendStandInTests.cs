@@ -79,6 +79,59 @@ namespace Solvedex.Tests.Backend
             Assert.Equal(UI2Stubs.BackendSnapshot.AccountId, (string)amis["items"][0]["solvedex_id"]);
         }
 
+        // A friend request to a handle nobody holds is refused as the game reads an unknown handle.
+        [Fact]
+        public void UneDemandeAUnPseudoQuePersonneNePorteEstRefuseeCommePseudoInconnu()
+        {
+            Lancer();
+            UI2Amis.ResetLesGestesForTests();
+            UI2BackendClient client = DemarrerEnInvite();
+            UI2VerdictSocial? droit = null;
+            client.LireLeDroitDAmitie(v => droit = v);
+            TournerJusqua(() => droit.HasValue);
+
+            UI2VerdictSocial? verdict = null;
+            client.DemanderUnAmiParHandle("Ghost#0000", v => verdict = v);
+            TournerJusqua(() => verdict.HasValue);
+
+            Assert.Contains("PUT /me/friends/requests/by-handle/Ghost%230000 404", backend.Served);
+            Assert.Equal(UI2Amis.RaisonHandleIntrouvable, UI2Amis.RaisonDuRefusParHandle(verdict.Value.Raison));
+        }
+
+        // A presence beat records the state the server kept, so the same state waits for the served cadence.
+        [Fact]
+        public void UnBattementDePresenceNoteLEtatGardeParLeServeur()
+        {
+            Lancer();
+            UI2BackendClient client = DemarrerEnInvite();
+
+            UI2VerdictSocial? verdict = null;
+            client.BattreLaPresence(UI2Presence.EtatSalon, "", true, v => verdict = v);
+            TournerJusqua(() => verdict.HasValue);
+
+            Assert.True(verdict.Value.Reussi, verdict.Value.Raison);
+            Assert.Equal(UI2Presence.EtatSalon, UI2Presence.Etat);
+            Assert.False(UI2Presence.DoitBattreMaintenant(UnityEngine.Time.realtimeSinceStartupAsDouble, UI2Presence.EtatSalon, ""));
+        }
+
+        // With a starting balance, a new account pays the hat from it: the hat is owned and the balance lowered.
+        [Fact]
+        public void UnAchatEstPayeDuSoldeDeDepart()
+        {
+            LancerAvecUnChapeau(("starting-soft", "500"));
+            UI2BackendClient client = DemarrerEnInvite();
+            UI2Boutique.Article article = Assert.Single(UI2Stubs.BackendSnapshot.ShopArticles);
+
+            UI2Boutique.VerdictDAchat? verdict = null;
+            client.AcheterUnArticle(article, "achat-0001", v => verdict = v);
+            TournerJusqua(() => verdict.HasValue);
+
+            Assert.True(verdict.Value.reussi, verdict.Value.raison);
+            SolvedexBackend.Account compte = backend.Accounts.Values.Single();
+            Assert.Contains("hat_comet", compte.Owned.Keys);
+            Assert.Equal((200, 0), (compte.Soft, compte.Premium));
+        }
+
         // A purchase the wallet cannot pay is refused with its reason and takes nothing.
         [Fact]
         public void UnAchatQueLePortefeuilleNePaiePasEstRefuse()

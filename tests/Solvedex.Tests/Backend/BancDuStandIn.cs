@@ -21,6 +21,7 @@ namespace Solvedex.Tests.Backend
             UI2Stubs.ResetForTests();
             UI2EtatsDeDomaine.ResetForTests();
             UI2Capabilities.ResetForTests();
+            UI2Presence.ResetForTests();
             UI2CompteAppareil.DeclareBackendSession(null, false, null);
             backend?.Dispose();
             http.Dispose();
@@ -36,12 +37,12 @@ namespace Solvedex.Tests.Backend
             Environment.SetEnvironmentVariable("SOLVEDEX_ONLINE_URL", backend.Address);
         }
 
-        /// <summary>The stand-in selling one article, a 300-soft hat that a new account's wallet cannot pay.</summary>
-        protected void LancerAvecUnChapeau()
+        /// <summary>The stand-in selling one article, a 300-soft hat that a new account's wallet cannot pay unless a starting balance is given.</summary>
+        protected void LancerAvecUnChapeau(params (string, string)[] options)
         {
             string boutique = System.IO.Path.Combine(dossier, "shop.json");
             System.IO.File.WriteAllText(boutique, "[{\"id\":\"hat_comet\",\"price\":300,\"currency\":\"soft\",\"kind\":\"cosmetic\",\"title\":\"Comet hat\"}]");
-            Lancer(("shop", boutique));
+            Lancer(options.Append(("shop", boutique)).ToArray());
         }
 
         /// <summary>Starts the client (a game start on the data folder) and runs frames until its boot has read the capabilities.</summary>

@@ -128,16 +128,17 @@ namespace SOLVEDEX.UI2
         // Présences
         // ---------------------------------------------------------------------------------------
 
-        public static bool ParsePresence(string corps, out string presenceId, out float intervalle, out string raison)
+        /// <summary>Le battement accepté : l'état que le serveur en a gardé (renvoyé sous le nom de la requête) et sa cadence.</summary>
+        public static bool ParsePresence(string corps, out string etatServi, out float intervalle, out string raison)
         {
-            presenceId = string.Empty;
+            etatServi = string.Empty;
             intervalle = 0f;
             raison = string.Empty;
             JObject objet = Objet(corps);
             if (objet == null) { raison = "presence-illisible"; return false; }
-            presenceId = ChaineOuVide(objet, "presence_id");
+            etatServi = ChaineOuVide(objet, "state");
             intervalle = Mathf.Max(0f, Reel(objet, "heartbeat_interval_seconds", 0f));
-            if (presenceId.Length == 0) { raison = "presence-hors-contrat"; return false; }
+            if (ChaineOuVide(objet, "presence_id").Length == 0) { raison = "presence-hors-contrat"; return false; }
             return true;
         }
 
