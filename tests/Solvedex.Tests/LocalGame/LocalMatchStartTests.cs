@@ -127,7 +127,7 @@ namespace Solvedex.Tests.LocalGame
             ui.PushMenu(settings);
             FieldInfo playlist = typeof(LevelManager).GetField("matchPlaylist", BindingFlags.Instance | BindingFlags.NonPublic);
 
-            foreach (Action mode in new Action[] { settings.UIResponse_DeathMatch, settings.UIResponse_GoldenFrisbee, settings.UIResponse_HideAndSeek })
+            foreach (Action mode in new Action[] { settings.UIResponse_TeamUp, settings.UIResponse_DeathMatch, settings.UIResponse_GoldenFrisbee, settings.UIResponse_HideAndSeek })
             {
                 mode();
                 game.StartMatch(false).MoveNext();
