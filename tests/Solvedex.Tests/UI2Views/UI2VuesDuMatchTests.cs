@@ -77,6 +77,38 @@ namespace Solvedex.Tests.UI2Views
             Assert.True(UI2LobbySession.SiegeAt(libre.slot).bot);
         }
 
+        // The lobby's chat icon opens its chat zone on the lobby's room without an exception: the zone shows its
+        // field, and the icon leads up to it.
+        [Fact]
+        public void LeChatDuSalonSOuvre()
+        {
+            UI2Capabilities.SetSource(new Dictionary<string, bool> { { UI2ChatSalon.CapabiliteDeLaRoom, true } });
+            UI2ChatSalon.PoserLaRoom("lobby_ABC123");
+            var exceptions = new List<string>();
+            Application.LogCallback noter = (texte, pile, genre) => { if (genre == LogType.Exception) exceptions.Add(texte); };
+            Application.logMessageReceived += noter;
+            try
+            {
+                UI2LobbySession.HebergerUnLobby();
+                var salon = Ouvrir<UI2LobbyScreen>(UI2LobbyScreen.NomDEcran("ffa"));
+                salon.chatIcone.bouton.GetComponent<Button>().onClick.Invoke();
+                for (int i = 0; i < 10; i++) PlayerLoopDriver.RunFrame();
+
+                Assert.Empty(exceptions);
+                UI2ZoneChatLobby zone = salon.chatIcone.zone;
+                Assert.True(zone.Ouverte);
+                Assert.True(zone.champ.gameObject.activeInHierarchy);
+                Assert.Same(zone.champ, zone.icone.FindSelectableOnUp());
+            }
+            finally
+            {
+                Application.logMessageReceived -= noter;
+                UI2ChatSalon.OublierLaRoom();
+                UI2ChatSalon.OublierLeMatchDuSalon();
+                UI2Capabilities.ResetForTests();
+            }
+        }
+
         // A published free-for-all result of six players fills the six places of the results
         // screen, each plate with its player's name.
         [Fact]

@@ -1,0 +1,49 @@
+using System.Linq;
+using SOLVEDEX.UI2;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Solvedex.Tests.UI2Views
+{
+    [Collection("Environment")]
+    public sealed class UI2SocialScreenVueTests : System.IDisposable
+    {
+        private readonly BancDesVues banc = new BancDesVues();
+
+        public void Dispose()
+        {
+            banc.Dispose();
+            UI2Amis.ResetForTests();
+        }
+
+        // Each tab holds its own rows: the served friend's row sits in the Friends tab and hides with it; a
+        // received request's row is born in the Requests tab, whose rail entry leads right to the request's
+        // Accept, and Accept and Decline lead to each other.
+        [Fact]
+        public void ChaqueOngletTientSesRangees()
+        {
+            UI2Amis.ResetForTests();
+            UI2Amis.PoserLaListe(new[] { new UI2Amis.Ami { solvedexId = "solvedex_0123456789abcdef0123456789a", displayName = "Lea", handle = "Lea#0042" } }, 1, 100, 0f);
+            UI2Amis.PoserLesDemandes(new[] { new UI2Amis.Demande { requestId = "frq_1", solvedexId = "solvedex_0123456789abcdef0123456789b", displayName = "Max", handle = "Max#0007" } }, false);
+            var social = banc.Installer<UI2SocialScreen>(UI2SocialScreen.CatalogName);
+            Assert.True(UI2Menus.Open(UI2SocialScreen.CatalogName));
+            banc.Tourner();
+
+            UI2AmiLigne ami = social.vueAmis.GetComponentsInChildren<UI2AmiLigne>().Single();
+            Assert.Contains("Lea", ami.pseudo.text);
+
+            social.Aller(UI2SocialScreen.OngletDemandes);
+            banc.Tourner();
+
+            Assert.False(ami.gameObject.activeInHierarchy);
+            UI2AmiLigne demande = social.vueDemandes.GetComponentsInChildren<UI2AmiLigne>().Single();
+            Assert.Contains("Max", demande.pseudo.text);
+            Selectable accepter = demande.boutonAccepter.GetComponent<Selectable>();
+            Selectable refuser = demande.boutonRefuser.GetComponent<Selectable>();
+            Assert.Same(accepter, social.ongletDemandes.GetComponent<Selectable>().FindSelectableOnRight());
+            Assert.Same(refuser, accepter.FindSelectableOnRight());
+            Assert.Same(accepter, refuser.FindSelectableOnLeft());
+            Assert.Empty(banc.Erreurs);
+        }
+    }
+}
