@@ -77,10 +77,13 @@ namespace Solvedex.Tests.UI2Views
             Assert.True(UI2LobbySession.SiegeAt(libre.slot).bot);
         }
 
-        // The lobby's chat icon opens its chat zone on the lobby's room without an exception: the zone shows its
-        // field, and the icon leads up to it.
-        [Fact]
-        public void LeChatDuSalonSOuvre()
+        // Each lobby view's chat icon opens its chat zone on the lobby's room without an exception: the zone shows
+        // its field, and the icon leads up to it.
+        [Theory]
+        [InlineData("ffa")]
+        [InlineData("duos")]
+        [InlineData("trios")]
+        public void LeChatDuSalonSOuvre(string disposition)
         {
             UI2Capabilities.SetSource(new Dictionary<string, bool> { { UI2ChatSalon.CapabiliteDeLaRoom, true } });
             UI2ChatSalon.PoserLaRoom("lobby_ABC123");
@@ -90,7 +93,7 @@ namespace Solvedex.Tests.UI2Views
             try
             {
                 UI2LobbySession.HebergerUnLobby();
-                var salon = Ouvrir<UI2LobbyScreen>(UI2LobbyScreen.NomDEcran("ffa"));
+                var salon = Ouvrir<UI2LobbyScreen>(UI2LobbyScreen.NomDEcran(disposition));
                 salon.chatIcone.bouton.GetComponent<Button>().onClick.Invoke();
                 for (int i = 0; i < 10; i++) PlayerLoopDriver.RunFrame();
 
