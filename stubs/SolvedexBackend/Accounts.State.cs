@@ -63,12 +63,12 @@ namespace SolvedexBackend
             return account;
         }
 
-        /// <summary>A tag no other account holds with this display name.</summary>
+        /// <summary>The lowest tag no other account holds with this display name (0001 for the first).</summary>
         public string FreeTag(string name, Account self)
         {
-            while (true)
+            for (int n = 1; ; n++)
             {
-                string tag = RandomNumberGenerator.GetInt32(10000).ToString("D4");
+                string tag = n.ToString("D4");
                 if (AccountByHandle(name + "#" + tag) is Account holder && holder != self) continue;
                 return tag;
             }
