@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System: no device is connected; devices the game adds take the states it queues, seen from the next frame on.
+// Stand-in for the Unity Input System: no device is connected but the person's gamepad and keyboard (SOLVEDEX_PLAYER_INPUT); devices the game adds take the states it queues, seen from the next frame on.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -92,6 +92,12 @@ namespace UnityEngine.InputSystem
             device.Queue(state);
         }
 
+        /// <summary>A state seen from this frame on, as one set by the input update that starts the frame.</summary>
+        internal static void QueueStateForThisFrame(InputDevice device, IInputStateTypeInfo state)
+        {
+            device.Queue(state, Time.frameCount - 1);
+        }
+
         public static InputDevice GetDeviceById(int deviceId)
         {
             return devices.Find(d => d.deviceId == deviceId);
@@ -167,6 +173,11 @@ namespace UnityEngine.InputSystem
         internal void Queue(IInputStateTypeInfo state)
         {
             queued.Add((Time.frameCount, state));
+        }
+
+        internal void Queue(IInputStateTypeInfo state, int frame)
+        {
+            queued.Add((frame, state));
         }
 
         /// <summary>Applies a queued state to the controls; devices override this for their state struct.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System: the keyboard's keys (present only when the game adds a keyboard).
+// Stand-in for the Unity Input System: the keyboard's keys (present when the person's keyboard stand-in or the game adds a keyboard).
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem

@@ -1,4 +1,4 @@
-// Stand-in for Rewired: controllers. No device is connected but the scripted gamepad of SOLVEDEX_PLAYER_INPUT; a virtual joystick holds the values the game writes, seen from the next frame on.
+// Stand-in for Rewired: controllers. No device is connected but the scripted gamepad and keyboard of SOLVEDEX_PLAYER_INPUT; a virtual joystick holds the values the game writes, seen from the next frame on.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -120,26 +120,60 @@ namespace Rewired
         }
     }
 
+    /// <summary>The keyboard: one element per key code, pressed by the person's keyboard stand-in (SOLVEDEX_PLAYER_INPUT).</summary>
     public sealed class Keyboard : Controller
     {
-        internal Keyboard() : base(0, "Keyboard", ControllerType.Keyboard, 0) { }
+        /// <summary>Elements: the key codes (below the mouse and joystick buttons' codes).</summary>
+        private const int KeyCount = (int)KeyCode.Mouse0;
+
+        internal Keyboard() : base(0, "Keyboard", ControllerType.Keyboard, KeyCount) { }
 
         /// <summary>Asked whether a text field has the keyboard; keys then drive no action.</summary>
         public static Func<bool> TextInputFocusProbe;
+
+        /// <summary>While text is typed (a focused text field, or a text capture), keys drive no action.</summary>
+        internal bool DrivesNoAction => isCapturingTextInput || (TextInputFocusProbe != null && TextInputFocusProbe());
 
         public string GetKeyDisplayName(KeyCode keyCode)
         {
             return keyCode.ToString();
         }
 
-        /// <summary>No keyboard is connected: no key is ever down.</summary>
-        public bool GetKey(KeyCode keyCode) { return false; }
-        public bool GetKeyDown(KeyCode keyCode) { return false; }
-        public bool GetKeyUp(KeyCode keyCode) { return false; }
-        public bool GetModifierKey(ModifierKey modifierKey) { return false; }
+        public bool GetKey(KeyCode keyCode) { return GetButton((int)keyCode); }
+        public bool GetKeyDown(KeyCode keyCode) { return GetButtonDown((int)keyCode); }
+        public bool GetKeyUp(KeyCode keyCode) { return GetButtonUp((int)keyCode); }
 
-        public ControllerPollingInfo PollForFirstKeyDown() { return default(ControllerPollingInfo); }
-        public ControllerPollingInfo PollForFirstKey() { return default(ControllerPollingInfo); }
+        public bool GetModifierKey(ModifierKey modifierKey)
+        {
+            switch (modifierKey)
+            {
+                case ModifierKey.Control: return GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl);
+                case ModifierKey.Alt: return GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) || GetKey(KeyCode.AltGr);
+                case ModifierKey.Shift: return GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift);
+                case ModifierKey.Command: return GetKey(KeyCode.LeftCommand) || GetKey(KeyCode.RightCommand) || GetKey(KeyCode.LeftWindows) || GetKey(KeyCode.RightWindows);
+                default: return false;
+            }
+        }
+
+        /// <summary>The first key (in key code order) that went down this frame.</summary>
+        public ControllerPollingInfo PollForFirstKeyDown() { return Poll(GetKeyDown); }
+
+        /// <summary>The first key (in key code order) held this frame.</summary>
+        public ControllerPollingInfo PollForFirstKey() { return Poll(GetKey); }
+
+        private ControllerPollingInfo Poll(Func<KeyCode, bool> pressed)
+        {
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (key == KeyCode.None || (int)key >= KeyCount || !pressed(key)) continue;
+                return new ControllerPollingInfo
+                {
+                    success = true, controllerId = id, controllerType = ControllerType.Keyboard, elementIdentifierId = (int)key,
+                    elementIdentifierName = key.ToString(), keyboardKey = key, elementType = ControllerElementType.Button,
+                };
+            }
+            return default(ControllerPollingInfo);
+        }
 
         public bool isCapturingTextInput { get; private set; }
         public void BeginTextInputCapture() { isCapturingTextInput = true; }

@@ -31,7 +31,7 @@ namespace Rewired
             float best = 0f;
             foreach (var (controller, element) in Bindings(actionId))
             {
-                float raw = previous ? controller.PreviousValue(element.elementIdentifierId) : controller.Value(element.elementIdentifierId);
+                float raw = previous ? controller.PreviousValue(ElementOf(controller, element)) : controller.Value(ElementOf(controller, element));
                 float v;
                 if (element.elementType == ControllerElementType.Axis)
                 {
@@ -53,6 +53,7 @@ namespace Rewired
             foreach (Controller controller in controllers.Controllers)
             {
                 if (!controller.enabled) continue;
+                if (controller is Keyboard keyboard && keyboard.DrivesNoAction) continue;
                 foreach (ControllerMap map in controllers.maps.GetMaps(controller.type, controller.id))
                 {
                     if (!map.enabled) continue;
@@ -62,6 +63,12 @@ namespace Rewired
                     }
                 }
             }
+        }
+
+        /// <summary>The element a binding reads: a keyboard binding reads its key.</summary>
+        private static int ElementOf(Controller controller, ActionElementMap element)
+        {
+            return controller is Keyboard ? (int)element.keyCode : element.elementIdentifierId;
         }
 
         private static bool Pressed(float value) { return Mathf.Abs(value) >= 0.5f; }
@@ -88,7 +95,7 @@ namespace Rewired
         {
             foreach (var (controller, element) in Bindings(actionId))
             {
-                if (controller.HeldCrossed(element.elementIdentifierId, ShortPressTime)) return true;
+                if (controller.HeldCrossed(ElementOf(controller, element), ShortPressTime)) return true;
             }
             return false;
         }
@@ -283,13 +290,17 @@ namespace Rewired
                     .SelectMany(m => m.ElementMapsWithAction(actionId)).ToArray();
             }
 
-            /// <summary>Puts back the default maps: the keyboard has none here; a joystick gets the gamepad map.</summary>
+            /// <summary>Puts back the default maps: the keyboard's maps as shipped; a joystick gets the gamepad map.</summary>
             public void LoadDefaultMaps(ControllerType controllerType)
             {
                 maps.RemoveAll(m => m.controllerType == controllerType);
                 if (controllerType == ControllerType.Joystick)
                 {
                     foreach (Joystick j in ReInput.controllers.Joysticks) LoadDefaultMaps(j);
+                }
+                if (controllerType == ControllerType.Keyboard)
+                {
+                    foreach (int category in ReInput.MappingHelper.KeyboardMapCategories) AddMap(ControllerType.Keyboard, 0, ReInput.mapping.GetKeyboardMapInstance(category, 0));
                 }
             }
 

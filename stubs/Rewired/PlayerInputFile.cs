@@ -1,4 +1,4 @@
-// Stand-in for the person's gamepad: with SOLVEDEX_PLAYER_INPUT=<file>, a gamepad connected to player 0 from the start plays that file's presses, seen by Rewired and by the Input System as one pad.
+// Stand-in for the person's gamepad: with SOLVEDEX_PLAYER_INPUT=<file>, a gamepad connected to player 0 from the start plays that file's presses, seen by Rewired and by the Input System as one pad; the file's keyboard lines are the person's keyboard (PlayerKeyboard).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +16,7 @@ namespace Rewired
     /// the game's input configuration names it (<c>UISubmit</c>, <c>Dash</c>, <c>Move Horizontal</c>…); the
     /// value (default 1) is for an axis; a press lasts 0.1 s unless <c>for</c> says. A <c>#</c> starts a
     /// comment. The pad presses the gamepad element its map binds to the action, as the person would.
+    /// A line <c>&lt;when&gt; type "…"</c> or <c>&lt;when&gt; key …</c> is the person's keyboard (<see cref="PlayerKeyboard"/>).
     /// </summary>
     public sealed class PlayerInputFile
     {
@@ -37,6 +38,7 @@ namespace Rewired
         }
 
         private readonly List<Press> presses;
+        private readonly List<PlayerKeyboard.Keystroke> keystrokes = new List<PlayerKeyboard.Keystroke>();
         private readonly HashSet<Press> announced = new HashSet<Press>();
         private ControllerMap layout;
         private Gamepad inputSystemPad;
@@ -55,14 +57,17 @@ namespace Rewired
         }
 
         public IList<Press> Presses => presses.AsReadOnly();
+        public IList<PlayerKeyboard.Keystroke> Keystrokes => keystrokes.AsReadOnly();
 
         /// <summary>Reads the presses; a line that is not a press, or names an action that no gamepad element drives, is an error with its line number.</summary>
         public static PlayerInputFile Parse(string text)
         {
             var presses = new List<Press>();
+            var keystrokes = new List<PlayerKeyboard.Keystroke>();
             string[] lines = text.Replace("\r", string.Empty).Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
+                if (PlayerKeyboard.TryParse(lines[i], i + 1, keystrokes)) continue;
                 string line = lines[i];
                 int comment = line.IndexOf('#');
                 line = (comment >= 0 ? line.Substring(0, comment) : line).Trim();
@@ -91,7 +96,9 @@ namespace Rewired
                 if (m.Groups["hold"].Success) press.Hold = float.Parse(m.Groups["hold"].Value, CultureInfo.InvariantCulture);
                 presses.Add(press);
             }
-            return new PlayerInputFile(presses);
+            var file = new PlayerInputFile(presses);
+            file.keystrokes.AddRange(keystrokes);
+            return file;
         }
 
         /// <summary>Connects the pad to player 0 when the setting names a file; a file that cannot be read or parsed connects nothing.</summary>
@@ -117,6 +124,7 @@ namespace Rewired
             file.inputSystemPad = InputSystem.AddDevice<Gamepad>(pad.name);
             ReInput.players.GetPlayer(0).controllers.AddController(pad, true);
             Debug.Log("[PlayerInput] gamepad for Player0 plays " + file.presses.Count + " presses from " + path);
+            PlayerKeyboard.Connect(file.keystrokes, path);
         }
 
         /// <summary>Writes the elements of the pad for this frame: each action pressed now presses the element that the gamepad's layout binds to it.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard and a mouse, no joystick unless the game creates one or SOLVEDEX_PLAYER_INPUT names the person's gamepad.
+// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard (player 0's from the start, its maps as shipped) and a mouse, no joystick unless the game creates one or SOLVEDEX_PLAYER_INPUT names the person's gamepad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +16,10 @@ namespace Rewired
 
         static ReInput()
         {
+            // As the game's input configuration sets its players up: every player has the keyboard's
+            // maps, and player 0 has the keyboard.
+            foreach (Player player in players.Players) player.controllers.maps.LoadDefaultMaps(ControllerType.Keyboard);
+            players.GetPlayer(0).controllers.hasKeyboard = true;
             PlayerInputFile.ConnectFromEnvironment();
         }
 
@@ -199,10 +203,61 @@ namespace Rewired
                 return action != null ? action.id : -1;
             }
 
-            /// <summary>A keyboard map of the category and layout as shipped: no keyboard is connected here, so it binds no key.</summary>
+            /// <summary>The categories of the keyboard's maps: 2 the keyboard seat, 4 the keyboard-and-mouse seat, 7 the interface.</summary>
+            internal static readonly int[] KeyboardMapCategories = { 2, 4, 7 };
+
+            /// <summary>
+            /// A keyboard map of the category and layout as shipped; null for a category with none. The
+            /// keys are the ones the game's prompts and defaults name: the keyboard-and-mouse seat (4)
+            /// moves on W A S D and dashes on Left Shift (the mouse strikes and throws); the keyboard
+            /// seat (2) moves on the arrows; the interface (7) moves on the arrows, submits on Enter,
+            /// keypad Enter and Space, and cancels on Escape.
+            /// </summary>
             public ControllerMap GetKeyboardMapInstance(int categoryId, int layoutId)
             {
-                return new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
+                if (layoutId != 0 || Array.IndexOf(KeyboardMapCategories, categoryId) < 0)
+                {
+                    return null;
+                }
+                var map = new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
+                switch (categoryId)
+                {
+                    case 2:
+                        Arrows(map, 0, 1);
+                        break;
+                    case 4:
+                        Key(map, 0, UnityEngine.KeyCode.D, Pole.Positive);
+                        Key(map, 0, UnityEngine.KeyCode.A, Pole.Negative);
+                        Key(map, 1, UnityEngine.KeyCode.W, Pole.Positive);
+                        Key(map, 1, UnityEngine.KeyCode.S, Pole.Negative);
+                        Key(map, 2, UnityEngine.KeyCode.LeftShift, Pole.Positive);
+                        break;
+                    default:
+                        Arrows(map, 16, 17);
+                        Key(map, 18, UnityEngine.KeyCode.Return, Pole.Positive);
+                        Key(map, 18, UnityEngine.KeyCode.KeypadEnter, Pole.Positive);
+                        Key(map, 18, UnityEngine.KeyCode.Space, Pole.Positive);
+                        Key(map, 19, UnityEngine.KeyCode.Escape, Pole.Positive);
+                        break;
+                }
+                return map;
+            }
+
+            private static void Arrows(ControllerMap map, int horizontal, int vertical)
+            {
+                Key(map, horizontal, UnityEngine.KeyCode.RightArrow, Pole.Positive);
+                Key(map, horizontal, UnityEngine.KeyCode.LeftArrow, Pole.Negative);
+                Key(map, vertical, UnityEngine.KeyCode.UpArrow, Pole.Positive);
+                Key(map, vertical, UnityEngine.KeyCode.DownArrow, Pole.Negative);
+            }
+
+            private static void Key(ControllerMap map, int actionId, UnityEngine.KeyCode key, Pole pole)
+            {
+                map.Add(new ActionElementMap
+                {
+                    actionId = actionId, keyCode = key, elementIdentifierId = (int)key, elementIdentifierName = key.ToString(),
+                    elementType = ControllerElementType.Button, axisContribution = pole,
+                });
             }
 
             /// <summary>Stick to movement and UI moves, and the buttons the touch controls write (4 Dash and UI submit, 5 Back and UI cancel, 7 Swipe, 8 Throw, 15 Start).</summary>

@@ -1,8 +1,10 @@
-// Stand-in for TextMeshPro: the input field holds its text and settings, raises its events and takes typed text through the game's calls.
+// Stand-in for TextMeshPro: the input field holds its text and settings, raises its events and takes typed text through the game's calls and, while focused, from the person's keyboard.
 using System;
+using Rewired;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -62,6 +64,8 @@ namespace TMPro
 
         private bool m_ShouldActivateNextUpdate;
         private bool m_HasFocus;
+        private string m_OriginalText = string.Empty;
+        private int m_FocusFrame = -1;
 
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit = new SubmitEvent();
@@ -146,16 +150,77 @@ namespace TMPro
             }
         }
 
-        /// <summary>Appends a typed character through the validator, as a keystroke would.</summary>
+        /// <summary>Appends a typed character through the validator, as a keystroke would: it replaces the selection.</summary>
         public void Append(char input)
         {
             if (readOnly) return;
             if (onValidateInput != null) input = onValidateInput(m_Text, caretPosition, input);
             if (input == 0) return;
-            if (characterLimit > 0 && m_Text.Length >= characterLimit) return;
-            int at = Mathf.Clamp(caretPosition, 0, m_Text.Length);
-            SetText(m_Text.Insert(at, input.ToString()));
-            caretPosition = selectionAnchorPosition = selectionFocusPosition = at + 1;
+            int from = Mathf.Clamp(Math.Min(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            int to = Mathf.Clamp(Math.Max(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            if (to == from) from = to = Mathf.Clamp(caretPosition, 0, m_Text.Length);
+            if (characterLimit > 0 && m_Text.Length - (to - from) >= characterLimit) return;
+            SetText(m_Text.Remove(from, to - from).Insert(from, input.ToString()));
+            caretPosition = selectionAnchorPosition = selectionFocusPosition = from + 1;
+        }
+
+        /// <summary>Backspace (or Delete, forward): the selection, else the character beside the caret.</summary>
+        private void Erase(bool forward)
+        {
+            if (readOnly) return;
+            int from = Mathf.Clamp(Math.Min(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            int to = Mathf.Clamp(Math.Max(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            if (to == from)
+            {
+                from = to = Mathf.Clamp(caretPosition, 0, m_Text.Length);
+                if (forward) to = Math.Min(to + 1, m_Text.Length);
+                else from = Math.Max(from - 1, 0);
+            }
+            if (to == from) return;
+            SetText(m_Text.Remove(from, to - from));
+            caretPosition = selectionAnchorPosition = selectionFocusPosition = from;
+        }
+
+        /// <summary>
+        /// While focused, the field takes the keys of the frame as the engine's does, from the frame
+        /// after it got the focus: characters go in through the validator, Backspace and Delete erase,
+        /// the arrows, Home and End move the caret, Enter submits a single line and ends the edit (a
+        /// new line in a multi-line field), Escape ends it canceled (the text from before it back).
+        /// </summary>
+        private void LateUpdate()
+        {
+            if (!m_HasFocus || m_FocusFrame == Time.frameCount) return;
+            foreach (PlayerKeyboard.Typed typed in PlayerKeyboard.TypedThisFrame())
+            {
+                if (!m_HasFocus) return;
+                switch (typed.Key)
+                {
+                    case Key.Backspace: Erase(false); break;
+                    case Key.Delete: Erase(true); break;
+                    case Key.LeftArrow: caretPosition = selectionAnchorPosition = selectionFocusPosition = Math.Max(caretPosition - 1, 0); break;
+                    case Key.RightArrow: caretPosition = selectionAnchorPosition = selectionFocusPosition = Math.Min(caretPosition + 1, m_Text.Length); break;
+                    case Key.Home: MoveTextStart(false); break;
+                    case Key.End: MoveTextEnd(false); break;
+                    case Key.Enter:
+                    case Key.NumpadEnter:
+                        if (lineType == LineType.MultiLineNewline)
+                        {
+                            Append('\n');
+                            break;
+                        }
+                        onSubmit.Invoke(m_Text);
+                        DeactivateInputField();
+                        return;
+                    case Key.Escape:
+                        wasCanceled = true;
+                        if (restoreOriginalTextOnEscape) SetText(m_OriginalText);
+                        DeactivateInputField();
+                        return;
+                    default:
+                        if (typed.Character >= ' ') Append(typed.Character);
+                        break;
+                }
+            }
         }
 
         public void Append(string input)
@@ -167,6 +232,14 @@ namespace TMPro
         {
             if (m_TextComponent == null || !isActiveAndEnabled) return;
             m_ShouldActivateNextUpdate = true;
+            if (!m_HasFocus)
+            {
+                // Focus keeps the text to restore on Escape and selects it all (or puts the caret at its end).
+                m_OriginalText = m_Text;
+                m_FocusFrame = Time.frameCount;
+                selectionAnchorPosition = onFocusSelectAll ? 0 : m_Text.Length;
+                caretPosition = selectionFocusPosition = m_Text.Length;
+            }
             m_HasFocus = true;
             m_ShouldActivateNextUpdate = false;
             wasCanceled = false;
@@ -196,7 +269,7 @@ namespace TMPro
         {
             base.OnSelect(eventData);
             onSelect.Invoke(m_Text);
-            ActivateInputField();
+            if (shouldActivateOnSelect) ActivateInputField();
         }
 
         public override void OnDeselect(BaseEventData eventData)

@@ -1,7 +1,9 @@
-// Stand-in for Unity UI: the legacy input field holds its text and focus and raises its events.
+// Stand-in for Unity UI: the legacy input field holds its text and focus, raises its events and, while focused, takes the person's keyboard.
 using System;
+using Rewired;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 
 namespace UnityEngine.UI
 {
@@ -15,6 +17,8 @@ namespace UnityEngine.UI
         [SerializeField] protected string m_Text = string.Empty;
 
         private bool m_HasFocus;
+        private string m_OriginalText = string.Empty;
+        private int m_FocusFrame = -1;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
@@ -55,7 +59,38 @@ namespace UnityEngine.UI
 
         public void ActivateInputField()
         {
-            if (isActiveAndEnabled) m_HasFocus = true;
+            if (!isActiveAndEnabled || m_HasFocus) return;
+            m_OriginalText = m_Text;
+            m_FocusFrame = Time.frameCount;
+            m_HasFocus = true;
+        }
+
+        /// <summary>
+        /// While focused, from the frame after it got the focus, the field takes the keys of the
+        /// frame: characters are added at the end, Backspace erases the last one, Enter submits and
+        /// ends the edit, Escape ends it with the text from before it.
+        /// </summary>
+        private void LateUpdate()
+        {
+            if (!m_HasFocus || m_FocusFrame == Time.frameCount) return;
+            foreach (PlayerKeyboard.Typed typed in PlayerKeyboard.TypedThisFrame())
+            {
+                if (typed.Key == Key.Enter || typed.Key == Key.NumpadEnter)
+                {
+                    onSubmit.Invoke(m_Text);
+                    DeactivateInputField();
+                    return;
+                }
+                if (typed.Key == Key.Escape)
+                {
+                    SetText(m_OriginalText, true);
+                    DeactivateInputField();
+                    return;
+                }
+                if (readOnly) continue;
+                if (typed.Key == Key.Backspace && m_Text.Length > 0) SetText(m_Text.Substring(0, m_Text.Length - 1), true);
+                else if (typed.Character >= ' ' && (characterLimit <= 0 || m_Text.Length < characterLimit)) SetText(m_Text + typed.Character, true);
+            }
         }
 
         public void DeactivateInputField()

@@ -6,6 +6,7 @@ using System.Reflection;
 using SOLVEDEX;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -111,6 +112,53 @@ namespace Solvedex.Tests.LocalGame
                 Assert.Equal(Array.IndexOf(game.characters, game.GetCharacterPrefab(seat.character.characterType)), player.characterID);
                 Assert.InRange(player.characterID, 0, game.characters.Length - 1);
             }
+        }
+
+        /// <summary>
+        /// The person's keyboard in the network menu that Main's button opens: Join, the address field
+        /// edited, its address erased; typed letters are not taken and the empty address is refused with
+        /// the menu's hint; then the typed address (its last digit erased) is the one the menu joins.
+        /// </summary>
+        [Fact]
+        public void TheNetworkMenuJoinsTheAddressTypedInItsField()
+        {
+            UIMenuNetwork menu = (UIMenuNetwork)ui.GetMenu(UIMenuBase.MenuType.Network);
+            // The menu's own join request, without the controller that would connect it.
+            Object.DestroyImmediate(ui.GetComponent<NetworkMenuRuntimeController>());
+            var joined = new System.Collections.Generic.List<string>();
+            menu.JoinRequested += joined.Add;
+            ui.PushMenu(menu);
+            int frame = Time.frameCount;
+            Rewired.PlayerKeyboard keyboard = Rewired.PlayerKeyboard.Connect(Rewired.PlayerInputFile.Parse(
+                (frame + 5) + "f key DownArrow\n" + (frame + 10) + "f key Enter\n" + (frame + 40) + "f key Enter\n"
+                + (frame + 50) + "f key Backspace x 24\n" + (frame + 100) + "f type \"abc\"\n" + (frame + 110) + "f key Enter\n").Keystrokes, "test");
+            TextMeshProUGUI hint = Array.Find(menu.GetComponentsInChildren<TextMeshProUGUI>(true), t => t.name == "Hint" && t.transform.parent.name == "Join");
+            try
+            {
+                Stopwatch clock = Stopwatch.StartNew();
+                while (Time.frameCount < frame + 120 && clock.Elapsed.TotalSeconds < 10) RunRealTimeFrame();
+                Assert.Empty(joined);
+                Assert.Equal("Saisissez une adresse IP, avec un port optionnel.", hint.text);
+                keyboard.Disconnect();
+
+                frame = Time.frameCount;
+                keyboard = Rewired.PlayerKeyboard.Connect(Rewired.PlayerInputFile.Parse(
+                    (frame + 5) + "f key Enter\n" + (frame + 30) + "f type \"127.0.0.12\"\n" + (frame + 60) + "f key Backspace\n"
+                    + (frame + 70) + "f key Enter\n").Keystrokes, "test");
+                while (joined.Count == 0 && clock.Elapsed.TotalSeconds < 20) RunRealTimeFrame();
+                Assert.Equal(new[] { "127.0.0.1" }, joined);
+            }
+            finally
+            {
+                keyboard.Disconnect();
+            }
+        }
+
+        /// <summary>A frame at about the player's pace, so the menus' timed steps (a button's click delay) pass.</summary>
+        private static void RunRealTimeFrame()
+        {
+            PlayerLoopDriver.RunFrame();
+            System.Threading.Thread.Sleep(15);
         }
 
         /// <summary>The round start plays Ready then Go: the round is Playing from Go on, and the titles menu then closes itself.</summary>

@@ -12,6 +12,8 @@ namespace Solvedex.Tests.Menus
         [InlineData("1 UISubmit\n2 Jump\n", "line 2: unknown action 'Jump'")]
         [InlineData("1 UISubmit\nsoon Dash\n", "line 2: expected")]
         [InlineData("1 UIRestore\n", "line 1: no gamepad button or stick drives 'UIRestore'")]
+        [InlineData("1 key Escape\n2 key Jump\n", "line 2: unknown key 'Jump'")]
+        [InlineData("1 type solvedex\n", "line 1: expected 'type \"<text>\"'")]
         public void TheFileGivesOnePressALineOrNamesTheLineItRefuses(string text, string error)
         {
             if (error != null)
