@@ -11,6 +11,8 @@ namespace Solvedex.Tests.Menus
         [InlineData("# a gamepad\n1.5 UISubmit  # Play\n\n300f Move Horizontal = -1 for 0.4\n", null)]
         [InlineData("1 UISubmit\n2 Jump\n", "line 2: unknown action 'Jump'")]
         [InlineData("1 UISubmit\nsoon Dash\n", "line 2: expected")]
+        [InlineData("1 key Escape\n2 key Jump\n", "line 2: unknown key 'Jump'")]
+        [InlineData("1 type solvedex\n", "line 1: expected 'type \"<text>\"'")]
         public void TheFileGivesOnePressALineOrNamesTheLineItRefuses(string text, string error)
         {
             if (error != null)
