@@ -1,4 +1,4 @@
-// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard and a mouse, no joystick unless the game creates one or SOLVEDEX_PLAYER_INPUT names the person's gamepad.
+// Stand-in for Rewired: the input manager, ready at once, with eight players, a keyboard (player 0's from the start, its maps as shipped) and a mouse, no joystick unless the game creates one or SOLVEDEX_PLAYER_INPUT names the person's gamepad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +16,10 @@ namespace Rewired
 
         static ReInput()
         {
+            // As the game's input configuration sets its players up: every player has the keyboard's
+            // maps, and player 0 has the keyboard.
+            foreach (Player player in players.Players) player.controllers.maps.LoadDefaultMaps(ControllerType.Keyboard);
+            players.GetPlayer(0).controllers.hasKeyboard = true;
             PlayerInputFile.ConnectFromEnvironment();
         }
 
@@ -173,10 +177,13 @@ namespace Rewired
                 Add(4, "Throw", InputActionType.Button, 0);
                 Add(5, "Back", InputActionType.Button, 0);
                 Add(6, "Start", InputActionType.Button, 0);
+                Add(7, "L Shoulder", InputActionType.Button, 0);
+                Add(8, "R Shoulder", InputActionType.Button, 0);
                 Add(16, "UIHorizontal", InputActionType.Axis, 1);
                 Add(17, "UIVertical", InputActionType.Axis, 1);
                 Add(18, "UISubmit", InputActionType.Button, 1);
                 Add(19, "UICancel", InputActionType.Button, 1);
+                Add(22, "UISelect", InputActionType.Button, 1);
                 Add(23, "UIRestore", InputActionType.Button, 1);
                 Add(24, "UITabLeft", InputActionType.Button, 1);
                 Add(25, "UITabRight", InputActionType.Button, 1);
@@ -199,13 +206,69 @@ namespace Rewired
                 return action != null ? action.id : -1;
             }
 
-            /// <summary>A keyboard map of the category and layout as shipped: no keyboard is connected here, so it binds no key.</summary>
+            /// <summary>The categories of the keyboard's maps: 2 the keyboard seat, 4 the keyboard-and-mouse seat, 7 the interface.</summary>
+            internal static readonly int[] KeyboardMapCategories = { 2, 4, 7 };
+
+            /// <summary>
+            /// A keyboard map of the category and layout as shipped; null for a category with none. The
+            /// keys are the ones the game's prompts and defaults name: the keyboard-and-mouse seat (4)
+            /// moves on W A S D and dashes on Left Shift (the mouse strikes and throws); the keyboard
+            /// seat (2) moves on the arrows; the interface (7) moves on the arrows, submits on Enter,
+            /// keypad Enter and Space, and cancels on Escape.
+            /// </summary>
             public ControllerMap GetKeyboardMapInstance(int categoryId, int layoutId)
             {
-                return new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
+                if (layoutId != 0 || Array.IndexOf(KeyboardMapCategories, categoryId) < 0)
+                {
+                    return null;
+                }
+                var map = new ControllerMap(ControllerType.Keyboard, categoryId, layoutId);
+                switch (categoryId)
+                {
+                    case 2:
+                        Arrows(map, 0, 1);
+                        break;
+                    case 4:
+                        Key(map, 0, UnityEngine.KeyCode.D, Pole.Positive);
+                        Key(map, 0, UnityEngine.KeyCode.A, Pole.Negative);
+                        Key(map, 1, UnityEngine.KeyCode.W, Pole.Positive);
+                        Key(map, 1, UnityEngine.KeyCode.S, Pole.Negative);
+                        Key(map, 2, UnityEngine.KeyCode.LeftShift, Pole.Positive);
+                        break;
+                    default:
+                        Arrows(map, 16, 17);
+                        Key(map, 18, UnityEngine.KeyCode.Return, Pole.Positive);
+                        Key(map, 18, UnityEngine.KeyCode.KeypadEnter, Pole.Positive);
+                        Key(map, 18, UnityEngine.KeyCode.Space, Pole.Positive);
+                        Key(map, 19, UnityEngine.KeyCode.Escape, Pole.Positive);
+                        break;
+                }
+                return map;
             }
 
-            /// <summary>Stick to movement and UI moves, and the buttons the touch controls write (4 Dash and UI submit, 5 Back and UI cancel, 7 Swipe, 8 Throw, 15 Start).</summary>
+            private static void Arrows(ControllerMap map, int horizontal, int vertical)
+            {
+                Key(map, horizontal, UnityEngine.KeyCode.RightArrow, Pole.Positive);
+                Key(map, horizontal, UnityEngine.KeyCode.LeftArrow, Pole.Negative);
+                Key(map, vertical, UnityEngine.KeyCode.UpArrow, Pole.Positive);
+                Key(map, vertical, UnityEngine.KeyCode.DownArrow, Pole.Negative);
+            }
+
+            private static void Key(ControllerMap map, int actionId, UnityEngine.KeyCode key, Pole pole)
+            {
+                map.Add(new ActionElementMap
+                {
+                    actionId = actionId, keyCode = key, elementIdentifierId = (int)key, elementIdentifierName = key.ToString(),
+                    elementType = ControllerElementType.Button, axisContribution = pole,
+                });
+            }
+
+            /// <summary>
+            /// Elements as the game's code numbers them (UI2Commandes' glyphs, the touch controls' elements): left stick (0, 1) to
+            /// movement and UI moves, the d-pad (19 up, 20 right, 21 down, 22 left) to UI moves, A (4) Dash and UI submit, B (5)
+            /// Back and UI cancel, X (7) Swipe, Y (8) Throw and UI restore (the keyboard pairs the two), the shoulders (10, 12)
+            /// the tabs and the lobby's L/R Shoulder, View (14) UISelect (the game's action 22), Menu (15) Start.
+            /// </summary>
             internal ControllerMap DefaultGamepadMap()
             {
                 var map = new ControllerMap(ControllerType.Joystick, 0, 0);
@@ -220,6 +283,16 @@ namespace Rewired
                 map.Add(new ActionElementMap { elementIdentifierId = 1, actionId = 17, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick Y" });
                 map.Add(new ActionElementMap { elementIdentifierId = 4, actionId = 18, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 1" });
                 map.Add(new ActionElementMap { elementIdentifierId = 5, actionId = 19, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 20, actionId = 16, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Right" });
+                map.Add(new ActionElementMap { elementIdentifierId = 22, actionId = 16, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Left", axisContribution = Pole.Negative });
+                map.Add(new ActionElementMap { elementIdentifierId = 19, actionId = 17, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Up" });
+                map.Add(new ActionElementMap { elementIdentifierId = 21, actionId = 17, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Down", axisContribution = Pole.Negative });
+                map.Add(new ActionElementMap { elementIdentifierId = 14, actionId = 22, elementType = ControllerElementType.Button, elementIdentifierName = "Center 1" });
+                map.Add(new ActionElementMap { elementIdentifierId = 8, actionId = 23, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 2" });
+                map.Add(new ActionElementMap { elementIdentifierId = 10, actionId = 24, elementType = ControllerElementType.Button, elementIdentifierName = "Left Shoulder" });
+                map.Add(new ActionElementMap { elementIdentifierId = 12, actionId = 25, elementType = ControllerElementType.Button, elementIdentifierName = "Right Shoulder" });
+                map.Add(new ActionElementMap { elementIdentifierId = 10, actionId = 7, elementType = ControllerElementType.Button, elementIdentifierName = "Left Shoulder" });
+                map.Add(new ActionElementMap { elementIdentifierId = 12, actionId = 8, elementType = ControllerElementType.Button, elementIdentifierName = "Right Shoulder" });
                 return map;
             }
         }

@@ -6,7 +6,9 @@ using System.Reflection;
 using SOLVEDEX;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -89,6 +91,29 @@ namespace Solvedex.Tests.LocalGame
             Assert.True(ui.GetCurrentMenu().gameObject.activeInHierarchy);
         }
 
+        /// <summary>The network entry that the start puts below Main's Play sits between Play and Options, down and up.</summary>
+        [Fact]
+        public void TheMainMenusNetworkEntrySitsBetweenPlayAndOptions()
+        {
+            UIMenuMain main = (UIMenuMain)ui.GetMenu(UIMenuBase.MenuType.Main);
+            ui.PushMenu(main);
+            GameObject play = main.initialSelection;
+            GameObject network = play.transform.parent.Find("BTN_Network").gameObject;
+            GameObject options = play.transform.parent.Find("BTN_Options").gameObject;
+
+            Assert.Same(network, Move(play, MoveDirection.Down));
+            Assert.Same(options, Move(network, MoveDirection.Down));
+            Assert.Same(network, Move(options, MoveDirection.Up));
+            Assert.Same(play, Move(network, MoveDirection.Up));
+        }
+
+        private GameObject Move(GameObject from, MoveDirection direction)
+        {
+            ui.eventSystem.SetSelectedGameObject(from);
+            ExecuteEvents.Execute(from, new AxisEventData(ui.eventSystem) { moveDir = direction }, ExecuteEvents.moveHandler);
+            return ui.eventSystem.currentSelectedGameObject;
+        }
+
         /// <summary>One human readied in the lobby and two bots: StartMatch spawns each with the index of its character in the roster.</summary>
         [Fact]
         public void TheLobbysSeatsReachStartMatchWithTheirCharacterIndex()
@@ -111,6 +136,75 @@ namespace Solvedex.Tests.LocalGame
                 Assert.Equal(Array.IndexOf(game.characters, game.GetCharacterPrefab(seat.character.characterType)), player.characterID);
                 Assert.InRange(player.characterID, 0, game.characters.Length - 1);
             }
+        }
+
+        /// <summary>Each mode the match settings offer builds its match playlist from the shipped maps.</summary>
+        [Fact]
+        public void EachModeOfTheMatchSettingsBuildsAPlaylistFromTheShippedMaps()
+        {
+            ui.PushMenu(ui.GetMenu(UIMenuBase.MenuType.Lobby));
+            UIMenuLobby lobby = (UIMenuLobby)ui.GetMenu(UIMenuBase.MenuType.Lobby);
+            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Selecting);
+            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Ready);
+            lobby.UIResponse_AddBot();
+            lobby.UIResponse_AddBot();
+            UIMenuMatchSettings settings = (UIMenuMatchSettings)ui.GetMenu(UIMenuBase.MenuType.MatchSettings);
+            ui.PushMenu(settings);
+            FieldInfo playlist = typeof(LevelManager).GetField("matchPlaylist", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            foreach (Action mode in new Action[] { settings.UIResponse_TeamUp, settings.UIResponse_DeathMatch, settings.UIResponse_GoldenFrisbee, settings.UIResponse_HideAndSeek })
+            {
+                mode();
+                game.StartMatch(false).MoveNext();
+                Assert.NotEmpty((System.Collections.Generic.List<LevelAsset>)playlist.GetValue(Singleton<LevelManager>.Instance));
+            }
+        }
+
+        /// <summary>
+        /// The person's keyboard in the network menu that Main's button opens: Join, the address field
+        /// edited, its address erased; typed letters are not taken and the empty address is refused with
+        /// the menu's hint; then the typed address (its last digit erased) is the one the menu joins.
+        /// </summary>
+        [Fact]
+        public void TheNetworkMenuJoinsTheAddressTypedInItsField()
+        {
+            UIMenuNetwork menu = (UIMenuNetwork)ui.GetMenu(UIMenuBase.MenuType.Network);
+            // The menu's own join request, without the controller that would connect it.
+            Object.DestroyImmediate(ui.GetComponent<NetworkMenuRuntimeController>());
+            var joined = new System.Collections.Generic.List<string>();
+            menu.JoinRequested += joined.Add;
+            ui.PushMenu(menu);
+            int frame = Time.frameCount;
+            Rewired.PlayerKeyboard keyboard = Rewired.PlayerKeyboard.Connect(Rewired.PlayerInputFile.Parse(
+                (frame + 5) + "f key DownArrow\n" + (frame + 10) + "f key Enter\n" + (frame + 40) + "f key Enter\n"
+                + (frame + 50) + "f key Backspace x 24\n" + (frame + 100) + "f type \"abc\"\n" + (frame + 110) + "f key Enter\n").Keystrokes, "test");
+            TextMeshProUGUI hint = Array.Find(menu.GetComponentsInChildren<TextMeshProUGUI>(true), t => t.name == "Hint" && t.transform.parent.name == "Join");
+            try
+            {
+                Stopwatch clock = Stopwatch.StartNew();
+                while (Time.frameCount < frame + 120 && clock.Elapsed.TotalSeconds < 10) RunRealTimeFrame();
+                Assert.Empty(joined);
+                Assert.Equal("Saisissez une adresse IP, avec un port optionnel.", hint.text);
+                keyboard.Disconnect();
+
+                frame = Time.frameCount;
+                keyboard = Rewired.PlayerKeyboard.Connect(Rewired.PlayerInputFile.Parse(
+                    (frame + 5) + "f key Enter\n" + (frame + 30) + "f type \"127.0.0.12\"\n" + (frame + 60) + "f key Backspace\n"
+                    + (frame + 70) + "f key Enter\n").Keystrokes, "test");
+                while (joined.Count == 0 && clock.Elapsed.TotalSeconds < 20) RunRealTimeFrame();
+                Assert.Equal(new[] { "127.0.0.1" }, joined);
+            }
+            finally
+            {
+                keyboard.Disconnect();
+            }
+        }
+
+        /// <summary>A frame at about the player's pace, so the menus' timed steps (a button's click delay) pass.</summary>
+        private static void RunRealTimeFrame()
+        {
+            PlayerLoopDriver.RunFrame();
+            System.Threading.Thread.Sleep(15);
         }
 
         /// <summary>The round start plays Ready then Go: the round is Playing from Go on, and the titles menu then closes itself.</summary>
