@@ -272,28 +272,33 @@ namespace Rewired
             internal ControllerMap DefaultGamepadMap()
             {
                 var map = new ControllerMap(ControllerType.Joystick, 0, 0);
-                map.Add(new ActionElementMap { elementIdentifierId = 0, actionId = 0, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick X" });
-                map.Add(new ActionElementMap { elementIdentifierId = 1, actionId = 1, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick Y" });
-                map.Add(new ActionElementMap { elementIdentifierId = 4, actionId = 2, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 1" });
-                map.Add(new ActionElementMap { elementIdentifierId = 5, actionId = 5, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 2" });
-                map.Add(new ActionElementMap { elementIdentifierId = 7, actionId = 3, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 1" });
-                map.Add(new ActionElementMap { elementIdentifierId = 8, actionId = 4, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 2" });
-                map.Add(new ActionElementMap { elementIdentifierId = 15, actionId = 6, elementType = ControllerElementType.Button, elementIdentifierName = "Center 2" });
-                map.Add(new ActionElementMap { elementIdentifierId = 0, actionId = 16, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick X" });
-                map.Add(new ActionElementMap { elementIdentifierId = 1, actionId = 17, elementType = ControllerElementType.Axis, elementIdentifierName = "Left Stick Y" });
-                map.Add(new ActionElementMap { elementIdentifierId = 4, actionId = 18, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 1" });
-                map.Add(new ActionElementMap { elementIdentifierId = 5, actionId = 19, elementType = ControllerElementType.Button, elementIdentifierName = "Action Bottom Row 2" });
-                map.Add(new ActionElementMap { elementIdentifierId = 20, actionId = 16, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Right" });
-                map.Add(new ActionElementMap { elementIdentifierId = 22, actionId = 16, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Left", axisContribution = Pole.Negative });
-                map.Add(new ActionElementMap { elementIdentifierId = 19, actionId = 17, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Up" });
-                map.Add(new ActionElementMap { elementIdentifierId = 21, actionId = 17, elementType = ControllerElementType.Button, elementIdentifierName = "D-Pad Down", axisContribution = Pole.Negative });
-                map.Add(new ActionElementMap { elementIdentifierId = 14, actionId = 22, elementType = ControllerElementType.Button, elementIdentifierName = "Center 1" });
-                map.Add(new ActionElementMap { elementIdentifierId = 8, actionId = 23, elementType = ControllerElementType.Button, elementIdentifierName = "Action Top Row 2" });
-                map.Add(new ActionElementMap { elementIdentifierId = 10, actionId = 24, elementType = ControllerElementType.Button, elementIdentifierName = "Left Shoulder" });
-                map.Add(new ActionElementMap { elementIdentifierId = 12, actionId = 25, elementType = ControllerElementType.Button, elementIdentifierName = "Right Shoulder" });
-                map.Add(new ActionElementMap { elementIdentifierId = 10, actionId = 7, elementType = ControllerElementType.Button, elementIdentifierName = "Left Shoulder" });
-                map.Add(new ActionElementMap { elementIdentifierId = 12, actionId = 8, elementType = ControllerElementType.Button, elementIdentifierName = "Right Shoulder" });
+                Pad(map, 0, 0, "Left Stick X", ControllerElementType.Axis);
+                Pad(map, 1, 1, "Left Stick Y", ControllerElementType.Axis);
+                Pad(map, 4, 2, "Action Bottom Row 1");
+                Pad(map, 5, 5, "Action Bottom Row 2");
+                Pad(map, 7, 3, "Action Top Row 1");
+                Pad(map, 8, 4, "Action Top Row 2");
+                Pad(map, 15, 6, "Center 2");
+                Pad(map, 0, 16, "Left Stick X", ControllerElementType.Axis);
+                Pad(map, 1, 17, "Left Stick Y", ControllerElementType.Axis);
+                Pad(map, 4, 18, "Action Bottom Row 1");
+                Pad(map, 5, 19, "Action Bottom Row 2");
+                Pad(map, 20, 16, "D-Pad Right");
+                Pad(map, 22, 16, "D-Pad Left", ControllerElementType.Button, Pole.Negative);
+                Pad(map, 19, 17, "D-Pad Up");
+                Pad(map, 21, 17, "D-Pad Down", ControllerElementType.Button, Pole.Negative);
+                Pad(map, 14, 22, "Center 1");
+                Pad(map, 8, 23, "Action Top Row 2");
+                Pad(map, 10, 24, "Left Shoulder");
+                Pad(map, 12, 25, "Right Shoulder");
+                Pad(map, 10, 7, "Left Shoulder");
+                Pad(map, 12, 8, "Right Shoulder");
                 return map;
+            }
+
+            private static void Pad(ControllerMap map, int element, int actionId, string name, ControllerElementType type = ControllerElementType.Button, Pole pole = Pole.Positive)
+            {
+                map.Add(new ActionElementMap { elementIdentifierId = element, actionId = actionId, elementType = type, elementIdentifierName = name, axisContribution = pole });
             }
         }
     }

@@ -114,9 +114,8 @@ namespace Solvedex.Tests.LocalGame
             return ui.eventSystem.currentSelectedGameObject;
         }
 
-        /// <summary>One human readied in the lobby and two bots: StartMatch spawns each with the index of its character in the roster.</summary>
-        [Fact]
-        public void TheLobbysSeatsReachStartMatchWithTheirCharacterIndex()
+        /// <summary>The lobby on top, its first seat's human readied and two bots added.</summary>
+        private UIMenuLobby ReadyOneHumanAndTwoBots()
         {
             ui.PushMenu(ui.GetMenu(UIMenuBase.MenuType.Lobby));
             UIMenuLobby lobby = (UIMenuLobby)ui.GetMenu(UIMenuBase.MenuType.Lobby);
@@ -124,6 +123,14 @@ namespace Solvedex.Tests.LocalGame
             lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Ready);
             lobby.UIResponse_AddBot();
             lobby.UIResponse_AddBot();
+            return lobby;
+        }
+
+        /// <summary>One human readied in the lobby and two bots: StartMatch spawns each with the index of its character in the roster.</summary>
+        [Fact]
+        public void TheLobbysSeatsReachStartMatchWithTheirCharacterIndex()
+        {
+            UIMenuLobby lobby = ReadyOneHumanAndTwoBots();
 
             IEnumerator start = game.StartMatch(false);
             start.MoveNext();
@@ -142,12 +149,7 @@ namespace Solvedex.Tests.LocalGame
         [Fact]
         public void EachModeOfTheMatchSettingsBuildsAPlaylistFromTheShippedMaps()
         {
-            ui.PushMenu(ui.GetMenu(UIMenuBase.MenuType.Lobby));
-            UIMenuLobby lobby = (UIMenuLobby)ui.GetMenu(UIMenuBase.MenuType.Lobby);
-            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Selecting);
-            lobby.uiPlayers[0].SetReadyState(UILobbyPlayer.ReadyState.Ready);
-            lobby.UIResponse_AddBot();
-            lobby.UIResponse_AddBot();
+            ReadyOneHumanAndTwoBots();
             UIMenuMatchSettings settings = (UIMenuMatchSettings)ui.GetMenu(UIMenuBase.MenuType.MatchSettings);
             ui.PushMenu(settings);
             FieldInfo playlist = typeof(LevelManager).GetField("matchPlaylist", BindingFlags.Instance | BindingFlags.NonPublic);
