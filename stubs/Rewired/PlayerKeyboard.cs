@@ -277,7 +277,7 @@ namespace Rewired
         private void Press(Key[] keys)
         {
             bool shift = Array.Exists(keys, k => k == Key.LeftShift || k == Key.RightShift);
-            bool command = Array.Exists(keys, k => k == Key.LeftCtrl || k == Key.RightCtrl || k == Key.LeftAlt || k == Key.RightAlt || k == Key.LeftMeta || k == Key.RightMeta);
+            bool command = Array.Exists(keys, k => IsModifier(k) && k != Key.LeftShift && k != Key.RightShift);
             foreach (Key key in keys)
             {
                 if (IsModifier(key)) continue;

@@ -156,29 +156,38 @@ namespace TMPro
             if (readOnly) return;
             if (onValidateInput != null) input = onValidateInput(m_Text, caretPosition, input);
             if (input == 0) return;
-            int from = Mathf.Clamp(Math.Min(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
-            int to = Mathf.Clamp(Math.Max(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
-            if (to == from) from = to = Mathf.Clamp(caretPosition, 0, m_Text.Length);
+            Selection(out int from, out int to);
             if (characterLimit > 0 && m_Text.Length - (to - from) >= characterLimit) return;
             SetText(m_Text.Remove(from, to - from).Insert(from, input.ToString()));
-            caretPosition = selectionAnchorPosition = selectionFocusPosition = from + 1;
+            PlaceCaret(from + 1);
+        }
+
+        /// <summary>The selected span, clamped to the text; with nothing selected, the empty span at the caret.</summary>
+        private void Selection(out int from, out int to)
+        {
+            from = Mathf.Clamp(Math.Min(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            to = Mathf.Clamp(Math.Max(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            if (to == from) from = to = Mathf.Clamp(caretPosition, 0, m_Text.Length);
+        }
+
+        private void PlaceCaret(int at)
+        {
+            caretPosition = selectionAnchorPosition = selectionFocusPosition = at;
         }
 
         /// <summary>Backspace (or Delete, forward): the selection, else the character beside the caret.</summary>
         private void Erase(bool forward)
         {
             if (readOnly) return;
-            int from = Mathf.Clamp(Math.Min(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
-            int to = Mathf.Clamp(Math.Max(selectionAnchorPosition, selectionFocusPosition), 0, m_Text.Length);
+            Selection(out int from, out int to);
             if (to == from)
             {
-                from = to = Mathf.Clamp(caretPosition, 0, m_Text.Length);
                 if (forward) to = Math.Min(to + 1, m_Text.Length);
                 else from = Math.Max(from - 1, 0);
             }
             if (to == from) return;
             SetText(m_Text.Remove(from, to - from));
-            caretPosition = selectionAnchorPosition = selectionFocusPosition = from;
+            PlaceCaret(from);
         }
 
         /// <summary>
@@ -197,8 +206,8 @@ namespace TMPro
                 {
                     case Key.Backspace: Erase(false); break;
                     case Key.Delete: Erase(true); break;
-                    case Key.LeftArrow: caretPosition = selectionAnchorPosition = selectionFocusPosition = Math.Max(caretPosition - 1, 0); break;
-                    case Key.RightArrow: caretPosition = selectionAnchorPosition = selectionFocusPosition = Math.Min(caretPosition + 1, m_Text.Length); break;
+                    case Key.LeftArrow: PlaceCaret(Math.Max(caretPosition - 1, 0)); break;
+                    case Key.RightArrow: PlaceCaret(Math.Min(caretPosition + 1, m_Text.Length)); break;
                     case Key.Home: MoveTextStart(false); break;
                     case Key.End: MoveTextEnd(false); break;
                     case Key.Enter:

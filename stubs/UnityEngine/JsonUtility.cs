@@ -15,6 +15,12 @@ namespace UnityEngine
         private static readonly JsonSerializerSettings Compact = MakeSettings(Formatting.None);
         private static readonly JsonSerializerSettings Pretty = MakeSettings(Formatting.Indented);
 
+        /// <summary>The name a field is written under: a stand-in's auto-property (BoneWeight's weight0, a renderer's sharedMesh) under the property's name.</summary>
+        internal static string SerializedName(string fieldName)
+        {
+            return fieldName.StartsWith("<", StringComparison.Ordinal) ? fieldName.Substring(1, fieldName.IndexOf('>') - 1) : fieldName;
+        }
+
         private static JsonSerializerSettings MakeSettings(Formatting formatting) => new JsonSerializerSettings
         {
             ContractResolver = new FieldsResolver(),
@@ -125,8 +131,7 @@ namespace UnityEngine
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 JsonProperty property = base.CreateProperty(member, memberSerialization);
-                // A stand-in value's auto-property (BoneWeight's weight0…) is written under the property's name.
-                property.PropertyName = member.Name.StartsWith("<", StringComparison.Ordinal) ? member.Name.Substring(1, member.Name.IndexOf('>') - 1) : member.Name;
+                property.PropertyName = SerializedName(member.Name);
                 property.Ignored = false;
                 property.Readable = true;
                 property.Writable = true;

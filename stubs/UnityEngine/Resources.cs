@@ -441,8 +441,7 @@ namespace UnityEngine
                 foreach (System.Reflection.FieldInfo field in Cloner.SerializedFields(component.GetType()))
                 {
                     // A stand-in component's property (sharedMesh, bones…) is named by the property's name.
-                    string name = field.Name.StartsWith("<", StringComparison.Ordinal) ? field.Name.Substring(1, field.Name.IndexOf('>') - 1) : field.Name;
-                    if (!fields.TryGetValue(name, out JToken token))
+                    if (!fields.TryGetValue(JsonUtility.SerializedName(field.Name), out JToken token))
                     {
                         continue;
                     }
