@@ -45,7 +45,10 @@ namespace Solvedex.Tests.UI2Views
         }
 
         /// <summary>Runs frames in real time (openings and closings play their transitions) until done, for 5 s at most.</summary>
-        public void Tourner(Func<bool> fini = null)
+        public void Tourner(Func<bool> fini = null) => TournerEnTempsReel(fini);
+
+        /// <summary>Runs frames in real time until done (20 frames without a test), for 5 s at most; tells whether it is done.</summary>
+        public static bool TournerEnTempsReel(Func<bool> fini)
         {
             var montre = System.Diagnostics.Stopwatch.StartNew();
             int images = 0;
@@ -55,6 +58,7 @@ namespace Solvedex.Tests.UI2Views
                 System.Threading.Thread.Sleep(10);
                 images++;
             }
+            return fini == null || fini();
         }
 
         public void Dispose()

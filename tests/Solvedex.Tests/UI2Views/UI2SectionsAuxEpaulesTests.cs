@@ -27,17 +27,17 @@ namespace Solvedex.Tests.UI2Views
         {
             Assert.True(UI2Bootstrap.Install(scene.Manager));
             Assert.True(UI2Menus.Open("UI2EcrinScreen"));
-            Assert.True(Tourner(() => UI2Menus.SommetOuvert() is UI2EcrinScreen ecrin && ecrin.IsTopMenu()));
+            Assert.True(BancDesVues.TournerEnTempsReel(() => UI2Menus.SommetOuvert() is UI2EcrinScreen ecrin && ecrin.IsTopMenu()));
             manette = InputSystem.AddDevice<Gamepad>("Manette");
 
             Appuyer(GamepadButton.RightShoulder);
-            Assert.True(Tourner(() => UI2Menus.SommetOuvert() is UI2PageDesCreatures page && page.IsTopMenu()));
+            Assert.True(BancDesVues.TournerEnTempsReel(() => UI2Menus.SommetOuvert() is UI2PageDesCreatures page && page.IsTopMenu()));
             // The page's back path waits for its opening to end, as a person's next press does.
             var ouverte = Stopwatch.StartNew();
-            Tourner(() => ouverte.Elapsed > TimeSpan.FromSeconds(0.5));
+            BancDesVues.TournerEnTempsReel(() => ouverte.Elapsed > TimeSpan.FromSeconds(0.5));
 
             Appuyer(GamepadButton.LeftShoulder);
-            Assert.True(Tourner(() => UI2Menus.SommetOuvert() is UI2EcrinScreen));
+            Assert.True(BancDesVues.TournerEnTempsReel(() => UI2Menus.SommetOuvert() is UI2EcrinScreen));
         }
 
         private void Appuyer(GamepadButton bouton)
@@ -45,17 +45,6 @@ namespace Solvedex.Tests.UI2Views
             InputSystem.QueueStateEvent(manette, new GamepadState(bouton));
             PlayerLoopDriver.RunFrame();
             InputSystem.QueueStateEvent(manette, new GamepadState());
-        }
-
-        private static bool Tourner(Func<bool> fini)
-        {
-            var montre = Stopwatch.StartNew();
-            while (!fini() && montre.Elapsed < TimeSpan.FromSeconds(5))
-            {
-                PlayerLoopDriver.RunFrame();
-                System.Threading.Thread.Sleep(10);
-            }
-            return fini();
         }
     }
 }
