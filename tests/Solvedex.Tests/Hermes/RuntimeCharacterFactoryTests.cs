@@ -49,5 +49,16 @@ namespace Solvedex.Tests.Hermes
                 HermesRuntimeCharacterFactory.OublierLeDonneurResidentPourLesBancs();
             }
         }
+
+        /// <summary>
+        /// An albedo with no coloured pixel (here grey: the blank readback of the engine's blit)
+        /// leaves the dominant hue empty, and the identity tint falls back to white.
+        /// </summary>
+        [Fact]
+        public void AnAlbedoWithNoColouredPixelGivesAWhiteIdentity()
+        {
+            var albedo = new Texture2D(8, 8);
+            Assert.Equal(new Color(0.95f, 0.95f, 0.95f, 1f), HermesExtremityTint.ComputeIdentityColor(albedo));
+        }
     }
 }

@@ -128,7 +128,7 @@ namespace Refonte.Hermes
             // With 30 dominant pixels, the 15 brightest are averaged.
             var sampleCount = Mathf.Max(1, dominantPixels.Count / 2);
             var sum = Color.black;
-            for (var index = 0; index < sampleCount; index++) sum += dominantPixels[index];
+            for (var index = 0; index < sampleCount && index < dominantPixels.Count; index++) sum += dominantPixels[index];
             Color.RGBToHSV(dominantPixels.Count > 0 ? sum / sampleCount : Color.white,
                 out var hueResult, out var saturationResult, out var valueResult);
             // Clamping V to 0.55–0.95 keeps the identity colour from going near black or blown-out
