@@ -128,8 +128,31 @@ namespace Solvedex.Tests.Backend
 
             Assert.True(verdict.Value.reussi, verdict.Value.raison);
             SolvedexBackend.Account compte = backend.Accounts.Values.Single();
-            Assert.Contains("hat_comet", compte.Owned.Keys);
+            Assert.Contains("Wizard", compte.Owned.Keys);
             Assert.Equal((200, 0), (compte.Soft, compte.Premium));
+        }
+
+        // The Cap of tools/ui2-shop.json, bought, is equipped as its moment does it: by the id the game
+        // names it by to the server, which is the id the shop sold.
+        [Fact]
+        public void UnArticleAcheteSEquipeDepuisSonMoment()
+        {
+            var depot = new System.IO.DirectoryInfo(AppContext.BaseDirectory);
+            while (!System.IO.File.Exists(System.IO.Path.Combine(depot.FullName, "Solvedex.sln"))) depot = depot.Parent;
+            Lancer(("shop", System.IO.Path.Combine(depot.FullName, "tools", "ui2-shop.json")), ("starting-soft", "200"));
+            UI2BackendClient client = DemarrerEnInvite();
+            UI2Boutique.Article casquette = UI2Stubs.BackendSnapshot.ShopArticles.Single(a => a.repli == "Cap");
+
+            UI2Boutique.VerdictDAchat? achat = null;
+            client.AcheterUnArticle(casquette, "achat-0001", v => achat = v);
+            TournerJusqua(() => achat.HasValue);
+            Assert.True(achat.Value.reussi, achat.Value.raison);
+
+            UI2Cosmetiques.VerdictDEquipement? equipement = null;
+            UI2Cosmetiques.DemanderLEquipementDeduit("Violo", casquette.reference, v => equipement = v);
+            TournerJusqua(() => equipement.HasValue);
+            Assert.True(equipement.Value.reussi, equipement.Value.raison);
+            Assert.Contains("POST /me/cosmetics/BaseballCapBlue/equip 200", backend.Served);
         }
 
         // A purchase the wallet cannot pay is refused with its reason and takes nothing.

@@ -41,7 +41,7 @@ namespace Solvedex.Tests.Backend
         protected void LancerAvecUnChapeau(params (string, string)[] options)
         {
             string boutique = System.IO.Path.Combine(dossier, "shop.json");
-            System.IO.File.WriteAllText(boutique, "[{\"id\":\"hat_comet\",\"price\":300,\"currency\":\"soft\",\"kind\":\"cosmetic\",\"title\":\"Comet hat\"}]");
+            System.IO.File.WriteAllText(boutique, "[{\"id\":\"Wizard\",\"price\":300,\"currency\":\"soft\",\"kind\":\"cosmetic\",\"title\":\"Wizard hat\"}]");
             Lancer(options.Append(("shop", boutique)).ToArray());
         }
 
