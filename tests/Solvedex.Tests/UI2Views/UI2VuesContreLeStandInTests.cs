@@ -26,7 +26,7 @@ namespace Solvedex.Tests.UI2Views
 
                 Assert.True(UI2ConfirmationDAchat.Demander(UI2ShopOffer.DArticle(article, null, null, null), null, recu => { }));
                 banc.Tourner();
-                Assert.Contains("Comet hat", confirmation.titre.text);
+                Assert.Contains("Wizard hat", confirmation.titre.text);
                 Assert.Equal(UI2ConfirmationDAchat.TexteDeLaRaison(UI2GardeDAchat.RaisonPasAssez), confirmation.raison.text);
                 Assert.False(confirmation.boutonConfirmer.GetComponent<Button>().interactable);
                 confirmation.boutonAnnuler.GetComponent<Button>().onClick.Invoke();
