@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using SOLVEDEX.UI2;
 using UnityEngine.UI;
@@ -14,6 +15,7 @@ namespace Solvedex.Tests.UI2Views
         {
             banc.Dispose();
             UI2Amis.ResetForTests();
+            UI2Capabilities.ResetForTests();
         }
 
         // Each tab holds its own rows: the served friend's row sits in the Friends tab and hides with it; a
@@ -43,6 +45,32 @@ namespace Solvedex.Tests.UI2Views
             Assert.Same(accepter, social.ongletDemandes.GetComponent<Selectable>().FindSelectableOnRight());
             Assert.Same(refuser, accepter.FindSelectableOnRight());
             Assert.Same(accepter, refuser.FindSelectableOnLeft());
+            Assert.Empty(banc.Erreurs);
+        }
+
+        // From the rail, right reaches a friend's row itself (its A inspects the friend), then right along the
+        // row its lobby gesture (Join, in the place of Invite) and its menu button, whose A opens the row's menu
+        // on Message.
+        [Fact]
+        public void LeRailMeneALaLigneDUnAmiPuisASesGestes()
+        {
+            UI2Capabilities.SetSource(new Dictionary<string, bool> { ["social_friends"] = true, ["dm"] = true });
+            UI2Amis.ResetForTests();
+            UI2Amis.PoserLaListe(new[] { new UI2Amis.Ami { solvedexId = "solvedex_0123456789abcdef0123456789a", displayName = "Lea", handle = "Lea#0042", dmRoom = "dm_lea",
+                presence = new UI2Presence.PresenceDAmi { online = true, joinable = true, lobbyCode = "ABCD" } } }, 1, 100, 0f);
+            var social = banc.Installer<UI2SocialScreen>(UI2SocialScreen.CatalogName);
+            Assert.True(UI2Menus.Open(UI2SocialScreen.CatalogName));
+            banc.Tourner();
+
+            UI2AmiLigne ami = social.vueAmis.GetComponentsInChildren<UI2AmiLigne>().Single();
+            Selectable ligne = social.ongletAmis.GetComponent<Selectable>().FindSelectableOnRight();
+            Assert.Same(ami.boutonLigne.gameObject, ligne.gameObject);
+            Assert.Same(ami.boutonRejoindre.gameObject, ligne.FindSelectableOnRight().gameObject);
+            var menu = (Button)ligne.FindSelectableOnRight().FindSelectableOnRight();
+            Assert.Same(ami.boutonMenu.gameObject, menu.gameObject);
+            menu.onClick.Invoke();
+            Assert.True(social.menuDeLigne.EstOuvert);
+            Assert.Same(social.menuDeLigne.boutonMessage.GetComponent<Selectable>(), social.menuDeLigne.Items()[0]);
             Assert.Empty(banc.Erreurs);
         }
     }
