@@ -137,9 +137,7 @@ namespace Solvedex.Tests.Backend
         [Fact]
         public void UnArticleAcheteSEquipeDepuisSonMoment()
         {
-            var depot = new System.IO.DirectoryInfo(AppContext.BaseDirectory);
-            while (!System.IO.File.Exists(System.IO.Path.Combine(depot.FullName, "Solvedex.sln"))) depot = depot.Parent;
-            Lancer(("shop", System.IO.Path.Combine(depot.FullName, "tools", "ui2-shop.json")), ("starting-soft", "200"));
+            Lancer(("shop", System.IO.Path.Combine(Solvedex.Tests.OnlineMatch.HostServerTests.RepositoryRoot(), "tools", "ui2-shop.json")), ("starting-soft", "200"));
             UI2BackendClient client = DemarrerEnInvite();
             UI2Boutique.Article casquette = UI2Stubs.BackendSnapshot.ShopArticles.Single(a => a.repli == "Cap");
 

@@ -103,10 +103,16 @@ namespace Solvedex.Tests.OnlineMatch
         /// <summary>The player built beside the tests, in their configuration.</summary>
         internal static string PlayerExecutable()
         {
+            return Path.Combine(RepositoryRoot(), "stubs", "Player", "bin",
+                new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Solvedex");
+        }
+
+        /// <summary>The checkout the tests run from (the folder of Solvedex.sln).</summary>
+        internal static string RepositoryRoot()
+        {
             var directory = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(directory.FullName, "Solvedex.sln"))) directory = directory.Parent;
-            return Path.Combine(directory.FullName, "stubs", "Player", "bin",
-                new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Solvedex");
+            return directory.FullName;
         }
 
         static ushort FreePort()
