@@ -100,6 +100,16 @@ namespace SOLVEDEX.Net.Bootstrap
             gameManager.explosionPrefab = Resources.Load<Explosion>("Prefabs/Explosion");
             gameManager.explosionFirePrefab = Resources.Load<Explosion>("Prefabs/ExplosionFire");
             gameManager.explosionFreezePrefab = Resources.Load<Explosion>("Prefabs/ExplosionFreeze");
+            // Every hat wears the one blank placeholder; the glasses family sits on the face plate.
+            GameObject hatPrefab = Resources.Load<GameObject>("Prefabs/Hat");
+            foreach (HatType hatType in System.Enum.GetValues(typeof(HatType)))
+            {
+                if (hatType == HatType.None)
+                {
+                    continue;
+                }
+                gameManager.hats.Add(new Hat { hatType = hatType, hatPrefab = hatPrefab, hatAttachment = SOLVEDEX.UI2.UI2Stubs.CategorieDeLaPiece(hatType) == SOLVEDEX.UI2.UI2Stubs.CategorieLunettes ? Hat.HatAttachment.Faceplate : Hat.HatAttachment.HatJoint });
+            }
             Create<TimeKeeper>(scene);
             LevelManager levelManager = Create<LevelManager>(scene);
             levelManager.pathfinder = Create<AstarPath>(scene);

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Linq;
+using SOLVEDEX;
+using SOLVEDEX.UI2;
+using Solvedex.Tests.Backend;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace Solvedex.Tests.UI2Views
+{
+    /// <summary>The fine-tuning screen in the GameScene the local game's start fills, the shipped cast mounted, a guest signed in to the backend stand-in.</summary>
+    [Collection("Environment")]
+    public sealed class UI2AjustementEnLigneTests : BancDuStandIn
+    {
+        private readonly string donnees = Path.Combine(Path.GetTempPath(), "t34-ajuster-" + Guid.NewGuid().ToString("N"));
+        private readonly string magasinAvant = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
+        private readonly string donneesAvant = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
+
+        // The Cap of tools/ui2-shop.json, bought and equipped, is worn by the creature on the screen's stage
+        // (GameScene's hats give it its piece), so the screen opens adjusting its hats; a step of a line's
+        // cursor, confirmed, is saved on the stand-in.
+        [Fact]
+        public void LeChapeauEquipeSeRegleEtSEnregistre()
+        {
+            SceneDesVues scene = null;
+            try
+            {
+                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
+                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", donnees);
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
+                UI2CreatureCatalog.ResetForTests();
+                Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
+                scene = new SceneDesVues();
+                Lancer(("shop", Path.Combine(Solvedex.Tests.OnlineMatch.HostServerTests.RepositoryRoot(), "tools", "ui2-shop.json")), ("starting-soft", "200"));
+                UI2BackendClient client = DemarrerEnInvite();
+                UI2Boutique.Article casquette = UI2Stubs.BackendSnapshot.ShopArticles.Single(a => a.repli == "Cap");
+                UI2Boutique.VerdictDAchat? achat = null;
+                client.AcheterUnArticle(casquette, "achat-0001", v => achat = v);
+                TournerJusqua(() => achat.HasValue);
+                UI2Cosmetiques.VerdictDEquipement? equipement = null;
+                UI2Cosmetiques.DemanderLEquipementDeduit("Violo", casquette.reference, v => equipement = v);
+                TournerJusqua(() => equipement.HasValue && !client.OperationEnCours);
+                Assert.True(equipement.Value.reussi, equipement.Value.raison);
+
+                Assert.True(UI2Bootstrap.Install(scene.Manager));
+                UI2AjustementScreen.DemanderLEmplacement("Violo", "hats", true);
+                Assert.True(UI2Menus.Open(UI2AjustementScreen.CatalogName));
+                var ecran = (UI2AjustementScreen)UI2Menus.Get(UI2AjustementScreen.CatalogName);
+                BancDesVues.TournerEnTempsReel(() => ecran.EtatCourant == UI2AjustementScreen.Etat.Reglage);
+                Assert.Equal(UI2AjustementScreen.Etat.Reglage, ecran.EtatCourant);
+                Assert.Equal("hats", ecran.EmplacementCourant);
+
+                ecran.lignes[0].curseur.OnMove(new AxisEventData(null) { moveDir = MoveDirection.Right });
+                ecran.Confirmer();
+                TournerJusqua(() => backend.Served.Contains("PUT /me/creatures/violo/cosmetic-placements 200"));
+                Assert.Contains("violo/hats", backend.Accounts.Values.Single().Placements.Keys);
+            }
+            finally
+            {
+                scene?.Dispose();
+                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, magasinAvant);
+                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", donneesAvant);
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
+                UI2CreatureCatalog.ResetForTests();
+                UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
+                if (Directory.Exists(donnees)) Directory.Delete(donnees, true);
+            }
+        }
+    }
+}
