@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Refonte.Hermes;
 using SOLVEDEX;
+using SOLVEDEX.UI2;
 using UnityEngine;
 using Xunit;
 
@@ -41,6 +42,38 @@ namespace Solvedex.Tests.Hermes
                 Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
                 Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
                 Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
+                UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
+                if (Directory.Exists(temp)) Directory.Delete(temp, true);
+            }
+        }
+
+        /// <summary>The stage poses another creature than Violo on its own shell from the release.</summary>
+        [Fact]
+        public void TheStagePosesAnotherCreatureOnItsOwnReleaseShell()
+        {
+            string temp = Path.Combine(Path.GetTempPath(), "solvedex-shell-" + Guid.NewGuid().ToString("N"));
+            string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
+            string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
+            var scene = new GameObject("Vitrine", typeof(RectTransform));
+            try
+            {
+                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
+                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
+                UI2CreatureCatalog.ResetForTests();
+                Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
+
+                UI2CreatureStage stage = scene.AddComponent<UI2CreatureStage>();
+                Assert.True(stage.Poser("Noyo", UI2TailleCreature.Vedette));
+                Assert.Equal(CharacterType.Noyo, stage.ModelePose.characterType);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(scene);
+                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
+                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
+                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
+                UI2CreatureCatalog.ResetForTests();
                 UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
                 if (Directory.Exists(temp)) Directory.Delete(temp, true);
             }
