@@ -1,7 +1,5 @@
-using System;
-using System.IO;
 using Refonte.Hermes;
-using SOLVEDEX;
+using Solvedex.Tests.OnlineMatch;
 using SOLVEDEX.UI2;
 using UnityEngine;
 using Xunit;
@@ -18,32 +16,22 @@ namespace Solvedex.Tests.Hermes
         [Fact]
         public void TheReleaseShellInitsUnderAClosedScreen()
         {
-            string temp = Path.Combine(Path.GetTempPath(), "solvedex-shell-" + Guid.NewGuid().ToString("N"));
-            string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
-            string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
-            var ferme = new GameObject("EcranFerme");
-            try
+            using (new ShippedContentStore())
             {
-                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
-                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
-                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
-                Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
-
-                Character shell = HermesCastShells.LoadShellFromAddress("Refonte/HermesCastRoster/HermesCast_0001");
-                Assert.NotNull(shell);
-                ferme.SetActive(false);
-                Character corps = UnityEngine.Object.Instantiate(shell, ferme.transform, false);
-                corps.InitCharacter(Character.CharacterMode.UI);
-                Assert.NotNull(corps.anim);
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(ferme);
-                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
-                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
-                UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
-                if (Directory.Exists(temp)) Directory.Delete(temp, true);
+                var ferme = new GameObject("EcranFerme");
+                try
+                {
+                    Character shell = HermesCastShells.LoadShellFromAddress("Refonte/HermesCastRoster/HermesCast_0001");
+                    Assert.NotNull(shell);
+                    ferme.SetActive(false);
+                    Character corps = UnityEngine.Object.Instantiate(shell, ferme.transform, false);
+                    corps.InitCharacter(Character.CharacterMode.UI);
+                    Assert.NotNull(corps.anim);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(ferme);
+                }
             }
         }
 
@@ -51,31 +39,19 @@ namespace Solvedex.Tests.Hermes
         [Fact]
         public void TheStagePosesAnotherCreatureOnItsOwnReleaseShell()
         {
-            string temp = Path.Combine(Path.GetTempPath(), "solvedex-shell-" + Guid.NewGuid().ToString("N"));
-            string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
-            string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
-            var scene = new GameObject("Vitrine", typeof(RectTransform));
-            try
+            using (new ShippedContentStore())
             {
-                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
-                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
-                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
-                UI2CreatureCatalog.ResetForTests();
-                Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
-
-                UI2CreatureStage stage = scene.AddComponent<UI2CreatureStage>();
-                Assert.True(stage.Poser("Noyo", UI2TailleCreature.Vedette));
-                Assert.Equal(CharacterType.Noyo, stage.ModelePose.characterType);
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(scene);
-                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
-                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
-                UI2CreatureCatalog.ResetForTests();
-                UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
-                if (Directory.Exists(temp)) Directory.Delete(temp, true);
+                var scene = new GameObject("Vitrine", typeof(RectTransform));
+                try
+                {
+                    UI2CreatureStage stage = scene.AddComponent<UI2CreatureStage>();
+                    Assert.True(stage.Poser("Noyo", UI2TailleCreature.Vedette));
+                    Assert.Equal(CharacterType.Noyo, stage.ModelePose.characterType);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(scene);
+                }
             }
         }
     }

@@ -6,6 +6,7 @@ using System.Reflection;
 using SOLVEDEX;
 using SOLVEDEX.Net.Bootstrap;
 using SOLVEDEX.Net.Contracts;
+using Solvedex.Tests.OnlineMatch;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -19,11 +20,9 @@ namespace Solvedex.Tests.LocalGame
     [Collection("Environment")]
     public sealed class LocalMatchStartTests : IDisposable
     {
-        private readonly string temp = Path.Combine(Path.GetTempPath(), "solvedex-localmatch-" + Guid.NewGuid().ToString("N"));
-        private readonly string savedStore = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
-        private readonly string savedData = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
         private readonly PropertyInfo decision = typeof(NetBootstrap).GetProperty(nameof(NetBootstrap.Decision));
         private readonly object savedDecision;
+        private readonly ShippedContentStore store;
         private readonly Scene scene;
         private readonly GameManager game;
         private readonly UIManager ui;
@@ -31,10 +30,7 @@ namespace Solvedex.Tests.LocalGame
         public LocalMatchStartTests()
         {
             savedDecision = decision.GetValue(null);
-            Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
-            Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", temp);
-            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
-            Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
+            store = new ShippedContentStore();
             decision.SetValue(null, NetBootstrap.Decide(new string[0], out ProcessRoleParseResult _, out bool _));
             LocalGameStartup.CreateBootManagers();
             Singleton<DataManager>.Instance.LoadPlatformData();
@@ -51,14 +47,7 @@ namespace Solvedex.Tests.LocalGame
         {
             TakeDownGameScene(scene);
             decision.SetValue(null, savedDecision);
-            Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, savedStore);
-            Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", savedData);
-            Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
-            UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
-            if (Directory.Exists(temp))
-            {
-                Directory.Delete(temp, true);
-            }
+            store.Dispose();
         }
 
         /// <summary>Takes down what FillGameScene and the boot managers made.</summary>

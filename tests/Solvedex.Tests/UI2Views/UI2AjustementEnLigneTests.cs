@@ -4,6 +4,7 @@ using System.Linq;
 using SOLVEDEX;
 using SOLVEDEX.UI2;
 using Solvedex.Tests.Backend;
+using Solvedex.Tests.OnlineMatch;
 using UnityEngine.EventSystems;
 using Xunit;
 
@@ -13,26 +14,16 @@ namespace Solvedex.Tests.UI2Views
     [Collection("Environment")]
     public sealed class UI2AjustementEnLigneTests : BancDuStandIn
     {
-        private readonly string donnees = Path.Combine(Path.GetTempPath(), "t34-ajuster-" + Guid.NewGuid().ToString("N"));
-        private readonly string magasinAvant = Environment.GetEnvironmentVariable(ContentStore.EnvironmentVariable);
-        private readonly string donneesAvant = Environment.GetEnvironmentVariable("SOLVEDEX_PLAYER_DATA");
-
         // The Cap of tools/ui2-shop.json, bought and equipped, is worn by the creature on the screen's stage
         // (GameScene's hats give it its piece), so the screen opens adjusting its hats; a step of a line's
         // cursor, confirmed, is saved on the stand-in.
         [Fact]
         public void LeChapeauEquipeSeRegleEtSEnregistre()
         {
-            SceneDesVues scene = null;
-            try
+            using (new ShippedContentStore())
+            using (var scene = new SceneDesVues())
             {
-                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "003_SOLVEDEX", "ContentStore"));
-                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", donnees);
-                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(true);
-                UI2CreatureCatalog.ResetForTests();
-                Assert.True(ContentUpdateServeur.MonterAvantLeTransport(true));
-                scene = new SceneDesVues();
-                Lancer(("shop", Path.Combine(Solvedex.Tests.OnlineMatch.HostServerTests.RepositoryRoot(), "tools", "ui2-shop.json")), ("starting-soft", "200"));
+                Lancer(("shop", Path.Combine(HostServerTests.RepositoryRoot(), "tools", "ui2-shop.json")), ("starting-soft", "200"));
                 UI2BackendClient client = DemarrerEnInvite();
                 UI2Boutique.Article casquette = UI2Stubs.BackendSnapshot.ShopArticles.Single(a => a.repli == "Cap");
                 UI2Boutique.VerdictDAchat? achat = null;
@@ -55,16 +46,6 @@ namespace Solvedex.Tests.UI2Views
                 ecran.Confirmer();
                 TournerJusqua(() => backend.Served.Contains("PUT /me/creatures/violo/cosmetic-placements 200"));
                 Assert.Contains("violo/hats", backend.Accounts.Values.Single().Placements.Keys);
-            }
-            finally
-            {
-                scene?.Dispose();
-                Environment.SetEnvironmentVariable(ContentStore.EnvironmentVariable, magasinAvant);
-                Environment.SetEnvironmentVariable("SOLVEDEX_PLAYER_DATA", donneesAvant);
-                Solvedex.Tests.OnlineMatch.HostServerTests.ResetContent(false);
-                UI2CreatureCatalog.ResetForTests();
-                UnityEngine.AddressableAssets.Addressables.ClearResourceLocators();
-                if (Directory.Exists(donnees)) Directory.Delete(donnees, true);
             }
         }
     }
