@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.IO;
 using System.Reflection;
 using SOLVEDEX;
 using SOLVEDEX.Net.Bootstrap;

@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using SOLVEDEX;
 using SOLVEDEX.UI2;
 using Solvedex.Tests.Backend;
 using Solvedex.Tests.OnlineMatch;
