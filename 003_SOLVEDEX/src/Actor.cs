@@ -291,6 +291,7 @@ public class Actor : CollisionBehaviour
 		this.interpolatedTransform.ForgetPreviousTransforms();
 		this.physicsCollider.enabled = true;
 		this.collisionLayer = this.playerLayer | this.obstacleLayer;
+		this.playerLayerDropped = false;
 		this.deflectedColliders.Clear();
 		// dashTimer equal to dashDuration means no dash is in progress; CalculateDash only pushes
 		// while it is smaller.
@@ -850,7 +851,14 @@ public class Actor : CollisionBehaviour
 	{
 		if (this.actorState != Actor.ActorState.Alive)
 		{
-			this.collisionLayer ^= this.playerLayer;
+			this.playerLayerDropped |= (this.collisionLayer.value & this.playerLayer.value) != 0;
+			this.collisionLayer = this.collisionLayer.value & ~this.playerLayer.value;
+		}
+		else if (this.playerLayerDropped)
+		{
+			// Only a layer this actor dropped comes back; a decoy never had it.
+			this.playerLayerDropped = false;
+			this.collisionLayer = this.collisionLayer.value | this.playerLayer.value;
 		}
 		if (moveAmount.magnitude > 0)
 		{
@@ -4027,6 +4035,8 @@ public class Actor : CollisionBehaviour
 	protected float damageColliderRadius;
 
 	protected LayerMask collisionLayer;
+
+	private bool playerLayerDropped;
 
 	public LayerMask playerLayer;
 
