@@ -7,7 +7,7 @@ public class AnimMeleeDisc : MonoBehaviour
     void Update()
     {
         transform.position = parentHand.position;
-        // Copies the quaternion's raw components as though they were Euler angles.
-        transform.rotation = Quaternion.Euler(transform.rotation.x, transform.rotation.y, parentHand.rotation.z);
+        // Keeps the disc's own x and y Euler angles and takes the hand's z Euler angle.
+        transform.rotation = Quaternion.Euler(transform.eulerAngles.x, transform.eulerAngles.y, parentHand.eulerAngles.z);
     }
 }
