@@ -23,6 +23,7 @@ public class AnimatedObstacle : InteractiveObstacle
         {
             return;
         }
+        lastAnimationTime = Singleton<TimeKeeper>.Instance.CurrentTime;
 
         if (anim != null)
         {
