@@ -1528,6 +1528,7 @@ public class Character : MonoBehaviour {
             if (currentHatDebrisInstance != null) {
                 currentHatDebrisInstance.Reset();
                 currentHatDebrisInstance.Recycle();
+                currentHatDebrisInstance = null;
             }
             _currentHat = null;
             currentHatCosmeticScale = 1f;
