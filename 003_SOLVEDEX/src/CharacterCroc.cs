@@ -76,9 +76,9 @@ public class CharacterCroc : CharacterPlayer
     {
         yield return new WaitForSeconds(delay);
         chipsNormal.SetActive(false);
-        // The debris is thrown along the actor's local down direction, whatever slice vector was
-        // passed in.
-        Vector3 vel = -actor.transform.up;
+        // The debris is thrown along the actor's local down direction (the character's own when
+        // there is no actor), whatever slice vector was passed in.
+        Vector3 vel = actor != null ? -actor.transform.up : -transform.up;
         for (int i = 0; i < extraSlices.Length; i++)
         {
             extraSlices[i].Slice(vel);
