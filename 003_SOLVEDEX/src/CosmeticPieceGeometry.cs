@@ -143,6 +143,22 @@ public static class CosmeticPieceGeometry
         for (int i = 0; i < localVerts.Length; i++)
             worldVerts[i] = t.TransformPoint(localVerts[i]);
         SplitVerticesByX(src, worldVerts, out left, out right);
+        // Source normals are carried over as-is, so they are moved to world space like the vertices.
+        Vector3[] srcNormals = src.normals;
+        if (srcNormals != null && srcNormals.Length == localVerts.Length && srcNormals.Length > 0)
+        {
+            Matrix4x4 normalMatrix = t.localToWorldMatrix.inverse.transpose;
+            NormalsToWorld(left, normalMatrix);
+            NormalsToWorld(right, normalMatrix);
+        }
+    }
+
+    private static void NormalsToWorld(Mesh half, Matrix4x4 normalMatrix)
+    {
+        Vector3[] n = half.normals;
+        for (int i = 0; i < n.Length; i++)
+            n[i] = normalMatrix.MultiplyVector(n[i]).normalized;
+        half.normals = n;
     }
 
     /// <summary>
@@ -208,6 +224,8 @@ public static class CosmeticPieceGeometry
         }
 
         Mesh half = new Mesh();
+        if (newVerts.Count > 65535)
+            half.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
         half.SetVertices(newVerts);
         if (newNormals != null)
             half.SetNormals(newNormals);
