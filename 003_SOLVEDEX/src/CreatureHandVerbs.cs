@@ -596,7 +596,7 @@ public class CreatureHandVerbs : MonoBehaviour
         SolveTwoBoneRs(shoulder, wrist, armL1[i], armL2[i], pole,
                        out mid, out end);
         Vector3 coreMid = root.TransformPoint(mid);
-        Vector3 coreEnd = root.TransformPoint(wrist);
+        Vector3 coreEnd = root.TransformPoint(end);
         Vector3 oldE = arm.elbow.position - arm.shoulder.position;
         Vector3 newE = coreMid - arm.shoulder.position;
         // Both bone vectors must be nonzero before FromToRotation is used. A bone of zero length
