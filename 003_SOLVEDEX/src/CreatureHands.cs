@@ -54,7 +54,7 @@ public static class CreatureHands
 
         // Floor of 0.0001 avoids dividing by zero when a bone is collapsed to zero scale; a
         // negative (mirrored) x scale passes through and flips the resulting localScale sign.
-        float s = Mathf.Max(0.0001f, handBone.lossyScale.x);
+        float s = Mathf.Sign(handBone.lossyScale.x) * Mathf.Max(0.0001f, Mathf.Abs(handBone.lossyScale.x));
         // lossyScale of the new child equals the bone's world scale times localScale, so dividing
         // by the bone's x scale makes the hand's world size PreCalibrationRatio on x. With a bone
         // world scale of 2, localScale is 0.3158 and world scale stays 0.631579. Only x is read,
@@ -78,7 +78,7 @@ public static class CreatureHands
             if (arm == null || arm.hand == null) continue;
             var go = arm.hand.Find(arm.side < 0 ? HandNameL : HandNameR);
             if (go == null) continue;
-            float handS = Mathf.Max(0.0001f, arm.hand.lossyScale.x);
+            float handS = Mathf.Sign(arm.hand.lossyScale.x) * Mathf.Max(0.0001f, Mathf.Abs(arm.hand.lossyScale.x));
             // Same inverse-scale rule as in Attach, but the target world scale is the root's x
             // scale. With root 1.5 and bone 3, localScale is 0.5 and the hand ends at world scale
             // 1.5.
@@ -103,7 +103,7 @@ public static class CreatureHands
             if (arm == null || arm.hand == null) continue;
             var go = arm.hand.Find(arm.side < 0 ? HandNameL : HandNameR);
             if (go == null) continue;
-            float handS = Mathf.Max(0.0001f, arm.hand.lossyScale.x);
+            float handS = Mathf.Sign(arm.hand.lossyScale.x) * Mathf.Max(0.0001f, Mathf.Abs(arm.hand.lossyScale.x));
             go.localScale = Vector3.one * (target / handS);
         }
     }
