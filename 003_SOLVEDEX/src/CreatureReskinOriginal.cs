@@ -94,8 +94,8 @@ public static class CreatureReskinOriginal
         Transform[] tailChainBones = new Transform[springCount];
         Vector3 attachLocal = donorRoot.InverseTransformPoint(tailAttachBone.position);
 
-        // Without a tail chain the three spring slots stay null, yet they are still read below, so
-        // callers must supply a tail chain.
+        // Without a tail chain the three spring slots stay null; no vertex is then tail, so the
+        // null slots are skipped below.
         if (tailChain != null && tailChain.bones.Length > 0)
         {
             Vector3 p0 = tailChain.bones[0].position;
@@ -133,6 +133,7 @@ public static class CreatureReskinOriginal
         // Index 0 is the attach bone, 1 to 3 are the springs; the weight mapping below relies on
         // this order.
         Vector3[] bindTailPositions = (from t in bonesList
+                                 where t != null
                                  select donorRoot.InverseTransformPoint(t.position)).ToArray();
 
         // —— tous les os (donneur + 3 ressorts)
@@ -183,7 +184,9 @@ public static class CreatureReskinOriginal
         if (src.colors != null && src.colors.Length == verts.Length)
             mesh.colors = src.colors;
         // Vertices are assigned before triangles so the indices are valid when set.
-        mesh.triangles = src.triangles;
+        mesh.subMeshCount = src.subMeshCount;
+        for (int s = 0; s < src.subMeshCount; s++)
+            mesh.SetTriangles(src.GetTriangles(s), s);
         mesh.boneWeights = newW;
         mesh.RecalculateBounds();
 
