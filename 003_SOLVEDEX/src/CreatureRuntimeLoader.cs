@@ -256,9 +256,9 @@ public static class CreatureRuntimeLoader
         mat.name = slug + "_mat";
         mat.SetFloat("_OutlineWidth", 0.008f);
         if (srcTexture != null)
-            mat.SetTexture("_MainTex", srcTexture);
+            mat.SetTexture("_MainTex", UnityEngine.Object.Instantiate(srcTexture));
 
-        // The mesh and texture have been taken out before this point; only the mesh was cloned.
+        // The mesh and texture have been taken out before this point; both were cloned.
         UnityEngine.Object.Destroy(glbRoot);
         import.Dispose();
 
