@@ -48,6 +48,9 @@ public class CreatureSpringChain : MonoBehaviour
             if (chain[i] == null) { enabled = false; return; }
             restLocalPos[i] = chain[i].localPosition;
             restLocalRot[i] = chain[i].localRotation;
+        }
+        for (int i = 0; i < chain.Length; i++)
+        {
             tipPos[i] = TipTarget(i);
             tipVel[i] = Vector3.zero;
         }
