@@ -135,7 +135,7 @@ public class Debris3D : CollisionBehaviour {
             }
             // Applies the rigidbody's damping to the Z speed; Clamp01 stops the factor going
             // negative.
-            velocityZ *= Mathf.Clamp01(1f - rb.linearDamping * Time.fixedDeltaTime);
+            velocityZ *= Mathf.Clamp01(1f - rb.linearDamping * Time.deltaTime);
 
             debris.transform.position += new Vector3(0, 0, velocityZ * Time.deltaTime);
 
