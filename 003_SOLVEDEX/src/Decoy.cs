@@ -235,8 +235,8 @@ public class Decoy : Actor
         gameObject.layer = LayerMask.NameToLayer("Player");
         canWalk = true;
         canRotate = true;
-        // attacksLeft is read before HasDiscs is reset below, so it holds the previous count.
-        attacksLeft = HasDiscs;
+        // attacksLeft takes the new start count that HasDiscs is set to below.
+        attacksLeft = startDiscs;
         timeScaler = 1;
         StopAiming();
         if (respawnDiscRoutine != null) StopCoroutine(respawnDiscRoutine);
