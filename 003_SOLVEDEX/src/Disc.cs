@@ -2256,7 +2256,7 @@ public class Disc : Projectile
 		if (IsGoldenDisc)
         {
 			yield return new WaitForSeconds(0.5f);
-			DiscOwner.thrownGoldenDisc = null;
+			if (DiscOwner != null) DiscOwner.thrownGoldenDisc = null;
 			DiscOwner = null;
 		}
 		else
