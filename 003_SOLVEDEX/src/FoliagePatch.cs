@@ -170,6 +170,8 @@ public class FoliagePatch : MonoBehaviour {
 		if(rootPos != prevRootPos) {
 			rootMoved = true;
 			prevRootPos = rootPos;
+			CalculateClusterBounds();
+			CalculateTotalBounds();
 		} else {
 			rootMoved = false;
 		}
@@ -236,7 +238,7 @@ public class FoliagePatch : MonoBehaviour {
 		}
 
 		for(int k = 0; k < cells.Length; k++) {
-			if(activatedClusters[cells[k].cluster]) {
+			if(activatedClusters[cells[k].cluster] || cells[k].activation > 0f) {
 
 				//If cell is active (should it's position and distances be recalculated?)
 				if(activePoints[k]) {
@@ -300,7 +302,7 @@ public class FoliagePatch : MonoBehaviour {
 							}
 
 							//Activate cell movement, and apply color push encoding
-							cells[k].activation += Time.deltaTime * (1f - cells[k].pushStrength) * activationIncreaseRate;
+							cells[k].activation += Time.deltaTime * cells[k].pushStrength * activationIncreaseRate;
 							if(cells[k].activation >= 1f) {
 								cells[k].activation = 1f;
 							}
@@ -510,8 +512,8 @@ public class FoliagePatch : MonoBehaviour {
 				if(activePoints[cellIndex]) {
 
 					//Cluster tracking for update loop optimizations
-					int thisCluster = Mathf.FloorToInt((float)x / (float)xTileCount * clusterTotalX);
-					int xIndex = thisCluster % clusterTotalX;
+					int thisCluster = (y / clusterSize) * clusterTotalX;
+					int xIndex = x / clusterSize;
 					// This index must stay below clusterTotalX * clusterTotalY or the
 					// activatedClusters lookup in UpdateCells goes out of range.
 					cells[cellIndex].cluster = thisCluster + xIndex;
@@ -627,9 +629,8 @@ public class FoliagePatch : MonoBehaviour {
 	//Total Grid Bounds for the patch
 	public Bounds CalculateTotalBounds() {
 		Vector3 firstCellPos = new Vector3(transform.position.x - xSpacing * 0.5f - totalBoundsPadding, transform.position.y - ySpacing * 0.5f - totalBoundsPadding, rootPos.z);
-		// Uses the last slot in the array, which keeps a default worldPos when that slot is
-		// inactive.
-		Vector3 finalCellPos = cells[cells.Length-1].worldPos;
+		// Far corner of the grid, taken from the tile counts so inactive slots do not matter.
+		Vector3 finalCellPos = rootPos + new Vector3((xTileCount - 1) * xSpacing + yOffset, (yTileCount - 1) * ySpacing, 0f);
 
 		Vector3 calculatedCellPos = finalCellPos;
 
