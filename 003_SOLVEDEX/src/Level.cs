@@ -427,9 +427,9 @@ public class Level : MonoBehaviour
                 {
                     if (fallingApartTimer > 0f)
                     {
-                        // The timer counts down by the fixed step even though this runs in Update,
-                        // so its pace depends on frame rate.
-                        fallingApartTimer -= Time.fixedDeltaTime;
+                        // The timer counts down by the frame time, so its pace is independent of
+                        // frame rate.
+                        fallingApartTimer -= Time.deltaTime;
                     }
                     else
                     {
