@@ -25,7 +25,7 @@ public class LevelProcedural : Level
 
     public void GenerateNewLevel()
     {
-        int arenaRotation = Random.Range(0, 1);
+        int arenaRotation = Random.Range(0, 2);
         arena.transform.Rotate(new Vector3(0, 0, 180 * arenaRotation));
 
         // Top-left corner of the first chunk. Chunks are 14 units apart, so row one sits at x -21,
