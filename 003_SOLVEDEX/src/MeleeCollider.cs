@@ -25,7 +25,7 @@ public class MeleeCollider : CollisionBehaviour
     {
         // The mask has a single bit set, for the "Obstacle" layer.
         hit = Physics2D.Raycast(transform.position, (collider.transform.position - this.transform.position).normalized, (collider.transform.position - this.transform.position).magnitude, 1 << LayerMask.NameToLayer("Obstacle"));
-        if (!hit || hit == collider)
+        if (!hit || hit.collider == collider)
         {
             parentActor.OnMeleeColliderTriggered(collider);
         }
