@@ -1453,7 +1453,7 @@ public sealed class PlayableOnlinePuppet : MonoBehaviour
             icePresentationFailureReported = true;
             Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_ICE_PRESENTATION_SKIPPED reason=" + fault);
         }
-        return true;
+        return false;
     }
     internal static bool IsPresentationPositionOnWetFloor(Vector2 worldPosition)
     {
