@@ -28,6 +28,7 @@ public class PowerupBar : MonoBehaviour
 	RectTransform rectTransform;
 	RectTransform parentRect;
 	Canvas canvas;
+	Coroutine hideRoutine;
 
 	void Start()
 	{
@@ -39,6 +40,11 @@ public class PowerupBar : MonoBehaviour
 	public void Init(Player player, bool addShield = false)
 	{
 		this.player = player;
+		if (hideRoutine != null)
+		{
+			StopCoroutine(hideRoutine);
+			hideRoutine = null;
+		}
 		PowerupType activePowerup = player.activePowerup;
 		if (addShield)
 		{
@@ -120,7 +126,7 @@ public class PowerupBar : MonoBehaviour
 	{
 		if (gameObject.activeSelf)
 		{
-			StartCoroutine(HideIcons(delay));
+			hideRoutine = StartCoroutine(HideIcons(delay));
 		}
 	}
 
