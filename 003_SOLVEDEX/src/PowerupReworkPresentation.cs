@@ -260,7 +260,7 @@ public static class PowerupReworkPresentation
 /// </summary>
 public sealed class PowerupReworkStatus : MonoBehaviour
 {
-    Player owner; Image overdrive, phase, rescue;
+    Player owner; Image overdrive, phase, rescue; bool showingTarget;
 
     void Awake() { owner = GetComponent<Player>(); }
 
@@ -279,18 +279,21 @@ public sealed class PowerupReworkStatus : MonoBehaviour
         Present(ref phase, PowerupType.PhaseDisc, true, ready, new Vector2(-46f, 35f));
         Present(ref overdrive, PowerupType.OverdriveDisc, true, ready, new Vector2(-23f, 35f));
         // Rescue drops out of the overlay once it is shown as spent.
-        Present(ref rescue, PowerupType.RescueSpecialist, !owner.PresentedRescueSpent, ready,
+        Present(ref rescue, PowerupType.RescueSpecialist, true, ready && !owner.PresentedRescueSpent,
             new Vector2(0f, 35f));
         // Teleport targeting is previewed only offline, for controller-driven players.
         if (!NetMode.PlayableOnline && owner.playerInput != null && owner.playerInput.rewiredController != null)
         {
-            PowerupReworkPresentation.SetTeleportTarget(ready && owner.TrySelectTeleportDisc(out Disc target) ? target : null);
+            Disc target = null;
+            bool aiming = ready && owner.TrySelectTeleportDisc(out target);
+            if (aiming || showingTarget) PowerupReworkPresentation.SetTeleportTarget(aiming ? target : null);
+            showingTarget = aiming;
         }
     }
 
     /// <summary>
     /// The ready flag chooses the full icon or the dimmed ring, while visible hides the image
-    /// outright. LateUpdate passes these in swapped order.
+    /// outright.
     /// </summary>
     void Present(ref Image image, PowerupType power, bool ready, bool visible, Vector2 offset)
     {
