@@ -314,9 +314,9 @@ public class Projectile : CollisionBehaviour
             }
 
             // The disc stops just short of the contact centroid, 0.001 back along its travel, so
-            // the next cast does not start inside the obstacle. This value is a distance, but line
-            // 222 still multiplies it by the step.
-            moveAmount = (hit.centroid - (Vector2)transform.position - vel.normalized * 0.001f);
+            // the next cast does not start inside the obstacle. This distance is divided by the
+            // step, because MoveProjectile multiplies it by the step again.
+            moveAmount = (hit.centroid - (Vector2)transform.position - vel.normalized * 0.001f) / Time.fixedDeltaTime;
         }
         else
         {
