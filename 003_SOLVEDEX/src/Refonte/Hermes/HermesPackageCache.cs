@@ -15,6 +15,8 @@ namespace Refonte.Hermes
     {
         public const string DefaultFolderName = "hermes-cache";
 
+        private static readonly object InstallLock = new object();
+
         public static string PathFor(string cacheRoot, string packageHash)
         {
             RequireRoot(cacheRoot);
@@ -53,10 +55,6 @@ namespace Refonte.Hermes
         {
             var package = HermesRuntimeCompilerCore.ValidatePackage(sourceDirectory, expectedPackageHash);
             var destination = PathFor(cacheRoot, package.packageHash);
-            // The existing folder is deleted before the move because Directory.Move fails when the
-            // destination exists. A reader in between sees a miss.
-            if (Directory.Exists(destination))
-                Directory.Delete(destination, recursive: true); // existant → remplacé par le package validé
             // A unique suffix lets concurrent installs of the same hash use separate partial
             // folders.
             var partiel = destination + ".partial-" + Guid.NewGuid().ToString("N").Substring(0, 12);
@@ -73,15 +71,22 @@ namespace Refonte.Hermes
                         + "installer que des packages plats, et un contenu partiel ne prouverait plus "
                         + "son hash. Refusé.");
                 for (int i = 0; i < fichiers.Length; i++) CopyPackageFile(fichiers[i], partiel);
-                Directory.Move(partiel, destination);
+                lock (InstallLock)
+                {
+                    // The existing folder is deleted before the move because Directory.Move fails when the
+                    // destination exists. A reader in between sees a miss.
+                    if (Directory.Exists(destination))
+                        Directory.Delete(destination, recursive: true); // existant → remplacé par le package validé
+                    Directory.Move(partiel, destination);
+                    // The check is repeated after the move, so a copy that went wrong is not returned as
+                    // installed.
+                    HermesRuntimeCompilerCore.ValidatePackage(destination, package.packageHash); // contrôle post-rename
+                }
             }
             finally
             {
                 if (Directory.Exists(partiel)) Directory.Delete(partiel, recursive: true); // jamais de partiel laissé, installé ou non
             }
-            // The check is repeated after the move, so a copy that went wrong is not returned as
-            // installed.
-            HermesRuntimeCompilerCore.ValidatePackage(destination, package.packageHash); // contrôle post-rename
             return destination;
         }
 
