@@ -1693,11 +1693,11 @@ namespace Refonte.Hermes
             }
             foreach (var renderer in transform.GetComponents<Renderer>())
             {
-                DestroyObject(renderer);
+                UnityEngine.Object.DestroyImmediate(renderer);
             }
             foreach (var meshFilter in transform.GetComponents<MeshFilter>())
             {
-                DestroyObject(meshFilter);
+                UnityEngine.Object.DestroyImmediate(meshFilter);
             }
         }
 
