@@ -84,6 +84,7 @@ public sealed class Rooftop5RouteObstacle : MovingObstacle
 
     protected override void Start()
     {
+        if (initialized) return;
         body = GetComponent<Rigidbody2D>();
         shape = GetComponent<Collider2D>();
         interpolation = GetComponent<InterpolatedTransform>();
