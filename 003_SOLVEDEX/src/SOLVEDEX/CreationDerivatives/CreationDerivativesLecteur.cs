@@ -314,7 +314,6 @@ namespace SOLVEDEX.CreationDerivatives
                 if(ecarts.Count > 0)
                 return Indisponible("ecarts:" + string.Join(" ; ", ecarts.Take(4)));
 
-                releve.Dispose();
                 Abi = abi;
                 Contrats = contrats;
                 Donneur = releve;
