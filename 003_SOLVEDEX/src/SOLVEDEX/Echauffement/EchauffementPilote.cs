@@ -307,6 +307,11 @@ namespace SOLVEDEX.Echauffement
                 aideAJour = true;
                 return;
             }
+            if (pouvoirMontreJusqua >= 0f)
+            {
+                pouvoirMontreJusqua = -1f;
+                aideAJour = false;
+            }
             if (deroule.EnEtapesGuidees)
             {
                 if (aideAJour) return;
