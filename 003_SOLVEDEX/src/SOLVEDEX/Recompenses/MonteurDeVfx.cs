@@ -124,9 +124,13 @@ namespace SOLVEDEX.Recompenses
                 {
                     PoserLeDebit(systemes[i], modeles[i], PlafondsVfx.FacteurDeDebit(parts[i], demande));
                 }
-                else if (systemes[i].emission.rateOverDistanceMultiplier > 0f)
+                else
                 {
-                    vie *= PlafondsVfx.FacteurDeVieDUneTrainee(parts[i], demande);
+                    RemettreLeDebit(systemes[i], modeles[i]);
+                    if (modeles[i].emission.rateOverDistanceMultiplier > 0f)
+                    {
+                        vie *= PlafondsVfx.FacteurDeVieDUneTrainee(parts[i], demande);
+                    }
                 }
                 main.startLifetime = Multiplier(modele.startLifetime, vie);
 
@@ -339,6 +343,20 @@ namespace SOLVEDEX.Recompenses
                 ParticleSystem.Burst rafale = emissionModele.GetBurst(i);
                 rafale.count = ReduireUneRafale(rafale.count, f);
                 emission.SetBurst(i, rafale);
+            }
+        }
+
+        private static void RemettreLeDebit(ParticleSystem systeme, ParticleSystem modele)
+        {
+            ParticleSystem.EmissionModule emissionModele = modele.emission;
+            ParticleSystem.EmissionModule emission = systeme.emission;
+            emission.rateOverTime = emissionModele.rateOverTime;
+            emission.rateOverDistance = emissionModele.rateOverDistance;
+
+            int rafales = Mathf.Min(emissionModele.burstCount, emission.burstCount);
+            for (int i = 0; i < rafales; i++)
+            {
+                emission.SetBurst(i, emissionModele.GetBurst(i));
             }
         }
 
