@@ -544,13 +544,14 @@ namespace SOLVEDEX.UI2
                     // The prefab may arrive later. Its image replaces the disc only if the request
                     // is still current and the prefab has a "Disque" child.
                     if (this != null && go != null && string.Equals(demande, sig, StringComparison.Ordinal) && go.transform.Find("Disque") != null)
-                        PoserUneImage(kind, cle, "256", kind, rang);
+                    { Eteindre(); PoserUneImage(kind, cle, "256", kind, rang); }
                 });
                 if (propre != null && propre.transform.Find("Disque") != null) { PoserUneImage(kind, cle, "256", kind, rang); return; }
             }
             var dominante = CouleurDominante(kind, cle, couleur =>
             {
                 if (this == null || !string.Equals(demande, sig, StringComparison.Ordinal) || couleur == null) return;
+                if (image != null && image.gameObject.activeSelf) return;
                 PoserLeDisque(couleur.Value, rang, rang >= 4);
             });
             // A colour already in the cache tints the disc right away; otherwise the rarity tint
