@@ -341,7 +341,7 @@ namespace SOLVEDEX.UI2
                 }
                 aBouge = true;
             }
-            if (aBouge || aRepeindre) Disposer(forcerLaPeinture: false);
+            if (aBouge || aRepeindre) Disposer(forcerLaPeinture: aRepeindre);
             // An index reached by a drag is announced only once motion stops. This avoids a
             // CarteCentree call for every card passed.
             if (!defilement.EnMouvement && indexAnnonce != indexCentre && indexCentre >= 0)
