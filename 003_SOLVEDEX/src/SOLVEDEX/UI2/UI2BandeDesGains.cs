@@ -173,7 +173,7 @@ namespace SOLVEDEX.UI2
             {
                 return 1f;
             }
-            float duree = 0.5f + 0.3f * Mathf.Max(0, niveauxEnPlus);
+            float duree = DureeDuCompte(niveauxEnPlus);
             return Mathf.Clamp01(t / duree);
         }
 
