@@ -38,6 +38,7 @@ namespace SOLVEDEX.UI2
                 // Forgetting the last reason lets that same reason show again when it comes back
                 // after an empty pass.
                 derniereObservee = string.Empty;
+                this.raison = string.Empty;
                 return false;
             }
             // A repeated reason neither restarts the delay nor shows the banner again.
