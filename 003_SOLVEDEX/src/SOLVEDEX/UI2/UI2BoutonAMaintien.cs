@@ -177,6 +177,8 @@ public sealed class UI2BoutonAMaintien : UnityEngine.UI.Selectable, UnityEngine.
     {
         base.OnEnable();
         Reposer();
+        // The event system may still hold this button as selected from before the disable.
+        selectionne = EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
     }
 
     protected override void OnDisable()
