@@ -564,8 +564,8 @@ namespace SOLVEDEX.UI2
         private UI2Motion.Regime regime = UI2Motion.Regime.Complet;
 
         /// <summary>
-        /// Only one card plays at a time. Starting a clip stops the one already playing and frees
-        /// its texture.
+        /// Only one card plays at a time. A clip waits while another card may still play; a card
+        /// that may no longer play is stopped and its texture freed.
         /// </summary>
         static UI2CarteDEffetEnJeu carteEnLecture;
 
@@ -603,6 +603,7 @@ namespace SOLVEDEX.UI2
         private void LancerLaVideo()
         {
             if (videoEngagee || string.IsNullOrEmpty(chemin) || !LecturePermise) return;
+            if (carteEnLecture != null && carteEnLecture != this && carteEnLecture.LecturePermise) return;
             if (carteEnLecture != null && carteEnLecture != this)
             {
                 var autre = carteEnLecture;
