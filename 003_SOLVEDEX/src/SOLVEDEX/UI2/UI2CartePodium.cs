@@ -1256,7 +1256,12 @@ namespace SOLVEDEX.UI2
                 return;
             // Destroy is only allowed in play mode, so the editor destroys at once.
             if (Application.isPlaying)
+            {
+                // Taken out of the list now, so the pile is measured without it this frame.
+                brique.SetActive(false);
+                brique.transform.SetParent(null, false);
                 Destroy(brique);
+            }
             else
                 DestroyImmediate(brique);
         }
