@@ -147,8 +147,10 @@ namespace SOLVEDEX.UI2
 
                 // Le rayon demande depasse celui de la cuisson : on recuit plus
                 // large et on met a jour les materiaux deja fabriques.
-                if (Cuire(vue, sprite, Mathf.Max(rayon, Mathf.CeilToInt(vue.rayon * echelle / vue.echelle)),
-                    Mathf.Max(echelle, vue.echelle)))
+                float echelleRecuite = Mathf.Max(echelle, vue.echelle);
+                if (Cuire(vue, sprite,
+                    Mathf.CeilToInt(Mathf.Max(rayon / echelle, vue.rayon / vue.echelle) * echelleRecuite),
+                    echelleRecuite))
                 {
                     RelierLesMateriaux(vue);
                     return vue;
