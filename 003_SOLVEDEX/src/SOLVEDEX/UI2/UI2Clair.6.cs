@@ -36,18 +36,18 @@ namespace SOLVEDEX.UI2
          public static Color ChipRareteFond( Color rarete ) => AssombrirPourLeBlanc( rarete, out _ );
          /// <summary>
          /// Must stay consistent with ChipRareteFond: both run the same search on the same input,
-         /// so white ink is used exactly when the background was actually darkened.
+         /// so white ink is used exactly when the resulting background contrasts enough with white.
          /// </summary>
          public static Color ChipRareteEncre( Color rarete ) => ChipRareteEnBlanc( rarete ) ? Blanc : Encre;
          /// <summary>
-         /// True only when some darkening below 1 was needed and found. A colour that already
-         /// passes at f = 1 returns false, as does one that fails even at the floor, so
-         /// ChipRareteEncre picks Encre in both cases even though the first would suit white.
+         /// True when the resulting fill reaches the white-text contrast target, whether at f = 1
+         /// or after darkening. A colour that fails even at the floor returns false, so
+         /// ChipRareteEncre picks Encre for it.
          /// </summary>
          public static bool ChipRareteEnBlanc( Color rarete )
          {
-            AssombrirPourLeBlanc( rarete, out float facteur );
-            return facteur < 1f;
+            Color fond = AssombrirPourLeBlanc( rarete, out _ );
+            return RatioDeContraste( Blanc, fond ) >= ChipRareteContrasteBlanc;
          }
          /// <summary>
          /// Searches for the lightest darkening of the rarity colour that reaches the white-text
