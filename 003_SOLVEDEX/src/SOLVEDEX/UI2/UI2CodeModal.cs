@@ -1300,10 +1300,10 @@ namespace SOLVEDEX.UI2
             // come from.
             bool liste = UI2Auth.ParcoursExigeUnPorteur(parcours);
             bool enAttente = AnnonceAttendLaPile(parcours);
-            LibererLePorteur();
             Debug.Log(Prefixe + GesteTag + " resultat=ok parcours=" + parcours + " suite=" + (apres != null ? "armee" : "aucune"));
             // La fermeture d'abord évite de superposer deux écrans.
-            if (!Fermer()) { Debug.LogWarning(Prefixe + GesteTag + " suite=differee cause=modale-non-sommet"); return; }
+            if (!Fermer()) { surReussite = apres; Debug.LogWarning(Prefixe + GesteTag + " suite=differee cause=modale-non-sommet"); return; }
+            LibererLePorteur();
             // The caller's follow-up runs before the success toast is queued.
             if (apres != null) apres();
             if (liste) Annoncer(UI2Toast.Type.Succes, UI2Strings.Resolve("ui2_liaison_reussie",
