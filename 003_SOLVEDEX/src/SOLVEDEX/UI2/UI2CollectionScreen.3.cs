@@ -29,9 +29,9 @@ namespace SOLVEDEX.UI2
                 // OnDestroy releases it.
                 cuissonDuCadrage = new Mesh { name = "CadrageDeLaVitrine (cuisson)", hideFlags = HideFlags.DontSave };
             }
-            // Baking with scale applied gives the vertices in the renderer's local space for the
-            // current animated pose, which the next matrix then maps into the box's space.
-            peau.BakeMesh(cuissonDuCadrage, true);
+            // Baking without scale gives the vertices in the renderer's local space for the
+            // current animated pose, which the next matrix then scales and maps into the box's space.
+            peau.BakeMesh(cuissonDuCadrage, false);
             cuissonDuCadrage.GetVertices(sommetsDuCadrage);
             Matrix4x4 depuisPolice = boite.worldToLocalMatrix * peau.transform.localToWorldMatrix;
             // The floor keeps the divisions below finite when the factor is zero or negative.
