@@ -90,7 +90,7 @@ namespace SOLVEDEX.UI2
         {
             // Owned/total counts run over all items, not the filtered grid. "aucun" items and
             // non-accessory entries marked "aucune" are left out of both numbers.
-            if (a.aucun || !a.accessoire && a.entree != null && a.entree.aucune) continue;
+            if (a.aucun || !a.accessoire && (a.entree == null || a.entree.aucune)) continue;
             total++;
             if (a.accessoire ? a.cosmetique.possede : a.entree.possede) possedes++;
         }
