@@ -68,7 +68,7 @@ namespace SOLVEDEX.UI2
             // The empty entry belongs only to Accessories; any real entry belongs there only if
             // its key is a disc skin.
             if (e == null || e.aucune) return rubrique == Groupe.Accessoires;
-            return EstUnSkinDeDisque(e.cle);
+            return EstUnSkinDeDisque(e.cle) == (rubrique == Groupe.Accessoires);
         }
 
         /// <summary>
