@@ -40,6 +40,9 @@ namespace SOLVEDEX.UI2
 
         private bool wired;
 
+        private string texteConfirmerAuthore;
+        private string texteAnnulerAuthore;
+
         private static string messageLitteralDemande;
         private Action surAnnulation;
 
@@ -317,8 +320,8 @@ namespace SOLVEDEX.UI2
                 Retitrer(message, termeMessageDemande);
             }
 
-            Retitrer(LibelleDe(boutonConfirmer), termeConfirmerDemande);
-            Retitrer(LibelleDe(boutonAnnuler), termeAnnulerDemande);
+            RetitrerDepuisLAuthoring(LibelleDe(boutonConfirmer), ref texteConfirmerAuthore, termeConfirmerDemande);
+            RetitrerDepuisLAuthoring(LibelleDe(boutonAnnuler), ref texteAnnulerAuthore, termeAnnulerDemande);
 
             AjusterLesPlaques();
 
@@ -645,6 +648,22 @@ namespace SOLVEDEX.UI2
             termeTiersDemande = null;
             messageLitteralDemande = null;
             base.Cleanup();
+        }
+
+        private static void RetitrerDepuisLAuthoring(TextMeshProUGUI cible, ref string authore, string terme)
+        {
+            if (cible == null)
+            {
+                return;
+            }
+
+            if (authore == null)
+            {
+                authore = cible.text;
+            }
+
+            cible.text = authore;
+            Retitrer(cible, terme);
         }
 
         private static void Retitrer(TextMeshProUGUI cible, string terme)
