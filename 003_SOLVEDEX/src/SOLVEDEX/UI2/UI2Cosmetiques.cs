@@ -782,6 +782,7 @@ namespace SOLVEDEX.UI2
                 generationVestiaire = UI2Stubs.GenerationDeSession;
                 tenuesServies.Clear();
                 placementsServis.Clear();
+                creationsServies.Clear();
                 visagesServis.Clear();
                 lecturesVestiaire.Clear();
                 clefsEnAttente.Clear();
