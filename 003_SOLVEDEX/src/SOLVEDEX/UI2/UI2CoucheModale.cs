@@ -409,6 +409,7 @@ namespace SOLVEDEX.UI2
             if (pile == null) return false;
             // Removed first so repeated calls never leave the camera twice in the stack. The clamp
             // then keeps the index valid if the removal shortened the list.
+            if (pileDInsertion != null) pileDInsertion.Remove(camera);
             pile.Remove(camera);
             index = Mathf.Clamp(index, 0, pile.Count);
             pile.Insert(index, camera);
