@@ -39,9 +39,9 @@ namespace SOLVEDEX.UI2
             for (int r = 0; r < regions.Length; r++)
             {
                 var region = regions[r];
-                // A region with no declared exits is skipped entirely, so its entries keep their
-                // existing navigation.
-                if (region.sorties == null || region.sorties.Length == 0)
+                // A region with no live entries has nothing to link; a region with no declared
+                // exits still links its entries among themselves.
+                if (entreesParRegion[region].Count == 0)
                     continue;
 
                 var propres = entreesParRegion[region];
@@ -59,7 +59,7 @@ namespace SOLVEDEX.UI2
                         AjouterDansLeCone(racine, depart, Sens[s],
                             region.angleMaxDansLaRegion, propres, candidats);
 
-                        for (int k = 0; k < region.sorties.Length; k++)
+                        for (int k = 0; region.sorties != null && k < region.sorties.Length; k++)
                         {
                             var sortie = region.sorties[k];
                             // The exit direction is compared to the index in Sens by its integer
