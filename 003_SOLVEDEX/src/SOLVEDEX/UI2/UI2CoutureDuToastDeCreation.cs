@@ -13,7 +13,8 @@ namespace SOLVEDEX.UI2
         public void Armer(Selectable bouton)
         {
             // An existing region on the object is reused and its settings are overwritten.
-            region = GetComponent<UI2RegionDeFocus>() ?? gameObject.AddComponent<UI2RegionDeFocus>();
+            region = GetComponent<UI2RegionDeFocus>();
+            if (region == null) region = gameObject.AddComponent<UI2RegionDeFocus>();
             region.nomRegion = "AnnonceDeCreation";
             // Low priority, and the toast does not take focus when it opens, so it never steals
             // the screen's opening focus.
