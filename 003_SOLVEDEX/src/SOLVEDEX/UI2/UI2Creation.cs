@@ -2114,7 +2114,8 @@ namespace SOLVEDEX.UI2
                         }
                         // A replay without a temporary record creates one from the draft, so
                         // TraiterLEnvoi always has a record to remove or keep.
-                        if (!dossiers.Contains(reprise)) dossiers.Add(reprise);
+                        if (string.Equals(compte, Compte, StringComparison.Ordinal) &&
+                            !dossiers.Contains(reprise)) dossiers.Add(reprise);
                         TraiterLEnvoi(compte, clef, reprise, brouillon, rejouee, reponse,
                             string.Empty, true, fini);
                     }, null);
