@@ -744,7 +744,8 @@ namespace SOLVEDEX.UI2
 			// a well-formed relative route.
 			if (!UI2Loadout.GrammaireDeRouteRelativeConforme(chemin)
 				|| !chemin.StartsWith(prefixe, StringComparison.Ordinal)
-				|| !chemin.EndsWith("/board", StringComparison.Ordinal))
+				|| !chemin.EndsWith("/board", StringComparison.Ordinal)
+				|| chemin.Length < prefixe.Length + "/board".Length)
 			{
 				return false;
 			}
