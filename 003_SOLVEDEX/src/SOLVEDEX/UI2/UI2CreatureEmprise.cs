@@ -39,10 +39,9 @@ namespace SOLVEDEX.UI2
                     // renderer can lag or over-cover it.
                     peau.BakeMesh(maillage, false);
                     maillage.GetVertices(sommets);
-                    // Unit scale because BakeMesh was called without scale, so vertices already
+                    // Full matrix because BakeMesh was called without scale, so vertices do not
                     // carry the renderer's scale.
-                    var monde = Matrix4x4.TRS(rendu.transform.position, rendu.transform.rotation,
-                        Vector3.one);
+                    var monde = rendu.transform.localToWorldMatrix;
                     for (int s = 0; s < sommets.Count; s++)
                     {
                         var local = boite.InverseTransformPoint(monde.MultiplyPoint3x4(sommets[s]));
