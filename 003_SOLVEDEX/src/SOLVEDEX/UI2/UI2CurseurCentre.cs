@@ -26,6 +26,7 @@ namespace SOLVEDEX.UI2
         float bordBas = -1f;
         float bordHaut = -1f;
         float battement = -1f;
+        float plafond = float.MaxValue;
         bool pointeurActif;
         public int Valeur { get { return Mathf.RoundToInt(value); } }
         public bool GesteDePointeurEnCours { get { return pointeurActif; } }
@@ -61,6 +62,7 @@ namespace SOLVEDEX.UI2
             int actuel = Valeur;
             wholeNumbers = true;
             if (maximum < minimum) maximum = minimum;
+            plafond = maximum;
             // An equal minimum and maximum widens the range by one so minValue stays below
             // maxValue; 3..3 becomes 3..4 while the value is still clamped to 3.
             float max = maximum > minimum ? maximum : minimum + 1;
@@ -162,7 +164,7 @@ namespace SOLVEDEX.UI2
             if (sendCallback && pointeurActif)
             {
                 // while the pointer is down the value is snapped
-                aConserver = Mathf.Clamp(UI2AjustementBrouillon.Aimanter(Mathf.RoundToInt(input)), minValue, maxValue);
+                aConserver = Mathf.Clamp(UI2AjustementBrouillon.Aimanter(Mathf.RoundToInt(input)), minValue, Mathf.Min(maxValue, plafond));
             }
 
             int dernier = Valeur;
