@@ -70,9 +70,20 @@ namespace SOLVEDEX.UI2
                 CommencerAGlisser();
             }
 
-            // Overshoot is worked out from the raw next position, so further drags past an edge
-            // keep damping against the distance already travelled.
-            float suivante = Position + delta;
+            // Overshoot is worked out from the raw next position, recovered by undoing the damping
+            // on the current one, so further drags past an edge keep damping against the distance
+            // already travelled.
+            float brute = Position;
+            if (brute < Min)
+            {
+                brute = Min - Liberer(Min - brute);
+            }
+            else if (brute > Max)
+            {
+                brute = Max + Liberer(brute - Max);
+            }
+
+            float suivante = brute + delta;
             if (suivante < Min)
             {
                 suivante = Min - Freiner(Min - suivante);
@@ -91,6 +102,13 @@ namespace SOLVEDEX.UI2
             }
 
             Position = suivante;
+        }
+
+        private float Liberer(float freine)
+        {
+            float c = Mathf.Max(1f, Elastique);
+            float y = Mathf.Min(freine, c * 0.999f);
+            return c * y / (c - y);
         }
 
         private float Freiner(float depassement)
