@@ -504,8 +504,13 @@ namespace SOLVEDEX.UI2
                 {
                     // Le bouton des Amis garde son propre branchement : il n'est
                     // pas rebranché ici.
-                    if (!UI2TableDesSections.Sections[i].dansLArc || rond >= rondsDeLArc.Length || rondsDeLArc[rond] == boutonAmis)
+                    if (!UI2TableDesSections.Sections[i].dansLArc || rond >= rondsDeLArc.Length)
                     {
+                        continue;
+                    }
+                    if (rondsDeLArc[rond] == boutonAmis)
+                    {
+                        rond++;
                         continue;
                     }
                     UI2TableDesSections.Section section = UI2TableDesSections.Sections[i].section;
