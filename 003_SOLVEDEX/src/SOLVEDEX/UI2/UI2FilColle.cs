@@ -10,10 +10,10 @@ namespace SOLVEDEX.UI2
         public static float Ordonnee(ScrollRect defilement)
         {
             if (defilement == null || defilement.content == null) return 0f;
-            // Scroll offset of the content, signed by its pivot so that a larger value always
-            // means further down, for top- and bottom-pivoted content alike.
+            // Scroll offset of the content, measured from the top according to its pivot so that a
+            // larger value always means further down, for top- and bottom-pivoted content alike.
             return defilement.content.anchoredPosition.y
-                * (defilement.content.pivot.y > 0.5f ? 1f : -1f);
+                + (defilement.content.pivot.y > 0.5f ? 0f : Cache(defilement));
         }
         public static float Cache(ScrollRect defilement)
         {
@@ -52,9 +52,9 @@ namespace SOLVEDEX.UI2
                 return float.NaN;
             }
             float cache = Mathf.Max(0f, contenu.rect.height - champ.rect.height);
-            // Sign follows the pivot as in Ordonnee, so the returned value can be compared with it
+            // Position follows the pivot as in Ordonnee, so the returned value can be compared with it
             // directly.
-            float ordonnee = contenu.pivot.y > 0.5f ? cache : -cache;
+            float ordonnee = contenu.pivot.y > 0.5f ? cache : 0f;
             contenu.anchoredPosition = new Vector2(contenu.anchoredPosition.x, ordonnee);
             return cache;
         }
