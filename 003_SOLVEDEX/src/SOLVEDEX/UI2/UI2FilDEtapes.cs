@@ -96,8 +96,9 @@ namespace SOLVEDEX.UI2
             // Cache is rebuilt when the dot count changes, dropping references to earlier clones.
             if (cochesDerivees == null || cochesDerivees.Length != total)
                 cochesDerivees = new Image[total];
-            // Starts at 1 because dot 0 already holds the template itself.
-            for (int i = 1; i < total; i++)
+            // Dot 0 already holds the template itself, so it is toggled rather than cloned.
+            cochesDerivees[0] = coche;
+            for (int i = 0; i < total; i++)
             {
                 if (pastilles[i] == null) continue;
                 bool validee = i < courante;
