@@ -58,18 +58,19 @@ namespace SOLVEDEX.UI2
         /// dans l'ordre d'origine. Déterministe.
         public static void MettreLesPlusRaresEnPlein(int pleins)
         {
-            // With fewer than three moments nothing is reordered.
-            if (file.Count < 3 || pleins <= 0) return;
+            // With fewer than two moments nothing is reordered.
+            if (file.Count < 2 || pleins <= 0) return;
             bool[] plein = new bool[file.Count];
+            var r = new List<UI2Moment>(file.Count);
             for (int k = 0; k < pleins && k < file.Count; k++)
             {
                 int meilleur = -1;
                 for (int i = 0; i < file.Count; i++)
                     if (!plein[i] && (meilleur < 0 || file[i].rarete > file[meilleur].rarete)) meilleur = i;
                 plein[meilleur] = true;
+                // Full slots go in the order they are picked, rarest first.
+                r.Add(file[meilleur]);
             }
-            var r = new List<UI2Moment>(file.Count);
-            for (int i = 0; i < file.Count; i++) if (plein[i]) r.Add(file[i]);
             for (int i = 0; i < file.Count; i++) if (!plein[i]) r.Add(file[i]);
             file.Clear();
             file.AddRange(r);
