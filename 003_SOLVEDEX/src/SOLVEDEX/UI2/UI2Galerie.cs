@@ -166,6 +166,7 @@ namespace SOLVEDEX.UI2
         // une réponse de trop ne remplit plus la liste deux fois.
         public static bool LectureEnVol { get; private set; }
         static int generationDeLecture;
+        static bool relectureEnAttente;
 
         // Le catalogue affiché, masquages et retraits appliqués.
         public static IList<Fiche> Fiches
@@ -252,9 +253,9 @@ namespace SOLVEDEX.UI2
                 Publier("indisponible raison=" + raison);
                 return;
             }
-            // A second read while one is pending is dropped, not queued; the criteria already
-            // changed stay in demandeCourante but that page is not fetched until the next read.
-            if (LectureEnVol) { Publier("lecture deja en vol"); return; }
+            // A second read while one is pending is not started at once; it is noted, and the
+            // criteria in demandeCourante are fetched when the pending answer arrives.
+            if (LectureEnVol) { relectureEnAttente = true; Publier("lecture deja en vol"); return; }
 
             // The generation number ties the callback to this read; a reset in between makes the
             // answer stale.
@@ -275,6 +276,7 @@ namespace SOLVEDEX.UI2
                 LectureEnVol = false;
                 // une remise à zéro est passée entre-temps : la réponse est jetée
                 if (generation != generationDeLecture) { Debug.Log("[BBBUI2] " + Tag + " page jetee cause=generation-perimee"); return; }
+                if (relectureEnAttente) { relectureEnAttente = false; Relire(demandeCourante.page); return; }
                 AppliquerLaPage(demande, reponse);
             });
         }
@@ -439,6 +441,7 @@ namespace SOLVEDEX.UI2
             // arrives.
             generationDeLecture++;
             LectureEnVol = false;
+            relectureEnAttente = false;
             service = null;
             // Handlers are dropped too, so one test's views get no signals from the next.
             Change = null;
