@@ -23,16 +23,15 @@ namespace SOLVEDEX.UI2
             // more than that.
             voulues = Mathf.Min(voulues, 128);
             if (reserve.NombreLibres >= voulues) return true;
-            bool deuxCible = UI2Bricks.EstChargee("CarteBoutique");
+            // Brique pas encore chargée : l'appelant garde l'écran ouvert et
+            // repeint une fois la réserve prête.
+            if (!UI2Bricks.EstChargee("CarteBoutique")) return false;
             GameObject carte = UI2Bricks.Load("CarteBoutique");
             if (carte == null)
                 return true;                            // inert headless path
             // This counts every live card of this prefab, not just the free ones; if there are
             // already enough, nothing is warmed.
             if (reserve.NombreDeVivantes(carte) >= voulues) return true;
-            // Brique pas encore chargée : l'appelant garde l'écran ouvert et
-            // repeint une fois la réserve prête.
-            if (!deuxCible) return false;
 
             UI2Tranche.Pas pas = new UI2Tranche.Pas(budgetMs);
             // Each call adds at most CartesParPas (3) cards, one at a time, and checks the time
