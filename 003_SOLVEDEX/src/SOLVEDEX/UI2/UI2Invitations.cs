@@ -263,6 +263,7 @@ namespace SOLVEDEX.UI2
             traitees.Clear();
             pendantes.Clear();
             servies = false;
+            Notifier();
         }
 
         public static void ResetForTests()
