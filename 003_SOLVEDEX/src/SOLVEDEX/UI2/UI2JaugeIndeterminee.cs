@@ -56,7 +56,7 @@ namespace SOLVEDEX.UI2
             float boutCourant = remplissage != null ? remplissage.fillAmount : 0f;
             // Restarts only if the activity kind changed, its tween is gone, or the fill end
             // moved, since the sheen's path ends at the fill end.
-            if (voulue == ActivitePosee && (voulue == Activite.Aucune || activite != null) && Mathf.Approximately(boutCourant, boutDeLActivite))
+            if ((voulue == ActivitePosee || (voulue == Activite.Reflet && ActivitePosee == Activite.Respiration && !CourseDuReflet(out _, out _))) && (voulue == Activite.Aucune || activite != null) && Mathf.Approximately(boutCourant, boutDeLActivite))
             {
                 return;
             }
@@ -331,7 +331,7 @@ namespace SOLVEDEX.UI2
         private void Lancer()
         {
             Arreter();
-            float largeurDuRail = rail != null ? rail.rect.width : 0f;
+            float largeurDuRail = rail != null && navette != null ? rail.rect.width : 0f;
             if (largeurDuRail <= 0f)
             {
                 return;
