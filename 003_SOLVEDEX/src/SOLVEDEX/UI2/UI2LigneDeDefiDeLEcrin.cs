@@ -103,6 +103,12 @@ namespace SOLVEDEX.UI2
             float largeur = titre.rectTransform.sizeDelta.x;
             // La hauteur mesurée du titre.
             float emprise = Mathf.Ceil(titre.GetPreferredValues(titre.text, largeur, 0).y);
+            // Past two lines, only the first two count in the measured height.
+            titre.ForceMeshUpdate();
+            TMP_TextInfo infos = titre.textInfo;
+            if (infos != null && infos.lineCount > 2)
+                emprise = Mathf.Min(emprise, Mathf.Ceil(infos.lineInfo[0].ascender - infos.lineInfo[1].descender
+                                                        + titre.margin.y + titre.margin.w));
             // Example: a 24 one-line title measuring 50 gives extra 26; a card of 100 becomes 126.
             float extra = Mathf.Max(0f, emprise - hauteurDUneLigneDeTitre);
             // Half a point of tolerance absorbs measuring rounding.
