@@ -140,14 +140,12 @@ namespace SOLVEDEX.UI2
             // Left-aligned by default: the centre is half the rendered width from the left edge,
             // which differs from the rect centre when the text is shorter.
             float centreLocal = r.rect.xMin + largeurRendue * 0.5f;
-            TextAlignmentOptions alignement = cible.alignment;
-            if (alignement == TextAlignmentOptions.Center
-                || alignement == TextAlignmentOptions.Midline
-                || alignement == TextAlignmentOptions.Capline)
+            HorizontalAlignmentOptions alignement = cible.horizontalAlignment;
+            if (alignement == HorizontalAlignmentOptions.Center)
             {
                 centreLocal = r.rect.center.x;
             }
-            else if (alignement == TextAlignmentOptions.Right)
+            else if (alignement == HorizontalAlignmentOptions.Right)
             {
                 centreLocal = r.rect.xMax - largeurRendue * 0.5f;
             }
