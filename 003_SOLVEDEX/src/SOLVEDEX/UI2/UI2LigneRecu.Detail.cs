@@ -112,12 +112,17 @@ namespace SOLVEDEX.UI2
             if (libelleMode != null)
                 libelleMode.text = TexteDeMode(recu.mode, langue);
 
+            // Detail rows hide the chip, the emblem and the date; a reused row shows them again.
             if (pastilleMode != null)
+            {
+                pastilleMode.gameObject.SetActive(true);
                 pastilleMode.color = squads ? palette.teamFernVif : palette.teamCoralVif;
+            }
 
             // L'emblème du mode accompagne la pastille.
             if (emblemeMode != null)
             {
+                emblemeMode.gameObject.SetActive(true);
                 emblemeMode.sprite = squads ? emblemeSquads : emblemeFfa;
                 // Squads tints the emblem with its team colour, while free-for-all keeps the
                 // sprite's own colours under white.
@@ -144,7 +149,11 @@ namespace SOLVEDEX.UI2
                 mention.text = lue;
             }
 
-            if (date != null) date.text = UI2Dates.Jour(recu.survenuLe, langue);
+            if (date != null)
+            {
+                date.gameObject.SetActive(true);
+                date.text = UI2Dates.Jour(recu.survenuLe, langue);
+            }
 
             if (fond != null) fond.enabled = (index % 2) == 1;
         }
@@ -167,6 +176,7 @@ namespace SOLVEDEX.UI2
 
             if (emblemeMode != null)
             {
+                emblemeMode.gameObject.SetActive(true);
                 emblemeMode.sprite = squads ? emblemeSquads : emblemeFfa;
                 emblemeMode.color = UI2Clair.Encre;
             }
