@@ -79,6 +79,7 @@ namespace SOLVEDEX.UI2
         private UnityAction<bool> ecouteDeLInterrupteur;
         private Action<UI2ButtonStyle> ecouteDuRefus;
         private float hauteurAuthoree = -1f;
+        private float surplusAide;
 
         [Serializable]
         public struct IconeDeLigne
@@ -490,6 +491,7 @@ namespace SOLVEDEX.UI2
             }
             // Two lines of help are kept, with a minimum height of 48.
             aideRect.sizeDelta = new Vector2(Mathf.Max(libelleRect.sizeDelta.x, largeur), Mathf.Max(48f, hauteurDeLigne * 2f));
+            surplusAide = 0f;
             aideOptions.text = UI2Strings.Resolve(UI2Reglages.TermeDAide(ligne.terme), UI2Strings.CurrentLanguageCode(), string.Empty);
 
             // For the combat guide row, the help text shows the save status instead of the usual
@@ -512,8 +514,8 @@ namespace SOLVEDEX.UI2
 
         /// <summary>
         /// Grows the row so the help text fits. The authored height is read once and reused, so
-        /// repeated calls do not make the row keep growing. With no overflow, the row is only reset
-        /// to that height.
+        /// repeated calls do not make the row keep growing. With no new overflow, the row is only
+        /// set back to that height plus any extra height already given to the help.
         /// </summary>
         public void TenirLAide()
         {
@@ -533,10 +535,11 @@ namespace SOLVEDEX.UI2
                 : aideOptions.GetPreferredValues(aideOptions.text, aideRect.sizeDelta.x, 0f).y;
             float surplus = Mathf.Max(0f, Mathf.Ceil(hauteurVoulue - hauteurAide));
 
-            if (element != null) element.preferredHeight = hauteurAuthoree + surplus;
-            ligneRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, hauteurAuthoree + surplus);
+            if (element != null) element.preferredHeight = hauteurAuthoree + surplusAide + surplus;
+            ligneRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, hauteurAuthoree + surplusAide + surplus);
             if (surplus <= 0f) return;
 
+            surplusAide += surplus;
             aideRect.sizeDelta = new Vector2(aideRect.sizeDelta.x, hauteurAide + surplus);
             // Label and help move up by half the extra height so the pair stays centred in the
             // taller row.
