@@ -237,7 +237,11 @@ namespace SOLVEDEX.UI2
 
             // Rows are forced to the height of the source button, which the height computations in
             // Poser also assume.
-            LayoutElement hauteurLigne = ligne.GetComponent<LayoutElement>() ?? ligne.AddComponent<LayoutElement>();
+            LayoutElement hauteurLigne = ligne.GetComponent<LayoutElement>();
+            if (hauteurLigne == null)
+            {
+                hauteurLigne = ligne.AddComponent<LayoutElement>();
+            }
             hauteurLigne.preferredHeight = hauteur;
             hauteurLigne.minHeight = hauteur;
 
