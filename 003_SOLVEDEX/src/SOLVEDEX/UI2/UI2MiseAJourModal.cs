@@ -496,7 +496,7 @@ namespace SOLVEDEX.UI2
                 return;
             }
 
-            if (preparation.EnCours && message != null)
+            if (preparation.EnCours && message != null && PreparationDeCetteDecision() == preparation)
             {
                 message.text = UI2MiseAJourAutomatique.TexteDeProgression(preparation);
                 PeindreLaJauge(preparation);
