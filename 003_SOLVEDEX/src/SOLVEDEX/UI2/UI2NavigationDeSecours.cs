@@ -284,9 +284,10 @@ namespace SOLVEDEX.UI2
 
         public static bool APorteUnGestePersonnel(GameObject objet)
         {
-            // Left covers the horizontal axis and Up the vertical one, since every check here
-            // depends only on the axis or an exact direction.
-            return UI2NavigationDeSecours.APorteUnGestePersonnel(objet, MoveDirection.Left) || UI2NavigationDeSecours.APorteUnGestePersonnel(objet, MoveDirection.Up);
+            // All four directions are tested, since a grid gate claims only its exact direction
+            // while the other checks depend on the axis.
+            return UI2NavigationDeSecours.APorteUnGestePersonnel(objet, MoveDirection.Left) || UI2NavigationDeSecours.APorteUnGestePersonnel(objet, MoveDirection.Up)
+                || UI2NavigationDeSecours.APorteUnGestePersonnel(objet, MoveDirection.Right) || UI2NavigationDeSecours.APorteUnGestePersonnel(objet, MoveDirection.Down);
         }
 
         // Vingt-quatre unités de tolérance : la ligne vaut encore quand les entrées sont
