@@ -190,6 +190,11 @@ namespace SOLVEDEX.UI2
             {
                 posees.Add(annonce.occurrence);
             }
+            if (posees != null && !string.IsNullOrEmpty(annonce.couvre)
+                && !posees.Contains(annonce.couvre))
+            {
+                posees.Add(annonce.couvre);
+            }
         }
 
         /// <summary>
