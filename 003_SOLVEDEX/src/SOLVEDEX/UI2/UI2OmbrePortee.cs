@@ -167,7 +167,7 @@ namespace SOLVEDEX.UI2
             // Pruning runs before the early return, so entries for destroyed renderers are cleared
             // even when nothing is drawn.
             ElaguerLesCuissons();
-            if (premier) return false;
+            if (premier) { Prete = false; return false; }
 
             AssurerLesCartes(reglages);
 
@@ -256,8 +256,8 @@ namespace SOLVEDEX.UI2
             float moitieY = Mathf.Max(1e-5f, (wMax - wMin) * 0.5f + recul);
             // Adds two texels of margin on each side: with profondeur = 512 and moitieX = 10,
             // moitieX becomes 10.039.
-            moitieX += 2f * moitieX / reglages.profondeur;
-            moitieY += 2f * moitieY / reglages.profondeur;
+            moitieX += 2f * moitieX / profondeur.width;
+            moitieY += 2f * moitieY / profondeur.width;
             // Half depth with 2% margin, so the nearest and farthest corners are not clipped by
             // the near and far planes.
             float ajoutEnDepth = etendue * 0.5f * 1.02f + 1e-4f;
@@ -337,7 +337,7 @@ namespace SOLVEDEX.UI2
             tampon.SetGlobalVector(IdLumU, new Vector4(fwd.x / rx, fwd.y / rx, fwd.z / rx, 0.5f - cx / rx));
             tampon.SetGlobalVector(IdLumV, new Vector4(right.x / ry, right.y / ry, right.z / ry, 0.5f - cy / ry));
             tampon.SetGlobalVector(IdLumD, new Vector4(upSoleil.x / rz, upSoleil.y / rz, upSoleil.z / rz, -(cz - ajoutEnDepth) / rz));
-            float granularite = 1f / reglages.profondeur;
+            float granularite = 1f / profondeur.width;
             // Width of the cone over the full depth range, measured in the map's u units.
             float penombreMax = rz * eloigne / rx;
             tampon.SetGlobalVector(IdPenombre, new Vector4(penombreMax,
@@ -578,7 +578,7 @@ namespace SOLVEDEX.UI2
             if (!(r is SkinnedMeshRenderer peau) || peau.sharedMesh == null) return r.bounds;
             Cuisson c = CuissonDe(r);
             float now = Time.realtimeSinceStartup;
-            peau.BakeMesh(c.maillage, true);
+            peau.BakeMesh(c.maillage, false);
             // A new mesh is baked on every call, but its local bounds are re-read from the
             // vertices at most every half second of real time while playing, and on every call in
             // the editor. Between re-reads, the bounds may lag behind the animation.
