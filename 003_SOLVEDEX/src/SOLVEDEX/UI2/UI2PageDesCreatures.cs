@@ -1322,7 +1322,7 @@ namespace SOLVEDEX.UI2
                 : UI2Capabilities.ReasonText(raison);
             raisonJusqua = Maintenant + DureeDeLaRaison;
             // Offline, the preview is kept so the player can retry. Any other refusal falls back
-            // to the player's creature.
+            // to the player's creature, or keeps the open fiche's creature on stage.
             if (string.Equals(raison, "backend_unreachable", StringComparison.Ordinal))
             {
                 PoserLaFicheCourte();
@@ -1330,7 +1330,7 @@ namespace SOLVEDEX.UI2
             }
             previsualisee = string.Empty;
             previsualisationOrpheline = false;
-            voulue = CreatureDuJoueur ?? string.Empty;
+            voulue = FicheOuverte ? ficheDe : CreatureDuJoueur ?? string.Empty;
             if (!string.Equals(voulue, posee, StringComparison.Ordinal)) PoserLeModele(voulue, Maintenant);
             PoserLaFicheCourte();
             RepeindreLaDesignation();
