@@ -103,7 +103,14 @@ namespace SOLVEDEX.UI2
             TenirLeGroupe(etatDesDefis, !retour);
             TenirLeGroupe(etatDuRetour, retour);
             if (memeEtat)
+            {
+                // Only the shared content fades here, so both states are set to their final alpha.
+                if (etatDesDefis != null)
+                    etatDesDefis.alpha = retour ? 0f : 1f;
+                if (etatDuRetour != null)
+                    etatDuRetour.alpha = retour ? 1f : 0f;
                 return;
+            }
 
             // When the state changes, the faded-out one stays at alpha 0 and the shared content is
             // reset to opaque, since only the state faded.
