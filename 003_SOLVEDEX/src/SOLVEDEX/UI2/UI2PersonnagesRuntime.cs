@@ -47,6 +47,8 @@ namespace SOLVEDEX.UI2
             new Dictionary<string, System.Threading.Tasks.Task<Refonte.Hermes.HermesRuntimeCharacterFactory.Gabarit>>(StringComparer.Ordinal);
         private static readonly Dictionary<string, List<GameObject>> clones = new Dictionary<string, List<GameObject>>(StringComparer.Ordinal);
         private static readonly HashSet<string> enAttenteDeLiberation = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly List<KeyValuePair<string, Refonte.Hermes.HermesRuntimeCharacterFactory.Gabarit>> perimesRetenus =
+            new List<KeyValuePair<string, Refonte.Hermes.HermesRuntimeCharacterFactory.Gabarit>>();
         private static readonly Dictionary<string, string> empreintesDeFabrication = new Dictionary<string, string>(StringComparer.Ordinal);
         private static readonly HashSet<string> absentsDuDisque = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly HashSet<Texture2D> texturesComptees = new HashSet<Texture2D>();
@@ -520,6 +522,16 @@ namespace SOLVEDEX.UI2
                     enAttenteDeLiberation.Remove(adresse);
                 }
             }
+            // Stale residents set aside for a rebuild are released once no clone or description
+            // still uses them.
+            for (int i = perimesRetenus.Count - 1; i >= 0; i--)
+            {
+                var perime = perimesRetenus[i];
+                if (ClonesVivants(perime.Key) > 0 || UI2FabricationsGardees.DescriptionEnCours(perime.Value)) continue;
+                perimesRetenus.RemoveAt(i);
+                perime.Value?.Dispose();
+                liberes++;
+            }
             // Portraits are freed after residents, and the decode slots are then announced free
             // whether or not anything was released.
             liberes += LibererLesPortraitsInutilises();
@@ -590,9 +602,15 @@ namespace SOLVEDEX.UI2
                 $"[BBBUI2] {RefusTag} creature={identifiant}" +
                 $" raison=gabarit-d-une-autre-empreinte resident={UI2Loadout.Prefixe(EmpreinteDeFabrication(adresse))}" +
                 $" attendue={UI2Loadout.Prefixe(attendueEmpreinte)} action=liberer-et-refabriquer");
-            // If the release is deferred because clones are still alive, the old resident stays
-            // and the return value is false. The caller then starts a new build anyway.
+            // If the release is deferred because clones are still alive, the old resident leaves
+            // the cache now and is kept aside until LibererCeQuiNeSertPlus can release it.
             NotifierEviction(adresse);
+            if (enAttenteDeLiberation.Remove(adresse) && gabarits.TryGetValue(adresse, out var perime))
+            {
+                perimesRetenus.Add(new KeyValuePair<string, Refonte.Hermes.HermesRuntimeCharacterFactory.Gabarit>(adresse, perime));
+                gabarits.Remove(adresse);
+                empreintesDeFabrication.Remove(adresse);
+            }
             UI2CreatureCatalog.RetirerDeLaResidence(adresse);
             // The result is true only when the stale resident has actually left the cache.
             return GabaritResident(adresse) == null;
@@ -1165,6 +1183,9 @@ namespace SOLVEDEX.UI2
             foreach (var paire in gabarits)
                 if (paire.Value != null) paire.Value.Dispose();
             gabarits.Clear();
+            foreach (var paire in perimesRetenus)
+                if (paire.Value != null) paire.Value.Dispose();
+            perimesRetenus.Clear();
             progressions.Clear();
             empreintesDeFabrication.Clear();
             clones.Clear();
