@@ -153,7 +153,7 @@ namespace SOLVEDEX.UI2
             }
             Sprite sprite = image.overrideSprite;
             // le rapport texel↔pixel est mesuré sur le rendu de cette image, pas fixé
-            float texelsParPixel = TexelsParPixel(sprite);
+            float texelsParPixel = sprite != null ? TexelsParPixel(sprite) : 1f;
             // le matériau par champ quand le sprite sait être cuit ; sinon le matériau partagé
             var matChamp = UI2ChampDeSilhouette.SaitCuire(sprite) ? UI2ChampDeSilhouette.Materiau(style, sprite, MargeDe(mat), texelsParPixel) : null;
             materiau = matChamp != null ? matChamp : mat;
