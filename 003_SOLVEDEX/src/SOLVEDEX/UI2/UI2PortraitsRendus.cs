@@ -461,6 +461,8 @@ namespace SOLVEDEX.UI2
                     Detruire(planche.texture);
                     return;
                 }
+                // The key leaves the in-flight set first, so a budget reread can be queued.
+                if (tour == generation) demandesEnVol.Remove(cle);
                 GarderLaPlanche(demande.identifiant, demande.vue, demande.empreinte,
                     planche.texture, planche.sprite, out _);
             }
