@@ -242,6 +242,7 @@ namespace SOLVEDEX.UI2
                 go.layer = racine.layer;
                 var rect = (RectTransform)go.transform;
                 rect.SetParent(rectRacine, false);
+                rect.anchorMin = rect.anchorMax = rectRacine.pivot;
                 // Réparties en cercle autour de l'ancre, avec un peu de hasard.
                 var angle = i / (float)rayons * Mathf.PI * 2f + UnityEngine.Random.Range(-0.2f, 0.2f);
                 var pousse = UnityEngine.Random.Range(0.78f, 1.02f);
