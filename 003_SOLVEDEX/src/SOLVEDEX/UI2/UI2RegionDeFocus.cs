@@ -46,6 +46,7 @@ namespace SOLVEDEX.UI2
         private Selectable originePonctuelle;
         private Selectable entreePonctuelle;
         private Navigation navigationAvant;
+        private readonly Dictionary<Selectable, Navigation> navigationsEnfantsAvant = new Dictionary<Selectable, Navigation>();
 
         [Tooltip("Facultatif : pour une proposition à plusieurs choix verticaux, seul ce dernier choix redescend vers le porteur.")]
         public Selectable derniereSelectionPonctuelle;
@@ -227,6 +228,13 @@ namespace SOLVEDEX.UI2
                 if (derniereSelectionPonctuelle == null || enfant == derniereSelectionPonctuelle)
                 {
                     Navigation navigationEnfant = enfant.navigation;
+                    navigationsEnfantsAvant[enfant] = navigationEnfant;
+                    if (navigationEnfant.mode != Navigation.Mode.Explicit)
+                    {
+                        navigationEnfant.selectOnUp = enfant.FindSelectableOnUp();
+                        navigationEnfant.selectOnLeft = enfant.FindSelectableOnLeft();
+                        navigationEnfant.selectOnRight = enfant.FindSelectableOnRight();
+                    }
                     navigationEnfant.mode = Navigation.Mode.Explicit;
                     navigationEnfant.selectOnDown = origine;
                     enfant.navigation = navigationEnfant;
@@ -255,15 +263,24 @@ namespace SOLVEDEX.UI2
                     Navigation navigation = enfant.navigation;
                     if (navigation.selectOnDown == originePonctuelle)
                     {
-                        // The down link is cleared only where it points at this origin. Other
-                        // explicit targets stay untouched.
-                        navigation.selectOnDown = null;
+                        // The down link is undone only where it points at this origin, by putting
+                        // back the saved navigation when there is one. Other explicit targets stay untouched.
+                        Navigation sauvegardee;
+                        if (navigationsEnfantsAvant.TryGetValue(enfant, out sauvegardee))
+                        {
+                            navigation = sauvegardee;
+                        }
+                        else
+                        {
+                            navigation.selectOnDown = null;
+                        }
                         enfant.navigation = navigation;
                     }
                 }
             }
             originePonctuelle = null;
             entreePonctuelle = null;
+            navigationsEnfantsAvant.Clear();
         }
 
         /// <summary>
