@@ -769,9 +769,10 @@ namespace SOLVEDEX.UI2
 				if (ligne.nature != Nature.Curseur && ligne.nature != Nature.Bascule && ligne.nature != Nature.Choix)
 					continue;
 				// Resolution and language are kept, because resetting them would change the screen
-				// or the interface language. Bot training and combat tips have their own owners.
+				// or the interface language. Bot training, combat tips and usage sharing have their own owners.
 				if (ligne.cle == "graphicsResolutionWidth" || ligne.cle == "language"
-					|| ligne.cle == CleEntrainementDesBots || ligne.cle == CleConseilsCombat) continue;
+					|| ligne.cle == CleEntrainementDesBots || ligne.cle == CleConseilsCombat
+					|| ligne.cle == "telemetryShareUsage") continue;
 				Poser(ligne.cle, DefautCompile(ligne.cle));
 				// Les places des boutons tactiles se remettent aussi à Appliquer.
 				if (ligne.cle == CleTailleDesCommandes) placesTactilesARemettre = true;
