@@ -74,6 +74,8 @@ namespace SOLVEDEX.UI2
         {
             if (rendu == null) return null;
             Transform parent = rendu.transform.parent;
+            if (parent != null && parent.name == NomDeLaFenetre && parent.GetComponent<UI2RemplirLeCadre>() != null)
+                parent = parent.parent;
             RectTransform cadre = parent as RectTransform;
             if (cadre == null) return null;
 
