@@ -168,10 +168,17 @@ namespace SOLVEDEX.UI2
             {
                 return;
             }
-            // Seule la racine est comparée : une brique dont la racine est intacte
+            // Chaque pièce est comparée : une brique dont toutes les pièces sont intactes
             // ne reçoit aucune écriture. Sinon chaque pièce retrouve ses valeurs
             // d'origine, parent d'abord.
-            if (!ARemodele(pieces[0]))
+            bool remodele = false;
+            for (int i = 0; i < pieces.Length && !remodele; i++)
+            {
+                remodele = ARemodele(pieces[i])
+                           || (i > 0 && pieces[i].piece != null
+                               && pieces[i].piece.gameObject.activeSelf != pieces[i].actif);
+            }
+            if (!remodele)
             {
                 return;
             }
