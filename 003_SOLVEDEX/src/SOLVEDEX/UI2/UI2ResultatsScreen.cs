@@ -223,7 +223,7 @@ namespace SOLVEDEX.UI2
             {
                 Lier(BoutonDe(tiroir.boutonFermer), FermerLesDetails);
                 Lier(BoutonDe(tiroir.boutonRegarder), Regarder);
-                Lier(BoutonDe(tiroir.boutonRejouer), () => Appuyer(boutonRejouer));
+                Lier(BoutonDe(tiroir.boutonRejouer), Rejouer);
             }
 
             var tuileDefis = TuileDe(UI2ModeleDesResultats.GenreDeTuile.Defi);
