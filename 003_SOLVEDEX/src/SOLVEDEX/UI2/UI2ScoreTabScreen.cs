@@ -133,7 +133,7 @@ namespace SOLVEDEX.UI2
         void PoserLaMascotte(IList<UI2Stubs.LigneDeMatch> donnees)
         {
             if (mascotte == null) return;
-            if (mascotte.gameObject.activeSelf) { mascotte.Vider(); mascotte.gameObject.SetActive(false); }
+            if (mascotte.gameObject.activeSelf) mascotte.Vider();
             if (!mascotte.gameObject.activeSelf) return;
 
             string creature = string.Empty;
