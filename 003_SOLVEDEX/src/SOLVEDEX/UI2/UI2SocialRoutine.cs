@@ -408,6 +408,8 @@ namespace SOLVEDEX.UI2
             // The probe flag is lowered because no probe is actually in flight during the
             // conclusion call.
             SondeEnVol = false;
+            // The early call does not count, so the next conclusion keeps the same call number.
+            NumeroDeLAppel--;
             float maintenantReprise = Maintenant;
             // Server suggestion is 0 here, so only elapsed time sets the delay.
             ProchaineSonde = maintenantReprise + UI2ParcoursSocial.SecondesAvantLaProchaineSonde(maintenantReprise - debut, 0);
