@@ -1141,10 +1141,12 @@ namespace SOLVEDEX.UI2
             if (vue.boutonRetirer != null)
             {
                 UI2ButtonStyle retirer = vue.boutonRetirer;
-                // Each pose of a non-light row clones the remove button into a "···" options
-                // button and hides the original. The clone's listeners are removed and any links
+                // The first pose of a non-light row clones the remove button into a "···" options
+                // button and hides the original; later poses reuse that clone. The clone's listeners are removed and any links
                 // for that object are emptied before rewiring.
-                UI2ButtonStyle options = Instantiate(retirer, retirer.transform.parent);
+                Transform existant = retirer.transform.parent.Find("OptionsAmi");
+                UI2ButtonStyle options = existant != null ? existant.GetComponent<UI2ButtonStyle>() : null;
+                if (options == null) options = Instantiate(retirer, retirer.transform.parent);
                 options.name = "OptionsAmi";
                 if (options.label == null) options.label = LibelleActionAmi(options, vue.pseudo);
                 if (options.pictogramme != null) options.pictogramme.gameObject.SetActive(false);
