@@ -84,8 +84,8 @@ namespace SOLVEDEX.UI2
             for (int i = 0; i < Segments; i++)
             {
                 int a = depart + i * 2;
-                triangles.Add(a); triangles.Add(a + 1); triangles.Add(a + 3);
-                triangles.Add(a); triangles.Add(a + 3); triangles.Add(a + 2);
+                triangles.Add(a); triangles.Add(a + 3); triangles.Add(a + 1);
+                triangles.Add(a); triangles.Add(a + 2); triangles.Add(a + 3);
             }
         }
 
@@ -115,8 +115,8 @@ namespace SOLVEDEX.UI2
             for (int i = 0; i < Segments; i++)
             {
                 int a = depart + i * 2;
-                // Winding is the reverse of the ring's, because top and bottom are paired here, so
-                // the wall faces outward.
+                // Same index order as the ring's; with top and bottom paired here, the wall faces
+                // outward.
                 triangles.Add(a); triangles.Add(a + 3); triangles.Add(a + 1);
                 triangles.Add(a); triangles.Add(a + 2); triangles.Add(a + 3);
             }
