@@ -411,7 +411,7 @@ public static class UI2StudioDeMiniatures
             // Outside play, requests made while rendering is not allowed are deferred. They are
             // served after the next render.
             if (!RenduPermis) { Differer(clef, piece, type); return null; }
-            return RendreDansLeCache(clef, piece, type, largeur, hauteur) ? cache[clef].texture : null;
+            return RendreDansLeCache(clef, piece, type, largeur, hauteur) && cache.TryGetValue(clef, out var fraiche) ? fraiche.texture : null;
         }
         if (studio)
         {
@@ -497,7 +497,7 @@ public static class UI2StudioDeMiniatures
             enFile.Remove(demande.cle);
             // The preload entry is dropped once the piece is served, so a later request for the
             // same piece can preload again.
-            prechargements.Remove(demande.piece);
+            if (demande.piece != null) prechargements.Remove(demande.piece);
             if (!TailleDeLaClef(demande.cle, out int largeur, out int hauteur))
             {
                 if (demande.studio) SortirLaVue(demande.cle, false, "taille-illisible");
