@@ -900,6 +900,7 @@ namespace SOLVEDEX.UI2
 				donneesPosees = false;
 				LireLesDonnees();
 				PoserLaConfirmation(langue);
+				Dire(PhraseDuRefus(servi, langue));
 				Selectionner(boutonRetour);
 			}
 			else
