@@ -97,6 +97,10 @@ namespace SOLVEDEX.UI2
                 return false;
             }
 
+            // A screen still mounted or still leaving is sent back first, so the origin slot only
+            // ever holds one screen.
+            FermerImmediatement();
+
             // The timeScale is captured so the log can show that opening left it unchanged.
             float avant = Time.timeScale;
             // Le parent et le rang d'origine, pour rendre l'ecran a la fermeture.
