@@ -52,6 +52,7 @@ namespace SOLVEDEX.UI2
         private double frameCumul;
         private int frameCompte;
         private bool mesureLeMatch;
+        private bool ouverteAvantLaPause;
 
         public UI2TelemetrieFile File
         {
@@ -432,6 +433,7 @@ namespace SOLVEDEX.UI2
             if (pause)
             {
                 debutDePause = maintenant;
+                ouverteAvantLaPause = sessionOuverte;
                 aFocus = false;
                 if (EstMobile())
                 {
@@ -446,7 +448,7 @@ namespace SOLVEDEX.UI2
             // The comparison uses the clock from the start of the pause, so a 5-minute pause (300
             // s) already opens a new session. On mobile the old session was already closed by
             // CloreLaSession("pause"), so only its reopening takes place here.
-            if ((maintenant - debutDePause).TotalSeconds >= SecondesDePauseAvantNouvelleSession)
+            if (ouverteAvantLaPause && (maintenant - debutDePause).TotalSeconds >= SecondesDePauseAvantNouvelleSession)
             {
                 // Sur le bureau la session est restée ouverte pendant la pause : on la clôt en ordre plutôt que de laisser un session_start sans session_end.
                 if (!EstMobile() && sessionOuverte)
@@ -468,7 +470,7 @@ namespace SOLVEDEX.UI2
                 echantillonDeMenuEmis = false;
                 Poser(UI2TelemetrieContexte.SessionStart(false));
             }
-            else if (!sessionOuverte)
+            else if (!sessionOuverte && ouverteAvantLaPause)
             {
                 // Pause courte : la session reprend en continuité, sous le même session_id.
                 file.OuvrirLaSession(UI2Telemetrie.SessionId, debutDeSession);
