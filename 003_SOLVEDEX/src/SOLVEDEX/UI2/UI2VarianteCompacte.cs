@@ -228,8 +228,8 @@ namespace SOLVEDEX.UI2
 
             if (texte.enableWordWrapping)
             {
-                // A line limit from 1 to 31 is honoured; any other value counts as one line.
-                int lignes = texte.maxVisibleLines > 0 && texte.maxVisibleLines < 32 ? texte.maxVisibleLines : 1;
+                // A line limit from 1 to 31 is honoured; any other value sets no limit.
+                int lignes = texte.maxVisibleLines > 0 && texte.maxVisibleLines < 32 ? texte.maxVisibleLines : int.MaxValue;
                 float mesure = texte.GetPreferredValues(texte.text, rt.rect.width, 0f).y;
                 // The height needed lies between one line and the line limit, whatever the wrapped
                 // text measures.
