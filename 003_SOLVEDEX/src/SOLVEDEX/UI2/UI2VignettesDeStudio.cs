@@ -225,7 +225,8 @@ namespace SOLVEDEX.UI2
 
         private static void Terminer(string cle, UnityWebRequest requete, int tour)
         {
-            if (tour != generation)
+            UnityWebRequest courante;
+            if (tour != generation || !enVol.TryGetValue(cle, out courante) || courante != requete)
             {
                 // A stale reply is only disposed; it must not touch the maps, which now belong to
                 // another session.
