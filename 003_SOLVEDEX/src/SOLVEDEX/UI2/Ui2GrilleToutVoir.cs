@@ -662,14 +662,21 @@ namespace SOLVEDEX.UI2
         {
             int n = cellules.Count;
             if (n == 0) return;
-            // dy moves whole rows. For example, with 4 columns, focus 6 and dy 1 give 10, clamped
-            // to the last card.
-            int suivante = Mathf.Clamp(focus + dx + dy * colonnes, 0, n - 1);
+            // dy moves whole rows of the layout, to the card of the target row nearest in x;
+            // beyond the first or last row it clamps to the first or last card.
+            int actuelle = Mathf.Clamp(focus, 0, n - 1);
+            int rangeeVisee = cellules[actuelle].rangee + dy;
+            int derniereRangee = cellules[n - 1].rangee;
+            int depart = dy == 0 ? actuelle
+                : rangeeVisee < 0 ? 0
+                : rangeeVisee > derniereRangee ? n - 1
+                : CelluleDansLaRangee(rangeeVisee, cellules[actuelle].x);
+            int suivante = Mathf.Clamp(depart + dx, 0, n - 1);
             // Moving up past the first row leaves the grid for `voisinHaut`, when it is alive.
-            if (dy < 0 && focus + dy * colonnes < 0 && UI2NavigationDeSecours.Vivante(voisinHaut))
+            if (dy < 0 && rangeeVisee < 0 && UI2NavigationDeSecours.Vivante(voisinHaut))
             { EventSystem.current?.SetSelectedGameObject(voisinHaut.gameObject); return; }
             // Leaving downward past the last row happens only in panel mode.
-            if (dy > 0 && focus + dy * colonnes > n - 1 && UI2NavigationDeSecours.Vivante(voisinBas) && toucherValide)
+            if (dy > 0 && rangeeVisee > derniereRangee && UI2NavigationDeSecours.Vivante(voisinBas) && toucherValide)
             { EventSystem.current?.SetSelectedGameObject(voisinBas.gameObject); return; }
             else if (dx < 0 && dy == 0 && colonnes > 0 && focus % colonnes == 0 && UI2NavigationDeSecours.Vivante(voisinGauche))
             { EventSystem.current?.SetSelectedGameObject(voisinGauche.gameObject); return; }
@@ -679,6 +686,19 @@ namespace SOLVEDEX.UI2
             SelectionnerLeFocus();
             // En mode panneau, le focus désigne la carte.
             if (toucherValide) source?.CarteCentree(focus, false);
+        }
+
+        int CelluleDansLaRangee(int rangee, float x)
+        {
+            int meilleure = 0;
+            float ecartMin = float.MaxValue;
+            for (int i = 0; i < cellules.Count; i++)
+            {
+                if (cellules[i].rangee != rangee) continue;
+                float d = Mathf.Abs(cellules[i].x - x);
+                if (d < ecartMin) { ecartMin = d; meilleure = i; }
+            }
+            return meilleure;
         }
 
         public void SelectionnerLeFocus()
