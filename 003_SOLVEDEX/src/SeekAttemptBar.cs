@@ -64,6 +64,8 @@ public class SeekAttemptBar : MonoBehaviour
         if (player != null)
         {
             Vector2 vector2;
+            if (parentRect == null)
+                parentRect = transform.parent.GetComponent<RectTransform>();
             Vector2 vector2_2 = Camera3D.Instance.gameCamera.WorldToScreenPoint(player.transform.position);
             RectTransformUtility.ScreenPointToLocalPointInRectangle(this.parentRect, vector2_2, Camera3D.Instance.gameCamera, out vector2);
             // Places the bar 100 local units above the player's projected screen position.
