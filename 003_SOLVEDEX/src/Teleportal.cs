@@ -94,7 +94,7 @@ public class Teleportal : MonoBehaviour
     {
         flashTime = flashDuration;
         flashColor = inputColor;
-        glowColor = new Color(inputColor.r, inputColor.g, inputColor.b, glowColor.a);
+        glowColor = new Color(inputColor.r, inputColor.g, inputColor.b, initGlowColor.a);
         // Listeners receive the raw input colour.
         Flashed?.Invoke(this, inputColor);
     }
