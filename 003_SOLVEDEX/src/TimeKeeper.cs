@@ -250,9 +250,7 @@ public class TimeKeeper : Singleton<TimeKeeper>
             this.slowScale = slowScale;
             slowMoInDur = inDuration;
             slowMoOutDur = outDuration;
-            holdDuration += slowMoInDur + slowMoOutDur;
-
-            slowMoTimer = holdDuration;
+            slowMoTimer = 0;
             slowMoHoldDur = holdDuration;
         }
     }
