@@ -264,6 +264,7 @@ public class TrapFloor : MonoBehaviour
             if (risingTimer >= risingDuration)
             {
                 floor.transform.position = floorStartPos;
+                gameObject.layer = LayerMask.NameToLayer("Floor");
                 risingTimer = 0.0f;
                 fallState = FallState.Idle;
                 PlayableOnlineWorldReplication.NotifyTrapFloorStateChanged(this, fallState);
