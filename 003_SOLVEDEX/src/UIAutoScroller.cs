@@ -66,7 +66,7 @@ public class UIAutoScroller : MonoBehaviour
 
         float contentHeight = scrollRect.content.rect.height;
         float viewportHeight = scrollRectRT.rect.height;
-        // Scrollable distance. When this is zero, the divisions below give infinity or NaN.
+        // Scrollable distance. When this is zero, the divisions below are skipped.
         float scrollRange = contentHeight - viewportHeight;
 
         float totalHeight = scrollRect.content.rect.height;
@@ -81,14 +81,14 @@ public class UIAutoScroller : MonoBehaviour
 
         float centeredDifference = 0.0f;
 
-        if (length > buildingHeight)
+        if (!Mathf.Approximately(scrollRange, 0.0f) && length > buildingHeight)
         {
             centeredDifference = length - buildingHeight;
             float normalizedPointToAdd = (distanceFromTop + centeredDifference) / scrollRange;
             // Unscaled time keeps the scroll working while the game is paused.
             scrollRect.verticalNormalizedPosition = Mathf.Lerp(scrollRect.verticalNormalizedPosition, normalizedPointToAdd, scrollSpeed * Time.unscaledDeltaTime);
         }
-        else if (length < buildingTop)
+        else if (!Mathf.Approximately(scrollRange, 0.0f) && length < buildingTop)
         {
             centeredDifference = (length - buildingTop);
             float normalizedPointToAdd = (distanceFromTop + centeredDifference) / scrollRange;
