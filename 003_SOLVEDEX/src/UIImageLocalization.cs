@@ -14,10 +14,13 @@ public class UIImageLocalization : MonoBehaviour
 		{
 			return;
 		}
-		this.image = base.GetComponent<Image>();
-		// The sprite present at enable time is the fallback when no override matches the current
-		// language.
-		this.defaultSprite = this.image.sprite;
+		if (this.image == null)
+		{
+			this.image = base.GetComponent<Image>();
+			// The sprite present at first enable is the fallback when no override matches the current
+			// language.
+			this.defaultSprite = this.image.sprite;
+		}
 		for (int i = 0; i < this.spriteOverrides.Length; i++)
 		{
 			// The first matching entry wins; later duplicates for the same language are ignored.
