@@ -598,10 +598,10 @@ public class UILobbyPlayer : UIPlayer
                         Singleton<AudioManager>.Instance.PlayOneShotAndSetParameter("event:/ui/back", "playerID", playerID);
                     }
 
-                    // This is hard-coded to "Dash", not the Switch-aware join action. On a
-                    // non-Switch device, the press that readies up can also switch to the alt
-                    // character in the same frame.
-                    if(rewiredPlayer.GetButtonDown("Dash")) { // alt character...
+                    // This is hard-coded to "Dash", not the Switch-aware join action. It only
+                    // runs while still selecting, so a press that just readied up does not also
+                    // switch to the alt character in the same frame.
+                    if(readyState == ReadyState.Selecting && rewiredPlayer.GetButtonDown("Dash")) { // alt character...
                         if(currentGridCell != null && currentGridCell.altCharacter != null && GameManager.Instance.IsCharacterUnlocked(currentGridCell.altCharacter.characterType)) {
                             Singleton<AudioManager>.Instance.PlayOneShotAndSetParameter("event:/ui/alt_character", "playerID", playerID);
                             SelectAltGridCell(currentGridCell);
