@@ -92,8 +92,8 @@ public class UIMatchSettingMapsModule : UIMatchSettingModule
 
 	private void OnEnable()
 	{
-		// Toggles created in Enable after OnEnable get no OnToggleMap listener until the next
-		// disable and enable.
+		// Enable rebuilds the toggles while the module is still inactive, so the new toggles get
+		// their OnToggleMap listener here.
 		selectedMaps.OnValueChanged.AddListener(OnChangeSelectedMaps);
 
 		for (int i = 0; i < mapToggles.Count; i++)
@@ -165,6 +165,7 @@ public class UIMatchSettingMapsModule : UIMatchSettingModule
 		{
 			// Destroyed in reverse, then the list is cleared; destruction only happens at frame
 			// end.
+			autoScroller.selectables.Remove(mapToggles[i]);
 			Destroy(mapToggles[i].gameObject);
 		}
 
@@ -200,7 +201,7 @@ public class UIMatchSettingMapsModule : UIMatchSettingModule
 			numMapsForCurrentMatchType++;
 		}
 
-		// Added to selectables without clearing them first, so earlier entries remain there after
+		// Old toggles were removed from selectables above, so only the current ones remain after
 		// a rebuild.
 		autoScroller.selectables.AddRange(mapToggles);
 	}
@@ -236,7 +237,7 @@ public class UIMatchSettingMapsModule : UIMatchSettingModule
 			List<string> disabledLevelPaths = Singleton<SettingsManager>.Instance.MatchSettings.GetDisabledLevelPaths(Singleton<SettingsManager>.Instance.matchType);
 			if (disabledLevelPaths != null && !string.IsNullOrEmpty(levelPath))
 			{
-				if (mapToggles[i].isOn)
+				if (mapToggles[i].isOn || !mapToggles[i].IsUnlocked)
 				{
 					if (disabledLevelPaths.Contains(levelPath))
 					{
