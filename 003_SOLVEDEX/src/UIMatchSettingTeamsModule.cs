@@ -76,6 +76,11 @@ public class UIMatchSettingTeamsModule : UIMatchSettingModule
 
 	public override void Disable()
 	{
+		if (assignBotsToTeamsRoutine != null)
+		{
+			assignBotsToTeamsRoutine = null;
+			Singleton<UIManager>.Instance.eventSystem.sendNavigationEvents = true;
+		}
 		base.Disable();
 	}
 
@@ -425,6 +430,7 @@ public class UIMatchSettingTeamsModule : UIMatchSettingModule
 			}
 		}
 		Singleton<UIManager>.Instance.eventSystem.sendNavigationEvents = true;
+		assignBotsToTeamsRoutine = null;
 		CheckIfAllPlayersAreOnATeam();
 		yield break;
 	}
