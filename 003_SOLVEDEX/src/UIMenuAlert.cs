@@ -60,6 +60,7 @@ public class UIMenuAlert : UIMenuBase
 		// Resetting the timestamp restarts the countdown, so a burst of events keeps the banner
 		// up.
 		this.alertTimestamp = Singleton<TimeKeeper>.Instance.CurrentTimeUnscaled;
+		this.CancelFadeOut();
 		this.header.text = this.connectedString;
 		this.background.color = this.connectedColor;
 		this.connectedGlyph.SetActive(true);
@@ -70,6 +71,7 @@ public class UIMenuAlert : UIMenuBase
 	public void ControllerDisconnected()
 	{
 		this.alertTimestamp = Singleton<TimeKeeper>.Instance.CurrentTimeUnscaled;
+		this.CancelFadeOut();
 		this.header.text = this.disconnectedString;
 		this.background.color = this.disconnectedColor;
 		this.connectedGlyph.SetActive(false);
@@ -107,6 +109,16 @@ public class UIMenuAlert : UIMenuBase
 		{
 			Singleton<UIManager>.Instance.eventSystem.sendNavigationEvents = true;
 			this.UIResponse_Close();
+		}
+	}
+
+	private void CancelFadeOut()
+	{
+		if (this.isFadingOut)
+		{
+			this.isFadingOut = false;
+			this.canvasGroup.DOKill(false);
+			this.canvasGroup.alpha = 1f;
 		}
 	}
 
