@@ -65,7 +65,10 @@ public class UIMenuInstructions : UIMenuBase
 					}
 					else if (Singleton<SettingsManager>.Instance.currentPlatform != SettingsManager.Platform.Xbox)
 					{
-						this.UIResponse_Continue();
+						if (this.panelIndex > 0)
+						{
+							this.UIResponse_Continue();
+						}
 						break;
 					}
 					this.instructionPanels[this.panelIndex].Show(Singleton<GameManager>.Instance.players[i].GetComponent<RewiredController>().rewiredPlayer, this.panelIndex * 0.1f);
