@@ -10,7 +10,7 @@ public class UIOptionsModuleControls : UIOptionsModule
 
     private void Start()
     {
-        // Found once in Start, so binding buttons added after that never get their labels
+        // Found once, so binding buttons added after that never get their labels
         // refreshed.
         bindingButtons = GetComponentsInChildren<UIButtonBinding>();
     }
@@ -18,6 +18,11 @@ public class UIOptionsModuleControls : UIOptionsModule
     public override void Enable()
     {
         base.Enable();
+
+        if (bindingButtons == null)
+        {
+            bindingButtons = GetComponentsInChildren<UIButtonBinding>();
+        }
 
         // Labels are refreshed every time the page opens so they show the current bindings.
         RefreshAllBindingButtonLabels();
