@@ -54,7 +54,7 @@ public class VFXRico : MonoBehaviour
         }
 
         main = particles[0].main;
-        main.startColor = color - new Color(1, 1, 1, 1 - Mathf.Clamp01(strength / 90f));
+        main.startColor = color - new Color(0, 0, 0, 1 - Mathf.Clamp01(strength / 90f));
         particles[0].Play();
     }
 
