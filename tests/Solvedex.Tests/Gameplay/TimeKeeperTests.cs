@@ -48,6 +48,21 @@ namespace Solvedex.Tests.Gameplay
             Assert.Equal(scale, Time.timeScale);
         }
 
+        /// <summary>The time-warp power's warp (in 0.2 s, hold 6.3 s, out 1 s) still holds its slow scale after 2 s.</summary>
+        [Fact]
+        public void ATimeWarpHoldsItsSlowScaleForItsHoldDuration()
+        {
+            game.gameState = GameManager.GameState.Playing;
+            Time.captureDeltaTime = 0.05f;
+            try
+            {
+                time.SlowMoTimeWarp(6.3f, 0.2f, 1f, 0.4f);
+                for (int frame = 0; frame < 40; frame++) PlayerLoopDriver.RunFrame();
+                Assert.Equal(0.4f, Time.timeScale, 3);
+            }
+            finally { Time.captureDeltaTime = 0f; }
+        }
+
         [Fact]
         public void PausingTwiceStillUnpausesToTheEarlierScale()
         {
