@@ -118,8 +118,9 @@ public class Powerup : MonoBehaviour
 		{
 			velocity = Vector2.Reflect(velocity, rayResults.normal);
 			// Moves up to the contact point and backs off 0.01 along the direction, so the next
-			// cast does not start inside the obstacle.
-			moveAmount = rayResults.centroid - (Vector2)transform.position - direction * 0.01f;
+			// cast does not start inside the obstacle. Move multiplies this by the step, so the
+			// distance is divided by it.
+			moveAmount = (rayResults.centroid - (Vector2)transform.position - direction * 0.01f) / Time.fixedDeltaTime;
 		}
 		else
 		{
