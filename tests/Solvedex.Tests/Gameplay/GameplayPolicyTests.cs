@@ -96,5 +96,26 @@ namespace Solvedex.Tests.Gameplay
             Assert.True(step.Arrived);
             Assert.Equal(OnlineMovingObstaclePresentationPolicy.Static, step.State);
         }
+
+        [Fact]
+        public void ACarriageToggledBeforeItsStartKeepsTheToggle()
+        {
+            var carriageObject = new GameObject("Carriage");
+            try
+            {
+                var carriage = carriageObject.AddComponent<Rooftop5RouteObstacle>();
+                carriage.positions = new[] { Vector2.zero, new Vector2(4f, 0f) };
+                carriage.Toggle();
+                // The engine runs Start later, on the first frame the carriage is alive.
+                typeof(Rooftop5RouteObstacle).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(carriage, null);
+                Assert.True(carriage.Traversing);
+                Assert.Equal(MovingObstacle.MovementState.PreMoving, carriage.movementState);
+            }
+            finally
+            {
+                Object.DestroyImmediate(carriageObject);
+            }
+        }
     }
 }
