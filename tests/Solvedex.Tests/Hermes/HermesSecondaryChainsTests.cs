@@ -24,5 +24,29 @@ namespace Solvedex.Tests.Hermes
             for (int i = 0; i < saillies.Length; i++)
                 Assert.Equal(i == oreille || i == bras, saillies[i]);
         }
+
+        [Fact]
+        public void ASpringChainKeepsEachBoneAtItsRestOffsetWhenItStarts()
+        {
+            var racine = new GameObject("Queue0");
+            try
+            {
+                var milieu = new GameObject("Queue1");
+                milieu.transform.SetParent(racine.transform, false);
+                milieu.transform.localPosition = new Vector3(0f, 0.2f, 0f);
+                var bout = new GameObject("Queue2");
+                bout.transform.SetParent(milieu.transform, false);
+                bout.transform.localPosition = new Vector3(0f, 0.3f, 0f);
+                var ressort = racine.AddComponent<CreatureSpringChain>();
+                ressort.chain = new[] { racine.transform, milieu.transform, bout.transform };
+                ressort.Init();
+                Assert.Equal(new Vector3(0f, 0.2f, 0f), milieu.transform.localPosition);
+                Assert.Equal(new Vector3(0f, 0.3f, 0f), bout.transform.localPosition);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(racine);
+            }
+        }
     }
 }
