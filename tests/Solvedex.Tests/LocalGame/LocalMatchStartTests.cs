@@ -150,6 +150,37 @@ namespace Solvedex.Tests.LocalGame
             }
         }
 
+        /// <summary>Going back from Teams while the bots still take their teams: the navigation that their pass turned off is on again.</summary>
+        [Fact]
+        public void GoingBackFromTeamsWhileTheBotsMoveTurnsNavigationBackOn()
+        {
+            UIMenuLobby lobby = ReadyOneHumanAndTwoBots();
+            UIMenuMatchSettings settings = (UIMenuMatchSettings)ui.GetMenu(UIMenuBase.MenuType.MatchSettings);
+            ui.PushMenu(settings);
+            settings.UIResponse_TeamUp();
+            Assert.Equal(UIMatchSettingModule.MatchSetting.Teams, settings.GetCurrentMatchSettingModuleType());
+            PlayerLoopDriver.RunFrame();
+
+            lobby.uiPlayers[0].SetTeam(1);
+            Assert.False(ui.eventSystem.sendNavigationEvents);
+            typeof(UIMenuMatchSettings).GetMethod("GoToPreviousSetting", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(settings, null);
+
+            Assert.Equal(UIMatchSettingModule.MatchSetting.GameMode, settings.GetCurrentMatchSettingModuleType());
+            Assert.True(ui.eventSystem.sendNavigationEvents);
+        }
+
+        /// <summary>The options' controls page opened for the first time shows its key labels.</summary>
+        [Fact]
+        public void TheOptionsControlsPageOpensTheFirstTime()
+        {
+            UIMenuOptions options = (UIMenuOptions)ui.GetMenu(UIMenuBase.MenuType.Options);
+            ui.PushMenu(options);
+
+            options.UIResponse_GoToOptionsModuleControls();
+
+            Assert.True(options.GetComponentInChildren<UIOptionsModuleControls>().gameObject.activeInHierarchy);
+        }
+
         /// <summary>
         /// The person's keyboard in the network menu that Main's button opens: Join, the address field
         /// edited, its address erased; typed letters are not taken and the empty address is refused with
