@@ -72,8 +72,8 @@ namespace SOLVEDEX.UI2
                     {
                         maillage = new Mesh { name = nom + "_" + rendu.name, hideFlags = HideFlags.DontSave };
                         // BakeMesh without scale leaves the bake in the skinned renderer's space
-                        // without its world scale, which is why a baked node gets a world scale of
-                        // one below.
+                        // without its world scale, so the node below gets the renderer's world
+                        // scale.
                         skinne.BakeMesh(maillage, false);
                         bakee = true;
                     }
@@ -95,7 +95,7 @@ namespace SOLVEDEX.UI2
                     // The target world scale is divided by the copy root's world scale per axis.
                     // For example, world scale 2 under a root of scale 0.5 gives local scale 4. A
                     // zero axis on the root would divide by zero.
-                    Vector3 echelleMonde = bakee ? Vector3.one : rendu.transform.lossyScale;
+                    Vector3 echelleMonde = rendu.transform.lossyScale;
                     Vector3 echelleDeLaCopie = copie.transform.lossyScale;
                     noeud.transform.localScale = new Vector3(echelleMonde.x / echelleDeLaCopie.x, echelleMonde.y / echelleDeLaCopie.y, echelleMonde.z / echelleDeLaCopie.z);
 
