@@ -428,7 +428,7 @@ public class CreatureFaceController : MonoBehaviour
         if (skinned != null)
         {
             var cuit = new Mesh();
-            try { skinned.BakeMesh(cuit, true); sommets = cuit.vertices; }
+            try { skinned.BakeMesh(cuit, false); sommets = cuit.vertices; }
             finally { Destroy(cuit); }
         }
         else sommets = faceMesh.vertices;
