@@ -56,5 +56,17 @@ namespace Solvedex.Tests.UI2Views
             Assert.True(ecran.etat.alpha > 0f);
             Assert.Empty(banc.Erreurs);
         }
+
+        // A served board link with no candidate between the candidates prefix and /board is
+        // refused, not thrown out of the snapshot read.
+        [Fact]
+        public void UneRouteDePlancheSansCandidatEstRefusee()
+        {
+            const string id = "cre_0123456789abcdef0123456789abcdef";
+            string candidats = UI2CreationContrat.RouteDe(id) + "/candidates/";
+
+            Assert.True(UI2CreationContrat.EstUneRouteDePlancheDe(id, candidats + "c7/board"));
+            Assert.False(UI2CreationContrat.EstUneRouteDePlancheDe(id, candidats + "board"));
+        }
     }
 }
