@@ -159,6 +159,8 @@ namespace TMPro
         public int lastCharacterIndex;
         public float width;
         public float baseline;
+        public float ascender;
+        public float descender;
     }
 
     public struct TMP_MeshInfo
@@ -325,6 +327,15 @@ namespace TMPro
             info.lineCount = shown.Length == 0 ? 0 : line + 1;
             info.wordCount = shown.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
             info.lineInfo = new TMP_LineInfo[info.lineCount];
+            // Lines are stacked from the top of the rect inside the margins, each one line height
+            // tall, as GetPreferredValues counts them.
+            float lineHeight = m_fontSize * (1f + lineSpacing * 0.01f);
+            float top = (rectTransform != null ? rectTransform.rect.yMax : 0f) - margin.y;
+            for (int l = 0; l < info.lineCount; l++)
+            {
+                info.lineInfo[l].ascender = top - l * lineHeight;
+                info.lineInfo[l].descender = top - (l + 1) * lineHeight;
+            }
             havePropertiesChanged = false;
             OnPreRenderText?.Invoke(info);
         }
