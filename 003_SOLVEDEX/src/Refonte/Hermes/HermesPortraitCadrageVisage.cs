@@ -40,7 +40,7 @@ namespace Refonte.Hermes
             var cuit = new Mesh();
             try
             {
-                rendu.BakeMesh(cuit, true);
+                rendu.BakeMesh(cuit, false);
                 var vertices = cuit.vertices;
                 var uv = cuit.uv;
                 var triangles = cuit.triangles;
