@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using SOLVEDEX.UI2;
 using UnityEngine.UI;
 using Xunit;
@@ -20,6 +22,33 @@ namespace Solvedex.Tests.UI2Views
             descripteur = new UI2ContenuDescripteur { id = id }, sorte = UI2Galerie.Sorte.Piece, auteur = auteur, version = 1,
             emplacement = UI2CreationContrat.Emplacement.Chapeaux, recuDExposition = "recu-1",
         };
+
+        // A service that keeps each read pending until the test answers it.
+        private sealed class GalerieEnAttente : UI2Galerie.IGalerie
+        {
+            public readonly List<UI2Galerie.Demande> Demandes = new List<UI2Galerie.Demande>();
+            public readonly List<Action<UI2Galerie.Page>> Reponses = new List<Action<UI2Galerie.Page>>();
+            public bool Disponible => true;
+            public string Indisponibilite => string.Empty;
+            public bool TriPopulairesServi => true;
+            public void Lister(UI2Galerie.Demande demande, Action<UI2Galerie.Page> fini) { Demandes.Add(demande); Reponses.Add(fini); }
+            public void Signaler(string clef, UI2Galerie.Rapport rapport, Action<UI2Creation.Reponse> fini) { }
+        }
+
+        // A filter picked while a page is still being read is fetched once that read answers.
+        [Fact]
+        public void UnFiltreChoisiPendantUneLectureEstLu()
+        {
+            var service = new GalerieEnAttente();
+            UI2Galerie.Service = service;
+            UI2Galerie.Relire();
+            UI2Galerie.Filtrer(UI2Galerie.FiltreChapeaux);
+
+            service.Reponses[0](new UI2Galerie.Page { succes = true, fiches = new List<UI2Galerie.Fiche>(), page = 0, pages = 1 });
+
+            Assert.Equal(2, service.Demandes.Count);
+            Assert.Equal(UI2Galerie.FiltreChapeaux, service.Demandes[1].filtre);
+        }
 
         // A gallery entry opens in its own view, signed by its author, and the view closes on Close.
         [Fact]
