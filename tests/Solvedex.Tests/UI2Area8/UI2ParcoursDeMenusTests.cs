@@ -54,6 +54,19 @@ namespace Solvedex.Tests.UI2Area8
             Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Passe, "hat_cap")));
         }
 
+        // The reward reveal puts the rarer of two moments first.
+        [Fact]
+        public void LePlusRareDeDeuxMomentsPasseDevant()
+        {
+            Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Partie, "hat_cap", 1)));
+            Assert.True(UI2FileDesMoments.Ajouter(Moment(UI2GenreDeMoment.ObjetPorte, UI2SourceDuMoment.Partie, "glasses_snorkel", 3)));
+
+            UI2FileDesMoments.MettreLesPlusRaresEnPlein(2);
+
+            Assert.Equal("glasses_snorkel", UI2FileDesMoments.A(0).objet);
+            Assert.Equal("hat_cap", UI2FileDesMoments.A(1).objet);
+        }
+
         // Where the token sheet sends the player: an account to verify first, then a shop that sells
         // tokens, then the pass; an unreachable first choice sends nowhere rather than further down.
         [Theory]
