@@ -66,6 +66,22 @@ namespace Solvedex.Tests.UI2Area8
             Assert.Equal(0, collecteur.EchecsConsecutifs);
         }
 
+        // A pause and resume before the game asks for a session opens none; the game's own start then
+        // opens it and records its session_start.
+        [Fact]
+        public void UnePauseAvantLaSessionNOuvreRienEtLeDepartEstEnregistre()
+        {
+            hote.SendMessage("OnApplicationPause", true);
+            hote.SendMessage("OnApplicationPause", false);
+            Assert.False(collecteur.SessionOuverte);
+
+            collecteur.OuvrirLaSession(null);
+
+            Assert.True(collecteur.SessionOuverte);
+            Assert.Contains(collecteur.File.Evenements, e => e.type == UI2Telemetrie.TypeSessionStart);
+            Assert.True(collecteur.File.Sauver());
+        }
+
         // Withdrawing consent, or the server closing the capability, erases what waits and records nothing more.
         [Theory]
         [InlineData(false, true)]
