@@ -36,6 +36,52 @@ namespace Solvedex.Tests.UI2Area8
             Assert.Equal(attendue, UI2ParcoursSocial.SecondesAvantLaProchaineSonde(depuis, servi));
         }
 
+        // A link whose first completion comes back too early still asks the cession question when the
+        // next completion answers that the address is held: the early call does not count.
+        [Fact]
+        public void UneConclusionTropTotNeSautePasLaQuestionDeCession()
+        {
+            var hote = new UnityEngine.GameObject("UI2SocialRoutine");
+            UI2SocialRoutine routine = UI2SocialRoutine.Ouvrir(hote);
+            UI2ParcoursSocial.SubstituerLaPlateformePourLesBancs(() => true);
+            UI2ParcoursSocial.SubstituerLeNavigateurPourLesBancs(url => true);
+            try
+            {
+                var reponses = new System.Collections.Generic.Queue<UI2ParcoursSocial.Verdict>();
+                reponses.Enqueue(UI2ParcoursSocial.Verdict.De(Issue.CodePasEncoreArrive, "google"));
+                reponses.Enqueue(UI2ParcoursSocial.Verdict.Refuse(
+                    UI2Auth.Resultat.Refus(UI2Auth.Motif.Ok, 0, "social_email_held_unverified"), "google"));
+                routine.Horloge = () => 10f;
+                routine.TransportDuDepart = (f, i, fini) => fini(new UI2ParcoursSocial.Depart
+                {
+                    verdict = UI2ParcoursSocial.Verdict.De(Issue.Connecte, f),
+                    url = "https://example.test/auth", etat = "etat", jeton = "jeton", secondesAvantEcheance = 900f
+                });
+                routine.TransportDeLaSonde = (f, e, j, fini) => fini(new UI2ParcoursSocial.ReponseDeSonde
+                {
+                    Servie = true, etat = UI2ParcoursSocial.EtatDuFlux.Pret
+                });
+                routine.TransportDeLaConclusion = (f, e, j, m, ceder, fini) => fini(reponses.Dequeue());
+
+                // The screen takes the question as soon as it is asked.
+                Assert.True(routine.LancerUneLiaison("google", "secret", v => { }, () =>
+                {
+                    if (routine.QuestionDeCessionPosee) routine.PrendreLaQuestionDeCession(null, null);
+                }));
+                routine.JAiFini();
+                Assert.Equal(1, reponses.Count);
+                routine.JAiFini();
+
+                Assert.True(routine.QuestionDeCessionPrise);
+            }
+            finally
+            {
+                routine.ResetForTests();
+                UI2ParcoursSocial.ResetForTests();
+                UnityEngine.Object.DestroyImmediate(hote);
+            }
+        }
+
         // A link completion is replayed under one key per flow state, derived (SHA-256), never the state itself.
         [Fact]
         public void LaClefDeLiaisonDeriveDeLEtatDuFlux()
