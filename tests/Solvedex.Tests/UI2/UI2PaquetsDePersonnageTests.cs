@@ -4,7 +4,7 @@ using System.IO.Compression;
 using SOLVEDEX.UI2;
 using Xunit;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     public sealed class UI2PaquetsDePersonnageTests : IDisposable
     {

@@ -1,7 +1,7 @@
 using SOLVEDEX.UI2;
 using Xunit;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     [Collection("Environment")]
     public sealed class UI2SecoursDeBootTests : System.IDisposable

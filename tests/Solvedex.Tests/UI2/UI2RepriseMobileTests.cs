@@ -3,7 +3,7 @@ using System.IO;
 using SOLVEDEX.UI2;
 using Xunit;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     public sealed class UI2RepriseMobileTests : IDisposable
     {

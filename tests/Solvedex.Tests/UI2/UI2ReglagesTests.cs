@@ -4,7 +4,7 @@ using SOLVEDEX.UI2;
 using UnityEngine;
 using Xunit;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     [Collection("Environment")]
     public sealed class UI2ReglagesTests : IDisposable

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using Destination = SOLVEDEX.UI2.UI2TokenInfoModal.DestinationDObtention;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     [Collection("Environment")]
     public sealed class UI2ParcoursDeMenusTests : System.IDisposable

@@ -2,7 +2,7 @@ using System;
 using SOLVEDEX.UI2;
 using Xunit;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     [Collection("Environment")]
     public sealed class UI2PaiementPorteTests : IDisposable

@@ -3,7 +3,7 @@ using Xunit;
 using Etape = SOLVEDEX.UI2.UI2ParcoursSocial.Etape;
 using Issue = SOLVEDEX.UI2.UI2ParcoursSocial.Issue;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     public sealed class UI2ParcoursSocialTests
     {

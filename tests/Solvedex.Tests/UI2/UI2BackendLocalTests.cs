@@ -10,7 +10,7 @@ using SOLVEDEX.UI2;
 using UnityEngine;
 using Xunit;
 
-namespace Solvedex.Tests.UI2Area8
+namespace Solvedex.Tests.UI2
 {
     // The backend is a listener on 127.0.0.1, set through the game's own SOLVEDEX_ONLINE_URL.
     [Collection("Environment")]
