@@ -3,7 +3,7 @@ using SOLVEDEX.MiseAJour;
 using SOLVEDEX.UI2;
 using Xunit;
 
-namespace Solvedex.Tests.A7
+namespace Solvedex.Tests.Online
 {
     public sealed class LecturesDuContratTests
     {

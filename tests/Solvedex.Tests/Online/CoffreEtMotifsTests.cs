@@ -1,7 +1,7 @@
 using SOLVEDEX.Online;
 using Xunit;
 
-namespace Solvedex.Tests.A7
+namespace Solvedex.Tests.Online
 {
     public sealed class CoffreEtMotifsTests
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using SOLVEDEX.Online;
 using Xunit;
 
-namespace Solvedex.Tests.A7
+namespace Solvedex.Tests.Online
 {
     public sealed class TempsReelEtatTests
     {
