@@ -207,8 +207,6 @@ namespace SOLVEDEX.UI2
 
         void LateUpdate()
         {
-            // hoteDEcran is never assigned in this class, so this call relies on EstCache
-            // accepting a null receiver.
             if (hoteDEcran.EstCache(this))
             {
                 return;

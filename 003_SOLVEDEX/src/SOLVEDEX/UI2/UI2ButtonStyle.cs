@@ -494,7 +494,6 @@ namespace SOLVEDEX.UI2
         }
 
         public virtual void OnPointerDown(PointerEventData eventData) {
-            // hoteDEcran is never assigned in this class.
             if (hoteDEcran.EstCache(this)) {
  return;
  }
