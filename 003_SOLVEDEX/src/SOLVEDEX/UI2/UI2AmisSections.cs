@@ -5,7 +5,7 @@ using System.Globalization;
 namespace SOLVEDEX.UI2
 {
     /// <summary>
-    /// Classement et groupage de la famille SOCIAL, en pur (Step 44).
+    /// Classement et groupage de la famille SOCIAL, en pur.
     /// La liste des amis servie par le backend est a plat ;
     /// l'ecran l'attend en sections visibles et repliables, avec les bloques dessous.
     /// Les etats de presence viennent tous du champ presence d'un ami deja

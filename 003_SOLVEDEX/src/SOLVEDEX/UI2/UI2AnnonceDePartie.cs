@@ -7,8 +7,8 @@ using UI2R = SOLVEDEX.UI2.UI2RetourEnPartie;
 namespace SOLVEDEX.UI2
 {
     /// <summary>
-    /// UNE carte du relais de partie, posee par <c>UI2RetourEnPartie</c>
-    /// (Step 39 §7). Le hote la pose, la retire, et pilote la pile : ce composant
+    /// UNE carte du relais de partie, posee par <c>UI2RetourEnPartie</c>.
+    /// Le hote la pose, la retire, et pilote la pile : ce composant
     /// n'en sait pas plus que ce que le stimulus lui donne.
     ///
     /// Il ne possede aucun libelle. L'invite « appuie sur A pour rejoindre » n'est

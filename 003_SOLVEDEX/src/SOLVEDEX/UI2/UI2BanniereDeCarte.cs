@@ -5,13 +5,13 @@ using UnityEngine.UI;
 namespace SOLVEDEX.UI2
 {
     // ================================================================
-    // V4 — Les bannières de cartes : le composant qui pose la bannière
+    // Les bannières de cartes : le composant qui pose la bannière
     //      sur une carte (couvrir, monter, fondu) et le composant porté
     //      par la racine du prefab de bannière, avec ses deux formats.
     // ================================================================
 
     /// <summary>
-    /// La pose d'une bannière (V4) : le prefab de la bannière, couvert au
+    /// La pose d'une bannière : le prefab de la bannière, couvert au
     /// format demandé et rogné par la forme de la carte. Un repli mat est
     /// montré tant qu'aucun contenu n'est monté ; un contenu arrivé après
     /// coup apparaît en fondu. Un calque « Fondu » peut aussi être posé

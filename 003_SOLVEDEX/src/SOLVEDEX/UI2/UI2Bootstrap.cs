@@ -665,7 +665,7 @@ namespace SOLVEDEX.UI2
                 }
             }
 
-            // ÉTAPE 02 — Les chemins du harnais et la variable de développement gardent leur priorité
+            // Les chemins du harnais et la variable de développement gardent leur priorité
             // sur le démarrage par défaut : l'Accueil n'est résolu que si aucun des deux n'a répondu.
             if (captureArmed)
             {
@@ -685,7 +685,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// ÉTAPE 02 — Entre dans les menus UI2 par l'entrée choisie. L'issue (poussée, refusée ou en panne)
+        /// Entre dans les menus UI2 par l'entrée choisie. L'issue (poussée, refusée ou en panne)
         /// est toujours annoncée à la mise à jour, même quand l'ouverture lève une exception.
         /// </summary>
         public static bool EntrerDansLesMenus(string entry)

@@ -5,13 +5,13 @@ using UnityEngine.UI;
 namespace SOLVEDEX.UI2
 {
     // ================================================================
-    // V4 suite — La coquille des icônes d'items : le disque du portrait,
+    // La coquille des icônes d'items : le disque du portrait,
     //      les calques d'image en couleurs et la voie « un seul sprite »
     //      pour les petites tailles.
     // ================================================================
 
     /// <summary>
-    /// La coquille des icônes d'items (V4) : adapte ses calques au
+    /// La coquille des icônes d'items : adapte ses calques au
     /// diamètre réel du portrait.
     /// </summary>
     [DisallowMultipleComponent]

@@ -4,14 +4,14 @@ using UnityEngine.UI;
 namespace SOLVEDEX.UI2
 {
     // ================================================================
-    // V4 — Les effets d'image du projet, rendus par un shader partagé.
+    // Les effets d'image du projet, rendus par un shader partagé.
     //      Le composant écrit par sommet le code de l'effet, sa période,
     //      sa phase et le clip (uv1), ses paramètres (uv2) et la forme
     //      (uv3).
     // ================================================================
 
     /// <summary>
-    /// Un effet appliqué à un `Graphic` (V4) : un mesh effect qui pose le
+    /// Un effet appliqué à un `Graphic` : un mesh effect qui pose le
     /// matériau partagé et transmet au shader, par sommet, le mode, les
     /// paramètres et la découpe analytique sur une forme.
     /// </summary>

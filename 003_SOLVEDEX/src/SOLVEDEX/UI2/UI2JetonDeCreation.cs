@@ -4,7 +4,7 @@ using UnityEngine;
 namespace SOLVEDEX.UI2
 {
     /// <summary>
-    /// P2.G3 — jeton de pouvoir de création du personnage.
+    /// Jeton de pouvoir de création du personnage.
     ///
     /// Ce fichier ne touche AUCUNE surface d'écran. Il dit oui ou non, et il
     /// choisit la colonne à montrer ; la mise en scène est l'affaire de
@@ -59,7 +59,7 @@ namespace SOLVEDEX.UI2
         public const string TierInconnuTag = "UI2_TIER_INCONNU";
 
         /// <summary>
-        /// P2.G12 — les termes du catalogue qui nomment les lettres du
+        /// Les termes du catalogue qui nomment les lettres du
         /// portefeuille, résolus par UI2Strings.
         /// </summary>
         public const string TermeBeep = "ui2_tier_beep";
@@ -78,7 +78,7 @@ namespace SOLVEDEX.UI2
         public static bool PlusTardAcquitte = true;
 
         /// <summary>
-        /// P2.G12 — publie les noms de tiers servis par les capabilities ;
+        /// Publie les noms de tiers servis par les capabilities ;
         /// une source sans noms les oublie tous.
         /// </summary>
         public static void PublierLesNomsServis(UI2BackendCapabilities source)
@@ -107,7 +107,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// P2.G15 — UN nom de tier servi par les règles de grade. Un nom vide
+        /// UN nom de tier servi par les règles de grade. Un nom vide
         /// ou un tier inconnu ne change rien ; ne touche pas aux autres rangs.
         /// </summary>
         public static void PublierUnNomServi(string tier, string nom)
@@ -343,7 +343,7 @@ namespace SOLVEDEX.UI2
                 return false;
             }
 
-            // P2.G12 — has_creation_token est la PERMISSION de créer ; la
+            // has_creation_token est la PERMISSION de créer ; la
             // garde est lue sur l'instantané du compte. « Plus tard »
             // acquitte la siglaison, pas le jeton.
             if (!compte.hasCreationToken) { raison = "has_creation_token=false"; return false; }
@@ -378,7 +378,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// P2.G18 — le RETOUR d'une épreuve du menu : le jeton est-il encore
+        /// Le RETOUR d'une épreuve du menu : le jeton est-il encore
         /// là ? Le compte doit être servi et lisible, et has_creation_token
         /// y être relu vrai.
         /// </summary>

@@ -175,7 +175,7 @@ namespace SOLVEDEX.UI2
             var raison = ApplyEntry(boutonRejoindre,
                                     "custom_lobby",
                                     cible, false);
-            // P2.G15 — seul un code complet se tente ; un champ incomplet
+            // Seul un code complet se tente ; un champ incomplet
             // rend le bouton inutilisable.
             var saisieComplete = saisie != null && saisie.EstComplet;
             if (raison.Length == 0 && !saisieComplete)
@@ -227,7 +227,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// P2.G3 — la légende de l'Héberger suit l'état de l'hébergement :
+        /// La légende de l'Héberger suit l'état de l'hébergement :
         /// son terme est résolu dans la langue courante, le texte en place
         /// servant de repli.
         /// </summary>
@@ -267,7 +267,7 @@ namespace SOLVEDEX.UI2
             return legendeDHeberger;
         }
 
-        /// <summary>P2.G16 — le ton du bloc de la raison suit l'état servi
+        /// <summary>Le ton du bloc de la raison suit l'état servi
         /// (attente au repos, refus à la tentative).</summary>
         public void PoserLeTonDeLaRaison(UI2BlocDeRefus.Ton ton)
         {
@@ -308,7 +308,7 @@ namespace SOLVEDEX.UI2
         {
             // This guard repeats the button state because the field's Valide also calls here.
             if (saisie == null || !saisie.EstComplet) return;
-            // P2.G4 — le geste réel est délégué au pont quand il le prend.
+            // Le geste réel est délégué au pont quand il le prend.
             if (UI2GameBridge.PrendreLeGesteRejoindre())
             {
                 Debug.Log("[BBBUI2] UI2_REJOINDRE role=invite route=reelle geste=delegue-au-pont");
@@ -343,7 +343,7 @@ namespace SOLVEDEX.UI2
             // session untouched.
             if (!UI2LobbySession.EntrerCommeInvite(saisie.Code))
             {
-                // P2.G17 — une partie sans place pour le joueur : le refus
+                // Une partie sans place pour le joueur : le refus
                 // est visible et le code reste au champ.
                 refusDeLaTentative = "partie_pleine";
                 RafraichirLeBouton();
@@ -360,7 +360,7 @@ namespace SOLVEDEX.UI2
 
         public void Heberger()
         {
-            // P2.G4 — geste réel : délégué au pont ; la route d'ordre reste
+            // Geste réel : délégué au pont ; la route d'ordre reste
             // derrière.
             if (UI2GameBridge.PrendreLeGesteHeberger())
             {
@@ -386,7 +386,7 @@ namespace SOLVEDEX.UI2
             // le champ se ferme seul, et c'est le geste retour suivant qui
             // ressort.
             if (saisie != null && saisie.AbsorbeLAnnulation()) return;
-            // P2.G4 — l'attente réelle s'annule sur le retour ; l'écran reste.
+            // L'attente réelle s'annule sur le retour ; l'écran reste.
             if (UI2GameBridge.AnnulerLAttenteDuSalon())
             {
                 Debug.Log(

@@ -49,7 +49,7 @@ namespace SOLVEDEX.UI2
         public TextMeshProUGUI mentionSuite;
         public UI2ButtonStyle boutonVoirPlus;
 
-        /// <summary>Le trait de fin de liste (UI2 Lot 10) : la césure du dernier page, légitime — elle le dit, la liste ne se paie pas en silence.</summary>
+        /// <summary>Le trait de fin de liste : la césure du dernier page, légitime — elle le dit, la liste ne se paie pas en silence.</summary>
         public GameObject finDeListe;
 
         public const float EcartFinDeListe = 33f;
@@ -118,7 +118,7 @@ namespace SOLVEDEX.UI2
             }
             else
             {
-                // Priorité au chantier (UI2 Lot 14) : le capitaine qui ouvre le panneau rouge veut voir pourquoi.
+                // Priorité au chantier : le capitaine qui ouvre le panneau rouge veut voir pourquoi.
                 onglet = OngletALOuverture(onglet);
             }
             UI2CourrierEnDirect.OublierLesTentatives();
@@ -454,7 +454,7 @@ namespace SOLVEDEX.UI2
             PoserSelonLaCadence(Application.isPlaying);
         }
 
-        /// <summary>Les tests déroulent la consommation synchrone de la file; le panneau suit toujours (UI2 Lot 13 / Lot 10).</summary>
+        /// <summary>Les tests déroulent la consommation synchrone de la file; le panneau suit toujours.</summary>
         private void PoserSelonLaCadence(bool progressive)
         {
             // A disabled object in Play mode is not painted; the next enable or Init paints it.
@@ -475,7 +475,7 @@ namespace SOLVEDEX.UI2
             PoserLesBadges();
             // Le carré de filtre est mort : personne ne le voyait et il ne faisait rien. La raison qu'il
             // occupait se tait désormais — une phrase qui ne concerne que l'onglet Actualités (hors prestation)
-            // s'affichait sous Demandes. RefusTag n'est posé que dans le panneau (Lot 15).
+            // s'affichait sous Demandes. RefusTag n'est posé que dans le panneau.
             if (raison != null) { raison.text = string.Empty; raison.gameObject.SetActive(false); }
             // Old rows go back to their pools or are destroyed before the new ones are built.
             // cellules must only hold rows of the current paint.
@@ -740,7 +740,7 @@ namespace SOLVEDEX.UI2
             if (saisissable && style.label != null) style.label.color = style.CouleurDuLibelle(actif, true);
         }
 
-        /// <summary>Les compteurs du courrier — la même lecture que la colonne mobile, par le même chemin commun (UI2 Lot 4).</summary>
+        /// <summary>Les compteurs du courrier — la même lecture que la colonne mobile, par le même chemin commun.</summary>
         private void PoserLesBadges()
         {
             PoserUnBadge(badgeDemandes, badgeDemandesTexte, UI2Social.DemandesEnAttente);
@@ -781,7 +781,7 @@ namespace SOLVEDEX.UI2
         private int pageDesDemandes;
         private bool reclamationEnVol;
         private bool repliEnCours;
-        /// <summary>Le couvrir a réveillé l'ouvreur pendant le repli : son rafraîchissement passe par cette porte et ne faisait rien (contrat B2).</summary>
+        /// <summary>Le couvrir a réveillé l'ouvreur pendant le repli : son rafraîchissement passe par cette porte et ne faisait rien.</summary>
         private bool repeinteDifferee;
 
         /// <summary>Un seul « Voir plus » en vol à la fois.</summary>
@@ -790,7 +790,7 @@ namespace SOLVEDEX.UI2
 
         private void AssurerLesFantomes()
         {
-            // Même prefab que le hall : le trait gris de pierre — rien à envier au courrier (UI2 Lot 11, CONTRAT-B2).
+            // Même prefab que le hall : le trait gris de pierre — rien à envier au courrier.
             if (fantomes == null) fantomes = UI2RangeeFantome.Installer(liste, UI2RangeeFantome.Silhouette.De(
                 173f, 96f, 0.55f, 0.35f), 3);
         }
@@ -1106,7 +1106,7 @@ namespace SOLVEDEX.UI2
             });
         }
 
-        /// <summary>Actualités (UI2 Lot 15.1).</summary>
+        /// <summary>Actualités.</summary>
         private int PoserLesActualites(string langue)
         {
             IList<UI2Social.Actualite> actualites = UI2Social.Actualites;

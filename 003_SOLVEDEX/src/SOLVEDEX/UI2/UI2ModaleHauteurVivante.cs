@@ -207,7 +207,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// REPASSE-2g tour 4 (CONNEXION) : variante qui peut forcer le rangement sous la carte.
+        /// Variante qui peut forcer le rangement sous la carte.
         ///
         /// La version par défaut BASCULE l'invite au coin bas-gauche de l'écran dès que la carte touche le
         /// bout d'écran. `forcer=vrai` neutralise la bascule et garde l'invite sous la carte, MÊME SI la carte

@@ -361,7 +361,7 @@ namespace SOLVEDEX.UI2
             }
         }
 
-        /// <summary>REPASSE-2g WEBGL BUILD MOBILE 3 : éteindre le bloc rang RP du slot 1v1 sur le boot d'attente.</summary>
+        /// <summary>Éteindre le bloc rang RP du slot 1v1 sur le boot d'attente.</summary>
         public void MasquerRang()
         {
             if (blocRang != null)

@@ -767,7 +767,7 @@ namespace SOLVEDEX.UI2
             XpDeSaison = 2,
             /// <summary>XP de compte et avancée de défi : jamais du butin (R9).</summary>
             HorsButin = 3,
-            /// <summary>Hors contrat v2 : non sommé, jamais affiché comme du butin (R4).</summary>
+            /// <summary>Hors contrat v2 : non sommé, jamais affiché comme du butin.</summary>
             Inconnue = 0,
         }
 
