@@ -110,7 +110,7 @@ namespace SOLVEDEX.UI2
         }
 
         /// <summary>
-        /// Le studio d'achat — la composition de la page (B9-10, 2026-06-03).
+        /// Le studio d'achat — la composition de la page.
         /// </summary>
         public static class Boutique6
         {
@@ -296,7 +296,7 @@ namespace SOLVEDEX.UI2
             }
         }
 
-        /// <summary>Les constantes partagées par les pages de la boutique (lot B9-07).</summary>
+        /// <summary>Les constantes partagées par les pages de la boutique.</summary>
         public static class Boutique
         {
             /// <summary>
@@ -406,7 +406,7 @@ namespace SOLVEDEX.UI2
             public static readonly Color PassePremiumLisere = Hex("#F2CE6B", 1f);
         }
 
-        /// <summary>Les boutons doux de l'accueil (B9-13, 2026-06-03).</summary>
+        /// <summary>Les boutons doux de l'accueil.</summary>
         public static class BoutonsDoux
         {
             public const float Adoucir = 0.4f;
@@ -493,7 +493,7 @@ namespace SOLVEDEX.UI2
             public static readonly Color FocusHaloSurJaune = Hex("#EE9A2E", 0.5f);  // le halo sur jaune — l'ambre pour ne pas se perdre
             public static readonly Color FocusAnneauBleu   = Hex("#4D82FF", 0.85f);
             public static readonly Color FocusHaloBleu     = Hex("#4D82FF", 0.45f);
-            /// <summary>B9-13 — l'ombre de contact plus douce que l'ombre du bouton.</summary>
+            /// <summary>L'ombre de contact plus douce que l'ombre du bouton.</summary>
             public static readonly Vector4 OmbreDeContact = new Vector4(0f, 0.06f, 0.20f, 0f);
 
             public static readonly Color DesigneeHalo      = Hex("#FDC93A", 0.92f); // l'anneau d'or du « préféré »
@@ -610,7 +610,7 @@ namespace SOLVEDEX.UI2
             public const float PlaqueTitreY = -26f;
             public const float PlaquePseudoCorps = 40f;
 
-            // L'éditeur d'identité (B9-12, 2026-06-06)
+            // L'éditeur d'identité
             public const float EditeurMarge = 36f;
             public const float EditeurEnteteY = 44f;
             public const float EditeurFiletY = 80f;

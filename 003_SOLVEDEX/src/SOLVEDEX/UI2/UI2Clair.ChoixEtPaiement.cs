@@ -334,7 +334,7 @@ namespace SOLVEDEX.UI2
             public const float ReglagesBoutonRayon = 36f;
         }
 
-        // ── Titres et préambules (R2F) ──────────────────────────────────────────
+        // ── Titres et préambules ──────────────────────────────────────────
         public static class TitresR2F
         {
             /// <summary>

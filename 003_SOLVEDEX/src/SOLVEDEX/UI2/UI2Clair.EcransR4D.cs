@@ -4,7 +4,7 @@ using UnityEngine.UI;
 namespace SOLVEDEX.UI2
 {
     /// <summary>
-    /// Mesures R4D du phare solo et de la synthese de fin de combat.
+    /// Mesures du phare solo et de la synthese de fin de combat.
     /// </summary>
     public static partial class UI2Clair
     {
