@@ -13,37 +13,37 @@ namespace SOLVEDEX.UI2
 		/// </summary>
 		private IEnumerable<bool> AppliquerLaCollectionParUnites()
 		{
-			axu enumerateur = new axu(-2);
-			enumerateur.ixt = this;
+			OuvertureParUnites enumerateur = new OuvertureParUnites(-2);
+			enumerateur.collection = this;
 			return enumerateur;
 		}
 
-		private sealed partial class axu : IEnumerable<bool>, IEnumerable, IEnumerator<bool>, IEnumerator, IDisposable
+		private sealed partial class OuvertureParUnites : IEnumerable<bool>, IEnumerable, IEnumerator<bool>, IEnumerator, IDisposable
 		{
 			// L'etape courante : -2 avant la premiere enumeration, -3 pendant le melange.
-			private int ixq;
-			private bool ixr;
-			private readonly int ixs;
-			public UI2CollectionScreen ixt;
-			private IEnumerator<bool> ixu;
+			private int etape;
+			private bool courant;
+			private readonly int filDeCreation;
+			public UI2CollectionScreen collection;
+			private IEnumerator<bool> melange;
 
 			[DebuggerHidden]
-			public axu(int etat)
+			public OuvertureParUnites(int etat)
 			{
-				ixq = etat;
-				ixs = Environment.CurrentManagedThreadId;
+				etape = etat;
+				filDeCreation = Environment.CurrentManagedThreadId;
 			}
 
 			[DebuggerHidden]
 			void IDisposable.Dispose()
 			{
 				// Le melange encore ouvert est libere ; la sequence est close.
-				int etat = ixq;
+				int etat = etape;
 				if (etat == -3 || etat == 1)
 				{
-					ixv();
+					FermerLeMelange();
 				}
-				ixq = -2;
+				etape = -2;
 			}
 
 			/// <summary>
@@ -55,43 +55,43 @@ namespace SOLVEDEX.UI2
 				bool termine = false;
 				try
 				{
-					UI2CollectionScreen ecran = ixt;
-					switch (ixq)
+					UI2CollectionScreen ecran = collection;
+					switch (etape)
 					{
 					case 0:
 					{
 						// The state is -1 while a step runs so a throw inside it ends the sequence
 						// instead of repeating the step.
-						ixq = -1;
+						etape = -1;
 						ProfilerMarker marqueurDeGrille = UI2MarqueursDOuverture.Grille;
 						using (marqueurDeGrille.Auto())
 						{
 							ecran.ApplyGrille();
 						}
-						ixu = ecran.AppliquerLeMelangeParUnites().GetEnumerator();
+						melange = ecran.AppliquerLeMelangeParUnites().GetEnumerator();
 						// -3 marks that the inner mixing enumerator is live and must be disposed
 						// if this one is disposed early.
-						ixq = -3;
+						etape = -3;
 						break;
 					}
 					case 1:
-						ixq = -3;
+						etape = -3;
 						break;
 					case 2:
 					{
-						ixq = -1;
+						etape = -1;
 						ProfilerMarker marqueurDeRecompenses = UI2MarqueursDOuverture.Recompenses;
 						using (marqueurDeRecompenses.Auto())
 						{
 							ecran.ApplyRecompenses();
 						}
-						ixr = true;
-						ixq = 3;
+						courant = true;
+						etape = 3;
 						termine = true;
 						return true;
 					}
 					case 3:
-						ixq = -1;
+						etape = -1;
 						termine = true;
 						return false;
 					default:
@@ -103,22 +103,22 @@ namespace SOLVEDEX.UI2
 					bool suivant;
 					using (marqueur.Auto())
 					{
-						suivant = ixu.MoveNext();
+						suivant = melange.MoveNext();
 					}
 					if (suivant)
 					{
-						ixr = true;
-						ixq = 1;
+						courant = true;
+						etape = 1;
 						termine = true;
 						return true;
 					}
 					// Runs only once the mixing sequence is exhausted; it is disposed and cleared
 					// before the entry position is set.
-					ixv();
-					ixu = null;
+					FermerLeMelange();
+					melange = null;
 					ecran.PoserLEntreeAjuster();
-					ixr = true;
-					ixq = 2;
+					courant = true;
+					etape = 2;
 					termine = true;
 					return true;
 				}
@@ -133,12 +133,12 @@ namespace SOLVEDEX.UI2
 				}
 			}
 
-			private void ixv()
+			private void FermerLeMelange()
 			{
-				ixq = -1;
-				if (ixu != null)
+				etape = -1;
+				if (melange != null)
 				{
-					ixu.Dispose();
+					melange.Dispose();
 				}
 			}
 
@@ -147,7 +147,7 @@ namespace SOLVEDEX.UI2
 				[DebuggerHidden]
 				get
 				{
-					return ixr;
+					return courant;
 				}
 			}
 
@@ -162,25 +162,25 @@ namespace SOLVEDEX.UI2
 				[DebuggerHidden]
 				get
 				{
-					return ixr;
+					return courant;
 				}
 			}
 
 			[DebuggerHidden]
 			IEnumerator<bool> IEnumerable<bool>.GetEnumerator()
 			{
-				axu enumerateur;
+				OuvertureParUnites enumerateur;
 				// The first enumeration on the creating thread reuses this object; any other call
 				// gets a fresh copy sharing the same screen.
-				if (ixq == -2 && ixs == Environment.CurrentManagedThreadId)
+				if (etape == -2 && filDeCreation == Environment.CurrentManagedThreadId)
 				{
-					ixq = 0;
+					etape = 0;
 					enumerateur = this;
 				}
 				else
 				{
-					enumerateur = new axu(0);
-					enumerateur.ixt = ixt;
+					enumerateur = new OuvertureParUnites(0);
+					enumerateur.collection = collection;
 				}
 				return enumerateur;
 			}
