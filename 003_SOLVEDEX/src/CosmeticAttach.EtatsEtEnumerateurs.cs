@@ -116,19 +116,19 @@ public Vector3 echelleDeBase;
 }
 #endregion
 #region chapitre GaranceSurLeCoin
-private sealed class it : IEnumerator<bool>, IEnumerator, IDisposable
+private sealed class ReconciliationPasAPas : IEnumerator<bool>, IEnumerator, IDisposable
 {
 private int etat;
 private bool courant;
 public CosmeticPieceGabarit genere;
 public string type;
-public CosmeticAttach dmn;
+public CosmeticAttach attache;
 public CosmeticAnchors anchors;
 public CosmeticAttach.TravailDePose travail;
 private string clef;
 private IEnumerator<bool> etape;
 [DebuggerHidden]
-public it( int etatInitial )
+public ReconciliationPasAPas( int etatInitial )
 { etat = etatInitial; }
 [DebuggerHidden]
 void IDisposable.Dispose()
@@ -164,7 +164,7 @@ if ( !termine ) ( this as IDisposable ).Dispose();
 
 private bool Avancer()
 {
-CosmeticAttach proprietaire = dmn;
+CosmeticAttach proprietaire = attache;
 switch ( etat )
 {
 case 0:
@@ -231,14 +231,14 @@ private bool Conclure( bool posee )
 LibererLIdentite();
 // The slug is remembered only if the slot really ended up occupied, so a silent equip failure
 // leaves no stale key.
-if ( posee && dmn.SlotOccupe( type ) ) dmn.RetenirLeSlug( type, clef );
+if ( posee && attache.SlotOccupe( type ) ) attache.RetenirLeSlug( type, clef );
 return false;
 }
 
 private void LibererLIdentite()
 {
 etat = -1;
-dmn.identitePourLaPose = null;
+attache.identitePourLaPose = null;
 }
 
 private void LibererLEtape()
@@ -265,12 +265,12 @@ get { return courant; }
 }
 #endregion
 #region chapitre ChapeauEnChemise
-private sealed partial class ik : IEnumerator<bool>, IEnumerator, IDisposable
+private sealed partial class ChapeauPasAPas : IEnumerator<bool>, IEnumerator, IDisposable
 {
 bool IEnumerator<bool>.Current
 {
 [DebuggerHidden]
-get { return dki; }
+get { return courant; }
 }
 
 [DebuggerHidden]
@@ -280,7 +280,7 @@ void IEnumerator.Reset()
 object IEnumerator.Current
 {
 [DebuggerHidden]
-get { return dki; }
+get { return courant; }
 }
 }
 #endregion

@@ -47,16 +47,16 @@ public partial class CosmeticAttach : MonoBehaviour
         }
     }
 
-    /// <summary>La réconciliation d'un type avec une pièce générée, pas à pas (voir <see cref="it"/>).</summary>
+    /// <summary>La réconciliation d'un type avec une pièce générée, pas à pas (voir <see cref="ReconciliationPasAPas"/>).</summary>
     IEnumerator<bool> ReconcilierUnTypePasAPas(CosmeticAnchors anchors, string type, CosmeticPieceGabarit genere, TravailDePose travail)
     {
-        return new it(0) { dmn = this, anchors = anchors, type = type, genere = genere, travail = travail };
+        return new ReconciliationPasAPas(0) { attache = this, anchors = anchors, type = type, genere = genere, travail = travail };
     }
 
     /// <summary>Le chapeau, pas à pas : rejoué du cache si sa pose y est, sinon monté, assis et mesuré.</summary>
     IEnumerator<bool> EquiperLeChapeauPasAPas(CosmeticAnchors anchors, GameObject piecePrefab, bool decoupe)
     {
-        return new ik(this, anchors, piecePrefab, decoupe);
+        return new ChapeauPasAPas(this, anchors, piecePrefab, decoupe);
     }
 
     IEnumerator<bool> CorpsDuChapeauPasAPas(CosmeticAnchors anchors, GameObject piecePrefab, bool decoupe)
@@ -317,18 +317,18 @@ public partial class CosmeticAttach : MonoBehaviour
     }
 
     /// <summary>Le chapeau en chemise : l'énumérateur de la pose pas à pas du chapeau.</summary>
-    private sealed partial class ik
+    private sealed partial class ChapeauPasAPas
     {
-        private readonly CosmeticAttach dmn;
+        private readonly CosmeticAttach attache;
         private readonly CosmeticAnchors anchors;
         private readonly GameObject piecePrefab;
         private readonly bool decoupe;
         private IEnumerator<bool> corps;
-        private bool dki;
+        private bool courant;
 
-        public ik(CosmeticAttach proprietaire, CosmeticAnchors anchors, GameObject piecePrefab, bool decoupe)
+        public ChapeauPasAPas(CosmeticAttach proprietaire, CosmeticAnchors anchors, GameObject piecePrefab, bool decoupe)
         {
-            dmn = proprietaire;
+            attache = proprietaire;
             this.anchors = anchors;
             this.piecePrefab = piecePrefab;
             this.decoupe = decoupe;
@@ -336,13 +336,13 @@ public partial class CosmeticAttach : MonoBehaviour
 
         public bool MoveNext()
         {
-            if (corps == null) corps = dmn.CorpsDuChapeauPasAPas(anchors, piecePrefab, decoupe);
+            if (corps == null) corps = attache.CorpsDuChapeauPasAPas(anchors, piecePrefab, decoupe);
             if (corps.MoveNext())
             {
-                dki = corps.Current;
+                courant = corps.Current;
                 return true;
             }
-            dki = false;
+            courant = false;
             return false;
         }
 
