@@ -222,7 +222,7 @@ namespace SOLVEDEX
 
                 // -------- Comparaison : reprise = sauter les présents --------
                 Poser(SolvedexEtapeDeMiseAJourAuto.Comparaison);
-                Task<Comparaison> comparaison = Task.Run(() => buh());
+                Task<Comparaison> comparaison = Task.Run(() => ComparerSelonLePoste());
                 while (!comparaison.IsCompleted)
                 {
                     if (Abandon()) break;
@@ -714,7 +714,7 @@ namespace SOLVEDEX
             public SolvedexManifesteDeCoquille Manifeste;
         }
 
-        private Comparaison buh() => mac != null
+        private Comparaison ComparerSelonLePoste() => mac != null
                 ? ComparerMac(annulation.Token)
                 : Comparer(annulation.Token);
 
