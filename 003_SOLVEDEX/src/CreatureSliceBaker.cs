@@ -111,7 +111,7 @@ public static class CreatureSliceBaker
 			verts.Add(sVerts[i]);
 			norms.Add(hasNorm ? sNorms[i] : Vector3.up);
 			uvs.Add(hasUv ? sUvs[i] : Vector2.zero);
-			cols.Add(hasCol ? sCols[i] : new Color32((byte)255, (byte)255, (byte)255, (byte)0));
+			cols.Add(hasCol ? sCols[i] : new Color32(255, 255, 255, 0));
 			weights.Add(hasW ? sWeights[i] : default(BoneWeight));
 			srcMap[i] = index;
 			return index;
@@ -139,7 +139,7 @@ public static class CreatureSliceBaker
 			verts.Add(pos);
 			norms.Add(hasNorm ? Vector3.Lerp(sNorms[i], sNorms[j], t).normalized : Vector3.up);
 			uvs.Add(hasUv ? Vector2.Lerp(sUvs[i], sUvs[j], t) : Vector2.zero);
-			cols.Add(hasCol ? Color32.Lerp(sCols[i], sCols[j], t) : new Color32((byte)255, (byte)255, (byte)255, (byte)0));
+			cols.Add(hasCol ? Color32.Lerp(sCols[i], sCols[j], t) : new Color32(255, 255, 255, 0));
 			weights.Add(bw);
 			edgeMap[key] = index;
 			return index;
@@ -372,7 +372,7 @@ public static class CreatureSliceBaker
 	/// <summary>
 	/// Alpha is zero, the same as the default colour used for source vertices without colours.
 	/// </summary>
-	private static readonly Color32 InteriorInk = new Color32((byte)58, (byte)48, (byte)62, (byte)0);
+	private static readonly Color32 InteriorInk = new Color32(58, 48, 62, 0);
 
 	private static readonly Dictionary<Mesh, Baked> cache = new Dictionary<Mesh, Baked>();
 

@@ -45,8 +45,8 @@ namespace SOLVEDEX.Net.Skeleton {
                     for (int index = 0; index < catalogFingerprint.Length; index++) {
                         writer.WriteByte(catalogFingerprint[index]);
                     }
-                    writer.WriteUShort((ushort)0);
-                    writer.WriteUShort((ushort)0);
+                    writer.WriteUShort(0);
+                    writer.WriteUShort(0);
                     break;
                 case LobbyMessage.ServerHello:
                 case LobbyMessage.SlotAssigned:
