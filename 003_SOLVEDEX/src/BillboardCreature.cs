@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Critters vivants (plan NKT-003 §9.4). Posé sur le Creature construit par
+/// Critters vivants. Posé sur le Creature construit par
 /// <see cref="CreatureInterpreter"/> et partage le même <see cref="Actor"/> que le mesh :
 /// physique/collision inchangées. Le corps 3D est masqué (renderers enabled=false, re-scanné
 /// périodiquement). Le sprite est un quad orienté comme la caméra, avec rebond de foulée, squash

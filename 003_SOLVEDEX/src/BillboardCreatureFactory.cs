@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Construit un Creature vivant billboard (plan NKT-003 §9.3) à partir d'un script du roster et
+/// Construit un Creature vivant billboard à partir d'un script du roster et
 /// d'une texture chargée depuis Resources. Réutilise entièrement <see cref="CreatureInterpreter"/>
 /// (même actor, même physique) puis substitue l'apparence : attache un quad vertical sprite + une
 /// ellipse au sol (ombre, rest pose z — §8.5) sous le body, et un <see cref="BillboardCreature"/>
@@ -59,7 +59,7 @@ public static class BillboardCreatureFactory
         };
         spriteMr.material = spriteMat;
 
-        // Ellipse au sol à plat sous le divot (ombre, NKT-003 §9.3) : sous ses pieds sur le sol,
+        // Ellipse au sol à plat sous le divot (ombre) : sous ses pieds sur le sol,
         // jamais extrudée, z = plan de terre (rest pose — règle §8.5).
         GameObject shadowGo = new("BillboardShadow");
         shadowGo.transform.SetParent(body, false);
@@ -115,8 +115,7 @@ public static class BillboardCreatureFactory
         return m;
     }
 
-    // Ellipse grossière (éventail depuis le centre) avec un dégradé d'alpha du centre vers le bord
-    // (plan NKT-003 §9.3).
+    // Ellipse grossière (éventail depuis le centre) avec un dégradé d'alpha du centre vers le bord.
     private static Mesh BuildShadowEllipseMesh(float radiusX, float radiusY, int segments = 16)
     {
         Mesh m = new() { name = "BillboardShadowEllipse" };

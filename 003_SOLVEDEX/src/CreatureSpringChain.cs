@@ -1,12 +1,12 @@
 using UnityEngine;
 
 /// <summary>
-/// Critters vivants (plan NKT-003 §9.5) : damping appliqué directement sur des transforms, sans
-/// physique (règle runtime NKT-003 §9.2). Chaque os du <see cref="chain"/> est enregistré au rest
+/// Critters vivants : damping appliqué directement sur des transforms, sans
+/// physique. Chaque os du <see cref="chain"/> est enregistré au rest
 /// pose ; l'extrémité cible de l'os est sa vraie bone-enfant, et à défaut sa propre direction (axe up)
 /// prolongée. Un ressort amorti tire l'extrémité vers sa pose de repos ; le déplacement du root
 /// entre frames injecte une inertie proportionnelle. Rotation bornée à <see cref="maxAngleDeg"/>
-/// (garde-fou géométrie procédurale). Pas de Rigidbody, pas de physique de collision (NKT-003 §9.2).
+/// (garde-fou géométrie procédurale). Pas de Rigidbody, pas de physique de collision.
 /// </summary>
 public class CreatureSpringChain : MonoBehaviour
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Squash & stretch de vélocité pour les critters vivants (plan NKT-003 §9.5), appliqué au wrapper
+/// Squash & stretch de vélocité pour les critters vivants, appliqué au wrapper
 /// visuel. Purement visuel (§9.2) : lit le déplacement XY de la transform propre de ce GameObject
 /// entre deux frames. Stretch le long de l'axe Y local de <see cref="visualRoot"/>, squash
 /// perpendiculairement — volume constant. <see cref="Pulse"/> ajoute des mini-impulsions de

@@ -737,7 +737,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
     }
 
     /// <summary>
-    /// Présentation synthétique validée du lobby courant (bascule 478 étape 7),
+    /// Présentation synthétique validée du lobby courant,
     /// exposée à l'UI de salon. Null hors lobby ou présentation absente/invalide.
     /// </summary>
     public MatchmadePresentationV25 MatchmadePresentation
@@ -751,7 +751,7 @@ public sealed partial class NetworkMenuRuntimeController : MonoBehaviour
     /// <summary>
     /// Instant d'arrivée de la présentation côté client, en temps réel : permet
     /// à l'UI d'afficher « mis à jour il y a X s » sans interpréter la clock du
-    /// serveur (bascule 478 étape 7).
+    /// serveur.
     /// </summary>
     public double MatchmadePresentationReceivedAtRealtime
     {

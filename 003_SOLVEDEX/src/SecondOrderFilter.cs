@@ -1,11 +1,11 @@
 using UnityEngine;
 
 /// <summary>
-/// Filtre du second ordre (NKT-003 §9.4) : transforme un signal de cible x(t)
+/// Filtre du second ordre : transforme un signal de cible x(t)
 /// en y(t) selon f (fréquence propre, Hz) / zeta (amortissement) / r (anticipation de la pente de
 /// la cible). Discrétisation par coefficients constants assortie d'une borne de stabilité
 /// sur k2 pour rester stable quel que soit dt (framerate irrégulier). Filtres par valeur (structs,
-/// état local, jamais de state global — guide NKT-003 §8.1).
+/// état local, jamais de state global).
 /// </summary>
 public struct SecondOrderFilter
 {

@@ -333,7 +333,7 @@ public class UIMenuRoundTitles : UIMenuBase
 		}
 		titleText.fontSize = fontSize;
 		titleText.text = AvecLeContexteDeManche(titleType, @string);
-		// Variante en clair UI2 du bandeau (ticket #26) : le calque legacy
+		// Variante en clair UI2 du bandeau : le calque legacy
 		// traverse alors un bord invisible. Toute erreur -> retour au
 		// titre texte_ quoi qu'il arrive, aucun preset = inchange.
 		bool clair = PresenterEnClair(titleType, @string, animateIn);
@@ -395,7 +395,7 @@ public class UIMenuRoundTitles : UIMenuBase
 	private static string AvecLeContexteDeManche(RoundTitleType titleType, string texte)
 	{
 		// Les titres de transition de manche (Pret puis Cache-toi)
-		// nomment la manche a venir (ticket #31) : deux lignes, l'accroche
+		// nomment la manche a venir : deux lignes, l'accroche
 		// d'abord. Sans contexte, rendu strictement inchange.
 		if (titleType != RoundTitleType.Ready && titleType != RoundTitleType.Hide)
 		{

@@ -50,7 +50,7 @@ public class UIMenuSplash : UIMenuBase
 	{
 		Singleton<SettingsManager>.Instance.LoadUnlockedItems(OnUnlockedItemsLoaded);
 		Singleton<SettingsManager>.Instance.ApplyLocalizationOption();
-		// Avec l'ecran d'entree UI2 (ticket #75), la musique demarre en meme
+		// Avec l'ecran d'entree UI2, la musique demarre en meme
 		// temps que l'entree (UI2BootEntreeDeJeu.Show) : demarrer deja ici
 		// doublerait le demarrage FMOD et laisserait le meme son coupe par la
 		// seconde demande. Le rebond vers cet ecran quand l'ecran UI2 est
