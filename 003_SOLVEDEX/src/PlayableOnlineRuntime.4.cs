@@ -422,7 +422,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                     break;
                 }
 
-                writer.WriteByte((byte)89);
+                writer.WriteByte((byte)ControlMessage.CriticalEvent);
                 WriteEventPayload(ref writer, evt);
                 if (!CompleteCriticalSend(peer, writer, evt))
                 {

@@ -65,7 +65,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             UnityEngine.Debug.Log("[SOLVEDEXNet] PLAYABLE_LEVEL_LOADED_ACK slot=" + peer.Slot + " epoch=" + acknowledgedEpoch + " readyMask=" + LevelLoadedMask(acknowledgedEpoch));
             return;
         }
-        if (type == 96)
+        if (type == OnlineProtocolV28.ClientCapabilitiesMessage)
         {
             uint capabilities;
             string rejection;
@@ -80,7 +80,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             UnityEngine.Debug.Log("[SOLVEDEXNet] PLAYABLE_CLIENT_CAPABILITIES slot=" + peer.Slot + " caps=0x" + capabilities.ToString("X", CultureInfo.InvariantCulture) + " soiExact=" + ((capabilities & 1u) != 0 ? 1 : 0));
             return;
         }
-        if (type == 97)
+        if (type == OnlineProtocolV28.ClientIntentMessage)
         {
             ClientIntentCode intent;
             string rejection;
@@ -159,7 +159,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             UnityEngine.Debug.Log("[SOLVEDEXNet] PLAYABLE_LOBBY_TRAILER_TOLERATED slot=" + peer.Slot + " type=" + type);
             return;
         }
-        if (type == 100)
+        if (type == EmoteWireV29.DemandeMessageType)
         {
             ServerRecevoirLaDemandeDEmote(peer, ref reader, ref sendPending);
             return;

@@ -18,7 +18,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
         // Recorded before the payload is checked, so a message that throws still leaves its type
         // tag as the last observed server activity.
         lastServerActivityKind = message;
-        if (message == 92)
+        if (message == (byte)ControlMessage.ServerHeartbeat)
         {
             // A heartbeat tick of zero is rejected, so any accepted heartbeat names a real server
             // tick that the quality feedback can be keyed to.
@@ -47,7 +47,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             }
             return;
         }
-        if (message == 91)
+        if (message == (byte)ControlMessage.PeerLeft)
         {
             // Exactly five bytes must remain, one slot byte and one 32-bit watermark. A second
             // departure while one is still unconsumed is rejected, not overwritten.
@@ -75,7 +75,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 + " criticalWatermark=" + criticalWatermark + " reliable=1");
             return;
         }
-        if (message == 81)
+        if (message == (byte)ControlMessage.HeartbeatAcknowledged)
         {
             // Acknowledgements must strictly increase; a duplicate or reordered ack is treated as
             // a protocol fault, not skipped.
@@ -89,7 +89,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             clientRuntimeTrafficObserved = true;
             return;
         }
-        if (message == 90)
+        if (message == (byte)ControlMessage.MatchAwards)
         {
             var awards = default(PlayableOnlineMatchAwardFrameV19);
             // Awards are accepted only once, only after a MatchEnded critical event has been seen,
@@ -112,7 +112,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 + " reliable=1");
             return;
         }
-        if (message == 82)
+        if (message == (byte)ControlMessage.LevelLoad)
         {
             var wireTransition = default(PlayableOnlineLevelTransitionFrameV15);
             if (!PlayableOnlineLevelTransitionWireV15.TryReadPayload(
@@ -166,7 +166,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 "round-" + transition.RoundNumber + "-map-" + transition.MapId);
             return;
         }
-        if (message == 84)
+        if (message == (byte)ControlMessage.RoundStart)
         {
             // A round start must name exactly the epoch already loaded, so a stale or future round
             // start cannot begin the wrong level.
@@ -182,7 +182,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             OnlineStartupTimeline.Mark("round-start-received", "epoch-" + epoch);
             return;
         }
-        if (message == 85)
+        if (message == (byte)ControlMessage.ReturnToLobby)
         {
             // Each return to lobby must raise the rematch epoch, and it is refused while already
             // in the lobby. The ready mask starts empty for the new epoch.
@@ -199,7 +199,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             Debug.Log("[SOLVEDEXNet] PLAYABLE_RETURN_LOBBY_RECEIVED slot=" + localSlot + " epoch=" + epoch);
             return;
         }
-        if (message == 87)
+        if (message == (byte)ControlMessage.RematchState)
         {
             // Five bytes: a 32-bit epoch and then a one-byte ready mask.
             if (reader.Length - reader.GetBytesRead() != 5)
@@ -217,7 +217,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 + " epoch=" + epoch + " readyMask=" + mask);
             return;
         }
-        if (message == 88)
+        if (message == (byte)ControlMessage.RematchStart)
         {
             // Rematch start is only valid inside the lobby for the current epoch, and only when
             // the last ready mask the server sent is plausible for this roster.
@@ -236,7 +236,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 + " epoch=" + epoch);
             return;
         }
-        if (message == 89)
+        if (message == (byte)ControlMessage.CriticalEvent)
         {
             var payloadBytes = PlayableOnlineEventProtocolV11.EventPayloadBytes(ActorCount);
             // The payload size depends on the actor count, because the event carries one score per
@@ -390,7 +390,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                     + " pipeline=ControlReliable");
             return;
         }
-        if (message == 99)
+        if (message == OnlineProtocolV28.RejoinInviteMessage)
         {
             var invite = default(RejoinInviteV28);
             string invitalCause = null;
@@ -421,7 +421,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 + " reports=" + ClientRejoinReportsReceived);
             return;
         }
-        if (message == 94)
+        if (message == OnlineProtocolV28.SeatHandbackMessage)
         {
             var handback = default(SeatHandbackV28);
             string handbackCause = null;
@@ -442,7 +442,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             ApplySeatHandback(in handback);
             return;
         }
-        if (message == 98)
+        if (message == OnlineProtocolV28.ServerNoticeMessage)
         {
             var notice = default(ServerNoticeCode);
             string noticeCause = null;
@@ -454,7 +454,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             ObserveServerNotice(notice);
             return;
         }
-        if (message == 5)
+        if (message == (byte)ControlMessage.Pong)
         {
             // This message is tolerated only when a single 32-bit value follows the tag; its value
             // is discarded.
@@ -464,7 +464,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 + localSlot);
             return;
         }
-        if (message == 101)
+        if (message == EmoteWireV29.DiffusionMessageType)
         {
             ClientRecevoirLEmote(ref reader);
             return;

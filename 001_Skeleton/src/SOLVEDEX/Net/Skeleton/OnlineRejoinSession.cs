@@ -548,7 +548,7 @@ namespace SOLVEDEX.Net.Skeleton
                 UnityEngine.Debug.Log("[SOLVEDEXNet] REJOIN_TICKET_OTHER_PROTOCOL"
                                       + " match=" + reply.MatchId
                                       + " proto=" + reply.ProtocolVersion.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                                      + " client=" + ((byte)35)
+                                      + " client=" + OnlineRejoinClientPolicy.ClientProtocolVersion
                                       .ToString(System.Globalization.CultureInfo.InvariantCulture)
                                       + " action=terminal-sans-connexion");
                 Fail(ecart);
