@@ -228,7 +228,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
             " inputR=" + (peer.HasQualityFeedback ? feedback.InputRedundancy : 0));
     }
 
-    // V31 REDIFF — the dedicated, rate-limited, warning-producing ledger.
+    // The dedicated, rate-limited, warning-producing ledger.
     // The generic runtime line keeps the compact scheduler counters; this line
     // carries the frame sequence and signed timeline drift. It is exact replay
     // evidence, not a permission to coalesce scheduler ticks.
@@ -301,7 +301,7 @@ public sealed partial class PlayableOnlineRuntime : MonoBehaviour
                 throw new InvalidOperationException("snapshot-input-state-causality-slot-" + slot);
         }
 
-        // Phase 5A: reduce exactly one owned sample, drain that newest slot,
+        // Reduce exactly one owned sample, drain that newest slot,
         // and publish only the sample's immutable retention crop. When no peer
         // crosses a 20/30/40/60 Hz boundary, the emitted-purity counters remain
         // unchanged.
