@@ -9,7 +9,7 @@ using SOLVEDEX.Net.Attestation;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// Phase 4 V38 - ultime dépôt HTTP de STATE=Closing.
+    /// Ultime dépôt HTTP de STATE=Closing.
     /// Il est borné et fail-open : la fermeture Unity continue toujours.
     /// </summary>
     public static class ServerCloseReasonReporter

@@ -5,7 +5,7 @@ using SOLVEDEX.Net.Attestation;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// Corps signé HMAC-SHA256 v2 de la preuve de transport V39 : l'empreinte SHA-256 du
+    /// Corps signé HMAC-SHA256 v2 de la preuve de transport : l'empreinte SHA-256 du
     /// certificat servi par cette instance. La signature porte domain, match_id,
     /// transport_sha256 et occurred_at.
     /// </summary>

@@ -8,7 +8,7 @@ using SOLVEDEX.Net.Attestation;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// Preuve serveur V39 : dépose l'empreinte de l'identité de transport servie par
+    /// Preuve serveur : dépose l'empreinte de l'identité de transport servie par
     /// cette instance. Best-effort, jamais bloquant : le dépôt part en tâche de fond.
     /// </summary>
     public static class ServerTransportProofReporter
