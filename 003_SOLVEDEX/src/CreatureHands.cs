@@ -54,7 +54,7 @@ public static class CreatureHands
 
         // Floor of 0.0001 avoids dividing by zero when a bone is collapsed to zero scale; a
         // negative (mirrored) x scale passes through and flips the resulting localScale sign.
-        float s = Mathf.Sign(handBone.lossyScale.x) * Mathf.Max(0.0001f, Mathf.Abs(handBone.lossyScale.x));
+        float s = EchelleNonNulle(handBone.lossyScale.x);
         // lossyScale of the new child equals the bone's world scale times localScale, so dividing
         // by the bone's x scale makes the hand's world size PreCalibrationRatio on x. With a bone
         // world scale of 2, localScale is 0.3158 and world scale stays 0.631579. Only x is read,
@@ -62,6 +62,9 @@ public static class CreatureHands
         go.transform.localScale = Vector3.one * (PreCalibrationRatio / s);
         return go;
     }
+
+    /// <summary>L'échelle x d'un os, de magnitude au moins 0.0001 et de même signe.</summary>
+    private static float EchelleNonNulle(float x) => Mathf.Sign(x) * Mathf.Max(0.0001f, Mathf.Abs(x));
 
     /// <summary>
     /// Re-calibration post-charge-personnage : corrige l'échelle parent (le personnage est scalé à
@@ -78,7 +81,7 @@ public static class CreatureHands
             if (arm == null || arm.hand == null) continue;
             var go = arm.hand.Find(arm.side < 0 ? HandNameL : HandNameR);
             if (go == null) continue;
-            float handS = Mathf.Sign(arm.hand.lossyScale.x) * Mathf.Max(0.0001f, Mathf.Abs(arm.hand.lossyScale.x));
+            float handS = EchelleNonNulle(arm.hand.lossyScale.x);
             // Same inverse-scale rule as in Attach, but the target world scale is the root's x
             // scale. With root 1.5 and bone 3, localScale is 0.5 and the hand ends at world scale
             // 1.5.
@@ -103,7 +106,7 @@ public static class CreatureHands
             if (arm == null || arm.hand == null) continue;
             var go = arm.hand.Find(arm.side < 0 ? HandNameL : HandNameR);
             if (go == null) continue;
-            float handS = Mathf.Sign(arm.hand.lossyScale.x) * Mathf.Max(0.0001f, Mathf.Abs(arm.hand.lossyScale.x));
+            float handS = EchelleNonNulle(arm.hand.lossyScale.x);
             go.localScale = Vector3.one * (target / handS);
         }
     }

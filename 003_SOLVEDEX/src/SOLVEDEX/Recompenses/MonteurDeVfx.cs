@@ -126,7 +126,7 @@ namespace SOLVEDEX.Recompenses
                 }
                 else
                 {
-                    RemettreLeDebit(systemes[i], modeles[i]);
+                    PoserLeDebit(systemes[i], modeles[i], 1f);
                     if (modeles[i].emission.rateOverDistanceMultiplier > 0f)
                     {
                         vie *= PlafondsVfx.FacteurDeVieDUneTrainee(parts[i], demande);
@@ -343,20 +343,6 @@ namespace SOLVEDEX.Recompenses
                 ParticleSystem.Burst rafale = emissionModele.GetBurst(i);
                 rafale.count = ReduireUneRafale(rafale.count, f);
                 emission.SetBurst(i, rafale);
-            }
-        }
-
-        private static void RemettreLeDebit(ParticleSystem systeme, ParticleSystem modele)
-        {
-            ParticleSystem.EmissionModule emissionModele = modele.emission;
-            ParticleSystem.EmissionModule emission = systeme.emission;
-            emission.rateOverTime = emissionModele.rateOverTime;
-            emission.rateOverDistance = emissionModele.rateOverDistance;
-
-            int rafales = Mathf.Min(emissionModele.burstCount, emission.burstCount);
-            for (int i = 0; i < rafales; i++)
-            {
-                emission.SetBurst(i, emissionModele.GetBurst(i));
             }
         }
 
