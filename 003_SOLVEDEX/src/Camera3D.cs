@@ -652,15 +652,16 @@ public class Camera3D : Singleton<Camera3D>
         }
 
         // Short delay before the zoom; target adds and removals obey the kill-zoom limits during
-        // it. zoomingInOnKill is not cleared here, only by Reset.
+        // it. The queued targets are removed before zoomingInOnKill is set, since it would refuse
+        // them; the flag is not cleared here, only by Reset.
         yield return new WaitForSeconds(0.3f);
         aboutToZoomInOnKill = false;
-        zoomingInOnKill = true;
 
         for (int i = 0; i < transformsToRemove.Count; i++)
         {
             RemoveCameraTarget(transformsToRemove[i], 0.3f);
         }
+        zoomingInOnKill = true;
     }
 
     public void TurnOnRain()
