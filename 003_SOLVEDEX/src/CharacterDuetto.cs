@@ -35,7 +35,7 @@ public class CharacterDuetto : CharacterMoka
 		// world space.
 		sliceVector = transform.TransformDirection(sliceVectors[0]);
 		
-		base.Slice(sliceVector);
+		SliceWithoutSpill(sliceVector);
 
 		Chance.PercentageTrue(50.0f);
 

@@ -6,7 +6,7 @@ public class CharacterFuego : CharacterMoka
 	{
 		sliceVector = transform.TransformDirection(sliceVectors[0]);
 		
-		base.Slice(sliceVector);
+		SliceWithoutSpill(sliceVector);
 
 		Chance.PercentageTrue(50.0f);
 

@@ -129,6 +129,15 @@ public class CharacterMoka : CharacterPlayer
 		Singleton<AudioManager>.Instance.PlayOneShotAt("event:/death/sliced_coffee", transform.position);
 	}
 
+	/// <summary>
+	/// The character's own slice without this class's debris, spill and sound, for subclasses that
+	/// slice, spill and sound their own.
+	/// </summary>
+	protected void SliceWithoutSpill(Vector3 sliceVector)
+	{
+		base.Slice(sliceVector);
+	}
+
 	public override void EvaporateSlice()
 	{
 		base.EvaporateSlice();
