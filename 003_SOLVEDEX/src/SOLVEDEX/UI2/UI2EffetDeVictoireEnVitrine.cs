@@ -210,9 +210,6 @@ namespace SOLVEDEX.UI2 {
                     : modificateur.mode == ParticleSystemCurveMode.TwoConstants ? (modificateur.constantMin + modificateur.constantMax) * 0.5f
                     : main.gravityModifierMultiplier;
                 if (Mathf.Abs(ponderation) < 0.0001f) continue;
-                // Gravity is moved into a local force so it follows the rotated effect instead of
-                // world down.
-                main.gravityModifier = 0f;
                 var force = systemes[i].forceOverLifetime;
                 var sens = systemes[i].transform.InverseTransformDirection(bas).normalized * (gravite * ponderation);
                 if (force.enabled && force.space == ParticleSystemSimulationSpace.Local
@@ -220,6 +217,9 @@ namespace SOLVEDEX.UI2 {
                     && force.z.mode == ParticleSystemCurveMode.Constant)
                     sens += new Vector3(force.x.constant, force.y.constant, force.z.constant);
                 else if (force.enabled) continue;
+                // Gravity is moved into a local force so it follows the rotated effect instead of
+                // world down; a system whose own force can't take it keeps its gravity.
+                main.gravityModifier = 0f;
                 force.enabled = true;
                 force.space = ParticleSystemSimulationSpace.Local;
                 force.x = new ParticleSystem.MinMaxCurve(sens.x);
