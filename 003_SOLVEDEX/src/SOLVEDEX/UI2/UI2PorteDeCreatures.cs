@@ -44,6 +44,7 @@ namespace SOLVEDEX.UI2
         [NonSerialized] private EtatDePorte etat = (EtatDePorte)(-1);
         [NonSerialized] private int enCours = -1;
         [NonSerialized] private string raison = string.Empty;
+        [NonSerialized] private string langueDuMot;
         [NonSerialized] private bool placeDuMotLue;
         [NonSerialized] private Vector2 placeDuMot;
 
@@ -67,16 +68,18 @@ namespace SOLVEDEX.UI2
 
         public void Peindre(EtatDePorte nouvelEtat, int dossiersEnCours, string phraseDeRaison, string langue)
         {
-            // Nothing is repainted when state, count and reason are all unchanged; a null reason
-            // compares as empty, the same way it is stored below.
+            // Nothing is repainted when state, count, reason and language are all unchanged; a
+            // null reason compares as empty, the same way it is stored below.
             if (nouvelEtat == etat && dossiersEnCours == enCours
-                && string.Equals(raison, phraseDeRaison ?? string.Empty, StringComparison.Ordinal))
+                && string.Equals(raison, phraseDeRaison ?? string.Empty, StringComparison.Ordinal)
+                && string.Equals(langueDuMot, langue, StringComparison.Ordinal))
             {
                 return;
             }
             etat = nouvelEtat;
             enCours = dossiersEnCours;
             raison = phraseDeRaison ?? string.Empty;
+            langueDuMot = langue;
 
             if (mot != null)
             {
