@@ -86,12 +86,11 @@ namespace SOLVEDEX.UI2
 
         private static void Terminer(string id, UnityWebRequest requete, int tour)
         {
-            enVol.TryGetValue(id, out List<Action<Sprite>> enAttente);
-            // The id is removed from enVol before the generation check, so a stale response cannot
-            // leave a pending entry behind.
-            enVol.Remove(id);
-            // Une réponse d'une session précédente est abandonnée.
+            // Une réponse d'une session précédente est abandonnée. It leaves enVol alone: the
+            // session change already emptied it, and an entry there now is a newer request's.
             if (tour != generation) { requete.Dispose(); return; }
+            enVol.TryGetValue(id, out List<Action<Sprite>> enAttente);
+            enVol.Remove(id);
 
             // The id is marked tried even on failure, so a failed download is not repeated within
             // this session; only a success is cached.
