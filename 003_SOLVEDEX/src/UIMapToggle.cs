@@ -85,7 +85,7 @@ public class UIMapToggle : Toggle
 
         if (Singleton<UIManager>.Instance.UserChangedSelection && eventData != null)
         {
-            Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/nope");
+            Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/select");
         }
     }
 

@@ -71,7 +71,7 @@ public class UIPowerupToggle : Toggle
         // A null eventData means the selection came from code, so no sound plays.
         if(Singleton<UIManager>.Instance.UserChangedSelection && eventData != null)
         {
-            Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/nope");
+            Singleton<AudioManager>.Instance.PlayOneShot("event:/ui/select");
         }
     }
 
