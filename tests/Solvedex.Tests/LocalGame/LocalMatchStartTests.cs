@@ -255,5 +255,53 @@ namespace Solvedex.Tests.LocalGame
             }
             Assert.NotSame(titles, ui.GetCurrentMenu());
         }
+
+        /// <summary>A kill zoom drops the scenery targets it queued once its delay has passed.</summary>
+        [Fact]
+        public void AKillZoomDropsTheSceneryTargetsItQueued()
+        {
+            Camera3D camera = Singleton<Camera3D>.Instance;
+            Transform victim = new GameObject("Victim").transform, scenery = new GameObject("Scenery").transform;
+            SceneManager.MoveGameObjectToScene(victim.gameObject, scene);
+            SceneManager.MoveGameObjectToScene(scenery.gameObject, scene);
+            camera.AddCameraTarget(victim, 1f, 0f);
+            camera.AddCameraTarget(scenery, 0.5f, 0f);
+            camera.currentZoom = camera.maximumZoom;
+
+            camera.ZoomInOnKill(victim);
+            Time.captureDeltaTime = 0.05f;
+            try
+            {
+                for (int frame = 0; frame < 20; frame++) PlayerLoopDriver.RunFrame();
+            }
+            finally { Time.captureDeltaTime = 0f; }
+
+            Assert.Null(camera.GetCameraTarget(scenery));
+            Assert.NotNull(camera.GetCameraTarget(victim));
+        }
+
+        /// <summary>A Fuego's slice plays its hot sauce sound, not Moka's coffee sound as well.</summary>
+        [Fact]
+        public void AFuegosSliceDoesNotPlayTheCoffeeSound()
+        {
+            // A fresh FMOD shim: with no event table here, it warns once for each event it is asked to play.
+            foreach (FMODShim.FmodShimCore shim in Object.FindObjectsOfType<FMODShim.FmodShimCore>()) Object.DestroyImmediate(shim.gameObject);
+            CharacterFuego fuego = new GameObject("Fuego").AddComponent<CharacterFuego>();
+            SceneManager.MoveGameObjectToScene(fuego.gameObject, scene);
+            fuego.sliceVectors = new[] { Vector2.right };
+            fuego.milkPourPFX = new GameObject("MilkPour");
+            fuego.milkPourPFX.transform.SetParent(fuego.transform, false);
+            var played = new System.Collections.Generic.List<string>();
+            Application.LogCallback note = (message, stack, type) => played.Add(message);
+            Application.logMessageReceived += note;
+            try
+            {
+                fuego.Slice(Vector3.right);
+            }
+            finally { Application.logMessageReceived -= note; }
+
+            Assert.Contains(played, m => m.EndsWith(" event:/death/sliced_hotsauce"));
+            Assert.DoesNotContain(played, m => m.EndsWith(" event:/death/sliced_coffee"));
+        }
     }
 }
