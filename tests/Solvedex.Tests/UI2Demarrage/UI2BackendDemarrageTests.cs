@@ -85,5 +85,31 @@ namespace Solvedex.Tests.UI2Demarrage
             Assert.False(client.SessionVivante);
             Assert.Equal(joursAvantEcheance > 0, UI2CompteAppareil.LireLaMarqueDeSuppression().Existe);
         }
+
+        // A portrait reply from before a session change is dropped without taking the waiters of
+        // the same character's request made in the new session: that request is still answered.
+        [Fact]
+        public void UnPortraitDeLAncienneSessionLaisseLaNouvelleDemandeEtreServie()
+        {
+            string id = "chr_t7portrait" + Guid.NewGuid().ToString("N");
+            int servis = 0;
+            GarderLaSessionInvitee();
+            Demarrer(EnInvite("{\"auth\":true}", r =>
+            {
+                if (r.Route != "/content/characters/" + id + "/portrait") return (404, null);
+                // The new session's reply leaves well after the old one's.
+                if (servis++ > 0) System.Threading.Thread.Sleep(300);
+                return (200, "portrait");
+            }));
+
+            Assert.True(UI2PortraitsDIcones.Charger(id, _ => { }));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => servis == 1, TimeSpan.FromSeconds(20)));
+            UI2Stubs.PurgerLeSocialSiLIdentiteChange("solvedex_000000000000000000000000002");
+            bool servie = false;
+            Assert.True(UI2PortraitsDIcones.Charger(id, _ => servie = true));
+            TournerJusqua(() => servie);
+
+            Assert.True(servie);
+        }
     }
 }
