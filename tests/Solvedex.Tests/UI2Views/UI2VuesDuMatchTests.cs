@@ -138,5 +138,24 @@ namespace Solvedex.Tests.UI2Views
             }
             Assert.Contains("Joueur1", resultats.places[1].plaque.pseudo.text);
         }
+
+        // A victory effect system whose force over lifetime is on in world space can't take its
+        // gravity as a local force, so presenting it as in a match keeps its gravity modifier.
+        [Fact]
+        public void UnEffetDeVictoireDontLaForceEstEnMondeGardeSaGravite()
+        {
+            var effet = new GameObject("EffetDeVictoire");
+            racines.Add(effet);
+            var systeme = effet.AddComponent<ParticleSystem>();
+            ParticleSystem.MainModule principal = systeme.main;
+            principal.gravityModifier = 1f;
+            ParticleSystem.ForceOverLifetimeModule force = systeme.forceOverLifetime;
+            force.enabled = true;
+            force.space = ParticleSystemSimulationSpace.World;
+
+            UI2EffetDeVictoireEnVitrine.PresenterCommeEnPartie(effet, null);
+
+            Assert.Equal(1f, systeme.main.gravityModifier.constant);
+        }
     }
 }
