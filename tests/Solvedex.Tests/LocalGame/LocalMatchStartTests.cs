@@ -169,6 +169,41 @@ namespace Solvedex.Tests.LocalGame
             Assert.True(ui.eventSystem.sendNavigationEvents);
         }
 
+        /// <summary>
+        /// A map toggle the player selects plays the selection cue, not the refusal sound. No sound table
+        /// ships, so a fresh audio shim names in a warning each event it is first asked for.
+        /// </summary>
+        [Fact]
+        public void AMapToggleThePlayerSelectsPlaysTheSelectionCue()
+        {
+            UIMapToggle map = new GameObject("MapToggle", typeof(RectTransform)).AddComponent<UIMapToggle>();
+            map.transform.SetParent(ui.transform, false);
+            GameObject background = new GameObject("Background", typeof(UnityEngine.UI.Image));
+            background.transform.SetParent(map.transform, false);
+            foreach (string part in new[] { "Selection", "Graphic", "Lock" })
+            {
+                new GameObject(part, typeof(UnityEngine.UI.Image)).transform.SetParent(background.transform, false);
+            }
+            map.SetLevelAsset(null);
+            foreach (FMODShim.FmodShimCore shim in Resources.FindObjectsOfTypeAll<FMODShim.FmodShimCore>())
+            {
+                Object.DestroyImmediate(shim.gameObject);
+            }
+            var asked = new System.Collections.Generic.List<string>();
+            Application.LogCallback note = (message, stack, type) => asked.Add(message.Substring(message.LastIndexOf(' ') + 1));
+            Application.logMessageReceived += note;
+            try
+            {
+                ui.eventSystem.SetSelectedGameObject(map.gameObject);
+            }
+            finally
+            {
+                Application.logMessageReceived -= note;
+            }
+
+            Assert.Contains("event:/ui/select", asked);
+        }
+
         /// <summary>The options' controls page opened for the first time shows its key labels.</summary>
         [Fact]
         public void TheOptionsControlsPageOpensTheFirstTime()
