@@ -169,10 +169,7 @@ namespace Solvedex.Tests.LocalGame
             Assert.True(ui.eventSystem.sendNavigationEvents);
         }
 
-        /// <summary>
-        /// A map toggle the player selects plays the selection cue, not the refusal sound. No sound table
-        /// ships, so a fresh audio shim names in a warning each event it is first asked for.
-        /// </summary>
+        /// <summary>A map toggle the player selects plays the selection cue, not the refusal sound.</summary>
         [Fact]
         public void AMapToggleThePlayerSelectsPlaysTheSelectionCue()
         {
@@ -185,23 +182,8 @@ namespace Solvedex.Tests.LocalGame
                 new GameObject(part, typeof(UnityEngine.UI.Image)).transform.SetParent(background.transform, false);
             }
             map.SetLevelAsset(null);
-            foreach (FMODShim.FmodShimCore shim in Resources.FindObjectsOfTypeAll<FMODShim.FmodShimCore>())
-            {
-                Object.DestroyImmediate(shim.gameObject);
-            }
-            var asked = new System.Collections.Generic.List<string>();
-            Application.LogCallback note = (message, stack, type) => asked.Add(message.Substring(message.LastIndexOf(' ') + 1));
-            Application.logMessageReceived += note;
-            try
-            {
-                ui.eventSystem.SetSelectedGameObject(map.gameObject);
-            }
-            finally
-            {
-                Application.logMessageReceived -= note;
-            }
 
-            Assert.Contains("event:/ui/select", asked);
+            Assert.Contains("event:/ui/select", EventsAskedFor(() => ui.eventSystem.SetSelectedGameObject(map.gameObject)));
         }
 
         /// <summary>The options' controls page opened for the first time shows its key labels.</summary>
@@ -319,24 +301,39 @@ namespace Solvedex.Tests.LocalGame
         [Fact]
         public void AFuegosSliceDoesNotPlayTheCoffeeSound()
         {
-            // A fresh FMOD shim: with no event table here, it warns once for each event it is asked to play.
-            foreach (FMODShim.FmodShimCore shim in Object.FindObjectsOfType<FMODShim.FmodShimCore>()) Object.DestroyImmediate(shim.gameObject);
             CharacterFuego fuego = new GameObject("Fuego").AddComponent<CharacterFuego>();
             SceneManager.MoveGameObjectToScene(fuego.gameObject, scene);
             fuego.sliceVectors = new[] { Vector2.right };
             fuego.milkPourPFX = new GameObject("MilkPour");
             fuego.milkPourPFX.transform.SetParent(fuego.transform, false);
-            var played = new System.Collections.Generic.List<string>();
-            Application.LogCallback note = (message, stack, type) => played.Add(message);
+            var played = EventsAskedFor(() => fuego.Slice(Vector3.right));
+
+            Assert.Contains("event:/death/sliced_hotsauce", played);
+            Assert.DoesNotContain("event:/death/sliced_coffee", played);
+        }
+
+        /// <summary>
+        /// The events a step asks the audio for. No sound table ships, so a fresh FMOD shim names in a
+        /// warning each event it is first asked for; the last word of each log line is kept.
+        /// </summary>
+        private static System.Collections.Generic.List<string> EventsAskedFor(Action step)
+        {
+            foreach (FMODShim.FmodShimCore shim in Resources.FindObjectsOfTypeAll<FMODShim.FmodShimCore>())
+            {
+                Object.DestroyImmediate(shim.gameObject);
+            }
+            var asked = new System.Collections.Generic.List<string>();
+            Application.LogCallback note = (message, stack, type) => asked.Add(message.Substring(message.LastIndexOf(' ') + 1));
             Application.logMessageReceived += note;
             try
             {
-                fuego.Slice(Vector3.right);
+                step();
             }
-            finally { Application.logMessageReceived -= note; }
-
-            Assert.Contains(played, m => m.EndsWith(" event:/death/sliced_hotsauce"));
-            Assert.DoesNotContain(played, m => m.EndsWith(" event:/death/sliced_coffee"));
+            finally
+            {
+                Application.logMessageReceived -= note;
+            }
+            return asked;
         }
     }
 }
